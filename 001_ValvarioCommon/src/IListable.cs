@@ -1,0 +1,8 @@
+namespace Valvario.Common;
+
+public interface IListable
+{
+    int ID { get; }
+    string Label { get; }
+    void UpdateIdentity(int newID, string newLabel);
+}

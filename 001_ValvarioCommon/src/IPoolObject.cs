@@ -1,0 +1,7 @@
+namespace Valvario.Common;
+
+public interface IPoolObject
+{
+    void OnRented();
+    void OnReturned();
+}

@@ -1,0 +1,46 @@
+using System.Linq;
+
+using Valvario.Common;
+using Peak.Can.Basic.BackwardCompatibility;
+
+namespace Valvario.CAN
+{   /// <summary>
+    /// PCAN-USB interface
+    /// </summary>
+    public class PeakCan : PeakCanBase, ICanInterface
+    {
+        #region Singleton
+
+        private static readonly PeakCan _instance = new();
+
+        public PeakCan()
+        { }
+
+        public static PeakCan GetInstance()
+        {
+            return _instance;
+        }
+
+        #endregion
+
+        public override CanInterfaceTypes InterfaceType => CanInterfaceTypes.Peak;
+
+        // Assign the relevant members from the incoming config data
+        public override bool SetConfig(CanInterfaceConfig config)
+        {
+            return SetInterfaceConfig(config);
+        }
+
+        // Overwrite base and use all channels
+        public override int CheckInterfaceIsAvailable()
+        {
+            // false selects non-Valvario devices, as opposed to the true passed by ValvarioCanFd.
+            int count = CheckPeakInterfaceIsAvailable(false);
+            // Records in shared base state that a Peak device was found.
+            PeakCanBase.pPeakDeviceFound = count > 0;
+
+            return count;
+        }
+
+    }
+}

@@ -1,0 +1,230 @@
+using System.Text.Json.Serialization;
+using Valvario.Common;
+
+
+namespace CyreZa.Core;
+
+#region Device Events
+
+/// <summary>
+/// The colour defaults to White when none is given.
+/// </summary>
+public class DeviceMessageEventArgs(string message, CyreZa.Core.ConsoleColour colour = ConsoleColour.White) : EventArgs
+{
+    /// <summary>
+    /// The message text of the event.
+    /// </summary>
+    public string Message { get; set; } = message;
+
+    /// <summary>
+    /// The text colour of the event.
+    /// </summary>
+    public CyreZa.Core.ConsoleColour Colour { get; set; } = colour;
+}
+
+#endregion
+
+#region Gauge Tab Events
+
+/// <summary>
+/// Carries the gauge that was just added to a gauge tab.
+/// </summary>
+public class NewGaugeEventArgs(IGauge gauge) : EventArgs
+{
+    /// <summary>
+    /// Event parameter: the new gauge.
+    /// </summary>
+    public IGauge Gauge { get; set; } = gauge;
+}
+
+/// <summary>
+/// Carries the gauge that was just removed from a gauge tab.
+/// </summary>
+public class GaugeRemovedEventArgs(IGauge gauge) : EventArgs
+{
+    /// <summary>
+    /// Event parameter: the removed gauge.
+    /// </summary>
+    public IGauge Gauge { get; set; } = gauge;
+}
+
+#endregion
+
+#region Gauge Events
+
+/// <summary>
+/// Event parameters for gauge properties being changed.
+/// </summary>
+public class GaugePropertiesChangedEventArgs() : EventArgs
+{
+}
+
+/// <summary>
+/// Event parameters for gauge dimensions/position changes.
+/// </summary>
+public class GaugeDimensionsChangedEventArgs() : EventArgs
+{
+} 
+
+#endregion
+
+#region Runtime Events
+
+/// <summary>
+/// Event parameters for runtime property changes.
+/// </summary>
+public class RuntimeEventArgs(bool isSilent = false) : EventArgs
+{
+    /// <summary>
+    /// Whether the runtime change event should be silent.
+    /// </summary>
+    public bool IsSilent { get; set; } = isSilent;
+}
+
+#endregion
+
+#region Bootloader Events
+
+/// <summary>
+/// Carries the boot code version reported by a device.
+/// </summary>
+public class BootCodeVersionEventArgs(VersionInfo version) : EventArgs
+{
+    /// <summary>
+    /// The boot code version.
+    /// </summary>
+    public VersionInfo Version { get; set; } = version;
+}
+
+#endregion
+
+#region Firmware Events
+
+/// <summary>
+/// Carries the new firmware version after it changes.
+/// </summary>
+public class FirmwareVersionChangedEventArgs(VersionInfo version) : EventArgs
+{
+    /// <summary>
+    /// The firmware version.
+    /// </summary>
+    public VersionInfo Version { get; set; } = version;
+}
+
+#endregion
+
+#region Connection Events
+
+/// <summary>
+/// The device defaults to null, so handlers must allow for a missing device.
+/// </summary>
+public class DeviceConnectedEventArgs(IDevice device = null) : EventArgs
+{
+    /// <summary>
+    /// The device this event refers to.
+    /// </summary>
+    public IDevice Device { get; set; } = device;
+}
+
+/// <summary>
+/// The device defaults to null, so handlers must allow for a missing device.
+/// </summary>
+public class DeviceDisconnectedEventArgs(IDevice device = null) : EventArgs
+{
+    /// <summary>
+    /// The device this event refers to.
+    /// </summary>
+    public IDevice Device { get; set; } = device;
+}
+
+/// <summary>
+/// The device defaults to null, so handlers must allow for a missing device.
+/// </summary>
+public class DeviceDiscoveredEventArgs(IDevice device = null) : EventArgs
+{
+    /// <summary>
+    /// The device this event refers to.
+    /// </summary>
+    public IDevice Device { get; set; } = device;
+}
+
+#endregion
+
+#region Script Manager Events
+
+/// <summary>
+/// Carries the script system information reported by the device.
+/// </summary>
+public class ScriptSystemInfoEventArgs(ScriptSystemInfo info) : EventArgs
+{
+    /// <summary>
+    /// The script system information.
+    /// </summary>
+    public ScriptSystemInfo SystemInfo { get; set; } = info;
+}
+
+/// <summary>
+/// Carries a downloaded script's type together with its text.
+/// </summary>
+public class ScriptDownloadedEventArgs(ScriptType type, string contents) : EventArgs
+{
+    /// <summary>
+    /// The type of the downloaded script.
+    /// </summary>
+    public ScriptType ScriptType { get; set; } = type;
+
+    /// <summary>
+    /// The downloaded script.
+    /// </summary>
+    public string Contents { get; set; } = contents;
+}
+
+#endregion
+
+#region Logged CAN Frame Events
+
+/// <summary>
+/// Parameters for a logged CAN frame event.
+/// </summary>
+public class LoggedCanFrameEventArgs(ILoggedCanFrame frame) : EventArgs
+{
+    /// <summary>
+    /// The logged CAN frame that is the event parameter.
+    /// </summary>
+    public ILoggedCanFrame Frame { get; set; } = frame;
+}
+
+#endregion
+
+#region CAN Neworking Events
+
+/// <summary>
+/// Event parameters for building manager data change commit events.
+/// </summary>
+public class BuildManagerCommitEventArgs() : EventArgs
+{
+}
+
+#endregion
+
+
+
+#region Value Holder Events
+
+/// <summary>
+/// Event parameters for change events of value holders.
+/// </summary>
+public class ValueHolderChangedEventArgs(IValueHolder source, bool isSilent) : EventArgs
+{
+    /// <summary>
+    /// The value holder that was changed.
+    /// </summary>
+    public IValueHolder Source { get; set; } = source;
+
+    /// <summary>
+    /// Whether the change was with a holder that flags its event to be silent.
+    /// </summary>
+    public bool Silent { get; set; } = isSilent;
+}
+
+#endregion

@@ -1,0 +1,12 @@
+namespace CyreZa.Core;
+
+/// <summary>
+/// Adds no members to BaseDialogViewModel.
+/// </summary>
+public class ProgressViewModel : BaseDialogViewModel
+{
+    public ProgressViewModel()
+    {
+        
+    }
+}
