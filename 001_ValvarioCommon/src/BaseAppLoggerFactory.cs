@@ -27,7 +27,7 @@ namespace Valvario.Common
 		/// Starts with an empty handler, so Invoke can be called without a null check even when
 		/// nobody has subscribed.
 		/// </summary>
-		public event Action<(string log, string exception, string trace, LogLevel level)> NewLog = (details) => { };
+		public event Action<(string message, string exception, string trace, LogLevel level)> NewLog = (details) => { };
 
 		/// <summary>
 		/// Default constructor, creates a new instance of the BaseAppLoggerFactory class
@@ -104,7 +104,7 @@ namespace Valvario.Common
 		{
 
 			//do not log low levels
-			if (level < LogOutputLevel)
+			if ((int)level < (int)LogOutputLevel)
 			{
 				return; //do not log
 			}
@@ -135,7 +135,7 @@ namespace Valvario.Common
 
 
 			//do not log low levels
-			if (level < LogOutputLevel)
+			if ((int)level < (int)LogOutputLevel)
 			{
 				return; //do not log
 			}

@@ -20,7 +20,7 @@ namespace Valvario.Common
 		public void Log(string message, string exception, string trace, LogLevel level)
 		{
 			//do not log low levels
-			if (level < LoggingLevel)
+			if ((int)level < (int)LoggingLevel)
 			{
 				return; //do not log
 			}
