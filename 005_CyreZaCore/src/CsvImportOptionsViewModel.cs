@@ -1,3 +1,4 @@
+using System.IO;
 using Valvario.Common;
 using CyreZa.Core.Languages;
 using Prism.Commands;

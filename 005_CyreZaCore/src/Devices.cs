@@ -1,5 +1,4 @@
 using Valvario.Common;
-using CyreZa.Core.Debug;
 using Microsoft.Win32;
 using System.Collections.Generic;
 using System.Windows;

@@ -8,9 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Ionic.Zip;
-using CyreZa.Core.Base;
-using CyreZa.Core.Components.CAN_Networking;
-using CyreZa.Core.Components.Devices;
 using CyreZa.Core.Components.Files;
 using Valvario.Common;
 

@@ -1,4 +1,3 @@
-using CyreZa.Core.Common;
 using CyreZa.Core.Languages;
 using Valvario.Common;
 using Prism.Commands;

@@ -1,6 +1,5 @@
 using Valvario.Common;
 using Prism.Mvvm;
-using CyreZa.Core.Settings;
 using Prism.Commands;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using System.Windows.Media.Imaging;
 using CyreZa.Core.Languages;
 using CyreZa.Core.Resources;
 using Valvario.Common;
-using Valvario.Common.IO;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;

@@ -1,5 +1,4 @@
 using Valvario.Common;
-using CyreZa.Core.Api;
 using Prism.Regions;
 
 namespace CyreZa.Core;

@@ -7,6 +7,7 @@ using System.IO;
 using System.Text;
 using System.CodeDom;
 using Ionic.Zip;
+using Valvario.Common;
 using System.Threading.Tasks;
 
 namespace CyreZa.Core

@@ -1,9 +1,8 @@
 using System;
 using System.Threading;
 using Valvario.Common;
-using CyreZa.Core.Bootloader;
+using static CyreZa.Core.Bootloader;
 using CyreZa.Core.Languages;
-using SerialResources;
 
 namespace CyreZa.Core;
 

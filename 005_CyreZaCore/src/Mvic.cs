@@ -1,6 +1,6 @@
 using System.Threading;
 using Valvario.Common;
-using CyreZa.Core.Bootloader;
+using static CyreZa.Core.Bootloader;
 
 namespace CyreZa.Core;
 

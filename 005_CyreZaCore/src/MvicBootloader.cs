@@ -8,7 +8,6 @@ using Prism.Services.Dialogs;
 using System;
 using System.IO;
 
-using static CyreZa.Core.SerialDevice;
 
 namespace CyreZa.Core;
 

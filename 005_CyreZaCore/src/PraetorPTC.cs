@@ -1,6 +1,5 @@
 using Valvario.Common;
 using CyreZa.Core.Languages;
-using Projects.Valvario.Core;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.ObjectModel;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using Prism.Commands;
 using Prism.Mvvm;
 using Valvario.Common;

@@ -1,5 +1,4 @@
 using Valvario.Common;
-using Valvario.Common.Models;
 using Prism.Mvvm;
 using System;
 using System.IO;

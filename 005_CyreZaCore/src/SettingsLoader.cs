@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Valvario.Common.Extensions;
 using Valvario.Common;
 using CyreZa.Core.Languages;
 

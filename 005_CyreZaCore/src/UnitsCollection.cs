@@ -1,4 +1,3 @@
-using CyreZa.Core.Models.PanelManagement.Metrics;
 using Valvario.Common;
 using System;
 using System.Collections.Generic;

@@ -1,16 +1,12 @@
 using Valvario.Common;
 using Valvario.Common.Comms;
-using Valvario.Common.Comms.Stubs;
 using CyreZa.Core.Languages;
-using CyreZa.Core.Models.Device.MHost;
-using CyreZa.Core.Models.Device.Tools;
-using CyreZa.Core.Models.Files;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using WaitingDialogAnimations = Valvario.Common.Comms.Stubs.WaitingAnimations;
+using WaitingDialogAnimations = CyreZa.Core.WaitingAnimations;
 
 namespace CyreZa.Core;
 

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Xml;
 using Valvario.Common;
 using CyreZa.Core.Languages;
-using CyreZa.Core.Contracts;
 using Prism.Mvvm;
 
 namespace CyreZa.Core

@@ -1,7 +1,4 @@
 using System;
-using CyreZa.Core.ApiTypes;
-using CyreZa.Core.DeviceHardware;
-using CyreZa.Core.FirmwareControls;
 using Valvario.Common;
 using System.Collections.Generic;
 

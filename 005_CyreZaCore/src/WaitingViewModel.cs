@@ -4,6 +4,8 @@ using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using System;
 using System.Timers;
+using Valvario.Common;
+using Timer = System.Timers.Timer;
 
 namespace CyreZa.Core
 {

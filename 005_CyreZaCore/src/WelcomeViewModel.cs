@@ -1,6 +1,4 @@
 using Prism.Mvvm;
-using CyreZa.Core.Services;
-using CyreZa.Core.Settings;
 using Prism.Ioc;
 using Prism.Regions;
 using System;

@@ -1,7 +1,6 @@
 using Ionic.Zip;
 using Valvario.Common;
 using CyreZa.Core.Languages;
-using CyreZa.Core.Logging;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Mime;

@@ -3,7 +3,7 @@ using System.Timers;
 using Valvario.CAN;
 using Valvario.Common;
 using CyreZa.Core;
-using CyreZa.Core.Bootloader;
+using static CyreZa.Core.Bootloader;
 using CyreZa.Core.Languages;
 using System.Threading;
 

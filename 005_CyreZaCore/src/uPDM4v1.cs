@@ -1,4 +1,5 @@
 using Valvario.Common;
+using Valvario.CAN;
 using System;
 
 namespace CyreZa.Core
