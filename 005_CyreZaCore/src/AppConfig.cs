@@ -22,8 +22,8 @@ namespace CyreZa.Core
         private static bool _scriptingEnabled = false;
 
         // Efficient logging.  Thresholds defined in the UI
-        private static LogOutputLevel _frontEndLoggerLevel = LogOutputLevel.Normal;
-        private static LogOutputLevel _fileLoggerLevel = LogOutputLevel.Info;
+        private static LogOutputLevel _frontEndLoggerLevel = LogOutputLevel.Informative;
+        private static LogOutputLevel _fileLoggerLevel = LogOutputLevel.Informative;
 
         public const int GRID_SNAP_MIN = 1;
         public const int GRID_SNAP_MAX = 100;

@@ -19,7 +19,7 @@ namespace CyreZa.Core
         {
             get
             {
-                string strInterface = AppConfig.Read("CAN", "Interface", CanInterfaceTypes.Valvario.ToString());
+                string strInterface = AppConfig.Read("CAN", "Interface", CanInterfaceTypes.ValvarioMCAN.ToString());
                 // If the stored text is not a known name, TryParse leaves the enum at its zero
                 // value and the getter returns that instead of the Valvario default.
                 Enum.TryParse(strInterface, out CanInterfaceTypes interfaceType);
@@ -41,9 +41,9 @@ namespace CyreZa.Core
         {
             // Read the CAN interface configuration from the application configuration file
             CanInterfaceConfig config = new CanInterfaceConfig();
-            config.DataRateMode = AppConfig.Read("CAN", "DataRateMode", CanDataRateModes.CAN);
-            config.BitRateNominal = AppConfig.Read("CAN", "BitRateNominal", CanBitRatesNominal.CAN_Kbps_500);
-            config.BitRateFast = AppConfig.Read("CAN", "BitRateFast", CanBitRatesFast.CAN_Kbps_1000);
+            config.DataRateMode = AppConfig.Read("CAN", "DataRateMode", CanDataRateModes.Normal);
+            config.BitRateNominal = AppConfig.Read("CAN", "BitRateNominal", CanBitRatesNominal.CAN_500K);
+            config.BitRateFast = AppConfig.Read("CAN", "BitRateFast", CanBitRatesFast.CAN_1M);
             config.SilentOnBus = AppConfig.Read("CAN", "SilentOnBus", false);
             config.TerminationResistor = AppConfig.Read("CAN", "TerminationResistor", false);
             return config;
@@ -455,11 +455,11 @@ namespace CyreZa.Core
                 CanInterface?.StopScanningForHardware();
             }
 
-            if (interfaceType == CanInterfaceTypes.Valvario)
+            if (interfaceType == CanInterfaceTypes.ValvarioMCAN)
                 CanInterface = Factory.ValvarioCanInterface;
             else if (interfaceType == CanInterfaceTypes.Kvaser)
                 CanInterface = Factory.KvaserCanInterface;
-            else if (interfaceType == CanInterfaceTypes.Peak)
+            else if (interfaceType == CanInterfaceTypes.PeakCAN)
                 CanInterface = Factory.PeakCanInterface;
 
             CanInterface?.StartScanningForHardware();
@@ -624,7 +624,7 @@ namespace CyreZa.Core
         {
             // Don't clear the devices if CAN interface connection failed and we are now scanning
             // but keep the current app state.
-            if (CanInterface is not null && CanInterface.Status >= CanInterfaceStatus.Scanning)
+            if (CanInterface is not null && CanInterface.Status >= CanInterfaceStatus.Searching)
                 return;
 
             CommsManager.ClearConnectedCanDevices();

@@ -216,7 +216,7 @@ public abstract class Bootloader : IBootloader
       {
         if (_status == BootloaderStatus.EnteredUnprompted)
         {
-          Factory.Logger.Log("Bootloader Unprompted Entry", LogLevel.Info, "Status");
+          Factory.Logger.Log("Bootloader Unprompted Entry", LogLevel.Informative, "Status");
         }
         Factory.Logger.Log($"Bootloader Status: {_status}", LogLevel.Verbose, "Status");
         StatusChanged?.Invoke(this, new BootloaderEventArgs(this));

@@ -251,7 +251,7 @@ public class CANParameter : Variable, ICanParameter
     }
     public CanParameterValueType ParameterValueType
     {
-        get => CanParameterValueType.Standard;
+        get => CanParameterValueType.Channel;
         set { }
     }
     public int MultiplexedId
@@ -297,8 +297,8 @@ public class CANParameter : Variable, ICanParameter
             if (IsFloat)
                 return CanDataFormats.Float;
             if (IsSigned)
-                return CanDataFormats.Signed;
-            return CanDataFormats.Unsigned;
+                return CanDataFormats.SignedInt;
+            return CanDataFormats.UnsignedInt;
         }
         set
         {
@@ -309,7 +309,7 @@ public class CANParameter : Variable, ICanParameter
                 IsFloat = true;
                 IsSigned = false;
             }
-            else if(value == CanDataFormats.Signed)
+            else if(value == CanDataFormats.SignedInt)
             {
                 IsFloat = false;
                 IsSigned = true;
@@ -515,14 +515,14 @@ public class CANParameter : Variable, ICanParameter
     public DelegateCommand CommandChangeRuntime { get; }
 
     public CANParameter(IValvarioFirmware parent, int id, string label) :
-        base(parent, id, label, VariableTypes.CANParameter)
+        base(parent, id, label, VariableTypes.CANData)
     {
         _hasCachedChanges = false;
         CommandChangeRuntime = new DelegateCommand(ChangeRuntime);
     }
 
     public CANParameter(IValvarioFirmware parent, XmlNode xmlNode) :
-        base(parent, xmlNode, VariableTypes.CANParameter)
+        base(parent, xmlNode, VariableTypes.CANData)
     {
         _hasCachedChanges = false;
         _index = xmlNode.AttributeToInt("Index", 0);
@@ -631,14 +631,14 @@ public class CANParameter : Variable, ICanParameter
                 // The full set has now been read, so the local copy matches the device.
                 DownloadRequired = false;
                 RaiseValueStatusChanged();
-                return DataTransferResult.Complete;
+                return DataTransferResult.Ok;
             }
         }
         else
         {
             return DataTransferResult.Error;
         }
-        return DataTransferResult.Incomplete;
+        return DataTransferResult.NextDataRequired;
     }
 
     /// <summary>

@@ -645,7 +645,7 @@ public class CANStreamViewModel : TuningNavBase
         if (device is null || device is not IValvarioFirmware firmware)
             return;
 
-        Factory.Logger.Log( "Applying stream changes...", LogLevel.Info );
+        Factory.Logger.Log( "Applying stream changes...", LogLevel.Informative );
 
         Factory.Dialogs.ShowWaitingDialog( StringsGeneral.ApplyingStreamChanges, WaitingDialogTypes.ApplyingCanStream.ToString(), "Cancel" );
 
@@ -672,7 +672,7 @@ public class CANStreamViewModel : TuningNavBase
             Factory.Dialogs.CloseWaitingDialog( WaitingDialogTypes.ApplyingCanStream.ToString(), ButtonResult.OK );
             ApplyRequired = false;
 
-            Factory.Logger.Log( "Stream changes applied.", LogLevel.Info );
+            Factory.Logger.Log( "Stream changes applied.", LogLevel.Informative );
         });
     }
 

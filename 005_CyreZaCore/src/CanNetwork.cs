@@ -48,7 +48,7 @@ namespace CyreZa.Core
         /// </summary>
         private readonly object _signalsLock = new();
 
-        public CanNetwork(string label = "") : base(CanNetworkItemTypes.CanNetwork, label)
+        public CanNetwork(string label = "") : base(CanNetworkItemTypes.Network, label)
         {
             _canStudio = Factory.CanStudio;
             _signals = new RuntimesCollection();
@@ -65,7 +65,7 @@ namespace CyreZa.Core
             _label = label;
         }
 
-        public CanNetwork(XmlNode canNode) : base(CanNetworkItemTypes.CanNetwork, "CAN Network")
+        public CanNetwork(XmlNode canNode) : base(CanNetworkItemTypes.Network, "CAN Network")
         {
             _canStudio = Factory.CanStudio;
             _signals = new RuntimesCollection();

@@ -380,7 +380,7 @@ namespace CyreZa.Core
         /// </summary>
         public virtual bool AcceptsSubItemsOfType(CanNetworkItemTypes itemType)
         {
-            if (itemType == CanNetworkItemTypes.Unknown)
+            if (itemType == CanNetworkItemTypes.Group)
             {
                 return true;
             }
@@ -420,7 +420,7 @@ namespace CyreZa.Core
         /// </summary>
         public virtual void WriteSelfToXML(ref XmlWriter xmlWriter)
         {
-            if (ItemType == CanNetworkItemTypes.CanNetwork)
+            if (ItemType == CanNetworkItemTypes.Network)
             {
                 xmlWriter.WriteStartElement("CanNetwork");
                 xmlWriter.WriteAttributeString("DateTime", DateTime.Now.ToString("g"));

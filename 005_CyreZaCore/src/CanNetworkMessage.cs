@@ -34,7 +34,7 @@ namespace CyreZa.Core
                     _canMessage ??= new CANFrameNormal();
 
                     _canMessage.ID = _messageId;
-                    _canMessage.Direction = MessageDirections.Unknown;
+                    _canMessage.Direction = MessageDirections.Receive;
                 }
             }
         }
@@ -73,7 +73,7 @@ namespace CyreZa.Core
             // Read after the base loaded the children, so those signals got no frame from
             // SetCanMessage.
             MessageId = node.AttributeToInt("CanId", -1);
-            Direction = node.AttributeToEnum("Direction", MessageDirections.Unknown);
+            Direction = node.AttributeToEnum("Direction", MessageDirections.Receive);
         }
 
         /// <summary>

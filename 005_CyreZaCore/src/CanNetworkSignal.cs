@@ -333,8 +333,8 @@ namespace CyreZa.Core
             CanDataStd canMessage = CanDataStd.Rent();
             if (canMessage is null) return;
             canMessage.Type = frame.IdType == CanIdentifierTypes.Extended 
-                ? CanMessageTypeFlags.Ext 
-                : CanMessageTypeFlags.None;
+                ? CanMessageTypeFlags.CanMsgExtended 
+                : CanMessageTypeFlags.CanMsgStandard;
             canMessage.Id = frame.Id;
             canMessage.Dlc = (byte)frame.DLC;
             canMessage.Direction = frame.Direction;

@@ -17,7 +17,7 @@ namespace CyreZa.Core
         /// The base receives the label with special characters removed. Label is then set to the
         /// unmodified text.
         /// </summary>
-        public CanNetworkTreeGroup(string label, CanNetworkItemTypes subItemType = CanNetworkItemTypes.Default) : base(CanNetworkItemTypes.Default, StringHelper.RemoveSpecialCharacters(label))
+        public CanNetworkTreeGroup(string label, CanNetworkItemTypes subItemType = CanNetworkItemTypes.Group) : base(CanNetworkItemTypes.Group, StringHelper.RemoveSpecialCharacters(label))
         {
             _subItemType = subItemType;
             Label = label;
@@ -26,7 +26,7 @@ namespace CyreZa.Core
         public override bool AcceptsSubItemsOfType(CanNetworkItemTypes itemType)
         {
             // A Default sub-item type accepts children of any type.
-            if (_subItemType == CanNetworkItemTypes.Default) return true;
+            if (_subItemType == CanNetworkItemTypes.Group) return true;
             return itemType == _subItemType;
         }
 

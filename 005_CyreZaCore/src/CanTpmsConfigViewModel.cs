@@ -111,7 +111,7 @@ namespace CyreZa.Core
             if (!TpmsAvailable)
                 return;
             // Rates outside the Auto to K_100 range are never sent.
-            if (SelectedBitRate < CanBitRatesTpms.Auto || SelectedBitRate > CanBitRatesTpms.K_100)
+            if (SelectedBitRate < CanBitRatesTpms.CanTpms_1M || SelectedBitRate > CanBitRatesTpms.CanTpms_250K)
                 return;
             _bitRateMsg[6] = (byte)SelectedBitRate;
             CanDataStd data = CanDataStd.RentAndFill((int)CanTpmsId.PgmTx, 8, _bitRateMsg);
@@ -230,16 +230,16 @@ namespace CyreZa.Core
             DeviceStatus = "TPMS Detected";
             // Without a CAN interface the check falls back to 250 k, and both 250 k and any rate
             // without a TPMS match leave the selection unchanged.
-            switch (Factory.AppController.CanInterface?.BitRateNominal ?? CanBitRatesNominal.K_250)
+            switch (Factory.AppController.CanInterface?.BitRateNominal ?? CanBitRatesNominal.CAN_250K)
             { 
                 case CanBitRatesNominal.K_100:
-                    SelectedBitRate = CanBitRatesTpms.K_100;
+                    SelectedBitRate = CanBitRatesTpms.CanTpms_250K;
                     break;
-                case CanBitRatesNominal.K_125:
+                case CanBitRatesNominal.CAN_125K:
                     SelectedBitRate = CanBitRatesTpms.K_125;
                     break;
-                case CanBitRatesNominal.K_500:
-                    SelectedBitRate = CanBitRatesTpms.K_500;
+                case CanBitRatesNominal.CAN_500K:
+                    SelectedBitRate = CanBitRatesTpms.CanTpms_500K;
                     break;
             }
             TpmsAvailable = true;

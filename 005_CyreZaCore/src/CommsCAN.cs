@@ -72,9 +72,9 @@ namespace CyreZa.Core
         public override void ConnectToDevice(int timeout = 0)
         {
             // Returns early when already Connected or beyond.
-            if (ConnectionStatus >= DeviceConnectionStates.Connected) return;
+            if (ConnectionStatus >= ConnectionStatuses.Connected) return;
 
-            Factory.Logger.Log("Connecting to Device via CAN: " + ParentDevice?.Name, LogLevel.Info);
+            Factory.Logger.Log("Connecting to Device via CAN: " + ParentDevice?.Name, LogLevel.Informative);
 
             _listening = true;
             base.ConnectToDevice(timeout);
@@ -84,9 +84,9 @@ namespace CyreZa.Core
         {
             // Nothing to tear down unless connected. Any backed-up gateway config is restored
             // before listening stops.
-            if (ConnectionStatus <= DeviceConnectionStates.Connecting) return;
+            if (ConnectionStatus <= ConnectionStatuses.HandShaking) return;
 
-            Factory.Logger.Log("Disconnecting from CAN Device: " + ParentDevice?.Name, LogLevel.Info);
+            Factory.Logger.Log("Disconnecting from CAN Device: " + ParentDevice?.Name, LogLevel.Informative);
             if (_gatewayConfigBackup is not null) SetGatewayConfig(_gatewayConfigBackup);
             _listening = false;
             base.DisconnectFromDevice();

@@ -187,7 +187,7 @@ namespace CyreZa.Core
 			ushort expectedChecksum = CalculateCheckSum(HeaderData, MessageData);
 
 			// Writes the checksum into the header's final two bytes, which the calculation skips.
-			ByteConverter.WriteValueToBuffer(DataTypes.UShort, HeaderData, HeaderSize - 2, expectedChecksum);
+			ByteConverter.WriteValueToBuffer(DataTypes.UInt16, HeaderData, HeaderSize - 2, expectedChecksum);
 
 			return expectedChecksum;
 		}

@@ -197,7 +197,7 @@ namespace CyreZa.Core
             AvailableDevicesLock.EnterReadLock();
             foreach (var d in AvailableDevices)
             {
-                if (d.ConnectionType == ConnectionTypes.Can)
+                if (d.ConnectionType == ConnectionTypes.CAN)
                 {
                     canCleanup.Add(d);
                 }

@@ -647,7 +647,7 @@ namespace CyreZa.Core
 
                     CyreZa.Core.Factory.Logger.Log(
                         "Loaded logging data from file.",
-                        LogLevel.Info);
+                        LogLevel.Informative);
                     LogFileOpened?.Invoke(this, new LogFileEventArgs(file, LogFileEventArgs.LogFileEventTypes.Loaded));
                 }
 

@@ -86,7 +86,7 @@ public static class EmNet
                 return null;
             }
 
-            Factory.Logger.Log($"EmNet: Build List for serial {serial} recevied", LogLevel.Info);
+            Factory.Logger.Log($"EmNet: Build List for serial {serial} recevied", LogLevel.Informative);
             return responseObject.Builds;
         }
         catch (Exception ex)
@@ -152,7 +152,7 @@ public static class EmNet
                 return 0;
             }
 
-            Factory.Logger.Log("EmNet: Activation key received", LogLevel.Info);
+            Factory.Logger.Log("EmNet: Activation key received", LogLevel.Informative);
             return responseObject.Command;
         }
         catch (Exception ex)

@@ -389,7 +389,7 @@ namespace CyreZa.Core
                     && _txQueue.Count >= _maxMessageQueueLength)
                 {
                     MessageQueueItem.Return(mqi);
-                    Factory.Logger.Log("Message not sent, queue full.", LogLevel.Trace);
+                    Factory.Logger.Log("Message not sent, queue full.", LogLevel.Verbose);
                     return false;
                 }
 

@@ -114,7 +114,7 @@ namespace CyreZa.Core
                 if (_uiFactory == null)
                 {
                     NullReferenceException exception = new NullReferenceException("UI Factory is null!");
-                    Logger.Log(exception, LogLevel.Critical);
+                    Logger.Log(exception, LogLevel.Warning);
                     throw exception;
                 }
                 return _uiFactory;
@@ -309,7 +309,7 @@ namespace CyreZa.Core
         /// Both mult/offset pairs default to 1 and 0, so a unit built with defaults leaves values
         /// unchanged.
         /// </summary>
-        public static IUnit CreateUnit(int id, string name, string symbol = "", UnitsTypes type = UnitsTypes.Base, UnitsStandards standard = UnitsStandards.Universal, int decimals = 0, double multA = 1.0, double offsetA = 0.0, double multB = 1.0, double offsetB = 0.0)
+        public static IUnit CreateUnit(int id, string name, string symbol = "", UnitsTypes type = UnitsTypes.None, UnitsStandards standard = UnitsStandards.Universal, int decimals = 0, double multA = 1.0, double offsetA = 0.0, double multB = 1.0, double offsetB = 0.0)
         {
             return new Unit(id, name, symbol, type, standard, decimals, multA, offsetA, multB, offsetB);
         }
@@ -370,25 +370,25 @@ namespace CyreZa.Core
         {
             IVariable variable = null;
 
-            if (variableType == VariableTypes.Byte)
+            if (variableType == VariableTypes.UInt8)
                 variable = new VariableType<byte>(parent, id, label);
-            else if (variableType == VariableTypes.UShort)
+            else if (variableType == VariableTypes.UInt16)
                 variable = new VariableType<ushort>(parent, id, label);
-            else if (variableType == VariableTypes.UInt)
+            else if (variableType == VariableTypes.UInt32)
                 variable = new VariableType<uint>(parent, id, label);
-            else if (variableType == VariableTypes.Short)
+            else if (variableType == VariableTypes.Int16)
                 variable = new VariableType<short>(parent, id, label);
-            else if (variableType == VariableTypes.Int)
+            else if (variableType == VariableTypes.Int32)
                 variable = new VariableType<int>(parent, id, label);
-            else if (variableType == VariableTypes.Float)
+            else if (variableType == VariableTypes.Float32)
                 variable = new VariableType<float>(parent, id, label);
-            else if (variableType == VariableTypes.Table3D)
+            else if (variableType == VariableTypes.Table)
                 variable = new Table4D(parent, id, label, 96, 1024);
             else if (variableType == VariableTypes.String)
                 variable = new VariableString(parent, id, label, VariableTypes.String);
             else if (variableType == VariableTypes.Label)
                 variable = new VariableLabel(parent, id, label);
-            else if (variableType == VariableTypes.CANParameter)
+            else if (variableType == VariableTypes.CANData)
                 variable = new CANParameter(parent, id, label);
 
             // Reached only when no branch matched, so every listed type returns before the throw.
@@ -404,21 +404,21 @@ namespace CyreZa.Core
         {
             switch (variableType)
             {
-                case VariableTypes.Byte:
+                case VariableTypes.UInt8:
                     return new VariableType<byte>(parent, xmlNode);
-                case VariableTypes.UShort:
+                case VariableTypes.UInt16:
                     return new VariableType<ushort>(parent, xmlNode);
-                case VariableTypes.UInt:
+                case VariableTypes.UInt32:
                     return new VariableType<uint>(parent, xmlNode);
-                case VariableTypes.Short:
+                case VariableTypes.Int16:
                     return new VariableType<short>(parent, xmlNode);
-                case VariableTypes.Int:
+                case VariableTypes.Int32:
                     return new VariableType<int>(parent, xmlNode);
-                case VariableTypes.Float:
+                case VariableTypes.Float32:
                     return new VariableType<float>(parent, xmlNode);
-                case VariableTypes.Table3D:
+                case VariableTypes.Table:
                     return new Table4D(parent, xmlNode);
-                case VariableTypes.CANParameter:
+                case VariableTypes.CANData:
                     // CAN parameters and their configs are also added to the firmware's
                     // CANParameters collection, so building the same node twice adds two entries.
                     // With no parent, or a null collection, the variable is still returned but not
@@ -427,7 +427,7 @@ namespace CyreZa.Core
                     if (parent != null)
                         parent.CANParameters?.Add(canParameter);
                     return canParameter;
-                case VariableTypes.CANParameterConfig:
+                case VariableTypes.CanParameter:
                     VariableCanParameterConfig canParameterConfig = new VariableCanParameterConfig(parent, xmlNode);
                     if (parent != null)
                         parent.CANParameters?.Add(canParameterConfig);
@@ -438,7 +438,7 @@ namespace CyreZa.Core
                     return new VariableLabel(parent, xmlNode);
                 case VariableTypes.GpLogicConfig:
                     return new VariableGpLogicConfig(parent, xmlNode);
-                case VariableTypes.ScriptConfig:
+                case VariableTypes.Script:
                     // Script configs are registered in the parent's ScriptConfigs in the same way.
                     // The other types are only returned.
                     VariableScriptConfig variableScriptConfig = new VariableScriptConfig(parent, xmlNode);
@@ -589,7 +589,7 @@ namespace CyreZa.Core
             IValvarioDevice newDevice = null;
             switch (deviceType)
             {
-                case DeviceTypes.Updm4:
+                case DeviceTypes.uPDM4:
                     // Revision 2 and above builds the v2 model. Any lower value, including the
                     // default -1, builds v1.
                     if (revision >= 2)
@@ -603,7 +603,7 @@ namespace CyreZa.Core
                         newDevice = updm4v1;
                     }
                 break;
-                case DeviceTypes.Mtc:
+                case DeviceTypes.PraetorPTC:
                     #region MTC New Device
                     // MTC ignores the revision and baseAddress arguments and always uses version
                     // 1.
@@ -611,7 +611,7 @@ namespace CyreZa.Core
                     newDevice = mtc;
                     #endregion
                     break;
-                case DeviceTypes.Mvic:
+                case DeviceTypes.MVIC:
                     // MVIC ignores the revision and baseAddress arguments. It is always built with
                     // -1 and 1.
                     Mvic mvic = new Mvic(constants.ID, constants.Name, constants.Abbreviation,  constants.RootPath, constants.FirmwareExtension, -1, 1);
@@ -631,31 +631,31 @@ namespace CyreZa.Core
         /// </summary>
         public static IDeviceSignature CreateDeviceSignature(DeviceTypes deviceType, int revision, int baseAddress = -1)
         {
-            if (deviceType == DeviceTypes.Mtc)
+            if (deviceType == DeviceTypes.PraetorPTC)
             {
                 DeviceSignature newSignature = new DeviceSignature();
-                newSignature.Constants = Devices.GetDeviceConstants(DeviceTypes.Mtc);
+                newSignature.Constants = Devices.GetDeviceConstants(DeviceTypes.PraetorPTC);
                 newSignature.Description = Core.Languages.StringsGeneral.DeviceDescriptionPraetorPTC;
                 newSignature.ConnectionType = ConnectionTypes.Ethernet;
-                newSignature.Device = CreateDevice(DeviceTypes.Mtc, revision);
+                newSignature.Device = CreateDevice(DeviceTypes.PraetorPTC, revision);
                 return newSignature;
             }
-            else if (deviceType == DeviceTypes.Updm4)
+            else if (deviceType == DeviceTypes.uPDM4)
             {
                 DeviceSignature newSignature = new DeviceSignature();
-                newSignature.Constants = Devices.GetDeviceConstants(DeviceTypes.Updm4);
+                newSignature.Constants = Devices.GetDeviceConstants(DeviceTypes.uPDM4);
                 newSignature.Description = Core.Languages.StringsGeneral.DeviceDescriptionuPDM4;
-                newSignature.ConnectionType = ConnectionTypes.CANFD;
-                newSignature.Device = CreateDevice(DeviceTypes.Updm4, revision, baseAddress);
+                newSignature.ConnectionType = ConnectionTypes.CAN;
+                newSignature.Device = CreateDevice(DeviceTypes.uPDM4, revision, baseAddress);
                 return newSignature;
             }
-            else if (deviceType == DeviceTypes.Mvic)
+            else if (deviceType == DeviceTypes.MVIC)
             {
                 DeviceSignature newSignature = new DeviceSignature();
-                newSignature.Constants = Devices.GetDeviceConstants(DeviceTypes.Mvic);
+                newSignature.Constants = Devices.GetDeviceConstants(DeviceTypes.MVIC);
                 newSignature.Description = Core.Languages.StringsGeneral.DeviceDescriptionMVIC;
                 newSignature.ConnectionType = ConnectionTypes.CAN;
-                newSignature.Device = CreateDevice(DeviceTypes.Mvic, revision);
+                newSignature.Device = CreateDevice(DeviceTypes.MVIC, revision);
                 return newSignature;
             }
 
@@ -670,18 +670,18 @@ namespace CyreZa.Core
         {
             List<IDeviceSignature> signatureList = new List<IDeviceSignature>();
 
-            IDeviceSignature ptcSignature = CreateDeviceSignature(DeviceTypes.Mtc, 1);
+            IDeviceSignature ptcSignature = CreateDeviceSignature(DeviceTypes.PraetorPTC, 1);
             if (ptcSignature != null)
                 signatureList.Add(ptcSignature);
 
-            IDeviceSignature updm4Signature = CreateDeviceSignature(DeviceTypes.Updm4, 2);
+            IDeviceSignature updm4Signature = CreateDeviceSignature(DeviceTypes.uPDM4, 2);
             if (updm4Signature != null)
                 signatureList.Add(updm4Signature);
-            updm4Signature = CreateDeviceSignature(DeviceTypes.Updm4, 1);
+            updm4Signature = CreateDeviceSignature(DeviceTypes.uPDM4, 1);
             if(updm4Signature != null)
                 signatureList.Add(updm4Signature);
 
-            IDeviceSignature mvicSignature = CreateDeviceSignature(DeviceTypes.Mvic, 1);
+            IDeviceSignature mvicSignature = CreateDeviceSignature(DeviceTypes.MVIC, 1);
             if (mvicSignature != null)
                 signatureList.Add(mvicSignature);
 
@@ -913,7 +913,7 @@ namespace CyreZa.Core
             }
             catch (Exception e)
             {
-                Logger.Log(e, $"Failed to start process: \"{process}\" Args: \"{args}\"", LogLevel.Critical);
+                Logger.Log(e, $"Failed to start process: \"{process}\" Args: \"{args}\"", LogLevel.Warning);
             }
         }
         public static void RunWebBrowser(string target)
@@ -933,11 +933,11 @@ namespace CyreZa.Core
                 // Only this error code is logged. Any other Win32Exception is swallowed with no
                 // log.
                 if (noBrowser.ErrorCode == -2147467259)
-                    Logger.Log(noBrowser.Message, LogLevel.Critical);
+                    Logger.Log(noBrowser.Message, LogLevel.Warning);
             }
             catch (Exception e)
             {
-                Logger.Log(e, "Failed to show browser: \"" + target + "\"", LogLevel.Critical);
+                Logger.Log(e, "Failed to show browser: \"" + target + "\"", LogLevel.Warning);
             }
         }
 

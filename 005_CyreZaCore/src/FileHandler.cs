@@ -270,7 +270,7 @@ namespace CyreZa.Core
 
             if (ApplicationController.StartupArgs != null && ApplicationController.StartupArgs.Length > 0)
             {
-                Factory.Logger.Log("Using startup argument...", LogLevel.Info);
+                Factory.Logger.Log("Using startup argument...", LogLevel.Informative);
                 // Only the first argument is used. A file with the log extension opens as a log,
                 // and any other existing file is tried as a cal file.
                 string file = ApplicationController.StartupArgs[0];
@@ -279,12 +279,12 @@ namespace CyreZa.Core
                 {
                     if (CheckForExtensionMatch(file, LogFile.Extension))
                     {
-                        Factory.Logger.Log("Startup argument is Log file...", LogLevel.Info);
+                        Factory.Logger.Log("Startup argument is Log file...", LogLevel.Informative);
                         Factory.DataLogger.OpenLogFile(new LogFile(file));
                     }
                     else
                     {
-                        Factory.Logger.Log("Startup argument is Cal file...", LogLevel.Info);
+                        Factory.Logger.Log("Startup argument is Cal file...", LogLevel.Informative);
                         OpenCalFile(file);
                     }
                 }
@@ -384,7 +384,7 @@ namespace CyreZa.Core
                         Factory.AppController.UndoManager?.ClearAll();
 
                         FileOpenedEvent?.Invoke(fileType, eventArgs);
-                        Factory.Logger.Log("Cal file opened: " + filePath, LogLevel.Info);
+                        Factory.Logger.Log("Cal file opened: " + filePath, LogLevel.Informative);
                     }
                     else
                     {
@@ -632,7 +632,7 @@ namespace CyreZa.Core
             }
 
             bool saved = false;
-            Factory.Logger.Log("Saving Cal file: " + filePath, LogLevel.Info);
+            Factory.Logger.Log("Saving Cal file: " + filePath, LogLevel.Informative);
 
             Factory.Task.Run(() =>
             {
@@ -652,7 +652,7 @@ namespace CyreZa.Core
                     AppConfig.WorkingFilePath = filePath;
                     AppConfig.WorkingFileName = Path.GetFileName(filePath);
 
-                    Factory.Logger.Log("Cal file saved: " + filePath, LogLevel.Info);
+                    Factory.Logger.Log("Cal file saved: " + filePath, LogLevel.Informative);
 
                     Variable.SaveToFileRequired = false;
                     FileEventArgs eventArgs = new FileEventArgs()
@@ -709,12 +709,12 @@ namespace CyreZa.Core
 
                 // None means the dialog was dismissed or cancelled, which aborts the close. The
                 // primary button means close without saving.
-                if (response == DialogThreeButtons.None)
+                if (response == DialogThreeButtons.Cancel)
                 {
                     return false;
                 }
 
-                if (response == DialogThreeButtons.TertiaryAction)
+                if (response == DialogThreeButtons.Button3)
                 {
                     // Save-as receives the same closing options, so a close or exit requested
                     // through it is carried out after its save completes.
@@ -729,7 +729,7 @@ namespace CyreZa.Core
             // With no device open there is nothing to clear, but the close still reports success.
             if (_appController.CurrentDevice != null)
             {
-                Factory.Logger.Log("Closing Cal File...", LogLevel.Info);
+                Factory.Logger.Log("Closing Cal File...", LogLevel.Informative);
 
                 IFileType fileType = CalFile;
 
@@ -746,7 +746,7 @@ namespace CyreZa.Core
                 _appController.ClearDevice();
                 ValvarioDeviceBase.StoreRequired = false;
                 Variable.SaveToFileRequired = false;
-                Factory.Logger.Log("Cal File Closed.", LogLevel.Info);
+                Factory.Logger.Log("Cal File Closed.", LogLevel.Informative);
                 FileClosedEvent?.Invoke(null, eventArgs);
 
                 return true;
@@ -783,7 +783,7 @@ namespace CyreZa.Core
             else
             {
                 Factory.Dialogs.Notify("Export Cal Module", "Cal Module file not saved!", "\uF057", "#FF000000");
-                Factory.Logger.Log("Cal Module file not saved: " + filePath, LogLevel.Warn);
+                Factory.Logger.Log("Cal Module file not saved: " + filePath, LogLevel.Warning);
             }
         }
 
@@ -794,7 +794,7 @@ namespace CyreZa.Core
                 return;
             }
 
-            Factory.Logger.Log("Saving Log File...", LogLevel.Info);
+            Factory.Logger.Log("Saving Log File...", LogLevel.Informative);
 
             CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
 
@@ -824,7 +824,7 @@ namespace CyreZa.Core
                     }
                     catch (OperationCanceledException)
                     {
-                        Factory.Logger.Log("Save log file operation cancelled by user", LogLevel.Info);
+                        Factory.Logger.Log("Save log file operation cancelled by user", LogLevel.Informative);
                     }
                     catch (Exception e)
                     {
@@ -838,7 +838,7 @@ namespace CyreZa.Core
 
                         Factory.DataLogger.AddLogFile(savedFile);
 
-                        Factory.Logger.Log("Log file saved: " + fileType.FullPath, LogLevel.Info);
+                        Factory.Logger.Log("Log file saved: " + fileType.FullPath, LogLevel.Informative);
                     }
                     else
                     {
@@ -861,7 +861,7 @@ namespace CyreZa.Core
                 return;
             }
 
-            Factory.Logger.Log("Auto saving data log file...", LogLevel.Info);
+            Factory.Logger.Log("Auto saving data log file...", LogLevel.Informative);
 
             CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
 
@@ -919,11 +919,11 @@ namespace CyreZa.Core
                 }
                 catch (OperationCanceledException)
                 {
-                    Factory.Logger.Log("Auto save log file operation cancelled.", LogLevel.Info);
+                    Factory.Logger.Log("Auto save log file operation cancelled.", LogLevel.Informative);
                 }
                 catch (Exception e)
                 {
-                    Factory.Logger.Log(e, Languages.Errors.AutoSaveLogFileFailed, LogLevel.Warn);
+                    Factory.Logger.Log(e, Languages.Errors.AutoSaveLogFileFailed, LogLevel.Warning);
                 }
             }).Await(() =>
             {
@@ -935,7 +935,7 @@ namespace CyreZa.Core
                     // A successful auto-save also becomes the loaded log.
                     Factory.DataLogger.LoadedLogFile = savedFile;
 
-                    Factory.Logger.Log("Log file autsaved: " + fileType.FullPath, LogLevel.Info);
+                    Factory.Logger.Log("Log file autsaved: " + fileType.FullPath, LogLevel.Informative);
                     
                 }
                 else
@@ -952,7 +952,7 @@ namespace CyreZa.Core
                 return;
             }
 
-            Factory.Logger.Log("Exporting log file as CSV", LogLevel.Info);
+            Factory.Logger.Log("Exporting log file as CSV", LogLevel.Informative);
 
             CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
 
@@ -980,7 +980,7 @@ namespace CyreZa.Core
                     }
                     catch (OperationCanceledException)
                     {
-                        Factory.Logger.Log("Export CSV log file operation cancelled by user", LogLevel.Info);
+                        Factory.Logger.Log("Export CSV log file operation cancelled by user", LogLevel.Informative);
                     }
                     catch (Exception e)
                     {
@@ -1113,7 +1113,7 @@ namespace CyreZa.Core
             if (progress.IsCompleted)
             {
                 FileOpenedEvent?.Invoke(fileType, eventArgs);
-                Factory.Logger.Log("Log file opened: " + filePath, LogLevel.Info);
+                Factory.Logger.Log("Log file opened: " + filePath, LogLevel.Informative);
             }
             else
             {
@@ -1218,7 +1218,7 @@ namespace CyreZa.Core
             if (progress.IsCompleted)
             {
                 FileOpenedEvent?.Invoke(fileType, eventArgs);
-                Factory.Logger.Log("Log file opened: " + filePath, LogLevel.Info);
+                Factory.Logger.Log("Log file opened: " + filePath, LogLevel.Informative);
             }
             else
             {
@@ -1242,7 +1242,7 @@ namespace CyreZa.Core
                 return null;
             }
 
-            Factory.Logger.Log("Loading Logging Layout", LogLevel.Info);
+            Factory.Logger.Log("Loading Logging Layout", LogLevel.Informative);
 
             LoggingLayout layout = null;
 
@@ -1436,7 +1436,7 @@ namespace CyreZa.Core
                 return null;
             }
 
-            Factory.Logger.Log("Loading Gauge Layout: " + filePath, LogLevel.Info);
+            Factory.Logger.Log("Loading Gauge Layout: " + filePath, LogLevel.Informative);
 
             GaugesLayout layout = null;
 
@@ -1468,7 +1468,7 @@ namespace CyreZa.Core
 
         public GaugesLayout LoadRuntimesViewLayout(string filePath = null)
         {
-            Factory.Logger.Log("Loading Runtimes View Layout: " + filePath, LogLevel.Info);
+            Factory.Logger.Log("Loading Runtimes View Layout: " + filePath, LogLevel.Informative);
 
             if (filePath == null)
             {
@@ -1491,7 +1491,7 @@ namespace CyreZa.Core
                 }
                 catch (Exception e)
                 {
-                    Factory.Logger.Log(e, "Failed to load Runtimes view layout.", LogLevel.Warn);
+                    Factory.Logger.Log(e, "Failed to load Runtimes view layout.", LogLevel.Warning);
                     layout = new GaugesLayout("Default");
                 }
 
@@ -1503,7 +1503,7 @@ namespace CyreZa.Core
                     }
                     else
                     {
-                        Factory.Logger.Log("Runtimes View Layout not loaded.", LogLevel.Warn);
+                        Factory.Logger.Log("Runtimes View Layout not loaded.", LogLevel.Warning);
                     }
                 }
             });
@@ -1742,7 +1742,7 @@ namespace CyreZa.Core
             if (progress.IsCompleted)
             {
                 FileOpenedEvent?.Invoke(fileType, eventArgs);
-                Factory.Logger.Log($"{fileType.Label} opened: {filePath}", LogLevel.Info);
+                Factory.Logger.Log($"{fileType.Label} opened: {filePath}", LogLevel.Informative);
             }
             else
             {
@@ -1799,7 +1799,7 @@ namespace CyreZa.Core
 
             if (!ZipFile.IsZipFile(filePath))
             {
-                Factory.Logger.Log("File is not a valid file type.", LogLevel.Warn);
+                Factory.Logger.Log("File is not a valid file type.", LogLevel.Warning);
                 return null;
             }
 
@@ -1826,11 +1826,11 @@ namespace CyreZa.Core
                                 {
                                     isEncrypted = true;
 
-                                    Factory.Logger.Log(Languages.StringsGeneral.FileIsEncrypted, LogLevel.Warn);
+                                    Factory.Logger.Log(Languages.StringsGeneral.FileIsEncrypted, LogLevel.Warning);
                                     // A password is required to open this file.
                                     if (!InputExtensions.HasData(password))
                                     {
-                                        Factory.Logger.Log(Languages.StringsGeneral.FilePasswordNull, LogLevel.Warn);
+                                        Factory.Logger.Log(Languages.StringsGeneral.FilePasswordNull, LogLevel.Warning);
                                         Factory.Dialogs.Notify("Password Incorrect", Languages.StringsGeneral.FilePasswordIncorrect, "\uF05E", "#FF000000");
                                         break;
                                     }
@@ -1863,8 +1863,8 @@ namespace CyreZa.Core
 
                                     retStream.Close();
                                     retStream.Dispose();
-                                    Factory.Logger.Log(Languages.Errors.MdefUnpackFailed, LogLevel.Warn);
-                                    Factory.Logger.Log(e, "Error opening mdef zip archive", LogLevel.Critical);
+                                    Factory.Logger.Log(Languages.Errors.MdefUnpackFailed, LogLevel.Warning);
+                                    Factory.Logger.Log(e, "Error opening mdef zip archive", LogLevel.Warning);
                                     return null;
                                 }
                                 // Extraction leaves the position at the end, so the stream is
@@ -1884,7 +1884,7 @@ namespace CyreZa.Core
                 retStream?.Dispose();
                 retStream = null;
                 Factory.Logger.Log(Languages.Errors.ZipFileCorrupt, LogLevel.Error);
-                Factory.Logger.Log(e, "Error opening Valvario File", LogLevel.Info);
+                Factory.Logger.Log(e, "Error opening Valvario File", LogLevel.Informative);
             }
 
             return retStream;
@@ -1937,7 +1937,7 @@ namespace CyreZa.Core
             }
             catch (Exception e)
             {
-                Factory.Logger.Log(e, "Error saving file.", LogLevel.Warn);
+                Factory.Logger.Log(e, "Error saving file.", LogLevel.Warning);
             }
 
             return retVal;
@@ -1954,7 +1954,7 @@ namespace CyreZa.Core
 
             if (!ZipFile.IsZipFile(filePath))
             {
-                Factory.Logger.Log("File is not a valid file type.", LogLevel.Warn);
+                Factory.Logger.Log("File is not a valid file type.", LogLevel.Warning);
                 return null;
             }
 
@@ -1984,8 +1984,8 @@ namespace CyreZa.Core
 
                                     retStream.Close();
                                     retStream.Dispose();
-                                    Factory.Logger.Log("Error reading file!", LogLevel.Warn);
-                                    Factory.Logger.Log(e, "Error reading file stream from zip archive", LogLevel.Critical);
+                                    Factory.Logger.Log("Error reading file!", LogLevel.Warning);
+                                    Factory.Logger.Log(e, "Error reading file stream from zip archive", LogLevel.Warning);
                                     return null;
                                 }
                                 retStream.Position = 0;
@@ -2001,7 +2001,7 @@ namespace CyreZa.Core
                 retStream?.Dispose();
                 retStream = null;
                 Factory.Logger.Log(Languages.Errors.ZipFileCorrupt, LogLevel.Error);
-                Factory.Logger.Log(e, "Error opening Valvario File", LogLevel.Info);
+                Factory.Logger.Log(e, "Error opening Valvario File", LogLevel.Informative);
             }
 
             return retStream;
@@ -2077,7 +2077,7 @@ namespace CyreZa.Core
                 return null;
             }
 
-            Factory.Logger.Log("Loading CAN Network from file...", LogLevel.Info);
+            Factory.Logger.Log("Loading CAN Network from file...", LogLevel.Informative);
 
             // The network is read on the dispatcher thread. A failure is logged and null is
             // returned.

@@ -30,7 +30,7 @@ namespace CyreZa.Core
         /// Gets or sets the minimum log level to display in UI.
         /// Defaults to the configured front end logger level.
         /// </summary>
-        public LogOutputLevel LoggingLevel { get; set; } = LogOutputLevel.Info;
+        public LogOutputLevel LoggingLevel { get; set; } = LogOutputLevel.Informative;
 
         /// <summary>
         /// Gets the logger type (Front End).

@@ -244,7 +244,7 @@ namespace CyreZa.Core
                 foreach (INavTreeItem navItem in _appController?.CurrentDevice?.Firmware?.AllNavigationItems)
                 {
                     // Items of type NA cannot be chosen as triggers.
-                    if (navItem.ItemType != NavItemTypes.NA)
+                    if (navItem.ItemType != NavItemTypes.Folder)
                     {
                         availableNavItems.Add(navItem);
                     }

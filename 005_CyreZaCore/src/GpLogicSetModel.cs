@@ -25,10 +25,10 @@ namespace CyreZa.Core
                 {
                     // Relies on the GpLogicMode enum order: a set counts as active once the mode
                     // is at or beyond that set's "Only" value.
-                    case GpLogicSetIndex.A: return _config.LogicMode >= GpLogicMode.OnlyA;
-                    case GpLogicSetIndex.B: return _config.LogicMode >= GpLogicMode.OnlyB;
-                    case GpLogicSetIndex.C: return _config.LogicMode >= GpLogicMode.OnlyC;
-                    case GpLogicSetIndex.D: return _config.LogicMode >= GpLogicMode.OnlyD;
+                    case GpLogicSetIndex.A: return _config.LogicMode >= GpLogicMode.Aonly;
+                    case GpLogicSetIndex.B: return _config.LogicMode >= GpLogicMode.AandB;
+                    case GpLogicSetIndex.C: return _config.LogicMode >= GpLogicMode.AandBandC;
+                    case GpLogicSetIndex.D: return _config.LogicMode >= GpLogicMode.AandBandCandD;
                     default: return false;
                 }
             }

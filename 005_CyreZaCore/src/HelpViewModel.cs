@@ -55,7 +55,7 @@ public class HelpViewModel : BindableBase, INavigationAware
             {
                 // Commands and variables of unknown type show no validation text.
                 if (_selectedVariableRef.Variable?.DataType != VariableTypes.Command &&
-                    _selectedVariableRef.Variable?.DataType != VariableTypes.Unknown)
+                    _selectedVariableRef.Variable?.DataType != VariableTypes.None)
                 {
                     if (_selectedVariableRef.Enumerations != null)   // if we have enumerations
                     {

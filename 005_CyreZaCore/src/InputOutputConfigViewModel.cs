@@ -45,7 +45,7 @@ public class InputOutputConfigViewModel : TuningNavBase
         switch (MasterNavItem.ItemType)
         {
             // Only GpLogic items navigate; every other type leaves the region as it was.
-            case NavItemTypes.GpLogic:
+            case NavItemTypes.GpLogicConfig:
                 _regionManager.RequestNavigate("RegionInputOutputConfig", "GpLogicView", parms);
                 break;
         }

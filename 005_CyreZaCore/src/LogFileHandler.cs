@@ -1021,7 +1021,7 @@ namespace CyreZa.Core
                                     ILoggingDataSeries s = Factory.CreateLoggingSeries(name, readithOffset++, channelName);
                                     if (options.DataImportMode == CsvDataImportOptions.ImportAsDisplayValue)
                                         s.StoredDataType = LoggedDataTypes.DisplayValues;
-                                    else if (options.DataImportMode == CsvDataImportOptions.ImportAsRawValues)
+                                    else if (options.DataImportMode == CsvDataImportOptions.ImportAsRawValue)
                                         s.StoredDataType = LoggedDataTypes.RawValues;
 
                                     series.Add(s);
@@ -1058,7 +1058,7 @@ namespace CyreZa.Core
 
                                         if (options.TimeUnits == CsvTimeUnits.Seconds)
                                             timePoint = timef;
-                                        else if (options.TimeUnits == CsvTimeUnits.Millis)
+                                        else if (options.TimeUnits == CsvTimeUnits.Milliseconds)
                                             timePoint = timef / 1000;
                                         else if (options.TimeUnits == CsvTimeUnits.Minutes)
                                             timePoint = timef * 60; // 1 minute = 60 seconds

@@ -11,7 +11,7 @@ namespace CyreZa.Core
     {
         protected byte[] _dataFd;
 
-        public override CanDataRateModes DataRateMode => CanDataRateModes.CanFd;
+        public override CanDataRateModes DataRateMode => CanDataRateModes.FlexibleDataRate;
         public override int DLC
         {
             get => _dlc;

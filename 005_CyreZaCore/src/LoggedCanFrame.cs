@@ -11,7 +11,7 @@ namespace CyreZa.Core
     {
         protected byte[] _data;
 
-        public override CanDataRateModes DataRateMode => CanDataRateModes.Can2A30B;
+        public override CanDataRateModes DataRateMode => CanDataRateModes.Normal;
         public override int DLC 
         { 
             get => _dlc; 

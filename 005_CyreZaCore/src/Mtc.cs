@@ -68,7 +68,7 @@ public class Mtc : ValvarioSerialDevice
     public override int BootloaderPort => PORT_BOOTLOADER;
 
     public Mtc(int id, string name, string abbreviation, string rootPath, string fwExtension, int revision = 1) : 
-        base(id, name, abbreviation, DeviceTypes.MTC, ConnectionTypes.ETHERNET, rootPath, fwExtension)
+        base(id, name, abbreviation, DeviceTypes.PraetorPTC, ConnectionTypes.Ethernet, rootPath, fwExtension)
     {
         Revision = revision;
         _deviceConfig = new ValvarioDeviceConfig();
@@ -143,7 +143,7 @@ public class Mtc : ValvarioSerialDevice
             // Pass message in full
             if (SerialCommsData.Pool.Rent(out var message))
             {
-                message.Direction = MessageDirections.RECEIVE;
+                message.Direction = MessageDirections.Receive;
                 message.Port = e.Port;
                 message.UpdateData(data.Slice(0, messageSize), messageSize);
             
@@ -169,8 +169,8 @@ public class Mtc : ValvarioSerialDevice
 
         var request = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.RequestSubCommand,
-            Command = CommsCommand.BeginStream,
+            MessageType = CommsMessageType.cmtStreamRead,
+            Command = CommsCommand.ccRuntimes,
             SubCommandA = (byte)'s', // begin streaming
         };
 
@@ -185,8 +185,8 @@ public class Mtc : ValvarioSerialDevice
     {
         var request = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.Debug,
-            Command = CommsCommand.CanTraffic
+            MessageType = CommsMessageType.cmtDebug,
+            Command = CommsCommand.ccDebugString
         };
         
         SendRequest("Begin Debug Session", DebugPort, ref request);
@@ -219,7 +219,7 @@ public class Mtc : ValvarioSerialDevice
         // The 60000 value passed to RequestEntry leaves room for the operator to power cycle the
         // device by hand.
         Bootloader.RequestEntry(60000);
-        SendCommand((byte)CommsCommand.EnableBootloader, 0, "Enable Bootloader and Rebot");
+        SendCommand((byte)DeviceSubCommandsA.dscaBootloaderEnableAndReboot, 0, "Enable Bootloader and Rebot");
     }
 
     protected override void OnBootloaderEnableResponse(ICommsData message)
@@ -253,7 +253,7 @@ public class Mtc : ValvarioSerialDevice
     {
         if (Factory.Dialogs.AskQuestion("Clear Error Codes", StringsGeneral.ClearAllErrorCodes, StringsGeneral.Yes, StringsGeneral.No))
         {
-            SendCommand((byte)CommsCommand.ClearErrorCodes, 0, "Clear Error Codes");
+            SendCommand((byte)DeviceSubCommandsA.dscaClearErrorCodes, 0, "Clear Error Codes");
         }
     }
 
@@ -278,7 +278,7 @@ public class Mtc : ValvarioSerialDevice
                 return;
         }
         
-        SendCommand((byte)CommsCommand.ClearLongTermData, dataId, $"Clear Long Term Data: {dataId}");
+        SendCommand((byte)DeviceSubCommandsA.dscaClearLongTermData, dataId, $"Clear Long Term Data: {dataId}");
     }
 
     protected override void OnClearLongTermDataResponse(ICommsData message)
@@ -309,8 +309,8 @@ public class Mtc : ValvarioSerialDevice
         
         var request = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.RequestAction,
-            Command = CommsCommand.TriggerTest,
+            MessageType = CommsMessageType.cmtTest,
+            Command = CommsCommand.ccTest,
             SubCommandA = (byte)'r',
         };
         

@@ -244,7 +244,7 @@ namespace CyreZa.Core
 
             // No bootloader started, so do nothing
             // Don't call base method for this type, otherwise the device will be shut down when we get there
-            if (entryMode is not BootloaderEntryOptions.ContinueScript)
+            if (entryMode is not BootloaderEntryOptions.DoNotEnter)
             {
                 base.OnBootloaderEntry(entryMode);
                 if (entryMode is BootloaderEntryOptions.UnpromptedBootloader)
@@ -325,8 +325,8 @@ namespace CyreZa.Core
             var ptr32 = (uint)(EraseSize & ERASE_SECTOR_MASK);
             var headerInfo = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.BootloaderCommand,
-                Command = CommsCommand.BootloaderCommand,
+                MessageType = CommsMessageType.cmtBootloader,
+                Command = CommsCommand.ccBootloader,
                 SubCommandA = (ushort)BootloaderCommand.Unlock,
                 SubCommandB = new MixedVar32(ptr),
                 SubCommandC = new MixedVar32(ptr32)
@@ -355,8 +355,8 @@ namespace CyreZa.Core
             var ptr32 = (uint)(EraseSize & ERASE_SECTOR_MASK);
             var headerInfo = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.BootloaderCommand,
-                Command = CommsCommand.BootloaderCommand,
+                MessageType = CommsMessageType.cmtBootloader,
+                Command = CommsCommand.ccBootloader,
                 SubCommandA = (ushort)BootloaderCommand.Erase,
                 SubCommandB = new MixedVar32(ptr),
                 SubCommandC = new MixedVar32(ptr32)
@@ -411,8 +411,8 @@ namespace CyreZa.Core
 
             var headerInfo = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.BootloaderCommand,
-                Command = CommsCommand.BootloaderCommand,
+                MessageType = CommsMessageType.cmtBootloader,
+                Command = CommsCommand.ccBootloader,
                 SubCommandA = (ushort)BootloaderCommand.Data,
                 SubCommandB = new MixedVar32(_uploader.SeqPos),
                 SubCommandC = new MixedVar32(position),
@@ -425,7 +425,7 @@ namespace CyreZa.Core
             }
 
             dataBuffer.Port = _device.BootloaderPort;
-            dataBuffer.Direction = MessageDirections.TxRequest;
+            dataBuffer.Direction = MessageDirections.Transmit;
             // The buffer length always reserves a full frame, while DataLength and
             // headerInfo.DataLength carry the actual chunk size, which is smaller only for the
             // last frame.
@@ -523,8 +523,8 @@ namespace CyreZa.Core
             // Request the target calculate a crc for the bootloader code it's just received
             var headerInfo = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.BootloaderCommand,
-                Command = CommsCommand.BootloaderCommand,
+                MessageType = CommsMessageType.cmtBootloader,
+                Command = CommsCommand.ccBootloader,
                 SubCommandA = (ushort)BootloaderCommand.Verify,
                 SubCommandB = new MixedVar32(_uploader.Crc32)
             };
@@ -595,8 +595,8 @@ namespace CyreZa.Core
         {
             var headerInfo = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.BootloaderCommand,
-                Command = CommsCommand.BootloaderCommand,
+                MessageType = CommsMessageType.cmtBootloader,
+                Command = CommsCommand.ccBootloader,
                 SubCommandA = (ushort)BootloaderCommand.Run,
             };
 
@@ -740,7 +740,7 @@ namespace CyreZa.Core
             ResetResponseTimer(false);
             
             // If this message is for us we can safely discard it and move on.
-            if (commsMessageData.HeaderInfo.Command == CommsCommand.BootloaderHello) // OK with sending header
+            if (commsMessageData.HeaderInfo.Command == CommsCommand.ccDetect) // OK with sending header
             {
                 Factory.Logger.Log("TCM Bootloader Detected!", LogLevel.Debug);
                 var id = commsMessageData.HeaderInfo.SubCommandA;
@@ -755,11 +755,11 @@ namespace CyreZa.Core
                     OnBootloaderEntry(bootMode);
                 }
             }
-            else if (commsMessageData.HeaderInfo.Command == CommsCommand.BootloaderCommand) // General bootloader response
+            else if (commsMessageData.HeaderInfo.Command == CommsCommand.ccBootloader) // General bootloader response
             {
                 ProcessResponse(commsMessageData.HeaderInfo.SubCommandA, commsMessageData.HeaderInfo.SubCommandB);
             }
-            else if (commsMessageData.HeaderInfo.Command == CommsCommand.BootloaderError) // OK, but no header and return direct response
+            else if (commsMessageData.HeaderInfo.Command == CommsCommand.ccError) // OK, but no header and return direct response
             {
                 ProcessError(commsMessageData.HeaderInfo.SubCommandA, commsMessageData.HeaderInfo.SubCommandB) ;
             }

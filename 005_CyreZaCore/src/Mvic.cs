@@ -41,7 +41,7 @@ public class Mvic : ValvarioSerialDevice {
 
     public Mvic(int id, string name, string abbreviation, string rootPath, string fwExtension,
             int baseAddress = -1, int revision = 1) 
-        : base(id, name, abbreviation, DeviceTypes.MVIC, ConnectionTypes.USB_FTDI, rootPath, fwExtension)
+        : base(id, name, abbreviation, DeviceTypes.MVIC, ConnectionTypes.USB, rootPath, fwExtension)
     {
         Revision = revision;
         // This device has a single USB channel, so every port number is 0 and detection uses id 0.
@@ -74,7 +74,7 @@ public class Mvic : ValvarioSerialDevice {
         // split into several messages.
         if (SerialCommsData.Pool.Rent(out var data))
         {
-            data.Direction = MessageDirections.RECEIVE;
+            data.Direction = MessageDirections.Receive;
             data.Port = 0;
             data.Length = e.Length;
             data.UpdateData(e.Bytes, e.Length);
@@ -137,6 +137,6 @@ public class Mvic : ValvarioSerialDevice {
         
         // USB entry waits only 5000 ms, compared with 60000 on the Ethernet device.
         Bootloader.RequestEntry(5000);
-        SendCommand((byte)CommsCommand.EnableBootloader, 0, "Enable Bootloader and Rebot");
+        SendCommand((byte)DeviceSubCommandsA.dscaBootloaderEnableAndReboot, 0, "Enable Bootloader and Rebot");
     }
 }

@@ -263,8 +263,8 @@ public class MvicBootloader : Bootloader
 
         CommsHeaderInfo outHeader = new CommsHeaderInfo()
         {
-            MessageType = CommsMessageType.Bootloader,
-            Command = CommsCommand.Bootloader,
+            MessageType = CommsMessageType.cmtBootloader,
+            Command = CommsCommand.ccBootloader,
             SubCommandA = (int)BootloaderCommand.Unlock,
             SubCommandB = new MixedVar32(block_addr),
             SubCommandC = new MixedVar32(block_size),
@@ -323,8 +323,8 @@ public class MvicBootloader : Bootloader
 
             CommsHeaderInfo outHeader = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.Bootloader,
-                Command = CommsCommand.Bootloader,
+                MessageType = CommsMessageType.cmtBootloader,
+                Command = CommsCommand.ccBootloader,
                 SubCommandA = (int)BootloaderCommand.Data,
                 SubCommandB = new MixedVar32(_uploader.SeqPos),
             };
@@ -337,7 +337,7 @@ public class MvicBootloader : Bootloader
             }
 
             outMsg.Port = _device!.BootloaderPort;
-            outMsg.Direction = MessageDirections.FromDevice;
+            outMsg.Direction = MessageDirections.Transmit;
             // Length always reserves a full 256-byte frame even when the final frame carries fewer
             // data bytes; DataLength below gives the true count.
             outMsg.Length = outHeader.HeaderSize + BytesPerFrame;
@@ -440,8 +440,8 @@ public class MvicBootloader : Bootloader
 
         CommsHeaderInfo outHeader = new CommsHeaderInfo()
         {
-            MessageType = CommsMessageType.Bootloader,
-            Command = CommsCommand.Bootloader,
+            MessageType = CommsMessageType.cmtBootloader,
+            Command = CommsCommand.ccBootloader,
             SubCommandA = (int)BootloaderCommand.Verify,
             SubCommandB = new MixedVar32(_uploader.Crc32),
         };
@@ -491,8 +491,8 @@ public class MvicBootloader : Bootloader
     {
         CommsHeaderInfo outHeader = new CommsHeaderInfo()
         {
-            MessageType = CommsMessageType.Bootloader,
-            Command = CommsCommand.Bootloader,
+            MessageType = CommsMessageType.cmtBootloader,
+            Command = CommsCommand.ccBootloader,
             SubCommandA = (int)BootloaderCommand.Run,
         };
 
@@ -510,7 +510,7 @@ public class MvicBootloader : Bootloader
         {
             case (int)BootloaderResponse.Hello:
             {
-                Factory.Logger.Log("MVIC Bootloader Hello!", Valvario.Common.LogLevel.Information);
+                Factory.Logger.Log("MVIC Bootloader Hello!", Valvario.Common.LogLevel.Informative);
 
                 int dataByte0 = data.u8_0;
                 int dataByte1 = data.u8_1;
@@ -614,11 +614,11 @@ public class MvicBootloader : Bootloader
         // Any serial message, even an unrecognised one, restarts the response timer.
         ResetResponseTimer(false);
 
-        if (data.HeaderInfo.Command == CommsCommand.Bootloader)
+        if (data.HeaderInfo.Command == CommsCommand.ccBootloader)
         {
             ProcessResponse(data.HeaderInfo.SubCommandA, data.HeaderInfo.SubCommandB);
         }
-        else if (data.HeaderInfo.Command == CommsCommand.BootloaderError)
+        else if (data.HeaderInfo.Command == CommsCommand.ccError)
         {
             ProcessError(data.HeaderInfo.SubCommandA, data.HeaderInfo.SubCommandB);
         }

@@ -113,7 +113,7 @@ namespace CyreZa.Core
             if (!FirmwareVersionIsValid(_detectedFirmware))
             {
                 RaiseDeviceMessageEvent(StringsGeneral.DeviceDetectedFirmwareInvalid, "White");
-                Factory.Logger.Log(StringsGeneral.DeviceDetectedFirmwareInvalid, LogLevel.Fatal);
+                Factory.Logger.Log(StringsGeneral.DeviceDetectedFirmwareInvalid, LogLevel.Error);
                 return;
             }
 
@@ -125,7 +125,7 @@ namespace CyreZa.Core
             if (PraetorCommsData.Pool.Rent(out PraetorCommsData message))
             {
                 message.Port = port;
-                message.Direction = MessageDirections.ToDevice;
+                message.Direction = MessageDirections.Transmit;
 
                 message.Serialise(ref headerInfo);
 
@@ -144,7 +144,7 @@ namespace CyreZa.Core
 
             var headerInfo = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.Write,
+                MessageType = CommsMessageType.cmtConfigWrite,
                 Command = (CommsCommand)PraetorCmd.DEVICE_CMD_VAR,
                 SubCommandA = (byte)PraetorCmd.DEVICE_CMD_SAVE
             };
@@ -249,7 +249,7 @@ namespace CyreZa.Core
 
             var header = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.ReadAck,
+                MessageType = CommsMessageType.cmtConfigRead,
                 Command = (CommsCommand)PraetorCmd.DEVICE_CMD_READ_CONFIG
             };
             SendRequest("Read Device Config", PortConfig, ref header, OnDeviceConfigReceived, timeout: DiscoveryTimeout);
@@ -295,7 +295,7 @@ namespace CyreZa.Core
         {
             var header = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.ReadAck,
+                MessageType = CommsMessageType.cmtConfigRead,
                 Command = (CommsCommand)PraetorCmd.DEVICE_CMD_RUNTIME,
                 SubCommandA = (int)PraetorCmd.DEVICE_CMD_VAR_RUNTIME_LIST,
                 SubCommandB = new MixedVar32((ushort)listNum),
@@ -313,7 +313,7 @@ namespace CyreZa.Core
         {
             var header = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.ReadAck,
+                MessageType = CommsMessageType.cmtConfigRead,
                 Command = (CommsCommand)PraetorCmd.DEVICE_CMD_VAR,
                 SubCommandA = (int)PraetorCmd.DEVICE_CMD_VAR_LIST,
                 SubCommandB = new MixedVar32((ushort)nextId),
@@ -327,7 +327,7 @@ namespace CyreZa.Core
             if (message is PraetorCommsData data)
             {
                 // Replies for any other command are ignored and leave the paging chain stopped.
-                if (data.HeaderInfo.MessageType != CommsMessageType.ReadAck
+                if (data.HeaderInfo.MessageType != CommsMessageType.cmtConfigRead
                     || data.HeaderInfo.Command != (CommsCommand)PraetorCmd.DEVICE_CMD_VAR
                     || data.HeaderInfo.SubCommandA != (int)PraetorCmd.DEVICE_CMD_VAR_LIST)
                 {
@@ -402,7 +402,7 @@ namespace CyreZa.Core
                 //...as this could be an unsolicited upload...
                 if (_downloadQueue.IsEmpty)
                 {
-                    Factory.Logger.Log($"Device pushed variable update: Type={receivedType} ID={id}", LogLevel.Warn);
+                    Factory.Logger.Log($"Device pushed variable update: Type={receivedType} ID={id}", LogLevel.Warning);
                     variable = ((IVariablesHolder)pFirmware)?.FindVariableByID(id);
                 }
                 else if (_downloadQueue.TryPeek(out var expectedVariable))
@@ -428,12 +428,12 @@ namespace CyreZa.Core
                         // Any result below Failed restarts the download timeout, but the variable
                         // leaves the queue only on OK, so a partial read requests the same
                         // variable again.
-                        if (readResult < DataTransferResult.Failed)
+                        if (readResult < DataTransferResult.Error)
                         {
                             _downloadTimer?.Stop();
                             _downloadTimer?.Start();
 
-                            if (readResult== DataTransferResult.OK && _downloadQueue.TryDequeue(out var _))
+                            if (readResult== DataTransferResult.Ok && _downloadQueue.TryDequeue(out var _))
                                 Factory.Logger.Log($"Downloaded variable <{variable.DataType}>{variable.ID}: {variable.Label}", LogLevel.Debug);
                         }
                     }
@@ -561,7 +561,7 @@ namespace CyreZa.Core
             {
                 var headerInfo = new CommsHeaderInfo
                 {
-                    MessageType = CommsMessageType.ReadAck,
+                    MessageType = CommsMessageType.cmtConfigRead,
                     Command = (CommsCommand)PraetorCmd.DEVICE_CMD_VAR,
                     SubCommandA = (int)PraetorCmd.DEVICE_CMD_VAR_READ,
                     SubCommandB = new MixedVar32(_currentVariableDownloadID),
@@ -622,7 +622,7 @@ namespace CyreZa.Core
         private void OnSerialNumberReceived(uint serial)
         {
             SerialNumber = serial;
-            Factory.Logger.Log($"{Name} #{SerialNumber}", LogLevel.Info);
+            Factory.Logger.Log($"{Name} #{SerialNumber}", LogLevel.Informative);
             RaiseDeviceMessageEvent($"Device Serial: {Name} #{SerialNumber}");
         }
 
@@ -663,7 +663,7 @@ namespace CyreZa.Core
                 {
                     var headerInfo = new CommsHeaderInfo
                     {
-                        MessageType = CommsMessageType.Write,
+                        MessageType = CommsMessageType.cmtConfigWrite,
                         Command = (CommsCommand)PraetorCmd.DEVICE_CMD_VAR,
                         SubCommandA = (int)PraetorCmd.DEVICE_CMD_VAR_WRITE,
                         SubCommandB = new MixedVar32(packet.ID),

@@ -143,7 +143,7 @@ namespace CyreZa.Core
                 DataType = XMLParser.AttributeToEnum<RuntimeDataTypes>(rtNode, "DataType", RuntimeDataTypes.Unknown, false);
                 if (DataType == RuntimeDataTypes.Unknown)
                 {
-                    Factory.Logger.Log("Runtime data type not recognised", LogLevel.Warn);
+                    Factory.Logger.Log("Runtime data type not recognised", LogLevel.Warning);
                 }
 
                 _label = XMLParser.AttributeToString(rtNode, "Label", $"Runtime {ID}", false);
@@ -855,7 +855,7 @@ namespace CyreZa.Core
                 // Values are logged here only in the FromReceivedRuntimes mode while recording.
                 // The point is logged on every assignment, including an unchanged value, and the
                 // series decides whether to keep it.
-                if (_logging.LogMode == DataLoggingModes.FromReceivedRuntimes && _logging.Status == DataLoggingStatus.Recording)
+                if (_logging.LogMode == DataLoggingModes.LogOnNewData && _logging.Status == DataLoggingStatus.Recording)
                 {
                     LogValue(_logging.Seconds, (float)BaseValue);
                 }

@@ -32,7 +32,7 @@ namespace CyreZa.Core
             {
                 // Reads as signed when the flag is set or the format is TwosComplement, so setting
                 // the format alone changes how ParseCanData picks the conversion.
-                return _isSigned || DataFormat == CanDataFormats.TwosComplement;
+                return _isSigned || DataFormat == CanDataFormats.SignedInt;
             }
             set { SetProperty(ref _isSigned, value); }
         }
@@ -86,8 +86,8 @@ namespace CyreZa.Core
             }
             _canId = rtNode.AttributeToInt("CANID", _canId, false);//may not be defined for file-based can
             _isSigned = rtNode.AttributeToBool("IsSigned", _isSigned, false);
-            _dataFormat = rtNode.AttributeToEnum<CanDataFormats>("DataFormat", CanDataFormats.Integer, false);
-            _byteOrder = rtNode.AttributeToEnum<ByteOrders>("ByteOrder", ByteOrders.LittleEndian, false);
+            _dataFormat = rtNode.AttributeToEnum<CanDataFormats>("DataFormat", CanDataFormats.UnsignedInt, false);
+            _byteOrder = rtNode.AttributeToEnum<ByteOrders>("ByteOrder", ByteOrders.LSB, false);
             InitCanMessage();
         }
 
@@ -250,8 +250,8 @@ namespace CyreZa.Core
             xmlWriter.WriteAttributeString("StartBit", this.StartBit.ToString());
             xmlWriter.WriteAttributeString("Length", this.Length.ToString());
             if (this.IsSigned) { xmlWriter.WriteAttributeString("IsSigned", this.IsSigned.ToString()); }
-            if (this.DataFormat != CanDataFormats.Integer) { xmlWriter.WriteAttributeString("DataFormat", this.DataFormat.ToString()); }
-            if (this.ByteOrder != ByteOrders.LittleEndian) { xmlWriter.WriteAttributeString("ByteOrder", this.ByteOrder.ToString()); }
+            if (this.DataFormat != CanDataFormats.UnsignedInt) { xmlWriter.WriteAttributeString("DataFormat", this.DataFormat.ToString()); }
+            if (this.ByteOrder != ByteOrders.LSB) { xmlWriter.WriteAttributeString("ByteOrder", this.ByteOrder.ToString()); }
             // CAN network signals append their own extra attributes after the common ones.
             if (this is CanNetworkSignal basicSignal)
             {//add the extra stuff too.

@@ -148,7 +148,7 @@ namespace CyreZa.Core
                 Multiplier = 1;
                 Offset = 0;
                 Decimals = 0;
-                SelectedUnits = UnitsTypes.ENGLISH_PERCENT;
+                SelectedUnits = UnitsTypes.Percent;
                 EnumListID = -1;
                 Enumerations = null!;
             }

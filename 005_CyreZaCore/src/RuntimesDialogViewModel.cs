@@ -323,7 +323,7 @@ namespace CyreZa.Core
                     if (CurrentTab == null) return;
                 }
 
-                Factory.Logger.Log($"Changing selected runtime tab by {selectionChange} places.", LogLevel.Info);
+                Factory.Logger.Log($"Changing selected runtime tab by {selectionChange} places.", LogLevel.Informative);
                 var indexOfCurrentTab = Tabs.IndexOf(CurrentTab);
                 var indexToSelect = indexOfCurrentTab + selectionChange;
                 // Selection stops at either end rather than wrapping around.

@@ -8,7 +8,7 @@ namespace CyreZa.Core
         public static readonly ObjectPool<SerialCommsData> Pool = ObjectPool<SerialCommsData>.GetInstance();
         public const int BufferSize = 8192;
 
-        public override ConnectionTypes CommsType => ConnectionTypes.Serial;
+        public override ConnectionTypes CommsType => ConnectionTypes.USB;
 
         /// <summary>
         /// A fixed 8192-byte buffer per instance, which is reused through the pool.

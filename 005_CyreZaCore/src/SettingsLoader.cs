@@ -35,9 +35,9 @@ public abstract class SettingsLoader
         SettingsLoader loader = type switch
         {
             NavItemTypes.CanChannel => new CanChannelSettingsLoader(),
-            NavItemTypes.MappedOutput => new MappedSettingsLoader(),
-            NavItemTypes.SpeedInput => new SpeedInputSettingsLoader(),
-            NavItemTypes.SwitchInput => new SwitchInputSettingsLoader(),
+            NavItemTypes.MappedInputConfig => new MappedSettingsLoader(),
+            NavItemTypes.SpeedInputConfig => new SpeedInputSettingsLoader(),
+            NavItemTypes.SwitchInputConfig => new SwitchInputSettingsLoader(),
             _ => null
         };
         if (loader != null)

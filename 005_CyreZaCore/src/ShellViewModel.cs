@@ -122,7 +122,7 @@ public class ShellViewModel : BindableBase, INavigationAware
                     var brStr = _appController.CanInterface.BitRateNominal.GetDescription();
                     // In FD mode the nominal rate is replaced by "FD". For example a connected FD
                     // adapter with termination on shows "(FD, TR)".
-                    if (_canInterface.DataRateMode == CanDataRateModes.Fd)
+                    if (_canInterface.DataRateMode == CanDataRateModes.FlexibleDataRate)
                     {
                         brStr = "FD";
                     }
@@ -140,7 +140,7 @@ public class ShellViewModel : BindableBase, INavigationAware
                     return $"{StringsGeneral.CANConnected} ({brStr}{trString}{silentStr})";
                 }
 
-                if (_canInterface.Status == CanInterfaceStatus.Busy)
+                if (_canInterface.Status == CanInterfaceStatus.HardwareInUse)
                 {
                     return StringsGeneral.CANHardwareInUse;
                 }
@@ -150,7 +150,7 @@ public class ShellViewModel : BindableBase, INavigationAware
                     return StringsGeneral.CANDisconnected;
                 }
 
-                if (_canInterface.Status == CanInterfaceStatus.Available)
+                if (_canInterface.Status == CanInterfaceStatus.DeviceFound)
                 {
                     return StringsGeneral.CANAvailable;
                 }
@@ -173,7 +173,7 @@ public class ShellViewModel : BindableBase, INavigationAware
             }
             
             // The fast bit rate is only meaningful in FD mode. Otherwise the tooltip shows "NA".
-            if (_canInterface?.Config.DataRateMode == CanDataRateModes.Fd)
+            if (_canInterface?.Config.DataRateMode == CanDataRateModes.FlexibleDataRate)
             {
                 briFast = _canInterface?.BitRateFast.GetDescription();
             }
@@ -228,12 +228,12 @@ public class ShellViewModel : BindableBase, INavigationAware
                     return "#FF00FF00";
                 }
 
-                if (_canInterface.Status == CanInterfaceStatus.Available)
+                if (_canInterface.Status == CanInterfaceStatus.DeviceFound)
                 {
                     return "#FF0080FF";
                 }
 
-                if (_canInterface.Status == CanInterfaceStatus.Busy)
+                if (_canInterface.Status == CanInterfaceStatus.HardwareInUse)
                 {
                     return "#FF7B00FC";
                 }
@@ -379,7 +379,7 @@ public class ShellViewModel : BindableBase, INavigationAware
         {
             // This relies on the status enum order: every status at or after Available counts as
             // available, which includes Connected and Busy.
-            if (_canInterface != null && _canInterface.Status >= CanInterfaceStatus.Available)
+            if (_canInterface != null && _canInterface.Status >= CanInterfaceStatus.DeviceFound)
             {
                 return true;
             }
@@ -538,15 +538,15 @@ public class ShellViewModel : BindableBase, INavigationAware
     
     public bool UseValvarioCan
     {
-        get => CanConfig.SelectedCanInterface == CanInterfaceTypes.Valvario;
+        get => CanConfig.SelectedCanInterface == CanInterfaceTypes.ValvarioMCAN;
         set
         {
             // Only selecting an adapter switches the interface. Setting false changes nothing but
             // still raises the events, so the radio group re-reads the single true value.
             if (value)
             {
-                CanConfig.SelectedCanInterface = CanInterfaceTypes.Valvario;
-                _appController.SetCanInterface(CanInterfaceTypes.Valvario);
+                CanConfig.SelectedCanInterface = CanInterfaceTypes.ValvarioMCAN;
+                _appController.SetCanInterface(CanInterfaceTypes.ValvarioMCAN);
             }
 
             RaisePropertyChanged();
@@ -571,13 +571,13 @@ public class ShellViewModel : BindableBase, INavigationAware
     }
     public bool UsePeakCan
     {
-        get => CanConfig.SelectedCanInterface == CanInterfaceTypes.Peak;
+        get => CanConfig.SelectedCanInterface == CanInterfaceTypes.PeakCAN;
         set
         {
             if (value)
             {
-                CanConfig.SelectedCanInterface = CanInterfaceTypes.Peak;
-                _appController.SetCanInterface(CanInterfaceTypes.Peak);
+                CanConfig.SelectedCanInterface = CanInterfaceTypes.PeakCAN;
+                _appController.SetCanInterface(CanInterfaceTypes.PeakCAN);
             }
 
             RaisePropertyChanged();
@@ -1355,7 +1355,7 @@ public class ShellViewModel : BindableBase, INavigationAware
 
         if (_appController.IsSecondaryInstance)
         {
-            Factory.Logger.Log(StringsGeneral.AppInOfflineMode, LogLevel.Fatal);
+            Factory.Logger.Log(StringsGeneral.AppInOfflineMode, LogLevel.Error);
         }
 
         // Start all devices
@@ -1630,7 +1630,7 @@ public class ShellViewModel : BindableBase, INavigationAware
         // With auto-connect enabled, the adapter is connected as soon as it reports Available. The
         // connect is posted to the dispatcher rather than run inside the interface's own event
         // callback.
-        if (e.CanInterface?.Status == CanInterfaceStatus.Available && CanConfig.AutoConnect)
+        if (e.CanInterface?.Status == CanInterfaceStatus.DeviceFound && CanConfig.AutoConnect)
         {
             Factory.RunDispatcherAction(() =>
             {
@@ -1764,7 +1764,7 @@ public class ShellViewModel : BindableBase, INavigationAware
 
     private void OnFirstRunOfNewVersion()
     {
-        Factory.Logger.Log($"First run of {AppConfig.AppTitle} version: {Factory.AppVersion}", LogLevel.CommandEx);
+        Factory.Logger.Log($"First run of {AppConfig.AppTitle} version: {Factory.AppVersion}", LogLevel.Informative);
 
         // Default logging layouts are copied before the gauge layouts, and both run once per new
         // version.

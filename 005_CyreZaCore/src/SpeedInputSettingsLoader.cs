@@ -12,7 +12,7 @@ namespace CyreZa.Core
     /// </summary>
     public class SpeedInputSettingsLoader : SettingsLoader
     {
-        public override NavItemTypes Type => NavItemTypes.Input;
+        public override NavItemTypes Type => NavItemTypes.SpeedInputConfig;
 
         /// <summary>
         /// Returns null when the item is not a speed input, has no variables, or its firmware is
@@ -20,7 +20,7 @@ namespace CyreZa.Core
         /// </summary>
         public override List<IVariablesGroup> Load(ITuningNavigationItem navItem)
         {
-            if (navItem.ItemType != NavItemTypes.SpeedInput)
+            if (navItem.ItemType != NavItemTypes.SpeedInputConfig)
                 return null;
 
             if (navItem.VariablesGroups.Count < 1)
@@ -48,25 +48,25 @@ namespace CyreZa.Core
 
             VariablesGroup enableVarsGroup = new(fw, $"{navItemName}Enable", null, null);
             if (labelVarID > 0)
-                enableVarsGroup.AddVariableReference(new VariableReference(fw, enableVarsGroup, labelVarID, "Label", "Label", "", VariableReferenceTypes.Unknown));
+                enableVarsGroup.AddVariableReference(new VariableReference(fw, enableVarsGroup, labelVarID, "Label", "Label", "", VariableReferenceTypes.Setting));
 
             // Source uses the "FreqInputSource" list; if it is absent the enum ID falls back to
             // -1.
-            enableVarsGroup.AddVariableReference(new VariableReference(fw, enableVarsGroup, sourceVarID, "Source", "Source", "MappedInputSource", VariableReferenceTypes.Unknown) { EnumListID = fw.EnumLists.FindEnumListByKey("FreqInputSource")?.ID ?? -1 });
+            enableVarsGroup.AddVariableReference(new VariableReference(fw, enableVarsGroup, sourceVarID, "Source", "Source", "MappedInputSource", VariableReferenceTypes.Setting) { EnumListID = fw.EnumLists.FindEnumListByKey("FreqInputSource")?.ID ?? -1 });
             sgs.Add(enableVarsGroup);
 
             VariablesGroup configVarsGroup = new(fw, $"{navItemName}Config", null, null) { VisibilityString = $"Var[{sourceVarID}] >= 10" };
             // Config bits here: bit 0 active level, bit 1 pullup, bit 2 pulldown, unlike the
             // mapped input layout.
-            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, configVarID, "Pullup", "Pullup", "PullupMtc", VariableReferenceTypes.Unknown) { BitMask = 2, BitOffset = 1, RawMin = 0, RawMax = 1, EnumListID = fw.EnumLists.FindEnumListByKey("OnOff")?.ID ?? -1 });
+            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, configVarID, "Pullup", "Pullup", "PullupMtc", VariableReferenceTypes.Setting) { BitMask = 2, BitOffset = 1, RawMin = 0, RawMax = 1, EnumListID = fw.EnumLists.FindEnumListByKey("OnOff")?.ID ?? -1 });
             // Pulldown is offered only for sources 450 to 457.
-            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, configVarID, "Pulldown", "Pulldown", "PulldownMtc", VariableReferenceTypes.Unknown) { BitMask = 4, BitOffset = 2, RawMin = 0, RawMax = 1, EnumListID = fw.EnumLists.FindEnumListByKey("OnOff")?.ID ?? -1, VisibilityString = $"Var[{sourceVarID}] >= 450 && Var[{sourceVarID}] <= 457" });
+            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, configVarID, "Pulldown", "Pulldown", "PulldownMtc", VariableReferenceTypes.Setting) { BitMask = 4, BitOffset = 2, RawMin = 0, RawMax = 1, EnumListID = fw.EnumLists.FindEnumListByKey("OnOff")?.ID ?? -1, VisibilityString = $"Var[{sourceVarID}] >= 450 && Var[{sourceVarID}] <= 457" });
 
-            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, configVarID, "Active Level", "ActiveLevel", "ActiveLevel", VariableReferenceTypes.Unknown) { BitMask = 1, BitOffset = 0, RawMin = 0, RawMax = 1, EnumListID = fw.EnumLists.FindEnumListByKey("IOLevel")?.ID ?? -1 });
-            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, teethVarID, "Sensor Tooth Count", "SensorToothCount", "SpeedToothCount", VariableReferenceTypes.Unknown));
-            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, minVarID, "Minimum Valid Speed", "MinValidSpeed", "MinValidSpeed", VariableReferenceTypes.Unknown));
-            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, corrVarID, "Correction", "Correction", "SpeedInputCorrectionFactor", VariableReferenceTypes.Unknown));
-            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, filterVarID, "Filter", "Filter", "SpeedInputFilter", VariableReferenceTypes.Unknown));
+            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, configVarID, "Active Level", "ActiveLevel", "ActiveLevel", VariableReferenceTypes.Setting) { BitMask = 1, BitOffset = 0, RawMin = 0, RawMax = 1, EnumListID = fw.EnumLists.FindEnumListByKey("IOLevel")?.ID ?? -1 });
+            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, teethVarID, "Sensor Tooth Count", "SensorToothCount", "SpeedToothCount", VariableReferenceTypes.Setting));
+            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, minVarID, "Minimum Valid Speed", "MinValidSpeed", "MinValidSpeed", VariableReferenceTypes.Setting));
+            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, corrVarID, "Correction", "Correction", "SpeedInputCorrectionFactor", VariableReferenceTypes.Setting));
+            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, filterVarID, "Filter", "Filter", "SpeedInputFilter", VariableReferenceTypes.Setting));
 
             sgs.Add(configVarsGroup);
 

@@ -31,12 +31,12 @@ public class StandardDialogBase : Prism.Mvvm.BindableBase
 
     protected virtual void ButtonOK()
     {
-        RequestClose(DialogThreeButtons.YES);
+        RequestClose(DialogThreeButtons.OK);
     }
 
     protected virtual void ButtonCancel()
     {
-        RequestClose(DialogThreeButtons.NO);
+        RequestClose(DialogThreeButtons.Cancel);
     }
 
     /// <summary>

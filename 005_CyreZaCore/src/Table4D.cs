@@ -172,7 +172,7 @@ namespace CyreZa.Core
 		public IRuntime? AxisRuntimeZ { get { return ((IFirmware)ParentFirmware!)?.Runtimes?.GetRuntime(AxisModeZ); } }
 		public IRuntime? OutputRuntime { get { return ((IFirmware)ParentFirmware!)?.Runtimes?.GetRuntime(OutputRuntimeId); } }
 
-		public Table4D(IValvarioFirmware parent, int id, string label, int maxAxisCells = 96, int maxDataCells = 1024) : base(parent, id, label, VariableTypes.Table4D)
+		public Table4D(IValvarioFirmware parent, int id, string label, int maxAxisCells = 96, int maxDataCells = 1024) : base(parent, id, label, VariableTypes.Table)
 		{
 			_undoCellRange = new UndoTableCellList(this);
 
@@ -194,15 +194,15 @@ namespace CyreZa.Core
 			AxisModeZ = -1;
 		}
 
-		public Table4D(IValvarioFirmware parent, XmlNode xmlNode) : base(parent, xmlNode, VariableTypes.Table4D)
+		public Table4D(IValvarioFirmware parent, XmlNode xmlNode) : base(parent, xmlNode, VariableTypes.Table)
 		{
 			_undoCellRange = new UndoTableCellList(this);
 
 			var maxAxisCells = XMLParser.AttributeToInt(xmlNode, "MaxAxisCells", 1, false);
 			var maxDataCells = XMLParser.AttributeToInt(xmlNode, "MaxDataCells", 1, false);
 
-			_tableDataType = XMLParser.AttributeToEnum<DataTypes>(xmlNode, "DataCellType", DataTypes.Single, false);
-			_axisDataType = XMLParser.AttributeToEnum<DataTypes>(xmlNode, "AxisCellType", DataTypes.Single, false);
+			_tableDataType = XMLParser.AttributeToEnum<DataTypes>(xmlNode, "DataCellType", DataTypes.Float32, false);
+			_axisDataType = XMLParser.AttributeToEnum<DataTypes>(xmlNode, "AxisCellType", DataTypes.Float32, false);
 			_lockAxis = XMLParser.AttributeToBool(xmlNode, "LockAxis", false, false);
 
 			var min = XMLParser.AttributeToDouble(xmlNode, "Min", GetDataTypeMinValue(_tableDataType), false);
@@ -561,7 +561,7 @@ namespace CyreZa.Core
 			if (id == -1)
 				id = ID;
 
-			var count = ReadOrWriteFromBuffer(ReadWrite.Read, id, data, data.Length);
+			var count = ReadOrWriteFromBuffer(ReadWrite.RwRead, id, data, data.Length);
 			_nextIDForTransfer += count > 0 ? count : 0;
 
 			if (_nextIDForTransfer >= DataSize)
@@ -572,10 +572,10 @@ namespace CyreZa.Core
 				HasData = true;
 				RaiseNewDataReceivedEvent();
 
-				return DataTransferResult.Completed;
+				return DataTransferResult.Ok;
 			}
 
-			return DataTransferResult.MoreData;
+			return DataTransferResult.NextDataRequired;
 		}
 		/// <summary>
 		/// Walks the byte range across the config, axis and cell sections; each handler consumes as
@@ -587,13 +587,13 @@ namespace CyreZa.Core
 			if (id < ID || id >= (ID + DataSize) || length < 1)
 				return -1;
 
-			if ((rw != ReadWrite.Read && rw != ReadWrite.Write))
+			if ((rw != ReadWrite.RwRead && rw != ReadWrite.RwWrite))
 				return -1;
 
 			length = Math.Min(length, buffer.Length);
 			var offsetInVar = id - ID;
 
-			if (rw == ReadWrite.Read && _nextIDForTransfer >= 0 && offsetInVar != _nextIDForTransfer)
+			if (rw == ReadWrite.RwRead && _nextIDForTransfer >= 0 && offsetInVar != _nextIDForTransfer)
 			{
 				Factory.Logger.Log("Table data received out of order.", Valvario.Common.LogLevel.Error);
 				return -1;
@@ -638,9 +638,9 @@ namespace CyreZa.Core
 			// deserializes it again, so config bytes can be split across packets.
 			if (byteOffset == 0 && remainingData >= ConfigTotalBytes)//write all
 			{
-				if (rw == ReadWrite.Read)
+				if (rw == ReadWrite.RwRead)
 					_config = ByteConverter.BytesToStruct<TableConfig>(buffer);
-				else if (rw == ReadWrite.Write)
+				else if (rw == ReadWrite.RwWrite)
 					ByteConverter.StructToSpan(_config, buffer);
 
 				dataUsed = ConfigTotalBytes;
@@ -649,14 +649,14 @@ namespace CyreZa.Core
 			{
 				var loop = Math.Min(remainingData, ConfigTotalBytes - byteOffset);
 
-				if (rw == ReadWrite.Read)
+				if (rw == ReadWrite.RwRead)
 				{
 					var existingConfigStruct = ByteConverter.StructToBytes(_config);
 					for (int i = 0; i < loop; i++)
 						existingConfigStruct[byteOffset + i] = buffer[i];
 					_config = ByteConverter.BytesToStruct<TableConfig>(existingConfigStruct);
 				}
-				else if (rw == ReadWrite.Write)
+				else if (rw == ReadWrite.RwWrite)
 				{
 					var existingConfigStruct = ByteConverter.StructToBytes(_config);
 					for (int i = 0; i < loop; i++)
@@ -668,7 +668,7 @@ namespace CyreZa.Core
 
 			// After any config read the sizes are checked and the cached ranges rebuilt, since the
 			// sizes may have changed.
-			if (rw == ReadWrite.Read)
+			if (rw == ReadWrite.RwRead)
 			{
 				ValidateConfig();
 				UpdateCellRangeInfo();
@@ -698,14 +698,14 @@ namespace CyreZa.Core
 			for (int i = 0; i < loop; i++)
 			{
 				var cellOffset = offset + (i * sizeOfType);
-				if (rw == ReadWrite.Read)
+				if (rw == ReadWrite.RwRead)
 				{
 					var data = ByteConverter.GetValueFromBytes(_axisDataType, buffer, cellOffset);
 					if (double.IsNaN(data))
 						data = 0;
 					AxisData[i + startCell] = data;
 				}
-				else if (rw == ReadWrite.Write)
+				else if (rw == ReadWrite.RwWrite)
 				{
 					ByteConverter.WriteValueToBuffer(_axisDataType, buffer, cellOffset, (double)AxisData[i + startCell]);
 				}
@@ -734,12 +734,12 @@ namespace CyreZa.Core
 			for (int i = 0; i < loop; i++)
 			{
 				var cellOffset = offset + (i * sizeOfType);
-				if (rw == ReadWrite.Read)
+				if (rw == ReadWrite.RwRead)
 				{
 					var data = ByteConverter.GetValueFromBytes(_tableDataType, buffer, cellOffset);
 					CellData[i + startCell].SetValue(data);
 				}
-				else if (rw == ReadWrite.Write)
+				else if (rw == ReadWrite.RwWrite)
 				{
 					ByteConverter.WriteValueToBuffer(_tableDataType, buffer, cellOffset, CellData[i + startCell].RawValue);
 				}
@@ -755,7 +755,7 @@ namespace CyreZa.Core
 		{
 			if (id == -1)
 				id = ID;
-			return ReadOrWriteFromBuffer(ReadWrite.Write, id, buffer, buffer.Length);
+			return ReadOrWriteFromBuffer(ReadWrite.RwWrite, id, buffer, buffer.Length);
 		}
 
 		/// <summary>
@@ -974,7 +974,7 @@ namespace CyreZa.Core
 				var pkt = new VariableDataPacket(ID + offset);
 				pkt.DataType = (int)DataType;
 				pkt.Data = new byte[Math.Min(remaining - offset, maxCommsData)];
-				offset += ReadOrWriteFromBuffer(ReadWrite.Write, pkt.ID, pkt.Data, pkt.Data.Length);
+				offset += ReadOrWriteFromBuffer(ReadWrite.RwWrite, pkt.ID, pkt.Data, pkt.Data.Length);
 
 				//DEBUG
 				Factory.Logger.Log($"Table 4D Update Device: {offset}/{remaining}", Valvario.Common.LogLevel.Debug);
@@ -1011,7 +1011,7 @@ namespace CyreZa.Core
 					var pkt = new VariableDataPacket(ID + TableDataByteOffset + cellStartIndex + offset);
 					pkt.DataType = (int)DataType;
 					pkt.Data = new byte[Math.Min(remaining - offset, maxCommsData)];
-					var count = ReadOrWriteFromBuffer(ReadWrite.Write, pkt.ID, pkt.Data, pkt.Data.Length);
+					var count = ReadOrWriteFromBuffer(ReadWrite.RwWrite, pkt.ID, pkt.Data, pkt.Data.Length);
 					if (count < 0)
 						break;
 

@@ -34,11 +34,11 @@ public class TableCell(ITable4D parentTable)
 
     public override string ToString() => RawValue.ToString();
 
-    public void SetValue(double val, VariableValueSources dataSource = VariableValueSources.Pc)
+    public void SetValue(double val, VariableValueSources dataSource = VariableValueSources.PcData)
     {
         // Only the chosen source changes; the display is refreshed even when nothing changed.
-        if (dataSource == VariableValueSources.Pc && val != _rawValuePc) _rawValuePc = val;
-        else if (dataSource == VariableValueSources.Device && val != _rawValueDev) _rawValueDev = val;
+        if (dataSource == VariableValueSources.PcData && val != _rawValuePc) _rawValuePc = val;
+        else if (dataSource == VariableValueSources.DeviceData && val != _rawValueDev) _rawValueDev = val;
         RefreshDisplayValue();
     }
 

@@ -153,7 +153,7 @@ public class TaskManager : ITaskManager
         [CallerFilePath] string filePath = "",
         [CallerLineNumber] int lineNumber = 0)
     {
-        Factory.Logger.Log(ex, "An error occured while running a task.", LogLevel.Exception, origin, filePath,
+        Factory.Logger.Log(ex, "An error occured while running a task.", LogLevel.Error, origin, filePath,
             lineNumber);
     }
 

@@ -78,7 +78,7 @@ public class TorriTiaConfigViewModel : BindableBase
     {
         get
         {
-            if (SelectedDataRateMode == CanDataRateModes.Fd)
+            if (SelectedDataRateMode == CanDataRateModes.FlexibleDataRate)
             {
                 return true;
             }

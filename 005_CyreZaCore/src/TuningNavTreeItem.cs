@@ -73,8 +73,8 @@ namespace CyreZa.Core
                          NavItemTypes.VirtualPanel => "\uF0AD",
                          NavItemTypes.External => "\uF0AD",
                          NavItemTypes.Help => "\uF0AD",
-                         NavItemTypes.Script => "\uF121",
-                         NavItemTypes.ScriptFile => "\uF1C9",
+                         NavItemTypes.Code => "\uF121",
+                         NavItemTypes.ScriptManagement => "\uF1C9",
                          NavItemTypes.Plugin => "\uF5D2",
                          _ => "\uF059",
                     };

@@ -23,7 +23,7 @@ namespace CyreZa.Core
         private double _multA;
         private double _multB;
 
-        public Unit(int id, string name, string symbol = "", UnitsTypes type = UnitsTypes.Unitless, UnitsStandards standard = UnitsStandards.Metric, int decimals = 0, double multA = 1.0, double offsetA = 0.0, double multB = 1.0, double offsetB = 0.0)
+        public Unit(int id, string name, string symbol = "", UnitsTypes type = UnitsTypes.None, UnitsStandards standard = UnitsStandards.Metric, int decimals = 0, double multA = 1.0, double offsetA = 0.0, double multB = 1.0, double offsetB = 0.0)
         {
             ID = id;
             Name = name;

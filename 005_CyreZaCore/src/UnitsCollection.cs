@@ -105,106 +105,106 @@ public class UnitsCollection : IUnitsCollection, IXmlReadWritable
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Unitless (3DP)", UnitsTypes.None, UnitsStandards.Universal));
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Unitless (4DP)", UnitsTypes.None, UnitsStandards.Universal));
 
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Microseconds)", UnitsTypes.Time_uS,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Milliseconds)", UnitsTypes.Time_Ms,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Milliseconds 1DP)", UnitsTypes.Time_Ms_1DP,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Milliseconds 2DP)", UnitsTypes.Time_Ms_2DP,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Milliseconds 3DP)", UnitsTypes.Time_Ms_3DP,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Seconds)", UnitsTypes.Time_Sec,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Seconds 1DP)", UnitsTypes.Time_Sec_1DP,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Seconds 2DP)", UnitsTypes.Time_Sec_2DP,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Seconds 3DP)", UnitsTypes.Time_Sec_3DP,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Minutes)", UnitsTypes.Time_Min,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Hours)", UnitsTypes.Time_Hr,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Days)", UnitsTypes.Time_Day,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Microseconds)", UnitsTypes.TimeMicroseconds,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Milliseconds)", UnitsTypes.TimeMilliseconds,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Milliseconds 1DP)", UnitsTypes.TimeMilliseconds1DP,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Milliseconds 2DP)", UnitsTypes.TimeMilliseconds2DP,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Milliseconds 3DP)", UnitsTypes.TimeMilliseconds3DP,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Seconds)", UnitsTypes.TimeSeconds,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Seconds 1DP)", UnitsTypes.TimeSeconds1DP,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Seconds 2DP)", UnitsTypes.TimeSeconds2DP,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Seconds 3DP)", UnitsTypes.TimeSeconds3DP,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Minutes)", UnitsTypes.TimeMinutes,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Hours)", UnitsTypes.TimeHours,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Days)", UnitsTypes.TimeDays,UnitsStandards.Universal));
 
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Revolutions Per Minute", UnitsTypes.RevPerMin,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Revolutions Per Minute (1DP)", UnitsTypes.RevPerMin_1DP,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Revolutions Per Second", UnitsTypes.RevPerSec,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Revolutions Per Second (1DP)", UnitsTypes.RevPerSec_1DP,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("RPM Delta", UnitsTypes.RpmDelta,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("RPM Delta (1DP)", UnitsTypes.RpmDelta_1DP,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Revolutions Per Minute", UnitsTypes.RevMin,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Revolutions Per Minute (1DP)", UnitsTypes.RevMin1DP,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Revolutions Per Second", UnitsTypes.RevSec,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Revolutions Per Second (1DP)", UnitsTypes.RevSec1DP,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("RPM Delta", UnitsTypes.RPMDelta,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("RPM Delta (1DP)", UnitsTypes.RPMDelta1DP,UnitsStandards.Universal));
 
         // The standard given to each category is the one it starts in. Metric categories have an
         // imperial unit registered below, and Universal ones have a single unit.
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Velocity", UnitsTypes.Velocity,UnitsStandards.Metric));
 
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Pressure", UnitsTypes.Pressure,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Pressure (2DP)", UnitsTypes.Pressure_2DP,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Pressure (2DP)", UnitsTypes.Pressure2DP,UnitsStandards.Metric));
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("High Pressure", UnitsTypes.HighPressure,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("High Pressure (2DP)", UnitsTypes.HighPressure_2DP,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Pressure Delta", UnitsTypes.PressureSec,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("High Pressure Delta", UnitsTypes.HighPressureSec,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("High Pressure (2DP)", UnitsTypes.HighPressure2DP,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Pressure Delta", UnitsTypes.PressureDelta,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("High Pressure Delta", UnitsTypes.HighPressureDelta,UnitsStandards.Metric));
 
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Temperature", UnitsTypes.Temperature,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Temperature (1DP)", UnitsTypes.Temperature_1DP,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Temperature (1DP)", UnitsTypes.Temperature1DP,UnitsStandards.Metric));
 
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Position", UnitsTypes.Position,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Position (1DP)", UnitsTypes.Position_1DP, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Position (2DP)", UnitsTypes.Position_2DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Position (1DP)", UnitsTypes.Position1DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Position (2DP)", UnitsTypes.Position2DP, UnitsStandards.Universal));
 
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Percent", UnitsTypes.Percent, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Percent (1DP)", UnitsTypes.Percent_1DP, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Percent (2DP)", UnitsTypes.Percent_2DP, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Percent Delta", UnitsTypes.PercentSec,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Percent (1DP)", UnitsTypes.Percent1DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Percent (2DP)", UnitsTypes.Percent2DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Percent Delta", UnitsTypes.PercentDelta,UnitsStandards.Universal));
 
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Force", UnitsTypes.Force,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Power (Watts)", UnitsTypes.Power_W, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Power (KW/HP)", UnitsTypes.Power_KW,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Power (Watts)", UnitsTypes.PowerW, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Power (KW/HP)", UnitsTypes.PowerKW,UnitsStandards.Metric));
 
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Distance (m/ft)", UnitsTypes.Distance,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Distance (KM/Mi)", UnitsTypes.Distance_Ext,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Length", UnitsTypes.Length,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Distance (m/ft)", UnitsTypes.DistanceM,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Distance (KM/Mi)", UnitsTypes.DistanceKM,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Length", UnitsTypes.LengthMM,UnitsStandards.Metric));
 
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Mass (g)", UnitsTypes.Mass,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Mass (g) (3DP)", UnitsTypes.Mass_3DP,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Mass (g) (4DP)", UnitsTypes.FuelMass,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Mass (Kg)", UnitsTypes.HighMass,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Mass Flow (g/s)", UnitsTypes.MassFlow,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Mass Flow (g/s) (2DP)", UnitsTypes.MassFlow_2DP,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Mass (g)", UnitsTypes.MassG,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Mass (g) (3DP)", UnitsTypes.MassG3DP,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Mass (g) (4DP)", UnitsTypes.MassG4DP,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Mass (Kg)", UnitsTypes.MassKG,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Mass Flow (g/s)", UnitsTypes.MassFlowGS,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Mass Flow (g/s) (2DP)", UnitsTypes.MassFlowGS2DP,UnitsStandards.Metric));
 
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Voltage", UnitsTypes.Voltage, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Voltage (1DP)", UnitsTypes.Voltage_1DP, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Voltage (2DP)", UnitsTypes.Voltage_2DP, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Voltage (3DP)", UnitsTypes.Voltage_3DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Voltage (1DP)", UnitsTypes.Voltage1DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Voltage (2DP)", UnitsTypes.Voltage2DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Voltage (3DP)", UnitsTypes.Voltage3DP, UnitsStandards.Universal));
 
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Resistance", UnitsTypes.Resistance, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Resistance (1DP)", UnitsTypes.Resistance_1DP, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Resistance (2DP)", UnitsTypes.Resistance_2DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Resistance (1DP)", UnitsTypes.Resistance1DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Resistance (2DP)", UnitsTypes.Resistance2DP, UnitsStandards.Universal));
 
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Current", UnitsTypes.Current, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Current (1DP)", UnitsTypes.Current_1DP, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Current (2DP)", UnitsTypes.Current_2DP, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Current (3DP)", UnitsTypes.Current_3DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Current (1DP)", UnitsTypes.Current1DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Current (2DP)", UnitsTypes.Current2DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Current (3DP)", UnitsTypes.Current3DP, UnitsStandards.Universal));
 
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Frequency", UnitsTypes.Frequency, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Frequency (1DP)", UnitsTypes.Frequency_1DP, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Frequency (2DP)", UnitsTypes.Frequency_2DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Frequency (1DP)", UnitsTypes.Frequency1DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Frequency (2DP)", UnitsTypes.Frequency2DP, UnitsStandards.Universal));
 
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Lambda", UnitsTypes.Lambda,UnitsStandards.Universal));
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Ratio", UnitsTypes.Ratio,UnitsStandards.Universal));
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Speed", UnitsTypes.Speed,UnitsStandards.Metric));
 
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Speed Delta", UnitsTypes.SpeedDelta,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Torque", UnitsTypes.Torque,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Torque (1DP)", UnitsTypes.Torque_1DP,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Memory (Bytes)", UnitsTypes.Memory,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Memory (KiloBytes)", UnitsTypes.UDP,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Angle (Degrees)", UnitsTypes.Angle,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Acceleration", UnitsTypes.Acceleration,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Acceleration Delta", UnitsTypes.AccelerationDelta,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("G-Force", UnitsTypes.G,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("G-Force Delta", UnitsTypes.GDelta,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Volume Flow", UnitsTypes.VolFlow,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Volume Flow (1DP)", UnitsTypes.VolFlow_1DP, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Density (g/ml)", UnitsTypes.FuelDensity_3DP,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Density (Kg/L)", UnitsTypes.HighFuelDensity,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Torque", UnitsTypes.Torque0DP,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Torque (1DP)", UnitsTypes.Torque,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Memory (Bytes)", UnitsTypes.MemoryBytes,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Memory (KiloBytes)", UnitsTypes.MemoryKibiBytes,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Angle (Degrees)", UnitsTypes.AngleDegrees,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Acceleration", UnitsTypes.AccelMss,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Acceleration Delta", UnitsTypes.AccelDelta,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("G-Force", UnitsTypes.GForce,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("G-Force Delta", UnitsTypes.GForceDelta,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Volume Flow", UnitsTypes.VolumeFlow,UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Volume Flow (1DP)", UnitsTypes.VolumeFlow1DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Density (g/ml)", UnitsTypes.DensityGrams,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Density (Kg/L)", UnitsTypes.DensityKilos,UnitsStandards.Metric));
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Energy Per Mass Unit", UnitsTypes.EnergyPerMass,UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Volume (cc)", UnitsTypes.Volume,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Volume (L)", UnitsTypes.HighVolume,UnitsStandards.Metric));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("GPS (6DP)", UnitsTypes.Gps_6DP, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("GPS (7DP)", UnitsTypes.Gps_7DP, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Inertia (2DP)", UnitsTypes.Inertia_2DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Volume (cc)", UnitsTypes.VolumeCC,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Volume (L)", UnitsTypes.VolumeL,UnitsStandards.Metric));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("GPS (6DP)", UnitsTypes.Gps6DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("GPS (7DP)", UnitsTypes.Gps7DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Inertia (2DP)", UnitsTypes.Inertia2DP, UnitsStandards.Universal));
 
         #endregion
 
@@ -215,35 +215,35 @@ public class UnitsCollection : IUnitsCollection, IXmlReadWritable
         UnitsList.Add(000, Factory.CreateUnit(000, "None", "", UnitsTypes.None, UnitsStandards.Universal, 0, 1, 0, 1, 0));
 
         // Time
-        UnitsList.Add(001, Factory.CreateUnit(001, "Microseconds", "us", UnitsTypes.Time_uS, UnitsStandards.Universal, 0, 1, 0, 1, 0));
-        UnitsList.Add(002, Factory.CreateUnit(002, "Milliseconds", "ms", UnitsTypes.Time_Ms, UnitsStandards.Universal, 0, 1, 0, 1, 0));
-        UnitsList.Add(003, Factory.CreateUnit(003, "Milliseconds", "ms", UnitsTypes.Time_Ms_1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
-        UnitsList.Add(004, Factory.CreateUnit(004, "Milliseconds", "ms", UnitsTypes.Time_Ms_2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
-        UnitsList.Add(005, Factory.CreateUnit(005, "Milliseconds", "ms", UnitsTypes.Time_Ms_3DP, UnitsStandards.Universal, 3, 1, 0, 1, 0));
-        UnitsList.Add(006, Factory.CreateUnit(006, "Seconds", "Sec", UnitsTypes.Time_Sec, UnitsStandards.Universal, 0, 1, 0, 1, 0));
-        UnitsList.Add(007, Factory.CreateUnit(007, "Seconds", "Sec", UnitsTypes.Time_Sec_1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
-        UnitsList.Add(008, Factory.CreateUnit(008, "Seconds", "Sec", UnitsTypes.Time_Sec_2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
-        UnitsList.Add(009, Factory.CreateUnit(009, "Seconds", "Sec", UnitsTypes.Time_Sec_3DP, UnitsStandards.Universal, 3, 1, 0, 1, 0));
-        UnitsList.Add(010, Factory.CreateUnit(010, "Minutes", "Min", UnitsTypes.Time_Min, UnitsStandards.Universal, 0, 1, 0, 1, 0));
-        UnitsList.Add(011, Factory.CreateUnit(011, "Hours", "Hrs", UnitsTypes.Time_Hr, UnitsStandards.Universal, 0, 1, 0, 1, 0));
-        UnitsList.Add(012, Factory.CreateUnit(012, "Days", "Days", UnitsTypes.Time_Day, UnitsStandards.Universal, 0, 1, 0, 1, 0));
+        UnitsList.Add(001, Factory.CreateUnit(001, "Microseconds", "us", UnitsTypes.TimeMicroseconds, UnitsStandards.Universal, 0, 1, 0, 1, 0));
+        UnitsList.Add(002, Factory.CreateUnit(002, "Milliseconds", "ms", UnitsTypes.TimeMilliseconds, UnitsStandards.Universal, 0, 1, 0, 1, 0));
+        UnitsList.Add(003, Factory.CreateUnit(003, "Milliseconds", "ms", UnitsTypes.TimeMilliseconds1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(004, Factory.CreateUnit(004, "Milliseconds", "ms", UnitsTypes.TimeMilliseconds2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
+        UnitsList.Add(005, Factory.CreateUnit(005, "Milliseconds", "ms", UnitsTypes.TimeMilliseconds3DP, UnitsStandards.Universal, 3, 1, 0, 1, 0));
+        UnitsList.Add(006, Factory.CreateUnit(006, "Seconds", "Sec", UnitsTypes.TimeSeconds, UnitsStandards.Universal, 0, 1, 0, 1, 0));
+        UnitsList.Add(007, Factory.CreateUnit(007, "Seconds", "Sec", UnitsTypes.TimeSeconds1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(008, Factory.CreateUnit(008, "Seconds", "Sec", UnitsTypes.TimeSeconds2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
+        UnitsList.Add(009, Factory.CreateUnit(009, "Seconds", "Sec", UnitsTypes.TimeSeconds3DP, UnitsStandards.Universal, 3, 1, 0, 1, 0));
+        UnitsList.Add(010, Factory.CreateUnit(010, "Minutes", "Min", UnitsTypes.TimeMinutes, UnitsStandards.Universal, 0, 1, 0, 1, 0));
+        UnitsList.Add(011, Factory.CreateUnit(011, "Hours", "Hrs", UnitsTypes.TimeHours, UnitsStandards.Universal, 0, 1, 0, 1, 0));
+        UnitsList.Add(012, Factory.CreateUnit(012, "Days", "Days", UnitsTypes.TimeDays, UnitsStandards.Universal, 0, 1, 0, 1, 0));
 
         // Revolutions
-        UnitsList.Add(020, Factory.CreateUnit(020, "Rev/Min", "RPM", UnitsTypes.RevPerMin, UnitsStandards.Universal, 0, 1, 0, 1, 0));
-        UnitsList.Add(021, Factory.CreateUnit(021, "Rev/Min", "RPM", UnitsTypes.RevPerMin_1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
-        UnitsList.Add(022, Factory.CreateUnit(022, "Rev/Sec", "RPS", UnitsTypes.RevPerSec, UnitsStandards.Universal, 0, 1, 0, 1, 0));
-        UnitsList.Add(023, Factory.CreateUnit(023, "Rev/Sec", "RPS", UnitsTypes.RevPerSec_1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
-        UnitsList.Add(024, Factory.CreateUnit(024, "RPM Delta", "RPM/Sec", UnitsTypes.RpmDelta, UnitsStandards.Universal, 0, 1, 0, 1, 0));
-        UnitsList.Add(025, Factory.CreateUnit(025, "RPM Delta", "RPM/Sec", UnitsTypes.RpmDelta_1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(020, Factory.CreateUnit(020, "Rev/Min", "RPM", UnitsTypes.RevMin, UnitsStandards.Universal, 0, 1, 0, 1, 0));
+        UnitsList.Add(021, Factory.CreateUnit(021, "Rev/Min", "RPM", UnitsTypes.RevMin1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(022, Factory.CreateUnit(022, "Rev/Sec", "RPS", UnitsTypes.RevSec, UnitsStandards.Universal, 0, 1, 0, 1, 0));
+        UnitsList.Add(023, Factory.CreateUnit(023, "Rev/Sec", "RPS", UnitsTypes.RevSec1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(024, Factory.CreateUnit(024, "RPM Delta", "RPM/Sec", UnitsTypes.RPMDelta, UnitsStandards.Universal, 0, 1, 0, 1, 0));
+        UnitsList.Add(025, Factory.CreateUnit(025, "RPM Delta", "RPM/Sec", UnitsTypes.RPMDelta1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
 
         // Positions and Percentages
         UnitsList.Add(030, Factory.CreateUnit(030, "Position", "%", UnitsTypes.Position, UnitsStandards.Universal, 0, 1, 0, 1, 0));
-        UnitsList.Add(031, Factory.CreateUnit(031, "Position", "%", UnitsTypes.Position_1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
-        UnitsList.Add(032, Factory.CreateUnit(032, "Position", "%", UnitsTypes.Position_2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
+        UnitsList.Add(031, Factory.CreateUnit(031, "Position", "%", UnitsTypes.Position1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(032, Factory.CreateUnit(032, "Position", "%", UnitsTypes.Position2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
         UnitsList.Add(035, Factory.CreateUnit(035, "Percent", "%", UnitsTypes.Percent, UnitsStandards.Universal, 0, 1, 0, 1, 0));
-        UnitsList.Add(036, Factory.CreateUnit(036, "Percent", "%", UnitsTypes.Percent_1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
-        UnitsList.Add(037, Factory.CreateUnit(037, "Percent", "%", UnitsTypes.Percent_2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
-        UnitsList.Add(038, Factory.CreateUnit(038, "Percent Delta", "%/Sec", UnitsTypes.PercentSec, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(036, Factory.CreateUnit(036, "Percent", "%", UnitsTypes.Percent1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(037, Factory.CreateUnit(037, "Percent", "%", UnitsTypes.Percent2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
+        UnitsList.Add(038, Factory.CreateUnit(038, "Percent Delta", "%/Sec", UnitsTypes.PercentDelta, UnitsStandards.Universal, 1, 1, 0, 1, 0));
 
         // Pressure - Low
         UnitsList.Add(040, Factory.CreateUnit(040, "Pressure kPa", "kPa", UnitsTypes.Pressure, UnitsStandards.Metric, 1, 1, 0, 1, 0));
@@ -251,46 +251,46 @@ public class UnitsCollection : IUnitsCollection, IXmlReadWritable
         // category hold both units and switch between them by standard. The constant in the factor
         // position converts from the metric unit.
         UnitsList.Add(041, Factory.CreateUnit(041, "Pressure PSI", "PSI", UnitsTypes.Pressure, UnitsStandards.Imperial, 2, kPa_Psi, 0, 1, 0));
-        UnitsList.Add(042, Factory.CreateUnit(042, "Pressure kPa", "kPa", UnitsTypes.Pressure_2DP, UnitsStandards.Metric, 2, 1, 0, 1, 0));
-        UnitsList.Add(043, Factory.CreateUnit(043, "Pressure PSI", "PSI", UnitsTypes.Pressure_2DP, UnitsStandards.Imperial, 3, kPa_Psi, 0, 1, 0));
+        UnitsList.Add(042, Factory.CreateUnit(042, "Pressure kPa", "kPa", UnitsTypes.Pressure2DP, UnitsStandards.Metric, 2, 1, 0, 1, 0));
+        UnitsList.Add(043, Factory.CreateUnit(043, "Pressure PSI", "PSI", UnitsTypes.Pressure2DP, UnitsStandards.Imperial, 3, kPa_Psi, 0, 1, 0));
 
         // Pressure - High
         UnitsList.Add(044, Factory.CreateUnit(044, "High Pressure Bar", "Bar", UnitsTypes.HighPressure, UnitsStandards.Metric, 1, 1, 0, 1, 0));
         // Psi values are about 14.5 times larger than bar values, so this unit shows fewer decimal
         // places than its bar partner.
         UnitsList.Add(045, Factory.CreateUnit(045, "High Pressure PSI", "PSI", UnitsTypes.HighPressure, UnitsStandards.Imperial, 0, Bar_Psi, 0, 1, 0));
-        UnitsList.Add(046, Factory.CreateUnit(046, "High Pressure Bar", "Bar", UnitsTypes.HighPressure_2DP, UnitsStandards.Metric, 2, 1, 0, 1, 0));
-        UnitsList.Add(047, Factory.CreateUnit(047, "High Pressure PSI", "PSI", UnitsTypes.HighPressure_2DP, UnitsStandards.Imperial, 1, Bar_Psi, 0, 1, 0));
+        UnitsList.Add(046, Factory.CreateUnit(046, "High Pressure Bar", "Bar", UnitsTypes.HighPressure2DP, UnitsStandards.Metric, 2, 1, 0, 1, 0));
+        UnitsList.Add(047, Factory.CreateUnit(047, "High Pressure PSI", "PSI", UnitsTypes.HighPressure2DP, UnitsStandards.Imperial, 1, Bar_Psi, 0, 1, 0));
 
         // Pressure - Delta
-        UnitsList.Add(048, Factory.CreateUnit(048, "Pressure Delta kPa", "kPa/Sec", UnitsTypes.PressureSec, UnitsStandards.Metric, 1, kPa_Psi, 0, 1, 0));
-        UnitsList.Add(049, Factory.CreateUnit(049, "Pressure Delta PSI", "PSI/Sec", UnitsTypes.PressureSec, UnitsStandards.Imperial, 2, kPa_Psi, 0, 1, 0));
+        UnitsList.Add(048, Factory.CreateUnit(048, "Pressure Delta kPa", "kPa/Sec", UnitsTypes.PressureDelta, UnitsStandards.Metric, 1, kPa_Psi, 0, 1, 0));
+        UnitsList.Add(049, Factory.CreateUnit(049, "Pressure Delta PSI", "PSI/Sec", UnitsTypes.PressureDelta, UnitsStandards.Imperial, 2, kPa_Psi, 0, 1, 0));
 
         // Temperature
         UnitsList.Add(050, Factory.CreateUnit(050, "Degrees Celcius", "°C", UnitsTypes.Temperature, UnitsStandards.Metric, 0, 1, 0, 1, 0));
-        UnitsList.Add(051, Factory.CreateUnit(051, "Degrees Celcius", "°C", UnitsTypes.Temperature_1DP, UnitsStandards.Metric, 1, 1, 0, 1, 0));
+        UnitsList.Add(051, Factory.CreateUnit(051, "Degrees Celcius", "°C", UnitsTypes.Temperature1DP, UnitsStandards.Metric, 1, 1, 0, 1, 0));
         // These units pass both a scale and an offset. Their conversion is affine, not a plain
         // ratio.
         UnitsList.Add(052, Factory.CreateUnit(052, "Degrees Farenheight", "°F", UnitsTypes.Temperature, UnitsStandards.Imperial, 0, DegC_DegF, 0, 1, DegC_DegF_OffsetB));
-        UnitsList.Add(053, Factory.CreateUnit(053, "Degrees Farenheight", "°F", UnitsTypes.Temperature_1DP, UnitsStandards.Imperial, 1, DegC_DegF, 0, 1, DegC_DegF_OffsetB));
+        UnitsList.Add(053, Factory.CreateUnit(053, "Degrees Farenheight", "°F", UnitsTypes.Temperature1DP, UnitsStandards.Imperial, 1, DegC_DegF, 0, 1, DegC_DegF_OffsetB));
         UnitsList.Add(054, Factory.CreateUnit(054, "Degrees Kelvin", "°K", UnitsTypes.Temperature, UnitsStandards.Universal, 0, 1, 0, 1, DegC_DegK_OffsetB));
-        UnitsList.Add(055, Factory.CreateUnit(055, "Degrees Kelvin", "°K", UnitsTypes.Temperature_1DP, UnitsStandards.Universal, 1, 1, 0, 1, DegC_DegK_OffsetB));
+        UnitsList.Add(055, Factory.CreateUnit(055, "Degrees Kelvin", "°K", UnitsTypes.Temperature1DP, UnitsStandards.Universal, 1, 1, 0, 1, DegC_DegK_OffsetB));
 
         // Electronics
         UnitsList.Add(060, Factory.CreateUnit(060, "Voltage", "V", UnitsTypes.Voltage, UnitsStandards.Universal, 0, 1, 0, 1, 0));
-        UnitsList.Add(061, Factory.CreateUnit(061, "Voltage", "V", UnitsTypes.Voltage_1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
-        UnitsList.Add(062, Factory.CreateUnit(062, "Voltage", "V", UnitsTypes.Voltage_2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
-        UnitsList.Add(063, Factory.CreateUnit(063, "Voltage", "V", UnitsTypes.Voltage_3DP, UnitsStandards.Universal, 3, 1, 0, 1, 0));
+        UnitsList.Add(061, Factory.CreateUnit(061, "Voltage", "V", UnitsTypes.Voltage1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(062, Factory.CreateUnit(062, "Voltage", "V", UnitsTypes.Voltage2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
+        UnitsList.Add(063, Factory.CreateUnit(063, "Voltage", "V", UnitsTypes.Voltage3DP, UnitsStandards.Universal, 3, 1, 0, 1, 0));
         UnitsList.Add(064, Factory.CreateUnit(064, "Resistance", "Ω", UnitsTypes.Resistance, UnitsStandards.Universal, 0, 1, 0, 1, 0));
-        UnitsList.Add(065, Factory.CreateUnit(065, "Resistance", "Ω", UnitsTypes.Resistance_1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
-        UnitsList.Add(066, Factory.CreateUnit(066, "Resistance", "Ω", UnitsTypes.Resistance_2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
+        UnitsList.Add(065, Factory.CreateUnit(065, "Resistance", "Ω", UnitsTypes.Resistance1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(066, Factory.CreateUnit(066, "Resistance", "Ω", UnitsTypes.Resistance2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
         UnitsList.Add(070, Factory.CreateUnit(070, "Current", "A", UnitsTypes.Current, UnitsStandards.Universal, 0, 1, 0, 1, 0));
-        UnitsList.Add(071, Factory.CreateUnit(071, "Current", "A", UnitsTypes.Current_1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
-        UnitsList.Add(072, Factory.CreateUnit(072, "Current", "A", UnitsTypes.Current_2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
-        UnitsList.Add(073, Factory.CreateUnit(073, "Current", "A", UnitsTypes.Current_3DP, UnitsStandards.Universal, 3, 1, 0, 1, 0));
+        UnitsList.Add(071, Factory.CreateUnit(071, "Current", "A", UnitsTypes.Current1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(072, Factory.CreateUnit(072, "Current", "A", UnitsTypes.Current2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
+        UnitsList.Add(073, Factory.CreateUnit(073, "Current", "A", UnitsTypes.Current3DP, UnitsStandards.Universal, 3, 1, 0, 1, 0));
         UnitsList.Add(080, Factory.CreateUnit(080, "Frequency", "Hz", UnitsTypes.Frequency, UnitsStandards.Universal, 0, 1, 0, 1, 0));
-        UnitsList.Add(081, Factory.CreateUnit(081, "Frequency", "Hz", UnitsTypes.Frequency_1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
-        UnitsList.Add(082, Factory.CreateUnit(082, "Frequency", "Hz", UnitsTypes.Frequency_2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
+        UnitsList.Add(081, Factory.CreateUnit(081, "Frequency", "Hz", UnitsTypes.Frequency1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(082, Factory.CreateUnit(082, "Frequency", "Hz", UnitsTypes.Frequency2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
 
         // Velocity
         UnitsList.Add(090, Factory.CreateUnit(090, "Speed (KM/H)", "km/h", UnitsTypes.Speed, UnitsStandards.Metric, 1, 1, 0, 1, 0));
@@ -301,80 +301,80 @@ public class UnitsCollection : IUnitsCollection, IXmlReadWritable
         UnitsList.Add(095, Factory.CreateUnit(095, "Velocity (ft/s)", "ft/s", UnitsTypes.Velocity, UnitsStandards.Imperial, 1, Meter_Feet, 0, 1, 0));
 
         //Mass
-        UnitsList.Add(100, Factory.CreateUnit(100, "Mass (kg)", "kg", UnitsTypes.HighMass, UnitsStandards.Metric, 0, 1, 0, 1, 0));
-        UnitsList.Add(101, Factory.CreateUnit(101, "Mass (lb)", "lb", UnitsTypes.HighMass, UnitsStandards.Imperial, 0, KG_LB, 0, 1, 0));
-        UnitsList.Add(102, Factory.CreateUnit(102, "Mass (g)", "g", UnitsTypes.Mass, UnitsStandards.Metric, 0, 1, 0, 1, 0));
-        UnitsList.Add(103, Factory.CreateUnit(103, "Mass (oz)", "oz", UnitsTypes.Mass, UnitsStandards.Imperial, 0, Gram_Ounce, 0, 1, 0));
-        UnitsList.Add(104, Factory.CreateUnit(104, "Air Mass (g)", "g", UnitsTypes.Mass_3DP, UnitsStandards.Metric, 3, 1, 0, 1, 0));
-        UnitsList.Add(105, Factory.CreateUnit(105, "Air Mass (oz)", "oz", UnitsTypes.Mass_3DP, UnitsStandards.Imperial, 3, Gram_Ounce, 0, 1, 0));
-        UnitsList.Add(106, Factory.CreateUnit(106, "Fuel Mass (g)", "g", UnitsTypes.FuelMass, UnitsStandards.Metric, 4, 1, 0, 1, 0));
-        UnitsList.Add(107, Factory.CreateUnit(107, "Fuel Mass (oz)", "oz", UnitsTypes.FuelMass, UnitsStandards.Imperial, 4, Gram_Ounce, 0, 1, 0));
-        UnitsList.Add(110, Factory.CreateUnit(110, "Mass Flow (g/s)", "g/s", UnitsTypes.MassFlow, UnitsStandards.Metric, 1, 1, 0, 1, 0));
-        UnitsList.Add(111, Factory.CreateUnit(111, "Mass Flow (lb/hr)", "lb/hr", UnitsTypes.MassFlow, UnitsStandards.Imperial, 1, GramSec_PoundHour, 0, 1, 0));
-        UnitsList.Add(112, Factory.CreateUnit(112, "Fuel Mass Flow (g/s)", "g/s", UnitsTypes.MassFlow_2DP, UnitsStandards.Metric, 2, 1, 0, 1, 0));
-        UnitsList.Add(113, Factory.CreateUnit(113, "Fuel Mass Flow (lb/hr)", "lb/hr", UnitsTypes.MassFlow_2DP, UnitsStandards.Imperial, 2, GramSec_PoundHour, 0, 1, 0));
+        UnitsList.Add(100, Factory.CreateUnit(100, "Mass (kg)", "kg", UnitsTypes.MassKG, UnitsStandards.Metric, 0, 1, 0, 1, 0));
+        UnitsList.Add(101, Factory.CreateUnit(101, "Mass (lb)", "lb", UnitsTypes.MassKG, UnitsStandards.Imperial, 0, KG_LB, 0, 1, 0));
+        UnitsList.Add(102, Factory.CreateUnit(102, "Mass (g)", "g", UnitsTypes.MassG, UnitsStandards.Metric, 0, 1, 0, 1, 0));
+        UnitsList.Add(103, Factory.CreateUnit(103, "Mass (oz)", "oz", UnitsTypes.MassG, UnitsStandards.Imperial, 0, Gram_Ounce, 0, 1, 0));
+        UnitsList.Add(104, Factory.CreateUnit(104, "Air Mass (g)", "g", UnitsTypes.MassG3DP, UnitsStandards.Metric, 3, 1, 0, 1, 0));
+        UnitsList.Add(105, Factory.CreateUnit(105, "Air Mass (oz)", "oz", UnitsTypes.MassG3DP, UnitsStandards.Imperial, 3, Gram_Ounce, 0, 1, 0));
+        UnitsList.Add(106, Factory.CreateUnit(106, "Fuel Mass (g)", "g", UnitsTypes.MassG4DP, UnitsStandards.Metric, 4, 1, 0, 1, 0));
+        UnitsList.Add(107, Factory.CreateUnit(107, "Fuel Mass (oz)", "oz", UnitsTypes.MassG4DP, UnitsStandards.Imperial, 4, Gram_Ounce, 0, 1, 0));
+        UnitsList.Add(110, Factory.CreateUnit(110, "Mass Flow (g/s)", "g/s", UnitsTypes.MassFlowGS, UnitsStandards.Metric, 1, 1, 0, 1, 0));
+        UnitsList.Add(111, Factory.CreateUnit(111, "Mass Flow (lb/hr)", "lb/hr", UnitsTypes.MassFlowGS, UnitsStandards.Imperial, 1, GramSec_PoundHour, 0, 1, 0));
+        UnitsList.Add(112, Factory.CreateUnit(112, "Fuel Mass Flow (g/s)", "g/s", UnitsTypes.MassFlowGS2DP, UnitsStandards.Metric, 2, 1, 0, 1, 0));
+        UnitsList.Add(113, Factory.CreateUnit(113, "Fuel Mass Flow (lb/hr)", "lb/hr", UnitsTypes.MassFlowGS2DP, UnitsStandards.Imperial, 2, GramSec_PoundHour, 0, 1, 0));
 
         // Memory
-        UnitsList.Add(120, Factory.CreateUnit(120, "Memory (Bytes)", "b", UnitsTypes.Memory, UnitsStandards.Universal, 0, 1, 0, 1, 0));
+        UnitsList.Add(120, Factory.CreateUnit(120, "Memory (Bytes)", "b", UnitsTypes.MemoryBytes, UnitsStandards.Universal, 0, 1, 0, 1, 0));
         // The mm unit has no imperial partner, so its category has only the metric unit.
-        UnitsList.Add(121, Factory.CreateUnit(121, "Memory (KibiBytes)", "kB", UnitsTypes.UDP, UnitsStandards.Universal, 3, Byte_KibiByte, 0, 1, 0));
+        UnitsList.Add(121, Factory.CreateUnit(121, "Memory (KibiBytes)", "kB", UnitsTypes.MemoryKibiBytes, UnitsStandards.Universal, 3, Byte_KibiByte, 0, 1, 0));
 
         // Angle
-        UnitsList.Add(130, Factory.CreateUnit(130, "Angle (Degrees)", "°", UnitsTypes.Angle, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(130, Factory.CreateUnit(130, "Angle (Degrees)", "°", UnitsTypes.AngleDegrees, UnitsStandards.Universal, 1, 1, 0, 1, 0));
 
         // Acceleration
-        UnitsList.Add(140, Factory.CreateUnit(140, "Acceleration (m/s²)", "m/s²", UnitsTypes.Acceleration, UnitsStandards.Metric, 3, 1, 0, 1, 0));
-        UnitsList.Add(141, Factory.CreateUnit(141, "Acceleration (ft/s²)", "ft/s²", UnitsTypes.Acceleration, UnitsStandards.Imperial, 3, Meter_Feet, 0, 1, 0));
-        UnitsList.Add(142, Factory.CreateUnit(142, "Acceleration Delta (m/s²/Sec)", "m/s²/Sec", UnitsTypes.AccelerationDelta, UnitsStandards.Metric, 3, 1, 0, 1, 0));
-        UnitsList.Add(143, Factory.CreateUnit(143, "Acceleration Delta (ft/s²/Sec)", "ft/s²/Sec", UnitsTypes.AccelerationDelta, UnitsStandards.Imperial, 3, Meter_Feet, 0, 1, 0));
+        UnitsList.Add(140, Factory.CreateUnit(140, "Acceleration (m/s²)", "m/s²", UnitsTypes.AccelMss, UnitsStandards.Metric, 3, 1, 0, 1, 0));
+        UnitsList.Add(141, Factory.CreateUnit(141, "Acceleration (ft/s²)", "ft/s²", UnitsTypes.AccelMss, UnitsStandards.Imperial, 3, Meter_Feet, 0, 1, 0));
+        UnitsList.Add(142, Factory.CreateUnit(142, "Acceleration Delta (m/s²/Sec)", "m/s²/Sec", UnitsTypes.AccelDelta, UnitsStandards.Metric, 3, 1, 0, 1, 0));
+        UnitsList.Add(143, Factory.CreateUnit(143, "Acceleration Delta (ft/s²/Sec)", "ft/s²/Sec", UnitsTypes.AccelDelta, UnitsStandards.Imperial, 3, Meter_Feet, 0, 1, 0));
 
         // G-Force
-        UnitsList.Add(150, Factory.CreateUnit(150, "G-Force", "g", UnitsTypes.G, UnitsStandards.Universal, 3, 1, 0, 1, 0));
-        UnitsList.Add(151, Factory.CreateUnit(151, "G-Force Delta", "g/Sec", UnitsTypes.GDelta, UnitsStandards.Universal, 3, 1, 0, 1, 0));
+        UnitsList.Add(150, Factory.CreateUnit(150, "G-Force", "g", UnitsTypes.GForce, UnitsStandards.Universal, 3, 1, 0, 1, 0));
+        UnitsList.Add(151, Factory.CreateUnit(151, "G-Force Delta", "g/Sec", UnitsTypes.GForceDelta, UnitsStandards.Universal, 3, 1, 0, 1, 0));
 
         // Power
-        UnitsList.Add(160, Factory.CreateUnit(160, "Power (W)", "W", UnitsTypes.Power_W, UnitsStandards.Universal, 1, 1, 0, 1, 0));
-        UnitsList.Add(161, Factory.CreateUnit(161, "Power (kW)", "kW", UnitsTypes.Power_KW, UnitsStandards.Metric, 1, 1, 0, 1, 0));
-        UnitsList.Add(162, Factory.CreateUnit(162, "Power (HP)", "HP", UnitsTypes.Power_KW, UnitsStandards.Imperial, 1, kW_HP, 0, 1, 0));
+        UnitsList.Add(160, Factory.CreateUnit(160, "Power (W)", "W", UnitsTypes.PowerW, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(161, Factory.CreateUnit(161, "Power (kW)", "kW", UnitsTypes.PowerKW, UnitsStandards.Metric, 1, 1, 0, 1, 0));
+        UnitsList.Add(162, Factory.CreateUnit(162, "Power (HP)", "HP", UnitsTypes.PowerKW, UnitsStandards.Imperial, 1, kW_HP, 0, 1, 0));
 
         // Torque
-        UnitsList.Add(170, Factory.CreateUnit(170, "Torque (Nm)", "Nm", UnitsTypes.Torque, UnitsStandards.Metric, 0, 1, 0, 1, 0));
-        UnitsList.Add(171, Factory.CreateUnit(171, "Torque (ft-lbs)", "ft-lbs", UnitsTypes.Torque_1DP, UnitsStandards.Imperial, 0, Nm_FtLb, 0, 1, 0));
-        UnitsList.Add(172, Factory.CreateUnit(172, "Torque (Nm)", "Nm", UnitsTypes.Torque_1DP, UnitsStandards.Metric, 1, 1, 0, 1, 0));
-        UnitsList.Add(173, Factory.CreateUnit(173, "Torque (ft-lbs)", "ft-lbs", UnitsTypes.Torque_1DP, UnitsStandards.Imperial, 1, Nm_FtLb, 0, 1, 0));
+        UnitsList.Add(170, Factory.CreateUnit(170, "Torque (Nm)", "Nm", UnitsTypes.Torque0DP, UnitsStandards.Metric, 0, 1, 0, 1, 0));
+        UnitsList.Add(171, Factory.CreateUnit(171, "Torque (ft-lbs)", "ft-lbs", UnitsTypes.Torque, UnitsStandards.Imperial, 0, Nm_FtLb, 0, 1, 0));
+        UnitsList.Add(172, Factory.CreateUnit(172, "Torque (Nm)", "Nm", UnitsTypes.Torque, UnitsStandards.Metric, 1, 1, 0, 1, 0));
+        UnitsList.Add(173, Factory.CreateUnit(173, "Torque (ft-lbs)", "ft-lbs", UnitsTypes.Torque, UnitsStandards.Imperial, 1, Nm_FtLb, 0, 1, 0));
 
         // Density
-        UnitsList.Add(180, Factory.CreateUnit(180, "Volume Flow (cc/min)", "cc/min", UnitsTypes.VolFlow, UnitsStandards.Universal, 0, 1, 0, 1, 0));
+        UnitsList.Add(180, Factory.CreateUnit(180, "Volume Flow (cc/min)", "cc/min", UnitsTypes.VolumeFlow, UnitsStandards.Universal, 0, 1, 0, 1, 0));
 
         // Id 191 is not used. GetUnit(int) returns the fallback entry for it.
-        UnitsList.Add(190, Factory.CreateUnit(190, "Density (g/ml)", "g/ml", UnitsTypes.FuelDensity_3DP, UnitsStandards.Metric, 3, 1, 0, 1, 0));
-        UnitsList.Add(192, Factory.CreateUnit(192, "Density (Kg/L)", "Kg/L", UnitsTypes.HighFuelDensity, UnitsStandards.Metric, 1, 1, 0, 1, 0));
+        UnitsList.Add(190, Factory.CreateUnit(190, "Density (g/ml)", "g/ml", UnitsTypes.DensityGrams, UnitsStandards.Metric, 3, 1, 0, 1, 0));
+        UnitsList.Add(192, Factory.CreateUnit(192, "Density (Kg/L)", "Kg/L", UnitsTypes.DensityKilos, UnitsStandards.Metric, 1, 1, 0, 1, 0));
 
         // Energy Density
         UnitsList.Add(200, Factory.CreateUnit(200, "Energy Per Mass Unit (MJ/Kg)", "MJ/Kg", UnitsTypes.EnergyPerMass, UnitsStandards.Universal, 1, 1, 0, 1, 0));
 
         // Volume
-        UnitsList.Add(210, Factory.CreateUnit(210, "Volume (cc)", "cc", UnitsTypes.Volume, UnitsStandards.Metric, 0, 1, 0, 1, 0));
-        UnitsList.Add(220, Factory.CreateUnit(220, "Volume (L)", "L", UnitsTypes.HighVolume, UnitsStandards.Metric, 0, 1, 0, 1, 0));
+        UnitsList.Add(210, Factory.CreateUnit(210, "Volume (cc)", "cc", UnitsTypes.VolumeCC, UnitsStandards.Metric, 0, 1, 0, 1, 0));
+        UnitsList.Add(220, Factory.CreateUnit(220, "Volume (L)", "L", UnitsTypes.VolumeL, UnitsStandards.Metric, 0, 1, 0, 1, 0));
 
         // Unitless
-        UnitsList.Add(230, Factory.CreateUnit(230, "Unitless (1DP)", "", UnitsTypes.Unitless, UnitsStandards.Universal, 1, 1, 0, 1, 0));
-        UnitsList.Add(231, Factory.CreateUnit(231, "Unitless (2DP)", "", UnitsTypes.Unitless, UnitsStandards.Universal, 2, 1, 0, 1, 0));
-        UnitsList.Add(232, Factory.CreateUnit(232, "Unitless (3DP)", "", UnitsTypes.Unitless, UnitsStandards.Universal, 3, 1, 0, 1, 0));
-        UnitsList.Add(233, Factory.CreateUnit(233, "Unitless (4DP)", "", UnitsTypes.Unitless, UnitsStandards.Universal, 4, 1, 0, 1, 0));
+        UnitsList.Add(230, Factory.CreateUnit(230, "Unitless (1DP)", "", UnitsTypes.Unitless1DP, UnitsStandards.Universal, 1, 1, 0, 1, 0));
+        UnitsList.Add(231, Factory.CreateUnit(231, "Unitless (2DP)", "", UnitsTypes.Unitless2DP, UnitsStandards.Universal, 2, 1, 0, 1, 0));
+        UnitsList.Add(232, Factory.CreateUnit(232, "Unitless (3DP)", "", UnitsTypes.Unitless3DP, UnitsStandards.Universal, 3, 1, 0, 1, 0));
+        UnitsList.Add(233, Factory.CreateUnit(233, "Unitless (4DP)", "", UnitsTypes.Unitless4DP, UnitsStandards.Universal, 4, 1, 0, 1, 0));
 
         // GPS
-        UnitsList.Add(240, Factory.CreateUnit(240, "GPS (6DP)", "", UnitsTypes.Gps_6DP, UnitsStandards.Universal, 6, 1, 0, 1, 0));
-        UnitsList.Add(241, Factory.CreateUnit(241, "GPS (7DP)", "", UnitsTypes.Gps_7DP, UnitsStandards.Universal, 7, 1, 0, 1, 0));
+        UnitsList.Add(240, Factory.CreateUnit(240, "GPS (6DP)", "", UnitsTypes.Gps6DP, UnitsStandards.Universal, 6, 1, 0, 1, 0));
+        UnitsList.Add(241, Factory.CreateUnit(241, "GPS (7DP)", "", UnitsTypes.Gps7DP, UnitsStandards.Universal, 7, 1, 0, 1, 0));
 
         // Pressure - High
-        UnitsList.Add(250, Factory.CreateUnit(250, "High Pressure Delta (Bar)", "Bar/Sec", UnitsTypes.HighPressureSec, UnitsStandards.Metric, 1, 1, 0, 1, 0));
+        UnitsList.Add(250, Factory.CreateUnit(250, "High Pressure Delta (Bar)", "Bar/Sec", UnitsTypes.HighPressureDelta, UnitsStandards.Metric, 1, 1, 0, 1, 0));
 
         // Length
-        UnitsList.Add(260, Factory.CreateUnit(260, "Length (mm)", "mm", UnitsTypes.Length, UnitsStandards.Metric, 2, 1, 0, 1, 0));
+        UnitsList.Add(260, Factory.CreateUnit(260, "Length (mm)", "mm", UnitsTypes.LengthMM, UnitsStandards.Metric, 2, 1, 0, 1, 0));
 
         // Inertia
-        UnitsList.Add(270, Factory.CreateUnit(270, "Inertia", "kg.m²", UnitsTypes.Inertia_2DP, UnitsStandards.Metric, 2, 1, 0, 1, 0));
+        UnitsList.Add(270, Factory.CreateUnit(270, "Inertia", "kg.m²", UnitsTypes.Inertia2DP, UnitsStandards.Metric, 2, 1, 0, 1, 0));
 
 
 
@@ -452,9 +452,9 @@ public class UnitsCollection : IUnitsCollection, IXmlReadWritable
     {
         // The log message reads e.Source.Name, so any non-null args must carry a Source.
         if(e != null) 
-            Factory.Logger.Log($"Units options changed: {e.Source.Name}: {e.NewUnitStandard}.", LogLevel.Debug2);
+            Factory.Logger.Log($"Units options changed: {e.Source.Name}: {e.NewUnitStandard}.", LogLevel.Verbose);
         else
-            Factory.Logger.Log("Units options changed", LogLevel.Debug2);
+            Factory.Logger.Log("Units options changed", LogLevel.Verbose);
 
         // The null-conditional call makes raising with no subscribers a no-op. Handlers run
         // synchronously on the caller's thread, in subscription order, before this method returns.

@@ -69,12 +69,12 @@ namespace CyreZa.Core
 
         public void LoadRuntimesFromFile(string filePath)
         {
-            Factory.Logger.Log($"Loading user device \"{Name}\" runtimes from file...", LogLevel.Log);
+            Factory.Logger.Log($"Loading user device \"{Name}\" runtimes from file...", LogLevel.Informative);
             // A missing file is only logged and is not returned on. Opening it then throws, and
             // the catch below logs that as an error.
             if (!filePath.HasData() || !System.IO.File.Exists(filePath))
             {
-                Factory.Logger.Log($"File does not exist: {filePath}", LogLevel.Log);
+                Factory.Logger.Log($"File does not exist: {filePath}", LogLevel.Informative);
             }
 
             try
@@ -116,11 +116,11 @@ namespace CyreZa.Core
 
         public bool SaveDeviceToFile(string directory)
         {
-            Factory.Logger.Log($"Saving user device \"{Name}\" to file...", LogLevel.Log);
+            Factory.Logger.Log($"Saving user device \"{Name}\" to file...", LogLevel.Informative);
 
             if (!directory.HasData())
             {
-                Factory.Logger.Log("Error: No save directory given.", LogLevel.Log);
+                Factory.Logger.Log("Error: No save directory given.", LogLevel.Informative);
                 return false;
             }
 

@@ -87,7 +87,7 @@ namespace CyreZa.Core
 
         public void LoadDevices()
         {
-            Factory.Logger.Log("Loading user devices...", LogLevel.Log);
+            Factory.Logger.Log("Loading user devices...", LogLevel.Informative);
 
             var fileHandler = Factory.Files;
             var userDeviceFile = fileHandler.UserDeviceFile;

@@ -534,7 +534,7 @@ namespace CyreZa.Core
             }
             // An upload-only open stops at Ready. A normal open goes to Updating, which
             // StageVariableForUpdate requires before it sends edits.
-            Comms.ConnectionStatus = _openingToUploadOnly ? ConnectionStatuses.Ready : ConnectionStatuses.Updating;
+            Comms.ConnectionStatus = _openingToUploadOnly ? ConnectionStatuses.ConnectedToUpload : ConnectionStatuses.Connected;
             string calName = GetCalFileName();
             // When the device reports a cal file name, the working file name becomes that name
             // plus the device's cal extension.
@@ -552,7 +552,7 @@ namespace CyreZa.Core
                     runtime?.StartStream();
                 }
             }
-            Factory.Logger.Log("Calibration data downloaded.", LogLevel.Information);
+            Factory.Logger.Log("Calibration data downloaded.", LogLevel.Informative);
             EditingMode = DeviceEditModes.EditingOnline;
             Factory.AppController.UndoManager?.Resume(true);
             // Updates are unpaused last, after the undo manager resumes, so queued edits can flow
@@ -761,7 +761,7 @@ namespace CyreZa.Core
                 return;
             }
 
-            Factory.Logger.Log(CyreZa.Core.Languages.StringsGeneral.FirmwareDefinitionOK, LogLevel.Information);
+            Factory.Logger.Log(CyreZa.Core.Languages.StringsGeneral.FirmwareDefinitionOK, LogLevel.Informative);
             EditingMode = DeviceEditModes.EditingOffline;
         }
 
@@ -993,7 +993,7 @@ namespace CyreZa.Core
             }
 
             MetaData.Password = newPass;
-            Factory.Logger.Log(CyreZa.Core.Languages.StringsGeneral.PasswordSetPassed, LogLevel.Information);
+            Factory.Logger.Log(CyreZa.Core.Languages.StringsGeneral.PasswordSetPassed, LogLevel.Informative);
             Factory.Dialogs.Notify("New Password Set", CyreZa.Core.Languages.StringsGeneral.PasswordSetPassed, "", "#FF000000", "OK", 0);
             RaisePasswordChanged();
             return true;
@@ -1008,7 +1008,7 @@ namespace CyreZa.Core
             if (!MetaData.Password.HasData())
             {
                 MetaData.Password = null;
-                Factory.Logger.Log(CyreZa.Core.Languages.StringsGeneral.PasswordRemovePassed, LogLevel.Information);
+                Factory.Logger.Log(CyreZa.Core.Languages.StringsGeneral.PasswordRemovePassed, LogLevel.Informative);
                 RaisePasswordChanged();
                 return true;
             }
@@ -1024,7 +1024,7 @@ namespace CyreZa.Core
             Factory.Logger.Log("Current password confirmed.");
 
             MetaData.Password = null;
-            Factory.Logger.Log(CyreZa.Core.Languages.StringsGeneral.PasswordRemovePassed, LogLevel.Information);
+            Factory.Logger.Log(CyreZa.Core.Languages.StringsGeneral.PasswordRemovePassed, LogLevel.Informative);
             Factory.Dialogs.Notify("Password Removed", CyreZa.Core.Languages.StringsGeneral.PasswordRemovePassed, "", "#FF000000", "OK", 0);
             RaisePasswordChanged();
             return true;
@@ -1059,16 +1059,16 @@ namespace CyreZa.Core
 
             // Edits are staged only while the status is Updating or higher, that is after a
             // download has finished.
-            if (Comms.ConnectionStatus >= ConnectionStatuses.Updating)
+            if (Comms.ConnectionStatus >= ConnectionStatuses.Connected)
             {
-                Factory.Logger.Log("Staging Variable for update: " + dataPacket.ID, LogLevel.Trace);
+                Factory.Logger.Log("Staging Variable for update: " + dataPacket.ID, LogLevel.Verbose);
                 if (UpdateQueue.Contains(dataPacket))
                 {
                     Factory.Logger.Log("Variable already in update queue: " + dataPacket.ID, LogLevel.Debug);
                     return;
                 }
                 UpdateQueue.Enqueue(dataPacket);
-                Factory.Logger.Log("Updating Device Variable(s)", LogLevel.Trace);
+                Factory.Logger.Log("Updating Device Variable(s)", LogLevel.Verbose);
                 SendVariableUpdates();
             }
         }
@@ -1383,7 +1383,7 @@ namespace CyreZa.Core
 
             switch (variable.SpecialVariableType)
             {
-                case SpecialVariableTypes.InputTableMeasurement:
+                case SpecialVariableTypes.MappedInputSource:
                     Factory.Logger.Log("Mapped Input Source changed: " + variable.Abbreviation + " = " + variable.DisplayValueString, LogLevel.Debug);
                     SetupTranslationTable(variable);
                     break;

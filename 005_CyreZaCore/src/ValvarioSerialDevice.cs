@@ -194,8 +194,8 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         
         var header = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.Main,
-            Command    = CommsCommand.CommandConfigPing,
+            MessageType = CommsMessageType.cmtDetect,
+            Command    = CommsCommand.ccDetect,
             SubCommandA = subCmd
         };
         
@@ -213,7 +213,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         if (message is SerialCommsData { HeaderIsValid: true } msg)
         {
             var header = msg.HeaderInfo;
-            if (header.MessageType == CommsMessageType.Main  && header.Command == CommsCommand.CommandConfigPing && 
+            if (header.MessageType == CommsMessageType.cmtDetect  && header.Command == CommsCommand.ccDetect && 
                 msg.HeaderInfo.SubCommandA == (int)DeviceType)
             {
                 _lastRxTimeStamp = Factory.AppController.ElapsedMilliseconds;
@@ -278,7 +278,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         }
 
         newMsg.Port = port;
-        newMsg.Direction = MessageDirections.Request;
+        newMsg.Direction = MessageDirections.Transmit;
         newMsg.Serialise<CommsHeaderInfo>(ref headerInfo);
         newMsg.GenerateCheckSum();
 
@@ -314,8 +314,8 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         
         CommsHeaderInfo header = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.ConfigRequest,
-            Command = CommsCommand.ReadDeviceConfig
+            MessageType = CommsMessageType.cmtConfigRead,
+            Command = CommsCommand.ccReadDeviceConfig
         };
             
         SetDeadline(ConfigPort, "Read Device Config", ReadTimeout * 2, OnConfigReadTimeout);
@@ -368,8 +368,8 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         CommsHeaderInfo header = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.Command,
-            Command     = CommsCommand.Command,
+            MessageType = CommsMessageType.cmtConfigCmd,
+            Command     = CommsCommand.ccCommand,
             SubCommandA  = command,
             SubCommandB  = new MixedVar32(data)
         };
@@ -399,9 +399,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
 
         CommsHeaderInfo header = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.Command,
-            Command     = CommsCommand.Command,
-            SubCommandA  = (byte)CmdConfigSubCmdTypes.SetBaudRate,
+            MessageType = CommsMessageType.cmtConfigCmd,
+            Command     = CommsCommand.ccCommand,
+            SubCommandA  = (byte)DeviceSubCommandsA.dscaSetBaudRate,
             SubCommandB  = new MixedVar32((uint)baudRate),
         };
         
@@ -421,7 +421,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         ClearDeadline(ConfigPort, "Set Baud Rate");
         var newBaudRate = msg.HeaderInfo.SubCommandB.u32;
         SetBaudRate((int)newBaudRate);
-        Factory.Logger.Log($"Baud rate changed to {newBaudRate}", LogLevel.Info);
+        Factory.Logger.Log($"Baud rate changed to {newBaudRate}", LogLevel.Informative);
         pBaudChangePending = false;
     }
     
@@ -448,17 +448,17 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
             return;
         }
 
-        if (msg.HeaderInfo.SubCommandA == (byte) CmdConfigSubCmdTypes.ClearErrorCodes && 
+        if (msg.HeaderInfo.SubCommandA == (byte) DeviceSubCommandsA.dscaClearErrorCodes && 
             msg.HeaderInfo.SubCommandB.s32 == 1)
         {
             ClearDeadline(ConfigPort, "Clear Error Codes");
-            Factory.Logger.Log("Error codes cleared", LogLevel.OK);
+            Factory.Logger.Log("Error codes cleared", LogLevel.Success);
             Factory.Dialogs.Notify("Error Codes Cleared", "Error Codes Cleared", "\uF00C",
                                            "#FF000000", "", 1500);
         }
         else
         {
-            Factory.Logger.Log("Failed to clear error codes", LogLevel.Fatal);
+            Factory.Logger.Log("Failed to clear error codes", LogLevel.Error);
         }
     }
 
@@ -488,14 +488,14 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         
         switch (msg.HeaderInfo.Command)
         {
-            case CommsCommand.ReadDeviceConfig:
+            case CommsCommand.ccReadDeviceConfig:
                 OnDeviceConfigReceived(message);
                 break;
             
-            case CommsCommand.ReadDataDefinition:
+            case CommsCommand.ccRuntimes:
                 switch (msg.HeaderInfo.SubCommandA)
                 {
-                    case (byte)CommsCommand.DownloadRuntimeList:
+                    case (byte)RuntimeSubCommandsA.rscaNormalList:
                         OnRuntimeListReceived(message);
                         break;
                     
@@ -504,38 +504,38 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
                 }
                 break;
             
-            case CommsCommand.ReadData:
+            case CommsCommand.ccVariables:
                 switch (msg.HeaderInfo.SubCommandA)
                 {
-                    case (byte)CommsCommand.DownloadVariablesList:
+                    case (byte)VariableSubCommandsA.vscaReadList:
                         OnVariableListReceived(message);
                         break;
 
-                    case (byte)CommsCommand.DownloadVariables:
+                    case (byte)VariableSubCommandsA.vscaReadBulk:
                         OnBulkVariablesReceived(message);
                         break;
 
-                    case (byte)CommsCommand.DownloadVariable:
+                    case (byte)VariableSubCommandsA.vscaReadSingle:
                         OnVariableDataReceived(message);
                         break;
 
-                    case (byte)CommsCommand.UploadVariables:
+                    case (byte)VariableSubCommandsA.vscaWriteBulk:
                         OnBulkVariableWriteResponse(message);
                         break;
 
-                    case (byte)CommsCommand.UploadVariable:
+                    case (byte)VariableSubCommandsA.vscaWriteSingle:
                         OnVariableUpdated(message);
                         break;
                     
-                    case (byte)CommsCommand.UploadVariablesBegin:
+                    case (byte)VariableSubCommandsA.vscaBulkWriteBegin:
                         OnBulkWriteBeginResponse(message);
                         break;
                     
-                    case (byte)CommsCommand.UploadVariablesEnd:
+                    case (byte)VariableSubCommandsA.vscaBulkWriteEnd:
                         OnBulkWriteEndResponse(message);
                         break;
                     
-                    case (byte)CommsCommand.StoreVariables:
+                    case (byte)VariableSubCommandsA.vscaStore:
                         OnStoreResponse(message);
                         break;
                     
@@ -544,18 +544,18 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
                 }
                 break;
             
-            case CommsCommand.Command:
+            case CommsCommand.ccCommand:
                 switch (msg.HeaderInfo.SubCommandA)
                 {
-                    case (byte)CmdConfigSubCmdTypes.ClearErrorCodes:
+                    case (byte)DeviceSubCommandsA.dscaClearErrorCodes:
                         OnClearErrorCodesResponse(message);
                         break;
                     
-                    case (byte)CmdConfigSubCmdTypes.ClearLongTermData:
+                    case (byte)DeviceSubCommandsA.dscaClearLongTermData:
                         OnClearLongTermDataResponse(message);
                         break;
                     
-                    case (byte)CmdConfigSubCmdTypes.SetBaudRate:
+                    case (byte)DeviceSubCommandsA.dscaSetBaudRate:
                         OnBaudRateChangeResponse(message);
                         break;
                     
@@ -564,12 +564,12 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
                 }
                 break;
             
-            case CommsCommand.Bootloader:
+            case CommsCommand.ccBootloader:
                 switch (msg.HeaderInfo.SubCommandA)
                 {
-                    case (byte)BootloaderCommands.EnableBootloader:
-                    case (byte)BootloaderCommands.DisableBootloader:
-                    case (byte)BootloaderCommands.QueryBootloader:
+                    case (byte)BootloaderSubCommandsA.bscaBootloaderEnable:
+                    case (byte)BootloaderSubCommandsA.bscaBootlodaerDisable:
+                    case (byte)BootloaderSubCommandsA.bscaBootloaderStatus:
                         OnBootloaderEnableResponse(message);
                         break;
                     default:
@@ -577,26 +577,26 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
                 }
                 break;
             
-            case CommsCommand.Script:
+            case CommsCommand.ccScripts:
                 switch (msg.HeaderInfo.SubCommandA)
                 {
-                    case (byte)CommsCommand.ScriptWriteData:
+                    case (byte)ScriptScubCommandsA.sscaWriteBlock:
                         OnScriptWriteResponse(message);
                         break;
                     
-                    case (byte)CommsCommand.ScriptReadData:
+                    case (byte)ScriptScubCommandsA.sscaReadBlock:
                         OnScriptReadResponse(message);
                         break;
 
-                    case (byte)CommsCommand.ScriptStop:
+                    case (byte)ScriptScubCommandsA.sscaHalt:
                         OnScriptStopResponse(message);
                         break;
 
-                    case (byte)CommsCommand.ScriptStart:
+                    case (byte)ScriptScubCommandsA.sscaStart:
                         OnScriptStartResponse(message);
                         break;
                     
-                    case (byte)CommsCommand.ScriptSystemInfo:
+                    case (byte)ScriptScubCommandsA.sscaReadInfo:
                         OnScriptInfoResponse(message);
                         break;
                     
@@ -605,14 +605,14 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
                 }
                 break;
             
-            case CommsCommand.Test:
+            case CommsCommand.ccTest:
                 switch (msg.HeaderInfo.SubCommandA)
                 {
-                    case (byte)CommsCommand.TestError:
+                    case (byte)TestSubCommandsA.tscaError:
                         OnTestErrorResponse(message);
                         break;
                     
-                    case (byte)CommsCommand.TestRun:
+                    case (byte)TestSubCommandsA.tscaRunTest:
                         OnTestRunResponse(message);
                         break;
                     
@@ -641,7 +641,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
 
     protected virtual void OnConfigWriteTimeout(SerialDeadlineInfo deadline)
     {
-        Factory.Logger.Log("Config write timeout.", LogLevel.Fatal);
+        Factory.Logger.Log("Config write timeout.", LogLevel.Error);
         Factory.WaitingDialogs.CloseWaitingDialog(WaitingDialogTypes.UploadCalFile.ToString());
         if (EditingMode == DeviceEditModes.EditingOnline)
         {
@@ -666,9 +666,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         var header = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.ConfigRequest,
-            Command     = CommsCommand.ReadData,
-            SubCommandA = (byte)CommsCommand.DownloadVariablesList,
+            MessageType = CommsMessageType.cmtConfigRead,
+            Command     = CommsCommand.ccVariables,
+            SubCommandA = (byte)VariableSubCommandsA.vscaReadList,
             SubCommandB = new MixedVar32(){s32 = nextId},
             SubCommandC = new MixedVar32(){s32 = 0},
         };
@@ -681,9 +681,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         if (message is SerialCommsData msg)
         {
-            if (msg.HeaderInfo.MessageType != CommsMessageType.ConfigRequest ||
-                msg.HeaderInfo.Command     != CommsCommand.ReadData || 
-                msg.HeaderInfo.SubCommandA  != (byte)CommsCommand.DownloadVariablesList)
+            if (msg.HeaderInfo.MessageType != CommsMessageType.cmtConfigRead ||
+                msg.HeaderInfo.Command     != CommsCommand.ccVariables || 
+                msg.HeaderInfo.SubCommandA  != (byte)VariableSubCommandsA.vscaReadList)
             {
                 return;
             }
@@ -719,16 +719,16 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         if (fromId < 0)
         {
-            Factory.Logger.Log("Invalid Variable ID for start of download request.", LogLevel.Fatal);
+            Factory.Logger.Log("Invalid Variable ID for start of download request.", LogLevel.Error);
             return;
         }
 
         _downloadCount = 1;
         var header = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.ConfigRequest,
-            Command     = CommsCommand.ReadData,
-            SubCommandA = (byte)CommsCommand.DownloadVariables,
+            MessageType = CommsMessageType.cmtConfigRead,
+            Command     = CommsCommand.ccVariables,
+            SubCommandA = (byte)VariableSubCommandsA.vscaReadBulk,
             SubCommandB = new MixedVar32(){s32 = fromId},
             SubCommandC = new MixedVar32(){s32 = 0},
         };
@@ -740,8 +740,8 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     protected void OnBulkVariablesReceived(ICommsData message)
     {
         if (message is not SerialCommsData msg || 
-            msg.HeaderInfo.Command != CommsCommand.ReadData ||
-            msg.HeaderInfo.SubCommandA != (byte)CommsCommand.DownloadVariables)
+            msg.HeaderInfo.Command != CommsCommand.ccVariables ||
+            msg.HeaderInfo.SubCommandA != (byte)VariableSubCommandsA.vscaReadBulk)
         {
             return;
         }
@@ -851,9 +851,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         {
             var header = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.ConfigWrite,
-                Command = CommsCommand.ReadData,
-                SubCommandA = (byte)CommsCommand.UploadVariable,
+                MessageType = CommsMessageType.cmtConfigWrite,
+                Command = CommsCommand.ccVariables,
+                SubCommandA = (byte)VariableSubCommandsA.vscaWriteSingle,
                 SubCommandB = new MixedVar32{s32 = variable.ID},
                 SubCommandC = new MixedVar32{u16_0 = (ushort)variable.DataType, u16_1 = (ushort)variable.Data.Length},
                 DataLength = (ushort)variable.Data.Length
@@ -885,8 +885,8 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         if (message is SerialCommsData msg)
         {
-            if (msg.HeaderInfo.Command != CommsCommand.ReadData ||
-                msg.HeaderInfo.SubCommandA != (byte)CommsCommand.UploadVariable)
+            if (msg.HeaderInfo.Command != CommsCommand.ccVariables ||
+                msg.HeaderInfo.SubCommandA != (byte)VariableSubCommandsA.vscaWriteSingle)
             {
                 return;
             }
@@ -975,9 +975,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         {
             CommsHeaderInfo header = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.ConfigRequest,
-                Command     = CommsCommand.ReadData,
-                SubCommandA = (byte)CommsCommand.DownloadVariable,
+                MessageType = CommsMessageType.cmtConfigRead,
+                Command     = CommsCommand.ccVariables,
+                SubCommandA = (byte)VariableSubCommandsA.vscaReadSingle,
                 SubCommandB = new MixedVar32(_currentVariableDownloadID),
                 SubCommandC = new MixedVar32((ushort)variable.DataType, (ushort)size),
                 DataLength  = 0
@@ -996,8 +996,8 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         if (message is SerialCommsData msg)
         {
-            if (msg.HeaderInfo.Command    != CommsCommand.ReadData || 
-                msg.HeaderInfo.SubCommandA != (byte)CommsCommand.DownloadVariable)
+            if (msg.HeaderInfo.Command    != CommsCommand.ccVariables || 
+                msg.HeaderInfo.SubCommandA != (byte)VariableSubCommandsA.vscaReadSingle)
             {
                 return;
             }
@@ -1046,7 +1046,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
                 if (variable.DownloadRequired)
                 {
                     var result = variable.ReadFromBuffer(data.ToArray(), variableId);
-                    if (result < DataTransferResult.Other)
+                    if (result < DataTransferResult.Error)
                     {
                         _downloadTimer?.Stop();
                         _downloadTimer?.Start();
@@ -1067,7 +1067,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
             else if (variable != null && variable.DataType == dataType)
             {
                 var result = variable.ReadFromBuffer(data.ToArray(), variableId);
-                if (result < DataTransferResult.Other)
+                if (result < DataTransferResult.Error)
                 {
                     Factory.Logger.Log($"Device pushed updated variable <{variable.DataType}>{variable.ID}: {variable.Label}");
                 }
@@ -1146,7 +1146,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
             return;
         }
 
-        Factory.Logger.Log("Downloading Cal data.", LogLevel.Warn);
+        Factory.Logger.Log("Downloading Cal data.", LogLevel.Warning);
         StopStream();
         _scriptsDownloaded = false;
         _downloadTimer.Interval = 3000;
@@ -1232,9 +1232,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         base.Store();
         CommsHeaderInfo header = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.ConfigWrite,
-            Command     = CommsCommand.ReadData,
-            SubCommandA = (byte)CommsCommand.StoreVariables
+            MessageType = CommsMessageType.cmtConfigWrite,
+            Command     = CommsCommand.ccVariables,
+            SubCommandA = (byte)VariableSubCommandsA.vscaStore
         };
 
         SetDeadline(ConfigPort, "Store", StoreTimeout, OnStoreTimeout);
@@ -1262,9 +1262,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
             var header = data.HeaderInfo;
             var response = header.SubCommandA;
             var modifiedCount = header.SubCommandB.s32;
-            if (response == (byte)CommsCommand.StoreVariables)
+            if (response == (byte)VariableSubCommandsA.vscaStore)
             {
-                Factory.Logger.Log($"Stored Completed. {modifiedCount} Variables changed.", LogLevel.OK);
+                Factory.Logger.Log($"Stored Completed. {modifiedCount} Variables changed.", LogLevel.Success);
                 OnStoreComplete();
             }
         }
@@ -1296,12 +1296,12 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
 
     protected void BulkUploadBegin()
     {
-        Factory.Logger.Log("Initiating bulk write...", LogLevel.Warn);
+        Factory.Logger.Log("Initiating bulk write...", LogLevel.Warning);
         CommsHeaderInfo header = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.ConfigWrite,
-            Command     = CommsCommand.ReadData,
-            SubCommandA = (byte)CommsCommand.UploadVariablesBegin,
+            MessageType = CommsMessageType.cmtConfigWrite,
+            Command     = CommsCommand.ccVariables,
+            SubCommandA = (byte)VariableSubCommandsA.vscaBulkWriteBegin,
         };
 
         pCalFileUploadStatus = BulkUploadState.Begin;
@@ -1311,7 +1311,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     protected void OnBulkWriteBeginResponse(ICommsData msg)
     {
         ClearDeadline(ConfigPort, "Bulk Write Begin");
-        Factory.Logger.Log("Bulk upload accepted.", LogLevel.Info);
+        Factory.Logger.Log("Bulk upload accepted.", LogLevel.Informative);
         Factory.RunDispatcherAction(()=>
         {
             _progressDialog = Factory.Dialogs.CreateProgressDialog($"{StringsGeneral.UploadingData}...",
@@ -1389,9 +1389,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         Factory.Logger.Log(reqString);
         CommsHeaderInfo header = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.ConfigWrite,
-            Command     = CommsCommand.ReadData,
-            SubCommandA = (byte)CommsCommand.UploadVariables,
+            MessageType = CommsMessageType.cmtConfigWrite,
+            Command     = CommsCommand.ccVariables,
+            SubCommandA = (byte)VariableSubCommandsA.vscaWriteBulk,
             SubCommandB = new MixedVar32(fromId),
             SubCommandC = new MixedVar32(nextId),
             DataLength  = (ushort)messageLength
@@ -1431,7 +1431,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
 
         if (fromId == 0 && nextId == 0)
         {
-            Factory.Logger.Log("Error writing bulk variables!", LogLevel.Fatal);
+            Factory.Logger.Log("Error writing bulk variables!", LogLevel.Error);
             pCalFileUploadStatus = BulkUploadState.Error;
             BulkUploadEnd();
             return;
@@ -1450,12 +1450,12 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
 
     protected void BulkUploadEnd()
     {
-        Factory.Logger.Log("Ending bulk write...", LogLevel.Info);
+        Factory.Logger.Log("Ending bulk write...", LogLevel.Informative);
         CommsHeaderInfo header = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.ConfigWrite,
-            Command     = CommsCommand.ReadData,
-            SubCommandA = (byte)CommsCommand.UploadVariablesEnd,
+            MessageType = CommsMessageType.cmtConfigWrite,
+            Command     = CommsCommand.ccVariables,
+            SubCommandA = (byte)VariableSubCommandsA.vscaBulkWriteEnd,
         };
 
         if (pCalFileUploadStatus < BulkUploadState.Done)
@@ -1468,7 +1468,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     protected void OnBulkWriteEndResponse(ICommsData msg)
     {
         ClearDeadline(ConfigPort, "Bulk Write End");
-        Factory.Logger.Log("Cal file upload done.", LogLevel.OK);
+        Factory.Logger.Log("Cal file upload done.", LogLevel.Success);
         if (pCalFileUploadStatus < BulkUploadState.Done)
         {
             pCalFileUploadStatus = BulkUploadState.Done;
@@ -1540,9 +1540,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         CommsHeaderInfo header = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.ConfigRequest,
-            Command     = CommsCommand.ReadDataDefinition,
-            SubCommandA = (byte)CommsCommand.DownloadRuntimeList,
+            MessageType = CommsMessageType.cmtConfigRead,
+            Command     = CommsCommand.ccRuntimes,
+            SubCommandA = (byte)RuntimeSubCommandsA.rscaNormalList,
             SubCommandB = new MixedVar32((ushort)fromPos, 0),
             SubCommandC = new MixedVar32((ushort)expectedCount, 0),
         };
@@ -1555,9 +1555,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         if (message is SerialCommsData {HeaderIsValid: true} msg)
         {
-            if (msg.HeaderInfo.MessageType != CommsMessageType.ConfigRequest ||
-                msg.HeaderInfo.Command     != CommsCommand.ReadDataDefinition ||
-                msg.HeaderInfo.SubCommandA  != (byte)CommsCommand.DownloadRuntimeList)
+            if (msg.HeaderInfo.MessageType != CommsMessageType.cmtConfigRead ||
+                msg.HeaderInfo.Command     != CommsCommand.ccRuntimes ||
+                msg.HeaderInfo.SubCommandA  != (byte)RuntimeSubCommandsA.rscaNormalList)
             {
                 OnCalDataDownloadFailed("Runtime ID List read failed.");
                 return;
@@ -1649,10 +1649,10 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         _lastRxTimeStamp = Factory.AppController.ElapsedMilliseconds;
         switch (msg.HeaderInfo.Command)
         {
-            case CommsCommand.ReadDataDefinition:
+            case CommsCommand.ccRuntimes:
                 switch (msg.HeaderInfo.SubCommandA)
                 {
-                    case (byte)CommandStreamSubCommands.StreamConfigAddress:
+                    case (byte)RuntimeSubCommandsA.rscaSteam:
                         OnStreamDataReceived(message);
                         break;
                     
@@ -1807,7 +1807,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         _lastRxTimeStamp = Factory.AppController.ElapsedMilliseconds;
         switch (msg.HeaderInfo.Command)
         {
-            case CommsCommand.Debug:
+            case CommsCommand.ccDebugString:
                 OnDebugStringReceived(msg);
                 break;
         }
@@ -1816,7 +1816,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     private void OnDebugStringReceived(SerialCommsData message)
     {
         var stringDebug = StringHelper.BytesToString(message.MessageData);
-        Factory.Logger.Log("Device Debug Message: " + stringDebug, LogLevel.Warn);
+        Factory.Logger.Log("Device Debug Message: " + stringDebug, LogLevel.Warning);
     }
 
     #endregion
@@ -1832,9 +1832,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
             var moreToFollow = lengthRemaining < block.Length;
             var header = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.ConfigWrite,
-                Command = CommsCommand.Script,
-                SubCommandA = (byte)CommsCommand.ScriptWriteData,
+                MessageType = CommsMessageType.cmtConfigWrite,
+                Command = CommsCommand.ccScripts,
+                SubCommandA = (byte)ScriptScubCommandsA.sscaWriteBlock,
                 SubCommandB = new MixedVar32(address),
                 SubCommandC = new MixedVar32((ushort)lengthRemaining, (ushort)(moreToFollow ? 1 : 0)),
                 DataLength = (ushort)lengthRemaining
@@ -1903,7 +1903,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     protected override void OnScriptUploadComplete()
     {
         base.OnScriptUploadComplete();
-        Factory.Logger.Log($"Script data written to device: {_scriptReadWriteBytesDone} bytes", LogLevel.OK);
+        Factory.Logger.Log($"Script data written to device: {_scriptReadWriteBytesDone} bytes", LogLevel.Success);
         _scriptReadWriteTotal = 0;
         _scriptReadWriteBytesDone = 0;
         Factory.Dialogs.Notify("Script Manager", "Scripts successfully uploaded to device.");
@@ -1925,7 +1925,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     protected override void OnScriptUploadFailed()
     {
         base.OnScriptUploadFailed();
-        Factory.Logger.Log("Error writing script data to device!", LogLevel.Fatal);
+        Factory.Logger.Log("Error writing script data to device!", LogLevel.Error);
         _scriptReadWriteTotal = 0;
         _scriptReadWriteBytesDone = 0;
     }
@@ -1934,9 +1934,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         var header = new CommsHeaderInfo
         {
-            MessageType = CommsMessageType.ConfigRequest,
-            Command = CommsCommand.Script,
-            SubCommandA = (byte)CommsCommand.ScriptReadData,
+            MessageType = CommsMessageType.cmtConfigRead,
+            Command = CommsCommand.ccScripts,
+            SubCommandA = (byte)ScriptScubCommandsA.sscaReadBlock,
             SubCommandB = new MixedVar32(address),
             SubCommandC = new MixedVar32(length),
             DataLength = 0,
@@ -1972,9 +1972,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
             var result = StreamCompression.Decompress(data.MessageData, 
                                                      ScriptStorage.DeviceData.Slice(address), out decompressed, 
                                                      true);
-            if (result >= StreamCompression.CompressionResult.Other || decompressed != length)
+            if (result >= StreamCompression.CompressionResult.DataError || decompressed != length)
             {
-                Factory.Logger.Log($"Stream decompression error: {result}. Expected: {length}, Unpacked: {decompressed}.", LogLevel.Warn);
+                Factory.Logger.Log($"Stream decompression error: {result}. Expected: {length}, Unpacked: {decompressed}.", LogLevel.Warning);
                 OnScriptDownloadFailed();
                 return;
             }
@@ -2004,7 +2004,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         _scriptsDownloaded = false;
         if (_scriptReadWriteTotal > 0)
         {
-            Factory.Logger.Log("Cannot download script storage while an upload is pending.", LogLevel.Fatal);
+            Factory.Logger.Log("Cannot download script storage while an upload is pending.", LogLevel.Error);
             return;
         }
         base.DownloadScripts();
@@ -2019,7 +2019,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     protected override void OnScriptDownloadCompete()
     {
         base.OnScriptDownloadCompete();
-        Factory.Logger.Log($"Script data read from device: {_scriptReadWriteBytesDone} bytes", LogLevel.OK);
+        Factory.Logger.Log($"Script data read from device: {_scriptReadWriteBytesDone} bytes", LogLevel.Success);
         _scriptReadWriteBytesDone = 0;
         _scriptReadWriteTotal = 0;
         _scriptsDownloaded = true;
@@ -2030,16 +2030,16 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         base.OnScriptDownloadFailed();
         Discovered = false;
-        Factory.Logger.Log("Error reading script data from device!", LogLevel.Fatal);
+        Factory.Logger.Log("Error reading script data from device!", LogLevel.Error);
     }
     
     public override void StartScripts()
     {
         var header = new CommsHeaderInfo()
         {
-            MessageType = CommsMessageType.ConfigWrite,
-            Command     = CommsCommand.Script,
-            SubCommandA = (byte)CommsCommand.ScriptStart
+            MessageType = CommsMessageType.cmtConfigWrite,
+            Command     = CommsCommand.ccScripts,
+            SubCommandA = (byte)ScriptScubCommandsA.sscaStart
         };
         SendRequest("Start Script System", ConfigPort, ref header, true);
     }
@@ -2048,10 +2048,10 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         if (msg is SerialCommsData {HeaderIsValid: true} data)
         {
-            if (data.HeaderInfo.SubCommandA == (byte)CommsCommand.ScriptStart &&
+            if (data.HeaderInfo.SubCommandA == (byte)ScriptScubCommandsA.sscaStart &&
                 data.HeaderInfo.SubCommandB.s32 == 1)
             {
-                Factory.Logger.Log("Script system started", LogLevel.OK);
+                Factory.Logger.Log("Script system started", LogLevel.Success);
                 RaiseScriptSystemStatusChanged(ScriptSystemStatus.Running);
             }
             else
@@ -2066,9 +2066,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         var header = new CommsHeaderInfo()
         {
-            MessageType = CommsMessageType.ConfigWrite,
-            Command     = CommsCommand.Script,
-            SubCommandA = (byte)CommsCommand.ScriptStop
+            MessageType = CommsMessageType.cmtConfigWrite,
+            Command     = CommsCommand.ccScripts,
+            SubCommandA = (byte)ScriptScubCommandsA.sscaHalt
         };
         SendRequest("Stop Script System", ConfigPort, ref header, true);
     }
@@ -2077,10 +2077,10 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         if (msg is SerialCommsData {HeaderIsValid: true} data)
         {
-            if (data.HeaderInfo.SubCommandA == (byte)CommsCommand.ScriptStop &&
+            if (data.HeaderInfo.SubCommandA == (byte)ScriptScubCommandsA.sscaHalt &&
                 data.HeaderInfo.SubCommandB.s32 == 0)
             {
-                Factory.Logger.Log("Script system stopped", LogLevel.OK);
+                Factory.Logger.Log("Script system stopped", LogLevel.Success);
                 RaiseScriptSystemStatusChanged(ScriptSystemStatus.Stopped);
             }
             else
@@ -2095,9 +2095,9 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         var header = new CommsHeaderInfo()
         {
-            MessageType = CommsMessageType.ConfigRequest,
-            Command     = CommsCommand.Script,
-            SubCommandA = (byte)CommsCommand.ScriptSystemInfo,
+            MessageType = CommsMessageType.cmtConfigRead,
+            Command     = CommsCommand.ccScripts,
+            SubCommandA = (byte)ScriptScubCommandsA.sscaReadInfo,
         };
         SendRequest("Read Script System Info", ConfigPort, ref header, true);
     }
@@ -2113,7 +2113,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
                             $"    Storage {stats.MemoryUsed} / {stats.MemorySize} bytes\n" +
                             $"    Stack {stats.StackUsed} / {stats.StackSize} bytes\n" +
                             $"    Active Scripts: {stats.RunningScriptCount}";
-            Factory.Logger.Log(message, LogLevel.Warn);
+            Factory.Logger.Log(message, LogLevel.Warning);
             RaiseScriptStorageChanged();
         }
     }
@@ -2130,7 +2130,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
             var testId = msg.HeaderInfo.SubCommandB.s32;
             var pass = msg.HeaderInfo.SubCommandC.s32 == 1;
             var results = StringHelper.BytesToString(msg.MessageData);
-            Factory.Logger.Log($"Device Self Test [{testId}] {(pass ? "PASS" : "FAIL")}: {results}", LogLevel.Warn);
+            Factory.Logger.Log($"Device Self Test [{testId}] {(pass ? "PASS" : "FAIL")}: {results}", LogLevel.Warning);
         }
     }
     
@@ -2154,7 +2154,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         Comms.SetMaxQueueLength(-1, COMMS_QUEUE_LENGTH);
         if (ConnectComms()) 
         {
-            Factory.Logger.Log("Downloading Cal & Channel Information.", LogLevel.Warn);
+            Factory.Logger.Log("Downloading Cal & Channel Information.", LogLevel.Warning);
             RequestRuntimeIdLists();
         }
     }
@@ -2168,40 +2168,40 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
 
         if (!data.ValidateChecksum())
         {
-            Factory.Logger.Log("Comms data has invalid checksum!", LogLevel.Info);
+            Factory.Logger.Log("Comms data has invalid checksum!", LogLevel.Informative);
             return true;
         }
         
         _lastRxTimeStamp = Factory.AppController.ElapsedMilliseconds;
         switch (data.HeaderInfo.MessageType)
         {
-            case CommsMessageType.Debug :
+            case CommsMessageType.cmtDebug :
                 OnDebugMessageReceived(message);
                 return true;
             
-            case CommsMessageType.Main :
-                if (data.HeaderInfo.Command == CommsCommand.CommandConfigPing)
+            case CommsMessageType.cmtDetect :
+                if (data.HeaderInfo.Command == CommsCommand.ccDetect)
                 {
                     OnPingResponse(message);
                 }
                 return true;
             
-            case CommsMessageType.Command     :
-            case CommsMessageType.ConfigRequest :
-            case CommsMessageType.Test:
-            case CommsMessageType.ConfigWrite :
+            case CommsMessageType.cmtConfigCmd     :
+            case CommsMessageType.cmtConfigRead :
+            case CommsMessageType.cmtTest:
+            case CommsMessageType.cmtConfigWrite :
                 OnConfigMessageReceived(message);
                 return true;
             
-            case CommsMessageType.Logging :
+            case CommsMessageType.cmtLogging :
                 OnLoggingMessageReceived(message);
                 return true;
             
-            case CommsMessageType.Stream :
+            case CommsMessageType.cmtStreamRead :
                 OnStreamMessageReceived(message);
                 return true;
 
-            case CommsMessageType.Bootloader :
+            case CommsMessageType.cmtBootloader :
                 return Bootloader.OnNewCommsMessageReceived(message);
             
             default:
@@ -2249,7 +2249,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         if (!FirmwareVersionIsValid(_detectedFirmware))
         {
             RaiseDeviceMessageEvent(StringsGeneral.DeviceDetectedFirmwareInvalid, "White");
-            Factory.Logger.Log(StringsGeneral.DeviceDetectedFirmwareInvalid, LogLevel.Fatal);
+            Factory.Logger.Log(StringsGeneral.DeviceDetectedFirmwareInvalid, LogLevel.Error);
             return;
         }
 

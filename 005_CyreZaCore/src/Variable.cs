@@ -1014,27 +1014,27 @@ namespace CyreZa.Core
         {
             double minVal = 0;
 
-            if (type == DataTypes.ElectricalVolts)
+            if (type == DataTypes.UInt8)
             {
                 minVal = 0;
             }
-            else if (type == DataTypes.Percentage)
+            else if (type == DataTypes.UInt16)
             {
                 minVal = 0;
             }
-            else if (type == DataTypes.Boost)
+            else if (type == DataTypes.Int16)
             {
                 minVal = -32768;
             }
-            else if (type == DataTypes.Hex)
+            else if (type == DataTypes.UInt32)
             {
                 minVal = 0;
             }
-            else if (type == DataTypes.Units32Bit)
+            else if (type == DataTypes.Int32)
             {
                 minVal = -2147483648;
             }
-            else if (type == DataTypes.Float)
+            else if (type == DataTypes.Float32)
             {
                 minVal = -3.4028234663852886E+038;
             }
@@ -1047,29 +1047,29 @@ namespace CyreZa.Core
         {
             double maxVal = 255;
 
-            if (type == DataTypes.ElectricalVolts)
+            if (type == DataTypes.UInt8)
             {
                 maxVal = 255;
             }
-            else if (type == DataTypes.Percentage)
+            else if (type == DataTypes.UInt16)
             {
                 maxVal = 65535;
             }
-            else if (type == DataTypes.Boost)
+            else if (type == DataTypes.Int16)
             {
                 maxVal = 32767;
             }
-            else if (type == DataTypes.Hex)
+            else if (type == DataTypes.UInt32)
             {
                 // 0xFFFFFFFF is the unsigned 32-bit maximum, 4294967295, so Hex is treated as
                 // unsigned.
                 maxVal = 0xFFFFFFFF;
             }
-            else if (type == DataTypes.Units32Bit)
+            else if (type == DataTypes.Int32)
             {
                 maxVal = 2147483647;
             }
-            else if (type == DataTypes.Float)
+            else if (type == DataTypes.Float32)
             {
                 maxVal = 3.4028234663852886E+038;
             }
@@ -1081,21 +1081,21 @@ namespace CyreZa.Core
         {
             switch (t)
             {
-                case DataTypes.ElectricalVolts:
+                case DataTypes.UInt8:
                     return 1;
 
-                case DataTypes.Percentage:
-                case DataTypes.Boost:
+                case DataTypes.UInt16:
+                case DataTypes.Int16:
                     return 2;
 
-                case DataTypes.Units32Bit:
-                case DataTypes.Hex:
-                case DataTypes.Float:
+                case DataTypes.Int32:
+                case DataTypes.UInt32:
+                case DataTypes.Float32:
                     return 4;
 
                 case DataTypes.Bools8:
-                case DataTypes.UnsignedChars8:
-                case DataTypes.SignedChars8:
+                case DataTypes.UInt64:
+                case DataTypes.Int64:
                     // The 8-element packed types report 8 bytes. Any unlisted type falls back to 1
                     // byte.
                     return 8;
@@ -1173,7 +1173,7 @@ namespace CyreZa.Core
         public bool IsInputSource()
         {
             // Look at the naming of something like detonation1Src or Detonation1Source and HelpKey "InputSource" to know it is an Input
-            if (DataType == VariableTypes.Input)
+            if (DataType == VariableTypes.InputConfig)
             {
                 if (Abbreviation.EndsWith("Src") || Abbreviation.EndsWith("Source"))
                 {
@@ -1186,7 +1186,7 @@ namespace CyreZa.Core
 
         public bool IsOutputAssignment()
         {
-            return DataType == VariableTypes.Uchar && HelpKey == "OutputMode";
+            return DataType == VariableTypes.UInt8 && HelpKey == "OutputMode";
         }
 
         public void Dispose()

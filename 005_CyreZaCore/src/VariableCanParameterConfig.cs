@@ -219,7 +219,7 @@ namespace CyreZa.Core
 
         public bool IsSigned
         {
-            get { return (_struct.ConfigFlags & CanParameterConfigFlags.Signed) > 0; }
+            get { return (_struct.ConfigFlags & CanParameterConfigFlags.IsSigned) > 0; }
             set
             {
                 var copy = GetCopy();
@@ -238,7 +238,7 @@ namespace CyreZa.Core
 
         public bool IsFloat
         {
-            get { return (_struct.ConfigFlags & CanParameterConfigFlags.Float) > 0; }
+            get { return (_struct.ConfigFlags & CanParameterConfigFlags.IsFloat) > 0; }
             set
             {
                 var copy = GetCopy();
@@ -257,7 +257,7 @@ namespace CyreZa.Core
         {
             // Float wins over Signed when both bits are set, for example a loaded ConfigFlags of 6
             // reads as Float.
-            get { return IsFloat ? CanDataFormats.Float : IsSigned ? CanDataFormats.Signed : CanDataFormats.Unsigned; }
+            get { return IsFloat ? CanDataFormats.Float : IsSigned ? CanDataFormats.SignedInt : CanDataFormats.UnsignedInt; }
             set
             {
                 // Each assignment below is its own undo step and device update, so a format change
@@ -267,7 +267,7 @@ namespace CyreZa.Core
                     IsFloat = true;
                     IsSigned = false;
                 }
-                else if (value == CanDataFormats.Signed)
+                else if (value == CanDataFormats.SignedInt)
                 {
                     IsFloat = false;
                     IsSigned = true;
@@ -566,14 +566,14 @@ namespace CyreZa.Core
         public DelegateCommand CommandChangeChecksum { get; }
 
 
-        public VariableCanParameterConfig(IValvarioFirmware parent, int id, string label) : base(parent, id, label, VariableTypes.CANParameterConfig)
+        public VariableCanParameterConfig(IValvarioFirmware parent, int id, string label) : base(parent, id, label, VariableTypes.CanParameter)
         {
             _index = 0;
             CommandChangeRuntime = new DelegateCommand(ChangeRuntime);
             CommandChangeChecksum = new DelegateCommand(ChangeChecksum);
         }
 
-        public VariableCanParameterConfig(IValvarioFirmware parent, XmlNode xmlNode) : base(parent, xmlNode, VariableTypes.CANParameterConfig)
+        public VariableCanParameterConfig(IValvarioFirmware parent, XmlNode xmlNode) : base(parent, xmlNode, VariableTypes.CanParameter)
         {
             _index = XMLParser.AttributeToInt(xmlNode, "Index");
             CommandChangeRuntime = new DelegateCommand(ChangeRuntime);

@@ -71,7 +71,7 @@ namespace CyreZa.Core
 
         public bool Invert
         {
-            get { return (_struct.Config & GpLogicConfigFlags.Invert) > 0; }
+            get { return (_struct.Config & GpLogicConfigFlags.gplInvert) > 0; }
             set
             {
                 var copy = GetCopy();
@@ -89,7 +89,7 @@ namespace CyreZa.Core
 
         public bool OutputActiveHigh
         {
-            get { return (_struct.Config & GpLogicConfigFlags.OutputActiveHigh) > 0; }
+            get { return (_struct.Config & GpLogicConfigFlags.gplActiveHigh) > 0; }
             set
             {
                 var copy = GetCopy();

@@ -44,7 +44,7 @@ namespace CyreZa.Core
                 SetProperty(ref _type, value);
                 // Shows the table-size fields only for 4D tables; this setter is the only place
                 // that sets the flag.
-                if (_type == VariableTypes.TABLE_4D)
+                if (_type == VariableTypes.Table)
                 {
                     IsTable4D = true;
                 }else { IsTable4D = false; }
@@ -200,7 +200,7 @@ namespace CyreZa.Core
                 ID = 0xFFFF;
                 Label = "New Variable";
                 Abreviation = "NewVar";
-                VariableType = VariableTypes.UINT16;
+                VariableType = VariableTypes.UInt16;
                 StatusListID = -1;
                 HelpKey = "";
                 VisibilityString = "";

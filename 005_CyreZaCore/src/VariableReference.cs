@@ -27,7 +27,7 @@ namespace CyreZa.Core
 		private IVariablesGroup _parentVariablesGroup;
 		private bool _isClone = false;
 
-		private VariableReferenceTypes _type = VariableReferenceTypes.Label;
+		private VariableReferenceTypes _type = VariableReferenceTypes.Setting;
 		private int _variableID = -1;
 		private uint _bitMask = 0xFFFFFFFF;
 		private double _rawMin = Int32.MinValue;
@@ -104,7 +104,7 @@ namespace CyreZa.Core
             }
         }
 
-		public VariableReference(IValvarioFirmware parentFirmware, IVariablesGroup parentVariablesGroup, int varId, string label = "", string key = "", string helpKey = "", VariableReferenceTypes type = VariableReferenceTypes.Label)
+		public VariableReference(IValvarioFirmware parentFirmware, IVariablesGroup parentVariablesGroup, int varId, string label = "", string key = "", string helpKey = "", VariableReferenceTypes type = VariableReferenceTypes.Setting)
 		{
             if (parentFirmware == null)
             { throw new NullReferenceException("Can't create a Variable reference without a parent firmware."); }

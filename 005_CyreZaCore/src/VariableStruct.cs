@@ -154,7 +154,7 @@ namespace CyreZa.Core
         {
             if (ParentFirmware?.ParentDevice is not IValvarioDevice device)
             {
-                return DataTransferResult.Failed;
+                return DataTransferResult.Error;
             }
 
             // Pico devices deliver at most 4 bytes per read, so each chunk is clipped to that.
@@ -172,7 +172,7 @@ namespace CyreZa.Core
             // rejected, and a negative expected offset means no transfer is in progress.
             if (_nextIDForTransfer >= 0 && offset != _nextIDForTransfer)
             {
-                return DataTransferResult.FailedOutOfSequenceData;
+                return DataTransferResult.DataOutOfOrder;
             }
 
             int targetLen = maxLength > 0 ? Math.Min(maxLength, data.Length) : data.Length;
@@ -185,7 +185,7 @@ namespace CyreZa.Core
                 _nextIDForTransfer = -1;
                 DownloadRequired = false;
 
-                return DataTransferResult.Success;
+                return DataTransferResult.Ok;
             }
 
             if (_nextIDForTransfer <= 0)
@@ -215,13 +215,13 @@ namespace CyreZa.Core
                 DownloadRequired = false;
                 HasData = true;
                 RaiseValueChangedEvent();
-                return DataTransferResult.Success;
+                return DataTransferResult.Ok;
             }
             else
             {
                 DownloadRequired = true;
                 Factory.Logger.Log($"Received Struct Data {ID}: {offset}: {targetLen}");
-                return DataTransferResult.DataPartial;
+                return DataTransferResult.NextDataRequired;
             }
         }
 

@@ -42,7 +42,7 @@ namespace CyreZa.Core
             get { return double.CreateChecked(_rawValue); }
         }
 
-        public bool IsFloat => DataType is VariableTypes.Single or VariableTypes.Double;
+        public bool IsFloat => DataType is VariableTypes.Float32 or VariableTypes.Double64;
 
         public VariableType(IValvarioFirmware parent, int id, string label)
             : base(parent, id, label, DataTypeToVariableTypeEnum())
@@ -60,23 +60,23 @@ namespace CyreZa.Core
         public static VariableTypes DataTypeToVariableTypeEnum()
         {
             if (typeof(T) == typeof(byte))
-            { return VariableTypes.U8; }
+            { return VariableTypes.UInt8; }
             else if (typeof(T) == typeof(short))
-            { return VariableTypes.S16; }
+            { return VariableTypes.Int16; }
             else if (typeof(T) == typeof(ushort))
-            { return VariableTypes.U16; }
+            { return VariableTypes.UInt16; }
             else if (typeof(T) == typeof(int))
-            { return VariableTypes.S32; }
+            { return VariableTypes.Int32; }
             else if (typeof(T) == typeof(uint))
-            { return VariableTypes.U32; }
+            { return VariableTypes.UInt32; }
             else if (typeof(T) == typeof(long))
-            { return VariableTypes.S64; }
+            { return VariableTypes.Int64; }
             else if (typeof(T) == typeof(ulong))
-            { return VariableTypes.U64; }
+            { return VariableTypes.UInt64; }
             else if (typeof(T) == typeof(float))
-            { return VariableTypes.Single; }
+            { return VariableTypes.Float32; }
             else if (typeof(T) == typeof(double))
-            { return VariableTypes.Double; }
+            { return VariableTypes.Double64; }
 
             return VariableTypes.None;
         }
@@ -117,7 +117,7 @@ namespace CyreZa.Core
         public override DataTransferResult ReadFromBuffer(Span<byte> buffer, int id = -1)
         {
             if (buffer == null || buffer.Length < DataSize)
-            { return DataTransferResult.FailedIncorrectSize; }
+            { return DataTransferResult.NotEnoughData; }
 
             // Only the first DataSize bytes are read, so the id argument and any extra bytes are
             // ignored.
@@ -132,7 +132,7 @@ namespace CyreZa.Core
 
             CheckForStoredStatus(offset);
 
-            return (DataTransferResult.Success);
+            return (DataTransferResult.Ok);
         }
 
         public override void UpdateDevice()

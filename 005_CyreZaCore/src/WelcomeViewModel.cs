@@ -36,7 +36,7 @@ namespace CyreZa.Core
         public void OnNavigatedTo(NavigationContext navigationContext)
         {
             // Only logs the transition; no navigation parameters are read.
-            Factory.Logger.Log("Navigated To: Welcome View.", Valvario.Common.LogLevel.Standard);
+            Factory.Logger.Log("Navigated To: Welcome View.", Valvario.Common.LogLevel.Informative);
         }
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace CyreZa.Core
         public void OnNavigatedFrom(NavigationContext navigationContext)
         {
             // Logs only; nothing is saved or released on leaving.
-            Factory.Logger.Log("Navigated From: Welcome View.", Valvario.Common.LogLevel.Standard);
+            Factory.Logger.Log("Navigated From: Welcome View.", Valvario.Common.LogLevel.Informative);
         }
     }
 }

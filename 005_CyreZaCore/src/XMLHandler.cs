@@ -29,7 +29,7 @@ namespace CyreZa.Core
         {
             if (device == null)
             {
-                Factory.Logger.Log("WriteCalSettingsToXML: Device is null!", LogLevel.Critical);
+                Factory.Logger.Log("WriteCalSettingsToXML: Device is null!", LogLevel.Warning);
                 return false;
             }
 
@@ -192,7 +192,7 @@ namespace CyreZa.Core
             // file, it has no metadata entry and uses no user password.
             if (device == null)
             {
-                Factory.Logger.Log("Write Cal Module Settings: Device is null!", LogLevel.Critical);
+                Factory.Logger.Log("Write Cal Module Settings: Device is null!", LogLevel.Warning);
                 return false;
             }
 
@@ -411,7 +411,7 @@ namespace CyreZa.Core
 
                 if (stream == null)
                 {
-                    Factory.Logger.Log("Unable to read Cal File.", LogLevel.Critical);
+                    Factory.Logger.Log("Unable to read Cal File.", LogLevel.Warning);
                     progress?.Cancel();
                     return false;
                 }
@@ -458,7 +458,7 @@ namespace CyreZa.Core
                 }
                 catch (Exception e)
                 {
-                    Factory.Logger.Log(e, "Unable to determine cal file's device type.", LogLevel.Critical);
+                    Factory.Logger.Log(e, "Unable to determine cal file's device type.", LogLevel.Warning);
                     throw;
                 }
 
@@ -470,7 +470,7 @@ namespace CyreZa.Core
                     if (deviceTypeFromFile != device.DeviceType)
                     {
                         // Break early, trying to load a cal file from a different device type is not supported
-                        Factory.Logger.Log($"{Languages.StringsGeneral.CalUploadDeviceMismatch}\n{Languages.StringsGeneral.Device}: {device.DeviceType.ToString()}\n{Languages.StringsGeneral.File}: {deviceTypeFromFile}", LogLevel.Critical);
+                        Factory.Logger.Log($"{Languages.StringsGeneral.CalUploadDeviceMismatch}\n{Languages.StringsGeneral.Device}: {device.DeviceType.ToString()}\n{Languages.StringsGeneral.File}: {deviceTypeFromFile}", LogLevel.Warning);
                         return false;
                     }
                 }
@@ -634,7 +634,7 @@ namespace CyreZa.Core
             catch (Exception e)
             {
                 progress.Cancel();
-                Factory.Logger.Log(e, "Error reading cal file.", LogLevel.Critical);
+                Factory.Logger.Log(e, "Error reading cal file.", LogLevel.Warning);
                 return false;
             }
 
@@ -684,7 +684,7 @@ namespace CyreZa.Core
 
                 if (stream == null)
                 {
-                    Factory.Logger.Log("Unable to read Cal Module File.", LogLevel.Critical);
+                    Factory.Logger.Log("Unable to read Cal Module File.", LogLevel.Warning);
                     progress?.Cancel();
                     return false;
                 }
@@ -729,7 +729,7 @@ namespace CyreZa.Core
                 }
                 catch (Exception e)
                 {
-                    Factory.Logger.Log(e, "Unable to determine cal module file's device type.", LogLevel.Critical);
+                    Factory.Logger.Log(e, "Unable to determine cal module file's device type.", LogLevel.Warning);
                     throw;
                 }
 
@@ -739,7 +739,7 @@ namespace CyreZa.Core
                 if (deviceTypeFromFile != device.DeviceType)
                 {
                     // Break early, trying to load a cal module file from a different device type is not supported
-                    Factory.Logger.Log($"{Languages.StringsGeneral.CalUploadDeviceMismatch}\n{Languages.StringsGeneral.Device}: {device.DeviceType.ToString()}\n{Languages.StringsGeneral.File}: {deviceTypeFromFile}", LogLevel.Critical);
+                    Factory.Logger.Log($"{Languages.StringsGeneral.CalUploadDeviceMismatch}\n{Languages.StringsGeneral.Device}: {device.DeviceType.ToString()}\n{Languages.StringsGeneral.File}: {deviceTypeFromFile}", LogLevel.Warning);
                     return false;
                 }
 
@@ -827,7 +827,7 @@ namespace CyreZa.Core
             catch (Exception e)
             {
                 progress.Cancel();
-                Factory.Logger.Log(e, "Error reading cal module file.", LogLevel.Critical);
+                Factory.Logger.Log(e, "Error reading cal module file.", LogLevel.Warning);
                 return false;
             }
 
@@ -884,7 +884,7 @@ namespace CyreZa.Core
             }
             catch (Exception e)
             {
-                Factory.Logger.Log(e, Errors.FirmwareLoadFailed, LogLevel.Critical);
+                Factory.Logger.Log(e, Errors.FirmwareLoadFailed, LogLevel.Warning);
                 stream?.Close();
                 stream?.Dispose();
                 throw new FileFormatException();
@@ -971,7 +971,7 @@ namespace CyreZa.Core
 
                 if (match == false)
                 {
-                    Factory.Logger.Log(Errors.FirmwareDefinitionMismatch, LogLevel.Critical);
+                    Factory.Logger.Log(Errors.FirmwareDefinitionMismatch, LogLevel.Warning);
                     stream.Close();
                     stream.Dispose();
                     return null;
@@ -1083,8 +1083,8 @@ namespace CyreZa.Core
                 foreach (XmlNode node in variableNodes)
                 {
                     // Determine type
-                    var datType = XMLParser.AttributeToEnum<VariableTypes>(node, "DataType", VariableTypes.Invalid);
-                    if (datType != VariableTypes.Invalid)
+                    var datType = XMLParser.AttributeToEnum<VariableTypes>(node, "DataType", VariableTypes.None);
+                    if (datType != VariableTypes.None)
                     {
                         IVariable variable = null;
                         try

@@ -389,7 +389,7 @@ public abstract class uPDM4 : ValvarioDeviceBase
 					{
 						short newBandgap = BitConverter.ToInt16(msg.Bytes, 1);
 						string text = $"Calibrated 5V0. New Bandgap value: {newBandgap}";
-						Factory.Logger.Log(text, LogLevel.Info);
+						Factory.Logger.Log(text, LogLevel.Informative);
 						RaiseDeviceMessageEvent(text);
 					}
 					else
@@ -479,8 +479,8 @@ public abstract class uPDM4 : ValvarioDeviceBase
 	protected virtual void SendCommand(Commands command, byte[] data = null)
 	{
 		var msg = CanDataStd.Rent();
-		msg.Direction = MessageDirections.Write;
-		msg.Type = UsesCanExtendedId ? CanMessageTypeFlags.Extended : CanMessageTypeFlags.None;
+		msg.Direction = MessageDirections.Transmit;
+		msg.Type = UsesCanExtendedId ? CanMessageTypeFlags.CanMsgExtended : CanMessageTypeFlags.CanMsgStandard;
 		msg.Dlc = 8;
 		msg.Id = BaseAddress + CommandRequestFrameOffset;
 
@@ -607,7 +607,7 @@ public abstract class uPDM4 : ValvarioDeviceBase
 	protected virtual void OnConfigWriteMessageTimedOut(object sender, CommsMessageEventArgs e)
 	{
 		Factory.Logger.Log($"No response from variable update request: "
-			+ $"<{_variableBeingUpdated?.VariableType}> {_variableBeingUpdated?.ID}", LogLevel.Trace);
+			+ $"<{_variableBeingUpdated?.VariableType}> {_variableBeingUpdated?.ID}", LogLevel.Verbose);
 	}
 
 	protected virtual void OnConfigWriteResponce(object sender, ICommsData message)
@@ -678,7 +678,7 @@ public abstract class uPDM4 : ValvarioDeviceBase
 		if (_downloadQueue.IsEmpty)
 		{
 			// receiving data from device without instruction. probably script variable.
-			Factory.Logger.Log($"Device pushed variable update: Type={type} ID={id}", LogLevel.Trace);
+			Factory.Logger.Log($"Device pushed variable update: Type={type} ID={id}", LogLevel.Verbose);
 			return;
 		}
 
@@ -688,7 +688,7 @@ public abstract class uPDM4 : ValvarioDeviceBase
 			{
 				Factory.Logger.Log($"Out of order data received: "
 				+ $"Expecting <{next.DataType}>{next.ID + (next.NextIDForTransfer >= 0 ? next.NextIDForTransfer : 0)}, "
-				+ $"Got <{type}>{id}", LogLevel.Trace);
+				+ $"Got <{type}>{id}", LogLevel.Verbose);
 			}
 			else
 			{
@@ -706,14 +706,14 @@ public abstract class uPDM4 : ValvarioDeviceBase
 
 				// Only results ordered below Received restart the activity timer. Done alone
 				// dequeues the variable; partial array transfers stay at the head.
-				if (dataStatus < DataTransferResult.Received)
+				if (dataStatus < DataTransferResult.Error)
 				{
 					_downloadTimer?.Stop();
 					_downloadTimer?.Start();
 
-					if (dataStatus == DataTransferResult.Done && _downloadQueue.TryDequeue(out IVariable variable))
+					if (dataStatus == DataTransferResult.Ok && _downloadQueue.TryDequeue(out IVariable variable))
 					{
-						Factory.Logger.Log($"Downloaded variable <{receivedVariable.DataType}>{receivedVariable.ID}: {receivedVariable.Label}", LogLevel.Trace);
+						Factory.Logger.Log($"Downloaded variable <{receivedVariable.DataType}>{receivedVariable.ID}: {receivedVariable.Label}", LogLevel.Verbose);
 					}
 				}
 			}
@@ -728,7 +728,7 @@ public abstract class uPDM4 : ValvarioDeviceBase
 				badVariable.DownloadRequired = false;
 				badVariable.HasData = false;
 
-				Factory.Logger.Log($"Variable ID: {badVariable.ID} not found on device.", LogLevel.Info);
+				Factory.Logger.Log($"Variable ID: {badVariable.ID} not found on device.", LogLevel.Informative);
 			}
 		}
 		else
@@ -868,7 +868,7 @@ public abstract class uPDM4 : ValvarioDeviceBase
 		}
 
 		// The ID is sent as 16 bits, so values above 65535 wrap.
-		msg.Bytes.WriteValueToBuffer(DataTypes.Unsigned16, 1, (ushort)_currentVariableDownloadID);
+		msg.Bytes.WriteValueToBuffer(DataTypes.UInt16, 1, (ushort)_currentVariableDownloadID);
 
 		_rxConfigRead.SetTimeout(0, false);
 		Comms.SendMessage(msg);
@@ -977,10 +977,10 @@ public abstract class uPDM4 : ValvarioDeviceBase
 		if (Comms.ConnectionStatus >= ConnectionStatuses.Connected)
 		{
 			Factory.Logger.Log($"Staging Variable for update >> " +
-				$"{dataPacket.DataType}: {dataPacket.ID}: {dataPacket.DataOffset}", LogLevel.Trace);
+				$"{dataPacket.DataType}: {dataPacket.ID}: {dataPacket.DataOffset}", LogLevel.Verbose);
 
 			UpdateQueue.Enqueue(dataPacket);
-			Factory.Logger.Log("Updating Device Variable(s)", LogLevel.Trace);
+			Factory.Logger.Log("Updating Device Variable(s)", LogLevel.Verbose);
 			SendVariableUpdates();
 		}
 	}

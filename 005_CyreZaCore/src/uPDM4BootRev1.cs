@@ -126,7 +126,7 @@ namespace CyreZa.Core
 
             // Already at 1000 nominal, so reconfiguring would only reset the interface for
             // nothing.
-            if (canInterface.BitRateNominal == CanBitRatesNominal.BR_1000)
+            if (canInterface.BitRateNominal == CanBitRatesNominal.CAN_1M)
             {
                 return;
             }
@@ -135,10 +135,10 @@ namespace CyreZa.Core
 
             CanInterfaceConfig config = new CanInterfaceConfig
             {
-                BitRateNominal = CanBitRatesNominal.BR_1000,
-                BitRateFast = CanBitRatesFast.BR_2000,
+                BitRateNominal = CanBitRatesNominal.CAN_1M,
+                BitRateFast = CanBitRatesFast.CAN_2M,
                 SilentOnBus = false,
-                DataRateMode = CanDataRateModes.DataField,
+                DataRateMode = CanDataRateModes.FlexibleDataRate,
                 TerminationResistor = canInterface.Config.TerminationResistor
             };
 

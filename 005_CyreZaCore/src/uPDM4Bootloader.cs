@@ -341,7 +341,7 @@ namespace CyreZa.Core
                 default:
                     // Unknown bytes are ignored while the bootloader is inactive, so ordinary
                     // traffic on this address does not fail an upload.
-                    if (Status == BootloaderStatus.Inactive)
+                    if (Status == BootloaderStatus.Disabled)
                     {
                         return false;
                     }
@@ -557,8 +557,8 @@ namespace CyreZa.Core
             // gives 3 pages.
             ushort totalPages = (ushort)((_totalBytes & SIZE_MASK) / PAGE_SIZE);
 
-            ByteConverter.WriteValueToBuffer(Valvario.Common.DataTypes.Uint16, message.Bytes, 4, maxFrameSize);
-            ByteConverter.WriteValueToBuffer(Valvario.Common.DataTypes.Uint16, message.Bytes, 4 + sizeof(ushort), totalPages);
+            ByteConverter.WriteValueToBuffer(Valvario.Common.DataTypes.UInt16, message.Bytes, 4, maxFrameSize);
+            ByteConverter.WriteValueToBuffer(Valvario.Common.DataTypes.UInt16, message.Bytes, 4 + sizeof(ushort), totalPages);
             // A second call while an unlock is pending builds the frame but does not send it.
             if (!_unlockInProgress)
             {
@@ -669,7 +669,7 @@ namespace CyreZa.Core
         {
             // Relies on the ordering of the status values: timeouts from entry through verify are
             // treated as entry timeouts.
-            if (Status >= BootloaderStatus.RequestingBootloader && Status <= BootloaderStatus.VerifyRequested)
+            if (Status >= BootloaderStatus.EntryRequested && Status <= BootloaderStatus.VerifyRequested)
             {
                 OnBootloaderEntryTimeout();
             }

@@ -96,7 +96,7 @@ namespace CyreZa.Core
             _idFrame = new CANFrameNormal
             {
                 ID = BaseAddress + IdFrameOffset,
-                Direction = MessageDirections.Incoming
+                Direction = MessageDirections.Receive
             };
             // Arms the discovery watchdog. If no ID frame arrives within DISCOVERY_TIMEOUT,
             // OnIdFrameMessageTimedOut fires.
@@ -109,7 +109,7 @@ namespace CyreZa.Core
             _rxCommandResponce = new CANFrameNormal
             {
                 ID = BaseAddress + CommandResponseFrameOffset,
-                Direction = MessageDirections.Incoming
+                Direction = MessageDirections.Receive
             };
             _rxCommandResponce.NewDataReceived += OnCommandResponse;
             _rxCommandResponce.MessageTimedOut += OnCommandResponceTimeout;
@@ -119,7 +119,7 @@ namespace CyreZa.Core
             _rxConfigRead = new CANFrameNormal
             {
                 ID = BaseAddress + ConfigReadResponseFrameOffset,
-                Direction = MessageDirections.Incoming
+                Direction = MessageDirections.Receive
             };
             _rxConfigRead.NewDataReceived += OnConfigReadResponce;
             _rxConfigRead.MessageTimedOut += OnConfigReadResponceTimeout;
@@ -129,7 +129,7 @@ namespace CyreZa.Core
             _rxConfigWrite = new CANFrameNormal
             {
                 ID = BaseAddress + ConfigWriteResponseFrameOffset,
-                Direction = MessageDirections.Incoming
+                Direction = MessageDirections.Receive
             };
             _rxConfigWrite.NewDataReceived += OnConfigWriteResponce;
             _rxConfigWrite.MessageTimedOut += OnConfigWriteMessageTimedOut;

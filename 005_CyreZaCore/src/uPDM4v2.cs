@@ -88,7 +88,7 @@ namespace CyreZa.Core
             {
                 IdType = CanIdentifierTypes.Extended,
                 ID = BaseAddress + IdFrameOffset,
-                Direction = MessageDirections.Incoming
+                Direction = MessageDirections.Receive
             };
             _idFrame.SetTimeout(DISCOVERY_TIMEOUT);
             _idFrame.NewDataReceived += OnIdFrameDataReceived;
@@ -100,7 +100,7 @@ namespace CyreZa.Core
             {
                 IdType = CanIdentifierTypes.Extended,
                 ID = BaseAddress + CommandResponseFrameOffset,
-                Direction = MessageDirections.Incoming
+                Direction = MessageDirections.Receive
             };
             _rxCommandResponce.NewDataReceived += OnCommandResponse;
             _rxCommandResponce.MessageTimedOut += OnCommandResponceTimeout;
@@ -111,7 +111,7 @@ namespace CyreZa.Core
             {
                 IdType = CanIdentifierTypes.Extended,
                 ID = BaseAddress + ConfigReadResponseFrameOffset,
-                Direction = MessageDirections.Incoming
+                Direction = MessageDirections.Receive
             };
             _rxConfigRead.NewDataReceived += OnConfigReadResponce;
             _rxConfigRead.MessageTimedOut += OnConfigReadResponceTimeout;
@@ -122,7 +122,7 @@ namespace CyreZa.Core
             {
                 IdType = CanIdentifierTypes.Extended,
                 ID = BaseAddress + ConfigWriteResponseFrameOffset,
-                Direction = MessageDirections.Incoming
+                Direction = MessageDirections.Receive
             };
             _rxConfigWrite.NewDataReceived += OnConfigWriteResponce;
             _rxConfigWrite.MessageTimedOut += OnConfigWriteMessageTimedOut;

@@ -145,7 +145,7 @@ namespace CyreZa.Core.Languages
                 var primaryLanguage = SelectedLanguage.ToString().Insert(2, "-");
 
                 Factory.Logger.Log("Setting language to " + primaryLanguage + "."
-                    , Valvario.Common.LogLevel.Info);
+                    , Valvario.Common.LogLevel.Informative);
 
                 try
                 {
