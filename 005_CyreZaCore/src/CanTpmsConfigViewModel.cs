@@ -232,12 +232,6 @@ namespace CyreZa.Core
             // without a TPMS match leave the selection unchanged.
             switch (Factory.AppController.CanInterface?.BitRateNominal ?? CanBitRatesNominal.CAN_250K)
             { 
-                case CanBitRatesNominal.K_100:
-                    SelectedBitRate = CanBitRatesTpms.CanTpms_250K;
-                    break;
-                case CanBitRatesNominal.CAN_125K:
-                    SelectedBitRate = CanBitRatesTpms.K_125;
-                    break;
                 case CanBitRatesNominal.CAN_500K:
                     SelectedBitRate = CanBitRatesTpms.CanTpms_500K;
                     break;

@@ -248,12 +248,12 @@ namespace CyreZa.Core
                 // refreshed only in Diagnostics state, so outside it found and lost events build
                 // up until Diagnostics is entered.
                 Factory.AppController.CurrentDevice?.DetectDevice();
-                if (Factory.AppController.CurrentAppState == AppStates.Diagnostics)
+                if (Factory.AppController.CurrentAppState == ApplicationStates.AllClosed)
                 {
                     UpdateAvailableDeviceList();
                 }
             }
-            else if (Factory.AppController.CurrentAppState == AppStates.Diagnostics)
+            else if (Factory.AppController.CurrentAppState == ApplicationStates.AllClosed)
             {
                 // Holding the read lock while probing keeps LoadDevices from rebuilding the list
                 // in the middle of the loop.

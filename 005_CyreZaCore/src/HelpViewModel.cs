@@ -54,8 +54,7 @@ public class HelpViewModel : BindableBase, INavigationAware
             if (_selectedVariableRef != null)   // if we have a variable
             {
                 // Commands and variables of unknown type show no validation text.
-                if (_selectedVariableRef.Variable?.DataType != VariableTypes.Command &&
-                    _selectedVariableRef.Variable?.DataType != VariableTypes.None)
+                if (_selectedVariableRef.Variable?.DataType != VariableTypes.None)
                 {
                     if (_selectedVariableRef.Enumerations != null)   // if we have enumerations
                     {

@@ -64,18 +64,8 @@ namespace CyreZa.Core
                     return ItemType switch
                     {
                         NavItemTypes.Folder => "\uF07B",
-                         NavItemTypes.Calibration => "\uF0AD",
-                         NavItemTypes.Status => "\uF0CE",
-                         NavItemTypes.Device => "\uF362",
-                         NavItemTypes.Conditional => "\uF362",
-                         NavItemTypes.VirtualCal => "\uF0AD",
-                         NavItemTypes.VirtualDevice => "\uF0AD",
-                         NavItemTypes.VirtualPanel => "\uF0AD",
-                         NavItemTypes.External => "\uF0AD",
-                         NavItemTypes.Help => "\uF0AD",
                          NavItemTypes.Code => "\uF121",
                          NavItemTypes.ScriptManagement => "\uF1C9",
-                         NavItemTypes.Plugin => "\uF5D2",
                          _ => "\uF059",
                     };
                 }

@@ -620,9 +620,6 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
                         break;
                 }
                 break;
-            
-            case CommsCommand.Tools:
-                break;
         }
     }
 

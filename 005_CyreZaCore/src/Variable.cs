@@ -620,13 +620,6 @@ namespace CyreZa.Core
 
                 switch (SpecialVariableType)
                 {
-                    case SpecialVariableTypes.InputsMin:
-                    case SpecialVariableTypes.InputsMax:
-                    case SpecialVariableTypes.HairpinConfig:
-                    case SpecialVariableTypes.IgnitionInterval:
-                    case SpecialVariableTypes.SparkTargetLogger:
-                        return true;
-
                     default:
                         return false;
                 }
@@ -1093,7 +1086,6 @@ namespace CyreZa.Core
                 case DataTypes.Float32:
                     return 4;
 
-                case DataTypes.Bools8:
                 case DataTypes.UInt64:
                 case DataTypes.Int64:
                     // The 8-element packed types report 8 bytes. Any unlisted type falls back to 1

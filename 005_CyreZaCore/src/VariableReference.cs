@@ -915,11 +915,6 @@ namespace CyreZa.Core
                 return Enumerations.GetEnumString((int)RawValue);
             }
 
-            if (Variable.DataType == VariableTypes.Booelan
-                || Variable.DataType == VariableTypes.ButtonBool)
-            {
-                return Variable.DisplayValueString;
-            }
 
             return this.Variable.GetDisplayValueString(this.RawValue);
         }

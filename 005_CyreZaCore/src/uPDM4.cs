@@ -862,11 +862,6 @@ public abstract class uPDM4 : ValvarioDeviceBase
 		var msg = CanDataStd.Rent(BaseAddress + ConfigReadRequestFrameOffset, 4);
 		msg.Bytes[0] = (byte)variable.DataType;
 
-		if (variable.DataType == VariableTypes.RunStatus)
-		{
-			msg.Bytes[3] = 4;
-		}
-
 		// The ID is sent as 16 bits, so values above 65535 wrap.
 		msg.Bytes.WriteValueToBuffer(DataTypes.UInt16, 1, (ushort)_currentVariableDownloadID);
 
