@@ -32,7 +32,7 @@ public class CANStreamViewModel : TuningNavBase
     private ICanParameter?                          _selectedParameter = null;
     private ObservableCollection<CanFrame>?         _streamFrames      = null;
     private int                                     _frameIDPos        = 0;
-    private IVariableLabel?                         _streamLabel       = null;
+    private IVariableString?                         _streamLabel       = null;
     private bool                                    _helpIsVisible     = true;
     private int                                     _streamIndex       = -1;
     private bool                                    _isRxStream        = false;
@@ -361,7 +361,7 @@ public class CANStreamViewModel : TuningNavBase
             // The label variable is found by its abbreviation. Stream 2, for example, looks for
             // "LblCANStr2". If none is found, the label stays null and CanSetLabel is false.
             string labelVar = $"LblCANStr{StreamIndex}";
-            _streamLabel = firmware.Variables.Find((IVariable v) => v is IVariableLabel && v.Abbreviation == labelVar) as IVariableLabel;
+            _streamLabel = firmware.Variables.Find((IVariable v) => v is IVariableString && v.Abbreviation == labelVar) as IVariableString;
         }
 
         CalculateCANUsed();

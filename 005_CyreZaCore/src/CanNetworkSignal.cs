@@ -182,7 +182,7 @@ namespace CyreZa.Core
         /// Each new signal takes ID 10000 plus the current count, for example 10003 when three
         /// signals exist.
         /// </summary>
-        public CanNetworkSignal(string label, string abbreviation) : base(null, 10000 + _signalCount, label, abbreviation, RuntimeDataTypes.Float32)
+        public CanNetworkSignal(string label, string abbreviation) : base(null, 10000 + _signalCount, label, abbreviation, Valvario.Common.RuntimeTypes.Float32)
         {
             _signalCount++;
             // Lifts the counter past this ID when it is ahead of the count, so the next generated

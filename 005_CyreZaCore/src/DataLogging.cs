@@ -629,7 +629,7 @@ namespace CyreZa.Core
 
                     // Runtimes are rebuilt from the logged data only for native logs or for CSV
                     // imports that target the OBD scanner.
-                    if (file.Data.CsvImportOptions == null || file.Data.CsvImportOptions.TargetDeviceType == TargetDeviceTypes.OBDScanner)
+                    if (file.Data.CsvImportOptions == null || file.Data.CsvImportOptions.TargetDeviceType == CsvTargetDeviceTypes.NewUserDevice)
                     {
                         var userDev = Factory.AppController.UserDevices.FindUserDevice(file.Data.MetaData.TargetDeviceName);
                         userDev?.CreateRuntimesFromLoggedData(file.Data);

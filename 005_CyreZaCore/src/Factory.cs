@@ -316,7 +316,7 @@ namespace CyreZa.Core
         #endregion
 
         #region Runtime
-        public static IRuntime CreateRuntime(IFirmware parent, int id, string label, string abreviation, RuntimeDataTypes type, int statusListID = -1, int offset = 0, double mult = 1.0, int decimals = 0, string colour = "#FFFFFFFF", int floatPrescision = 0)
+        public static IRuntime CreateRuntime(IFirmware parent, int id, string label, string abreviation, Valvario.Common.RuntimeTypes type, int statusListID = -1, int offset = 0, double mult = 1.0, int decimals = 0, string colour = "#FFFFFFFF", int floatPrescision = 0)
         {
             // Defaults give an unscaled runtime: offset 0, multiplier 1.0, no decimals, colour
             // "#FFFFFFFF".

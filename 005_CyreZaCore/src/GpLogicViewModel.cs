@@ -393,7 +393,7 @@ public class GpLogicViewModel : TuningNavBase
         // and CanSetLabel false.
         if (_gpLogicLabel == null)
         {
-            _gpLogicLabel = firmware.FindVariableByID(MasterNavItem.LabelVariableID) as IVariableLabel;
+            _gpLogicLabel = firmware.FindVariableByID(MasterNavItem.LabelVariableID) as IVariableString;
         }
 
         // Create logic parameters 

@@ -40,7 +40,7 @@ public interface ILoggingDataSeries
     /// Runtime data type associated with the source, e.g., such as real or unsigned
     /// integer.
     /// </summary>
-    RuntimeDataTypes DataType { get; set; }
+    Valvario.Common.RuntimeTypes DataType { get; set; }
 
     /// <summary>
     /// Number of decimal places recommended to display values.

@@ -163,7 +163,7 @@ public interface IRuntime : IXmlReadWritable, IListable, IValueHolder
     /// <summary>
     /// DataSize gives the number of bytes this type takes up.
     /// </summary>
-    RuntimeDataTypes DataType { get; set; }
+    Valvario.Common.RuntimeTypes DataType { get; set; }
 
     int DataSize { get; }
 

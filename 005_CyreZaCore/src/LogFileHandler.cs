@@ -26,7 +26,7 @@ namespace CyreZa.Core
         public const uint RuntimeStartConstant = 0xAAAA;
         public const uint MarkersStartConstant = 0xBBBB;
 
-        public const RuntimeDataTypes DATA_TYPE = RuntimeDataTypes.Float32;
+        public const Valvario.Common.RuntimeTypes DATA_TYPE = Valvario.Common.RuntimeTypes.Float32;
         public const int DATA_SIZE = 4;
         public enum CsvHeaderModes
         {

@@ -48,7 +48,7 @@ public abstract class LoggingDataSeriesBase : ILoggingDataSeries
     public int EnumListID { get; set; } = -1;
 
     /// <inheritdoc />
-    public RuntimeDataTypes DataType { get; set; } = RuntimeDataTypes.Int32;
+    public Valvario.Common.RuntimeTypes DataType { get; set; } = Valvario.Common.RuntimeTypes.Int32;
 
     /// <inheritdoc />
     public int Decimals { get; set; } = -1;

@@ -396,7 +396,7 @@ public class MvicBootloader : Bootloader
     {
         _responceTimer.Stop();
         ResetUploader();
-        Factory.Dialogs.CloseWaitingDialog(DialogContents.BootloaderVerify, ButtonResult.OK);
+        Factory.Dialogs.CloseWaitingDialog("BootloaderVerify", ButtonResult.OK);
         // Closing the verify dialog here covers failures raised during verification as well as
         // during upload.
         base.OnUploadFailed(reason);
@@ -475,7 +475,7 @@ public class MvicBootloader : Bootloader
         // step follows.
         base.OnVerifyComplete(pass);
 
-        Factory.Dialogs.CloseWaitingDialog(DialogContents.BootloaderVerify, ButtonResult.OK);
+        Factory.Dialogs.CloseWaitingDialog("BootloaderVerify", ButtonResult.OK);
 
         if (pass)
         {

@@ -29,7 +29,7 @@ namespace CyreZa.Core
         protected bool disposed = false;
         // ------------- From Firmware file section ------------------
         private readonly RuntimeTypes _runtimeType;
-        private RuntimeDataTypes _dataType;
+        private Valvario.Common.RuntimeTypes _dataType;
         private int _dataSize = 4;
         private int _id;
         protected int _messageID = -1;
@@ -84,7 +84,7 @@ namespace CyreZa.Core
         /// <summary>
         /// Constructor when creating Runtimes in code from other sources.
         /// </summary>
-        public Runtime(IFirmware parent, int id, string label, string abbreviation, RuntimeDataTypes type, int enumListID = -1, double offset = 0, double mult = 1,
+        public Runtime(IFirmware parent, int id, string label, string abbreviation, Valvario.Common.RuntimeTypes type, int enumListID = -1, double offset = 0, double mult = 1,
             int decimals = 0, string colour = "#FFFFFFFF", int floatPrec = 0)
         {
             _runtimeType = RuntimeTypes.Base;
@@ -140,8 +140,8 @@ namespace CyreZa.Core
                 // Failures in the later reads propagate as they are.
                 ID = XMLParser.AttributeToInt(rtNode, "ID", -1, true);
 
-                DataType = XMLParser.AttributeToEnum<RuntimeDataTypes>(rtNode, "DataType", RuntimeDataTypes.Unknown, false);
-                if (DataType == RuntimeDataTypes.Unknown)
+                DataType = XMLParser.AttributeToEnum<Valvario.Common.RuntimeTypes>(rtNode, "DataType", Valvario.Common.RuntimeTypes.Base, false);
+                if (DataType == Valvario.Common.RuntimeTypes.Base)
                 {
                     Factory.Logger.Log("Runtime data type not recognised", LogLevel.Warning);
                 }
@@ -217,7 +217,7 @@ namespace CyreZa.Core
         /// <summary>
         /// The data type of the Runtime.
         /// </summary>
-        public RuntimeDataTypes DataType
+        public Valvario.Common.RuntimeTypes DataType
         {
             get => _dataType;
             set
@@ -225,17 +225,17 @@ namespace CyreZa.Core
                 _dataType = value;
                 switch (_dataType)
                 {
-                    case RuntimeDataTypes.Int32:
-                    case RuntimeDataTypes.UInt32:
-                    case RuntimeDataTypes.Float32:
+                    case Valvario.Common.RuntimeTypes.Int32:
+                    case Valvario.Common.RuntimeTypes.UInt32:
+                    case Valvario.Common.RuntimeTypes.Float32:
                         _dataSize = 4;
                         break;
-                    case RuntimeDataTypes.Int16:
-                    case RuntimeDataTypes.UInt16:
+                    case Valvario.Common.RuntimeTypes.Int16:
+                    case Valvario.Common.RuntimeTypes.UInt16:
                         _dataSize = 2;
                         break;
-                    case RuntimeDataTypes.Int8:
-                    case RuntimeDataTypes.UInt8:
+                    case Valvario.Common.RuntimeTypes.Int8:
+                    case Valvario.Common.RuntimeTypes.UInt8:
                         _dataSize = 1;
                         break;
                     default:
@@ -1188,26 +1188,26 @@ namespace CyreZa.Core
             // even though DataSize (4) bytes are consumed.
             switch (DataType)
             {
-                case RuntimeDataTypes.Float32:
+                case Valvario.Common.RuntimeTypes.Float32:
                     val = ByteConverter.ToFloat(buffer, pos);
                     break;
-                case RuntimeDataTypes.Int8:
+                case Valvario.Common.RuntimeTypes.Int8:
                     // The cast to sbyte makes 0xFF read as -1 rather than 255.
                     val = (sbyte)buffer[pos];
                     break;
-                case RuntimeDataTypes.UInt8:
+                case Valvario.Common.RuntimeTypes.UInt8:
                     val = buffer[pos];
                     break;
-                case RuntimeDataTypes.Int16:
+                case Valvario.Common.RuntimeTypes.Int16:
                     val = ByteConverter.ToInt16(buffer, pos);
                     break;
-                case RuntimeDataTypes.UInt16:
+                case Valvario.Common.RuntimeTypes.UInt16:
                     val = ByteConverter.ToUInt16(buffer, pos);
                     break;
-                case RuntimeDataTypes.Int32:
+                case Valvario.Common.RuntimeTypes.Int32:
                     val = ByteConverter.ToInt32(buffer, pos);
                     break;
-                case RuntimeDataTypes.UInt32:
+                case Valvario.Common.RuntimeTypes.UInt32:
                     val = ByteConverter.ToUInt32(buffer, pos);
                     break;
             }

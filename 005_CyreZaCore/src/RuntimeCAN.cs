@@ -98,7 +98,7 @@ namespace CyreZa.Core
         /// <param name="label">The long label.</param>
         /// <param name="abbreviation">The unique abbreviation label.</param>
         /// <param name="type">Tells the underlying data type size.</param>
-        public RuntimeCAN(IFirmware parent, int id, string label, string abbreviation, RuntimeDataTypes type)
+        public RuntimeCAN(IFirmware parent, int id, string label, string abbreviation, Valvario.Common.RuntimeTypes type)
             : base(parent, id, label, abbreviation, type) { }
 
         protected void SubscribeToCanMessage(int canId)
@@ -208,7 +208,7 @@ namespace CyreZa.Core
             if (converted.Length < 1) { return val; }
             // Float is only used for a full 32-bit field declared as Float32; any other length is
             // read as an integer.
-            if (this.DataType == RuntimeDataTypes.Float32 && this.Length == 32)
+            if (this.DataType == Valvario.Common.RuntimeTypes.Float32 && this.Length == 32)
             {
                 val = BitConverter.ToSingle(converted);
             }

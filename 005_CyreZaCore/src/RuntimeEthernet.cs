@@ -25,7 +25,7 @@ namespace CyreZa.Core
         /// <param name="label">The long label.</param>
         /// <param name="abbreviation">The unique abbreviation label.</param>
         /// <param name="type">Tells the underlying data type size.</param>
-        public RuntimeEthernet(IFirmware parent, int id, string label, string abbreviation, RuntimeDataTypes type)
+        public RuntimeEthernet(IFirmware parent, int id, string label, string abbreviation, Valvario.Common.RuntimeTypes type)
             : base(parent, id, label, abbreviation, type) { }
     }
 }

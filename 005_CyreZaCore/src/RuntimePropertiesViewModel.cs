@@ -24,7 +24,7 @@ namespace CyreZa.Core
         private IRuntime? _runtime;
         private int _id;
         private int _groupid;
-        private RuntimeDataTypes _dataType;
+        private Valvario.Common.RuntimeTypes _dataType;
         private string _label;
         private string _abreviation;
         private string _colour;
@@ -50,7 +50,7 @@ namespace CyreZa.Core
         public string Label { get => _label; set => SetProperty(ref _label, value); }
         public string Abreviation { get => _abreviation; set => SetProperty(ref _abreviation, value); }
         public string Colour { get => _colour; set => SetProperty(ref _colour, value); }
-        public RuntimeDataTypes DataType { get => _dataType; set => SetProperty(ref _dataType, value); }
+        public Valvario.Common.RuntimeTypes DataType { get => _dataType; set => SetProperty(ref _dataType, value); }
         public double Multiplier { get => _mult; set => SetProperty(ref _mult, value); }
         public double Offset { get => _offset; set => SetProperty(ref _offset, value); }
         public int Decimals { get => _decimals; set => SetProperty(ref _decimals, value); }
@@ -144,7 +144,7 @@ namespace CyreZa.Core
                 Label = "New Runtime";
                 Abreviation = "RT65535";
                 Colour = "#FFFFFFFF";
-                DataType = RuntimeDataTypes.Int16;
+                DataType = Valvario.Common.RuntimeTypes.Int16;
                 Multiplier = 1;
                 Offset = 0;
                 Decimals = 0;

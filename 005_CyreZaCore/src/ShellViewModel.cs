@@ -1003,13 +1003,13 @@ public class ShellViewModel : BindableBase, INavigationAware
     private void ClearClutchTouchPointLearning()
     {
         var mtc = _appController.CurrentDevice as Mtc;
-        mtc?.ClearLongTermData((int)MtcAppConfiguration.MtcLongTermSettings.TouchPoint);
+        mtc?.ClearLongTermData((int)MtcLongTermDataIds.ClutchTouchPoints);
     }
 
     private void ClearClutchMuScalerLearning()
     {
         var mtc = _appController.CurrentDevice as Mtc;
-        mtc?.ClearLongTermData((int)MtcAppConfiguration.MtcLongTermSettings.MuScaler);
+        mtc?.ClearLongTermData((int)MtcLongTermDataIds.ClutchMuScalers);
     }
 
     private void SetDevicePassword()
@@ -1203,7 +1203,7 @@ public class ShellViewModel : BindableBase, INavigationAware
         
         // Script keys always use the Options unlock level, so only the serial varies between keys.
         uint level = (uint)ValvarioPassword.ValvarioUnlockLevel.Options;
-        var scriptKey = KeyGen.GenerateKey((uint)ValvarioPassword.ValvarioUnlockMethod.Scripting, serial, level);
+        var scriptKey = KeyGen.GenerateKey((uint)KeyGenTypes.MecScript, serial, level);
         // The key is copied to the clipboard before the dialog opens, so it is available even if
         // the dialog is dismissed.
         Clipboard.SetText($"{scriptKey}");
@@ -1220,7 +1220,7 @@ public class ShellViewModel : BindableBase, INavigationAware
         uint presetID = (uint)_dialog.DirectEntryNumeric("Enter Preset ID",
             "",0, 0, 0xFFFF);
 
-        var key = KeyGen.GenerateKey((uint)ValvarioPassword.ValvarioUnlockMethod.VehicleIntegration, serial, presetID);
+        var key = KeyGen.GenerateKey((uint)KeyGenTypes.VehicleIntegration, serial, presetID);
         Clipboard.SetText($"{key}");
         _dialog.Notify("Script Key Gen", $"Integration {presetID} Key for Serial {serial}:\n {key}\n Copied to clipboard.",
             "",

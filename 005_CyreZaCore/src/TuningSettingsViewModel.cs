@@ -158,7 +158,7 @@ namespace CyreZa.Core
             if (SelectedVariableRef.Enumerations != null)
                 return;
 
-            if (SelectedVariableRef.Variable is IVariableLabel)
+            if (SelectedVariableRef.Variable is IVariableString)
                 return;
 
 

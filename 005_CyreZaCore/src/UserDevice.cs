@@ -150,7 +150,7 @@ namespace CyreZa.Core
 
                 // Every generated runtime is forced to Float32, whatever type the logged series
                 // had.
-                newRun.DataType = RuntimeDataTypes.Float32; //a lot of the use cases don't work with uint32. Just make it simple for now. Can be edited later.
+                newRun.DataType = Valvario.Common.RuntimeTypes.Float32; //a lot of the use cases don't work with uint32. Just make it simple for now. Can be edited later.
 
                 // A colour and decimals are assigned only to runtimes that AddRuntime accepts.
                 if (Runtimes.AddRuntime(newRun))
