@@ -97,7 +97,7 @@ namespace Valvario.Common
         /// case the slice is reversed into a new array first. For bytes 0x12 0x34 the result is
         /// 0x3412 by default and 0x1234 with bigEndian.
         /// </summary>
-        public static short ToInt16(Span<byte> data, int start, bool bigEndian = false)
+        public static short ToInt16(this Span<byte> data, int start, bool bigEndian = false)
         {
             // Only the upper bound is checked. A negative start fails later in Slice with its own
             // exception.
@@ -107,7 +107,7 @@ namespace Valvario.Common
             var temp = bigEndian ? MemoryMarshal.Read<short>(InvertBytes(data.Slice(start, 2))) : MemoryMarshal.Read<short>(data.Slice(start, 2));
             return temp;
         }
-        public static ushort ToUInt16(Span<byte> data, int start, bool bigEndian = false)
+        public static ushort ToUInt16(this Span<byte> data, int start, bool bigEndian = false)
         {
             if (data.Length < start + 2)
                 throw new Exception("Input data array too short.");

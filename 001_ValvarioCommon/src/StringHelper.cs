@@ -64,7 +64,7 @@ namespace Valvario.Common
         /// An optional lower-case "0x" prefix is stripped. Overflow or bad digits return false with
         /// val set to 0.
         /// </summary>
-        public static bool TryParseHex(string hex, out uint val)
+        public static bool TryParseHex(this string hex, out uint val)
         {
             if (!hex.HasData())
             {

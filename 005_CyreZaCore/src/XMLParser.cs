@@ -11,7 +11,7 @@ public static class XMLParser
 {
     #region METHODS
 
-    public static string AttributeToString(XmlNode node, string key, string fallback = "", bool throwOnFailure = false)
+    public static string AttributeToString(this XmlNode node, string key, string fallback = "", bool throwOnFailure = false)
     {
         // GetNamedItem returns null for a missing attribute, so an empty attribute value still
         // counts as present and replaces the fallback.
@@ -28,7 +28,7 @@ public static class XMLParser
     /// Parses the attribute case-insensitively into enum T. A missing attribute uses the fallback's
     /// name, which then parses back to the fallback value.
     /// </summary>
-    public static T AttributeToEnum<T>(XmlNode node, string key, T fallback = default, bool throwOnFailure = false)
+    public static T AttributeToEnum<T>(this XmlNode node, string key, T fallback = default, bool throwOnFailure = false)
         where T : struct
     {
         var fallbackText = fallback.ToString();
@@ -55,7 +55,7 @@ public static class XMLParser
         return returnValue;
     }
 
-    public static int AttributeToInt(XmlNode node, string key, int fallback = 0, bool throwOnFailure = false)
+    public static int AttributeToInt(this XmlNode node, string key, int fallback = 0, bool throwOnFailure = false)
     {
         var result = node.Attributes.GetNamedItem(key)?.Value;
         var value = fallback;
@@ -79,7 +79,7 @@ public static class XMLParser
         return value;
     }
 
-    public static uint AttributeToUInt(XmlNode node, string key, uint fallback = 0, bool throwOnFailure = false)
+    public static uint AttributeToUInt(this XmlNode node, string key, uint fallback = 0, bool throwOnFailure = false)
     {
         var result = node.Attributes.GetNamedItem(key)?.Value;
         var value = fallback;
@@ -161,7 +161,7 @@ public static class XMLParser
         return value;
     }
 
-    public static double AttributeToDouble(XmlNode node, string key, double fallback = 0.0, bool throwOnFailure = false)
+    public static double AttributeToDouble(this XmlNode node, string key, double fallback = 0.0, bool throwOnFailure = false)
     {
         var result = node.Attributes.GetNamedItem(key)?.Value;
         var value = fallback;
@@ -185,7 +185,7 @@ public static class XMLParser
     /// bool.Parse accepts only "True"/"False" in any case and ignores surrounding whitespace; "1"
     /// or "yes" fall back.
     /// </summary>
-    public static bool AttributeToBool(XmlNode node, string key, bool fallback = false, bool throwOnFailure = false)
+    public static bool AttributeToBool(this XmlNode node, string key, bool fallback = false, bool throwOnFailure = false)
     {
         var result = node.Attributes.GetNamedItem(key)?.Value;
         var value = fallback;

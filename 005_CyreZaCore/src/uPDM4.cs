@@ -863,7 +863,7 @@ public abstract class uPDM4 : ValvarioDeviceBase
 		msg.Bytes[0] = (byte)variable.DataType;
 
 		// The ID is sent as 16 bits, so values above 65535 wrap.
-		msg.Bytes.WriteValueToBuffer(DataTypes.UInt16, 1, (ushort)_currentVariableDownloadID);
+		ByteConverter.WriteValueToBuffer(DataTypes.UInt16, msg.Bytes, 1, (ushort)_currentVariableDownloadID);
 
 		_rxConfigRead.SetTimeout(0, false);
 		Comms.SendMessage(msg);
