@@ -6,6 +6,9 @@ namespace CyreZa.Core;
 
 #region Device Events
 
+// Second copy of DeviceMessageEventArgs: the fuller one, which its callers use, is in
+// DeviceMessageEventArgs.cs, so this one stays out of the build.
+#if false
 /// <summary>
 /// The colour defaults to White when none is given.
 /// </summary>
@@ -21,6 +24,7 @@ public class DeviceMessageEventArgs(string message, CyreZa.Core.ConsoleColour co
     /// </summary>
     public CyreZa.Core.ConsoleColour Colour { get; set; } = colour;
 }
+#endif
 
 #endregion
 
@@ -70,6 +74,9 @@ public class GaugeDimensionsChangedEventArgs() : EventArgs
 
 #region Runtime Events
 
+// Second copy of RuntimeEventArgs: the fuller one, which its callers use, is in
+// RuntimeEventArgs.cs, so this one stays out of the build.
+#if false
 /// <summary>
 /// Event parameters for runtime property changes.
 /// </summary>
@@ -80,6 +87,7 @@ public class RuntimeEventArgs(bool isSilent = false) : EventArgs
     /// </summary>
     public bool IsSilent { get; set; } = isSilent;
 }
+#endif
 
 #endregion
 
