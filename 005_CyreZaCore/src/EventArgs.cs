@@ -163,12 +163,12 @@ public class DeviceDiscoveredEventArgs(IDevice device = null) : EventArgs
 /// <summary>
 /// Carries the script system information reported by the device.
 /// </summary>
-public class ScriptSystemInfoEventArgs(ScriptSystemInfo info) : EventArgs
+public class ScriptSystemInfoEventArgs(DeviceScriptSystemStats info) : EventArgs
 {
     /// <summary>
     /// The script system information.
     /// </summary>
-    public ScriptSystemInfo SystemInfo { get; set; } = info;
+    public DeviceScriptSystemStats SystemInfo { get; set; } = info;
 }
 
 /// <summary>

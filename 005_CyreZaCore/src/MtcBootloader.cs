@@ -327,7 +327,7 @@ namespace CyreZa.Core
             {
                 MessageType = CommsMessageType.cmtBootloader,
                 Command = CommsCommand.ccBootloader,
-                SubCommandA = (ushort)BootloaderCommand.Unlock,
+                SubCommandA = (byte)BootloaderCommand.Unlock,
                 SubCommandB = new MixedVar32(ptr),
                 SubCommandC = new MixedVar32(ptr32)
             };
@@ -357,7 +357,7 @@ namespace CyreZa.Core
             {
                 MessageType = CommsMessageType.cmtBootloader,
                 Command = CommsCommand.ccBootloader,
-                SubCommandA = (ushort)BootloaderCommand.Erase,
+                SubCommandA = (byte)BootloaderCommand.Erase,
                 SubCommandB = new MixedVar32(ptr),
                 SubCommandC = new MixedVar32(ptr32)
             };
@@ -413,7 +413,7 @@ namespace CyreZa.Core
             {
                 MessageType = CommsMessageType.cmtBootloader,
                 Command = CommsCommand.ccBootloader,
-                SubCommandA = (ushort)BootloaderCommand.Data,
+                SubCommandA = (byte)BootloaderCommand.Data,
                 SubCommandB = new MixedVar32(_uploader.SeqPos),
                 SubCommandC = new MixedVar32(position),
             };
@@ -525,7 +525,7 @@ namespace CyreZa.Core
             {
                 MessageType = CommsMessageType.cmtBootloader,
                 Command = CommsCommand.ccBootloader,
-                SubCommandA = (ushort)BootloaderCommand.Verify,
+                SubCommandA = (byte)BootloaderCommand.Verify,
                 SubCommandB = new MixedVar32(_uploader.Crc32)
             };
             _device.SendRequest("Bootloader Verify", _device.BootloaderPort, ref headerInfo);
@@ -597,7 +597,7 @@ namespace CyreZa.Core
             {
                 MessageType = CommsMessageType.cmtBootloader,
                 Command = CommsCommand.ccBootloader,
-                SubCommandA = (ushort)BootloaderCommand.Run,
+                SubCommandA = (byte)BootloaderCommand.Run,
             };
 
             _device.SendRequest("Bootloader Run", _device.BootloaderPort, ref headerInfo);
