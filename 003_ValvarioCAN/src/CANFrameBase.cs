@@ -31,7 +31,7 @@ public abstract class CANFrameBase : BindableBase, ICanMessage, IDisposable
 
     protected Valvario.Common.CanIdentifierTypes _idType = CanIdentifierTypes.Standard;
 
-    private Valvario.Common.MessageDirections _direction = Common.MessageDirections.Controller2Host;
+    private Valvario.Common.MessageDirections _direction = Common.MessageDirections.Receive;
     protected int _id = 0;
     protected int _dlc = 0;
     protected int _length = 0;
@@ -53,7 +53,7 @@ public abstract class CANFrameBase : BindableBase, ICanMessage, IDisposable
     #endregion
 
     #region ICommsMessage parents
-    public Valvario.Common.ConnectionTypes ConnectionType => Common.ConnectionTypes.Can;
+    public Valvario.Common.ConnectionTypes ConnectionType => Common.ConnectionTypes.CAN;
     #endregion
 
     /// <summary>
@@ -106,7 +106,7 @@ public abstract class CANFrameBase : BindableBase, ICanMessage, IDisposable
     /// <summary>
     /// Gets a displayable string with the direction of message transmission
     /// </summary>
-    public string DirectionString => _direction == Common.MessageDirections.Controller2Host ? "Rx" : "Tx";
+    public string DirectionString => _direction == Common.MessageDirections.Receive ? "Rx" : "Tx";
 
     /// <summary>
     /// Gets the data bytes of the CAN message frame, each byte wrapped in a nice object.
@@ -269,7 +269,7 @@ public abstract class CANFrameBase : BindableBase, ICanMessage, IDisposable
     /// </summary>
     public int Count
     {
-        get { return (Direction == Common.MessageDirections.Controller2Host) ? RxCount : TxCount; }
+        get { return (Direction == Common.MessageDirections.Receive) ? RxCount : TxCount; }
     }
 
     /// <summary>
@@ -431,7 +431,7 @@ public abstract class CANFrameBase : BindableBase, ICanMessage, IDisposable
         if (message.Id != this.ID)
             return false;
 
-        if (message.IsFd && DataRateMode != Common.CanDataRateModes.CanFD)
+        if (message.IsFd && DataRateMode != Common.CanDataRateModes.FlexibleDataRate)
             return false;
 
         if (message.Direction != this.Direction)
@@ -446,7 +446,7 @@ public abstract class CANFrameBase : BindableBase, ICanMessage, IDisposable
 
         UpdateData(message.Bytes, 0, Length);
 
-        if (this.Direction == Valvario.Common.MessageDirections.Controller2Host)
+        if (this.Direction == Valvario.Common.MessageDirections.Receive)
         {
             // Every received frame restarts the timeout window. The event fires only if the next
             // frame arrives late.
@@ -464,7 +464,7 @@ public abstract class CANFrameBase : BindableBase, ICanMessage, IDisposable
             _useHex = ShowValuesInHex;
         }
 
-        if (this.Direction == Valvario.Common.MessageDirections.Controller2Host)
+        if (this.Direction == Valvario.Common.MessageDirections.Receive)
             NewDataReceived?.Invoke(this, message);
         else
             MessageTransmitted?.Invoke(this, message);

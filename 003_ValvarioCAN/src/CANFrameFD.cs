@@ -8,7 +8,7 @@ namespace Valvario.CAN;
 /// </summary>
 public class CANFrameFD : CANFrameBase
 {
-    public override Valvario.Common.CanDataRateModes DataRateMode => Valvario.Common.CanDataRateModes.CanFD;
+    public override Valvario.Common.CanDataRateModes DataRateMode => Valvario.Common.CanDataRateModes.FlexibleDataRate;
 
     public override int DLC
     {

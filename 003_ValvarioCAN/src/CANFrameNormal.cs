@@ -8,7 +8,7 @@ namespace Valvario.CAN
 	/// </summary>
 	public class CANFrameNormal : CANFrameBase
 	{
-        public override Valvario.Common.CanDataRateModes DataRateMode => Valvario.Common.CanDataRateModes.CanSlow;
+        public override Valvario.Common.CanDataRateModes DataRateMode => Valvario.Common.CanDataRateModes.Normal;
 
         public override int DLC
 		{

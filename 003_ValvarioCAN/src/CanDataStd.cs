@@ -15,7 +15,7 @@ public abstract class CanDataBase
 
 	public abstract byte Dlc { get; set; }
 
-	public ConnectionTypes CommsType => ConnectionTypes.Can;
+	public ConnectionTypes CommsType => ConnectionTypes.CAN;
 
 	public int Id
 	{
@@ -59,7 +59,7 @@ public abstract class CanDataBase
 		Type = CanMessageTypeFlags.CanMsgStandard;
 		Dlc = 0;
 		TimeStamp = TimeSpan.Zero;
-		Direction = MessageDirections.Controller2Host;
+		Direction = MessageDirections.Receive;
 	}
 }
 
@@ -140,7 +140,7 @@ public class CanDataStd : CanDataBase, ICanData
 		{
 			message.Id = id;
 			message.Dlc = (byte)dlc;
-			message.Direction = MessageDirections.Host2Controller;
+			message.Direction = MessageDirections.Transmit;
 			if (extId) message.Type |= CanMessageTypeFlags.CanMsgExtended;
 
 			// Copies Length bytes derived from the clamped DLC. The data array must hold at least
@@ -215,7 +215,7 @@ public class CanDataFd : CanDataBase, ICanData
 		{
 			message.Id = id;
 			message.Dlc = (byte)dlc;
-			message.Direction = MessageDirections.Host2Controller;
+			message.Direction = MessageDirections.Transmit;
 			if (extId) message.Type |= CanMessageTypeFlags.CanMsgExtended;
 			Array.Copy(data, message.Bytes, message.Length);
 			return message;

@@ -18,9 +18,9 @@ public class CanInterfaceConfig
 
 	public CanInterfaceConfig()
 	{
-		DataRateMode = CanDataRateModes.CanSlow;
-		BitRateNominal = CanBitRatesNominal._250kBit;
-		BitRateFast = CanBitRatesFast._2MBit;
+		DataRateMode = CanDataRateModes.Normal;
+		BitRateNominal = CanBitRatesNominal.CAN_250K;
+		BitRateFast = CanBitRatesFast.CAN_2M;
 		SilentOnBus = false;
 		TerminationResistor = false;
 	}

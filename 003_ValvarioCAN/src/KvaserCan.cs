@@ -38,7 +38,7 @@ namespace Valvario.CAN
 
         public override CanInterfaceTypes InterfaceType => CanInterfaceTypes.Kvaser;
 
-        public override CanDriverStatus DriverStatus => DriversOk ? CanDriverStatus.Ok : CanDriverStatus.Missing;
+        public override CanDriverStatus DriverStatus => DriversOk ? CanDriverStatus.DriverOK : CanDriverStatus.DriverError;
         private bool _driversOk = false;
 
         public override bool SupportsCanFd => false;
@@ -105,7 +105,7 @@ namespace Valvario.CAN
             if (_driversOk)
             {
                 // Hardware is polled every 1000 ms only once the library has loaded.
-                _ = StartScanningForHardware(1000);
+                StartScanningForHardware(1000);
             }
             return _driversOk;
         }
@@ -119,7 +119,7 @@ namespace Valvario.CAN
                 return 0;
             }
 
-            Status = CanInterfaceStatus.Available;
+            Status = CanInterfaceStatus.DeviceFound;
 
             int previousAvailableChannels = _availableChannels;
             int availableChannels = 0;
@@ -150,7 +150,7 @@ namespace Valvario.CAN
 
             if (_availableChannels > 0)
             {
-                Status = CanInterfaceStatus.Ready;
+                Status = CanInterfaceStatus.DeviceFound;
             }
                      
                      
@@ -184,13 +184,13 @@ namespace Valvario.CAN
             }
 
             // Polling stops before opening, so a scan cannot run in the middle of a connect.
-            _ = StopScanningForHardware();
+            StopScanningForHardware();
             ResetCounters();
 
             int availableChannels = CheckInterfaceIsAvailable();
             if (availableChannels < 1)
             {
-                Logger?.Log("No CAN channels found.", LogLevel.Info);
+                Logger?.Log("No CAN channels found.", LogLevel.Informative);
             }
 
             // The first handle takes exclusive use and init access, so it is the one allowed to
@@ -205,7 +205,7 @@ namespace Valvario.CAN
             int openPhysicalChannel = -1;       // 0-7
             if (availableChannels > 0)        // Make sure we know about the device first
             {
-                Logger?.Log($"Kvaser CAN Interface available with {availableChannels} physical channels.", LogLevel.Info);
+                Logger?.Log($"Kvaser CAN Interface available with {availableChannels} physical channels.", LogLevel.Informative);
                 if (channel == -1)
                 {
                     // With channel -1, the first channel index that opens is used.
@@ -279,7 +279,7 @@ namespace Valvario.CAN
                 RaiseInterfaceConnected();
                 return true;
             }
-            _ = StartScanningForHardware(1000);
+            StartScanningForHardware(1000);
 
             return false;
 
@@ -292,8 +292,8 @@ namespace Valvario.CAN
             bool disconnected = false;
             disconnected = CloseChannel();
 
-            Logger?.Log("Kvaser CAN: Disconnected.", LogLevel.Info);            
-            Status = CanInterfaceStatus.Available | CanInterfaceStatus.Ready;
+            Logger?.Log("Kvaser CAN: Disconnected.", LogLevel.Informative);            
+            Status = CanInterfaceStatus.DeviceFound | CanInterfaceStatus.DeviceFound;
             RaiseInterfaceDisconnected();
             return disconnected;           
         }
@@ -349,7 +349,7 @@ namespace Valvario.CAN
             
             if (channelClosed)
             {
-                Logger?.Log($"Kvaser CAN: Channel {_openChannel} closed.", LogLevel.Info);
+                Logger?.Log($"Kvaser CAN: Channel {_openChannel} closed.", LogLevel.Informative);
                 // The handle map and open channel are cleared only on success, so a failed close
                 // can be tried again.
                 _threadHandles.Clear();
@@ -367,10 +367,10 @@ namespace Valvario.CAN
         /// </summary>
         private static int GetPresetBitRate(CanBitRatesNominal bitRate)
         {
-            if (bitRate == CanBitRatesNominal.B125kBit) return (int)canBITRATE_125K;       //-4
-            if (bitRate == CanBitRatesNominal.B250kBit) return (int)canBITRATE_250K;       //-3
-            if (bitRate == CanBitRatesNominal.B500kBit) return (int)canBITRATE_500K;       //-2
-            if (bitRate == CanBitRatesNominal.B1mBit) return (int)canBITRATE_1M;           //-1
+            if (bitRate == CanBitRatesNominal.CAN_125K) return (int)canBITRATE_125K;       //-4
+            if (bitRate == CanBitRatesNominal.CAN_250K) return (int)canBITRATE_250K;       //-3
+            if (bitRate == CanBitRatesNominal.CAN_500K) return (int)canBITRATE_500K;       //-2
+            if (bitRate == CanBitRatesNominal.CAN_1M) return (int)canBITRATE_1M;           //-1
 
             // 0 means no preset exists, and SetNominalBitRate rejects it before calling
             // canSetBusParams.
@@ -444,7 +444,7 @@ namespace Valvario.CAN
             // Setting the direction changes the caller's message object.
             if (message == null) return false;
 
-            message.Direction = MessageDirections.Tx;
+            message.Direction = MessageDirections.Transmit;
 
             int messageFlags = 0;
 
@@ -541,7 +541,7 @@ namespace Valvario.CAN
                         if (pCanPoolFd.Rent(out CanDataFd canData))
                         {
                             canData.Id = id;
-                            canData.Direction = MessageDirections.Rx;
+                            canData.Direction = MessageDirections.Receive;
                             canData.Type |= CanMessageTypeFlags.CanMsgFlexibleDataRate;
                             canData.Dlc = (byte)DLC;
                             canData.TimeStamp = TimeSpan.FromMilliseconds(time);
@@ -560,7 +560,7 @@ namespace Valvario.CAN
                         if (pCanPoolStd.Rent(out CanDataStd canData))
                         {
                             canData.Id = id;
-                            canData.Direction = MessageDirections.Rx;
+                            canData.Direction = MessageDirections.Receive;
                             canData.Type |= CanMessageTypeFlags.CanMsgFlexibleDataRate;
                             canData.Dlc = (byte)DLC;
                             canData.TimeStamp = TimeSpan.FromMilliseconds(time);

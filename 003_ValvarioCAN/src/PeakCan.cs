@@ -23,7 +23,7 @@ namespace Valvario.CAN
 
         #endregion
 
-        public override CanInterfaceTypes InterfaceType => CanInterfaceTypes.Peak;
+        public override CanInterfaceTypes InterfaceType => CanInterfaceTypes.PeakCAN;
 
         // Assign the relevant members from the incoming config data
         public override bool SetConfig(CanInterfaceConfig config)

@@ -95,8 +95,8 @@ public class PeakCanBase : CanInterfaceBase
 
     public override CanDriverStatus DriverStatus => this.DriversOk switch
     {
-        false => CanDriverStatus.NotFound,
-        _ => CanDriverStatus.Found
+        false => CanDriverStatus.DriverError,
+        _ => CanDriverStatus.DriverOK
     };
 
     /// <summary>
@@ -110,7 +110,7 @@ public class PeakCanBase : CanInterfaceBase
         get => this._supportsCanFd;
     }
 
-    public override bool CanSetHardware => base.Status >= CanInterfaceStatus.Online;
+    public override bool CanSetHardware => base.Status >= CanInterfaceStatus.Connected;
 
     #endregion
 
@@ -274,16 +274,16 @@ public class PeakCanBase : CanInterfaceBase
         TPCANBaudrate pcanBitRate;
         switch (bitRate)
         {
-            case CanBitRatesNominal.Rate125k:
+            case CanBitRatesNominal.CAN_125K:
                 pcanBitRate = TPCANBaudrate.PCAN_BAUD_125K;
                 break;
-            case CanBitRatesNominal.Rate250k:
+            case CanBitRatesNominal.CAN_250K:
                 pcanBitRate = TPCANBaudrate.PCAN_BAUD_250K;
                 break;
-            case CanBitRatesNominal.Rate500k:
+            case CanBitRatesNominal.CAN_500K:
                 pcanBitRate = TPCANBaudrate.PCAN_BAUD_500K;
                 break;
-            case CanBitRatesNominal.Rate1M:
+            case CanBitRatesNominal.CAN_1M:
                 pcanBitRate = TPCANBaudrate.PCAN_BAUD_1M;
                 break;
             default:
@@ -315,27 +315,27 @@ public class PeakCanBase : CanInterfaceBase
         switch (bitRateSlow)
         {
             // 80/40 = 2 MHz, over 1+13+2 = 16 quanta, gives 125 kbit/s.
-            case CanBitRatesNominal.Rate125k:
+            case CanBitRatesNominal.CAN_125K:
                 nomBrp = 40;
                 nomTseg1 = 13;
                 nomTseg2 = 2;
                 nomSjw = 1;
                 break;
             // 80/20 = 4 MHz, over 1+12+3 = 16 quanta, gives 250 kbit/s.
-            case CanBitRatesNominal.Rate250k:
+            case CanBitRatesNominal.CAN_250K:
                 nomBrp = 20;
                 nomTseg1 = 12;
                 nomTseg2 = 3;
                 nomSjw = 3;
                 break;
-            case CanBitRatesNominal.Rate500k:
+            case CanBitRatesNominal.CAN_500K:
                 nomBrp = 2;
                 nomTseg1 = 63;
                 nomTseg2 = 16;
                 nomSjw = 16;
                 break;
             // 80/10 = 8 MHz, over 1+5+2 = 8 quanta, gives 1 Mbit/s.
-            case CanBitRatesNominal.Rate1M:
+            case CanBitRatesNominal.CAN_1M:
                 nomBrp = 10;
                 nomTseg1 = 5;
                 nomTseg2 = 2;
@@ -346,27 +346,27 @@ public class PeakCanBase : CanInterfaceBase
         switch (bitRateFast)
         {
             // 80/10 = 8 MHz, over 1+5+2 = 8 quanta, gives 1 Mbit/s in the data phase.
-            case CanBitRatesFast.Rate1M:
+            case CanBitRatesFast.CAN_1M:
                 dataBrp = 10;
                 dataTseg1 = 5;
                 dataTseg2 = 2;
                 dataSjw = 2;
                 break;
-            case CanBitRatesFast.Rate2M:
+            case CanBitRatesFast.CAN_2M:
                 dataBrp = 2;
                 dataTseg1 = 15;
                 dataTseg2 = 4;
                 dataSjw = 4;
                 break;
             // 80/2 = 40 MHz, over 1+7+2 = 10 quanta, gives 4 Mbit/s.
-            case CanBitRatesFast.Rate4M:
+            case CanBitRatesFast.CAN_4M:
                 dataBrp = 2;
                 dataTseg1 = 7;
                 dataTseg2 = 2;
                 dataSjw = 1;
                 break;
             // 80/1 = 80 MHz, over 1+11+4 = 16 quanta, gives 5 Mbit/s.
-            case CanBitRatesFast.Rate5M:
+            case CanBitRatesFast.CAN_5M:
                 dataBrp = 1;
                 dataTseg1 = 11;
                 dataTseg2 = 4;
@@ -388,7 +388,7 @@ public class PeakCanBase : CanInterfaceBase
         // error code.
         while (true)
         {
-            TPCANStatus retVal = this.DataRateMode == CanDataRateModes.Fd ? ReadMessageFd() : ReadMessage();
+            TPCANStatus retVal = this.DataRateMode == CanDataRateModes.FlexibleDataRate ? ReadMessageFd() : ReadMessage();
 
             switch (retVal)
             {
@@ -479,7 +479,7 @@ public class PeakCanBase : CanInterfaceBase
 
         canData.Id = (int)msg.ID;
         canData.Dlc = msg.LEN;
-        canData.Type = msg.MSGTYPE;
+        canData.Type = (CanMessageTypeFlags)msg.MSGTYPE;
         canData.TimeStamp = TimeSpan.FromMicroseconds(us);
         for (var i = canData.Length; --i >= 0;)
             canData.Bytes[i] = msg.DATA[i];
@@ -496,7 +496,7 @@ public class PeakCanBase : CanInterfaceBase
         if (!this.pCanPoolFd.Rent(out var canData, true)) return;
         canData.Id = (int)msg.ID;
         canData.Dlc = (byte)msg.DLC;
-        canData.Type = msg.MSGTYPE;
+        canData.Type = (CanMessageTypeFlags)msg.MSGTYPE;
         canData.TimeStamp = TimeSpan.FromMicroseconds(timeStampFd);
         for (var i = canData.Length; --i >= 0;)
             canData.Bytes[i] = msg.DATA[i];
@@ -536,7 +536,7 @@ public class PeakCanBase : CanInterfaceBase
             PCANBasic.Reset(CanHandle);
         }
 
-        if (eError > CanErrorType.CanErrNone)
+        if (eError > CanErrorType.CounterUpdate)
         {
             var errMessage =
                 $"CAN {eDirection}[{(eDirection == CanErrorDirection.ErrorDuringReceive ? rxError : txError)}]: {eError}: {ePosition}";
@@ -573,8 +573,8 @@ public class PeakCanBase : CanInterfaceBase
 
         // The status is moved to Scanning only while not yet connecting, and an existing NoPower
         // status is kept.
-        if (this.Status < CanInterfaceStatus.Connecting && Status != CanInterfaceStatus.NoPower)
-            Status = CanInterfaceStatus.Scanning;
+        if (this.Status < CanInterfaceStatus.Connecting && Status != CanInterfaceStatus.HardwareInUse)
+            Status = CanInterfaceStatus.Searching;
 
         // Get TPCANHandle of interface
         var stsResult = PCANBasic.LookUpChannel(filter, out var foundHandle);
@@ -627,7 +627,7 @@ public class PeakCanBase : CanInterfaceBase
         else if (stsResult == TPCANStatus.PCAN_ERROR_HWINUSE)
         {
             // A hardware-in-use result is shown as NoPower.
-            Status = CanInterfaceStatus.NoPower;
+            Status = CanInterfaceStatus.HardwareInUse;
         }
         else
         {
@@ -636,8 +636,8 @@ public class PeakCanBase : CanInterfaceBase
 
         if (foundHandle > 0 && Status < CanInterfaceStatus.Connecting)
             Status = _channelCondition == ChannelCondition.Available
-                ? CanInterfaceStatus.Found
-                : CanInterfaceStatus.NoPower;
+                ? CanInterfaceStatus.DeviceFound
+                : CanInterfaceStatus.HardwareInUse;
 
         // Found and lost events fire only when the handle changes between calls.
         if (previousHandle != foundHandle)
@@ -661,7 +661,7 @@ public class PeakCanBase : CanInterfaceBase
         if (channelHandle == 0) return false;
         // Once a handle is claimed and found, the cached result is returned instead of opening the
         // channel again, which would clash with the live connection.
-        if (CanHandle > 0 && Status >= CanInterfaceStatus.Found) return pIsValvarioInterface;
+        if (CanHandle > 0 && Status >= CanInterfaceStatus.DeviceFound) return pIsValvarioInterface;
 
         var buffer = new StringBuilder(32);
         var stsResult = PCANBasic.GetValue(channelHandle, TPCANParameter.PCAN_DEVICE_PART_NUMBER, buffer, 32);
@@ -674,7 +674,7 @@ public class PeakCanBase : CanInterfaceBase
 
         if (deviceNoPower)
         {
-            Status = CanInterfaceStatus.NoPower;
+            Status = CanInterfaceStatus.HardwareInUse;
             return false;
         }
         // Only this USB part number is probed for the GPIO signature. Any other part is never
@@ -751,7 +751,7 @@ public class PeakCanBase : CanInterfaceBase
     public override bool Connect(int channel = -1, bool useFd = false)
     {
         if (!this._driversOk) return false;
-        if (Status >= CanInterfaceStatus.Connected) return true;
+        if (Status >= CanInterfaceStatus.ConnectedReadOnly) return true;
 
         var oldStatus = Status;
         Status = CanInterfaceStatus.Connecting;
@@ -759,12 +759,12 @@ public class PeakCanBase : CanInterfaceBase
         this.StopScanningForHardware();
         ResetCounters();
 
-        Logger?.Log($"Connecting to {pDeviceName} interface...", LogLevel.Info);
+        Logger?.Log($"Connecting to {pDeviceName} interface...", LogLevel.Informative);
 
         var foundHandle = CheckInterfaceIsAvailable();
         if (foundHandle < 1)
         {
-            Logger?.Log("No CAN channels found.", LogLevel.Info);
+            Logger?.Log("No CAN channels found.", LogLevel.Informative);
             Status = oldStatus;
             this.StartScanningForHardware();
             return false;
@@ -774,19 +774,19 @@ public class PeakCanBase : CanInterfaceBase
         this.CanHandle = (ushort)foundHandle;
         
         _supportsCanFd = CheckCanFdSupport();
-        if (Config.DataRateMode == CanDataRateModes.Fd && !_supportsCanFd)
+        if (Config.DataRateMode == CanDataRateModes.FlexibleDataRate && !_supportsCanFd)
         {
             // Revert to CMS
             Logger?.Log($"{pLibraryName}: Flexible Data Rate mode not supported by hardware.", LogLevel.Error);
             // Masking with Cms clears the FD flag and keeps the classic mode.
-            Config.DataRateMode &= CanDataRateModes.Cms;
+            Config.DataRateMode &= CanDataRateModes.Normal;
             RaiseStatusChanged();
         }
 
         if (this._channelCondition == ChannelCondition.Available)
         {
             TPCANStatus stsResult;
-            if (_supportsCanFd && this.DataRateMode == CanDataRateModes.Fd)
+            if (_supportsCanFd && this.DataRateMode == CanDataRateModes.FlexibleDataRate)
             {
                 _bitrateFd = GetBaudRateFD(BitRateNominal, BitRateFast);
                 stsResult = PCANBasic.InitializeFD(this.CanHandle, _bitrateFd);
@@ -799,7 +799,7 @@ public class PeakCanBase : CanInterfaceBase
 
             if (stsResult != TPCANStatus.PCAN_ERROR_OK)
             {
-                Logger?.Log($"{pLibraryName}: Can not initialise: " + ShowStatus(stsResult), LogLevel.Info);
+                Logger?.Log($"{pLibraryName}: Can not initialise: " + ShowStatus(stsResult), LogLevel.Informative);
                 // A read thread still running would hold the handle, so it is torn down before the
                 // status is restored.
                 if (_threadRun) Disconnect();
@@ -832,15 +832,15 @@ public class PeakCanBase : CanInterfaceBase
                     || this._channelCondition == ChannelCondition.Occupied)
         {
             Logger?.Log($"{pLibraryName}: CAN Hardware in use by another application.", LogLevel.Error);
-            this.Status = CanInterfaceStatus.NoPower;
+            this.Status = CanInterfaceStatus.HardwareInUse;
             return false;
         }
 
         // Only an available channel becomes Online. Any other condition that gets this far ends as
         // Connected, and SendCanMessage refuses to send then.
         this.Status = (this._channelCondition == ChannelCondition.Available
-                          ? CanInterfaceStatus.Online
-                          : CanInterfaceStatus.Connected);
+                          ? CanInterfaceStatus.Connected
+                          : CanInterfaceStatus.ConnectedReadOnly);
 
         Logger?.Log($"{pLibraryName}: Connected.", LogLevel.Debug);
 
@@ -877,7 +877,7 @@ public class PeakCanBase : CanInterfaceBase
 
         var resultSilentMode = PCANBasic.SetValue(channel, TPCANParameter.PCAN_LISTEN_ONLY, ref parameter, 4);
         if (resultSilentMode != TPCANStatus.PCAN_ERROR_OK)
-            Logger?.Log($"{pLibraryName}: Can not set Silent Mode: " + ShowStatus(resultSilentMode), LogLevel.Info);
+            Logger?.Log($"{pLibraryName}: Can not set Silent Mode: " + ShowStatus(resultSilentMode), LogLevel.Informative);
         
         return resultSilentMode;
     }
@@ -902,11 +902,11 @@ public class PeakCanBase : CanInterfaceBase
         this.CanHandle = 0;
 
         // Status is no longer valid - reset values
-        Logger?.Log(pLibraryName + ": Disconnected.", LogLevel.Info);
+        Logger?.Log(pLibraryName + ": Disconnected.", LogLevel.Informative);
 
         // A NoCommunications status set by SetInterfaceConfig during a reconfigure is kept and not
         // overwritten.
-        if (stsLast != CanInterfaceStatus.NoCommunications)
+        if (stsLast != CanInterfaceStatus.UpdatingConfig)
             this.Status = CanInterfaceStatus.Disconnected;
         
         RaiseInterfaceDisconnected();
@@ -919,7 +919,7 @@ public class PeakCanBase : CanInterfaceBase
 
         // The Online state is captured before any disconnect, so a connected interface reconnects
         // with the new settings.
-        var pConnected = this.Status == CanInterfaceStatus.Online;
+        var pConnected = this.Status == CanInterfaceStatus.Connected;
 
         // Only changes that affect the bus force a disconnect. Other fields are simply stored.
         if (config.DataRateMode != Config.DataRateMode
@@ -928,7 +928,7 @@ public class PeakCanBase : CanInterfaceBase
             || config.SilentOnBus != Config.SilentOnBus
             || config.TerminationResistor != Config.TerminationResistor)
         {
-            this.Status = CanInterfaceStatus.NoCommunications;
+            this.Status = CanInterfaceStatus.UpdatingConfig;
             if (DriversOk) this.Disconnect();
             this.Status = CanInterfaceStatus.Disconnected;
         }
@@ -947,10 +947,10 @@ public class PeakCanBase : CanInterfaceBase
     public override bool SendCanMessage(ICanData message)
     {
         if (!DriversOk || CanHandle < 1) return false;
-        if (Status != CanInterfaceStatus.Online) return false;
+        if (Status != CanInterfaceStatus.Connected) return false;
         if (message == null) return false;
 
-        message.Direction = MessageDirections.Sent;
+        message.Direction = MessageDirections.Transmit;
         // Sent frames are stamped from the system tick, in milliseconds since start.
         message.TimeStamp = TimeSpan.FromMilliseconds(Environment.TickCount64);
 
@@ -963,7 +963,7 @@ public class PeakCanBase : CanInterfaceBase
             var sendMsgFd = new TPCANMsgFD
             {
                 DATA = new byte[64],
-                MSGTYPE = message.Type,
+                MSGTYPE = (TPCANMessageType)message.Type,
                 ID = (uint)message.Id,
                 DLC = message.Dlc
             };
@@ -980,7 +980,7 @@ public class PeakCanBase : CanInterfaceBase
             var sendMsg = new TPCANMsg
             {
                 DATA = new byte[8],
-                MSGTYPE = message.Type,
+                MSGTYPE = (TPCANMessageType)message.Type,
                 ID = (uint)message.Id,
                 LEN = message.Dlc
             };
@@ -1013,8 +1013,8 @@ public class PeakCanBase : CanInterfaceBase
         this.pCanCheckTimer?.Start();
         
         // An Online interface keeps its status while the timer only watches it.
-        if (Status != CanInterfaceStatus.Online) 
-            this.Status = CanInterfaceStatus.Scanning;
+        if (Status != CanInterfaceStatus.Connected) 
+            this.Status = CanInterfaceStatus.Searching;
     }
 
     protected override void OnHardwareScanInterval(object? sender, ElapsedEventArgs e)
@@ -1028,7 +1028,7 @@ public class PeakCanBase : CanInterfaceBase
         // next tick.
         this.pCanCheckTimer?.Stop();
 
-        if (Status == CanInterfaceStatus.Online) CheckCanStatus();
+        if (Status == CanInterfaceStatus.Connected) CheckCanStatus();
         else CheckInterfaceIsAvailable();
 
         this.pCanCheckTimer?.Start();

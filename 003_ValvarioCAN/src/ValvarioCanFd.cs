@@ -28,7 +28,7 @@ namespace Valvario.CAN
 
         #endregion
 
-        public override CanInterfaceTypes InterfaceType => CanInterfaceTypes.Valvario;
+        public override CanInterfaceTypes InterfaceType => CanInterfaceTypes.ValvarioMCAN;
 
         /// <summary>
         /// Both output pins: 0x04 for silent mode OR 0x10 for termination gives 0x14.
@@ -88,7 +88,7 @@ namespace Valvario.CAN
 
             if (error != TPCANStatus.PCAN_ERROR_OK)
             {
-                Logger?.Log($"{pLibraryName}: Can not set IO Configuration: {ShowStatus(error)}", LogLevel.Info);
+                Logger?.Log($"{pLibraryName}: Can not set IO Configuration: {ShowStatus(error)}", LogLevel.Informative);
             }
             return error;
         }
@@ -99,7 +99,7 @@ namespace Valvario.CAN
 
             if (error != TPCANStatus.PCAN_ERROR_OK)
             {
-                Logger?.Log(pLibraryName + ": Can not set Silent Mode: " + ShowStatus(error), LogLevel.Info);
+                Logger?.Log(pLibraryName + ": Can not set Silent Mode: " + ShowStatus(error), LogLevel.Informative);
             }
 
             return error;
@@ -111,7 +111,7 @@ namespace Valvario.CAN
 
             if (error != TPCANStatus.PCAN_ERROR_OK)
             {
-                Logger?.Log(pLibraryName + ": Can not set Bus Termination: " + ShowStatus(error), LogLevel.Info);
+                Logger?.Log(pLibraryName + ": Can not set Bus Termination: " + ShowStatus(error), LogLevel.Informative);
             }
 
             return error;

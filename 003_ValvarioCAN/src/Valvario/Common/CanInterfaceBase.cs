@@ -65,7 +65,7 @@ public abstract class CanInterfaceBase : BindableBase, ICanInterface
 
 	internal IAppLoggerFactory Logger => _appLoggerFactory;
 
-	public virtual CanInterfaceTypes InterfaceType => CanInterfaceTypes.NotDefined;
+	public virtual CanInterfaceTypes InterfaceType => CanInterfaceTypes.None;
 
 	public abstract bool SupportsCanFd { get; }
 
@@ -94,14 +94,14 @@ public abstract class CanInterfaceBase : BindableBase, ICanInterface
 	/// <summary>
 	/// Returns true, if the Interface is operating, so that CAN Filter Masks, etc., can be re-programmed.
 	/// </summary>
-	public virtual bool CanSetHardware => Status >= CanInterfaceStatus.Operational;
+	public virtual bool CanSetHardware => Status >= CanInterfaceStatus.Connected;
 
 	/// <summary>
 	/// Gets or sets the CAN data rate mode.
 	/// If the hardware doesn't support CanFD, then this property will instantly change back to CanSlow.
 	/// If CanFD is supported, the calling code must check the <see cref="CanInterfaceBase.DataRateMode"/> property if it has changed.
 	/// </summary>
-	public virtual CanDataRateModes DataRateMode => SupportsCanFd ? pConfig.DataRateMode : CanDataRateModes.CanSlow;
+	public virtual CanDataRateModes DataRateMode => SupportsCanFd ? pConfig.DataRateMode : CanDataRateModes.Normal;
 
 	/// <summary>
 	/// Gets or sets the actual CAN bit rate.
@@ -188,7 +188,7 @@ public abstract class CanInterfaceBase : BindableBase, ICanInterface
 	{
 		// A scan is never started while the adapter is Active. This keeps the scan timer from
 		// running alongside a live connection.
-		if (Status == CanInterfaceStatus.Active) return;
+		if (Status == CanInterfaceStatus.Connected) return;
 		
 		// Scanning repeats on every interval until StopScanningForHardware is called. This differs
 		// from the one-shot timer set up in the constructor.
@@ -196,7 +196,7 @@ public abstract class CanInterfaceBase : BindableBase, ICanInterface
 		pCanCheckTimer.Interval = interval;
 		pCanCheckTimer?.Start();
 
-		Status = CanInterfaceStatus.Scanning;
+		Status = CanInterfaceStatus.Searching;
 	}
 
 	public virtual void StopScanningForHardware()
@@ -205,7 +205,7 @@ public abstract class CanInterfaceBase : BindableBase, ICanInterface
 
 		// Only the Scanning status is dropped back to Idle. A status set by a derived class, such
 		// as Operational, is left as it is.
-		if (Status == CanInterfaceStatus.Scanning) Status = CanInterfaceStatus.Idle;
+		if (Status == CanInterfaceStatus.Searching) Status = CanInterfaceStatus.NoInterface;
 	}
 
 	public abstract bool SendCanMessage(ICanData message);
