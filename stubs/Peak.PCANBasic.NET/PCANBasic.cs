@@ -225,6 +225,8 @@ namespace Peak.Can.Basic.BackwardCompatibility
                 {
                     case TPCANParameter.PCAN_RECEIVE_EVENT:
                         BusSimulation.ReceiveEvent = buffer;
+                        // Frames already waiting are announced at once.
+                        if (BusSimulation.ReceiveQueue.Count > 0) SetEvent(buffer);
                         break;
                     case TPCANParameter.PCAN_IO_DIGITAL_SET:
                         BusSimulation.Parameters[TPCANParameter.PCAN_IO_DIGITAL_VALUE] = outputs | buffer;
@@ -331,15 +333,20 @@ namespace Peak.Can.Basic.BackwardCompatibility
                 BusSimulation.ReceiveQueue.Enqueue((frame, (ulong)(_clock.Elapsed.Ticks / 10)));
                 eventHandle = BusSimulation.ReceiveEvent;
             }
-            if (eventHandle != 0)
-            {
-                // The caller passed the native handle of its own event; set that event through it.
-                using var signal = new EventWaitHandle(false, EventResetMode.AutoReset);
-                signal.SafeWaitHandle.Dispose();
-                signal.SafeWaitHandle = new SafeWaitHandle((nint)eventHandle, false);
-                signal.Set();
-            }
+            SetEvent(eventHandle);
             return true;
+        }
+
+        /// <summary>
+        /// Sets the caller's event through the native handle it registered (0: none registered).
+        /// </summary>
+        private static void SetEvent(uint eventHandle)
+        {
+            if (eventHandle == 0) return;
+            using var signal = new EventWaitHandle(false, EventResetMode.AutoReset);
+            signal.SafeWaitHandle.Dispose();
+            signal.SafeWaitHandle = new SafeWaitHandle((nint)eventHandle, false);
+            signal.Set();
         }
 
         private static TPCANStatus Dequeue(ushort channel, out TPCANMsgFD frame, out ulong micros)

@@ -1,0 +1,67 @@
+using Kvaser.CanLib;
+using Valvario.CAN;
+using Valvario.Common;
+
+namespace CyreZa.Tests;
+
+public class CanKvaserTests : IDisposable
+{
+    private readonly KvaserCan _kvaser = KvaserCan.GetInstance();
+    private ICanMessage? _frame;
+    private readonly ManualResetEventSlim _received = new();
+
+    public CanKvaserTests() => _kvaser.NewCanMessageReceived += OnReceived;
+
+    public void Dispose()
+    {
+        _kvaser.NewCanMessageReceived -= OnReceived;
+        _kvaser.Shutdown();
+        _kvaser.SetAppLogger(null!);
+        BusSimulation.AdapterPresent = true;
+        _frame?.Dispose();
+    }
+
+    private void OnReceived(object? sender, ICanData data)
+    {
+        _frame = CANFrameBase.CreateFrom(data);
+        _received.Set();
+    }
+
+    [Fact]
+    public void WrittenFrameComesBackDecoded()
+    {
+        Assert.True(_kvaser.Init());
+        Assert.True(_kvaser.Connect());
+
+        Assert.True(CanDataStd.SendFrame(_kvaser, 0x123, 2, new byte[] { 0xAB, 0xCD }));
+
+        Assert.True(_received.Wait(2000));
+        Assert.Equal(0x123, _frame!.ID);
+        Assert.Equal(CanIdentifierTypes.Standard, _frame.IdType);
+        Assert.Equal(2, _frame.DLC);
+        Assert.Equal(new byte[] { 0xAB, 0xCD }, _frame.Bytes[..2]);
+        Assert.Equal(1, _kvaser.TxCount);
+    }
+
+    [Fact]
+    public void NominalBitRateSettingReachesDriver()
+    {
+        Assert.True(_kvaser.Init());
+        Assert.True(_kvaser.SetConfig(new CanInterfaceConfig { BitRateNominal = CanBitRatesNominal.CAN_500K }));
+        Assert.True(_kvaser.Connect());
+        Assert.Equal(Canlib.canBITRATE_500K, BusSimulation.Bitrate);
+    }
+
+    [Fact]
+    public void ConnectWithoutAdapterFailsAndLogsError()
+    {
+        var logger = new ListLogger();
+        _kvaser.SetAppLogger(new BaseAppLoggerFactory(new IAppLogger[] { logger }));
+        BusSimulation.AdapterPresent = false;
+
+        Assert.True(_kvaser.Init());
+        Assert.False(_kvaser.Connect());
+        Assert.Contains(("Kvaser CAN: Failed to connect.", LogLevel.Error), logger.Entries);
+        Assert.NotEqual(CanInterfaceStatus.Connected, _kvaser.Status);
+    }
+}

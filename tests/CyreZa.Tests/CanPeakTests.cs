@@ -1,0 +1,69 @@
+using Peak.Can.Basic;
+using Peak.Can.Basic.BackwardCompatibility;
+using Valvario.CAN;
+using Valvario.Common;
+
+namespace CyreZa.Tests;
+
+public class CanPeakTests : IDisposable
+{
+    /// <summary>
+    /// A PeakCan as at program start: the shared "Peak device found" flag is cleared.
+    /// </summary>
+    private sealed class FreshPeakCan : PeakCan
+    {
+        public FreshPeakCan() => pPeakDeviceFound = false;
+    }
+
+    private readonly FreshPeakCan _peak = new();
+
+    public void Dispose() => _peak.Shutdown();
+
+    [Fact]
+    public void WrittenFrameComesBackDecoded()
+    {
+        ICanMessage? frame = null;
+        using var received = new ManualResetEventSlim();
+        _peak.NewCanMessageReceived += (_, data) => { frame = CANFrameBase.CreateFrom(data); received.Set(); };
+        Assert.True(_peak.Init());
+        Assert.True(_peak.Connect());
+
+        var message = CanDataStd.RentAndFill(0x18FF1234, 3, new byte[] { 0x11, 0x22, 0x33 })!;
+        Assert.True(_peak.SendCanMessage(message));
+        CanDataStd.Return(message);
+
+        Assert.True(received.Wait(2000));
+        using (frame)
+        {
+            Assert.Equal(0x18FF1234, frame!.ID);
+            Assert.Equal(CanIdentifierTypes.Extended, frame.IdType);
+            Assert.Equal(3, frame.DLC);
+            Assert.Equal(new byte[] { 0x11, 0x22, 0x33 }, frame.Bytes[..3]);
+        }
+    }
+
+    [Fact]
+    public void NominalBitRateSettingReachesDriver()
+    {
+        _peak.SetConfig(new CanInterfaceConfig { BitRateNominal = CanBitRatesNominal.CAN_125K });
+        Assert.True(_peak.Init());
+        Assert.True(_peak.Connect());
+        Assert.Equal(TPCANBaudrate.PCAN_BAUD_125K, BusSimulation.Baudrate);
+    }
+
+    [Fact]
+    public void BusErrorFrameIsReportedToCaller()
+    {
+        string? error = null;
+        _peak.ErrorDetected += (_, e) => error = e.Message;
+        Assert.True(_peak.Init());
+        Assert.True(_peak.Connect());
+
+        // Bit error while receiving, in the data field, receive error count 5.
+        Assert.True(BusSimulation.Push(1, TPCANMessageType.PCAN_MESSAGE_ERRFRAME, 1, 10, 5, 0));
+
+        Assert.True(SpinWait.SpinUntil(() => error != null, 2000));
+        Assert.Equal("CAN ErrorDuringReceive[5]: BitError: DataField", error);
+        Assert.Equal(5, _peak.RxError);
+    }
+}
