@@ -561,7 +561,6 @@ namespace Valvario.CAN
                         {
                             canData.Id = id;
                             canData.Direction = MessageDirections.Receive;
-                            canData.Type |= CanMessageTypeFlags.CanMsgFlexibleDataRate;
                             canData.Dlc = (byte)DLC;
                             canData.TimeStamp = TimeSpan.FromMilliseconds(time);
 

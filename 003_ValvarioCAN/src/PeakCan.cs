@@ -35,6 +35,9 @@ namespace Valvario.CAN
         public override int CheckInterfaceIsAvailable()
         {
             // false selects non-Valvario devices, as opposed to the true passed by ValvarioCanFd.
+            // The shared flag tells whether the other interface holds the device, so this one's own
+            // flag is cleared first; otherwise each scan after a find would lose the device again.
+            PeakCanBase.pPeakDeviceFound = false;
             int count = CheckPeakInterfaceIsAvailable(false);
             // Records in shared base state that a Peak device was found.
             PeakCanBase.pPeakDeviceFound = count > 0;

@@ -778,8 +778,8 @@ public class PeakCanBase : CanInterfaceBase
         {
             // Revert to CMS
             Logger?.Log($"{pLibraryName}: Flexible Data Rate mode not supported by hardware.", LogLevel.Error);
-            // Masking with Cms clears the FD flag and keeps the classic mode.
-            Config.DataRateMode &= CanDataRateModes.Normal;
+            // Back to the classic (Normal) data rate mode.
+            Config.DataRateMode = CanDataRateModes.Normal;
             RaiseStatusChanged();
         }
 

@@ -69,6 +69,7 @@ namespace Valvario.CAN
         // Overwrite base and use all channels
         public override int CheckInterfaceIsAvailable()
         {
+            PeakCanBase.pValvarioDeviceFound = false;
             int count = CheckPeakInterfaceIsAvailable(true);
             PeakCanBase.pValvarioDeviceFound = count > 0;
 

@@ -7,15 +7,7 @@ namespace CyreZa.Tests;
 
 public class CanPeakTests : IDisposable
 {
-    /// <summary>
-    /// A PeakCan as at program start: the shared "Peak device found" flag is cleared.
-    /// </summary>
-    private sealed class FreshPeakCan : PeakCan
-    {
-        public FreshPeakCan() => pPeakDeviceFound = false;
-    }
-
-    private readonly FreshPeakCan _peak = new();
+    private readonly PeakCan _peak = new();
 
     public void Dispose() => _peak.Shutdown();
 
@@ -25,6 +17,8 @@ public class CanPeakTests : IDisposable
         ICanMessage? frame = null;
         using var received = new ManualResetEventSlim();
         _peak.NewCanMessageReceived += (_, data) => { frame = CANFrameBase.CreateFrom(data); received.Set(); };
+        // The hardware scan finds the adapter, and the connect after it finds it again.
+        Assert.True(_peak.CheckInterfaceIsAvailable() > 0);
         Assert.True(_peak.Init());
         Assert.True(_peak.Connect());
 
