@@ -279,7 +279,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
 
         newMsg.Port = port;
         newMsg.Direction = MessageDirections.Transmit;
-        newMsg.Serialise<CommsHeaderInfo>(ref headerInfo);
+        newMsg.Serialise(ref headerInfo);
         newMsg.GenerateCheckSum();
 
         if (Comms.EnqueueMessage(label, newMsg.Port, newMsg, replyExpected))
