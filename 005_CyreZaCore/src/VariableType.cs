@@ -181,7 +181,7 @@ namespace CyreZa.Core
             if (buffer == null || buffer.Length < DataSize)
             { return 0; }
 
-            buffer.WriteToBuffer(_rawValue);
+            buffer.WriteToBuffer(_rawValue, 0);
                         
             return DataSize;
         }
