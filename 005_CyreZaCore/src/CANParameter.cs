@@ -845,6 +845,42 @@ public class CANParameter : Variable, ICanParameter
         return false;
     }
 
+    /// <summary>
+    /// Writes the members in the byte layout that ReadFromBuffer reads, starting at the member the
+    /// id names (the whole parameter when id is -1).
+    /// </summary>
+    public override int WriteToBuffer(Span<byte> buffer, int id = -1)
+    {
+        int offset = id < 0 ? 0 : id - ID;
+
+        if (buffer == null || buffer.Length < 1 || offset < 0 || offset >= DataSize)
+            return 0;
+
+        Span<byte> image = stackalloc byte[DataSize];
+        image[FRAME_ID] = (byte)_frame;
+        BitConverter.TryWriteBytes(image[RUNTIME_ID..], (ushort)_runtimeReg);
+        image[START_ID] = (byte)_startBit;
+        image[LENGTH_ID] = (byte)_length;
+        BitConverter.TryWriteBytes(image[MULT_ID..], (short)_multiplier);
+        BitConverter.TryWriteBytes(image[DIV_ID..], (short)_divisor);
+        BitConverter.TryWriteBytes(image[OFFSET_ID..], (short)_offset);
+
+        int count = Math.Min(DataSize - offset, buffer.Length);
+        image.Slice(offset, count).CopyTo(buffer);
+        return count;
+    }
+
+    /// <summary>
+    /// A CAN parameter has no single value; its members are set through their own properties.
+    /// </summary>
+    public override void UpdateRawValue(double newRawValue, bool updateDevice = true, UndoRedoType undoRedo = UndoRedoType.None)
+    {
+    }
+
+    public override void UpdateValue(double newValue)
+    {
+    }
+
     protected override void RaiseValueChangedEvent()
     {
         base.RaiseValueChangedEvent();

@@ -200,6 +200,50 @@ namespace CyreZa.Core
         }
 
         /// <summary>
+        /// Finds the first item below this network, depth first, whose id matches: a node's ID,
+        /// a message's CAN id or a signal's runtime ID.
+        /// </summary>
+        public ICanNetworkItem? FindItem(int id)
+        {
+            return FindItem(this, item => item switch
+            {
+                CanNetworkNode node => node.ID == id,
+                CanNetworkMessage message => message.MessageId == id,
+                CanNetworkSignal signal => signal.ID == id,
+                _ => false
+            });
+        }
+
+        /// <summary>
+        /// Finds the first item below this network, depth first, whose label or abbreviation
+        /// matches the name.
+        /// </summary>
+        public ICanNetworkItem? FindItem(string name)
+        {
+            return FindItem(this, item => item.Label == name || item.Abbreviation == name);
+        }
+
+        private static ICanNetworkItem? FindItem(ICanNetworkItem parent, Func<ICanNetworkItem, bool> match)
+        {
+            // Signals have no sub-items and report null.
+            foreach (var item in parent.SubItems ?? Array.Empty<ICanNetworkItem>())
+            {
+                if (match(item))
+                {
+                    return item;
+                }
+
+                var found = FindItem(item, match);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
         /// Sub-items are cleared first, then the signal list, which holds signals from the whole
         /// tree.
         /// </summary>

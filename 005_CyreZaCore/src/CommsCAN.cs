@@ -126,6 +126,50 @@ namespace CyreZa.Core
             }
         }
 
+        /// <summary>
+        /// CAN frames are not queued: the message is sent at once. Replies are matched by the
+        /// device's own CAN subscribers, not by the comms.
+        /// </summary>
+        public override bool EnqueueMessage(string label, int port, ICommsData message, bool replyExpected = false)
+        {
+            if (message is null)
+            {
+                return false;
+            }
+
+            SendMessage(message);
+            return true;
+        }
+
+        /// <summary>
+        /// Nothing to flush: CAN messages are never queued.
+        /// </summary>
+        public override void FlushMessageQueue(int port)
+        {
+        }
+
+        public override void FlushMessageQueues()
+        {
+        }
+
+        public override void SetMaxQueueLength(int port, int length)
+        {
+        }
+
+        /// <summary>
+        /// CAN replies are timed by the device's CAN subscribers, so comms deadlines are not
+        /// accepted.
+        /// </summary>
+        public override bool SetDeadline(int port, SerialDeadlineInfo deadline)
+        {
+            return false;
+        }
+
+        public override bool ClearDeadline(int port, SerialDeadlineInfo deadline)
+        {
+            return false;
+        }
+
         public override bool OnNewMessageReceived(ICommsData message)
         {
             // Without a node, incoming frames are reported as not handled.

@@ -646,6 +646,13 @@ namespace CyreZa.Core
             return true;
         }
 
+        protected override bool DisconnectComms()
+        {
+            Comms.FlushMessageQueues();
+            Comms.DisconnectFromDevice();
+            return true;
+        }
+
         protected override void SendVariableUpdates()
         {
             if (Comms.ConnectionStatus != ConnectionStatuses.Connected)

@@ -1028,6 +1028,20 @@ namespace CyreZa.Core
         }
 
         /// <summary>
+        /// Gets the display string (e.g. "85.5") of a value in base metric units, in the same form
+        /// as <see cref="DisplayValueString"/>. Enum runtimes give the enum text.
+        /// </summary>
+        public string GetDisplayValueStringFromBase(double baseValue)
+        {
+            if (_enumList != null)
+            {
+                return _enumList.GetEnumString((int)Math.Round(baseValue));
+            }
+
+            return GetDisplayValueFromBase(baseValue).ToFormattedRoundedString(Decimals.LimitToRange(0, 15));
+        }
+
+        /// <summary>
         /// Gets a value in base metric units (i.e. °C, Pa, V, etc) from a value in native units.
         /// </summary>
         /// <param name="displayValue"></param>

@@ -2277,6 +2277,13 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         Comms.ConnectToDevice();
         return true;
     }
+
+    protected override bool DisconnectComms()
+    {
+        Comms.FlushMessageQueues();
+        Comms.DisconnectFromDevice();
+        return true;
+    }
     
     protected override void OnDeviceLost()
     {
