@@ -588,15 +588,15 @@ namespace CyreZa.Core
                     {
                         if (file.LogFileType == DataLogFileTypes.CSVLogFile)
                         {
-                            if (OnlineMode.Instance.OpenCSVLogFileDialog())
+                            if (Factory.Files.CSVLogFile.OpenFileDialog())
                             {
-                                file.FilePath = OnlineMode.Instance.CSVLogFile.FullPath;
+                                file.FilePath = Factory.Files.CSVLogFile.FullPath;
                             }
                         } else
                         {
-                            if (OnlineMode.Instance.OpenLogFileDialog())
+                            if (Factory.Files.LogFile.OpenFileDialog())
                             {
-                                file.FilePath = OnlineMode.Instance.LogFile.FullPath;
+                                file.FilePath = Factory.Files.LogFile.FullPath;
                             }
                         }
                     }
