@@ -641,7 +641,7 @@ namespace CyreZa.Core
             {
                 CurrentDevice?.OnNewCommsMessageReceived(message);
             }
-            else if (CommsManager.OnNewCommsMessageReceived(message))
+            else if (CommsManager.OnNewCommsMessageReceived(message, false))
             { }
 
             else

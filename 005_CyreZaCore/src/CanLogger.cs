@@ -339,7 +339,7 @@ namespace CyreZa.Core
                 {
                     // If no message can be rented, that frame is skipped for the replay but stays
                     // in the log.
-                    if (pool.Rent(out var message, loaning: true))
+                    if (pool.Rent(out var message, createIfEmpty: true))
                     {
                         message.Id = frame.Id;
                         message.Dlc = (byte)frame.DLC;

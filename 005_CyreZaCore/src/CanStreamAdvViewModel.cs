@@ -924,7 +924,7 @@ namespace CyreZa.Core
             }
             else
             {
-                Factory.Dialogs.Notify("Export CAN Stream", "Failed to export CAN Stream.", confirmTitle: "OK");
+                Factory.Dialogs.Notify("Export CAN Stream", "Failed to export CAN Stream.", okText: "OK");
             }
         }
 
@@ -954,7 +954,7 @@ namespace CyreZa.Core
                     else
                     {
                         Factory.Logger.Log("Failed to import CAN Stream.", LogLevel.Error);
-                        Factory.Dialogs.Notify("Import CAN Stream", "Failed to import CAN Stream.", confirmTitle: "OK");
+                        Factory.Dialogs.Notify("Import CAN Stream", "Failed to import CAN Stream.", okText: "OK");
                     }
                 }
             }
@@ -1019,7 +1019,7 @@ namespace CyreZa.Core
                     var param = GetNextAvailableCanParameter();
                     if (param == null)
                     {
-                        Factory.Dialogs.Notify("Import CAN Stream", "Not enough available CAN Parameters to import stream.", confirmTitle: "OK");
+                        Factory.Dialogs.Notify("Import CAN Stream", "Not enough available CAN Parameters to import stream.", okText: "OK");
                         // Stops at the first shortage; parameters already imported stay and the
                         // import still reports success.
                         break;

@@ -149,7 +149,7 @@ namespace CyreZa.Core
                 TpmsAvailable = true;
                 // Bytes 1 and 2 hold the pressure, most significant byte first, so 0x01 0x2C gives
                 // 300.
-                tyre.Pressure = ByteConverter.ToUInt16(msg.Bytes, 1, isLittleEndian: false);
+                tyre.Pressure = ByteConverter.ToUInt16(msg.Bytes, 1, bigEndian: true);
                 var sign = (msg.Bytes[5] & 0x10) > 0;
                 // Byte 3 is the temperature magnitude, and bit 4 of byte 5 makes it negative, so
                 // 25 with the bit set gives -25.
@@ -190,7 +190,7 @@ namespace CyreZa.Core
             if (tyre == null)
                 return;
             // Bytes 4 to 7 hold the sensor ID, most significant byte first.
-            tyre.SensorId = ByteConverter.ToUInt32(msg.Bytes, 4, isLittleEndian: false);
+            tyre.SensorId = ByteConverter.ToUInt32(msg.Bytes, 4, bigEndian: true);
             
         }
 

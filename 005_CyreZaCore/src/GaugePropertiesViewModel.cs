@@ -393,7 +393,7 @@ namespace CyreZa.Core
 
             // A negative value leaves the slot unchanged; 0 clears it; a positive value selects
             // that runtime.
-            int selected = (int)Factory.Dialogs.SelectValue(CyreZa.Core.Languages.StringsGeneral.SelectRuntime);
+            int selected = (int)Factory.Dialogs.SelectValue(CyreZa.Core.Languages.StringsGeneral.SelectRuntime, Factory.AppController.CurrentDevice?.Firmware?.Runtimes?.GetRuntimeList(), -1);
 
             if (selected >= 0)
             {
@@ -420,7 +420,7 @@ namespace CyreZa.Core
 
         void AddRuntime()
         {
-            int selected = (int)Factory.Dialogs.SelectValue(CyreZa.Core.Languages.StringsGeneral.SelectRuntime);
+            int selected = (int)Factory.Dialogs.SelectValue(CyreZa.Core.Languages.StringsGeneral.SelectRuntime, Factory.AppController.CurrentDevice?.Firmware?.Runtimes?.GetRuntimeList(), -1);
 
             // Zero or negative selections add nothing; duplicates are not checked.
             if (selected > 0)

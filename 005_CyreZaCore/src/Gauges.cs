@@ -84,26 +84,26 @@ namespace CyreZa.Core
 
             // SaveRequired is static on GaugesLayout, so it reflects changes to any layout rather
             // than just this one.
-            if (GaugesLayout.SaveRequired)
+            if (Layout.SaveRequired)
             {
                 //Needed for when app shutting down and Dialogs.AskQuestion not available!
                 if (AppConfig.AskSaveGaugeLayout &&
                     Factory.Dialogs.AskQuestion("Save Gauge Layout", StringsGeneral.SaveGaugeLayoutOnExit, StringsGeneral.Save, StringsGeneral.DontSave))
                 {
 
-                    Factory.Files.SaveGaugeLayout();
+                    Factory.Files.SaveGaugeLayout(Layout);
                 }
                 else
                 {
                     // Both branches save, so answering Don't Save still writes the layout.
-                    Factory.Files.SaveGaugeLayout();
+                    Factory.Files.SaveGaugeLayout(Layout);
                 }
 
                 if (AppConfig.DeveloperMode &&
                     Factory.Dialogs.AskQuestion("Save Runtimes View Layout", "Save Runtimes View Layout?", 
                     StringsGeneral.Save, StringsGeneral.DontSave))
                 {
-                    Factory.Files.SaveRuntimesViewLayout();
+                    Factory.Files.SaveRuntimesViewLayout(RuntimesViewLayout);
                 }
             }
         }

@@ -56,7 +56,7 @@ namespace CyreZa.Core
                 // This reads the backing field, not FilePath, so a path set only on Data is not
                 // used here.
                 try { time = File.GetCreationTime(this._filePath); }
-                catch (Exception e) { _ = Factory.Logger.Log(e, $"Error getting file creation date from file: {this._filePath}"); }
+                catch (Exception e) { Factory.Logger.Log(e, $"Error getting file creation date from file: {this._filePath}"); }
                 return time;
             }
         }

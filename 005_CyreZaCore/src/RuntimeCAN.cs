@@ -203,7 +203,7 @@ namespace CyreZa.Core
         /// </summary>
         private double ParseCanData(byte[] data)
         {
-            byte[] converted = ByteConverter.ParseBitsToBytes(data, startBit: this.StartBit, bitLength: this.Length, dataOrder: this.ByteOrder);
+            byte[] converted = ByteConverter.ParseBitsToBytes(data, bitStart: this.StartBit, bitLength: this.Length, byteOrder: this.ByteOrder);
             double val = 0;
             if (converted.Length < 1) { return val; }
             // Float is only used for a full 32-bit field declared as Float32; any other length is

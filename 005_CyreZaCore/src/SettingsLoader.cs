@@ -83,9 +83,9 @@ public class CanChannelSettingsLoader : SettingsLoader
         // Enable
         var vargroupEnable = new VariablesGroup(firmware, $"{channelLabel}Enable");
         vargroupEnable.AddVariableReference(new VariableReference(firmware, vargroupEnable,
-            refId_Enable, "Label", "Label", label: string.Empty));
+            refId_Enable, "Label", "Label", helpKey: string.Empty));
         vargroupEnable.AddVariableReference(new VariableReference(firmware, vargroupEnable,
-            refId_Mode, "Channel Mode", "CANChannelMode", label: string.Empty)
+            refId_Mode, "Channel Mode", "CANChannelMode", helpKey: string.Empty)
             { EnumListID = firmware.EnumLists.FindEnumListByKey("CANChannelModes")?.ID ?? -1 });
         vargroups.Add(vargroupEnable);
         

@@ -1225,7 +1225,7 @@ public class ShellViewModel : BindableBase, INavigationAware
         _dialog.Notify("Script Key Gen", $"Integration {presetID} Key for Serial {serial}:\n {key}\n Copied to clipboard.",
             "",
             "#FF000000",
-            buttonOneText: "OK");
+            okText: "OK");
     }
 
 

@@ -143,9 +143,9 @@ namespace CyreZa.Core
             {
                 var newRun = Factory.CreateRuntime(parent: null,
                     dataSeries.TargetRuntimeId,
-                    name: dataSeries.SeriesName,
-                    abbreviation: dataSeries.TargetRuntimeAbbreviation,
-                    dataType: dataSeries.DataType
+                    label: dataSeries.SeriesName,
+                    abreviation: dataSeries.TargetRuntimeAbbreviation,
+                    type: dataSeries.DataType
                     );
 
                 // Every generated runtime is forced to Float32, whatever type the logged series

@@ -274,7 +274,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     }
 
     public virtual bool SendRequest(string label, int port, 
-                                    ref CommsHeaderInfo headerInfo, bool replyExpected)
+                                    ref CommsHeaderInfo headerInfo, bool replyExpected = true)
     {
         if (!SerialCommsData.Pool.Rent(out var newMsg))
         {
@@ -1729,7 +1729,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         int decompLen;
         if (origLength < decodedLength)
         {
-            var result = StreamCompression.Decompress(msg.MessageData, Runtime.RawData.Slice(destOffset), out decompLen);
+            var result = StreamCompression.Decompress(msg.MessageData, Runtime.RawData.Slice(destOffset), out decompLen, true);
             if (result != StreamCompression.CompressionResult.Ok || decompLen != decodedLength)
             {
                 RequestStreams();
