@@ -1,5 +1,4 @@
 using Prism.Commands;
-using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using Valvario.Common.MVVM;
 
@@ -9,7 +8,7 @@ namespace CyreZa.Core;
 /// Base of the dialog view models. A dialog shown by the dialog service closes through
 /// RequestClose; a window created directly closes through its <see cref="View"/>.
 /// </summary>
-public abstract class BaseDialogViewModel : BindableBase, IDialogAware
+public abstract class BaseDialogViewModel : Prism.Mvvm.BindableBase, IDialogAware
 {
     private string _title = "";
     private string _message = "";
