@@ -32,6 +32,14 @@ namespace Valvario.Common
             _list.Clear();
         }
 
+        /// <summary>
+        /// Adds a value at the end.
+        /// </summary>
+        public void Append(T item)
+        {
+            _list.Add(item);
+        }
+
         public T At(int index)
         {
             return _list[index];

@@ -512,7 +512,7 @@ namespace CyreZa.Core
             // attached to the device.
             _device?.Bootloader?.RestoreGateway();
             DetachBootloader();
-            _regionManager.RequestNavigate("RegionMain", nameof(WelcomeView));
+            _regionManager.RequestNavigate("RegionMain", "WelcomeView");
             return true;
         }
     }

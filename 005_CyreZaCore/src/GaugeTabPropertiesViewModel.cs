@@ -226,7 +226,7 @@ namespace CyreZa.Core
             if (_appController.CurrentDevice == null)
                 return GaugeDevices.Default;
 
-            return Factory.AppController.CurrentDevice.DeviceType;
+            return (GaugeDevices)Factory.AppController.CurrentDevice.DeviceType;
         }
 
         void ShowAvailableNavItems()

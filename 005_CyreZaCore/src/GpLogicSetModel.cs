@@ -193,7 +193,7 @@ namespace CyreZa.Core
 
             // The config may be null here; then no subscription is made and Dispose has nothing to
             // remove.
-            _config?.SubscribeToValueChanges(OnConfigStructChanged);
+            if (_config != null) _config.ValueChanged += OnConfigStructChanged;
         }
 
         private void OnConfigStructChanged(object sender, ValueChangedEventArgs e) => RefreshView();
@@ -301,7 +301,7 @@ namespace CyreZa.Core
         /// </summary>
         public void Dispose()
         {
-            _config?.UnsubscribeToValueChanges(OnConfigStructChanged);
+            if (_config != null) _config.ValueChanged -= OnConfigStructChanged;
         }
     }
 }

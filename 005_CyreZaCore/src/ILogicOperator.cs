@@ -4,7 +4,7 @@ namespace CyreZa.Core;
 /// Comparator interface for abilities to compare whether values are true or false
 /// and to execute/perform actions.
 /// </summary>
-public interface ILogicOperator : IValueHolder
+public interface ILogicOperator : IValueHolder, IDisposable
 {
     #region Attributes
 

@@ -6,7 +6,7 @@ namespace CyreZa.Core;
 /// <summary>
 /// Data runtime or measurement base interface.
 /// </summary>
-public interface IRuntime : IXmlReadWritable, IListable, IValueHolder
+public interface IRuntime : IXmlReadWritable, IListable, IValueHolder, IDisposable
 {
     #region Events
 

@@ -10,7 +10,7 @@ namespace CyreZa.Core
     /// The IVariable Interface represents the basic script variable. Variable are used heavily by scripts as they are contained within the firmware VariablesHolder.
     /// UpDateToolApp uses the reference variable with most UI functionalities.
     /// </summary>
-    public interface IVariable : IXmlReadWritable, IListable, IValueHolder 
+    public interface IVariable : IXmlReadWritable, IListable, IValueHolder, IDisposable
     {
         #region Events
         public event EventHandler<VariableEventArgs>? NewDataReceived;

@@ -9,7 +9,7 @@ namespace CyreZa.Core
     /// <summary>
     /// The IVariablesGroup Interface is used by the firmware to check if a parameter is visible, get a list of visible variable references, and write itself to an XML file.
     /// </summary>
-    public interface IVariablesGroup : IListable
+    public interface IVariablesGroup : IListable, IDisposable
     {
         public IFirmware ParentFirmware { get; }
         public string Name { get; }

@@ -206,4 +206,24 @@ public static class XMLParser
     }
 
     #endregion
+
+    /// <summary>
+    /// Element names of the logging layout file (.llf).
+    /// </summary>
+    public static class ParserTokens
+    {
+        public const string ValvarioLoggingLayout = "ValvarioLoggingLayout";
+        public const string Tabs = "Tabs";
+    }
+
+    /// <summary>
+    /// Attribute names of the logging layout file (.llf); the LoggingLayout reader uses the same.
+    /// </summary>
+    public static class AttributeNames
+    {
+        public const string CreationDate = "CreationDate";
+        public const string Device = "Device";
+        public const string Title = "Title";
+        public const string Description = "Description";
+    }
 }
