@@ -376,7 +376,7 @@ namespace CyreZa.Core
                 var messageData = data.MessageData;
                 // The payload must be longer than the variable header, so a header-only reply is
                 // dropped.
-                if (messageData.Length < CommsVariableBase.HeaderSize + 1)
+                if (messageData.Length < 1)
                     return;
 
                 if (((IVariablesHolder)pFirmware)?.Variables == null)

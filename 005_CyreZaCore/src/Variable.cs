@@ -125,12 +125,12 @@ namespace CyreZa.Core
             HelpKey = XMLParser.AttributeToString(xmlNode, "HelpKey", "");
             HelpUrl = XMLParser.AttributeToString(xmlNode, "HelpUrl", "");
 
-            double min = XMLParser.AttributeToDouble(xmlNode, "Min", GetDataTypeMinValue(DataType));
+            double min = XMLParser.AttributeToDouble(xmlNode, "Min", GetDataTypeMinValue((DataTypes)DataType));
             // The XML limits are clamped to the data type range, so a file cannot widen Min/Max
             // beyond what the type can hold.
             RawMin = Math.Max(min, GetDataTypeMinValue());
 
-            double max = XMLParser.AttributeToDouble(xmlNode, "Max", GetDataTypeMaxValue(DataType));
+            double max = XMLParser.AttributeToDouble(xmlNode, "Max", GetDataTypeMaxValue((DataTypes)DataType));
             RawMax = Math.Min(max, GetDataTypeMaxValue());
 
             VisibilityString = XMLParser.AttributeToString(xmlNode, "Visibility", "");
@@ -1009,7 +1009,7 @@ namespace CyreZa.Core
 
         #region Min and Max values of variable types
 
-        protected virtual double GetDataTypeMinValue() => GetDataTypeMinValue(DataType);
+        protected virtual double GetDataTypeMinValue() => GetDataTypeMinValue((DataTypes)DataType);
 
         public static double GetDataTypeMinValue(DataTypes type)
         {
@@ -1043,7 +1043,7 @@ namespace CyreZa.Core
             return minVal;
         }
 
-        protected virtual double GetDataTypeMaxValue() => GetDataTypeMaxValue(DataType);
+        protected virtual double GetDataTypeMaxValue() => GetDataTypeMaxValue((DataTypes)DataType);
         public static double GetDataTypeMaxValue(DataTypes type)
         {
             double maxVal = 255;
