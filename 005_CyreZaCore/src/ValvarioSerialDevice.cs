@@ -283,7 +283,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
 
         newMsg.Port = port;
         newMsg.Direction = MessageDirections.Request;
-        newMsg.Serialise(ref headerInfo);
+        newMsg.Serialise<CommsHeaderInfo>(ref headerInfo);
         newMsg.GenerateCheckSum();
 
         if (Comms.EnqueueMessage(label, newMsg.Port, newMsg, replyExpected))
