@@ -4,6 +4,11 @@ namespace CyreZa.Tests;
 
 public class CoreCanNetworkTests
 {
+    public CoreCanNetworkTests()
+    {
+        TestUiFactory.Install();
+    }
+
     [Fact]
     public void FindItemSearchesTheWholeTreeByIdAndByName()
     {
