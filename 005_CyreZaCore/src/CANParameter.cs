@@ -853,7 +853,7 @@ public class CANParameter : Variable, ICanParameter
     {
         int offset = id < 0 ? 0 : id - ID;
 
-        if (buffer == null || buffer.Length < 1 || offset < 0 || offset >= DataSize)
+        if (buffer.IsEmpty || offset < 0 || offset >= DataSize)
             return 0;
 
         Span<byte> image = stackalloc byte[DataSize];

@@ -110,7 +110,7 @@ namespace CyreZa.Core
         {
             int offset = id < 0 ? 0 : id - ID;
 
-            if (buffer == null || buffer.Length < 1 || offset < 0 || offset >= MaxLength)
+            if (buffer.IsEmpty || offset < 0 || offset >= MaxLength)
             {
                 return DataTransferResult.Error;
             }
@@ -143,7 +143,7 @@ namespace CyreZa.Core
         {
             int offset = id < 0 ? 0 : id - ID;
 
-            if (buffer == null || offset < 0 || offset >= MaxLength)
+            if (offset < 0 || offset >= MaxLength)
             {
                 return 0;
             }
