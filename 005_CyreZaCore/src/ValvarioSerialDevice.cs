@@ -270,7 +270,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     }
 
     public virtual bool SendRequest(string label, int port, 
-                                    ref CommsHeaderInfo headerInfo, bool replyExpected)
+                                    ref CommsHeaderInfo headerInfo, bool replyExpected = true)
     {
         if (!SerialCommsData.Pool.Rent(out var newMsg))
         {
@@ -1722,7 +1722,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         int decompLen;
         if (origLength < decodedLength)
         {
-            var result = StreamCompression.Decompress(msg.MessageData, Runtime.RawData.Slice(destOffset), out decompLen);
+            var result = StreamCompression.Decompress(msg.MessageData, Runtime.RawData.Slice(destOffset), out decompLen, true);
             if (result != StreamCompression.CompressionResult.Ok || decompLen != decodedLength)
             {
                 RequestStreams();
@@ -2268,6 +2268,13 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     {
         Comms.SetMaxQueueLength(-1, COMMS_QUEUE_LENGTH);
         Comms.ConnectToDevice();
+        return true;
+    }
+
+    protected override bool DisconnectComms()
+    {
+        Comms.FlushMessageQueues();
+        Comms.DisconnectFromDevice();
         return true;
     }
     
