@@ -16,5 +16,6 @@ public enum SpecialVariableTypes
     CalFileName,
     CalFileNotes,
     MappedInputSource,
-    DeviceName
+    DeviceName,
+    ReceiveStream
 }

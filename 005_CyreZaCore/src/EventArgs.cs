@@ -171,6 +171,9 @@ public class ScriptSystemInfoEventArgs(DeviceScriptSystemStats info) : EventArgs
     public DeviceScriptSystemStats SystemInfo { get; set; } = info;
 }
 
+// Left out of the build: nothing raises or handles this event, and its ScriptType exists nowhere
+// in this version (README, "Left out of the build").
+#if false
 /// <summary>
 /// Carries a downloaded script's type together with its text.
 /// </summary>
@@ -186,6 +189,7 @@ public class ScriptDownloadedEventArgs(ScriptType type, string contents) : Event
     /// </summary>
     public string Contents { get; set; } = contents;
 }
+#endif
 
 #endregion
 

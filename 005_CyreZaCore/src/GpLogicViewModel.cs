@@ -186,8 +186,9 @@ public class GpLogicViewModel : TuningNavBase
     {
         get
         {
-            // The output channel is shown only when the owning device is of type Gp.
-            return _gpLogicConfig?.ParentFirmware?.ParentDevice?.DeviceType == DeviceTypes.Gp;
+            // The output channel is shown only for a GP device, a device type that this version
+            // of the program does not have.
+            return false;
         }
     }
 

@@ -157,9 +157,9 @@ namespace CyreZa.Core
                 return DataTransferResult.Error;
             }
 
-            // Pico devices deliver at most 4 bytes per read, so each chunk is clipped to that.
-            // Zero means no limit beyond the buffer length.
-            int maxLenth = (device.DeviceType == ValvarioDeviceTypes.ValvarioPico) ? 4 : 0;
+            // Pico devices (a type this version of the program does not have) deliver at most 4
+            // bytes per read. Zero means no limit beyond the buffer length.
+            int maxLenth = 0;
 
             return ReadFromBuffer(data, id, maxLenth);
         }
