@@ -48,7 +48,7 @@ namespace CyreZa.Core
         /// </summary>
         private readonly object _signalsLock = new();
 
-        public CanNetwork(string label = "") : base(CanNetworkItemTypes.CanNetwork, label)
+        public CanNetwork(string label = "") : base(CanNetworkItemTypes.Network, label)
         {
             _canStudio = Factory.CanStudio;
             _signals = new RuntimesCollection();
@@ -65,7 +65,7 @@ namespace CyreZa.Core
             _label = label;
         }
 
-        public CanNetwork(XmlNode canNode) : base(CanNetworkItemTypes.CanNetwork, "CAN Network")
+        public CanNetwork(XmlNode canNode) : base(CanNetworkItemTypes.Network, "CAN Network")
         {
             _canStudio = Factory.CanStudio;
             _signals = new RuntimesCollection();
@@ -197,6 +197,50 @@ namespace CyreZa.Core
             {
                 runtime.ClearLoggedSeries();
             }
+        }
+
+        /// <summary>
+        /// Finds the first item below this network, depth first, whose id matches: a node's ID,
+        /// a message's CAN id or a signal's runtime ID.
+        /// </summary>
+        public ICanNetworkItem? FindItem(int id)
+        {
+            return FindItem(this, item => item switch
+            {
+                CanNetworkNode node => node.ID == id,
+                CanNetworkMessage message => message.MessageId == id,
+                CanNetworkSignal signal => signal.ID == id,
+                _ => false
+            });
+        }
+
+        /// <summary>
+        /// Finds the first item below this network, depth first, whose label or abbreviation
+        /// matches the name.
+        /// </summary>
+        public ICanNetworkItem? FindItem(string name)
+        {
+            return FindItem(this, item => item.Label == name || item.Abbreviation == name);
+        }
+
+        private static ICanNetworkItem? FindItem(ICanNetworkItem parent, Func<ICanNetworkItem, bool> match)
+        {
+            // Signals have no sub-items and report null.
+            foreach (var item in parent.SubItems ?? Array.Empty<ICanNetworkItem>())
+            {
+                if (match(item))
+                {
+                    return item;
+                }
+
+                var found = FindItem(item, match);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+
+            return null;
         }
 
         /// <summary>

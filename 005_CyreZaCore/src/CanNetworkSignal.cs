@@ -182,7 +182,7 @@ namespace CyreZa.Core
         /// Each new signal takes ID 10000 plus the current count, for example 10003 when three
         /// signals exist.
         /// </summary>
-        public CanNetworkSignal(string label, string abbreviation) : base(null, 10000 + _signalCount, label, abbreviation, RuntimeDataTypes.Float32)
+        public CanNetworkSignal(string label, string abbreviation) : base(null, 10000 + _signalCount, label, abbreviation, Valvario.Common.RuntimeTypes.Float32)
         {
             _signalCount++;
             // Lifts the counter past this ID when it is ahead of the count, so the next generated
@@ -333,8 +333,8 @@ namespace CyreZa.Core
             CanDataStd canMessage = CanDataStd.Rent();
             if (canMessage is null) return;
             canMessage.Type = frame.IdType == CanIdentifierTypes.Extended 
-                ? CanMessageTypeFlags.Ext 
-                : CanMessageTypeFlags.None;
+                ? CanMessageTypeFlags.CanMsgExtended 
+                : CanMessageTypeFlags.CanMsgStandard;
             canMessage.Id = frame.Id;
             canMessage.Dlc = (byte)frame.DLC;
             canMessage.Direction = frame.Direction;

@@ -111,7 +111,7 @@ namespace CyreZa.Core
             if (!TpmsAvailable)
                 return;
             // Rates outside the Auto to K_100 range are never sent.
-            if (SelectedBitRate < CanBitRatesTpms.Auto || SelectedBitRate > CanBitRatesTpms.K_100)
+            if (SelectedBitRate < CanBitRatesTpms.CanTpms_1M || SelectedBitRate > CanBitRatesTpms.CanTpms_250K)
                 return;
             _bitRateMsg[6] = (byte)SelectedBitRate;
             CanDataStd data = CanDataStd.RentAndFill((int)CanTpmsId.PgmTx, 8, _bitRateMsg);
@@ -149,7 +149,7 @@ namespace CyreZa.Core
                 TpmsAvailable = true;
                 // Bytes 1 and 2 hold the pressure, most significant byte first, so 0x01 0x2C gives
                 // 300.
-                tyre.Pressure = ByteConverter.ToUInt16(msg.Bytes, 1, isLittleEndian: false);
+                tyre.Pressure = ByteConverter.ToUInt16(msg.Bytes, 1, bigEndian: true);
                 var sign = (msg.Bytes[5] & 0x10) > 0;
                 // Byte 3 is the temperature magnitude, and bit 4 of byte 5 makes it negative, so
                 // 25 with the bit set gives -25.
@@ -190,7 +190,7 @@ namespace CyreZa.Core
             if (tyre == null)
                 return;
             // Bytes 4 to 7 hold the sensor ID, most significant byte first.
-            tyre.SensorId = ByteConverter.ToUInt32(msg.Bytes, 4, isLittleEndian: false);
+            tyre.SensorId = ByteConverter.ToUInt32(msg.Bytes, 4, bigEndian: true);
             
         }
 
@@ -230,16 +230,10 @@ namespace CyreZa.Core
             DeviceStatus = "TPMS Detected";
             // Without a CAN interface the check falls back to 250 k, and both 250 k and any rate
             // without a TPMS match leave the selection unchanged.
-            switch (Factory.AppController.CanInterface?.BitRateNominal ?? CanBitRatesNominal.K_250)
+            switch (Factory.AppController.CanInterface?.BitRateNominal ?? CanBitRatesNominal.CAN_250K)
             { 
-                case CanBitRatesNominal.K_100:
-                    SelectedBitRate = CanBitRatesTpms.K_100;
-                    break;
-                case CanBitRatesNominal.K_125:
-                    SelectedBitRate = CanBitRatesTpms.K_125;
-                    break;
-                case CanBitRatesNominal.K_500:
-                    SelectedBitRate = CanBitRatesTpms.K_500;
+                case CanBitRatesNominal.CAN_500K:
+                    SelectedBitRate = CanBitRatesTpms.CanTpms_500K;
                     break;
             }
             TpmsAvailable = true;

@@ -72,9 +72,9 @@ namespace CyreZa.Core
         public override void ConnectToDevice(int timeout = 0)
         {
             // Returns early when already Connected or beyond.
-            if (ConnectionStatus >= DeviceConnectionStates.Connected) return;
+            if (ConnectionStatus >= ConnectionStatuses.Connected) return;
 
-            Factory.Logger.Log("Connecting to Device via CAN: " + ParentDevice?.Name, LogLevel.Info);
+            Factory.Logger.Log("Connecting to Device via CAN: " + ParentDevice?.Name, LogLevel.Informative);
 
             _listening = true;
             base.ConnectToDevice(timeout);
@@ -84,9 +84,9 @@ namespace CyreZa.Core
         {
             // Nothing to tear down unless connected. Any backed-up gateway config is restored
             // before listening stops.
-            if (ConnectionStatus <= DeviceConnectionStates.Connecting) return;
+            if (ConnectionStatus <= ConnectionStatuses.HandShaking) return;
 
-            Factory.Logger.Log("Disconnecting from CAN Device: " + ParentDevice?.Name, LogLevel.Info);
+            Factory.Logger.Log("Disconnecting from CAN Device: " + ParentDevice?.Name, LogLevel.Informative);
             if (_gatewayConfigBackup is not null) SetGatewayConfig(_gatewayConfigBackup);
             _listening = false;
             base.DisconnectFromDevice();
@@ -124,6 +124,50 @@ namespace CyreZa.Core
             {
                 Factory.Logger.Log(ex, $"Error sending CAN message to device. ID: {message.ID}.");
             }
+        }
+
+        /// <summary>
+        /// CAN frames are not queued: the message is sent at once. Replies are matched by the
+        /// device's own CAN subscribers, not by the comms.
+        /// </summary>
+        public override bool EnqueueMessage(string label, int port, ICommsData message, bool replyExpected = false)
+        {
+            if (message is null)
+            {
+                return false;
+            }
+
+            SendMessage(message);
+            return true;
+        }
+
+        /// <summary>
+        /// Nothing to flush: CAN messages are never queued.
+        /// </summary>
+        public override void FlushMessageQueue(int port)
+        {
+        }
+
+        public override void FlushMessageQueues()
+        {
+        }
+
+        public override void SetMaxQueueLength(int port, int length)
+        {
+        }
+
+        /// <summary>
+        /// CAN replies are timed by the device's CAN subscribers, so comms deadlines are not
+        /// accepted.
+        /// </summary>
+        public override bool SetDeadline(int port, SerialDeadlineInfo deadline)
+        {
+            return false;
+        }
+
+        public override bool ClearDeadline(int port, SerialDeadlineInfo deadline)
+        {
+            return false;
         }
 
         public override bool OnNewMessageReceived(ICommsData message)

@@ -6,6 +6,9 @@ namespace CyreZa.Core;
 
 #region Device Events
 
+// Second copy of DeviceMessageEventArgs: the fuller one, which its callers use, is in
+// DeviceMessageEventArgs.cs, so this one stays out of the build.
+#if false
 /// <summary>
 /// The colour defaults to White when none is given.
 /// </summary>
@@ -21,6 +24,7 @@ public class DeviceMessageEventArgs(string message, CyreZa.Core.ConsoleColour co
     /// </summary>
     public CyreZa.Core.ConsoleColour Colour { get; set; } = colour;
 }
+#endif
 
 #endregion
 
@@ -70,6 +74,9 @@ public class GaugeDimensionsChangedEventArgs() : EventArgs
 
 #region Runtime Events
 
+// Second copy of RuntimeEventArgs: the fuller one, which its callers use, is in
+// RuntimeEventArgs.cs, so this one stays out of the build.
+#if false
 /// <summary>
 /// Event parameters for runtime property changes.
 /// </summary>
@@ -80,6 +87,7 @@ public class RuntimeEventArgs(bool isSilent = false) : EventArgs
     /// </summary>
     public bool IsSilent { get; set; } = isSilent;
 }
+#endif
 
 #endregion
 
@@ -155,14 +163,17 @@ public class DeviceDiscoveredEventArgs(IDevice device = null) : EventArgs
 /// <summary>
 /// Carries the script system information reported by the device.
 /// </summary>
-public class ScriptSystemInfoEventArgs(ScriptSystemInfo info) : EventArgs
+public class ScriptSystemInfoEventArgs(DeviceScriptSystemStats info) : EventArgs
 {
     /// <summary>
     /// The script system information.
     /// </summary>
-    public ScriptSystemInfo SystemInfo { get; set; } = info;
+    public DeviceScriptSystemStats SystemInfo { get; set; } = info;
 }
 
+// Left out of the build: nothing raises or handles this event, and its ScriptType exists nowhere
+// in this version (README, "Left out of the build").
+#if false
 /// <summary>
 /// Carries a downloaded script's type together with its text.
 /// </summary>
@@ -178,6 +189,7 @@ public class ScriptDownloadedEventArgs(ScriptType type, string contents) : Event
     /// </summary>
     public string Contents { get; set; } = contents;
 }
+#endif
 
 #endregion
 

@@ -186,8 +186,9 @@ public class GpLogicViewModel : TuningNavBase
     {
         get
         {
-            // The output channel is shown only when the owning device is of type Gp.
-            return _gpLogicConfig?.ParentFirmware?.ParentDevice?.DeviceType == DeviceTypes.Gp;
+            // The output channel is shown only for a GP device, a device type that this version
+            // of the program does not have.
+            return false;
         }
     }
 
@@ -393,7 +394,7 @@ public class GpLogicViewModel : TuningNavBase
         // and CanSetLabel false.
         if (_gpLogicLabel == null)
         {
-            _gpLogicLabel = firmware.FindVariableByID(MasterNavItem.LabelVariableID) as IVariableLabel;
+            _gpLogicLabel = firmware.FindVariableByID(MasterNavItem.LabelVariableID) as IVariableString;
         }
 
         // Create logic parameters 

@@ -5,7 +5,6 @@ using System.Windows.Media.Imaging;
 using CyreZa.Core.Languages;
 using CyreZa.Core.Resources;
 using Valvario.Common;
-using Valvario.Common.IO;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
@@ -55,8 +54,7 @@ public class HelpViewModel : BindableBase, INavigationAware
             if (_selectedVariableRef != null)   // if we have a variable
             {
                 // Commands and variables of unknown type show no validation text.
-                if (_selectedVariableRef.Variable?.DataType != VariableTypes.Command &&
-                    _selectedVariableRef.Variable?.DataType != VariableTypes.Unknown)
+                if (_selectedVariableRef.Variable?.DataType != VariableTypes.None)
                 {
                     if (_selectedVariableRef.Enumerations != null)   // if we have enumerations
                     {

@@ -244,7 +244,7 @@ namespace CyreZa.Core
 
             // No bootloader started, so do nothing
             // Don't call base method for this type, otherwise the device will be shut down when we get there
-            if (entryMode is not BootloaderEntryOptions.ContinueScript)
+            if (entryMode is not BootloaderEntryOptions.DoNotEnter)
             {
                 base.OnBootloaderEntry(entryMode);
                 if (entryMode is BootloaderEntryOptions.UnpromptedBootloader)
@@ -325,9 +325,9 @@ namespace CyreZa.Core
             var ptr32 = (uint)(EraseSize & ERASE_SECTOR_MASK);
             var headerInfo = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.BootloaderCommand,
-                Command = CommsCommand.BootloaderCommand,
-                SubCommandA = (ushort)BootloaderCommand.Unlock,
+                MessageType = CommsMessageType.cmtBootloader,
+                Command = CommsCommand.ccBootloader,
+                SubCommandA = (byte)BootloaderCommand.Unlock,
                 SubCommandB = new MixedVar32(ptr),
                 SubCommandC = new MixedVar32(ptr32)
             };
@@ -355,9 +355,9 @@ namespace CyreZa.Core
             var ptr32 = (uint)(EraseSize & ERASE_SECTOR_MASK);
             var headerInfo = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.BootloaderCommand,
-                Command = CommsCommand.BootloaderCommand,
-                SubCommandA = (ushort)BootloaderCommand.Erase,
+                MessageType = CommsMessageType.cmtBootloader,
+                Command = CommsCommand.ccBootloader,
+                SubCommandA = (byte)BootloaderCommand.Erase,
                 SubCommandB = new MixedVar32(ptr),
                 SubCommandC = new MixedVar32(ptr32)
             };
@@ -411,9 +411,9 @@ namespace CyreZa.Core
 
             var headerInfo = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.BootloaderCommand,
-                Command = CommsCommand.BootloaderCommand,
-                SubCommandA = (ushort)BootloaderCommand.Data,
+                MessageType = CommsMessageType.cmtBootloader,
+                Command = CommsCommand.ccBootloader,
+                SubCommandA = (byte)BootloaderCommand.Data,
                 SubCommandB = new MixedVar32(_uploader.SeqPos),
                 SubCommandC = new MixedVar32(position),
             };
@@ -425,7 +425,7 @@ namespace CyreZa.Core
             }
 
             dataBuffer.Port = _device.BootloaderPort;
-            dataBuffer.Direction = MessageDirections.TxRequest;
+            dataBuffer.Direction = MessageDirections.Transmit;
             // The buffer length always reserves a full frame, while DataLength and
             // headerInfo.DataLength carry the actual chunk size, which is smaller only for the
             // last frame.
@@ -523,9 +523,9 @@ namespace CyreZa.Core
             // Request the target calculate a crc for the bootloader code it's just received
             var headerInfo = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.BootloaderCommand,
-                Command = CommsCommand.BootloaderCommand,
-                SubCommandA = (ushort)BootloaderCommand.Verify,
+                MessageType = CommsMessageType.cmtBootloader,
+                Command = CommsCommand.ccBootloader,
+                SubCommandA = (byte)BootloaderCommand.Verify,
                 SubCommandB = new MixedVar32(_uploader.Crc32)
             };
             _device.SendRequest("Bootloader Verify", _device.BootloaderPort, ref headerInfo);
@@ -595,9 +595,9 @@ namespace CyreZa.Core
         {
             var headerInfo = new CommsHeaderInfo
             {
-                MessageType = CommsMessageType.BootloaderCommand,
-                Command = CommsCommand.BootloaderCommand,
-                SubCommandA = (ushort)BootloaderCommand.Run,
+                MessageType = CommsMessageType.cmtBootloader,
+                Command = CommsCommand.ccBootloader,
+                SubCommandA = (byte)BootloaderCommand.Run,
             };
 
             _device.SendRequest("Bootloader Run", _device.BootloaderPort, ref headerInfo);
@@ -740,7 +740,7 @@ namespace CyreZa.Core
             ResetResponseTimer(false);
             
             // If this message is for us we can safely discard it and move on.
-            if (commsMessageData.HeaderInfo.Command == CommsCommand.BootloaderHello) // OK with sending header
+            if (commsMessageData.HeaderInfo.Command == CommsCommand.ccDetect) // OK with sending header
             {
                 Factory.Logger.Log("TCM Bootloader Detected!", LogLevel.Debug);
                 var id = commsMessageData.HeaderInfo.SubCommandA;
@@ -755,11 +755,11 @@ namespace CyreZa.Core
                     OnBootloaderEntry(bootMode);
                 }
             }
-            else if (commsMessageData.HeaderInfo.Command == CommsCommand.BootloaderCommand) // General bootloader response
+            else if (commsMessageData.HeaderInfo.Command == CommsCommand.ccBootloader) // General bootloader response
             {
                 ProcessResponse(commsMessageData.HeaderInfo.SubCommandA, commsMessageData.HeaderInfo.SubCommandB);
             }
-            else if (commsMessageData.HeaderInfo.Command == CommsCommand.BootloaderError) // OK, but no header and return direct response
+            else if (commsMessageData.HeaderInfo.Command == CommsCommand.ccError) // OK, but no header and return direct response
             {
                 ProcessError(commsMessageData.HeaderInfo.SubCommandA, commsMessageData.HeaderInfo.SubCommandB) ;
             }

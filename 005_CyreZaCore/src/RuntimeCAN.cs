@@ -32,7 +32,7 @@ namespace CyreZa.Core
             {
                 // Reads as signed when the flag is set or the format is TwosComplement, so setting
                 // the format alone changes how ParseCanData picks the conversion.
-                return _isSigned || DataFormat == CanDataFormats.TwosComplement;
+                return _isSigned || DataFormat == CanDataFormats.SignedInt;
             }
             set { SetProperty(ref _isSigned, value); }
         }
@@ -86,8 +86,8 @@ namespace CyreZa.Core
             }
             _canId = rtNode.AttributeToInt("CANID", _canId, false);//may not be defined for file-based can
             _isSigned = rtNode.AttributeToBool("IsSigned", _isSigned, false);
-            _dataFormat = rtNode.AttributeToEnum<CanDataFormats>("DataFormat", CanDataFormats.Integer, false);
-            _byteOrder = rtNode.AttributeToEnum<ByteOrders>("ByteOrder", ByteOrders.LittleEndian, false);
+            _dataFormat = rtNode.AttributeToEnum<CanDataFormats>("DataFormat", CanDataFormats.UnsignedInt, false);
+            _byteOrder = rtNode.AttributeToEnum<ByteOrders>("ByteOrder", ByteOrders.LSB, false);
             InitCanMessage();
         }
 
@@ -98,7 +98,7 @@ namespace CyreZa.Core
         /// <param name="label">The long label.</param>
         /// <param name="abbreviation">The unique abbreviation label.</param>
         /// <param name="type">Tells the underlying data type size.</param>
-        public RuntimeCAN(IFirmware parent, int id, string label, string abbreviation, RuntimeDataTypes type)
+        public RuntimeCAN(IFirmware parent, int id, string label, string abbreviation, Valvario.Common.RuntimeTypes type)
             : base(parent, id, label, abbreviation, type) { }
 
         protected void SubscribeToCanMessage(int canId)
@@ -203,12 +203,12 @@ namespace CyreZa.Core
         /// </summary>
         private double ParseCanData(byte[] data)
         {
-            byte[] converted = ByteConverter.ParseBitsToBytes(data, startBit: this.StartBit, bitLength: this.Length, dataOrder: this.ByteOrder);
+            byte[] converted = ByteConverter.ParseBitsToBytes(data, bitStart: this.StartBit, bitLength: this.Length, byteOrder: this.ByteOrder);
             double val = 0;
             if (converted.Length < 1) { return val; }
             // Float is only used for a full 32-bit field declared as Float32; any other length is
             // read as an integer.
-            if (this.DataType == RuntimeDataTypes.Float32 && this.Length == 32)
+            if (this.DataType == Valvario.Common.RuntimeTypes.Float32 && this.Length == 32)
             {
                 val = BitConverter.ToSingle(converted);
             }
@@ -250,8 +250,8 @@ namespace CyreZa.Core
             xmlWriter.WriteAttributeString("StartBit", this.StartBit.ToString());
             xmlWriter.WriteAttributeString("Length", this.Length.ToString());
             if (this.IsSigned) { xmlWriter.WriteAttributeString("IsSigned", this.IsSigned.ToString()); }
-            if (this.DataFormat != CanDataFormats.Integer) { xmlWriter.WriteAttributeString("DataFormat", this.DataFormat.ToString()); }
-            if (this.ByteOrder != ByteOrders.LittleEndian) { xmlWriter.WriteAttributeString("ByteOrder", this.ByteOrder.ToString()); }
+            if (this.DataFormat != CanDataFormats.UnsignedInt) { xmlWriter.WriteAttributeString("DataFormat", this.DataFormat.ToString()); }
+            if (this.ByteOrder != ByteOrders.LSB) { xmlWriter.WriteAttributeString("ByteOrder", this.ByteOrder.ToString()); }
             // CAN network signals append their own extra attributes after the common ones.
             if (this is CanNetworkSignal basicSignal)
             {//add the extra stuff too.
