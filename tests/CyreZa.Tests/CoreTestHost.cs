@@ -5,17 +5,44 @@ namespace CyreZa.Tests;
 
 /// <summary>
 /// Stands in for the WPF host of CyreZa.Core in tests: dispatcher actions run at once on the
-/// calling thread and settings live in memory. It builds no views.
+/// calling thread (one posted from inside another runs after it, as BeginInvoke does) and
+/// settings live in memory. It builds no views.
 /// </summary>
 internal sealed class TestUiFactory : IUiFactory, IAppConfigStorage
 {
     private readonly Dictionary<string, string> _settings = new();
+    [ThreadStatic] private static Queue<Action>? _posted;
 
     public static void Install() => Factory.SetUiFactory(new TestUiFactory());
 
     public Version AppVersion { get; } = new Version(1, 0);
     public IAppConfigStorage AppConfigStorage => this;
-    public void RunDispatcherAction(Action action, bool wait = false) => action();
+    public void RunDispatcherAction(Action action, bool wait = false)
+    {
+        if (_posted != null && !wait)
+        {
+            _posted.Enqueue(action);
+            return;
+        }
+
+        var outer = _posted == null;
+        _posted ??= new Queue<Action>();
+        try
+        {
+            action();
+            while (outer && _posted.TryDequeue(out var next))
+            {
+                next();
+            }
+        }
+        finally
+        {
+            if (outer)
+            {
+                _posted = null;
+            }
+        }
+    }
 
     public string Read(string path, string key, string fallback = "") => _settings.GetValueOrDefault($"{path}/{key}", fallback);
     public T Read<T>(string path, string key, T fallback = default) where T : struct =>

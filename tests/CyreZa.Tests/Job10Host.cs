@@ -1,0 +1,133 @@
+using System.Reflection;
+using CyreZa.Core;
+using Prism.Regions;
+using Valvario.Common;
+
+namespace CyreZa.Tests;
+
+/// <summary>
+/// Stands in for the host's dialogs (the WPF Dialogs class) in the issue 10 tests: a question is
+/// answered yes, a progress dialog runs without a window, and the test sets any other answer.
+/// </summary>
+public class TestDialogs : DispatchProxy
+{
+    /// <summary>Answer for a dialog by method name; null falls back to the default answer.</summary>
+    public Func<string, object?[]?, object?>? Answer { get; set; }
+
+    public List<string> Calls { get; } = new();
+
+    public static TestDialogs Install()
+    {
+        var dialogs = Create<IDialogs, TestDialogs>();
+        Factory.SetDialogs(dialogs);
+        return (TestDialogs)(object)dialogs;
+    }
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args)
+    {
+        Calls.Add(method!.Name);
+        var answer = Answer?.Invoke(method.Name, args);
+        if (answer != null)
+        {
+            return answer;
+        }
+
+        return method.Name switch
+        {
+            nameof(IDialogs.CreateProgressDialog) => new TestProgress(),
+            nameof(IDialogs.AskQuestion) => true,
+            _ => method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null,
+        };
+    }
+}
+
+/// <summary>A progress dialog with no window: completes at 100 percent or when cancelled it is not.</summary>
+public sealed class TestProgress : IProgressDialog
+{
+    public event EventHandler<IProgressDialog>? Cancelled;
+    public int CancelDelay { get; set; }
+    public CancellationTokenSource CancelTokenSource { get; } = new();
+    public CancellationToken CancelToken => CancelTokenSource.Token;
+    public bool CloseOnComplete { get; set; } = true;
+    public IProgress<ProgressReportModel> ProgressReporter => null!;
+    public ProgressReportModel ReportModel => null!;
+    public bool IsCompleted => PercentComplete >= 100 && !IsCancelRequested;
+    public double PercentComplete { get; private set; }
+    public bool IsCancelRequested => CancelToken.IsCancellationRequested;
+    public void Cancel() { CancelTokenSource.Cancel(); Cancelled?.Invoke(this, this); }
+    public void Show() { }
+    public void Close() { }
+    public void UpdateProgress(double prog) => PercentComplete = prog;
+    public void UpdateProgress(int done, int total) => PercentComplete = total > 0 ? 100.0 * done / total : 0;
+    public void UpdateProgressDirectly(double prog) => PercentComplete = prog;
+    public void UpdateTitle(string title) { }
+    public void UpdateMessage(string message) { }
+}
+
+/// <summary>Records the navigations the view models ask the host's region manager for.</summary>
+public sealed class RecordingRegions : IRegionManager
+{
+    public List<(string Region, string View, NavigationParameters? Parameters)> Navigations { get; } = new();
+    public IRegionCollection Regions => throw new NotSupportedException();
+    public IRegionManager RegisterViewWithRegion(string regionName, Type viewType) => this;
+    public void RequestNavigate(string regionName, string target) => Navigations.Add((regionName, target, null));
+    public void RequestNavigate(string regionName, string target, NavigationParameters navigationParameters) => Navigations.Add((regionName, target, navigationParameters));
+    public void RequestNavigate(string regionName, string target, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters) => Navigations.Add((regionName, target, navigationParameters));
+}
+
+/// <summary>Device definitions and devices built from them, as the program loads them.</summary>
+internal static class Job10Device
+{
+    /// <summary>An MVIC 1.2 definition with a setting, a table, CAN parameters and a GP logic.</summary>
+    public const string Definition = """
+        <?xml version="1.0" encoding="utf-8"?>
+        <ValvarioFirmwareDefinition><Device ID="160" Name="MVIC" Type="MVIC" Comms="USB"><Firmware Version="1.2.0.0">
+          <EnumLists><EnumList ID="10" Label="On Off" Key="OnOff"><Enum Value="0" Label="Off" /><Enum Value="1" Label="On" /></EnumList></EnumLists>
+          <Variables>
+            <Variable ID="1" DataType="UInt16" Abbreviation="ShiftRpm" Label="Shift RPM" Min="1000" Max="9000" />
+            <Variable ID="2" DataType="UInt8" Abbreviation="LaunchEnable" Label="Launch" Max="1" EnumListID="10" />
+            <Variable ID="100" DataType="Table" Abbreviation="ShiftMap" Label="Shift Map" MaxAxisCells="16" MaxDataCells="64" />
+          </Variables>
+          <Runtimes>
+            <Runtime ID="1" Abbreviation="EngRPM" Label="Engine Speed" DataType="UInt16" Max="12000" />
+            <Runtime ID="2" Abbreviation="Gear" Label="Gear" DataType="UInt8" Max="8" />
+          </Runtimes>
+          <Navigation>
+            <NavTreeItem Name="Shift" Label="Shift" Type="Setting"><VariablesGroup Name="ShiftGroup"><VarRef Type="Setting" VarID="1" /><VarRef Type="Setting" VarID="2" /></VariablesGroup></NavTreeItem>
+          </Navigation>
+        </Firmware></Device></ValvarioFirmwareDefinition>
+        """;
+
+    /// <summary>
+    /// Writes the definition where XMLHandler looks for it: "{base}\Device\mvic\fw_mvic_1.2.mdef"
+    /// (on Linux the backslashes are part of one file name in the base directory).
+    /// </summary>
+    public static string WriteDefinition(string xml = Definition)
+    {
+        var path = $@"{AppDomain.CurrentDomain.BaseDirectory}\Device\mvic\fw_mvic_1.2.mdef";
+        File.WriteAllText(path, xml);
+        return path;
+    }
+
+    /// <summary>Builds an offline MVIC from the definition, as a cal file open does.</summary>
+    public static IValvarioDevice Load(string xml = Definition)
+    {
+        TestUiFactory.Install();
+        if (Factory.Files.CalFile == null)
+        {
+            Factory.Files.InitFileTypes();
+            try
+            {
+                // The device constants are set first; the MTC signature then needs the WPF
+                // Application (its TCP client hooks Application.Exit), which Linux lacks.
+                Devices.CreateDeviceSignatures();
+            }
+            catch (FileNotFoundException)
+            {
+            }
+        }
+
+        var path = WriteDefinition(xml);
+        return new XMLHandler().ReadValvarioDeviceFirmwareFromXml(CyreZa.Core.DeviceTypes.MVIC, new TestProgress(), path, 1, 2)!;
+    }
+}
