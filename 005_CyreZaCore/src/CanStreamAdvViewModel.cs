@@ -59,6 +59,10 @@ namespace CyreZa.Core
             CommandChangeFrameId = new DelegateCommand(ChangeSelectedFrameId);
             CommandExportStream = new DelegateCommand(ExportStream);
             CommandImportStream = new DelegateCommand(ImportStream);
+            CommandAddParameter = new DelegateCommand(AddParameter);
+            CommandDeleteParameter = new DelegateCommand(DeleteParameter);
+            CommandClearParameters = new DelegateCommand(ClearParameters);
+            CommandApplyStreamChanges = new DelegateCommand(ApplyStreamChanges);
         }
 
         private void AddFrame()
@@ -388,6 +392,65 @@ namespace CyreZa.Core
                 }
             }
             CalculateCanUsed();
+        }
+
+        /// <summary>
+        /// Frees the selected parameter (Reset puts it back on no stream) after the user agrees.
+        /// </summary>
+        private void DeleteParameter()
+        {
+            if (SelectedFrame == null || SelectedCanParameter == null)
+            {
+                return;
+            }
+
+            if (_dialogs.AskQuestion("Delete Parameter", StringsGeneral.DeleteParameterFromFrame, "OK", "Cancel"))
+            {
+                SelectedCanParameter.Reset();
+                SelectedCanParameter = null;
+                RefreshFrames();
+                ApplyRequired = true;
+            }
+            CalculateCanUsed();
+        }
+
+        /// <summary>
+        /// Frees every parameter of the selected frame after the user agrees.
+        /// </summary>
+        private void ClearParameters()
+        {
+            if (SelectedFrame == null)
+            {
+                return;
+            }
+
+            if (_dialogs.AskQuestion("Clear Parameters", StringsGeneral.ClearParametersFromFrame, "OK", "Cancel"))
+            {
+                SelectedFrame.ClearParameters();
+                SelectedCanParameter = null;
+                ApplyRequired = true;
+            }
+            CalculateCanUsed();
+        }
+
+        /// <summary>
+        /// Sends every parameter of this stream to the device again.
+        /// </summary>
+        private void ApplyStreamChanges()
+        {
+            if (_appController.CurrentDevice?.Firmware is not IValvarioFirmware firmware)
+            {
+                return;
+            }
+
+            foreach (var param in firmware.CANParameters)
+            {
+                if (param.ParentStreamId == StreamIndex)
+                {
+                    param.UpdateDevice();
+                }
+            }
+            ApplyRequired = false;
         }
 
         private void ToggleHelpView()

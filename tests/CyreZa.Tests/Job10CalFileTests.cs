@@ -12,6 +12,8 @@ public class Job10CalFileTests
     /// <summary>Opens the file as CommandOpenCal does after its dialog, waiting for the background load.</summary>
     private static bool Open(string path)
     {
+        // From AllClosed: a file already open is closed first.
+        Factory.Files.CloseCalFile(ClosingOptions.SkipSave);
         var opened = new TaskCompletionSource<bool>();
         EventHandler<FileEventArgs> onOpened = (_, _) => opened.TrySetResult(true);
         EventHandler<FileEventArgs> onClosed = (_, _) => opened.TrySetResult(false);

@@ -87,6 +87,11 @@ internal static class Job10Device
             <Variable ID="1" DataType="UInt16" Abbreviation="ShiftRpm" Label="Shift RPM" Min="1000" Max="9000" />
             <Variable ID="2" DataType="UInt8" Abbreviation="LaunchEnable" Label="Launch" Max="1" EnumListID="10" />
             <Variable ID="100" DataType="Table" Abbreviation="ShiftMap" Label="Shift Map" MaxAxisCells="16" MaxDataCells="64" />
+            <Variable ID="200" DataType="CanParameter" Abbreviation="CanParam1" Index="1" />
+            <Variable ID="210" DataType="CanParameter" Abbreviation="CanParam2" Index="2" />
+            <Variable ID="300" DataType="GpLogicConfig" Abbreviation="GpLogic1" Label="GP Logic 1" />
+            <Variable ID="301" DataType="UInt8" Abbreviation="GpLogic1Out" Label="Output Mode" Max="127" />
+            <Variable ID="400" DataType="UInt16" Abbreviation="Ain1Source" Label="Source" Max="1000" />
           </Variables>
           <Runtimes>
             <Runtime ID="1" Abbreviation="EngRPM" Label="Engine Speed" DataType="UInt16" Max="12000" />
@@ -94,6 +99,10 @@ internal static class Job10Device
           </Runtimes>
           <Navigation>
             <NavTreeItem Name="Shift" Label="Shift" Type="Setting"><VariablesGroup Name="ShiftGroup"><VarRef Type="Setting" VarID="1" /><VarRef Type="Setting" VarID="2" /></VariablesGroup></NavTreeItem>
+            <NavTreeItem Name="ShiftMap" Label="Shift Map" Type="Table"><VariablesGroup Name="ShiftMapGroup"><VarRef Type="Table" VarID="100" /></VariablesGroup></NavTreeItem>
+            <NavTreeItem Name="Stream1" Label="Stream 1" Type="CanStreamAdv" Index="1"><VariablesGroup Name="Stream1Group" /></NavTreeItem>
+            <NavTreeItem Name="GpLogic1" Label="GP Logic 1" Type="GpLogicConfig"><VariablesGroup Name="GpLogic1Group"><VarRef Type="Setting" VarID="300" /><VarRef Type="Setting" VarID="301" Key="Output" /></VariablesGroup></NavTreeItem>
+            <NavTreeItem Name="Ain1" Label="Analog 1" Type="MappedInputConfig"><VariablesGroup Name="Ain1Group"><VarRef Type="Setting" VarID="400" Key="Source" /></VariablesGroup></NavTreeItem>
           </Navigation>
         </Firmware></Device></ValvarioFirmwareDefinition>
         """;

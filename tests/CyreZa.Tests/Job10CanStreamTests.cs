@@ -1,0 +1,54 @@
+using System.Reflection;
+using CyreZa.Core;
+using Prism.Regions;
+
+namespace CyreZa.Tests;
+
+/// <summary>Job 28: a CAN output stream parameter added, applied, and exported and imported as .csf.</summary>
+[Collection("App")]
+public class Job10CanStreamTests
+{
+    [Fact]
+    public void StreamParameterAddedAppliedExportedAndImported()
+    {
+        var device = Job10Device.Load();
+        var dialogs = TestDialogs.Install();
+        Factory.SetRegionManager(new RecordingRegions());
+        Factory.AppController.SetDevice(device);
+        var firmware = (IValvarioFirmware)device.Firmware;
+        var navItem = firmware.NavigationTree.Single(n => n.Name == "Stream1");
+
+        var viewModel = new CanStreamAdvViewModel();
+        viewModel.OnNavigatedTo(new NavigationContext("CanStreamAdvView", new NavigationParameters { { "NavItem", navItem }, { "Index", 1 } }));
+        viewModel.CommandAddFrame.Execute(null);
+        dialogs.Answer = (name, _) => name == nameof(IDialogs.SelectValue) ? 2L : null;
+        viewModel.CommandAddParameter.Execute(null);
+
+        var parameter = Assert.Single(firmware.CANParameters, p => p.ParentStreamId == 1);
+        Assert.Equal(2, parameter.ChannelId);
+        Assert.True(viewModel.ApplyRequired);
+        viewModel.CommandApplyStreamChanges.Execute(null);
+        Assert.False(viewModel.ApplyRequired);
+        Assert.True(viewModel.CanExport);
+
+        // CommandExportStream/ImportStream run these once their file dialogs have given the path.
+        var path = Path.Combine(Path.GetTempPath(), $"j10_{Guid.NewGuid():N}.csf");
+        var export = typeof(CanStreamAdvViewModel).GetMethod("ExportStream", BindingFlags.NonPublic | BindingFlags.Instance, [typeof(string)])!;
+        var import = typeof(CanStreamAdvViewModel).GetMethod("ImportStream", BindingFlags.NonPublic | BindingFlags.Instance, [typeof(string)])!;
+        export.Invoke(viewModel, [path]);
+        Assert.NotNull(FileHandler.DecryptStreamFromZip(path, "CAN_Stream.xml", FileHandler.GetZipPassword()));
+
+        viewModel.SelectedFrame = viewModel.StreamFrames[0];
+        viewModel.CommandClearParameters.Execute(null);
+        Assert.Equal(0, VariableCanParameterConfig.UsedParameters);
+
+        Assert.True((bool)import.Invoke(viewModel, [path])!);
+        parameter = Assert.Single(firmware.CANParameters, p => p.ParentStreamId == 1);
+        Assert.Equal(2, parameter.ChannelId);
+        Assert.Single(viewModel.StreamFrames);
+
+        // A file that is not a stream archive is refused.
+        File.WriteAllText(path, "not a stream");
+        Assert.False((bool)import.Invoke(viewModel, [path])!);
+    }
+}
