@@ -78,7 +78,7 @@ public sealed class RecordingRegions : IRegionManager
 /// <summary>Device definitions and devices built from them, as the program loads them.</summary>
 internal static class Job10Device
 {
-    /// <summary>An MVIC 1.2 definition with a setting, a table, CAN parameters and a GP logic.</summary>
+    /// <summary>An MVIC 1.2 definition (a table takes the IDs of its bytes, so it sits last) with a setting, a table, CAN parameters and a GP logic.</summary>
     public const string Definition = """
         <?xml version="1.0" encoding="utf-8"?>
         <ValvarioFirmwareDefinition><Device ID="160" Name="MVIC" Type="MVIC" Comms="USB"><Firmware Version="1.2.0.0">
@@ -86,7 +86,7 @@ internal static class Job10Device
           <Variables>
             <Variable ID="1" DataType="UInt16" Abbreviation="ShiftRpm" Label="Shift RPM" Min="1000" Max="9000" />
             <Variable ID="2" DataType="UInt8" Abbreviation="LaunchEnable" Label="Launch" Max="1" EnumListID="10" />
-            <Variable ID="100" DataType="Table" Abbreviation="ShiftMap" Label="Shift Map" MaxAxisCells="16" MaxDataCells="64" />
+            <Variable ID="1000" DataType="Table" Abbreviation="ShiftMap" Label="Shift Map" MaxAxisCells="16" MaxDataCells="64" />
             <Variable ID="200" DataType="CanParameter" Abbreviation="CanParam1" Index="1" />
             <Variable ID="210" DataType="CanParameter" Abbreviation="CanParam2" Index="2" />
             <Variable ID="300" DataType="GpLogicConfig" Abbreviation="GpLogic1" Label="GP Logic 1" />
@@ -99,7 +99,7 @@ internal static class Job10Device
           </Runtimes>
           <Navigation>
             <NavTreeItem Name="Shift" Label="Shift" Type="Setting"><VariablesGroup Name="ShiftGroup"><VarRef Type="Setting" VarID="1" /><VarRef Type="Setting" VarID="2" /></VariablesGroup></NavTreeItem>
-            <NavTreeItem Name="ShiftMap" Label="Shift Map" Type="Table"><VariablesGroup Name="ShiftMapGroup"><VarRef Type="Table" VarID="100" /></VariablesGroup></NavTreeItem>
+            <NavTreeItem Name="ShiftMap" Label="Shift Map" Type="Table"><VariablesGroup Name="ShiftMapGroup"><VarRef Type="Table" VarID="1000" /></VariablesGroup></NavTreeItem>
             <NavTreeItem Name="Stream1" Label="Stream 1" Type="CanStreamAdv" Index="1"><VariablesGroup Name="Stream1Group" /></NavTreeItem>
             <NavTreeItem Name="GpLogic1" Label="GP Logic 1" Type="GpLogicConfig"><VariablesGroup Name="GpLogic1Group"><VarRef Type="Setting" VarID="300" /><VarRef Type="Setting" VarID="301" Key="Output" /></VariablesGroup></NavTreeItem>
             <NavTreeItem Name="Ain1" Label="Analog 1" Type="MappedInputConfig"><VariablesGroup Name="Ain1Group"><VarRef Type="Setting" VarID="400" Key="Source" /></VariablesGroup></NavTreeItem>
