@@ -76,7 +76,7 @@ namespace CyreZa.Core
                 return null;
             }
 
-            ScriptInstance script = new();
+            ScriptInstance script = new(filePath, 0, 0);
             script.Load(scriptReader);
             if (!script.IsValid())
             {
