@@ -7,7 +7,6 @@ using Valvario.Common;
 using Valvario.Wpf;
 using CyreZa.Core;
 using CyreZa.Core.Languages;
-using CyreZa.Core.ViewModels;
 using Prism.Ioc;
 using Prism.Modularity;
 using Prism.Mvvm;
@@ -57,8 +56,8 @@ namespace CyreZa
 
         protected override void OnStartup(StartupEventArgs e)
         {
-            Factory.Logger.Log("CyreZa", LogLevel.INFO);
-            Factory.Logger.Log($"Application starting up...", LogLevel.INFO);
+            Factory.Logger.Log("CyreZa", LogLevel.Informative);
+            Factory.Logger.Log($"Application starting up...", LogLevel.Informative);
 
             if (e.Args.Length > 0)
             {
@@ -67,7 +66,7 @@ namespace CyreZa
                 {
                     inputs += arg + Environment.NewLine;
                 }
-                Factory.Logger.Log($"Opened with arguments: " + inputs, LogLevel.INFO);
+                Factory.Logger.Log($"Opened with arguments: " + inputs, LogLevel.Informative);
                 // Set only when arguments exist; otherwise StartupArgs keeps its prior value.
                 ApplicationController.StartupArgs = e.Args;
             }
@@ -85,8 +84,8 @@ namespace CyreZa
                 return;
             }
 
-            Factory.Logger.Log($"Exception: {e.Exception} [{e.Exception.StackTrace}]", LogLevel.ERROR);
-            Factory.Logger.Log($"UNHANDLED EXCEPTION! {sender}: {e.Exception.Source}: {e.Exception.Message}", LogLevel.FATALERROR);
+            Factory.Logger.Log($"Exception: {e.Exception} [{e.Exception.StackTrace}]", LogLevel.Error);
+            Factory.Logger.Log($"UNHANDLED EXCEPTION! {sender}: {e.Exception.Source}: {e.Exception.Message}", LogLevel.Error);
 
             // Every exception is marked handled, so the app keeps running after any UI-thread
             // error.
@@ -181,7 +180,7 @@ namespace CyreZa
                 var count = (appName == currentProcessName) ? 1 : 0;
                 if (System.Diagnostics.Process.GetProcessesByName(appName).Count() > count)
                 {
-                    Factory.Logger.Log(StringsGeneral.AppInOfflineMode, LogLevel.IMPT);
+                    Factory.Logger.Log(StringsGeneral.AppInOfflineMode, LogLevel.Warning);
                     appController.IsSecondaryInstance = true;
                     break;
                 }
@@ -270,7 +269,7 @@ namespace CyreZa
                         }
                     }
                 }
-                Factory.Logger.Log($"Loaded: {assembly.GetName()}", LogLevel.DEBUG);
+                Factory.Logger.Log($"Loaded: {assembly.GetName()}", LogLevel.Debug);
             }
 
             Factory.Logger.Log("Done loading assemblies.");

@@ -4,7 +4,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using CyreZa.Core;
 using CyreZa.Core.Languages;
-using CyreZa.Core.Models;
 using Valvario.Common;
 using Prism.Commands;
 using Prism.Mvvm;
@@ -12,7 +11,6 @@ using SciChart.Charting.Visuals;
 using Syncfusion.Windows.Controls.Cells;
 using Syncfusion.Windows.Controls.Grid;
 using Syncfusion.Windows.Controls.Input;
-using CyreZa.Core.ViewModels;
 
 namespace CyreZa
 {
@@ -53,11 +51,11 @@ namespace CyreZa
             {
                 switch (_axis)
                 {
-                    case TableAxes.X:
+                    case TableAxes.XAxis:
                         return StringsGeneral.XAxis;
-                    case TableAxes.Y:
+                    case TableAxes.YAxis:
                         return StringsGeneral.YAxis;
-                    case TableAxes.Z:
+                    case TableAxes.ZAxis:
                         return StringsGeneral.ZAxis;
                     default:
                         return "Invalid Axis";
@@ -206,21 +204,21 @@ namespace CyreZa
             // resize the backing list as items get added.
             AxisValues.Capacity = _table4D.MaxAxisCells;
 
-            if (_axis == TableAxes.X)
+            if (_axis == TableAxes.XAxis)
             {
                 AxisRuntime = _table4D.AxisRuntimeX;
                 _axisSize = _table4D.SizeX;
                 AxisEnabled = _table4D.EnableX;
                 LoadAxisData(_table4D.AxisDataX);
             }
-            else if (_axis == TableAxes.Y)
+            else if (_axis == TableAxes.YAxis)
             {
                 AxisRuntime = _table4D.AxisRuntimeY;
                 _axisSize = _table4D.SizeY;
                 AxisEnabled = _table4D.EnableY;
                 LoadAxisData(_table4D.AxisDataY);
             }
-            else if (_axis == TableAxes.Z)
+            else if (_axis == TableAxes.ZAxis)
             {
                 AxisRuntime = _table4D.AxisRuntimeZ;
                 _axisSize = _table4D.SizeZ;
@@ -387,7 +385,7 @@ namespace CyreZa
             {
                 selected = AxisRuntime.ID;
             }
-            SelectValueView selDialog = new SelectValueView("Axis Runtime", (int)ListingTypes.Runtime, selected);
+            SelectValueView selDialog = new SelectValueView("Axis Runtime", (int)EnumListIDs.Runtimes, selected);
             selDialog.Owner = System.Windows.Application.Current.MainWindow;
             selDialog.ShowDialog();
             if (selDialog.DialogResult.GetValueOrDefault())
@@ -439,7 +437,7 @@ namespace CyreZa
                 DirectEntryView dView = new DirectEntryView();
                 dView.Owner = System.Windows.Application.Current.MainWindow;
                 dView.DialogTitle = StringsGeneral.AxisCell;
-                dView.Mode = DirectEntryModes.AbsoluteValue;
+                dView.Mode = DirectEntryModes.Numeric;
                 dView.InitialNumericInput = key;
                 // The dialog limits input to the runtime's display range. The result is converted
                 // back to a base value before it is stored.
@@ -498,7 +496,7 @@ namespace CyreZa
             DirectEntryView dView = new DirectEntryView();
             dView.Owner = System.Windows.Application.Current.MainWindow;
             dView.DialogTitle = StringsGeneral.AxisCell;
-            dView.Mode = DirectEntryModes.AbsoluteValue;
+            dView.Mode = DirectEntryModes.Numeric;
             dView.InitialNumericInput = key;
             dView.Min = AxisRuntime.DisplayMin;
             dView.Max = AxisRuntime.DisplayMax;

@@ -46,7 +46,7 @@ public class BarGauge : GaugeBase
             MarkAsUnsaved();
         }
     }
-    public BarGauge(IGaugeTab parentTab, XmlNode gaugeNode) : base(GaugeTypes.BarGauge, parentTab, gaugeNode)
+    public BarGauge(IGaugeTab parentTab, XmlNode gaugeNode) : base(GaugeTypes.Bar, parentTab, gaugeNode)
     {
         // Fill the missing fields (useful for compatibility).
         if (_displayMin == double.MinValue) _displayMin = 0;
@@ -59,7 +59,7 @@ public class BarGauge : GaugeBase
         _targetGaugeContent = new GaugeBarView(this);
     }
 
-    public BarGauge(IGaugeTab parentTab, string title, double top = 5, double left = 5) : base(GaugeTypes.BarGauge, parentTab, title, top, left)
+    public BarGauge(IGaugeTab parentTab, string title, double top = 5, double left = 5) : base(GaugeTypes.Bar, parentTab, title, top, left)
     {
         // The defaults give a tall narrow bar of 220 by 90.
         _height = 220;

@@ -87,7 +87,7 @@ namespace CyreZa
             {
                 if(IsRecording)
                 {
-                    if (_chartConfig?.PlotProperties?.YAxisRangeMode == AxisRangeModes.Fixed)
+                    if (_chartConfig?.PlotProperties?.YAxisRangeMode == AxisRangeModes.Custom)
                     {
                         return AutoRange.Always;
                     }
@@ -185,7 +185,7 @@ namespace CyreZa
         {
             get
             {
-                if(_logging.Status == DataLoggingStatus.Running)
+                if(_logging.Status == DataLoggingStatus.Recording)
                 {
                     return false;
                 }
@@ -297,7 +297,7 @@ namespace CyreZa
         {
             // Navigation is ignored while logging is running, because the live view controls the X
             // range then.
-            if (_logging.Status == DataLoggingStatus.Running)
+            if (_logging.Status == DataLoggingStatus.Recording)
             {
                 return;
             }
@@ -306,7 +306,7 @@ namespace CyreZa
 
         protected virtual void ZoomIn()
         {
-            if (_logging.Status == DataLoggingStatus.Running)
+            if (_logging.Status == DataLoggingStatus.Recording)
             {
                 return;
             }
@@ -342,7 +342,7 @@ namespace CyreZa
 
         protected virtual void ZoomOut()
         {
-            if (_logging.Status == DataLoggingStatus.Running)
+            if (_logging.Status == DataLoggingStatus.Recording)
             {
                 return;
             }
@@ -401,7 +401,7 @@ namespace CyreZa
 
         protected virtual void PanLeft()
         {
-            if (_logging.Status == DataLoggingStatus.Running)
+            if (_logging.Status == DataLoggingStatus.Recording)
             {
                 return;
             }
@@ -435,7 +435,7 @@ namespace CyreZa
 
         protected virtual void PanRight()
         {
-            if (_logging.Status == DataLoggingStatus.Running)
+            if (_logging.Status == DataLoggingStatus.Recording)
             {
                 return;
             }
@@ -642,7 +642,7 @@ namespace CyreZa
         {
             // This closes the waiting dialog opened for a log-file load, using the same dialog
             // key.
-            Factory.Dialogs.CloseWaitingDialog(WaitingDialogTypes.LoadingLogFile.ToString(), ButtonResult.OK);
+            Factory.Dialogs.CloseWaitingDialog(WaitingDialogTypes.LoadLogFile.ToString(), ButtonResult.OK);
         }
 
         #endregion

@@ -122,7 +122,7 @@ namespace CyreZa
             {
                 // Changes are ignored while unloaded or during live logging, so a chart cannot pan
                 // the range while recording.
-                if (!_isLoaded || _logging.Status == DataLoggingStatus.Logging)
+                if (!_isLoaded || _logging.Status == DataLoggingStatus.Recording)
                     return;
 
                 // Clamped to the log's time span. For example, a requested range of -5..300 on a
@@ -160,7 +160,7 @@ namespace CyreZa
             {
                 // Ignored during logging and when the value is unchanged, so the event is not
                 // raised again for the same cursor.
-                if (_logging.Status != DataLoggingStatus.Logging && _slicePosition != value)
+                if (_logging.Status != DataLoggingStatus.Recording && _slicePosition != value)
                 {
                     SetProperty(ref _slicePosition, value);
                     SlicePositionChanged?.Invoke(this, new SlicePositionEventArgs(_slicePosition));

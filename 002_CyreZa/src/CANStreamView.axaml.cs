@@ -1,4 +1,3 @@
-using CyreZa.Diagnostics;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -205,23 +204,23 @@ namespace CyreZa
                 {
                     // The bands are tested from highest to lowest, so the most severe band a flag
                     // reaches sets the colour; the order must stay descending.
-                    if (_bitsFlags[bit] >= (uint)BitBand.Overwrite)
+                    if (_bitsFlags[bit] >= (uint)CanBitUsageFlags.Overflow)
                     {
                         bitFlagColor = TableStyling.CANBitOverflow;
                     }
-                    else if (_bitsFlags[bit] >= (uint)BitBand.Signal)
+                    else if (_bitsFlags[bit] >= (uint)CanBitUsageFlags.Conflict)
                     {
                         bitFlagColor = TableStyling.CANBitConflict;
                     }
-                    else if (_bitsFlags[bit] >= (uint)BitBand.Variable)
+                    else if (_bitsFlags[bit] >= (uint)CanBitUsageFlags.Selected)
                     {
                         bitFlagColor = TableStyling.CANBitSelected;
                     }
-                    else if (_bitsFlags[bit] >= (uint)BitBand.Multiplexor)
+                    else if (_bitsFlags[bit] >= (uint)CanBitUsageFlags.Multiplexor)
                     {
                         bitFlagColor = TableStyling.CANBitMultiplexor;
                     }
-                    else if (_bitsFlags[bit] >= (uint)BitBand.Used)
+                    else if (_bitsFlags[bit] >= (uint)CanBitUsageFlags.Used)
                     {
                         bitFlagColor = TableStyling.CANBitUsed;
                     }

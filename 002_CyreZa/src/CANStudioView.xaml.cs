@@ -79,19 +79,19 @@ namespace CyreZa
 
         private void SetWindowStates()
         {
-            DockingManager.SetState(DockCanStudioNav, AppConfig.Read("Views", DockCanStudioNav.Name + "State", DockStates.Floating));
+            DockingManager.SetState(DockCanStudioNav, AppConfig.Read("Views", DockCanStudioNav.Name + "State", DockState.Float));
             DockingManager.SetDesiredWidthInDockedMode(DockCanStudioNav, AppConfig.Read("Views", DockCanStudioNav.Name + "Size", 300));
 
-            DockingManager.SetState(DockCanEditor, AppConfig.Read("Views", DockCanEditor.Name + "State", DockStates.Floating));
+            DockingManager.SetState(DockCanEditor, AppConfig.Read("Views", DockCanEditor.Name + "State", DockState.Float));
             DockingManager.SetDesiredHeightInDockedMode(DockCanEditor, AppConfig.Read("Views", DockCanEditor.Name + "Size", 400));
 
-            DockingManager.SetState(DockCanTraffic, AppConfig.Read("Views", DockCanTraffic.Name + "State", DockStates.Floating));
+            DockingManager.SetState(DockCanTraffic, AppConfig.Read("Views", DockCanTraffic.Name + "State", DockState.Float));
             DockingManager.SetDesiredHeightInDockedMode(DockCanTraffic, AppConfig.Read("Views", DockCanTraffic.Name + "Size", 200));
 
-            DockingManager.SetState(DockCanTransmit, AppConfig.Read("Views", DockCanTransmit.Name + "State", DockStates.Floating));
+            DockingManager.SetState(DockCanTransmit, AppConfig.Read("Views", DockCanTransmit.Name + "State", DockState.Float));
             DockingManager.SetDesiredHeightInDockedMode(DockCanTransmit, AppConfig.Read("Views", DockCanTransmit.Name + "Size", 200));
 
-            DockingManager.SetState(DockCanTrace, AppConfig.Read("Views", DockCanTrace.Name + "State", DockStates.Floating));
+            DockingManager.SetState(DockCanTrace, AppConfig.Read("Views", DockCanTrace.Name + "State", DockState.Float));
             DockingManager.SetDesiredHeightInDockedMode(DockCanTrace, AppConfig.Read("Views", DockCanTrace.Name + "Size", 200));
         }
 

@@ -10,6 +10,7 @@ using Syncfusion.Windows.Controls.RangeBar;
 using CyreZa.Core;
 using Syncfusion.Windows.Controls.Input;
 using Valvario.Common;
+using BitFlags = Valvario.Common.CanBitUsageFlags;
 using Syncfusion.Windows.Controls.Gauge;
 using Valvario.Wpf;
 using Syncfusion.Windows.Controls.Tools;
@@ -198,7 +199,7 @@ namespace CyreZa
 					{
 						bi = TableStyling.CANBitChecksum;
 					}
-					else if (_bitsFlags[byteVal] >= (int)BitFlags.Multiplex)
+					else if (_bitsFlags[byteVal] >= (int)BitFlags.Multiplexor)
 					{
 						bi = TableStyling.CANBitMultiplexor;
 					}

@@ -216,7 +216,7 @@ public class ChartScatterPlotViewModel : BaseChartViewModel
 
 		// In automatic mode the colour scale spans the full logged range of the Z channel;
 		// otherwise the configured ZMin and ZMax are used.
-		if (_runtimeZ is not null && ChartConfig.PlotProperties.ZAxisRangeMode == AxisRangeModes.Automatic)
+		if (_runtimeZ is not null && ChartConfig.PlotProperties.ZAxisRangeMode == AxisRangeModes.Auto)
 		{
 			ILoggingDataSeries series = Factory.DataLogger.LoadedLogFile?.Data?.TryGetDataSeries(_runtimeZ?.Abbreviation);
 			if (series is not null)
@@ -306,7 +306,7 @@ public class ChartScatterPlotViewModel : BaseChartViewModel
 		RaisePropertyChanged(nameof(HasColourAxis));
 
 		// While logging, only the live flags are set; logged data is loaded when logging stops.
-		if (_logging.Status == DataLoggingStatus.Logging)
+		if (_logging.Status == DataLoggingStatus.Recording)
 			StartLogging();
 		else
 			LoadLoggedSeriesData();
@@ -314,7 +314,7 @@ public class ChartScatterPlotViewModel : BaseChartViewModel
 
 	protected override bool SurfaceCanInteract()
 	{
-		if (_logging.Status == DataLoggingStatus.Logging)
+		if (_logging.Status == DataLoggingStatus.Recording)
 			return false;
 
 		if (ValvarioRenderableScatters.Count < 1)
@@ -325,7 +325,7 @@ public class ChartScatterPlotViewModel : BaseChartViewModel
 
 	protected override DoubleRange FindYRangeLimits()
 	{
-		if (ChartConfig.PlotProperties.YAxisRangeMode == AxisRangeModes.Manual)
+		if (ChartConfig.PlotProperties.YAxisRangeMode == AxisRangeModes.Custom)
 		{
 			return new DoubleRange(ChartConfig.PlotProperties.YMin, ChartConfig.PlotProperties.YMax);
 		}
@@ -365,7 +365,7 @@ public class ChartScatterPlotViewModel : BaseChartViewModel
 	{
 		// Manual limits are also used when there is no X channel, since automatic limits need its
 		// logged series.
-		if (ChartConfig.PlotProperties.XAxisRangeMode == AxisRangeModes.Manual || _runtimeX is null)
+		if (ChartConfig.PlotProperties.XAxisRangeMode == AxisRangeModes.Custom || _runtimeX is null)
 		{
 			return new DoubleRange(ChartConfig.PlotProperties.XMin, ChartConfig.PlotProperties.XMax);
 		}
@@ -383,7 +383,7 @@ public class ChartScatterPlotViewModel : BaseChartViewModel
 
 	protected override void ZoomExtents()
 	{
-		if (_logging.Status == DataLoggingStatus.Logging)
+		if (_logging.Status == DataLoggingStatus.Recording)
 			return;
 
         // Zooming to extents sets the shared time window to the whole log; the scatter axes follow
@@ -515,9 +515,9 @@ public class ChartScatterPlotViewModel : BaseChartViewModel
 								float displayY = yWithOffsets;
 								// Y is converted to display units according to how it was stored;
 								// other stored types are plotted as read.
-								if (yData.StoredDataType == LoggedDataTypes.BaseValue)
+								if (yData.StoredDataType == LoggedDataTypes.BaseValues)
 									displayY = (float)(s.RuntimeY.GetDisplayValueFromBase(yWithOffsets));
-								else if (yData.StoredDataType == LoggedDataTypes.RawValue)
+								else if (yData.StoredDataType == LoggedDataTypes.RawValues)
 									displayY = (float)(s.RuntimeY.GetDisplayValueFromRaw(yWithOffsets));
 								ILoggingDataSeries xData = Factory.DataLogger.LoadedLogFile?.Data?.TryGetDataSeries(s.RuntimeX?.Abbreviation);
 								if (xData is not null)
@@ -565,9 +565,9 @@ public class ChartScatterPlotViewModel : BaseChartViewModel
 							}
 						}
 					}
-					if (ChartConfig.PlotProperties.YAxisRangeMode == AxisRangeModes.Automatic)
+					if (ChartConfig.PlotProperties.YAxisRangeMode == AxisRangeModes.Auto)
 						AxisYVisibleRange = FindYRangeLimits();
-					if (ChartConfig.PlotProperties.XAxisRangeMode == AxisRangeModes.Automatic)
+					if (ChartConfig.PlotProperties.XAxisRangeMode == AxisRangeModes.Auto)
 						AxisXVisibleRange = FindXRangeLimits();
 				}
 

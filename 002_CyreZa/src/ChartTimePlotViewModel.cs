@@ -81,9 +81,9 @@ namespace CyreZa
             // The live device wins over the log file's device while logging, and CAN studio mode
             // uses a fixed name; deviceName is not read again in this method.
             var deviceName = _logging.LoadedLogFile?.TargetDeviceName;
-            if (_logging.Status == DataLoggingStatus.Logging)
+            if (_logging.Status == DataLoggingStatus.Recording)
                 deviceName = _appController.CurrentDevice?.DeviceType.ToString();
-            else if (_appController.CurrentAppState == ApplicationStates.CanStudio)
+            else if (_appController.CurrentAppState == ApplicationStates.CanStudioOpen)
                 deviceName = "_CanStudio_";
 
             lock (_linesLock)
@@ -113,7 +113,7 @@ namespace CyreZa
 
             // Live logging streams into the new lines; otherwise they are filled from the loaded
             // file.
-            if (_logging.Status == DataLoggingStatus.Logging)
+            if (_logging.Status == DataLoggingStatus.Recording)
             {
                 StartLogging();
             }
@@ -131,7 +131,7 @@ namespace CyreZa
         protected override bool SurfaceCanInteract()
         {
             // Cursor moves are blocked while logging and when the chart has no lines.
-            if (_logging.Status == DataLoggingStatus.Logging)
+            if (_logging.Status == DataLoggingStatus.Recording)
                 return false;
 
             if (ValvarioRenderableLines.Count < 1)
@@ -144,7 +144,7 @@ namespace CyreZa
         {
             // Static mode always uses the configured limits. Dynamic mode spans all series that
             // have data, so series of 0..5 and -2..3 give -2..5.
-            if (ChartConfig.PlotProperties.YAxisRangeMode == AxisRangeModes.Static)
+            if (ChartConfig.PlotProperties.YAxisRangeMode == AxisRangeModes.Custom)
                 return new DoubleRange(ChartConfig.PlotProperties.YMin, ChartConfig.PlotProperties.YMax);
             else
             {
@@ -231,7 +231,7 @@ namespace CyreZa
         {
             IsRecording = true;
             ShowLiveValues = true;
-            if (ChartConfig.PlotProperties.YAxisRangeMode == AxisRangeModes.Dynamic)
+            if (ChartConfig.PlotProperties.YAxisRangeMode == AxisRangeModes.Auto)
                 _axisYVisibleRange = new DoubleRange();
 
             foreach (var lineSeries in ValvarioRenderableLines)
@@ -326,9 +326,9 @@ namespace CyreZa
                                             // Stored values are turned into display units by their
                                             // stored type; if the conversion gives null the point
                                             // is plotted as 0.
-                                            if (newData.StoredDataType == LoggedDataTypes.Value)
+                                            if (newData.StoredDataType == LoggedDataTypes.BaseValues)
                                                 dispVal = (float)(lineSeries?.SeriesRuntime?.GetDisplayValueFromBase(yPoints[i]) ?? 0);
-                                            else if (newData.StoredDataType == LoggedDataTypes.Base)
+                                            else if (newData.StoredDataType == LoggedDataTypes.RawValues)
                                                 dispVal = (float)(lineSeries?.SeriesRuntime?.GetDisplayValueFromRaw(yPoints[i]) ?? 0);
                                         }
                                         lineSeries.DataSeries.Append(timeData[i], dispVal);

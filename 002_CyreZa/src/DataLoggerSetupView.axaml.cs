@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Syncfusion.Windows.Shared;
 using CyreZa.Core;
-using CyreZa.Diagnostics;
 
 namespace CyreZa
 {

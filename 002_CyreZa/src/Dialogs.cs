@@ -49,7 +49,7 @@ namespace CyreZa
             // Only Yes counts as true. Cancel, the third button, or closing the window all give
             // false.
             var answer = this.AskQuestionThreeOptions(title, question, okText, cancelText);
-            return answer == DialogThreeButtons.Yes;
+            return answer == DialogThreeButtons.OK;
         }
 
         public DialogThreeButtons AskQuestionThreeOptions(string title, string question, string okText = "OK", string cancelText = "Cancel", string button3Text = "")
@@ -143,7 +143,7 @@ namespace CyreZa
             return prog;
         }
 
-        public void ShowOptions(OptionsTabs tab = OptionsTabs.Current)
+        public void ShowOptions(OptionsTabs tab = OptionsTabs.General)
         {
             var optionDialog = new OptionsView((int)tab);
             optionDialog.Owner = App.Current.MainWindow;
@@ -204,7 +204,7 @@ namespace CyreZa
                 chv.ShowDialog();
                 if (chv.DialogResult == true)
                 {
-                    _ = variable.ChangeValue(chv.ChangeMode, chv.ChangeValue);
+                    variable.ChangeValue(chv.ChangeMode, chv.ChangeValue);
                     hasChanged = true;
                 }
             }
@@ -260,7 +260,7 @@ namespace CyreZa
         public double DirectEntryNumeric(string title, string keyPressed = "", double defaultValue = 0.0, double min = -32768, double max = 32767)
         {
             var direct = new DirectEntryView();
-            direct.Mode = DirectEntryModes.Number;
+            direct.Mode = DirectEntryModes.Numeric;
             direct.DialogTitle = title;
             direct.InitialNumericInput = keyPressed;
             direct.Min = min;
@@ -313,7 +313,7 @@ namespace CyreZa
         public bool DirectEntryNumericText(string title, ref double setVal, ref string setText, double min = -32768, double max = 32767, int maxChars = 64)
         {
             var direct = new DirectEntryView();
-            direct.Mode = DirectEntryModes.NumericThenText;
+            direct.Mode = DirectEntryModes.Both;
             direct.DialogTitle = title;
             // Passed as a string because the numeric field can take either a start value or a
             // first keypress.
@@ -462,7 +462,7 @@ namespace CyreZa
                     ok = true;
                 }
             }
-            else if (chart.ChartType == CHARTYPE.Scatter)
+            else if (chart.ChartType == CHARTYPE.ScatterPlot)
             {
                 var pr = new ScatterPlotPropertiesView(chart);
                 pr.Owner = App.Current.MainWindow;
@@ -633,7 +633,7 @@ namespace CyreZa
             if (CloseRuntimesDialog()) { return; }
 
             //Only allow runtimes button in dev mode or if the engine is ready
-            if (!AppConfig.DeveloperMode && _appController.CurrentAppState != ApplicationStates.EngineReady) { return; }
+            if (!AppConfig.DeveloperMode && _appController.CurrentAppState != ApplicationStates.DeviceOpen) { return; }
 
             Factory.Logger.Log("Opening new Runtimes Window");
             var runtimeDialog = new RuntimesDialogView();

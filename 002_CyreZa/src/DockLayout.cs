@@ -22,7 +22,7 @@ public class DockLayout : IDockLayout
     /// Constructor.
     /// The initial values assigned may not be used if a default has been stored
     /// </summary>
-    public DockLayout(StoragePaths path, string sizeKey, string stateKey, double defSize = 200, DockStates defState = DockStates.Docked)
+    public DockLayout(StoragePaths path, string sizeKey, string stateKey, double defSize = 200, DockStates defState = DockStates.Dock)
     {
         _dockedSize = defSize;
 
@@ -72,14 +72,14 @@ public class DockLayout : IDockLayout
         {
             // Only these four names are recognised; any other stored text leaves the last known
             // state in place.
-            if (stateText == DockStates.AutoHide.ToString())   
-                state = DockStates.AutoHide;
-            else if (stateText == DockStates.DockedWithMinSize.ToString())
-                state = DockStates.DockedWithMinSize;
-            else if (stateText == DockStates.Docked.ToString())
-                state = DockStates.Docked;
-            else if (stateText == DockStates.Floating.ToString())
-                state = DockStates.Floating;            
+            if (stateText == DockStates.AutoHidden.ToString())   
+                state = DockStates.AutoHidden;
+            else if (stateText == DockStates.Dock.ToString())
+                state = DockStates.Dock;
+            else if (stateText == DockStates.Dock.ToString())
+                state = DockStates.Dock;
+            else if (stateText == DockStates.Float.ToString())
+                state = DockStates.Float;            
         }
         // Caching the state means an unrecognised stored text keeps returning the previous value
         // rather than the field's initial one.

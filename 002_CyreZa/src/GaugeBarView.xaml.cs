@@ -119,7 +119,7 @@ namespace CyreZa
                 }
                 catch
                 {
-                    Factory.Logger.Log("Failed to set Runtime colour from string: " + curColour1, LogLevel.Info);
+                    Factory.Logger.Log("Failed to set Runtime colour from string: " + curColour1, LogLevel.Informative);
                 }
             }
 

@@ -112,7 +112,7 @@ namespace CyreZa
 				}
 				catch
 				{
-					Factory.Logger.Log("Failed to set Runtime colour from string: " + curColour1, LogLevel.Info);
+					Factory.Logger.Log("Failed to set Runtime colour from string: " + curColour1, LogLevel.Informative);
 					// The existing foreground stays when the string cannot be converted.
 					chart1 = null; //if we can't do this, don't crash!
 				}
@@ -145,7 +145,7 @@ namespace CyreZa
 				}
 				catch
 				{
-					Factory.Logger.Log("Failed to set Runtime colour from string: " + curColour2, LogLevel.Info);
+					Factory.Logger.Log("Failed to set Runtime colour from string: " + curColour2, LogLevel.Informative);
 					chart2 = null; //if we can't do this, don't crash!
 				}
 

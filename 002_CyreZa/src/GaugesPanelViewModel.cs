@@ -153,7 +153,7 @@ namespace CyreZa
             // is accepted.
             if (gaugeType.GetType() != typeof(GaugeTypes))
             {
-                Factory.Logger.Log("Can't cast object of type " + gaugeType.GetType() + " to GaugeTypes.", LogLevel.Info);
+                Factory.Logger.Log("Can't cast object of type " + gaugeType.GetType() + " to GaugeTypes.", LogLevel.Informative);
                 return;
             }
 
@@ -165,7 +165,7 @@ namespace CyreZa
 
             if (newGauge == null)
             {
-                Factory.Logger.Log("New gauge returned as null.", LogLevel.Info);
+                Factory.Logger.Log("New gauge returned as null.", LogLevel.Informative);
                 return;
             }
 
@@ -178,7 +178,7 @@ namespace CyreZa
                 // Adding raises the static GaugeAdded event, whose handler calls ShowGauges again,
                 // so the gauge list is rebuilt twice.
                 TabConfig.AddGauge(newGauge);
-                Factory.Logger.Log("New " + newGauge.GaugeType + " gauge created.", LogLevel.Info);
+                Factory.Logger.Log("New " + newGauge.GaugeType + " gauge created.", LogLevel.Informative);
                 ShowGauges();
                 TabConfig?.ParentLayout?.MarkAsUnsaved();
 

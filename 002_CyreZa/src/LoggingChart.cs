@@ -1,7 +1,5 @@
 using Valvario.Common;
-using CyreZa.Controls;
 using CyreZa.Core;
-using CyreZa.Properties;
 using Prism.Mvvm;
 using Syncfusion.SfSkinManager;
 using System;
@@ -137,20 +135,20 @@ namespace CyreZa
             if (chartTypeNode != null)
             {
                 var chartType = chartTypeNode.Value;
-                if (chartType == DataLoggingChartTypes.TimeVsMeasurement.ToString())
+                if (chartType == DataLoggingChartTypes.TimePlot.ToString())
                 {
-                    ChartType = DataLoggingChartTypes.TimeVsMeasurement;
+                    ChartType = DataLoggingChartTypes.TimePlot;
                     PlotProperties = new SharedPlotProperties(chartNode, ParentLayout);
                 }
-                else if (chartType == DataLoggingChartTypes.XVsYVsZ.ToString()) 
+                else if (chartType == DataLoggingChartTypes.ScatterPlot.ToString()) 
                 {
-                    ChartType = DataLoggingChartTypes.XVsYVsZ;
+                    ChartType = DataLoggingChartTypes.ScatterPlot;
                     PlotProperties = new SharedPlotProperties(chartNode, ParentLayout);
                 }
             }
             else
             {
-                ChartType = DataLoggingChartTypes.TimeVsMeasurement;
+                ChartType = DataLoggingChartTypes.TimePlot;
                 PlotProperties = new SharedPlotProperties(chartNode, ParentLayout);
             }
         }
@@ -164,11 +162,11 @@ namespace CyreZa
             // loaded from XML do not.
             _showProperties = true;
 
-            if (chartType == DataLoggingChartTypes.TimeVsMeasurement)
+            if (chartType == DataLoggingChartTypes.TimePlot)
             {
                 PlotProperties = new SharedPlotProperties(ParentLayout);
             }
-            else if (chartType == DataLoggingChartTypes.XVsYVsZ)
+            else if (chartType == DataLoggingChartTypes.ScatterPlot)
             {
                 PlotProperties = new SharedPlotProperties(ParentLayout);
             }
@@ -190,7 +188,7 @@ namespace CyreZa
             _loaded = true;
             Element = null;
 
-            if (ChartType == DataLoggingChartTypes.TimeVsMeasurement)
+            if (ChartType == DataLoggingChartTypes.TimePlot)
             {
                 ChartTimePlot newPlot = new ChartTimePlot();
                 newPlot.Margin = new System.Windows.Thickness(0, 0, 0, 5);
@@ -205,7 +203,7 @@ namespace CyreZa
                     newPlot.ViewModel.ShowProperties();
                 }
             }
-            else if (ChartType == DataLoggingChartTypes.XVsYVsZ)
+            else if (ChartType == DataLoggingChartTypes.ScatterPlot)
             {
                 ChartScatterPlot newPlot = new ChartScatterPlot();
                 newPlot.Margin = new System.Windows.Thickness(0, 0, 0, 5);
@@ -292,17 +290,17 @@ namespace CyreZa
             // 0 and maximum 100.
             if (PlotProperties.Title.HasData()) xmlWriter.WriteAttributeString("Title", Name);
             if (PlotProperties.ShowTitle != true) xmlWriter.WriteAttributeString("ShowTitle", PlotProperties.ShowTitle.ToString());
-            if (PlotProperties.YAxisRangeMode != AxisRangeModes.AutoScroll)
+            if (PlotProperties.YAxisRangeMode != AxisRangeModes.Auto)
             {
                 xmlWriter.WriteAttributeString("RangeY", PlotProperties.YAxisRangeMode.ToString());
             }
             if (PlotProperties.YMin != 0) xmlWriter.WriteAttributeString("YMin", PlotProperties.YMin.ToString());
             if (PlotProperties.YMax != 100) xmlWriter.WriteAttributeString("YMax", PlotProperties.YMax.ToString());
 
-            if (ChartType == DataLoggingChartTypes.XVsYVsZ)
+            if (ChartType == DataLoggingChartTypes.ScatterPlot)
             {
                 if (PlotProperties.RuntimeX != null) xmlWriter.WriteAttributeString("RuntimeX", PlotProperties.RuntimeX.Name.ToString());
-                if (PlotProperties.XAxisRangeMode != AxisRangeModes.AutoScroll)
+                if (PlotProperties.XAxisRangeMode != AxisRangeModes.Auto)
                 {
                     xmlWriter.WriteAttributeString("RangeX", PlotProperties.XAxisRangeMode.ToString());
                 }
@@ -310,7 +308,7 @@ namespace CyreZa
                 if (PlotProperties.XMax != 100) xmlWriter.WriteAttributeString("XMax", PlotProperties.XMax.ToString());
 
                 if (PlotProperties.RuntimeZ != null) xmlWriter.WriteAttributeString("RuntimeZ", PlotProperties.RuntimeZ.Name.ToString());
-                if (PlotProperties.ZAxisRangeMode != AxisRangeModes.AutoScroll)
+                if (PlotProperties.ZAxisRangeMode != AxisRangeModes.Auto)
                 {
                     xmlWriter.WriteAttributeString("RangeZ", PlotProperties.ZAxisRangeMode.ToString());
                 }

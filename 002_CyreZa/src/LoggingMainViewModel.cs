@@ -117,7 +117,7 @@ namespace CyreZa
             // when neither gives a name.
             var deviceName = _logging.LoadedLogFile?.TargetDeviceName ?? _appController.CurrentDevice?.DeviceType.ToString();
 
-            if (deviceName == null && Factory.AppController.CurrentAppState == ApplicationStates.CanStudio)
+            if (deviceName == null && Factory.AppController.CurrentAppState == ApplicationStates.CanStudioOpen)
                 deviceName = "_CanStudio_";
 
             // A tab is shown when all tabs are requested, when no device is known, or when it
@@ -158,7 +158,7 @@ namespace CyreZa
 			if (layout == null)
 				return;
 
-			if (Dialogs.AskQuestion("Delete Tab", $"{StringsGeneral.DeleteTab}: {CurrentTab.Name}?", "OK", "Cancel") == true)
+			if (Factory.Dialogs.AskQuestion("Delete Tab", $"{StringsGeneral.DeleteTab}: {CurrentTab.Name}?", "OK", "Cancel") == true)
 			{
 				// The layout is marked for saving and the tabs redrawn only if the tab was really
 				// removed.
@@ -177,7 +177,7 @@ namespace CyreZa
 			if (layout == null)
 				return;
 
-			if (Dialogs.ShowLoggingTabProperties(null, layout) == true)
+			if (Factory.Dialogs.ShowLoggingTabProperties(null, layout) == true)
 			{
 				layout.SaveRequired = true;
 				ShowTabs();
@@ -194,7 +194,7 @@ namespace CyreZa
 			if (layout == null)
 				return;
 
-			if (Dialogs.ShowLoggingTabProperties(CurrentTab, layout) == true)
+			if (Factory.Dialogs.ShowLoggingTabProperties(CurrentTab, layout) == true)
 			{
 				layout.SaveRequired = true;
 				ShowTabs();
@@ -266,7 +266,7 @@ namespace CyreZa
 			//This could get a lot of island modes, because any strange order of operations could take this out of scope. 
 			//Because the screen would otherwise load BEFORE the log file, however, it is better to have an edge case like this slip.
 			//It will work like normal if the screen is also loaded.
-			if (Factory.AppController.CurrentAppState != ApplicationStates.Logging)
+			if (Factory.AppController.CurrentAppState != ApplicationStates.LogFileOpen)
 			{
 				Factory.RunDispatcherActionAndWait(ShowTabs);
 			}

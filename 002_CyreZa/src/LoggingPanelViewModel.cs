@@ -152,7 +152,7 @@ namespace CyreZa
                 {
                     // The new chart is added as a child of this view, shown, and the layout marked
                     // for saving.
-                    view.Children.Add(Factory.CreateLoggingChart(DataLoggingChartTypes.Time, view.ParentLayout, view));
+                    view.Children.Add(Factory.CreateLoggingChart(DataLoggingChartTypes.TimePlot, view.ParentLayout, view));
                     view.Show(true);
                     view.ParentLayout.SaveRequired = true;
                     RaisePropertyChanged(nameof(CanRemoveSplit));
@@ -166,7 +166,7 @@ namespace CyreZa
             {
                 if (LayoutItem is ILoggingView view)
                 {
-                    view.Children.Add(Factory.CreateLoggingChart(DataLoggingChartTypes.Scatter, view.ParentLayout, view));
+                    view.Children.Add(Factory.CreateLoggingChart(DataLoggingChartTypes.ScatterPlot, view.ParentLayout, view));
                     view.Show(true);
                     view.ParentLayout.SaveRequired = true;
                     RaisePropertyChanged(nameof(CanRemoveSplit));

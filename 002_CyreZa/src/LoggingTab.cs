@@ -1,5 +1,3 @@
-using CyreZa.Controls;
-using CyreZa.Properties;
 using Syncfusion.SfSkinManager;
 using System;
 using System.Diagnostics.Metrics;

@@ -103,7 +103,7 @@ namespace CyreZa
                 {
                     can = true;
                 }
-                if (ContainsChart == DataLoggingChartSplitLocations.BottomRight
+                if (ContainsChart == DataLoggingChartSplitLocations.Secondary
                     || ContainsChart == DataLoggingChartSplitLocations.Both)
                 {
                     can = false;
@@ -279,7 +279,7 @@ namespace CyreZa
                     }
                     else
                     {
-                        Children[0].PositionOnSplit = DataLoggingChartSplitLocations.TopLeft;
+                        Children[0].PositionOnSplit = DataLoggingChartSplitLocations.Primary;
                     }
                     Grid.SetColumn(_panel.grid.Children[0], 0);
                     Grid.SetRow(_panel.grid.Children[0], 0);
@@ -317,7 +317,7 @@ namespace CyreZa
             SetSplitter(CreateVerticalSplitter());
             if (_panel.grid.Children.Count > 1)
             {
-                Children[1].PositionOnSplit = DataLoggingChartSplitLocations.BottomRight;
+                Children[1].PositionOnSplit = DataLoggingChartSplitLocations.Secondary;
                 Grid.SetColumn(_panel.grid.Children[1], 1);
                 Grid.SetRow(_panel.grid.Children[1], 0);
             }
@@ -335,7 +335,7 @@ namespace CyreZa
             SetSplitter(CreateHorizontalSplitter());
             if (_panel.grid.Children.Count > 1)
             {
-                Children[1].PositionOnSplit = DataLoggingChartSplitLocations.BottomRight;
+                Children[1].PositionOnSplit = DataLoggingChartSplitLocations.Secondary;
                 Grid.SetColumn(_panel.grid.Children[1], 0);
                 Grid.SetRow(_panel.grid.Children[1], 1);
             }

@@ -198,7 +198,7 @@ namespace CyreZa
                 }
 
                 // CAN Studio state takes priority over the live/logged toggle.
-                if (_appController.CurrentAppState == ApplicationStates.CanStudio)
+                if (_appController.CurrentAppState == ApplicationStates.CanStudioOpen)
                 {
                     Runtimes = _canStudio.SelectedCanNetwork?.Signals;
                 }
@@ -292,7 +292,7 @@ namespace CyreZa
                 _appController?.CurrentDevice?.Firmware?.Runtimes?.RemoveRuntime(SelectedItem.Runtime);
                 // Runs before SelectedItem is cleared, so the deleted label can still be read for
                 // the log.
-                Factory.Logger.Log($"Deleted Runtime: {SelectedItem?.Runtime?.Label}", LogLevel.Info);
+                Factory.Logger.Log($"Deleted Runtime: {SelectedItem?.Runtime?.Label}", LogLevel.Informative);
                 SelectedItem = null;
                 InitList();
             }
@@ -405,7 +405,7 @@ namespace CyreZa
         private void OnDeviceOrAppStateChanged()
         {
             // Logged values are shown only in the Viewing state; any other state switches to live.
-            ShowLoggedValues = _appController.CurrentAppState == ApplicationStates.Viewing;
+            ShowLoggedValues = _appController.CurrentAppState == ApplicationStates.LogFileOpen;
         }
 
         public bool IsNavigationTarget(NavigationContext navigationContext)
@@ -428,7 +428,7 @@ namespace CyreZa
         {
             // After logging stops, the list shows logged values unless the app is still in the
             // Logging state.
-            ShowLoggedValues = _appController.CurrentAppState != ApplicationStates.Logging;
+            ShowLoggedValues = _appController.CurrentAppState != ApplicationStates.LogFileOpen;
         }
     }
 }

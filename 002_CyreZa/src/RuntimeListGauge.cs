@@ -16,13 +16,13 @@ public class RuntimeListGauge : GaugeBase
 
     private GaugeRuntimeListView? _gaugeRuntimeList;
 
-    public RuntimeListGauge(IGaugeTab parentTab, XmlNode gaugeNode) : base(GaugeTypes.RuntimeList, parentTab, gaugeNode)
+    public RuntimeListGauge(IGaugeTab parentTab, XmlNode gaugeNode) : base(GaugeTypes.List, parentTab, gaugeNode)
     {
         // Create the list gauge content (Syncfusion DataGrid non-editable).
         _gaugeRuntimeList = new GaugeRuntimeListView(this);
     }
 
-    public RuntimeListGauge(IGaugeTab parentTab, string title, double top, double left) : base(GaugeTypes.RuntimeList, parentTab, title, top, left)
+    public RuntimeListGauge(IGaugeTab parentTab, string title, double top, double left) : base(GaugeTypes.List, parentTab, title, top, left)
     {
         // The size defaults are 180 by 220.
         _height = 180;

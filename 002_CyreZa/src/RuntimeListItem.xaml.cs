@@ -98,7 +98,7 @@ namespace CyreZa
 
 			string displayValue;
 			string displayColor;
-			if (ShowLoggedValues == true && Factory.DataLogger.Status != DataLoggingStatus.None)
+			if (ShowLoggedValues == true && Factory.DataLogger.Status != DataLoggingStatus.Stopped)
 			{
 				try
 				{

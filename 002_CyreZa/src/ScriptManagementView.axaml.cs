@@ -1,4 +1,3 @@
-using CyreZa.Diagnostics;
 using System.Windows.Controls;
 using Valvario.Common;
 using Valvario.Wpf;

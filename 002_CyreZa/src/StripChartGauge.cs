@@ -16,14 +16,14 @@ public class StripChartGauge : GaugeBase
 
     private GaugeStripChartView? _stripChartContent;
 
-    public StripChartGauge(IGaugeTab parentTab, XmlNode gaugeNode) : base(GaugeTypes.LineChart, parentTab, gaugeNode)
+    public StripChartGauge(IGaugeTab parentTab, XmlNode gaugeNode) : base(GaugeTypes.Strip, parentTab, gaugeNode)
     {
         // The time range defaults to 10 when the attribute is missing.
         _timeRange = XMLParser.AttributeToDouble(gaugeNode, "TimeRange", 10d);
         _stripChartContent = new(this);
     }
 
-    public StripChartGauge(IGaugeTab parentTab, string title, double top = 5, double left = 5) : base(GaugeTypes.LineChart, parentTab, title, top, left)
+    public StripChartGauge(IGaugeTab parentTab, string title, double top = 5, double left = 5) : base(GaugeTypes.Strip, parentTab, title, top, left)
     {
         _height = 200;
         _width = 550;

@@ -3,9 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Valvario.Common;
-using Valvario.Fms;
 using Valvario.Wpf;
-using Valvario.Wpf.Controls;
 using Syncfusion.Windows.Controls.Grid;
 using Syncfusion.Windows.Tools.Controls;
 using Syncfusion.Windows.Controls.Tree;
@@ -138,7 +136,7 @@ namespace CyreZa
         /// <param name="view"></param>
         void OnRequestChangeFocusedView(object sender, TuningViews view)
         {
-            if (view == TuningViews.Actions)
+            if (view == TuningViews.TuningSettings)
             {
                 // Moving focus into the table resets the selection to the first cell before the
                 // grid takes keyboard focus.

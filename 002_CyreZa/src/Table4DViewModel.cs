@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using CyreZa.Core;
 using CyreZa.Core.Languages;
+using Languages = CyreZa.Core.Languages;
 using Valvario.Common;
 using Valvario.Wpf;
 using Prism.Commands;
@@ -667,8 +668,8 @@ namespace CyreZa
             // before the rest of this run continues.
             Zpos = Math.Min(Zpos, Table.SizeZ - 1);
             var widestValueString = Table.GetWidestValueString(Zpos);
-            var widestAxisX = Table.GetWidestAxisValueString(TableAxes.AxisX);
-            var widestAxisY = Table.GetWidestAxisValueString(TableAxes.AxisY);
+            var widestAxisX = Table.GetWidestAxisValueString(TableAxes.XAxis);
+            var widestAxisY = Table.GetWidestAxisValueString(TableAxes.YAxis);
             var tableFontFamily = _tGrid.Model.TableStyle.Font.FontFamily;
 
             var tf = new Typeface(tableFontFamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
@@ -768,7 +769,7 @@ namespace CyreZa
             _tGridZ.Model.ColumnCount = Table.SizeZ;
             _tGridZ.Model.RowCount = 1;
 
-            var widestAxisZ = Table.GetWidestAxisValueString(TableAxes.AxisZ);
+            var widestAxisZ = Table.GetWidestAxisValueString(TableAxes.ZAxis);
             var tableFontFamily = _tGrid.Model.TableStyle.Font.FontFamily;
 
             var tf = new Typeface(tableFontFamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
@@ -1972,7 +1973,7 @@ namespace CyreZa
 
             // Cells change only when the dialog is confirmed with a real change mode. The
             // selection is read after the dialog closes.
-            if (dialog.DialogResult.GetValueOrDefault() && dialog.ChangeMode != VariableChangeModes.None)
+            if (dialog.DialogResult.GetValueOrDefault() && dialog.ChangeMode != VariableChangeModes.Invalid)
             {
                 if (!GetSelection(out int xMin, out int xMax, out int yMin, out int yMax))
                 {

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Valvario.Common;
-using Valvario.Common.Tracing;
-using Valvario.Fms;
 using CyreZa.Core;
 using Syncfusion.Windows.Shared;
 

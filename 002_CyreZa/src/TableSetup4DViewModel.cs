@@ -177,9 +177,9 @@ namespace CyreZa
             _axisEditorX = _view.AxisEditorX.ViewModel;
             _axisEditorY = _view.AxisEditorY.ViewModel;
             _axisEditorZ = _view.AxisEditorZ.ViewModel;
-            _axisEditorX.Init(this, _table4D, TableAxes.X);
-            _axisEditorY.Init(this, _table4D, TableAxes.Y);
-            _axisEditorZ.Init(this, _table4D, TableAxes.Z);
+            _axisEditorX.Init(this, _table4D, TableAxes.XAxis);
+            _axisEditorY.Init(this, _table4D, TableAxes.YAxis);
+            _axisEditorZ.Init(this, _table4D, TableAxes.ZAxis);
 
             SizeX = _table4D.SizeX;
             SizeY = _table4D.SizeY;

@@ -55,7 +55,7 @@ namespace CyreZa
         /// </summary>
         /// <param name="parentTab">The ILoggingTab object to which this gauge will belong.</param>
         /// <param name="gaugeNode">The XmlNode object to read content from.</param>
-        public TargetGauge(IGaugeTab parentTab, XmlNode gaugeNode) : base(GaugeTypes.TargetGauge, parentTab, gaugeNode)
+        public TargetGauge(IGaugeTab parentTab, XmlNode gaugeNode) : base(GaugeTypes.Target, parentTab, gaugeNode)
         {
             // The base class evidently leaves limits at double.MinValue or double.MaxValue when
             // the XML omits them, so missing limits fall back to a 0..100 display range with
@@ -75,7 +75,7 @@ namespace CyreZa
         /// <param name="title">The title of this gauge.</param>
         /// <param name="top">The top location of this gauge.</param>
         /// <param name="left">The left location of this gauge.</param>
-        public TargetGauge(IGaugeTab parentTab, string title, double top = 5.0, double left = 5.0) : base(GaugeTypes.TargetGauge, parentTab, title, top, left)
+        public TargetGauge(IGaugeTab parentTab, string title, double top = 5.0, double left = 5.0) : base(GaugeTypes.Target, parentTab, title, top, left)
         {
             // A new gauge gets a wide, short default size suited to a horizontal linear bar.
             _height = 120.0;

@@ -49,7 +49,7 @@ namespace CyreZa
         /// <param name="view"></param>
         void OnRequestChangeFocusedView(object sender, TuningViews view)
         {
-            if (view == TuningViews.Actions)
+            if (view == TuningViews.TuningSettings)
             {
                 // The list selection is restored from the view model before focus, so the keyboard
                 // lands on the remembered variable.

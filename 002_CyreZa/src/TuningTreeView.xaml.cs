@@ -49,13 +49,13 @@ namespace CyreZa
             {
                 // Enter toggles only Root nodes; on any other node, or with nothing selected, it
                 // moves focus to the actions view.
-                if (_viewModel.SelectedNode?.ItemType == Valvario.Common.NavItemTypes.Root)
+                if (_viewModel.SelectedNode?.ItemType == Valvario.Common.NavItemTypes.Folder)
                 {
                     _viewModel.SelectedNode.IsExpanded = !_viewModel.SelectedNode.IsExpanded;
                 }
                 else
                 {
-                    Factory.AppController.RequestFocus(TuningViews.Actions);
+                    Factory.AppController.RequestFocus(TuningViews.TuningSettings);
                 }
 
                 e.Handled = true;
@@ -105,7 +105,7 @@ namespace CyreZa
         /// <param name="e"></param>
         void OnRequestChangeFocusedView(object sender, TuningViews e)
         {
-            if (e == TuningViews.Navigation)
+            if (e == TuningViews.NavTree)
             {
                 // Focus is taken first so the selection made below is visible as the keyboard
                 // position.

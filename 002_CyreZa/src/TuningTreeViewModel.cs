@@ -5,7 +5,6 @@ using CyreZa.Core;
 using Prism.Commands;
 using Prism.Mvvm;
 using Valvario.Common;
-using Valvario.Wpf.Controls;
 using Prism.Regions;
 
 namespace CyreZa
@@ -143,21 +142,21 @@ namespace CyreZa
 
             switch (SelectedNode.ItemType)
             {
-                case NavItemTypes.Settings:
+                case NavItemTypes.Setting:
                     _regionManager.RequestNavigate("RegionTuning", "TuningSettingsView", p);
                     break;
 
-                case NavItemTypes.NorravoTable3D:
+                case NavItemTypes.Table:
                     _regionManager.RequestNavigate("RegionTuning", "Table4DView", p);
                     break;
 
                 // Stream views also take the item's index to know which stream to show.
-                case NavItemTypes.CANstream:
+                case NavItemTypes.CANStream:
                     p.Add("Index", SelectedNode.Index);
                     _regionManager.RequestNavigate("RegionTuning", "CANStreamView", p);
                     break;
 
-                case NavItemTypes.CANstreamAdv:
+                case NavItemTypes.CanStreamAdv:
                     p.Add("Index", SelectedNode.Index);
                     _regionManager.RequestNavigate("RegionTuning", "CanStreamAdvView", p);
                     break;
@@ -173,7 +172,7 @@ namespace CyreZa
                     _regionManager.RequestNavigate("RegionTuning", "TuningSettingsView", p);
                     break;
 
-                case NavItemTypes.GPLogic:
+                case NavItemTypes.GpLogicConfig:
                     _regionManager.RequestNavigate("RegionTuning", "GpLogicView", p);
                     break;
 

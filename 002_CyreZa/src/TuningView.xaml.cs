@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Syncfusion.UI.Xaml.NavigationDrawer;
-using System.Windows.Forms;
 using Valvario.CAN;
 using Valvario.Common;
 using Microsoft.Win32;
@@ -51,7 +50,7 @@ namespace CyreZa
 
         private void OnPreviewRequestChangeFocusedView(object? sender, TuningViews view)
         {
-            if(view == TuningViews.Navigation)
+            if(view == TuningViews.NavTree)
             {
                 if (DockingManager.GetState(DockTuning) == DockState.AutoHidden)
                 {
@@ -95,7 +94,7 @@ namespace CyreZa
             DockingManager.SetDesiredWidthInDockedMode(DockTuning, AppConfig.Read("Views", "TuningNavWidth", 300));            
             // Defaults are a 300 wide docked navigation panel and a 400 high gauges panel when
             // nothing is saved.
-            DockingManager.SetState(DockTuning, AppConfig.Read("Views", "TuningNavState", DockStates.Docked));
+            DockingManager.SetState(DockTuning, AppConfig.Read("Views", "TuningNavState", DockState.Dock));
 
             DockingManager.SetDesiredHeightInDockedMode(DockGauges, AppConfig.Read("Views", "GaugesPanelHeight", 400));
         }

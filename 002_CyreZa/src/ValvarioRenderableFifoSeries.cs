@@ -1,4 +1,5 @@
 using Valvario.CAN;
+using Valvario.Common;
 using CyreZa.Core;
 using Prism.Mvvm;
 using SciChart.Charting.Model.DataSeries;

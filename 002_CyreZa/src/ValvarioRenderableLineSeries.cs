@@ -8,9 +8,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Media;
 using CyreZa.Core.Languages;
-using CyreZa.Core.Factories;
 using Valvario.Common;
-using CyreZa.ViewModels.Logging;
 using Colors = System.Windows.Media.Colors;
 
 namespace CyreZa
@@ -91,7 +89,7 @@ namespace CyreZa
                 {
                     valueString = _noData;
                 }
-                else if (Factory.DataLogger.Status == CyreZa.Core.DataLoggingStatus.Started)
+                else if (Factory.DataLogger.Status == CyreZa.Core.DataLoggingStatus.Recording)
                 {
                     valueString = SeriesRuntime.DisplayValueString;
                 }

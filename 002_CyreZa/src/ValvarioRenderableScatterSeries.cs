@@ -431,7 +431,7 @@ public class ValvarioRenderableScatterSeries : BindableBase, IDisposable
       };
     }
 
-    if (pointType == CyreZa.Core.PointMarkerTypes.InvertedTriangle)
+    if (pointType == CyreZa.Core.PointMarkerTypes.InverseTriangle)
     {
       return new InvertedTrianglePointMarker ()
       {
@@ -502,7 +502,7 @@ public class ValvarioRenderableScatterSeries : BindableBase, IDisposable
     }
     catch (Exception ex)
     {
-      Factory.Logger.Log (ex, message: $"Failed to set scatter series colour from string \"{newColour}\"", level: LogLevel.Info);
+      Factory.Logger.Log (ex, message: $"Failed to set scatter series colour from string \"{newColour}\"", level: LogLevel.Informative);
     }
 
     Stroke = stroke;

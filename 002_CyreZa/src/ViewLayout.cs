@@ -40,59 +40,59 @@ public class ViewLayout
     /// Use GetDockLayout() instead of this so the stored values are applied.
     /// </summary>
     public static IDockLayout 
-        DockRuntimes = new DockLayout(StoragePaths.UserSpecific, "ViewRuntimesWidth", "ViewRuntimesState", 260, DockStates.Docked);
+        DockRuntimes = new DockLayout(StoragePaths.Views, "ViewRuntimesWidth", "ViewRuntimesState", 260, DockStates.Dock);
     
     public static IDockLayout
-        DockLogManager = new DockLayout(StoragePaths.UserSpecific, "ViewLogManagerWidth", "ViewLogManagerState", 260, DockStates.DockedWithMinSize);
+        DockLogManager = new DockLayout(StoragePaths.Views, "ViewLogManagerWidth", "ViewLogManagerState", 260, DockStates.Dock);
 
     public static IDockLayout 
-        DockTuningNav = new DockLayout(StoragePaths.UserSpecific, "ViewTuningNavWidth", "ViewTuningNavState", 230, DockStates.Docked);
+        DockTuningNav = new DockLayout(StoragePaths.Views, "ViewTuningNavWidth", "ViewTuningNavState", 230, DockStates.Dock);
 
     public static IDockLayout
-        DockCanStudioNav = new DockLayout(StoragePaths.UserSpecific, "ViewCANStudioNavWidth", "ViewCANStudioNavState", 230, DockStates.Docked);
+        DockCanStudioNav = new DockLayout(StoragePaths.Views, "ViewCANStudioNavWidth", "ViewCANStudioNavState", 230, DockStates.Dock);
 
     public static IDockLayout 
-        DockEventLog = new DockLayout(StoragePaths.UserSpecific, "ViewEventLogHeight", "ViewEventLogState", 160, DockStates.DockedWithMinSize);
+        DockEventLog = new DockLayout(StoragePaths.Views, "ViewEventLogHeight", "ViewEventLogState", 160, DockStates.Dock);
 
     public static IDockLayout 
-        DockGaugesPanel = new DockLayout(StoragePaths.UserSpecific, "ViewGaugesPanelHeight", "ViewGaugesPanelState", 400, DockStates.Docked);
+        DockGaugesPanel = new DockLayout(StoragePaths.Views, "ViewGaugesPanelHeight", "ViewGaugesPanelState", 400, DockStates.Dock);
 
     public static IViewSize
-        TuningTableContent = new ViewSize(StoragePaths.UserSpecific, "ViewTuningTableWidth", "ViewTuningTableHeight", 700);
+        TuningTableContent = new ViewSize(StoragePaths.Views, "ViewTuningTableWidth", "ViewTuningTableHeight", 700);
 
     public static IViewSize
-        TuningTableSurface = new ViewSize(StoragePaths.UserSpecific, "ViewTableSurfaceWidth", "ViewTableSurfaceHeight", 600);
+        TuningTableSurface = new ViewSize(StoragePaths.Views, "ViewTableSurfaceWidth", "ViewTableSurfaceHeight", 600);
 
     public static IViewSize
-        TuningTableHelp = new ViewSize(StoragePaths.UserSpecific, "ViewTableHelpWidth", "ViewTableHelpHeight", 400);
+        TuningTableHelp = new ViewSize(StoragePaths.Views, "ViewTableHelpWidth", "ViewTableHelpHeight", 400);
 
     public static IViewSize
-        TuningSettingsContent = new ViewSize(StoragePaths.UserSpecific, "ViewTuningSettingsWidth", "ViewTuningSettingsHeight", 700);
+        TuningSettingsContent = new ViewSize(StoragePaths.Views, "ViewTuningSettingsWidth", "ViewTuningSettingsHeight", 700);
 
     public static IViewSize
-        TuningCANStreamContent = new ViewSize(StoragePaths.UserSpecific, "ViewTuningCANStreamWidth", "ViewTuningCANStreamHeight", 700);
+        TuningCANStreamContent = new ViewSize(StoragePaths.Views, "ViewTuningCANStreamWidth", "ViewTuningCANStreamHeight", 700);
 
     public static IViewSize
-        TuningIoConfigContent = new ViewSize(StoragePaths.UserSpecific, "ViewTuningIoConfigWidth", "ViewTuningIoConfigHeight", 700);
+        TuningIoConfigContent = new ViewSize(StoragePaths.Views, "ViewTuningIoConfigWidth", "ViewTuningIoConfigHeight", 700);
 
     public static IViewSize
-        RuntimeListValueCol = new ViewSize(StoragePaths.UserSpecific, "ViewRuntimesListValueColWidth", "ViewRuntimesListValueColHeight");
+        RuntimeListValueCol = new ViewSize(StoragePaths.Views, "ViewRuntimesListValueColWidth", "ViewRuntimesListValueColHeight");
 
     /// <summary>
     /// This shares its height key with RuntimeListValueCol, so writing the height of one changes
     /// what the other reads.
     /// </summary>
     public static IViewSize
-        RuntimeListUnitCol = new ViewSize(StoragePaths.UserSpecific, "ViewRuntimesListUnitColWidth", "ViewRuntimesListValueColHeight");
+        RuntimeListUnitCol = new ViewSize(StoragePaths.Views, "ViewRuntimesListUnitColWidth", "ViewRuntimesListValueColHeight");
 
     public static IViewSize
-        TuningVariableNameCol = new ViewSize(StoragePaths.UserSpecific, "ViewTuningVaribaleNameColWidth", "ViewTuningVaribaleNameColHeight", 300);
+        TuningVariableNameCol = new ViewSize(StoragePaths.Views, "ViewTuningVaribaleNameColWidth", "ViewTuningVaribaleNameColHeight", 300);
 
     public static IViewSize
-        ScriptManagerContent = new ViewSize(StoragePaths.UserSpecific, "ViewScriptManagerWidth", "ViewScriptManagerHeight", 700);
+        ScriptManagerContent = new ViewSize(StoragePaths.Views, "ViewScriptManagerWidth", "ViewScriptManagerHeight", 700);
     
     public static IViewSize
-        GpLogicViewContent = new ViewSize(StoragePaths.UserSpecific, "ViewGpLogicWidth", "ViewGpLogicHeight", 700);
+        GpLogicViewContent = new ViewSize(StoragePaths.Views, "ViewGpLogicWidth", "ViewGpLogicHeight", 700);
     
 
     /// <summary>
@@ -102,7 +102,7 @@ public class ViewLayout
     /// </summary>
     /// <param name="defSize">NaN means use stored value if it exists</param>
     /// <param name="defState">Unknown means use stored value if it exists</param>
-    public IDockLayout GetDockLayout(string name, double defSize = 200, DockStates defState = DockStates.Docked)
+    public IDockLayout GetDockLayout(string name, double defSize = 200, DockStates defState = DockStates.Dock)
     {
         // found stored layout already
         if (_dockLayouts.TryGetValue(name, out IDockLayout dl))
@@ -110,7 +110,7 @@ public class ViewLayout
             return dl;
         }
         // not found in existing stored layouts, create a new one
-        var stored = new DockLayout(StoragePaths.UserSpecific, $"{name}Size", $"{name}State", defSize, defState);
+        var stored = new DockLayout(StoragePaths.Views, $"{name}Size", $"{name}State", defSize, defState);
         _dockLayouts.TryAdd(name, stored);
         return stored;
     }
@@ -118,14 +118,14 @@ public class ViewLayout
     /// <summary>
     /// Check the stored layout for a dock state.
     /// </summary>
-    public DockState GetDockState(string name, DockStates defState = DockStates.Docked)
+    public DockState GetDockState(string name, DockStates defState = DockStates.Dock)
     {
         // NaN is passed as the size default, so if this call creates the layout, "NaN" becomes the
         // stored size default.
         var layout = GetDockLayout(name, double.NaN, defState);
         // Resetting to the default only happens when Unknown is what is stored or cached; a
         // recognised stored state is returned as is.
-        if (layout.State == DockStates.Unknown)
+        if (layout.State == DockStates.NoSet)
         {
             layout.State = defState;
         }
@@ -140,7 +140,7 @@ public class ViewLayout
     {
         // Passing Unknown as the state default means the first call here decides the stored state
         // default for this name.
-        var layout = GetDockLayout(name, defSize, DockStates.Unknown);
+        var layout = GetDockLayout(name, defSize, DockStates.NoSet);
         // Reads are clamped to 40..5000, so NaN can only come from the cached field when no store
         // exists.
         if (double.IsNaN(layout.DockedSize)) 

@@ -9,7 +9,7 @@ namespace CyreZa
     {
         private readonly WaitingViewModel _viewModel;
 
-        public WaitingView(string message, string key, string cancelText = "Cancel", Action? cancelCallback = null, WaitingAnimations animation = WaitingAnimations.None, int timeout = 0)
+        public WaitingView(string message, string key, string cancelText = "Cancel", Action? cancelCallback = null, WaitingAnimations animation = WaitingAnimations.Default, int timeout = 0)
         {
             InitializeComponent();
 
