@@ -1,4 +1,8 @@
+using System;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media;
 
 namespace CyreZa;
 
@@ -27,5 +31,31 @@ public static class UIElementExtensions
 
         // Check if the element's bounding rectangle intersects with the container's bounding rectangle
         return containerBounds.Contains(bounds.TopLeft) || containerBounds.Contains(bounds.BottomRight);
+    }
+
+    /// <summary>
+    /// Appends text in a colour to the end of a rich text box.
+    /// </summary>
+    /// <param name="box">Box to append to.</param>
+    /// <param name="text">Text to append.</param>
+    /// <param name="colour">A named colour or an ARGB hex string such as "#FFFF0000"; an unknown one
+    /// keeps the box's foreground.</param>
+    public static void AppendText(this RichTextBox box, string text, string colour)
+    {
+        var run = new Run(text);
+        try
+        {
+            run.Foreground = (Brush)new BrushConverter().ConvertFromString(colour)!;
+        }
+        catch (FormatException)
+        {
+        }
+
+        if (box.Document.Blocks.LastBlock is not Paragraph paragraph)
+        {
+            paragraph = new Paragraph();
+            box.Document.Blocks.Add(paragraph);
+        }
+        paragraph.Inlines.Add(run);
     }
 }
