@@ -15,7 +15,7 @@ namespace CyreZa.Core
     /// Central static entry point that builds the core model objects and hands out shared
     /// singletons. Methods that build UI pieces need a UI factory set through SetUiFactory first.
     /// </summary>
-    public static class Factory
+    public static partial class Factory
     {
         #region Application
 
