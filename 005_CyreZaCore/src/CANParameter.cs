@@ -251,7 +251,7 @@ public class CANParameter : Variable, ICanParameter
     }
     public CanParameterValueType ParameterValueType
     {
-        get => CanParameterValueType.Standard;
+        get => CanParameterValueType.Channel;
         set { }
     }
     public int MultiplexedId
@@ -297,8 +297,8 @@ public class CANParameter : Variable, ICanParameter
             if (IsFloat)
                 return CanDataFormats.Float;
             if (IsSigned)
-                return CanDataFormats.Signed;
-            return CanDataFormats.Unsigned;
+                return CanDataFormats.SignedInt;
+            return CanDataFormats.UnsignedInt;
         }
         set
         {
@@ -309,7 +309,7 @@ public class CANParameter : Variable, ICanParameter
                 IsFloat = true;
                 IsSigned = false;
             }
-            else if(value == CanDataFormats.Signed)
+            else if(value == CanDataFormats.SignedInt)
             {
                 IsFloat = false;
                 IsSigned = true;
@@ -515,14 +515,14 @@ public class CANParameter : Variable, ICanParameter
     public DelegateCommand CommandChangeRuntime { get; }
 
     public CANParameter(IValvarioFirmware parent, int id, string label) :
-        base(parent, id, label, VariableTypes.CANParameter)
+        base(parent, id, label, VariableTypes.CANData)
     {
         _hasCachedChanges = false;
         CommandChangeRuntime = new DelegateCommand(ChangeRuntime);
     }
 
     public CANParameter(IValvarioFirmware parent, XmlNode xmlNode) :
-        base(parent, xmlNode, VariableTypes.CANParameter)
+        base(parent, xmlNode, VariableTypes.CANData)
     {
         _hasCachedChanges = false;
         _index = xmlNode.AttributeToInt("Index", 0);
@@ -631,14 +631,14 @@ public class CANParameter : Variable, ICanParameter
                 // The full set has now been read, so the local copy matches the device.
                 DownloadRequired = false;
                 RaiseValueStatusChanged();
-                return DataTransferResult.Complete;
+                return DataTransferResult.Ok;
             }
         }
         else
         {
             return DataTransferResult.Error;
         }
-        return DataTransferResult.Incomplete;
+        return DataTransferResult.NextDataRequired;
     }
 
     /// <summary>
@@ -843,6 +843,42 @@ public class CANParameter : Variable, ICanParameter
         if (id == ID_Offset)
             return true;
         return false;
+    }
+
+    /// <summary>
+    /// Writes the members in the byte layout that ReadFromBuffer reads, starting at the member the
+    /// id names (the whole parameter when id is -1).
+    /// </summary>
+    public override int WriteToBuffer(Span<byte> buffer, int id = -1)
+    {
+        int offset = id < 0 ? 0 : id - ID;
+
+        if (buffer.IsEmpty || offset < 0 || offset >= DataSize)
+            return 0;
+
+        Span<byte> image = stackalloc byte[DataSize];
+        image[FRAME_ID] = (byte)_frame;
+        BitConverter.TryWriteBytes(image[RUNTIME_ID..], (ushort)_runtimeReg);
+        image[START_ID] = (byte)_startBit;
+        image[LENGTH_ID] = (byte)_length;
+        BitConverter.TryWriteBytes(image[MULT_ID..], (short)_multiplier);
+        BitConverter.TryWriteBytes(image[DIV_ID..], (short)_divisor);
+        BitConverter.TryWriteBytes(image[OFFSET_ID..], (short)_offset);
+
+        int count = Math.Min(DataSize - offset, buffer.Length);
+        image.Slice(offset, count).CopyTo(buffer);
+        return count;
+    }
+
+    /// <summary>
+    /// A CAN parameter has no single value; its members are set through their own properties.
+    /// </summary>
+    public override void UpdateRawValue(double newRawValue, bool updateDevice = true, UndoRedoType undoRedo = UndoRedoType.None)
+    {
+    }
+
+    public override void UpdateValue(double newValue)
+    {
     }
 
     protected override void RaiseValueChangedEvent()

@@ -588,15 +588,15 @@ namespace CyreZa.Core
                     {
                         if (file.LogFileType == DataLogFileTypes.CSVLogFile)
                         {
-                            if (OnlineMode.Instance.OpenCSVLogFileDialog())
+                            if (Factory.Files.CSVLogFile.OpenFileDialog())
                             {
-                                file.FilePath = OnlineMode.Instance.CSVLogFile.FullPath;
+                                file.FilePath = Factory.Files.CSVLogFile.FullPath;
                             }
                         } else
                         {
-                            if (OnlineMode.Instance.OpenLogFileDialog())
+                            if (Factory.Files.LogFile.OpenFileDialog())
                             {
-                                file.FilePath = OnlineMode.Instance.LogFile.FullPath;
+                                file.FilePath = Factory.Files.LogFile.FullPath;
                             }
                         }
                     }
@@ -629,7 +629,7 @@ namespace CyreZa.Core
 
                     // Runtimes are rebuilt from the logged data only for native logs or for CSV
                     // imports that target the OBD scanner.
-                    if (file.Data.CsvImportOptions == null || file.Data.CsvImportOptions.TargetDeviceType == TargetDeviceTypes.OBDScanner)
+                    if (file.Data.CsvImportOptions == null || file.Data.CsvImportOptions.TargetDeviceType == CsvTargetDeviceTypes.NewUserDevice)
                     {
                         var userDev = Factory.AppController.UserDevices.FindUserDevice(file.Data.MetaData.TargetDeviceName);
                         userDev?.CreateRuntimesFromLoggedData(file.Data);
@@ -647,7 +647,7 @@ namespace CyreZa.Core
 
                     CyreZa.Core.Factory.Logger.Log(
                         "Loaded logging data from file.",
-                        LogLevel.Info);
+                        LogLevel.Informative);
                     LogFileOpened?.Invoke(this, new LogFileEventArgs(file, LogFileEventArgs.LogFileEventTypes.Loaded));
                 }
 

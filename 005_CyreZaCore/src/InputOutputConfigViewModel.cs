@@ -1,5 +1,4 @@
 using Valvario.Common;
-using CyreZa.Core.Api;
 using Prism.Regions;
 
 namespace CyreZa.Core;
@@ -46,7 +45,7 @@ public class InputOutputConfigViewModel : TuningNavBase
         switch (MasterNavItem.ItemType)
         {
             // Only GpLogic items navigate; every other type leaves the region as it was.
-            case NavItemTypes.GpLogic:
+            case NavItemTypes.GpLogicConfig:
                 _regionManager.RequestNavigate("RegionInputOutputConfig", "GpLogicView", parms);
                 break;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.ObjectModel;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using Prism.Commands;
 using Prism.Mvvm;
 using Valvario.Common;
@@ -322,7 +323,7 @@ namespace CyreZa.Core
                     if (CurrentTab == null) return;
                 }
 
-                Factory.Logger.Log($"Changing selected runtime tab by {selectionChange} places.", LogLevel.Info);
+                Factory.Logger.Log($"Changing selected runtime tab by {selectionChange} places.", LogLevel.Informative);
                 var indexOfCurrentTab = Tabs.IndexOf(CurrentTab);
                 var indexToSelect = indexOfCurrentTab + selectionChange;
                 // Selection stops at either end rather than wrapping around.

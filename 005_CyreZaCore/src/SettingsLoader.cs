@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Valvario.Common.Extensions;
 using Valvario.Common;
 using CyreZa.Core.Languages;
 
@@ -36,9 +35,9 @@ public abstract class SettingsLoader
         SettingsLoader loader = type switch
         {
             NavItemTypes.CanChannel => new CanChannelSettingsLoader(),
-            NavItemTypes.MappedOutput => new MappedSettingsLoader(),
-            NavItemTypes.SpeedInput => new SpeedInputSettingsLoader(),
-            NavItemTypes.SwitchInput => new SwitchInputSettingsLoader(),
+            NavItemTypes.MappedInputConfig => new MappedSettingsLoader(),
+            NavItemTypes.SpeedInputConfig => new SpeedInputSettingsLoader(),
+            NavItemTypes.SwitchInputConfig => new SwitchInputSettingsLoader(),
             _ => null
         };
         if (loader != null)
@@ -83,9 +82,9 @@ public class CanChannelSettingsLoader : SettingsLoader
         // Enable
         var vargroupEnable = new VariablesGroup(firmware, $"{channelLabel}Enable");
         vargroupEnable.AddVariableReference(new VariableReference(firmware, vargroupEnable,
-            refId_Enable, "Label", "Label", label: string.Empty));
+            refId_Enable, "Label", "Label", helpKey: string.Empty));
         vargroupEnable.AddVariableReference(new VariableReference(firmware, vargroupEnable,
-            refId_Mode, "Channel Mode", "CANChannelMode", label: string.Empty)
+            refId_Mode, "Channel Mode", "CANChannelMode", helpKey: string.Empty)
             { EnumListID = firmware.EnumLists.FindEnumListByKey("CANChannelModes")?.ID ?? -1 });
         vargroups.Add(vargroupEnable);
         

@@ -69,12 +69,12 @@ namespace CyreZa.Core
 
         public void LoadRuntimesFromFile(string filePath)
         {
-            Factory.Logger.Log($"Loading user device \"{Name}\" runtimes from file...", LogLevel.Log);
+            Factory.Logger.Log($"Loading user device \"{Name}\" runtimes from file...", LogLevel.Informative);
             // A missing file is only logged and is not returned on. Opening it then throws, and
             // the catch below logs that as an error.
             if (!filePath.HasData() || !System.IO.File.Exists(filePath))
             {
-                Factory.Logger.Log($"File does not exist: {filePath}", LogLevel.Log);
+                Factory.Logger.Log($"File does not exist: {filePath}", LogLevel.Informative);
             }
 
             try
@@ -116,11 +116,11 @@ namespace CyreZa.Core
 
         public bool SaveDeviceToFile(string directory)
         {
-            Factory.Logger.Log($"Saving user device \"{Name}\" to file...", LogLevel.Log);
+            Factory.Logger.Log($"Saving user device \"{Name}\" to file...", LogLevel.Informative);
 
             if (!directory.HasData())
             {
-                Factory.Logger.Log("Error: No save directory given.", LogLevel.Log);
+                Factory.Logger.Log("Error: No save directory given.", LogLevel.Informative);
                 return false;
             }
 
@@ -143,14 +143,14 @@ namespace CyreZa.Core
             {
                 var newRun = Factory.CreateRuntime(parent: null,
                     dataSeries.TargetRuntimeId,
-                    name: dataSeries.SeriesName,
-                    abbreviation: dataSeries.TargetRuntimeAbbreviation,
-                    dataType: dataSeries.DataType
+                    label: dataSeries.SeriesName,
+                    abreviation: dataSeries.TargetRuntimeAbbreviation,
+                    type: dataSeries.DataType
                     );
 
                 // Every generated runtime is forced to Float32, whatever type the logged series
                 // had.
-                newRun.DataType = RuntimeDataTypes.Float32; //a lot of the use cases don't work with uint32. Just make it simple for now. Can be edited later.
+                newRun.DataType = Valvario.Common.RuntimeTypes.Float32; //a lot of the use cases don't work with uint32. Just make it simple for now. Can be edited later.
 
                 // A colour and decimals are assigned only to runtimes that AddRuntime accepts.
                 if (Runtimes.AddRuntime(newRun))

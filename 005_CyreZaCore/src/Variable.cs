@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Xml;
 using Valvario.Common;
 using CyreZa.Core.Languages;
-using CyreZa.Core.Contracts;
 using Prism.Mvvm;
 
 namespace CyreZa.Core
@@ -125,12 +124,12 @@ namespace CyreZa.Core
             HelpKey = XMLParser.AttributeToString(xmlNode, "HelpKey", "");
             HelpUrl = XMLParser.AttributeToString(xmlNode, "HelpUrl", "");
 
-            double min = XMLParser.AttributeToDouble(xmlNode, "Min", GetDataTypeMinValue(DataType));
+            double min = XMLParser.AttributeToDouble(xmlNode, "Min", GetDataTypeMinValue((DataTypes)DataType));
             // The XML limits are clamped to the data type range, so a file cannot widen Min/Max
             // beyond what the type can hold.
             RawMin = Math.Max(min, GetDataTypeMinValue());
 
-            double max = XMLParser.AttributeToDouble(xmlNode, "Max", GetDataTypeMaxValue(DataType));
+            double max = XMLParser.AttributeToDouble(xmlNode, "Max", GetDataTypeMaxValue((DataTypes)DataType));
             RawMax = Math.Min(max, GetDataTypeMaxValue());
 
             VisibilityString = XMLParser.AttributeToString(xmlNode, "Visibility", "");
@@ -621,13 +620,6 @@ namespace CyreZa.Core
 
                 switch (SpecialVariableType)
                 {
-                    case SpecialVariableTypes.InputsMin:
-                    case SpecialVariableTypes.InputsMax:
-                    case SpecialVariableTypes.HairpinConfig:
-                    case SpecialVariableTypes.IgnitionInterval:
-                    case SpecialVariableTypes.SparkTargetLogger:
-                        return true;
-
                     default:
                         return false;
                 }
@@ -1009,33 +1001,33 @@ namespace CyreZa.Core
 
         #region Min and Max values of variable types
 
-        protected virtual double GetDataTypeMinValue() => GetDataTypeMinValue(DataType);
+        protected virtual double GetDataTypeMinValue() => GetDataTypeMinValue((DataTypes)DataType);
 
         public static double GetDataTypeMinValue(DataTypes type)
         {
             double minVal = 0;
 
-            if (type == DataTypes.ElectricalVolts)
+            if (type == DataTypes.UInt8)
             {
                 minVal = 0;
             }
-            else if (type == DataTypes.Percentage)
+            else if (type == DataTypes.UInt16)
             {
                 minVal = 0;
             }
-            else if (type == DataTypes.Boost)
+            else if (type == DataTypes.Int16)
             {
                 minVal = -32768;
             }
-            else if (type == DataTypes.Hex)
+            else if (type == DataTypes.UInt32)
             {
                 minVal = 0;
             }
-            else if (type == DataTypes.Units32Bit)
+            else if (type == DataTypes.Int32)
             {
                 minVal = -2147483648;
             }
-            else if (type == DataTypes.Float)
+            else if (type == DataTypes.Float32)
             {
                 minVal = -3.4028234663852886E+038;
             }
@@ -1043,34 +1035,34 @@ namespace CyreZa.Core
             return minVal;
         }
 
-        protected virtual double GetDataTypeMaxValue() => GetDataTypeMaxValue(DataType);
+        protected virtual double GetDataTypeMaxValue() => GetDataTypeMaxValue((DataTypes)DataType);
         public static double GetDataTypeMaxValue(DataTypes type)
         {
             double maxVal = 255;
 
-            if (type == DataTypes.ElectricalVolts)
+            if (type == DataTypes.UInt8)
             {
                 maxVal = 255;
             }
-            else if (type == DataTypes.Percentage)
+            else if (type == DataTypes.UInt16)
             {
                 maxVal = 65535;
             }
-            else if (type == DataTypes.Boost)
+            else if (type == DataTypes.Int16)
             {
                 maxVal = 32767;
             }
-            else if (type == DataTypes.Hex)
+            else if (type == DataTypes.UInt32)
             {
                 // 0xFFFFFFFF is the unsigned 32-bit maximum, 4294967295, so Hex is treated as
                 // unsigned.
                 maxVal = 0xFFFFFFFF;
             }
-            else if (type == DataTypes.Units32Bit)
+            else if (type == DataTypes.Int32)
             {
                 maxVal = 2147483647;
             }
-            else if (type == DataTypes.Float)
+            else if (type == DataTypes.Float32)
             {
                 maxVal = 3.4028234663852886E+038;
             }
@@ -1082,21 +1074,20 @@ namespace CyreZa.Core
         {
             switch (t)
             {
-                case DataTypes.ElectricalVolts:
+                case DataTypes.UInt8:
                     return 1;
 
-                case DataTypes.Percentage:
-                case DataTypes.Boost:
+                case DataTypes.UInt16:
+                case DataTypes.Int16:
                     return 2;
 
-                case DataTypes.Units32Bit:
-                case DataTypes.Hex:
-                case DataTypes.Float:
+                case DataTypes.Int32:
+                case DataTypes.UInt32:
+                case DataTypes.Float32:
                     return 4;
 
-                case DataTypes.Bools8:
-                case DataTypes.UnsignedChars8:
-                case DataTypes.SignedChars8:
+                case DataTypes.UInt64:
+                case DataTypes.Int64:
                     // The 8-element packed types report 8 bytes. Any unlisted type falls back to 1
                     // byte.
                     return 8;
@@ -1174,7 +1165,7 @@ namespace CyreZa.Core
         public bool IsInputSource()
         {
             // Look at the naming of something like detonation1Src or Detonation1Source and HelpKey "InputSource" to know it is an Input
-            if (DataType == VariableTypes.Input)
+            if (DataType == VariableTypes.InputConfig)
             {
                 if (Abbreviation.EndsWith("Src") || Abbreviation.EndsWith("Source"))
                 {
@@ -1187,7 +1178,7 @@ namespace CyreZa.Core
 
         public bool IsOutputAssignment()
         {
-            return DataType == VariableTypes.Uchar && HelpKey == "OutputMode";
+            return DataType == VariableTypes.UInt8 && HelpKey == "OutputMode";
         }
 
         public void Dispose()
