@@ -51,7 +51,7 @@ public partial class DeviceListView
         // Only proceed if we found a DataGridRow with a valid item
         if (element is DataGridRow { Item: not null } row)
         {
-            Factory.Logger.Log("Double Click on Device List", LogLevel.Normal);
+            Factory.Logger.Log("Double Click on Device List", LogLevel.Informative);
             if (DataContext is DeviceListViewModel vm)
             {
                 // Opens whatever the view model holds as selected; the row found above only gates

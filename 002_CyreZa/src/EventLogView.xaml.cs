@@ -55,19 +55,16 @@ public partial class EventLogView
         var colour = "#FFFFFFFF"; // White
         switch (e.Level)
         {
-            case LogLevel.Off:
-                colour = "#FF7B00FC"; // LightPurple
-                break;
-            case LogLevel.Light:
+            case LogLevel.Success:
                 colour = "#FFDDFFDD"; // Very Light Green
                 break;
-            case LogLevel.Normal:
+            case LogLevel.Informative:
                 colour = "#FFFFFFFF"; // White
                 break;
-            case LogLevel.Detailed:
+            case LogLevel.Warning:
                 colour = "#FFFFFF00"; // Yellow
                 break;
-            case LogLevel.Critical:
+            case LogLevel.Error:
                 colour = "#FFFF0000"; // Red
                 break;
             case LogLevel.Debug:
@@ -77,7 +74,7 @@ public partial class EventLogView
 
         AddEvent(e.Message, colour);
         // Critical messages are written to the log first and then also shown in an error dialog.
-        if (e.Level == LogLevel.Critical)
+        if (e.Level == LogLevel.Error)
         {
             _dialogs.Error(StringsGeneral.Error, e.Message);
         }

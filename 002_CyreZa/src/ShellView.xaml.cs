@@ -78,7 +78,7 @@ public partial class ShellView
         {
             case Key.Escape:
                 // Escape anywhere in the shell clears focus from every tuning view.
-                Factory.AppController.RequestFocus(TuningViews.None);
+                Factory.AppController.RequestFocus(TuningViews.TuningHelp);
                 e.Handled = true;
                 break;
         }

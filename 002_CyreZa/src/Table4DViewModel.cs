@@ -1473,7 +1473,7 @@ namespace CyreZa
             // Without a table, no grid or surface is built and no events are attached.
             if (Table == null)
             {
-                Factory.Logger.Log(Errors.TableReferenceNotFound, LogLevel.Critical, nameof(OnNavigatedTo));
+                Factory.Logger.Log(Errors.TableReferenceNotFound, LogLevel.Warning, nameof(OnNavigatedTo));
                 return;
             }
 
@@ -1772,11 +1772,11 @@ namespace CyreZa
                 for (int x = xMin; x <= xMax; x++)
                 {
                     double value = Table.GetValueXYZ(z, y, x);
-                    Table.SetValueXYZ(z, y, x, value + offset, UndoRedoType.EditableText);
+                    Table.SetValueXYZ(z, y, x, value + offset, UndoRedoType.None);
                 }
             }
 
-            Table?.CellEditEnd(UndoRedoType.EditableText);
+            Table?.CellEditEnd(UndoRedoType.None);
             PopulateTableGrid();
         }
 
@@ -1858,7 +1858,7 @@ namespace CyreZa
                 }
             }
 
-            Table?.CellEditEnd(UndoRedoType.EditableText);
+            Table?.CellEditEnd(UndoRedoType.None);
             PopulateTableGrid();
             // After a duplicate, the current cell moves to the leading edge of the shifted block
             // in grid coordinates, which include the header offsets. The selection then follows
@@ -1930,7 +1930,7 @@ namespace CyreZa
                         int xx = (xMin + x);
                         double valNew = valS + (stepSize * x);
 
-                        Table.SetValueXYZ(zz, yyy, xx, valNew, UndoRedoType.EditableText);
+                        Table.SetValueXYZ(zz, yyy, xx, valNew, UndoRedoType.None);
                     }
                 }
             }
@@ -1953,12 +1953,12 @@ namespace CyreZa
                         int yyy = (yMin + y);
                         int xxx = (xMin + x);
                         double valNew = valS + (stepSize * y);
-                        Table.SetValueXYZ(zz, yyy, xxx, valNew, UndoRedoType.EditableText);
+                        Table.SetValueXYZ(zz, yyy, xxx, valNew, UndoRedoType.None);
                     }
                 }
             }
 
-            Table?.CellEditEnd(UndoRedoType.EditableText);
+            Table?.CellEditEnd(UndoRedoType.None);
 
             PopulateTableGrid();
         }
@@ -1995,7 +1995,7 @@ namespace CyreZa
                     }
                 }
 
-                Table?.CellEditEnd(UndoRedoType.EditableText);
+                Table?.CellEditEnd(UndoRedoType.None);
 
                 PopulateTableGrid();
             }
@@ -2336,7 +2336,7 @@ namespace CyreZa
                 }
                 catch
                 {
-                    Table.CellEditEnd(UndoRedoType.EditableText);
+                    Table.CellEditEnd(UndoRedoType.None);
                     PopulateTableGrid();
 
                     return;
@@ -2362,12 +2362,12 @@ namespace CyreZa
                     // truncated to an integer before being stored.
                     int rawVal = (int)Table.CalculateRawValueFromDisplayValue(newVals[sourceOffsetX + x]);
 
-                    Table.SetValueXYZ(z, yCellIndex, xCellIndex, rawVal, UndoRedoType.EditableText);
+                    Table.SetValueXYZ(z, yCellIndex, xCellIndex, rawVal, UndoRedoType.None);
                 }
             }
 
 
-            Table.CellEditEnd(UndoRedoType.EditableText);
+            Table.CellEditEnd(UndoRedoType.None);
             PopulateTableGrid();
         }
 

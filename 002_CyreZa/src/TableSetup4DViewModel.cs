@@ -290,7 +290,7 @@ namespace CyreZa
 
             // Everything up to ConfigEditEnd is applied as one table axes edit; returning between
             // the two calls would leave the edit open.
-            _table4D.ConfigEditBegin(UndoRedoType.TableAxes);
+            _table4D.ConfigEditBegin(UndoRedoType.None);
 
             int xAxisSize = _axisEditorX.AxisSize;
             int yAxisSize = _axisEditorY.AxisSize;
@@ -359,7 +359,7 @@ namespace CyreZa
                     {
                         for (int x = 0; x < xAxisSize; x++)
                         {
-                            _table4D.SetValueXYZ(z, y, x, newVals[z, y, x], UndoRedoType.TableAxes);
+                            _table4D.SetValueXYZ(z, y, x, newVals[z, y, x], UndoRedoType.None);
                         }
                     }
 

@@ -161,31 +161,14 @@ namespace CyreZa
                     _regionManager.RequestNavigate("RegionTuning", "CanStreamAdvView", p);
                     break;
 
-                case NavItemTypes.AdvCals:
-                    p.Add("Index", SelectedNode.Index);
-                    _regionManager.RequestNavigate("RegionTuning", "TuningSettingsView", p);
-                    break;
-
-                case NavItemTypes.Advanced1:
-                case NavItemTypes.Advanced2:
-                case NavItemTypes.Advanced3:
-                    _regionManager.RequestNavigate("RegionTuning", "TuningSettingsView", p);
-                    break;
-
                 case NavItemTypes.GpLogicConfig:
                     _regionManager.RequestNavigate("RegionTuning", "GpLogicView", p);
-                    break;
-
-                case NavItemTypes.passthrough:
-                    //do nothing
                     break;
 
                 case NavItemTypes.ScriptManagement:
                     _regionManager.RequestNavigate("RegionTuning", "ScriptManagementView", p);
                 break;
 
-                case NavItemTypes.ScriptTuning:
-                    break;
 
 
 

@@ -146,7 +146,7 @@ public class ValvarioRenderableScatterSeries : BindableBase, IDisposable
       // logged value.
       var value = RuntimeY is null
                   ? _noData
-                  : Factory.DataLogger.Status == DataLoggingStatus.PlotSlice
+                  : Factory.DataLogger.Status == DataLoggingStatus.Recording
                   ? RuntimeY.DisplayValueString
                   : RuntimeY.GetLoggedValueString ();
 
@@ -228,7 +228,7 @@ public class ValvarioRenderableScatterSeries : BindableBase, IDisposable
                                                                        string colour,
                                                                        double zMin,
                                                                        double zMax,
-                                                                       CyreZa.Core.PointMarkerTypes pointType = CyreZa.Core.PointMarkerTypes.None,
+                                                                       CyreZa.Core.PointMarkerTypes pointType = CyreZa.Core.PointMarkerTypes.Circle,
                                                                        double size = 6,
                                                                        double strokeThickness = 2,
                                                                        bool useColourAxis = false)
