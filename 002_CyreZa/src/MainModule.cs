@@ -63,7 +63,9 @@ public class MainModule : IModule
     // CanSnifferViewModel. The generic pairing fixes the binding, so naming conventions are not
     // relied on.
     containerRegistry.RegisterForNavigation<CANSnifferView, CanSnifferViewModel> ();
-    containerRegistry.RegisterForNavigation<CANStudioView, CanStudioViewModel> ();
+    // CanStudio is the CAN Studio view model; it is a singleton, so the container hands out that instance.
+    containerRegistry.RegisterInstance (typeof (CanStudio), Factory.CanStudio);
+    containerRegistry.RegisterForNavigation<CANStudioView, CanStudio> ();
     containerRegistry.RegisterForNavigation<CANNetworkTreeView, CanNetworkTreeViewModel> ();
     containerRegistry.RegisterForNavigation<CanMessageEditView, CanMessageEditViewModel> ();
 
@@ -73,5 +75,9 @@ public class MainModule : IModule
 
     containerRegistry.RegisterForNavigation<CodeEditorView, CodeEditorViewModel> ();
     containerRegistry.RegisterForNavigation<ScriptManagementView, ScriptManagementViewModel> ();
+
+    // Dialogs shown through IDialogService by name.
+    containerRegistry.RegisterDialog<ObjectListView, ObjectListViewModel> ();
+    containerRegistry.RegisterDialog<VariablePropertiesView, VariablePropertiesViewModel> ();
   }
 }
