@@ -79,19 +79,19 @@ namespace CyreZa
 
         private void SetWindowStates()
         {
-            DockingManager.SetState(DockCanStudioNav, AppConfig.Read("Views", DockCanStudioNav.Name + "State", DockState.Float));
+            DockingManager.SetState(DockCanStudioNav, (DockState)AppConfig.Read("Views", DockCanStudioNav.Name + "State", DockStates.Float));
             DockingManager.SetDesiredWidthInDockedMode(DockCanStudioNav, AppConfig.Read("Views", DockCanStudioNav.Name + "Size", 300));
 
-            DockingManager.SetState(DockCanEditor, AppConfig.Read("Views", DockCanEditor.Name + "State", DockState.Float));
+            DockingManager.SetState(DockCanEditor, (DockState)AppConfig.Read("Views", DockCanEditor.Name + "State", DockStates.Float));
             DockingManager.SetDesiredHeightInDockedMode(DockCanEditor, AppConfig.Read("Views", DockCanEditor.Name + "Size", 400));
 
-            DockingManager.SetState(DockCanTraffic, AppConfig.Read("Views", DockCanTraffic.Name + "State", DockState.Float));
+            DockingManager.SetState(DockCanTraffic, (DockState)AppConfig.Read("Views", DockCanTraffic.Name + "State", DockStates.Float));
             DockingManager.SetDesiredHeightInDockedMode(DockCanTraffic, AppConfig.Read("Views", DockCanTraffic.Name + "Size", 200));
 
-            DockingManager.SetState(DockCanTransmit, AppConfig.Read("Views", DockCanTransmit.Name + "State", DockState.Float));
+            DockingManager.SetState(DockCanTransmit, (DockState)AppConfig.Read("Views", DockCanTransmit.Name + "State", DockStates.Float));
             DockingManager.SetDesiredHeightInDockedMode(DockCanTransmit, AppConfig.Read("Views", DockCanTransmit.Name + "Size", 200));
 
-            DockingManager.SetState(DockCanTrace, AppConfig.Read("Views", DockCanTrace.Name + "State", DockState.Float));
+            DockingManager.SetState(DockCanTrace, (DockState)AppConfig.Read("Views", DockCanTrace.Name + "State", DockStates.Float));
             DockingManager.SetDesiredHeightInDockedMode(DockCanTrace, AppConfig.Read("Views", DockCanTrace.Name + "Size", 200));
         }
 

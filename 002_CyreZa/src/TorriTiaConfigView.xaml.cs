@@ -19,7 +19,7 @@ namespace CyreZa
 
         private void OnOkClick(object sender, RoutedEventArgs e)
         {
-            _viewModel.CommandApply.Execute();
+            _viewModel.Apply();
             DialogResult = true;
         }
 

@@ -502,7 +502,7 @@ public class ValvarioRenderableScatterSeries : BindableBase, IDisposable
     }
     catch (Exception ex)
     {
-      Factory.Logger.Log (ex, message: $"Failed to set scatter series colour from string \"{newColour}\"", level: LogLevel.Informative);
+      Factory.Logger.Log (ex, moreInfo: $"Failed to set scatter series colour from string \"{newColour}\"", level: LogLevel.Informative);
     }
 
     Stroke = stroke;

@@ -129,7 +129,7 @@ public class ViewLayout
         {
             layout.State = defState;
         }
-        return layout.State;
+        return (DockState)layout.State;
     }
 
     /// <summary>
@@ -166,7 +166,7 @@ public class ViewLayout
     public void SetDockState(string name, DockState state)
     {
         var layout = GetDockLayout(name);
-        layout.State = state;
+        layout.State = (DockStates)state;
     }
 }
 
