@@ -10,7 +10,7 @@ namespace CyreZa
     /// updates run, the points logged since the last push every <see cref="UpdateInterval"/> ms.
     /// Values are handed out in display units.
     /// </summary>
-    public class SeriesDataProvider : ISeriesDataProvider, IDisposable
+    public class SeriesDataProvider : ISeriesDataProvider
     {
         /// <summary>
         /// Time between two pushes of new points, in milliseconds.
@@ -23,10 +23,24 @@ namespace CyreZa
         private Action<XyValues>? _onDataUpdated;
         private int _pointsSent;
 
+        private ValvarioRenderableLineSeries? _parentSeries;
+
         /// <summary>
-        /// The chart line this provider feeds; cleared when the line is disposed.
+        /// The chart line this provider feeds; the line clears it when disposed, which stops the
+        /// updates.
         /// </summary>
-        public ValvarioRenderableLineSeries? ParentSeries { get; set; }
+        public ValvarioRenderableLineSeries? ParentSeries
+        {
+            get => _parentSeries;
+            set
+            {
+                _parentSeries = value;
+                if (value == null)
+                {
+                    PauseUpdates();
+                }
+            }
+        }
 
         public SeriesDataProvider(IRuntime runtime)
         {
@@ -121,14 +135,6 @@ namespace CyreZa
             }
 
             return values;
-        }
-
-        public void Dispose()
-        {
-            _timer.Stop();
-            _timer.Dispose();
-            _onDataUpdated = null;
-            ParentSeries = null;
         }
     }
 }
