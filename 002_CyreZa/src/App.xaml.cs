@@ -156,6 +156,15 @@ namespace CyreZa
             moduleCatalog.AddModule<MainModule>();
         }
 
+        /// <summary>
+        /// One dialog service for the whole program: the shell, its view model and the tuning and
+        /// device list view models take it in their constructors.
+        /// </summary>
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterSingleton(typeof(IDialogs), typeof(Dialogs));
+        }
+
         protected override Window CreateShell()
         {
             return Container.Resolve<ShellView>();
