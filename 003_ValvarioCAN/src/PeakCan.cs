@@ -23,7 +23,7 @@ namespace Valvario.CAN
 
         #endregion
 
-        public override CanInterfaceTypes InterfaceType => CanInterfaceTypes.Peak;
+        public override CanInterfaceTypes InterfaceType => CanInterfaceTypes.PeakCAN;
 
         // Assign the relevant members from the incoming config data
         public override bool SetConfig(CanInterfaceConfig config)
@@ -35,6 +35,9 @@ namespace Valvario.CAN
         public override int CheckInterfaceIsAvailable()
         {
             // false selects non-Valvario devices, as opposed to the true passed by ValvarioCanFd.
+            // The shared flag tells whether the other interface holds the device, so this one's own
+            // flag is cleared first; otherwise each scan after a find would lose the device again.
+            PeakCanBase.pPeakDeviceFound = false;
             int count = CheckPeakInterfaceIsAvailable(false);
             // Records in shared base state that a Peak device was found.
             PeakCanBase.pPeakDeviceFound = count > 0;

@@ -1,6 +1,5 @@
 using Valvario.Common;
 using Prism.Mvvm;
-using CyreZa.Core.Settings;
 using Prism.Commands;
 using System;
 using System.Collections.Generic;
@@ -226,7 +225,7 @@ namespace CyreZa.Core
             if (_appController.CurrentDevice == null)
                 return GaugeDevices.Default;
 
-            return Factory.AppController.CurrentDevice.DeviceType;
+            return (GaugeDevices)Factory.AppController.CurrentDevice.DeviceType;
         }
 
         void ShowAvailableNavItems()
@@ -245,7 +244,7 @@ namespace CyreZa.Core
                 foreach (INavTreeItem navItem in _appController?.CurrentDevice?.Firmware?.AllNavigationItems)
                 {
                     // Items of type NA cannot be chosen as triggers.
-                    if (navItem.ItemType != NavItemTypes.NA)
+                    if (navItem.ItemType != NavItemTypes.Folder)
                     {
                         availableNavItems.Add(navItem);
                     }

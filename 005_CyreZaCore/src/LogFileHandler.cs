@@ -7,6 +7,7 @@ using System.IO;
 using System.Text;
 using System.CodeDom;
 using Ionic.Zip;
+using Valvario.Common;
 using System.Threading.Tasks;
 
 namespace CyreZa.Core
@@ -25,7 +26,7 @@ namespace CyreZa.Core
         public const uint RuntimeStartConstant = 0xAAAA;
         public const uint MarkersStartConstant = 0xBBBB;
 
-        public const RuntimeDataTypes DATA_TYPE = RuntimeDataTypes.Float32;
+        public const Valvario.Common.RuntimeTypes DATA_TYPE = Valvario.Common.RuntimeTypes.Float32;
         public const int DATA_SIZE = 4;
         public enum CsvHeaderModes
         {
@@ -1020,7 +1021,7 @@ namespace CyreZa.Core
                                     ILoggingDataSeries s = Factory.CreateLoggingSeries(name, readithOffset++, channelName);
                                     if (options.DataImportMode == CsvDataImportOptions.ImportAsDisplayValue)
                                         s.StoredDataType = LoggedDataTypes.DisplayValues;
-                                    else if (options.DataImportMode == CsvDataImportOptions.ImportAsRawValues)
+                                    else if (options.DataImportMode == CsvDataImportOptions.ImportAsRawValue)
                                         s.StoredDataType = LoggedDataTypes.RawValues;
 
                                     series.Add(s);
@@ -1057,7 +1058,7 @@ namespace CyreZa.Core
 
                                         if (options.TimeUnits == CsvTimeUnits.Seconds)
                                             timePoint = timef;
-                                        else if (options.TimeUnits == CsvTimeUnits.Millis)
+                                        else if (options.TimeUnits == CsvTimeUnits.Milliseconds)
                                             timePoint = timef / 1000;
                                         else if (options.TimeUnits == CsvTimeUnits.Minutes)
                                             timePoint = timef * 60; // 1 minute = 60 seconds
