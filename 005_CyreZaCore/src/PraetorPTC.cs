@@ -375,7 +375,7 @@ namespace CyreZa.Core
                 var messageData = data.MessageData;
                 // The payload must be longer than the variable header, so a header-only reply is
                 // dropped.
-                if (messageData.Length < CommsVariableBase.HeaderSize + 1)
+                if (messageData.Length < 1)
                     return;
 
                 if (((IVariablesHolder)pFirmware)?.Variables == null)
@@ -642,6 +642,13 @@ namespace CyreZa.Core
             Comms.ConnectToDevice(2000);
 
             // Always reports success; the connect result is not checked.
+            return true;
+        }
+
+        protected override bool DisconnectComms()
+        {
+            Comms.FlushMessageQueues();
+            Comms.DisconnectFromDevice();
             return true;
         }
 
