@@ -177,9 +177,9 @@ namespace CyreZa
             _axisEditorX = _view.AxisEditorX.ViewModel;
             _axisEditorY = _view.AxisEditorY.ViewModel;
             _axisEditorZ = _view.AxisEditorZ.ViewModel;
-            _axisEditorX.Init(this, _table4D, TableAxes.X);
-            _axisEditorY.Init(this, _table4D, TableAxes.Y);
-            _axisEditorZ.Init(this, _table4D, TableAxes.Z);
+            _axisEditorX.Init(this, _table4D, TableAxes.XAxis);
+            _axisEditorY.Init(this, _table4D, TableAxes.YAxis);
+            _axisEditorZ.Init(this, _table4D, TableAxes.ZAxis);
 
             SizeX = _table4D.SizeX;
             SizeY = _table4D.SizeY;
@@ -290,7 +290,7 @@ namespace CyreZa
 
             // Everything up to ConfigEditEnd is applied as one table axes edit; returning between
             // the two calls would leave the edit open.
-            _table4D.ConfigEditBegin(UndoRedoType.TableAxes);
+            _table4D.ConfigEditBegin(UndoRedoType.None);
 
             int xAxisSize = _axisEditorX.AxisSize;
             int yAxisSize = _axisEditorY.AxisSize;
@@ -359,7 +359,7 @@ namespace CyreZa
                     {
                         for (int x = 0; x < xAxisSize; x++)
                         {
-                            _table4D.SetValueXYZ(z, y, x, newVals[z, y, x], UndoRedoType.TableAxes);
+                            _table4D.SetValueXYZ(z, y, x, newVals[z, y, x], UndoRedoType.None);
                         }
                     }
 
