@@ -426,7 +426,9 @@ namespace CyreZa.Core
                 logFile = LoadedLogFile;
             }
 
-            if (logFile == null) return;
+            // With no log file, a finished recording (as CanSaveLogFile allows) is saved from the
+            // device's runtimes.
+            if (logFile == null && SessionCounter < 1) return;
 
             Factory.RunDispatcherAction(() =>
             {

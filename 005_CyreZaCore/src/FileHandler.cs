@@ -789,7 +789,8 @@ namespace CyreZa.Core
 
         public void SaveLogFileAs(LogFile logFile)
         {
-            if (logFile == null)
+            // A null log file stands for the current device's recording.
+            if (logFile == null && _appController.CurrentDevice == null)
             {
                 return;
             }
@@ -820,7 +821,8 @@ namespace CyreZa.Core
                     {
                         progress.CancelToken.ThrowIfCancellationRequested();
                         LogFileHandler logFileHandler = new LogFileHandler();
-                        savedFile = logFileHandler.SaveLogFile(logFile, fileType.FullPath, progress);
+                        savedFile = logFile != null ? logFileHandler.SaveLogFile(logFile, fileType.FullPath, progress)
+                            : logFileHandler.SaveLogFile(_appController.CurrentDevice, fileType.FullPath, progress);
                     }
                     catch (OperationCanceledException)
                     {

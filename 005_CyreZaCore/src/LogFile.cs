@@ -170,10 +170,12 @@ namespace CyreZa.Core
 
         public void SaveAs()
         {
+            Factory.DataLogger.SaveLogFileAs(this);
         }
 
         public void ExportAsCsv()
         {
+            Factory.DataLogger.ExportLogFileAsCsv(this);
         }
 
         public void ShowProperties()

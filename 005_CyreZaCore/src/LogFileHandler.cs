@@ -169,7 +169,7 @@ namespace CyreZa.Core
             // the first is added.
             foreach (var r in device.Firmware?.Runtimes?.Runtimes)
             {
-                ILoggingDataSeries s = Factory.CreateLoggingSeries(r.LoggedSeries.TargetRuntimeAbbreviation, r.LoggedSeries.TargetRuntimeId, r.LoggedSeries.SeriesName);
+                ILoggingDataSeries s = Factory.CreateLoggingSeries(r.LoggedSeries.TargetRuntimeAbbreviation, r.LoggedSeries.TargetRuntimeId, r.LoggedSeries.SeriesName, true);
                 if (s.CopyPointsFrom(r.LoggedSeries))
                     data.DataSeriesCollection.TryAdd(s.TargetRuntimeAbbreviation, s);
             }

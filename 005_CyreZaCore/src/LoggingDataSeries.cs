@@ -115,7 +115,7 @@ public class LoggingDataSeries : LoggingDataSeriesBase
                 _validPointsCount++;
             }
 
-            if (time > _latestTime)
+            if (time > _latestTime || _timePoints.Count == 0)
             {
                 _timePoints.Add(time);
                 _latestTime = time;
