@@ -82,6 +82,7 @@ public class TestHostProxy : DispatchProxy
         _ => null,
     });
 
+    /// <summary>The Tab element of a new tab: Header for a gauge tab, Name for a logging tab.</summary>
     public static XmlNode TabNode(string attribute, string header)
     {
         var doc = new XmlDocument();

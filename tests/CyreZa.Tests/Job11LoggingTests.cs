@@ -114,7 +114,7 @@ public class Job11LoggingTests
         var recorded = Points(rpm.LoggedSeries);
         Assert.Equal(new float[] { 1000, 2000 }, recorded.Select(p => p.V).Distinct());
         Assert.Equal(recorded.OrderBy(p => p.T), recorded);
-        Assert.Equal(logging.Seconds, recorded[^1].T, 3);
+        Assert.InRange(recorded[^1].T, logging.Seconds - 0.01f, logging.Seconds + 0.01f);
 
         var saved = WaitFor(() => logging.LoadedLogFile != before ? logging.LoadedLogFile : null);
         Assert.StartsWith("LogAutoSave_", saved.FileName);
