@@ -146,7 +146,7 @@ public class ValvarioRenderableScatterSeries : BindableBase, IDisposable
       // logged value.
       var value = RuntimeY is null
                   ? _noData
-                  : Factory.DataLogger.Status == DataLoggingStatus.PlotSlice
+                  : Factory.DataLogger.Status == DataLoggingStatus.Recording
                   ? RuntimeY.DisplayValueString
                   : RuntimeY.GetLoggedValueString ();
 
@@ -228,7 +228,7 @@ public class ValvarioRenderableScatterSeries : BindableBase, IDisposable
                                                                        string colour,
                                                                        double zMin,
                                                                        double zMax,
-                                                                       CyreZa.Core.PointMarkerTypes pointType = CyreZa.Core.PointMarkerTypes.None,
+                                                                       CyreZa.Core.PointMarkerTypes pointType = CyreZa.Core.PointMarkerTypes.Circle,
                                                                        double size = 6,
                                                                        double strokeThickness = 2,
                                                                        bool useColourAxis = false)
@@ -431,7 +431,7 @@ public class ValvarioRenderableScatterSeries : BindableBase, IDisposable
       };
     }
 
-    if (pointType == CyreZa.Core.PointMarkerTypes.InvertedTriangle)
+    if (pointType == CyreZa.Core.PointMarkerTypes.InverseTriangle)
     {
       return new InvertedTrianglePointMarker ()
       {
@@ -502,7 +502,7 @@ public class ValvarioRenderableScatterSeries : BindableBase, IDisposable
     }
     catch (Exception ex)
     {
-      Factory.Logger.Log (ex, message: $"Failed to set scatter series colour from string \"{newColour}\"", level: LogLevel.Info);
+      Factory.Logger.Log (ex, moreInfo: $"Failed to set scatter series colour from string \"{newColour}\"", level: LogLevel.Informative);
     }
 
     Stroke = stroke;
