@@ -77,7 +77,7 @@ namespace CyreZa.Core
         {
             // Values are clamped to 5 to 60 Hz on write only; a stored value outside that range is
             // returned as it is.
-            get => Read("Options", "LiveRefreshRate", 30);
+            get => Read("Options", "LiveRefreshRate", 30f);
             set => Write("Options", "LiveRefreshRate", value.LimitToRange(REFRESH_RATE_MIN, REFRESH_RATE_MAX));
         }
 

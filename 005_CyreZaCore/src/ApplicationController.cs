@@ -224,7 +224,6 @@ namespace CyreZa.Core
             FileHandler.FileClosedEvent += FileHandlerOnFileClosed;
           
             Devices.CreateDeviceSignatures();
-            Factory.DataLogger.InitDataLogging();
 
             // This class loads language definitions and assigns the Language Instance
             // This Instance is used through the entire project when we need to assign language to a StringContainer

@@ -305,7 +305,7 @@ public class HelpViewModel : BindableBase, INavigationAware
 
         if (SelectedVariableRef == null)
         {
-            result = Language.FindHelpString(_helpKey + ext);
+            result = Language.FindHelpString(_helpKey + ext, "");
         }
         else
         {
@@ -315,7 +315,7 @@ public class HelpViewModel : BindableBase, INavigationAware
             _helpImage = SelectedVariableRef.HelpImage;
             _helpUrl = SelectedVariableRef.HelpUrl;
 
-            result = Language.FindHelpString(SelectedVariableRef.HelpKey + ext);
+            result = Language.FindHelpString(SelectedVariableRef.HelpKey + ext, "");
         }
 
         return result;

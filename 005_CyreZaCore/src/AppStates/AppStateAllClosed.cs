@@ -13,7 +13,7 @@ namespace CyreZa.Core.AppStates
         public override bool CanOpenCalFile => true;
 
         /// <inheritdoc/>
-        public override bool CanOpenLogFile => false;
+        public override bool CanOpenLogFile => true;
 
         /// <inheritdoc/>
         public override bool CanOpenCanStudio => true;

@@ -1,4 +1,5 @@
 using Valvario.Common;
+using CyreZa.Core;
 using Prism.Commands;
 using Prism.Mvvm;
 using System.IO;
@@ -15,6 +16,7 @@ namespace CyreZa
         /// </summary>
         private string _filePath = "";
         private int _fontSize = 12;
+        private string _scriptText = "";
 
         /// <summary>
         /// Gets or sets the file path for the script being edited.
@@ -38,6 +40,15 @@ namespace CyreZa
         public string FileName => Path.GetFileName(_filePath);
         
         /// <summary>
+        /// Gets or sets the text of the script being edited.
+        /// </summary>
+        public string ScriptText
+        {
+            get { return _scriptText; }
+            set { SetProperty(ref _scriptText, value); }
+        }
+
+        /// <summary>
         /// Gets or sets the font size for the code editor (range: 6-128).
         /// </summary>
         public int FontSize
@@ -55,8 +66,8 @@ namespace CyreZa
         {
             // Both commands are created once here; the properties are get-only and always point to
             // the same instances.
-            CommandOpenScript = new DelegateCommand(OpenScript);
-            CommandSaveScriptAs = new DelegateCommand(SaveScriptAs);
+            CommandOpenScript = new DelegateCommand(() => OpenScript());
+            CommandSaveScriptAs = new DelegateCommand(() => SaveScriptAs());
         }
 
         /// <summary>
@@ -78,19 +89,43 @@ namespace CyreZa
 
 
         /// <summary>
-        /// Opens a script file from disk.
+        /// Opens a script file from disk: the given file if it exists, else the one picked in the
+        /// open dialog. Cancelling the dialog leaves the current script.
         /// </summary>
-        private void OpenScript()
+        public void OpenScript(string filePath = null)
         {
+            IFileType fileType = Factory.Files.MecScriptFile;
+            if (File.Exists(filePath))
+            {
+                fileType.SetLastPath(filePath);
+            }
+            else if (!fileType.OpenFileDialog())
+            {
+                return;
+            }
 
+            ScriptText = File.ReadAllText(fileType.FullPath);
+            FilePath = fileType.FullPath;
         }
 
         /// <summary>
-        /// Saves the current script to a new file.
+        /// Saves the current script to a new file: the given path, else the one picked in the save
+        /// dialog. Cancelling the dialog writes nothing.
         /// </summary>
-        private void SaveScriptAs()
+        public void SaveScriptAs(string filePath = null)
         {
-            
+            IFileType fileType = Factory.Files.MecScriptFile;
+            if (filePath.HasData())
+            {
+                fileType.SetLastPath(filePath);
+            }
+            else if (!fileType.SaveFileDialog(FileName))
+            {
+                return;
+            }
+
+            File.WriteAllText(fileType.FullPath, ScriptText);
+            FilePath = fileType.FullPath;
         }
 
     }
