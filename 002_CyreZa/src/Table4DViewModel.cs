@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using CyreZa.Core;
 using CyreZa.Core.Languages;
+using Languages = CyreZa.Core.Languages;
 using Valvario.Common;
 using Valvario.Wpf;
 using Prism.Commands;
@@ -667,8 +668,8 @@ namespace CyreZa
             // before the rest of this run continues.
             Zpos = Math.Min(Zpos, Table.SizeZ - 1);
             var widestValueString = Table.GetWidestValueString(Zpos);
-            var widestAxisX = Table.GetWidestAxisValueString(TableAxes.AxisX);
-            var widestAxisY = Table.GetWidestAxisValueString(TableAxes.AxisY);
+            var widestAxisX = Table.GetWidestAxisValueString(TableAxes.XAxis);
+            var widestAxisY = Table.GetWidestAxisValueString(TableAxes.YAxis);
             var tableFontFamily = _tGrid.Model.TableStyle.Font.FontFamily;
 
             var tf = new Typeface(tableFontFamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
@@ -768,7 +769,7 @@ namespace CyreZa
             _tGridZ.Model.ColumnCount = Table.SizeZ;
             _tGridZ.Model.RowCount = 1;
 
-            var widestAxisZ = Table.GetWidestAxisValueString(TableAxes.AxisZ);
+            var widestAxisZ = Table.GetWidestAxisValueString(TableAxes.ZAxis);
             var tableFontFamily = _tGrid.Model.TableStyle.Font.FontFamily;
 
             var tf = new Typeface(tableFontFamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
@@ -1472,7 +1473,7 @@ namespace CyreZa
             // Without a table, no grid or surface is built and no events are attached.
             if (Table == null)
             {
-                Factory.Logger.Log(Errors.TableReferenceNotFound, LogLevel.Critical, nameof(OnNavigatedTo));
+                Factory.Logger.Log(Errors.TableReferenceNotFound, LogLevel.Warning, nameof(OnNavigatedTo));
                 return;
             }
 
@@ -1771,11 +1772,11 @@ namespace CyreZa
                 for (int x = xMin; x <= xMax; x++)
                 {
                     double value = Table.GetValueXYZ(z, y, x);
-                    Table.SetValueXYZ(z, y, x, value + offset, UndoRedoType.EditableText);
+                    Table.SetValueXYZ(z, y, x, value + offset, UndoRedoType.None);
                 }
             }
 
-            Table?.CellEditEnd(UndoRedoType.EditableText);
+            Table?.CellEditEnd(UndoRedoType.None);
             PopulateTableGrid();
         }
 
@@ -1857,7 +1858,7 @@ namespace CyreZa
                 }
             }
 
-            Table?.CellEditEnd(UndoRedoType.EditableText);
+            Table?.CellEditEnd(UndoRedoType.None);
             PopulateTableGrid();
             // After a duplicate, the current cell moves to the leading edge of the shifted block
             // in grid coordinates, which include the header offsets. The selection then follows
@@ -1929,7 +1930,7 @@ namespace CyreZa
                         int xx = (xMin + x);
                         double valNew = valS + (stepSize * x);
 
-                        Table.SetValueXYZ(zz, yyy, xx, valNew, UndoRedoType.EditableText);
+                        Table.SetValueXYZ(zz, yyy, xx, valNew, UndoRedoType.None);
                     }
                 }
             }
@@ -1952,12 +1953,12 @@ namespace CyreZa
                         int yyy = (yMin + y);
                         int xxx = (xMin + x);
                         double valNew = valS + (stepSize * y);
-                        Table.SetValueXYZ(zz, yyy, xxx, valNew, UndoRedoType.EditableText);
+                        Table.SetValueXYZ(zz, yyy, xxx, valNew, UndoRedoType.None);
                     }
                 }
             }
 
-            Table?.CellEditEnd(UndoRedoType.EditableText);
+            Table?.CellEditEnd(UndoRedoType.None);
 
             PopulateTableGrid();
         }
@@ -1972,7 +1973,7 @@ namespace CyreZa
 
             // Cells change only when the dialog is confirmed with a real change mode. The
             // selection is read after the dialog closes.
-            if (dialog.DialogResult.GetValueOrDefault() && dialog.ChangeMode != VariableChangeModes.None)
+            if (dialog.DialogResult.GetValueOrDefault() && dialog.ChangeMode != VariableChangeModes.Invalid)
             {
                 if (!GetSelection(out int xMin, out int xMax, out int yMin, out int yMax))
                 {
@@ -1994,7 +1995,7 @@ namespace CyreZa
                     }
                 }
 
-                Table?.CellEditEnd(UndoRedoType.EditableText);
+                Table?.CellEditEnd(UndoRedoType.None);
 
                 PopulateTableGrid();
             }
@@ -2335,7 +2336,7 @@ namespace CyreZa
                 }
                 catch
                 {
-                    Table.CellEditEnd(UndoRedoType.EditableText);
+                    Table.CellEditEnd(UndoRedoType.None);
                     PopulateTableGrid();
 
                     return;
@@ -2361,12 +2362,12 @@ namespace CyreZa
                     // truncated to an integer before being stored.
                     int rawVal = (int)Table.CalculateRawValueFromDisplayValue(newVals[sourceOffsetX + x]);
 
-                    Table.SetValueXYZ(z, yCellIndex, xCellIndex, rawVal, UndoRedoType.EditableText);
+                    Table.SetValueXYZ(z, yCellIndex, xCellIndex, rawVal, UndoRedoType.None);
                 }
             }
 
 
-            Table.CellEditEnd(UndoRedoType.EditableText);
+            Table.CellEditEnd(UndoRedoType.None);
             PopulateTableGrid();
         }
 
