@@ -113,12 +113,14 @@ namespace CyreZa
 		}
 
         /// <summary>
-        /// Overlay, save-as, CSV export and properties only check for a selection.
+        /// Overlay, save-as, CSV export and properties act on the selected log file.
         /// </summary>
         private void LoadLogAsOverlay()
         {
 			if(SelectedLogFile == null)
 				return;
+
+			SelectedLogFile.LoadAsOverlay();
         }
 
 
@@ -126,18 +128,24 @@ namespace CyreZa
         {
             if (SelectedLogFile == null)
                 return;
+
+            SelectedLogFile.SaveAs();
         }
 
         private void ExportAsCsv()
         {
             if (SelectedLogFile == null)
                 return;
+
+            SelectedLogFile.ExportAsCsv();
         }
 
 		private void ShowLogProperties()
 		{
 			if (SelectedLogFile == null)
 				return;
+
+			SelectedLogFile.ShowProperties();
 		}
 
 		private void CloseLogFile()
