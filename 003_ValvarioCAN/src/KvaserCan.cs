@@ -54,7 +54,9 @@ namespace Valvario.CAN
         {           
             pCanCheckTimer?.Stop();
             CheckInterfaceIsAvailable();
-            pCanCheckTimer?.Start();          
+            // A connect made from this scan's events has stopped the scan, which stays stopped
+            // while connected (as StartScanningForHardware does).
+            if (Status != CanInterfaceStatus.Connected) pCanCheckTimer?.Start();
         }
 
         /// <summary>
@@ -119,7 +121,7 @@ namespace Valvario.CAN
                 return 0;
             }
 
-            Status = CanInterfaceStatus.DeviceFound;
+            var previousStatus = Status;
 
             int previousAvailableChannels = _availableChannels;
             int availableChannels = 0;
@@ -169,6 +171,7 @@ namespace Valvario.CAN
                 }
                 RaiseStatusChanged();
             }
+            else if (Status != previousStatus) RaiseStatusChanged();
 
             return _availableChannels;
         }
@@ -229,6 +232,7 @@ namespace Valvario.CAN
             if (_openChannel < 0)
             {
                 Logger?.Log("Kvaser CAN: Failed to connect.", LogLevel.Error);
+                StartScanningForHardware(1000);
                 return false;
             }
 
@@ -293,7 +297,7 @@ namespace Valvario.CAN
             disconnected = CloseChannel();
 
             Logger?.Log("Kvaser CAN: Disconnected.", LogLevel.Informative);            
-            Status = CanInterfaceStatus.DeviceFound | CanInterfaceStatus.DeviceFound;
+            Status = CanInterfaceStatus.Disconnected;
             RaiseInterfaceDisconnected();
             return disconnected;           
         }
