@@ -117,7 +117,7 @@ namespace CyreZa.Core
                         if (messageItem != null)
                         {
                             // only update existing messages, new messages added out with this scope
-                            if (messageItem.CanMessage?.Update(message) == true)
+                            if (messageItem.OnNewCanMessage(message))
                             {
                                 success = true;
                                 break;
