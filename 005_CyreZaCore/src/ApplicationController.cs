@@ -249,8 +249,9 @@ namespace CyreZa.Core
                 Factory.ValvarioCanInterface.Init();
 
                 Factory.KvaserCanInterface.SetAppLogger(Factory.Logger);
-                Factory.KvaserCanInterface.SetConfig(CanConfig.Read());
+                // The Kvaser adapter takes a configuration only once its driver is loaded.
                 Factory.KvaserCanInterface.Init();
+                Factory.KvaserCanInterface.SetConfig(CanConfig.Read());
 
                 Factory.PeakCanInterface.SetAppLogger(Factory.Logger);
                 Factory.PeakCanInterface.SetConfig(CanConfig.Read());
