@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Xml;
 using CyreZa.Core;
 
@@ -9,9 +10,12 @@ namespace CyreZa.Tests;
 /// </summary>
 internal sealed class TestUiFactory : IUiFactory, IAppConfigStorage
 {
-    private readonly Dictionary<string, string> _settings = new();
+    private static readonly TestUiFactory _instance = new();
+    // Scan timers and CAN threads read settings while a test writes them.
+    private readonly ConcurrentDictionary<string, string> _settings = new();
 
-    public static void Install() => Factory.SetUiFactory(new TestUiFactory());
+    // One host for all tests: a test installing it again keeps the settings another is using.
+    public static void Install() => Factory.SetUiFactory(_instance);
 
     public Version AppVersion { get; } = new Version(1, 0);
     public IAppConfigStorage AppConfigStorage => this;
@@ -19,7 +23,8 @@ internal sealed class TestUiFactory : IUiFactory, IAppConfigStorage
 
     public string Read(string path, string key, string fallback = "") => _settings.GetValueOrDefault($"{path}/{key}", fallback);
     public T Read<T>(string path, string key, T fallback = default) where T : struct =>
-        _settings.TryGetValue($"{path}/{key}", out var value) ? (T)Convert.ChangeType(value, typeof(T)) : fallback;
+        !_settings.TryGetValue($"{path}/{key}", out var value) ? fallback
+        : typeof(T).IsEnum ? Enum.Parse<T>(value) : (T)Convert.ChangeType(value, typeof(T));
     public void Write(string path, string key, string value) => _settings[$"{path}/{key}"] = value;
     public void Write<T>(string path, string key, T value) where T : struct => _settings[$"{path}/{key}"] = value.ToString()!;
 
