@@ -1,0 +1,64 @@
+using CyreZa.Core;
+using CyreZa.Core.Languages;
+using Valvario.Common;
+
+namespace CyreZa.Tests;
+
+[Collection("App")]
+public class Job12OptionsTests
+{
+    [Fact]
+    public void OptionsCommandsOpenTheirTabAndOkWritesTheSettingsWhileCancelLeavesThem()
+    {
+        var shell = AppHost.Start();
+        var dialogs = (HostStandIn)typeof(ShellViewModel).GetField("_dialog", System.Reflection.BindingFlags.NonPublic
+            | System.Reflection.BindingFlags.Instance)!.GetValue(shell)!;
+        shell.CommandLanguages.Execute(null);
+        Assert.Equal(OptionsTabs.Language, dialogs.Calls.Last(c => c.Name == nameof(IDialogs.ShowOptions)).Args[0]);
+
+        var pressure = UnitsCollection.GetUnits().UnitsTypeCatagories.Single(u => u.UnitsTypeCatagory == UnitsTypes.Pressure);
+        var folder = Directory.CreateTempSubdirectory("job12opts").FullName;
+        var results = new List<DialogThreeButtons>();
+        void Change(OptionsViewModel options)
+        {
+            options.DialogCloseRequested += (_, e) => results.Add(e.DialogResult);
+            options.GridSnapSize = 40;
+            options.GaugeRefreshRate = 100;
+            options.ShowCANHelp = false;
+            options.UsbFastBaudRateEnabled = false;
+            options.Paths.Single(p => p.FileType == Factory.Files.CalFile).Folder = folder;
+            options.Units.Single(u => u.UnitsType == pressure).Selection = UnitsStandardsOptions.Imperial;
+            options.SelectedLanguageIndex = (int)LanguageSelections.deDE;
+        }
+
+        try
+        {
+            var cancelled = new OptionsViewModel();
+            Assert.Equal(5, cancelled.GridSnapSize);
+            Change(cancelled);
+            cancelled.CommandCancel.Execute(null);
+            Assert.Equal(5, AppConfig.GridSnapSize);
+            Assert.True(AppConfig.ShowCANHelp);
+            Assert.Equal("", AppConfig.Read("Paths", "CalFileInitDir"));
+            Assert.Equal(UnitsStandards.Metric, Factory.Units.GetUnit(UnitsTypes.Pressure)!.UnitStandard);
+            Assert.Equal(LanguageSelections.Default, Language.Instance.SelectedLanguage);
+
+            var accepted = new OptionsViewModel();
+            Change(accepted);
+            accepted.CommandOK.Execute(null);
+            Assert.Equal(40, AppConfig.GridSnapSize);
+            Assert.Equal(AppConfig.REFRESH_RATE_MAX, AppConfig.GaugeRefreshRate);
+            Assert.False(AppConfig.ShowCANHelp);
+            Assert.False(AppConfig.UsbFastBaudRateEnabled);
+            Assert.Equal(folder, AppConfig.Read("Paths", "CalFileInitDir"));
+            Assert.Equal(UnitsStandards.Imperial, Factory.Units.GetUnit(UnitsTypes.Pressure)!.UnitStandard);
+            Assert.Equal(LanguageSelections.deDE, Language.Instance.SelectedLanguage);
+            Assert.Equal(new[] { DialogThreeButtons.Cancel, DialogThreeButtons.OK }, results);
+        }
+        finally
+        {
+            // The unit categories are process-wide and keep their standard across settings stores.
+            pressure.UnitsStandardsSelection = UnitsStandardsOptions.Metric;
+        }
+    }
+}
