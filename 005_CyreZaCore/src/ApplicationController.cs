@@ -224,7 +224,6 @@ namespace CyreZa.Core
             FileHandler.FileClosedEvent += FileHandlerOnFileClosed;
           
             Devices.CreateDeviceSignatures();
-            Factory.DataLogger.InitDataLogging();
 
             // This class loads language definitions and assigns the Language Instance
             // This Instance is used through the entire project when we need to assign language to a StringContainer
@@ -249,8 +248,9 @@ namespace CyreZa.Core
                 Factory.ValvarioCanInterface.Init();
 
                 Factory.KvaserCanInterface.SetAppLogger(Factory.Logger);
-                Factory.KvaserCanInterface.SetConfig(CanConfig.Read());
+                // The Kvaser adapter takes a configuration only once its driver is loaded.
                 Factory.KvaserCanInterface.Init();
+                Factory.KvaserCanInterface.SetConfig(CanConfig.Read());
 
                 Factory.PeakCanInterface.SetAppLogger(Factory.Logger);
                 Factory.PeakCanInterface.SetConfig(CanConfig.Read());

@@ -74,22 +74,22 @@ public class Job10CalFileTests
 
         // A definition whose firmware version does not match the file's is refused.
         Job10Device.WriteDefinition(Job10Device.Definition.Replace("1.2.0.0", "1.3.0.0"));
-        Assert.False(new XMLHandler().ReadCalSettingsFromXML(path, "mcf", new TestProgress()));
+        Assert.False(new XMLHandler().ReadCalSettingsFromXML(path, "mcf", TestHostProxy.Progress()));
         Job10Device.WriteDefinition();
 
         // A corrupt file is neither XML nor a zip.
         var corrupt = TempFile("mcf");
         File.WriteAllBytes(corrupt, new byte[] { 0x50, 0x4B, 0x03, 0x04, 1, 2, 3, 4, 5, 6, 7, 8 });
-        Assert.False(new XMLHandler().ReadCalSettingsFromXML(corrupt, "mcf", new TestProgress()));
+        Assert.False(new XMLHandler().ReadCalSettingsFromXML(corrupt, "mcf", TestHostProxy.Progress()));
 
         // With a password the cal entry is encrypted: a wrong one is refused, the right one opens.
         device.MetaData.Password = "secret";
         var locked = TempFile("mcf");
         Assert.True(new XMLHandler().WriteCalSettingsToXML(device, locked));
-        dialogs.Answer = (name, _) => name == nameof(IDialogs.GetPassword) ? "wrong" : null;
-        Assert.False(new XMLHandler().ReadCalSettingsFromXML(locked, "mcf", new TestProgress()));
-        dialogs.Answer = (name, _) => name == nameof(IDialogs.GetPassword) ? "secret" : null;
-        Assert.True(new XMLHandler().ReadCalSettingsFromXML(locked, "mcf", new TestProgress()));
+        dialogs.Answers[nameof(IDialogs.GetPassword)] = "wrong";
+        Assert.False(new XMLHandler().ReadCalSettingsFromXML(locked, "mcf", TestHostProxy.Progress()));
+        dialogs.Answers[nameof(IDialogs.GetPassword)] = "secret";
+        Assert.True(new XMLHandler().ReadCalSettingsFromXML(locked, "mcf", TestHostProxy.Progress()));
 
         // A value beyond the definition's limits loads clamped to them.
         var outOfRange = TempFile("mcf");
@@ -98,7 +98,7 @@ public class Job10CalFileTests
             <ValvarioCalibrationFile><Device ID="160" Serial="7"><Firmware Version="1.2.0.0">
             <Variable ID="1" DataType="UInt16" Value="65000" /></Firmware></Device></ValvarioCalibrationFile>
             """);
-        Assert.True(new XMLHandler().ReadCalSettingsFromXML(outOfRange, "mcf", new TestProgress()));
+        Assert.True(new XMLHandler().ReadCalSettingsFromXML(outOfRange, "mcf", TestHostProxy.Progress()));
         Assert.Equal(9000, ((IValvarioFirmware)Factory.AppController.CurrentDevice.Firmware).FindVariableByID(1)!.RawValue);
         Assert.Equal(7u, Factory.AppController.CurrentDevice.SerialNumber);
     }

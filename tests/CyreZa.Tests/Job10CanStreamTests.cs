@@ -21,7 +21,7 @@ public class Job10CanStreamTests
         var viewModel = new CanStreamAdvViewModel();
         viewModel.OnNavigatedTo(new NavigationContext("CanStreamAdvView", new NavigationParameters { { "NavItem", navItem }, { "Index", 1 } }));
         viewModel.CommandAddFrame.Execute(null);
-        dialogs.Answer = (name, _) => name == nameof(IDialogs.SelectValue) ? 2L : null;
+        dialogs.Answers[nameof(IDialogs.SelectValue)] = 2L;
         viewModel.CommandAddParameter.Execute(null);
 
         var parameter = Assert.Single(firmware.CANParameters, p => p.ParentStreamId == 1);

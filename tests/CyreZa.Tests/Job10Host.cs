@@ -1,4 +1,3 @@
-using System.Reflection;
 using CyreZa.Core;
 using Prism.Regions;
 using Valvario.Common;
@@ -6,62 +5,26 @@ using Valvario.Common;
 namespace CyreZa.Tests;
 
 /// <summary>
-/// Stands in for the host's dialogs (the WPF Dialogs class) in the issue 10 tests: a question is
-/// answered yes, a progress dialog runs without a window, and the test sets any other answer.
+/// The shared host dialogs (<see cref="TestHostProxy.Dialogs"/>), with answers the test sets by
+/// dialog name and a note of each dialog asked for.
 /// </summary>
-public class TestDialogs : DispatchProxy
+internal sealed class TestDialogs
 {
-    /// <summary>Answer for a dialog by method name; null falls back to the default answer.</summary>
-    public Func<string, object?[]?, object?>? Answer { get; set; }
+    public Dictionary<string, object> Answers { get; } = new();
 
     public List<string> Calls { get; } = new();
 
     public static TestDialogs Install()
     {
-        var dialogs = Create<IDialogs, TestDialogs>();
-        Factory.SetDialogs(dialogs);
-        return (TestDialogs)(object)dialogs;
-    }
-
-    protected override object? Invoke(MethodInfo? method, object?[]? args)
-    {
-        Calls.Add(method!.Name);
-        var answer = Answer?.Invoke(method.Name, args);
-        if (answer != null)
+        var dialogs = new TestDialogs();
+        var defaults = TestHostProxy.Dialogs();
+        Factory.SetDialogs(TestHostProxy.Create<IDialogs>((method, args) =>
         {
-            return answer;
-        }
-
-        return method.Name switch
-        {
-            nameof(IDialogs.CreateProgressDialog) => new TestProgress(),
-            nameof(IDialogs.AskQuestion) => true,
-            _ => method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null,
-        };
+            dialogs.Calls.Add(method.Name);
+            return dialogs.Answers.TryGetValue(method.Name, out var answer) ? answer : method.Invoke(defaults, args);
+        }));
+        return dialogs;
     }
-}
-
-/// <summary>A progress dialog with no window: completes at 100 percent or when cancelled it is not.</summary>
-public sealed class TestProgress : IProgressDialog
-{
-    public event EventHandler<IProgressDialog>? Cancelled;
-    public int CancelDelay { get; set; }
-    public CancellationTokenSource CancelTokenSource { get; } = new();
-    public CancellationToken CancelToken => CancelTokenSource.Token;
-    public bool CloseOnComplete { get; set; } = true;
-    public IProgress<ProgressReportModel> ProgressReporter => null!;
-    public ProgressReportModel ReportModel => null!;
-    public bool IsCompleted => PercentComplete >= 100 && !IsCancelRequested;
-    public double PercentComplete { get; private set; }
-    public bool IsCancelRequested => CancelToken.IsCancellationRequested;
-    public void Cancel() { CancelTokenSource.Cancel(); Cancelled?.Invoke(this, this); }
-    public void Show() { }
-    public void Close() { }
-    public void UpdateProgress(double prog) => PercentComplete = prog;
-    public void UpdateProgress(int done, int total) => PercentComplete = total > 0 ? 100.0 * done / total : 0;
-    public void UpdateProgressDirectly(double prog) => PercentComplete = prog;
-    public void UpdateTitle(string title) { }
-    public void UpdateMessage(string message) { }
 }
 
 /// <summary>Records the navigations the view models ask the host's region manager for.</summary>
@@ -137,6 +100,6 @@ internal static class Job10Device
         }
 
         var path = WriteDefinition(xml);
-        return new XMLHandler().ReadValvarioDeviceFirmwareFromXml(CyreZa.Core.DeviceTypes.MVIC, new TestProgress(), path, 1, 2)!;
+        return new XMLHandler().ReadValvarioDeviceFirmwareFromXml(CyreZa.Core.DeviceTypes.MVIC, TestHostProxy.Progress(), path, 1, 2)!;
     }
 }

@@ -14,7 +14,7 @@ public class Job10TuningTests
         var dialogs = TestDialogs.Install();
         var path = Path.Combine(Path.GetTempPath(), $"j10_{Guid.NewGuid():N}.mcf");
         new XMLHandler().WriteCalSettingsToXML(Job10Device.Load(), path);
-        Assert.True(new XMLHandler().ReadCalSettingsFromXML(path, "mcf", new TestProgress()));
+        Assert.True(new XMLHandler().ReadCalSettingsFromXML(path, "mcf", TestHostProxy.Progress()));
         var regions = new RecordingRegions();
         Factory.SetRegionManager(regions);
         var device = Factory.AppController.CurrentDevice;
@@ -39,12 +39,12 @@ public class Job10TuningTests
         firmware.FindVariableByID(2)!.UpdateRawValue(0);
 
         // CommandImportCalModule's background import, with I/O assignments skipped.
-        Assert.True(new XMLHandler().ReadCalModuleSettingsFromXML(path, new TestProgress(), true));
+        Assert.True(new XMLHandler().ReadCalModuleSettingsFromXML(path, TestHostProxy.Progress(), true));
         Assert.Equal(5000, firmware.FindVariableByID(1)!.RawValue);
         Assert.Equal(1, firmware.FindVariableByID(2)!.RawValue);
 
         File.WriteAllText(path, "corrupt");
-        Assert.False(new XMLHandler().ReadCalModuleSettingsFromXML(path, new TestProgress(), true));
+        Assert.False(new XMLHandler().ReadCalModuleSettingsFromXML(path, TestHostProxy.Progress(), true));
     }
 
     [Fact]
