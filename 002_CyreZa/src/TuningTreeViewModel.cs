@@ -143,6 +143,11 @@ namespace CyreZa
             switch (SelectedNode.ItemType)
             {
                 case NavItemTypes.Setting:
+                // The settings loaders turn these nodes' first group into setting groups.
+                case NavItemTypes.CanChannel:
+                case NavItemTypes.MappedInputConfig:
+                case NavItemTypes.SwitchInputConfig:
+                case NavItemTypes.SpeedInputConfig:
                     _regionManager.RequestNavigate("RegionTuning", "TuningSettingsView", p);
                     break;
 

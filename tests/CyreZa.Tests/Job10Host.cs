@@ -65,6 +65,8 @@ internal static class Job10Device
             <NavTreeItem Name="ShiftMap" Label="Shift Map" Type="Table"><VariablesGroup Name="ShiftMapGroup"><VarRef Type="Table" VarID="1000" /></VariablesGroup></NavTreeItem>
             <NavTreeItem Name="Stream1" Label="Stream 1" Type="CanStreamAdv" Index="1"><VariablesGroup Name="Stream1Group" /></NavTreeItem>
             <NavTreeItem Name="GpLogic1" Label="GP Logic 1" Type="GpLogicConfig"><VariablesGroup Name="GpLogic1Group"><VarRef Type="Setting" VarID="300" /><VarRef Type="Setting" VarID="301" Key="Output" /></VariablesGroup></NavTreeItem>
+            <NavTreeItem Name="Stream0" Label="Stream 0" Type="CANStream" Index="0" />
+            <NavTreeItem Name="Scripts" Label="Scripts" Type="ScriptManagement" />
             <NavTreeItem Name="Ain1" Label="Analog 1" Type="MappedInputConfig"><VariablesGroup Name="Ain1Group"><VarRef Type="Setting" VarID="400" Key="Source" /></VariablesGroup></NavTreeItem>
           </Navigation>
         </Firmware></Device></ValvarioFirmwareDefinition>

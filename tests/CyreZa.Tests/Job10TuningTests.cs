@@ -145,4 +145,29 @@ public class Job10TuningTests
         firmware.UndoManager.Undo();
         Assert.Equal(0, setA.StaticValue);
     }
+
+    [Fact]
+    public void EachNodeTypeReachesItsTuningView()
+    {
+        var (_, firmware, _, regions) = Open();
+        var tree = new TuningTreeViewModel(regions, Factory.Dialogs);
+        var expected = new Dictionary<string, string>
+        {
+            ["Shift"] = "TuningSettingsView",
+            ["ShiftMap"] = "Table4DView",
+            ["Stream0"] = "CANStreamView",
+            ["Stream1"] = "CanStreamAdvView",
+            ["GpLogic1"] = "GpLogicView",
+            ["Scripts"] = "ScriptManagementView",
+            ["Ain1"] = "TuningSettingsView",
+        };
+        foreach (var (name, view) in expected)
+        {
+            regions.Navigations.Clear();
+            tree.SelectedNode = firmware.NavigationTree.Single(n => n.Name == name);
+            var navigation = Assert.Single(regions.Navigations, n => n.Region == "RegionTuning");
+            Assert.Equal(view, navigation.View);
+            Assert.Same(tree.SelectedNode, navigation.Parameters!["NavItem"]);
+        }
+    }
 }
