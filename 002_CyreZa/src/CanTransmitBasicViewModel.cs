@@ -69,14 +69,14 @@ namespace CyreZa
 
         #region Events
         /// <summary>
-        /// Each 10 ms tick adds only Interval/2, which is 5, to the counter. A frame is sent when
+        /// Each 10 ms tick adds the timer interval to the elapsed milliseconds. A frame is sent when
         /// the counter is a multiple of its TxInterval, for example TxInterval 20 sends on counts
-        /// 20, 40, and so on, which is every 4 ticks. A TxInterval that is not a multiple of 5
+        /// 20, 40, and so on, which is every 2 ticks. A TxInterval that is not a multiple of 10
         /// never matches. An interval of 0 or less is skipped, which avoids a modulo by zero.
         /// </summary>
         private void OnCanTxTimerElapsed(object? sender, System.Timers.ElapsedEventArgs e)
         {
-            _txMillis += (int)(_canTxTimer.Interval/2);
+            _txMillis += (int)_canTxTimer.Interval;
 
             foreach (var message in TxMessages)
             {

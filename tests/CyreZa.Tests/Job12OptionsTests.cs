@@ -33,15 +33,17 @@ public class Job12OptionsTests
 
         try
         {
+            // Other tests share the settings store: Cancel must leave what is there.
+            var (snap, canHelp, calDir, language) = (AppConfig.GridSnapSize, AppConfig.ShowCANHelp, AppConfig.Read("Paths", "CalFileInitDir"), Language.Instance.SelectedLanguage);
             var cancelled = new OptionsViewModel();
-            Assert.Equal(5, cancelled.GridSnapSize);
+            Assert.Equal(snap, cancelled.GridSnapSize);
             Change(cancelled);
             cancelled.CommandCancel.Execute(null);
-            Assert.Equal(5, AppConfig.GridSnapSize);
-            Assert.True(AppConfig.ShowCANHelp);
-            Assert.Equal("", AppConfig.Read("Paths", "CalFileInitDir"));
+            Assert.Equal(snap, AppConfig.GridSnapSize);
+            Assert.Equal(canHelp, AppConfig.ShowCANHelp);
+            Assert.Equal(calDir, AppConfig.Read("Paths", "CalFileInitDir"));
             Assert.Equal(UnitsStandards.Metric, Factory.Units.GetUnit(UnitsTypes.Pressure)!.UnitStandard);
-            Assert.Equal(LanguageSelections.Default, Language.Instance.SelectedLanguage);
+            Assert.Equal(language, Language.Instance.SelectedLanguage);
 
             var accepted = new OptionsViewModel();
             Change(accepted);

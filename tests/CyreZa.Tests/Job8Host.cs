@@ -64,7 +64,11 @@ internal static class Job8Host
     /// <summary>
     /// Waits for what the adapters' scan timers (1 s) and read threads bring about.
     /// </summary>
-    public static bool Until(Func<bool> condition) => SpinWait.SpinUntil(condition, 5000);
+    public static bool Until(Func<bool> condition) => SpinWait.SpinUntil(() =>
+    {
+        // The bus thread adds to the network while the test looks (the program adds on the UI thread).
+        try { return condition(); } catch (Exception e) when (e is NullReferenceException or InvalidOperationException) { return false; }
+    }, 5000);
 
     /// <summary>
     /// Waits until the shell reports the adapter connected, and a little longer: auto-connect runs
