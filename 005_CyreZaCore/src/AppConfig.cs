@@ -165,6 +165,12 @@ namespace CyreZa.Core
 
             public static bool UsbFastBaudRateEnabled { get => Read("Comms", "UsbFastBaudRateEnabled", true); set => Write("Comms", "UsbFastBaudRateEnabled", value); }
 
+        /// <summary>
+        /// Address of the MTC's Ethernet link, read when the device is created; the default is the
+        /// device's fixed address.
+        /// </summary>
+        public static string MtcIpAddress { get => Read("Comms", "MtcIpAddress", Mtc.IP_ADDRESS); set => Write("Comms", "MtcIpAddress", value); }
+
         public static string Read(string path, string key, string fallback = "") => Factory.AppConfigStorage.Read(path, key, fallback);
         /// <summary>
         /// Limited to value types; strings use the non-generic overloads.

@@ -38,6 +38,23 @@ public class BuildManagerViewModel : BindableBase
     public BuildManagerViewModel(IValvarioDevice device)
     {
         _device = device;
+        CommandEnable = new DelegateCommand(EnableBuilds);
+    }
+
+    /// <summary>
+    /// Asks the build server for the activation key of each build it reports enabled for the
+    /// serial, and writes the key into the build's key variable. Without a key nothing is written.
+    /// </summary>
+    private async void EnableBuilds()
+    {
+        foreach (var build in ALL_BUILDS.Where(b => b.IsAvailable).ToList())
+        {
+            var key = await EmNet.GetBuildActivationKey("TCM", ApplicationBuild.SerialNumber, build.BuildId, true);
+            if (key == 0)
+                continue;
+
+            _device?.ValvarioFirmware?.FindVariableByName(build.KeyVariableName)?.UpdateRawValue(key);
+        }
     }
 
     public async Task OnLoaded()

@@ -427,8 +427,30 @@ namespace CyreZa.Core
             LoggedChannelInfo.ChannelDataChanged -= OnLoggedChannelInfoDataChanged;
         }
 
+        /// <summary>
+        /// Writes the logged channels back into the DataLoggingConfig variable in the layout
+        /// LoadChannels reads: ids grouped by rate in rate order, the unused slots left at the zero
+        /// id that ends the list.
+        /// </summary>
         public void OnButtonOk()
         {
+            if (_varLoggingConfig == null)
+                return;
+
+            var counts = new byte[_varLoggingConfig.DataSetCounts.Length];
+            var ids = new ushort[_varLoggingConfig.ChannelIds.Length];
+            int idIndex = 0;
+
+            foreach (var channelInfo in _loggedChannels.OrderBy(c => c.LoggingRate).ThenBy(c => c.ChannelId))
+            {
+                if (idIndex >= ids.Length || (int)channelInfo.LoggingRate >= counts.Length)
+                    break;
+
+                counts[(int)channelInfo.LoggingRate]++;
+                ids[idIndex++] = (ushort)channelInfo.ChannelId;
+            }
+
+            _varLoggingConfig.SetChannels(counts, ids);
         }
 
         public void OnButtonCancel()

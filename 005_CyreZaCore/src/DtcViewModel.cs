@@ -89,9 +89,8 @@ namespace CyreZa.Core
 
         private void OnDtcPollTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            // Dispatcher.CurrentDispatcher is the dispatcher of the timer's worker thread, not of
-            // the UI thread.
-            Dispatcher.CurrentDispatcher.Invoke(UpdateActiveDtcList);
+            // The timer runs on a worker thread; the bound list is rebuilt on the UI dispatcher.
+            Factory.RunDispatcherAction(UpdateActiveDtcList);
         }
 
         /// <summary>

@@ -15,6 +15,17 @@ public static class EmNet
     const string GET_ENABLED_BUILDS_URL = "https://builds.example/api/v1/enabled-builds";
     const string ENABLE_BUILD_URL = "https://builds.example/api/v1/enable-build";
 
+    /// <summary>
+    /// The request's URL on the build server named by the "Comms/BuildServerUrl" setting; its
+    /// default is the server of the URL itself.
+    /// </summary>
+    private static Uri ServerUrl(string url)
+    {
+        var defaultUri = new Uri(url);
+        var server = AppConfig.Read("Comms", "BuildServerUrl", defaultUri.GetLeftPart(UriPartial.Authority));
+        return new Uri(new Uri(server), defaultUri.PathAndQuery);
+    }
+
     private class EnabledBuildsRequest
     {
         [JsonPropertyName("serial")] public string Serial { get; set; }
@@ -65,7 +76,7 @@ public static class EmNet
                 mediaType: "application/json");
 
             using var response = await client.PostAsync(
-                requestUri: GET_ENABLED_BUILDS_URL,
+                requestUri: ServerUrl(GET_ENABLED_BUILDS_URL),
                 content: content);
 
             var responseBody = await response.Content.ReadAsStringAsync();
@@ -129,7 +140,7 @@ public static class EmNet
                 mediaType: "application/json");
 
             using var response = await client.PostAsync(
-                requestUri: ENABLE_BUILD_URL,
+                requestUri: ServerUrl(ENABLE_BUILD_URL),
                 content: content);
 
             var responseBody = await response.Content.ReadAsStringAsync();

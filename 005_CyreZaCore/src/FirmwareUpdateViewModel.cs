@@ -318,6 +318,7 @@ namespace CyreZa.Core
         private void ResetToDefault()
         {
             if (_device == null) return;
+            _device.ResetToDefault();
         }
 
         private void ShowReleaseNotes()

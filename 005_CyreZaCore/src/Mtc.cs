@@ -27,7 +27,7 @@ public class Mtc : ValvarioSerialDevice
 
     public override string CalFileExtension => "mtc";
 
-    public override string Address => IPV6_ADDRESS;
+    public override string Address => AppConfig.MtcIpAddress;
     public override int DiscoveryTimeout => DISCOVERY_TIMEOUT;
 
     public override int MaxCommsBufferSize => CommsBufferSize;

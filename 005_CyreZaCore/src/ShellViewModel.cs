@@ -712,6 +712,7 @@ public class ShellViewModel : BindableBase, INavigationAware
         CommandLogStart = new DelegateCommand(LoggingStart);
         CommandLogStop = new DelegateCommand(LoggingStop);
         CommandLogToggle = new DelegateCommand(LoggingToggle);
+        CommandLogSetup = new DelegateCommand(ShowDeviceLoggingSetup);
         CommandOpenLogLayout = new DelegateCommand(OpenLoggingLayout);
         CommandSaveLogLayoutAs = new DelegateCommand(SaveLoggingLayoutAs);
 
@@ -721,6 +722,7 @@ public class ShellViewModel : BindableBase, INavigationAware
         CommandDeviceConnectToggle = new DelegateCommand(DeviceConnectToggle);
         CommandDeviceRuntimes = new DelegateCommand(ToggleRuntimesWindow);
         CommandDeviceStore = new DelegateCommand(DeviceStore);
+        CommandDeviceFirmware = new DelegateCommand(DeviceFirmware);
         CommandSetDevicePassword = new DelegateCommand(SetDevicePassword);
         CommandRemoveDevicePassword = new DelegateCommand(RemoveDevicePassword);
         CommandShowDeviceLoggingSetup = new DelegateCommand(ShowDeviceLoggingSetup);
@@ -969,10 +971,13 @@ public class ShellViewModel : BindableBase, INavigationAware
 
     private void DeviceConnect()
     {
+        // Opens the device the status bar shows as discovered.
+        (_appController.CommsManager.LastDiscoveredDevice as IValvarioDevice)?.Open();
     }
 
     private void DeviceDisconnect()
     {
+        _appController.AppStateMachine.CloseDevice();
     }
     
     private void ToggleRuntimesWindow()
@@ -983,6 +988,16 @@ public class ShellViewModel : BindableBase, INavigationAware
     private void DeviceStore()
     {
         _appController.AppStateMachine.StoreCalToDevice();
+    }
+
+    private void DeviceFirmware()
+    {
+        if (_appController.CurrentDevice == null)
+        {
+            return;
+        }
+
+        _dialog.ShowFirmwareUpdater(_appController.CurrentDevice);
     }
 
     private void ShowDeviceLoggingSetup()

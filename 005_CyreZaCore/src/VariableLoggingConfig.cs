@@ -45,5 +45,25 @@ namespace CyreZa.Core
             _struct.DataSetCounts = new byte[RATE_COUNT];
             _struct.ChannelIds = new ushort[MAX_CHANNELS];
         }
+
+        /// <summary>
+        /// Replaces the channel counts and ids; a real change adds one undo step and is sent to
+        /// the device.
+        /// </summary>
+        public void SetChannels(byte[] dataSetCounts, ushort[] channelIds)
+        {
+            var config = GetCopy();
+            config.DataSetCounts = dataSetCounts;
+            config.ChannelIds = channelIds;
+            if (IsEqual(ref config))
+                return;
+
+            var oldConfig = GetCopy();
+            _struct = config;
+            AddUndo(ref oldConfig);
+            RaisePropertyChanged(string.Empty);
+            RaiseValueChangedEvent();
+            UpdateDevice();
+        }
     }
 }
