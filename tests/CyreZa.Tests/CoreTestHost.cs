@@ -15,7 +15,30 @@ internal sealed class TestUiFactory : IUiFactory, IAppConfigStorage
 
     public Version AppVersion { get; } = new Version(1, 0);
     public IAppConfigStorage AppConfigStorage => this;
-    public void RunDispatcherAction(Action action, bool wait = false) => action();
+    [ThreadStatic] private static Queue<Action>? _posted;
+
+    /// <summary>
+    /// Runs the action at once, except that an action posted (not waited for) while a dispatched
+    /// action runs waits until that one is done, as on the program's dispatcher.
+    /// </summary>
+    public void RunDispatcherAction(Action action, bool wait = false)
+    {
+        if (_posted != null)
+        {
+            if (wait) action(); else _posted.Enqueue(action);
+            return;
+        }
+        _posted = new Queue<Action>();
+        try
+        {
+            action();
+            while (_posted.TryDequeue(out var next)) next();
+        }
+        finally
+        {
+            _posted = null;
+        }
+    }
 
     public string Read(string path, string key, string fallback = "") => _settings.GetValueOrDefault($"{path}/{key}", fallback);
     public T Read<T>(string path, string key, T fallback = default) where T : struct =>

@@ -1,0 +1,191 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Reflection;
+using CyreZa.Core;
+using Peak.Can.Basic;
+using Peak.Can.Basic.BackwardCompatibility;
+using Prism.Regions;
+using Prism.Services.Dialogs;
+using Valvario.CAN;
+using Valvario.Common;
+
+namespace CyreZa.Tests;
+
+/// <summary>
+/// Stands in for the WPF host's dialogs, dialog service and regions: every call is recorded,
+/// questions are answered yes (a save question "don't save"), a progress dialog completes at
+/// 100 % and can be cancelled, other members return their default (an interface another stand-in).
+/// </summary>
+public class Job9HostUi : DispatchProxy
+{
+    public static readonly ConcurrentQueue<(string Name, object?[] Args)> Calls = new();
+
+    private readonly CancellationTokenSource _cancel = new();
+    private bool _completed;
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args)
+    {
+        args ??= [];
+        Calls.Enqueue((method!.Name, args));
+        switch (method.Name)
+        {
+            case nameof(IDialogs.AskQuestion): return true;
+            case nameof(IDialogs.AskQuestionThreeOptions): return DialogThreeButtons.OK;
+            case nameof(IProgressDialog.UpdateProgress) when args.Length == 1: _completed |= (double)args[0]! >= 100; return null;
+            case "get_" + nameof(IProgressDialog.IsCompleted): return _completed;
+            case nameof(IProgressDialog.Cancel): _cancel.Cancel(); return null;
+            case "get_" + nameof(IProgressDialog.CancelToken): return _cancel.Token;
+            case "get_" + nameof(IProgressDialog.IsCancelRequested): return _cancel.IsCancellationRequested;
+        }
+        var type = method.ReturnType;
+        if (type.IsInterface)
+        {
+            return Create(type, typeof(Job9HostUi));
+        }
+        return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
+    }
+}
+
+/// <summary>
+/// Core started as App.StartupTasks and ShellView do it, with the PEAK adapter selected. On this
+/// machine ApplicationController.LoadDependencies stops at Devices.CreateDeviceSignatures (after the
+/// file types, the file events and the device constants): the MTC it builds opens EthernetTcpClients,
+/// whose constructor hooks System.Windows.Application.Exit (PresentationFramework). What it does
+/// after that line and the device jobs need is joined here as it joins it.
+/// </summary>
+internal static class Job9App
+{
+    private static readonly Lazy<ShellViewModel> _shell = new(Start);
+
+    public static ShellViewModel Shell => _shell.Value;
+
+    /// <summary>
+    /// The program builds its data paths with Windows separators ("…\Device\updm4\…"); here such a
+    /// path is one file name in the output folder, where the test puts the file.
+    /// </summary>
+    public static string ProgramPath(string windowsPath) => AppDomain.CurrentDomain.BaseDirectory + windowsPath;
+
+    public static bool Until(Func<bool> condition, int timeout = 5000) => SpinWait.SpinUntil(condition, timeout);
+
+    private static ShellViewModel Start()
+    {
+        TestUiFactory.Install();
+        Factory.SetDialogs(DispatchProxy.Create<IDialogs, Job9HostUi>());
+        var stop = Assert.Throws<FileNotFoundException>(Factory.AppController.LoadDependencies);
+        Assert.StartsWith("PresentationFramework", stop.FileName);
+        // The µPDM4 part of Devices.CreateDeviceSignatures (the rev 1 bootloader looks its device up).
+        Devices.DeviceSignatureList.Add(Factory.CreateDeviceSignature(CyreZa.Core.DeviceTypes.uPDM4, 2));
+        Devices.DeviceSignatureList.Add(Factory.CreateDeviceSignature(CyreZa.Core.DeviceTypes.uPDM4, 1));
+        Factory.PeakCanInterface.SetAppLogger(Factory.Logger);
+        Factory.PeakCanInterface.Init();
+        Factory.PeakCanInterface.SetConfig(CanConfig.Read());
+        Factory.AppController.SetCanInterface(CanInterfaceTypes.PeakCAN);
+        Join(nameof(ValvarioDeviceBase.DeviceOpening), "OnDeviceOpening");
+        Join(nameof(ValvarioDeviceBase.DeviceOpened), "OnDeviceOpened");
+        var shell = new ShellViewModel(DispatchProxy.Create<IDialogService, Job9HostUi>(), Factory.Dialogs,
+            DispatchProxy.Create<IRegionManager, Job9HostUi>());
+        // ShellView.OnLoaded starts the comms manager.
+        Factory.AppController.CommsManager.Start();
+        return shell;
+    }
+
+    private static void Join(string deviceEvent, string controllerHandler)
+    {
+        var handler = typeof(ApplicationController).GetMethod(controllerHandler, BindingFlags.Instance | BindingFlags.NonPublic)!;
+        typeof(ValvarioDeviceBase).GetEvent(deviceEvent)!.AddEventHandler(null,
+            Delegate.CreateDelegate(typeof(EventHandler<DeviceEventArgs>), Factory.AppController, handler));
+    }
+}
+
+/// <summary>
+/// Plays a second-generation µPDM4 at base 0x4000 on the simulated PCAN bus: it sends its ID
+/// frames (index 0, firmware 2.1.0), answers config reads from <see cref="Values"/>, echoes config
+/// writes and acknowledges a store. The PC's frames reach it through the stand-in's loopback.
+/// </summary>
+internal sealed class Updm4OnBus : IDisposable
+{
+    public const int Base = 0x4000;
+
+    private readonly Timer _idFrames;
+
+    /// <summary>Bytes of each variable by id, as the device holds them.</summary>
+    public ConcurrentDictionary<int, byte[]> Values { get; } = new();
+
+    /// <summary>Command frames (base + 5) and config writes (base + 3) the PC sent.</summary>
+    public ConcurrentQueue<byte[]> Commands { get; } = new();
+    public ConcurrentQueue<byte[]> Writes { get; } = new();
+
+    /// <summary>False: the device is silent (sends and answers nothing).</summary>
+    public volatile bool Answering = true;
+
+    public Updm4OnBus()
+    {
+        _ = Job9App.Shell;
+        // A test in another class may have closed the one simulated channel.
+        Factory.PeakCanInterface.Disconnect();
+        Assert.True(Factory.PeakCanInterface.Connect());
+        Factory.PeakCanInterface.NewCanMessageReceived += OnFrame;
+        _idFrames = new Timer(_ => SendIdFrames(), null, 0, 200);
+    }
+
+    public void Dispose()
+    {
+        _idFrames.Dispose();
+        Factory.PeakCanInterface.NewCanMessageReceived -= OnFrame;
+        if (Factory.AppController.CurrentDevice != null)
+        {
+            Factory.AppController.AppStateMachine.CloseDevice();
+            Job9App.Until(() => Factory.AppController.CurrentAppState == ApplicationStates.AllClosed);
+        }
+    }
+
+    private void SendIdFrames()
+    {
+        if (!Answering) return;
+        Push(0, 0xDE, 0x96, 0, 0, 0, 0, 0, 0);
+        Push(0, 0xDE, 0x96, 2, 1, 0, 0x34, 0x12, 1);
+    }
+
+    private void OnFrame(object? sender, ICanData frame)
+    {
+        if (!Answering) return;
+        var bytes = frame.Bytes.Take(8).ToArray();
+        switch (frame.Id - Base)
+        {
+            case 1:
+                var data = Values.GetValueOrDefault(bytes[1] | bytes[2] << 8) ?? [];
+                Push(2, [.. bytes[..3], .. data.Concat(new byte[5]).Take(5)]);
+                break;
+            case 3:
+                Writes.Enqueue(bytes);
+                Push(4, [.. bytes[..7], 0]);
+                break;
+            case 5:
+                Commands.Enqueue(bytes);
+                if (bytes[0] == 40) Push(6, 40, 1, 0, 0, 0, 0, 0, 0);
+                break;
+        }
+    }
+
+    public static void Push(int offset, params byte[] data) =>
+        BusSimulation.Push((uint)(Base + offset), (TPCANMessageType)CanMessageTypeFlags.CanMsgExtended, data);
+}
+
+/// <summary>
+/// Debug.Assert(main thread) in ValvarioDeviceBase.RaiseDeviceOpenedEvent is raised on the
+/// thread that received the last calibration reply, never the main thread; a release build
+/// leaves it out, and the test host would turn it into an exception on the CAN read thread. The
+/// host's assert listener is set aside while a device test runs.
+/// </summary>
+internal sealed class ReleaseAsserts : IDisposable
+{
+    private readonly TraceListener[] _removed;
+
+    public ReleaseAsserts()
+    {
+        _removed = Trace.Listeners.OfType<TraceListener>().Where(l => l.GetType().Name == "TestHostTraceListener").ToArray();
+        foreach (var listener in _removed) Trace.Listeners.Remove(listener);
+    }
+
+    public void Dispose() => Trace.Listeners.AddRange(_removed);
+}
