@@ -4,6 +4,7 @@ using Valvario.Common;
 
 namespace CyreZa.Tests;
 
+[Collection("App")]
 public class CanKvaserTests : IDisposable
 {
     private readonly KvaserCan _kvaser = KvaserCan.GetInstance();

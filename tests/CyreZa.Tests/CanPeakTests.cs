@@ -5,6 +5,7 @@ using Valvario.Common;
 
 namespace CyreZa.Tests;
 
+[Collection("App")]
 public class CanPeakTests : IDisposable
 {
     private readonly PeakCan _peak = new();

@@ -1,4 +1,6 @@
+using System.Reflection;
 using CyreZa.Core;
+using Prism.Regions;
 using Valvario.Common;
 
 namespace CyreZa.Tests;
@@ -19,6 +21,7 @@ public class Job9DeviceTests : IDisposable
               <Variables>
                 <Variable ID="10" Abbreviation="CurrentLimit" DataType="UInt16" />
                 <Variable ID="12" Abbreviation="SoftStart" DataType="UInt8" />
+                <Variable ID="100" Abbreviation="DataLoggingConfig" DataType="LoggingConfig" />
               </Variables>
               <Runtimes>
                 <Runtime ID="1" Abbreviation="DtcReg0" Type="CAN" MessageID="8" StartBit="0" Length="32" DataType="UInt32" />
@@ -39,8 +42,9 @@ public class Job9DeviceTests : IDisposable
     public Job9DeviceTests()
     {
         File.WriteAllText(Job9App.ProgramPath(@"\Device\updm4\fw_updm4_2.1.mdef"), Definition);
-        _device.Values[10] = [0x2C, 0x01];
-        _device.Values[12] = [7];
+        _device.Memory[10] = 0x2C;
+        _device.Memory[11] = 0x01;
+        _device.Memory[12] = 7;
         Job9HostUi.Calls.Clear();
     }
 
@@ -107,5 +111,115 @@ public class Job9DeviceTests : IDisposable
 
         Assert.True(Job9App.Until(() => !ValvarioDeviceBase.StoreRequired));
         Assert.Contains(_device.Commands, c => c[0] == 40);
+    }
+
+    [Fact]
+    public void UploadWritesTheCalFilesValuesToTheDevice()
+    {
+        var device = OpenWithShell();
+
+        Assert.True(Factory.AppController.AppStateMachine.UploadCalFileToDevice(WriteCalFile(150)));
+
+        // Every variable is written, then the device is asked to store.
+        Assert.True(Job9App.Until(() => _device.Commands.Any(c => c[0] == 40)));
+        Assert.Equal([0xF4, 0x01, 3], _device.Memory[10..13]);
+        Assert.Equal(500, device.ValvarioFirmware.FindVariableByName("CurrentLimit").RawValue);
+    }
+
+    [Fact]
+    public void UploadOfAnotherDevicesCalFileWritesNothing()
+    {
+        var device = OpenWithShell();
+
+        Factory.AppController.AppStateMachine.UploadCalFileToDevice(WriteCalFile(197));
+
+        // The failed load is taken as a cancelled upload, and the device's data is read again.
+        Assert.True(Job9App.Until(() => Job9HostUi.Calls.Any(c => c.Name == nameof(IProgressDialog.Cancel))));
+        Assert.True(Job9App.Until(() => device.Comms.ConnectionStatus == ConnectionStatuses.Connected));
+        Assert.Empty(_device.Writes);
+        Assert.Equal(300, device.ValvarioFirmware.FindVariableByName("CurrentLimit").RawValue);
+    }
+
+    private static string WriteCalFile(int deviceId)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"job9_{deviceId}.updm4");
+        File.WriteAllText(path, $"""
+            <?xml version="1.0" encoding="utf-8"?>
+            <ValvarioCalibrationFile>
+              <Device ID="{deviceId}" Name="uPDM4" Type="uPDM4" Serial="0" BootCode="0" Hardware="0">
+                <Firmware Version="2.1.0.0">
+                  <Variable ID="10" DataType="UInt16" Value="500" />
+                  <Variable ID="12" DataType="UInt8" Value="3" />
+                </Firmware>
+              </Device>
+            </ValvarioCalibrationFile>
+            """);
+        return path;
+    }
+
+    [Fact]
+    public void FirmwareDialogListsTheDevicesFilesInItsBootloadersRangeAndResetGoesToTheDevice()
+    {
+        var folder = Job9App.ProgramPath(@"\device\updm4\firmware");
+        Directory.CreateDirectory(folder);
+        // Rev 2 bootloaders take 2.0 and later; the MTC file is another device's.
+        foreach (var name in new[] { "updm4_2.3.0.0.updm4fw", "updm4_1.9.0.0.updm4fw", "updm4_2.2.0.0.updm4fw", "mtc_2.5.0.0.mtcfw" })
+        {
+            File.WriteAllBytes(Path.Combine(folder, name), [0]);
+        }
+        var device = OpenWithShell();
+
+        Job9App.Shell.CommandDeviceFirmware.Execute(null);
+        Assert.Contains(Job9HostUi.Calls, c => c.Name == nameof(IDialogs.ShowFirmwareUpdater) && c.Args[0] == device);
+
+        var dialog = new FirmwareUpdateViewModel(DispatchProxy.Create<IRegionManager, Job9HostUi>());
+        dialog.SetDevice(device);
+        Assert.Equal(["updm4_2.2.0.0.updm4fw", "updm4_2.3.0.0.updm4fw"], dialog.AvailableFiles.Select(f => Path.GetFileName(f.FilePath)).Order());
+        Assert.True(dialog.AvailableFiles.Single(f => f.IsLatest).Version.Minor == 3);
+
+        dialog.CommandResetToDefault.Execute(null);
+        Assert.True(Job9App.Until(() => _device.Commands.Any(c => c[0] == 200)));
+    }
+
+    [Fact]
+    public void DtcRegisterBitShowsAsItsErrorCode()
+    {
+        OpenWithShell();
+        var dtcs = new DtcViewModel();
+        dtcs.OnLoaded();
+        Assert.Empty(dtcs.ActiveDtcList);
+
+        // DtcReg0 streams in frame base + 8; bit 5 is errOverVoltage.
+        Updm4OnBus.Push(8, 1 << 5, 0, 0, 0, 0, 0, 0, 0);
+
+        // The view model's poll timer picks the new value up.
+        Assert.True(Job9App.Until(() => dtcs.ActiveDtcList.Count == 1));
+        Assert.Equal("Over Voltage", dtcs.ActiveDtcList[0].Label);
+        dtcs.OnUnloaded();
+    }
+
+    [Fact]
+    public void LoggingSetUpWrittenToTheDeviceIsReadBackTheSame()
+    {
+        var config = (VariableLoggingConfig)OpenWithShell().ValvarioFirmware.FindVariableByName("DataLoggingConfig");
+        // Two channels at 10 Hz and one at 100 Hz, ids grouped by rate and ended by a zero id.
+        var counts = new byte[VariableLoggingConfig.RATE_COUNT];
+        counts[(int)LoggingRates.Rate10Hz] = 2;
+        counts[(int)LoggingRates.Rate100Hz] = 1;
+        var ids = new ushort[VariableLoggingConfig.MAX_CHANNELS];
+        ids[0] = 5;
+        ids[1] = 9;
+        ids[2] = 1;
+
+        config.SetChannels(counts, ids);
+        var bytes = new byte[config.DataSize];
+        config.WriteToBuffer(bytes);
+        Assert.True(Job9App.Until(() => _device.Memory.AsSpan(config.ID, bytes.Length).SequenceEqual(bytes)));
+        Job9App.Shell.CommandDeviceDisconnect.Execute(null);
+        Assert.True(Job9App.Until(() => Factory.AppController.CurrentAppState == ApplicationStates.AllClosed));
+
+        var readBack = (VariableLoggingConfig)OpenWithShell().ValvarioFirmware.FindVariableByName("DataLoggingConfig");
+        Assert.Equal(counts, readBack.DataSetCounts);
+        Assert.Equal(ids, readBack.ChannelIds);
     }
 }

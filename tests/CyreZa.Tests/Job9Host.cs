@@ -99,8 +99,8 @@ internal static class Job9App
 
 /// <summary>
 /// Plays a second-generation µPDM4 at base 0x4000 on the simulated PCAN bus: it sends its ID
-/// frames (index 0, firmware 2.1.0), answers config reads from <see cref="Values"/>, echoes config
-/// writes and acknowledges a store. The PC's frames reach it through the stand-in's loopback.
+/// frames (index 0, firmware 2.1.0), answers config reads from <see cref="Memory"/>, keeps and echoes
+/// config writes and acknowledges a store. The PC's frames reach it through the stand-in's loopback.
 /// </summary>
 internal sealed class Updm4OnBus : IDisposable
 {
@@ -108,8 +108,8 @@ internal sealed class Updm4OnBus : IDisposable
 
     private readonly Timer _idFrames;
 
-    /// <summary>Bytes of each variable by id, as the device holds them.</summary>
-    public ConcurrentDictionary<int, byte[]> Values { get; } = new();
+    /// <summary>The device's calibration, addressed by variable id (one id a byte).</summary>
+    public byte[] Memory { get; } = new byte[512];
 
     /// <summary>Command frames (base + 5) and config writes (base + 3) the PC sent.</summary>
     public ConcurrentQueue<byte[]> Commands { get; } = new();
@@ -153,11 +153,12 @@ internal sealed class Updm4OnBus : IDisposable
         switch (frame.Id - Base)
         {
             case 1:
-                var data = Values.GetValueOrDefault(bytes[1] | bytes[2] << 8) ?? [];
-                Push(2, [.. bytes[..3], .. data.Concat(new byte[5]).Take(5)]);
+                Push(2, [.. bytes[..3], .. Memory.AsSpan(bytes[1] | bytes[2] << 8, 5)]);
                 break;
             case 3:
                 Writes.Enqueue(bytes);
+                var size = (VariableTypes)bytes[0] switch { VariableTypes.UInt8 => 1, VariableTypes.UInt16 => 2, _ => 4 };
+                bytes.AsSpan(3, size).CopyTo(Memory.AsSpan(bytes[1] | bytes[2] << 8));
                 Push(4, [.. bytes[..7], 0]);
                 break;
             case 5:
