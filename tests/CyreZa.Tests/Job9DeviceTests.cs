@@ -45,7 +45,7 @@ public class Job9DeviceTests : IDisposable
         _device.Memory[10] = 0x2C;
         _device.Memory[11] = 0x01;
         _device.Memory[12] = 7;
-        Job9HostUi.Calls.Clear();
+        Job9Dialogs.Calls.Clear();
     }
 
     public void Dispose()
@@ -54,16 +54,33 @@ public class Job9DeviceTests : IDisposable
         _asserts.Dispose();
     }
 
-    private static IValvarioDevice? Available() =>
-        Factory.AppController.CommsManager.AvailableDevices.FirstOrDefault(d => d.BaseAddress == Updm4OnBus.Base);
-
-    private static ValvarioDeviceBase OpenWithShell()
+    private static IValvarioDevice? Available()
     {
+        var manager = Factory.AppController.CommsManager;
+        manager.AvailableDevicesLock.EnterReadLock();
+        try
+        {
+            return manager.AvailableDevices.FirstOrDefault(d => d.BaseAddress == Updm4OnBus.Base);
+        }
+        finally
+        {
+            manager.AvailableDevicesLock.ExitReadLock();
+        }
+    }
+
+    /// <summary>A download ends asking for the update counter (command 41).</summary>
+    private int Downloads => _device.Commands.Count(c => c[0] == 41);
+
+    private ValvarioDeviceBase OpenWithShell()
+    {
+        var downloads = Downloads;
         Assert.True(Job9App.Until(() => Available() != null));
         Job9App.Shell.CommandDeviceConnect.Execute(null);
-        Assert.True(Job9App.Until(() => (Factory.AppController.CurrentDevice as ValvarioDeviceBase)?.EditingMode == DeviceEditModes.EditingOnline));
+        Assert.True(Job9App.Until(() => Downloads > downloads));
         Assert.Equal(ApplicationStates.DeviceOpen, Factory.AppController.CurrentAppState);
-        return (ValvarioDeviceBase)Factory.AppController.CurrentDevice;
+        var device = (ValvarioDeviceBase)Factory.AppController.CurrentDevice;
+        Assert.Equal(DeviceEditModes.EditingOnline, device.EditingMode);
+        return device;
     }
 
     [Fact]
@@ -121,7 +138,7 @@ public class Job9DeviceTests : IDisposable
         Assert.True(Factory.AppController.AppStateMachine.UploadCalFileToDevice(WriteCalFile(150)));
 
         // Every variable is written, then the device is asked to store.
-        Assert.True(Job9App.Until(() => _device.Commands.Any(c => c[0] == 40)));
+        Assert.True(Job9App.Until(() => _device.Commands.Any(c => c[0] == 40) && !ValvarioDeviceBase.StoreRequired));
         Assert.Equal([0xF4, 0x01, 3], _device.Memory[10..13]);
         Assert.Equal(500, device.ValvarioFirmware.FindVariableByName("CurrentLimit").RawValue);
     }
@@ -134,8 +151,7 @@ public class Job9DeviceTests : IDisposable
         Factory.AppController.AppStateMachine.UploadCalFileToDevice(WriteCalFile(197));
 
         // The failed load is taken as a cancelled upload, and the device's data is read again.
-        Assert.True(Job9App.Until(() => Job9HostUi.Calls.Any(c => c.Name == nameof(IProgressDialog.Cancel))));
-        Assert.True(Job9App.Until(() => device.Comms.ConnectionStatus == ConnectionStatuses.Connected));
+        Assert.True(Job9App.Until(() => Downloads == 2));
         Assert.Empty(_device.Writes);
         Assert.Equal(300, device.ValvarioFirmware.FindVariableByName("CurrentLimit").RawValue);
     }
@@ -170,9 +186,9 @@ public class Job9DeviceTests : IDisposable
         var device = OpenWithShell();
 
         Job9App.Shell.CommandDeviceFirmware.Execute(null);
-        Assert.Contains(Job9HostUi.Calls, c => c.Name == nameof(IDialogs.ShowFirmwareUpdater) && c.Args[0] == device);
+        Assert.Contains(Job9Dialogs.Calls, c => c.Name == nameof(IDialogs.ShowFirmwareUpdater) && c.Args[0] == device);
 
-        var dialog = new FirmwareUpdateViewModel(DispatchProxy.Create<IRegionManager, Job9HostUi>());
+        var dialog = new FirmwareUpdateViewModel(DispatchProxy.Create<IRegionManager, HostStandIn>());
         dialog.SetDevice(device);
         Assert.Equal(["updm4_2.2.0.0.updm4fw", "updm4_2.3.0.0.updm4fw"], dialog.AvailableFiles.Select(f => Path.GetFileName(f.FilePath)).Order());
         Assert.True(dialog.AvailableFiles.Single(f => f.IsLatest).Version.Minor == 3);

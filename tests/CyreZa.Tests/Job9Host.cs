@@ -12,38 +12,27 @@ using Valvario.Common;
 namespace CyreZa.Tests;
 
 /// <summary>
-/// Stands in for the WPF host's dialogs, dialog service and regions: every call is recorded,
-/// questions are answered yes (a save question "don't save"), a progress dialog completes at
-/// 100 % and can be cancelled, other members return their default (an interface another stand-in).
+/// The host's dialogs as <see cref="TestHostProxy.Dialogs"/> has them (questions answered yes,
+/// progress dialogs that complete at 100 %), a save question answered "don't save", and every call
+/// on them recorded.
 /// </summary>
-public class Job9HostUi : DispatchProxy
+internal static class Job9Dialogs
 {
     public static readonly ConcurrentQueue<(string Name, object?[] Args)> Calls = new();
 
-    private readonly CancellationTokenSource _cancel = new();
-    private bool _completed;
-
-    protected override object? Invoke(MethodInfo? method, object?[]? args)
+    public static IDialogs Create() => Recorded(TestHostProxy.Create<IDialogs>((m, a) => m.Name switch
     {
-        args ??= [];
-        Calls.Enqueue((method!.Name, args));
-        switch (method.Name)
-        {
-            case nameof(IDialogs.AskQuestion): return true;
-            case nameof(IDialogs.AskQuestionThreeOptions): return DialogThreeButtons.OK;
-            case nameof(IProgressDialog.UpdateProgress) when args.Length == 1: _completed |= (double)args[0]! >= 100; return null;
-            case "get_" + nameof(IProgressDialog.IsCompleted): return _completed;
-            case nameof(IProgressDialog.Cancel): _cancel.Cancel(); return null;
-            case "get_" + nameof(IProgressDialog.CancelToken): return _cancel.Token;
-            case "get_" + nameof(IProgressDialog.IsCancelRequested): return _cancel.IsCancellationRequested;
-        }
-        var type = method.ReturnType;
-        if (type.IsInterface)
-        {
-            return Create(type, typeof(Job9HostUi));
-        }
-        return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
-    }
+        nameof(IDialogs.CreateProgressDialog) => Recorded(TestHostProxy.Progress()),
+        nameof(IDialogs.AskQuestion) => true,
+        nameof(IDialogs.AskQuestionThreeOptions) => DialogThreeButtons.OK,
+        _ => null,
+    }));
+
+    private static T Recorded<T>(T inner) where T : class => TestHostProxy.Create<T>((m, a) =>
+    {
+        Calls.Enqueue((m.Name, a));
+        return m.Invoke(inner, a);
+    });
 }
 
 /// <summary>
@@ -56,6 +45,8 @@ public class Job9HostUi : DispatchProxy
 internal static class Job9App
 {
     private static readonly Lazy<ShellViewModel> _shell = new(Start);
+
+    public static IDialogs Dialogs { get; } = Job9Dialogs.Create();
 
     public static ShellViewModel Shell => _shell.Value;
 
@@ -70,7 +61,7 @@ internal static class Job9App
     private static ShellViewModel Start()
     {
         TestUiFactory.Install();
-        Factory.SetDialogs(DispatchProxy.Create<IDialogs, Job9HostUi>());
+        Factory.SetDialogs(Dialogs);
         var stop = Assert.Throws<FileNotFoundException>(Factory.AppController.LoadDependencies);
         Assert.StartsWith("PresentationFramework", stop.FileName);
         // The µPDM4 part of Devices.CreateDeviceSignatures (the rev 1 bootloader looks its device up).
@@ -82,8 +73,8 @@ internal static class Job9App
         Factory.AppController.SetCanInterface(CanInterfaceTypes.PeakCAN);
         Join(nameof(ValvarioDeviceBase.DeviceOpening), "OnDeviceOpening");
         Join(nameof(ValvarioDeviceBase.DeviceOpened), "OnDeviceOpened");
-        var shell = new ShellViewModel(DispatchProxy.Create<IDialogService, Job9HostUi>(), Factory.Dialogs,
-            DispatchProxy.Create<IRegionManager, Job9HostUi>());
+        var shell = new ShellViewModel(DispatchProxy.Create<IDialogService, HostStandIn>(), Factory.Dialogs,
+            DispatchProxy.Create<IRegionManager, HostStandIn>());
         // ShellView.OnLoaded starts the comms manager.
         Factory.AppController.CommsManager.Start();
         return shell;
@@ -121,6 +112,9 @@ internal sealed class Updm4OnBus : IDisposable
     public Updm4OnBus()
     {
         _ = Job9App.Shell;
+        // Other tests of the collection install their own host.
+        TestUiFactory.Install();
+        Factory.SetDialogs(Job9App.Dialogs);
         // A test in another class may have closed the one simulated channel.
         Factory.PeakCanInterface.Disconnect();
         Assert.True(Factory.PeakCanInterface.Connect());
@@ -130,6 +124,7 @@ internal sealed class Updm4OnBus : IDisposable
 
     public void Dispose()
     {
+        Answering = false;
         _idFrames.Dispose();
         Factory.PeakCanInterface.NewCanMessageReceived -= OnFrame;
         if (Factory.AppController.CurrentDevice != null)
