@@ -8,45 +8,41 @@ namespace CyreZa.Tests;
 
 /// <summary>
 /// Stands in for the WPF host of CyreZa.Core in tests: dispatcher actions run at once on the
-/// calling thread (one posted from inside another runs after it, as BeginInvoke does) and
-/// settings live in memory. It builds no views.
+/// calling thread and settings live in memory. It builds no views.
 /// </summary>
 internal sealed class TestUiFactory : IUiFactory, IAppConfigStorage
 {
     private static readonly TestUiFactory _instance = new();
     // Scan timers and CAN threads read settings while a test writes them.
     private readonly ConcurrentDictionary<string, string> _settings = new();
-    [ThreadStatic] private static Queue<Action>? _posted;
 
     // One host for all tests: a test installing it again keeps the settings another is using.
     public static void Install() => Factory.SetUiFactory(_instance);
 
     public Version AppVersion { get; } = new Version(1, 0);
     public IAppConfigStorage AppConfigStorage => this;
+    [ThreadStatic] private static Queue<Action>? _posted;
+
+    /// <summary>
+    /// Runs the action at once, except that an action posted (not waited for) while a dispatched
+    /// action runs waits until that one is done, as on the program's dispatcher.
+    /// </summary>
     public void RunDispatcherAction(Action action, bool wait = false)
     {
-        if (_posted != null && !wait)
+        if (_posted != null)
         {
-            _posted.Enqueue(action);
+            if (wait) action(); else _posted.Enqueue(action);
             return;
         }
-
-        var outer = _posted == null;
-        _posted ??= new Queue<Action>();
+        _posted = new Queue<Action>();
         try
         {
             action();
-            while (outer && _posted.TryDequeue(out var next))
-            {
-                next();
-            }
+            while (_posted.TryDequeue(out var next)) next();
         }
         finally
         {
-            if (outer)
-            {
-                _posted = null;
-            }
+            _posted = null;
         }
     }
 
