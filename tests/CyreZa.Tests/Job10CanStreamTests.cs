@@ -13,7 +13,7 @@ public class Job10CanStreamTests
     {
         var device = Job10Device.Load();
         var dialogs = TestDialogs.Install();
-        Factory.SetRegionManager(new RecordingRegions());
+        Job10Regions.Install();
         Factory.AppController.SetDevice(device);
         var firmware = (IValvarioFirmware)device.Firmware;
         var navItem = firmware.NavigationTree.Single(n => n.Name == "Stream1");

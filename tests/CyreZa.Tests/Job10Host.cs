@@ -1,3 +1,4 @@
+using System.Reflection;
 using CyreZa.Core;
 using Prism.Regions;
 using Valvario.Common;
@@ -27,15 +28,22 @@ internal sealed class TestDialogs
     }
 }
 
-/// <summary>Records the navigations the view models ask the host's region manager for.</summary>
-public sealed class RecordingRegions : IRegionManager
+/// <summary>The navigations the view models asked of a region manager stand-in (<see cref="HostStandIn"/>).</summary>
+internal static class Job10Regions
 {
-    public List<(string Region, string View, NavigationParameters? Parameters)> Navigations { get; } = new();
-    public IRegionCollection Regions => throw new NotSupportedException();
-    public IRegionManager RegisterViewWithRegion(string regionName, Type viewType) => this;
-    public void RequestNavigate(string regionName, string target) => Navigations.Add((regionName, target, null));
-    public void RequestNavigate(string regionName, string target, NavigationParameters navigationParameters) => Navigations.Add((regionName, target, navigationParameters));
-    public void RequestNavigate(string regionName, string target, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters) => Navigations.Add((regionName, target, navigationParameters));
+    public static HostStandIn Install()
+    {
+        var regions = (HostStandIn)(object)DispatchProxy.Create<IRegionManager, HostStandIn>();
+        Factory.SetRegionManager((IRegionManager)(object)regions);
+        return regions;
+    }
+
+    public static IRegionManager Manager(this HostStandIn regions) => (IRegionManager)(object)regions;
+
+    /// <summary>Region, view and parameters of each RequestNavigate.</summary>
+    public static List<(string Region, string View, NavigationParameters? Parameters)> Navigations(this HostStandIn regions) =>
+        regions.Calls.Where(c => c.Name == nameof(IRegionManager.RequestNavigate))
+            .Select(c => ((string)c.Args[0]!, (string)c.Args[1]!, c.Args.OfType<NavigationParameters>().FirstOrDefault())).ToList();
 }
 
 /// <summary>Device definitions and devices built from them, as the program loads them.</summary>

@@ -26,7 +26,7 @@ public class Job10ScriptTests
     {
         var device = Job10Device.Load();
         var dialogs = TestDialogs.Install();
-        Factory.SetRegionManager(new RecordingRegions());
+        Job10Regions.Install();
         Factory.AppController.SetDevice(device);
         var viewModel = new ScriptManagementViewModel();
 

@@ -8,15 +8,14 @@ namespace CyreZa.Tests;
 [Collection("App")]
 public class Job10TuningTests
 {
-    private static (IValvarioDevice Device, IValvarioFirmware Firmware, TestDialogs Dialogs, RecordingRegions Regions) Open()
+    private static (IValvarioDevice Device, IValvarioFirmware Firmware, TestDialogs Dialogs, HostStandIn Regions) Open()
     {
         // Offline, as after a cal file open: the file gives every variable its data.
         var dialogs = TestDialogs.Install();
         var path = Path.Combine(Path.GetTempPath(), $"j10_{Guid.NewGuid():N}.mcf");
         new XMLHandler().WriteCalSettingsToXML(Job10Device.Load(), path);
         Assert.True(new XMLHandler().ReadCalSettingsFromXML(path, "mcf", TestHostProxy.Progress()));
-        var regions = new RecordingRegions();
-        Factory.SetRegionManager(regions);
+        var regions = Job10Regions.Install();
         var device = Factory.AppController.CurrentDevice;
         return (device, (IValvarioFirmware)device.Firmware, dialogs, regions);
     }
@@ -52,7 +51,7 @@ public class Job10TuningTests
     {
         var (device, firmware, dialogs, regions) = Open();
         var shift = firmware.NavigationTree.Single(n => n.Name == "Shift");
-        var viewModel = new TuningSettingsViewModel(Factory.Dialogs, regions);
+        var viewModel = new TuningSettingsViewModel(Factory.Dialogs, regions.Manager());
         viewModel.OnNavigatedTo(To("TuningSettingsView", shift));
         Assert.Equal(2, viewModel.VisibleVariables.Count);
         var shiftRpm = firmware.FindVariableByID(1)!;
@@ -127,11 +126,11 @@ public class Job10TuningTests
         Assert.True(config.IsVisible);
 
         var gpLogic = firmware.NavigationTree.Single(n => n.Name == "GpLogic1");
-        new InputOutputConfigViewModel(regions).OnNavigatedTo(To("InputOutputConfigView", gpLogic));
-        Assert.Contains(regions.Navigations, n => n.Region == "RegionInputOutputConfig" && n.View == "GpLogicView");
+        new InputOutputConfigViewModel(regions.Manager()).OnNavigatedTo(To("InputOutputConfigView", gpLogic));
+        Assert.Contains(regions.Navigations(), n => n.Region == "RegionInputOutputConfig" && n.View == "GpLogicView");
 
         // Set A compares channel 1 with a static 50; the edit is one undo step.
-        var viewModel = new GpLogicViewModel(regions);
+        var viewModel = new GpLogicViewModel(regions.Manager());
         viewModel.OnNavigatedTo(To("GpLogicView", gpLogic));
         Assert.Equal(4, viewModel.LogicSets.Count);
         var setA = viewModel.LogicSets[0];
@@ -150,7 +149,7 @@ public class Job10TuningTests
     public void EachNodeTypeReachesItsTuningView()
     {
         var (_, firmware, _, regions) = Open();
-        var tree = new TuningTreeViewModel(regions, Factory.Dialogs);
+        var tree = new TuningTreeViewModel(regions.Manager(), Factory.Dialogs);
         var expected = new Dictionary<string, string>
         {
             ["Shift"] = "TuningSettingsView",
@@ -163,9 +162,9 @@ public class Job10TuningTests
         };
         foreach (var (name, view) in expected)
         {
-            regions.Navigations.Clear();
+            regions.Calls.Clear();
             tree.SelectedNode = firmware.NavigationTree.Single(n => n.Name == name);
-            var navigation = Assert.Single(regions.Navigations, n => n.Region == "RegionTuning");
+            var navigation = Assert.Single(regions.Navigations(), n => n.Region == "RegionTuning");
             Assert.Equal(view, navigation.View);
             Assert.Same(tree.SelectedNode, navigation.Parameters!["NavItem"]);
         }
