@@ -43,6 +43,7 @@ namespace CyreZa
         /// </summary>
         private void OnButtonOkClick(object sender, RoutedEventArgs e)
         {
+            _viewModel.OnButtonOk();
             Close();
         }
 
