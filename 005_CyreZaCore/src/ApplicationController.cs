@@ -330,9 +330,13 @@ namespace CyreZa.Core
         public void ClearDevice()
         {
             // Goes through the dispatcher so the close and the collection run on the UI thread.
+            // Only the device open now is cleared: a file opened before the queued clear runs
+            // (closing one cal file to open another) keeps its new device.
+            var device = CurrentDevice;
             Factory.RunDispatcherAction(() =>
             {
-                SetDevice(null);
+                if (CurrentDevice == device)
+                    SetDevice(null);
             });
         }
         public IEnumList GetLoggingChannelsList(string device)

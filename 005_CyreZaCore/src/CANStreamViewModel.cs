@@ -799,7 +799,7 @@ public class CANStreamViewModel : TuningNavBase
     /// </summary>
     private void _master_NewDeviceLoaded(object? sender, DeviceEventArgs e)
     {
-        Dispatcher.CurrentDispatcher.Invoke(() =>
+        Factory.RunDispatcherActionAndWait(() =>
         {
             MasterNavItem = null;
 

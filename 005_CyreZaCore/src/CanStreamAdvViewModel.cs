@@ -1163,8 +1163,8 @@ namespace CyreZa.Core
         private void OnNewDeviceLoaded(object sender, DeviceEventArgs e)
         {
             // The device event may arrive on another thread; the reload runs through the
-            // dispatcher.
-            Dispatcher.CurrentDispatcher.Invoke(() =>
+            // UI dispatcher.
+            Factory.RunDispatcherActionAndWait(() =>
             {
                 MasterNavItem = null;
                 InitView();

@@ -234,9 +234,8 @@ namespace CyreZa.Core
 
         void OnNewDeviceLoaded(object? sender, DeviceEventArgs e)
         {
-            // CurrentDispatcher is the dispatcher of whichever thread raised the event, which is
-            // not necessarily the UI thread.
-            System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(() =>
+            // The event may be raised on any thread; the view is rebuilt on the UI dispatcher.
+            Factory.RunDispatcherActionAndWait(() =>
             {
                 // The item is cleared because it belonged to the old device's variable set.
                 MasterNavItem = null;
