@@ -210,6 +210,7 @@ namespace CyreZa.Core
                 if (latestVersion != null) latestVersion.IsLatest = true;
                 CanChooseFiles = true;
                 RaisePropertyChanged(nameof(AvailableFiles));
+                RaisePropertyChanged(nameof(LatestVersionText));
                 return;
             });            
         }
