@@ -62,6 +62,18 @@ namespace CyreZa
             }
         }
 
+        /// <summary>
+        /// The tree's selected item is read-only, so the selection is pushed to the view model here;
+        /// a selection cleared to null (when the tree is rebuilt) is not pushed.
+        /// </summary>
+        private void TreeViewNav_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            if (e.NewValue is ITuningNavigationItem node)
+            {
+                _viewModel.SelectedNode = node;
+            }
+        }
+
         void OnTreeCollapseAllRequested(object sender, EventArgs e)
         {
             TreeViewNav.CollapseAll();
