@@ -546,7 +546,8 @@ namespace CyreZa.Core
             // An upload-only session raises no opened event and starts no runtime streams.
             if (!_openingToUploadOnly)
             {
-                RaiseDeviceOpenedEvent();
+                // The download ends on a comms thread; the opened event belongs on the UI thread.
+                Factory.RunDispatcherActionAndWait(RaiseDeviceOpenedEvent);
                 foreach (IRuntime? runtime in Firmware?.Runtimes?.Runtimes!)
                 {
                     runtime?.StartStream();
