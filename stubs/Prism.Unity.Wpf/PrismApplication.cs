@@ -51,13 +51,6 @@ namespace Prism.Unity
         }
 
         /// <inheritdoc/>
-        public IContainerRegistry Register(Type from, Type to)
-        {
-            Instance.RegisterType(from, to, null, null);
-            return this;
-        }
-
-        /// <inheritdoc/>
         public IContainerRegistry Register(Type from, Type to, string name)
         {
             Instance.RegisterType(from, to, name, null);

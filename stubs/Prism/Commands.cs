@@ -59,7 +59,6 @@ namespace Prism.Commands
     public class DelegateCommand : DelegateCommandBase
     {
         private readonly Action _executeMethod;
-        private Func<bool> _canExecuteMethod = () => true;
 
         /// <summary>Creates a command that runs executeMethod and can always run.</summary>
         public DelegateCommand(Action executeMethod)
@@ -71,22 +70,7 @@ namespace Prism.Commands
         public override void Execute(object? parameter) => _executeMethod();
 
         /// <inheritdoc/>
-        public override bool CanExecute(object? parameter) => _canExecuteMethod();
-
-        /// <summary>Re-queries CanExecute when the observed property changes.</summary>
-        public DelegateCommand ObservesProperty<T>(Expression<Func<T>> propertyExpression)
-        {
-            ObservePropertyPath(propertyExpression);
-            return this;
-        }
-
-        /// <summary>Uses the observed bool property as CanExecute and re-queries it when it changes.</summary>
-        public DelegateCommand ObservesCanExecute(Expression<Func<bool>> canExecuteExpression)
-        {
-            _canExecuteMethod = canExecuteExpression.Compile();
-            ObservePropertyPath(canExecuteExpression);
-            return this;
-        }
+        public override bool CanExecute(object? parameter) => true;
     }
 
     /// <summary>A command that runs an action with the command parameter.</summary>
@@ -106,13 +90,6 @@ namespace Prism.Commands
 
         /// <inheritdoc/>
         public override bool CanExecute(object? parameter) => _canExecuteMethod(Cast(parameter));
-
-        /// <summary>Re-queries CanExecute when the observed property changes.</summary>
-        public DelegateCommand<T> ObservesProperty<TType>(Expression<Func<TType>> propertyExpression)
-        {
-            ObservePropertyPath(propertyExpression);
-            return this;
-        }
 
         /// <summary>Uses the observed bool property as CanExecute and re-queries it when it changes.</summary>
         public DelegateCommand<T> ObservesCanExecute(Expression<Func<bool>> canExecuteExpression)

@@ -12,9 +12,6 @@ namespace Prism.Common
         /// <summary>The value of the first entry with the key, or null.</summary>
         public object? this[string key] => _entries.FirstOrDefault(e => e.Key == key).Value;
 
-        /// <summary>The number of entries.</summary>
-        public int Count => _entries.Count;
-
         /// <summary>Adds an entry.</summary>
         public void Add(string key, object value)
         {
@@ -74,7 +71,5 @@ namespace Prism.Navigation
     /// <summary>An object that releases its resources when its view is done with.</summary>
     public interface IDestructible
     {
-        /// <summary>Releases the object's resources.</summary>
-        void Destroy();
     }
 }

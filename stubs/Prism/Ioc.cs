@@ -20,9 +20,6 @@ namespace Prism.Ioc
         /// <summary>Maps from to to, one shared instance.</summary>
         IContainerRegistry RegisterSingleton(Type from, Type to);
 
-        /// <summary>Maps from to to, a new instance on every resolve.</summary>
-        IContainerRegistry Register(Type from, Type to);
-
         /// <summary>Maps from to to under a name, a new instance on every resolve.</summary>
         IContainerRegistry Register(Type from, Type to, string name);
 

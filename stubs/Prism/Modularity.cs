@@ -16,9 +16,6 @@ namespace Prism.Modularity
     /// <summary>The list of modules the application loads.</summary>
     public interface IModuleCatalog
     {
-        /// <summary>The module types, in the order they were added.</summary>
-        IEnumerable<Type> Modules { get; }
-
         /// <summary>Adds a module type.</summary>
         IModuleCatalog AddModule(Type moduleType);
     }
@@ -28,7 +25,7 @@ namespace Prism.Modularity
     {
         private readonly List<Type> _modules = new();
 
-        /// <inheritdoc/>
+        /// <summary>The module types, in the order they were added.</summary>
         public IEnumerable<Type> Modules => _modules;
 
         /// <inheritdoc/>

@@ -13,19 +13,12 @@ namespace Prism.Mvvm
         /// <summary>Stores the value and raises PropertyChanged when it differs from the current one.</summary>
         protected virtual bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string? propertyName = null)
         {
-            return SetProperty(ref storage, value, null, propertyName);
-        }
-
-        /// <summary>Stores the value, calls onChanged and raises PropertyChanged when it differs from the current one.</summary>
-        protected virtual bool SetProperty<T>(ref T storage, T value, Action? onChanged, [CallerMemberName] string? propertyName = null)
-        {
             if (EqualityComparer<T>.Default.Equals(storage, value))
             {
                 return false;
             }
 
             storage = value;
-            onChanged?.Invoke();
             RaisePropertyChanged(propertyName);
             return true;
         }
@@ -33,13 +26,7 @@ namespace Prism.Mvvm
         /// <summary>Raises PropertyChanged for the named property (the caller when no name is given).</summary>
         protected void RaisePropertyChanged([CallerMemberName] string? propertyName = null)
         {
-            OnPropertyChanged(new PropertyChangedEventArgs(propertyName));
-        }
-
-        /// <summary>Raises PropertyChanged.</summary>
-        protected virtual void OnPropertyChanged(PropertyChangedEventArgs args)
-        {
-            PropertyChanged?.Invoke(this, args);
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 
