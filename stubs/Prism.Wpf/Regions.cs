@@ -1,6 +1,5 @@
 // Stands in for Prism.Wpf (Prism.Regions): named regions declared in XAML, views registered with them and
 // navigation between views, written from the callers.
-using System.Collections;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -22,36 +21,16 @@ namespace Prism.Regions
         /// <summary>Creates the context of a navigation to target.</summary>
         public NavigationContext(string target, NavigationParameters? parameters)
         {
-            Target = target;
             Parameters = parameters ?? new NavigationParameters();
         }
-
-        /// <summary>The name of the target view.</summary>
-        public string Target { get; }
 
         /// <summary>The navigation parameters.</summary>
         public NavigationParameters Parameters { get; }
     }
 
-    /// <summary>The outcome of a navigation.</summary>
+    /// <summary>The outcome of a navigation; the callers' callbacks read nothing from it.</summary>
     public class NavigationResult
     {
-        /// <summary>Creates a result.</summary>
-        public NavigationResult(NavigationContext context, bool? result, Exception? error = null)
-        {
-            Context = context;
-            Result = result;
-            Error = error;
-        }
-
-        /// <summary>The navigation's context.</summary>
-        public NavigationContext Context { get; }
-
-        /// <summary>True when the navigation took place.</summary>
-        public bool? Result { get; }
-
-        /// <summary>Why the navigation failed, if it did.</summary>
-        public Exception? Error { get; }
     }
 
     /// <summary>A view or view model that takes part in navigation.</summary>
@@ -131,14 +110,8 @@ namespace Prism.Regions
     }
 
     /// <summary>The regions of a region manager.</summary>
-    public interface IRegionCollection : IEnumerable<Region>
+    public interface IRegionCollection
     {
-        /// <summary>The region with the name.</summary>
-        Region this[string regionName] { get; }
-
-        /// <summary>Tells whether a region has the name.</summary>
-        bool ContainsRegionWithName(string regionName);
-
         /// <summary>Removes the region with the name; false when there is none.</summary>
         bool Remove(string regionName);
     }
@@ -188,9 +161,6 @@ namespace Prism.Regions
             }
             _pendingHosts.Clear();
         }
-
-        /// <summary>Gets the region name of a host.</summary>
-        public static string GetRegionName(DependencyObject host) => (string)host.GetValue(RegionNameProperty);
 
         /// <summary>Sets the region name of a host.</summary>
         public static void SetRegionName(DependencyObject host, string value) => host.SetValue(RegionNameProperty, value);
@@ -266,11 +236,11 @@ namespace Prism.Regions
                 {
                     aware.OnNavigatedTo(context);
                 }
-                navigationCallback(new NavigationResult(context, true));
+                navigationCallback(new NavigationResult());
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                navigationCallback(new NavigationResult(context, false, ex));
+                navigationCallback(new NavigationResult());
             }
         }
 
@@ -339,10 +309,6 @@ namespace Prism.Regions
             public bool ContainsRegionWithName(string regionName) => _byName.ContainsKey(regionName);
 
             public bool Remove(string regionName) => _byName.Remove(regionName);
-
-            public IEnumerator<Region> GetEnumerator() => _byName.Values.GetEnumerator();
-
-            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         }
     }
 }
