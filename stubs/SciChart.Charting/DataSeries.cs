@@ -89,9 +89,6 @@ namespace SciChart.Charting.Model.DataSeries
 
         /// <summary>Appends the points pairwise.</summary>
         void Append(IEnumerable<TX> x, IEnumerable<TY> y);
-
-        /// <summary>Appends the points pairwise with their metadata.</summary>
-        void Append(IEnumerable<TX> x, IEnumerable<TY> y, IEnumerable<IPointMetadata> metadata);
     }
 
     /// <summary>
@@ -316,9 +313,6 @@ namespace SciChart.Charting.Model.DataSeries
 
         /// <inheritdoc/>
         public void Append(IEnumerable<TX> x, IEnumerable<TY> y) => AppendPoints(x, y);
-
-        /// <summary>Appends the points pairwise; the metadata is taken in the callers' form and not kept.</summary>
-        public void Append(IEnumerable<TX> x, IEnumerable<TY> y, IEnumerable<IPointMetadata> metadata) => AppendPoints(x, y);
     }
 
     /// <summary>
