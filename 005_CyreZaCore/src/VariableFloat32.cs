@@ -58,12 +58,12 @@ namespace CyreZa.Core
         public override int DataSize => 4;
 
         public VariableFloat32(IValvarioFirmware parent, int id, string label) 
-            : base(parent, id, label, Valvario.Common.VariableTypes.Float32)
+            : base(parent, id, label, Valvario.Common.VariableTypes.eFloat32)
         {
         }
 
         public VariableFloat32(IValvarioFirmware parent, System.Xml.XmlNode xmlNode) 
-            : base(parent, xmlNode, Valvario.Common.VariableTypes.Float32)
+            : base(parent, xmlNode, Valvario.Common.VariableTypes.eFloat32)
         {
         }
 
@@ -95,7 +95,7 @@ namespace CyreZa.Core
             // defaults to 0 when the packet has only four bytes.
             if (data == null || data.Length < 4)
             {
-                return Valvario.Common.DataTransferResult.NotEnoughData;
+                return Valvario.Common.DataTransferResult.eInvalidRxSize;
             }
 
             float floatValue = Valvario.Common.ByteConverter.ToFloat(data, 0);
@@ -115,7 +115,7 @@ namespace CyreZa.Core
 
             CheckForStoredStatus(storedCode);
 
-            return Valvario.Common.DataTransferResult.Ok;
+            return Valvario.Common.DataTransferResult.eDataTransferNominal;
         }
 
         public override int WriteToBuffer(Span<byte> buffer, int id = -1)
@@ -189,12 +189,12 @@ namespace CyreZa.Core
         public override void LoadFromCalFile(System.Xml.XmlNode varNode, bool isModuleImport = false)
         {
             //Check data type
-            var tmpType = XMLParser.AttributeToEnum(varNode, "DataType", Valvario.Common.VariableTypes.None);
+            var tmpType = XMLParser.AttributeToEnum(varNode, "DataType", Valvario.Common.VariableTypes.eInvalid);
 
             // A type mismatch is only logged. The value is still read and applied as a float.
             if (DataType != tmpType)
             {
-                Factory.Logger.Log(Label + ": " + "Datatype mismatch in cal file", Valvario.Common.LogLevel.Error);
+                Factory.Logger.Log(Label + ": " + "Datatype mismatch in cal file", Valvario.Common.LogLevel.eError);
             }
 
             //Get Var Details

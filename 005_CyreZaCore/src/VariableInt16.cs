@@ -32,12 +32,12 @@ namespace CyreZa.Core
         public override int DataSize => 2;
 
         public VariableInt16(IValvarioFirmware parent, int id, string label) 
-            : base(parent, id, label, Valvario.Common.VariableTypes.Int16)
+            : base(parent, id, label, Valvario.Common.VariableTypes.eInt16)
         {
         }
 
         public VariableInt16(IValvarioFirmware parent, System.Xml.XmlNode xmlNode) 
-            : base(parent, xmlNode, Valvario.Common.VariableTypes.Int16)
+            : base(parent, xmlNode, Valvario.Common.VariableTypes.eInt16)
         {
         }
 
@@ -55,7 +55,7 @@ namespace CyreZa.Core
         {
             if (buffer == null || buffer.Length < 2)
             {
-                return Valvario.Common.DataTransferResult.NotEnoughData;
+                return Valvario.Common.DataTransferResult.eInvalidRxSize;
             }
 
             short newShortValue = Valvario.Common.ByteConverter.ToInt16(buffer);
@@ -76,7 +76,7 @@ namespace CyreZa.Core
 
             CheckForStoredStatus(storedCode);
 
-            return Valvario.Common.DataTransferResult.Ok;
+            return Valvario.Common.DataTransferResult.eDataTransferNominal;
         }
 
         public override int WriteToBuffer(Span<byte> buffer, int id = -1)
@@ -160,12 +160,12 @@ namespace CyreZa.Core
         public override void LoadFromCalFile(System.Xml.XmlNode varNode, bool isModuleImport = false)
         {
             //Check data type
-            var tmpType = XMLParser.AttributeToEnum(varNode, "DataType", Valvario.Common.VariableTypes.None);
+            var tmpType = XMLParser.AttributeToEnum(varNode, "DataType", Valvario.Common.VariableTypes.eInvalid);
 
             // A type mismatch is only logged. Loading continues and the value is cast to short.
             if (DataType != tmpType)
             {
-                Factory.Logger.Log(Label + ": " + "Datatype mismatch in cal file", Valvario.Common.LogLevel.Error);
+                Factory.Logger.Log(Label + ": " + "Datatype mismatch in cal file", Valvario.Common.LogLevel.eError);
             }
 
             //Get Var Details

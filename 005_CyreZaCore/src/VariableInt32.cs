@@ -32,12 +32,12 @@ namespace CyreZa.Core
         public override int DataSize => 4;
 
         public VariableInt32(IValvarioFirmware parent, int id, string label) 
-            : base(parent, id, label, Valvario.Common.VariableTypes.Int32)
+            : base(parent, id, label, Valvario.Common.VariableTypes.eInt32)
         {
         }
 
         public VariableInt32(IValvarioFirmware parent, System.Xml.XmlNode xmlNode) 
-            : base(parent, xmlNode, Valvario.Common.VariableTypes.Int32)
+            : base(parent, xmlNode, Valvario.Common.VariableTypes.eInt32)
         {
         }
 
@@ -55,7 +55,7 @@ namespace CyreZa.Core
         {
             if (buffer == null || buffer.Length < 4)
             {
-                return Valvario.Common.DataTransferResult.NotEnoughData;
+                return Valvario.Common.DataTransferResult.eInvalidRxSize;
             }
 
             int newIntValue = Valvario.Common.ByteConverter.ToInt32(buffer);
@@ -77,7 +77,7 @@ namespace CyreZa.Core
 
             CheckForStoredStatus(storedCode);
 
-            return Valvario.Common.DataTransferResult.Ok;
+            return Valvario.Common.DataTransferResult.eDataTransferNominal;
         }
 
         public override int WriteToBuffer(Span<byte> buffer, int id = -1)
@@ -160,12 +160,12 @@ namespace CyreZa.Core
         public override void LoadFromCalFile(System.Xml.XmlNode varNode, bool isModuleImport = false)
         {
             //Check data type
-            var tmpType = XMLParser.AttributeToEnum(varNode, "DataType", Valvario.Common.VariableTypes.None);
+            var tmpType = XMLParser.AttributeToEnum(varNode, "DataType", Valvario.Common.VariableTypes.eInvalid);
 
             // A mismatch is only logged. The value is still applied.
             if (DataType != tmpType)
             {
-                Factory.Logger.Log(Label + ": " + "Datatype mismatch in cal file", Valvario.Common.LogLevel.Error);
+                Factory.Logger.Log(Label + ": " + "Datatype mismatch in cal file", Valvario.Common.LogLevel.eError);
             }
 
             //Get Var Details

@@ -31,12 +31,12 @@ namespace CyreZa.Core
         public override int DataSize => 2;
 
         public VariableUInt16(IValvarioFirmware parent, int id, string label) 
-            : base(parent, id, label, Valvario.Common.VariableTypes.UInt16)
+            : base(parent, id, label, Valvario.Common.VariableTypes.eUInt16)
         {
         }
 
         public VariableUInt16(IValvarioFirmware parent, System.Xml.XmlNode xmlNode) 
-            : base(parent, xmlNode, Valvario.Common.VariableTypes.UInt16)
+            : base(parent, xmlNode, Valvario.Common.VariableTypes.eUInt16)
         {
         }
 
@@ -54,7 +54,7 @@ namespace CyreZa.Core
         {
             if (buffer == null || buffer.Length < 2)
             {
-                return Valvario.Common.DataTransferResult.NotEnoughData;
+                return Valvario.Common.DataTransferResult.eInvalidRxSize;
             }
 
             ushort newUShortValue = Valvario.Common.ByteConverter.ToUInt16(buffer);
@@ -69,7 +69,7 @@ namespace CyreZa.Core
             // Always passes status 0, even when the packet has more than 2 bytes.
             CheckForStoredStatus(storedCode);
 
-            return Valvario.Common.DataTransferResult.Ok;
+            return Valvario.Common.DataTransferResult.eDataTransferNominal;
         }
 
         public override int WriteToBuffer(Span<byte> buffer, int id = -1)
@@ -150,12 +150,12 @@ namespace CyreZa.Core
         public override void LoadFromCalFile(System.Xml.XmlNode varNode, bool isModuleImport = false)
         {
             //Check data type
-            var tmpType = XMLParser.AttributeToEnum(varNode, "DataType", Valvario.Common.VariableTypes.None);
+            var tmpType = XMLParser.AttributeToEnum(varNode, "DataType", Valvario.Common.VariableTypes.eInvalid);
 
             // A mismatch is only logged. The int read from the file is cast to ushort.
             if (DataType != tmpType)
             {
-                Factory.Logger.Log(Label + ": " + "Datatype mismatch in cal file", Valvario.Common.LogLevel.Error);
+                Factory.Logger.Log(Label + ": " + "Datatype mismatch in cal file", Valvario.Common.LogLevel.eError);
             }
 
             //Get Var Details

@@ -31,12 +31,12 @@ namespace CyreZa.Core
         public override int DataSize => 4;
 
         public VariableUInt32(IValvarioFirmware parent, int id, string label) 
-            : base(parent, id, label, Valvario.Common.VariableTypes.UInt32)
+            : base(parent, id, label, Valvario.Common.VariableTypes.eUInt32)
         {
         }
 
         public VariableUInt32(IValvarioFirmware parent, System.Xml.XmlNode xmlNode) 
-            : base(parent, xmlNode, Valvario.Common.VariableTypes.UInt32)
+            : base(parent, xmlNode, Valvario.Common.VariableTypes.eUInt32)
         {
         }
 
@@ -54,7 +54,7 @@ namespace CyreZa.Core
         {
             if (buffer == null || buffer.Length < 4)
             {
-                return Valvario.Common.DataTransferResult.NotEnoughData;
+                return Valvario.Common.DataTransferResult.eInvalidRxSize;
             }
 
             uint newUIntValue = Valvario.Common.ByteConverter.ToUInt32(buffer);
@@ -75,7 +75,7 @@ namespace CyreZa.Core
 
             CheckForStoredStatus(storedCode);
 
-            return Valvario.Common.DataTransferResult.Ok;
+            return Valvario.Common.DataTransferResult.eDataTransferNominal;
         }
 
         public override int WriteToBuffer(Span<byte> buffer, int id = -1)
@@ -147,12 +147,12 @@ namespace CyreZa.Core
         public override void LoadFromCalFile(System.Xml.XmlNode varNode, bool isModuleImport = false)
         {
             //Check data type
-            var tmpType = XMLParser.AttributeToEnum(varNode, "DataType", Valvario.Common.VariableTypes.None);
+            var tmpType = XMLParser.AttributeToEnum(varNode, "DataType", Valvario.Common.VariableTypes.eInvalid);
 
             // A mismatch is only logged. Loading continues.
             if (DataType != tmpType)
             {
-                Factory.Logger.Log(Label + ": " + "Datatype mismatch in cal file", Valvario.Common.LogLevel.Error);
+                Factory.Logger.Log(Label + ": " + "Datatype mismatch in cal file", Valvario.Common.LogLevel.eError);
             }
 
             //Get Var Details

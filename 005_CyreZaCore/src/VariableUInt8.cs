@@ -31,12 +31,12 @@ namespace CyreZa.Core
         public override int DataSize => 1;
 
         public VariableUInt8(IValvarioFirmware parent, int id, string label) 
-            : base(parent, id, label, Valvario.Common.VariableTypes.UInt8)
+            : base(parent, id, label, Valvario.Common.VariableTypes.eUInt8)
         {
         }
 
         public VariableUInt8(IValvarioFirmware parent, System.Xml.XmlNode xmlNode) 
-            : base(parent, xmlNode, Valvario.Common.VariableTypes.UInt8)
+            : base(parent, xmlNode, Valvario.Common.VariableTypes.eUInt8)
         {
         }
 
@@ -78,7 +78,7 @@ namespace CyreZa.Core
         {
             if (buffer == null || buffer.Length < 1)
             {
-                return Valvario.Common.DataTransferResult.NotEnoughData;
+                return Valvario.Common.DataTransferResult.eInvalidRxSize;
             }
 
             // One value byte. The stored status is still read from index 4 when the packet has at
@@ -100,7 +100,7 @@ namespace CyreZa.Core
 
             CheckForStoredStatus(storedCode);
 
-            return Valvario.Common.DataTransferResult.Ok;
+            return Valvario.Common.DataTransferResult.eDataTransferNominal;
         }
 
         public override int WriteToBuffer(Span<byte> buffer, int id = -1)
@@ -177,12 +177,12 @@ namespace CyreZa.Core
         public override void LoadFromCalFile(System.Xml.XmlNode varNode, bool isModuleImport = false)
         {
             //Check data type
-            var tmpType = XMLParser.AttributeToEnum(varNode, "DataType", Valvario.Common.VariableTypes.None);
+            var tmpType = XMLParser.AttributeToEnum(varNode, "DataType", Valvario.Common.VariableTypes.eInvalid);
 
             // A mismatch is only logged. The int read from the file is cast to byte.
             if (DataType != tmpType)
             {
-                Factory.Logger.Log(Label + ": " + "Datatype mismatch in cal file", Valvario.Common.LogLevel.Error);
+                Factory.Logger.Log(Label + ": " + "Datatype mismatch in cal file", Valvario.Common.LogLevel.eError);
             }
 
             //Get Var Details
