@@ -16,7 +16,7 @@ namespace CyreZa
         public SciChartSurface? ChartSurface { get; set; }
 
         /// <summary>
-        /// Fits the surface to its data; the stand-in draws nothing, so there is no animation.
+        /// Fits the surface to its data.
         /// </summary>
         public void AnimateZoomExtentsX(TimeSpan duration)
         {

@@ -42,11 +42,6 @@ namespace Peak.Can.Basic
         public static TPCANBaudrate? Baudrate { get; internal set; }
 
         /// <summary>
-        /// Bit timing string the channel was last opened with by InitializeFD (null after Initialize).
-        /// </summary>
-        public static string? BitrateFD { get; internal set; }
-
-        /// <summary>
         /// Puts a frame on the bus as a device would; returns false when the channel is not open.
         /// </summary>
         public static bool Push(uint id, TPCANMessageType type, params byte[] data)

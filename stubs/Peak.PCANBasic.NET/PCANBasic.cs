@@ -121,7 +121,7 @@ namespace Peak.Can.Basic.BackwardCompatibility
         /// </summary>
         public static TPCANStatus Initialize(ushort channel, TPCANBaudrate btr0Btr1)
         {
-            return Open(channel, btr0Btr1, null);
+            return Open(channel, btr0Btr1);
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace Peak.Can.Basic.BackwardCompatibility
         /// </summary>
         public static TPCANStatus InitializeFD(ushort channel, string bitrateFD)
         {
-            return Open(channel, null, bitrateFD);
+            return Open(channel, null);
         }
 
         /// <summary>
@@ -291,7 +291,7 @@ namespace Peak.Can.Basic.BackwardCompatibility
             return Dequeue(channel, out msg, out timestamp);
         }
 
-        private static TPCANStatus Open(ushort channel, TPCANBaudrate? bitrate, string? bitrateFD)
+        private static TPCANStatus Open(ushort channel, TPCANBaudrate? bitrate)
         {
             if (channel != BusSimulation.ChannelHandle) return TPCANStatus.PCAN_ERROR_ILLHANDLE;
             if (!BusSimulation.AdapterPresent) return TPCANStatus.PCAN_ERROR_ILLHW;
@@ -299,7 +299,6 @@ namespace Peak.Can.Basic.BackwardCompatibility
             {
                 BusSimulation.Initialized = true;
                 BusSimulation.Baudrate = bitrate;
-                BusSimulation.BitrateFD = bitrateFD;
                 BusSimulation.ReceiveQueue.Clear();
             }
             return TPCANStatus.PCAN_ERROR_OK;
