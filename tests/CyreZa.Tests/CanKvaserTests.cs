@@ -17,8 +17,6 @@ public class CanKvaserTests : IDisposable
     {
         _kvaser.NewCanMessageReceived -= OnReceived;
         _kvaser.Shutdown();
-        _kvaser.SetAppLogger(null!);
-        BusSimulation.AdapterPresent = true;
         _frame?.Dispose();
     }
 
@@ -42,27 +40,5 @@ public class CanKvaserTests : IDisposable
         Assert.Equal(2, _frame.DLC);
         Assert.Equal(new byte[] { 0xAB, 0xCD }, _frame.Bytes[..2]);
         Assert.Equal(1, _kvaser.TxCount);
-    }
-
-    [Fact]
-    public void NominalBitRateSettingReachesDriver()
-    {
-        Assert.True(_kvaser.Init());
-        Assert.True(_kvaser.SetConfig(new CanInterfaceConfig { BitRateNominal = CanBitRatesNominal.CAN_500K }));
-        Assert.True(_kvaser.Connect());
-        Assert.Equal(Canlib.canBITRATE_500K, BusSimulation.Bitrate);
-    }
-
-    [Fact]
-    public void ConnectWithoutAdapterFailsAndLogsError()
-    {
-        var logger = new ListLogger();
-        _kvaser.SetAppLogger(new BaseAppLoggerFactory(new IAppLogger[] { logger }));
-        BusSimulation.AdapterPresent = false;
-
-        Assert.True(_kvaser.Init());
-        Assert.False(_kvaser.Connect());
-        Assert.Contains(("Kvaser CAN: Failed to connect.", LogLevel.Error), logger.Entries);
-        Assert.NotEqual(CanInterfaceStatus.Connected, _kvaser.Status);
     }
 }

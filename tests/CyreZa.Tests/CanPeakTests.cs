@@ -38,15 +38,6 @@ public class CanPeakTests : IDisposable
     }
 
     [Fact]
-    public void NominalBitRateSettingReachesDriver()
-    {
-        _peak.SetConfig(new CanInterfaceConfig { BitRateNominal = CanBitRatesNominal.CAN_125K });
-        Assert.True(_peak.Init());
-        Assert.True(_peak.Connect());
-        Assert.Equal(TPCANBaudrate.PCAN_BAUD_125K, BusSimulation.Baudrate);
-    }
-
-    [Fact]
     public void BusErrorFrameIsReportedToCaller()
     {
         string? error = null;

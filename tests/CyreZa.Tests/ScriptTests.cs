@@ -2,9 +2,9 @@ using CyreZa.Core;
 
 namespace CyreZa.Tests;
 
-/// <summary>Job 30: a compiled script (.mbin) added to the device's script storage, checksum checked.</summary>
+/// <summary>Scripts: a compiled script (.mbin) added to the device's script storage, checksum checked; a script saved and opened in the editor.</summary>
 [Collection("App")]
-public class Job10ScriptTests
+public class ScriptTests
 {
     /// <summary>A 32-byte header and two code words; the checksum is the code length XOR each word.</summary>
     private static string WriteScript(string name, bool corrupt)
@@ -24,9 +24,8 @@ public class Job10ScriptTests
     [Fact]
     public void ScriptLoadsWithItsChecksumCheckedAndABadOneIsRefused()
     {
-        var device = Job10Device.Load();
-        var dialogs = TestDialogs.Install();
-        Job10Regions.Install();
+        var device = TestMvic.Load();
+        var dialogs = TestDialogs.Instance;
         Factory.AppController.SetDevice(device);
         var viewModel = new ScriptManagementViewModel();
 
@@ -39,12 +38,28 @@ public class Job10ScriptTests
         Assert.Equal(40, device.ScriptStorage.BytesUsed);
 
         Assert.False(device.ScriptStorage.AddFromFile(WriteScript("bad", true)));
-        Assert.Contains(nameof(IDialogs.Notify), dialogs.Calls);
+        Assert.Contains(dialogs.Calls, c => c.Name == nameof(IDialogs.Notify));
         Assert.Single(device.ScriptStorage.Scripts);
 
         viewModel.SelectedScript = script;
         viewModel.CommandRemoveScript.Execute(null);
         Assert.Empty(viewModel.DeviceScripts);
         Assert.Equal(0, device.ScriptStorage.BytesUsed);
+    }
+
+    [Fact]
+    public void ScriptSavedAndOpenedBackKeepsItsText()
+    {
+        TestHost.Start();
+        var path = Path.Combine(Directory.CreateTempSubdirectory("script").FullName, "blink.mec");
+        var editor = new CodeEditorViewModel { ScriptText = "var on = 1;\n\tout(2, on); // blink\n" };
+
+        editor.SaveScriptAs(path);
+        var reopened = new CodeEditorViewModel();
+        reopened.OpenScript(path);
+
+        Assert.Equal(editor.ScriptText, reopened.ScriptText);
+        Assert.Equal("blink.mec", reopened.FileName);
+        Assert.Equal(path, Factory.Files.MecScriptFile.FullPath);
     }
 }

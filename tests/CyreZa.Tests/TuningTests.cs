@@ -4,20 +4,20 @@ using Valvario.Common;
 
 namespace CyreZa.Tests;
 
-/// <summary>Jobs 24-27 and 29: cal modules, undo/redo, settings, tables, inputs and GP logic.</summary>
+/// <summary>Tuning: cal modules, undo/redo, settings, tables, inputs and GP logic.</summary>
 [Collection("App")]
-public class Job10TuningTests
+public class TuningTests
 {
-    private static (IValvarioDevice Device, IValvarioFirmware Firmware, TestDialogs Dialogs, HostStandIn Regions) Open()
+    private static (IValvarioDevice Device, IValvarioFirmware Firmware, TestDialogs Dialogs) Open()
     {
         // Offline, as after a cal file open: the file gives every variable its data.
         var dialogs = TestDialogs.Install();
-        var path = Path.Combine(Path.GetTempPath(), $"j10_{Guid.NewGuid():N}.mcf");
-        new XMLHandler().WriteCalSettingsToXML(Job10Device.Load(), path);
+        var path = Path.Combine(Path.GetTempPath(), $"tuning_{Guid.NewGuid():N}.mcf");
+        new XMLHandler().WriteCalSettingsToXML(TestMvic.Load(), path);
         Assert.True(new XMLHandler().ReadCalSettingsFromXML(path, "mcf", TestHostProxy.Progress()));
-        var regions = Job10Regions.Install();
+        TestHostProxy.Of(TestHost.Regions).Calls.Clear();
         var device = Factory.AppController.CurrentDevice;
-        return (device, (IValvarioFirmware)device.Firmware, dialogs, regions);
+        return (device, (IValvarioFirmware)device.Firmware, dialogs);
     }
 
     private static NavigationContext To(string view, ITuningNavigationItem navItem) =>
@@ -26,11 +26,11 @@ public class Job10TuningTests
     [Fact]
     public void CalModuleExportedFromANodeAndImportedBackAppliesItsValues()
     {
-        var (_, firmware, _, _) = Open();
+        var (_, firmware, _) = Open();
         var shift = (TuningNavTreeItem)firmware.NavigationTree.Single(n => n.Name == "Shift");
         firmware.FindVariableByID(1)!.UpdateRawValue(5000);
         firmware.FindVariableByID(2)!.UpdateRawValue(1);
-        var path = Path.Combine(Path.GetTempPath(), $"j10_{Guid.NewGuid():N}.mcm");
+        var path = Path.Combine(Path.GetTempPath(), $"tuning_{Guid.NewGuid():N}.mcm");
 
         // CommandExportCalModule runs this once its dialog has given the path.
         Factory.Files.SaveCalModuleFile(path, shift.GetAllVariableIds(true));
@@ -49,9 +49,9 @@ public class Job10TuningTests
     [Fact]
     public void SettingsChangeMarksTheFileToSaveAndUndoRedoRestoreIt()
     {
-        var (device, firmware, dialogs, regions) = Open();
+        var (device, firmware, dialogs) = Open();
         var shift = firmware.NavigationTree.Single(n => n.Name == "Shift");
-        var viewModel = new TuningSettingsViewModel(Factory.Dialogs, regions.Manager());
+        var viewModel = new TuningSettingsViewModel(Factory.Dialogs, TestHost.Regions);
         viewModel.OnNavigatedTo(To("TuningSettingsView", shift));
         Assert.Equal(2, viewModel.VisibleVariables.Count);
         var shiftRpm = firmware.FindVariableByID(1)!;
@@ -64,7 +64,7 @@ public class Job10TuningTests
         Assert.True(Variable.SaveToFileRequired);
         Assert.False(device.IsConnected);
         viewModel.ChangeValue("5");
-        Assert.Contains(nameof(IDialogs.RequestChangeValue), dialogs.Calls);
+        Assert.Contains(dialogs.Calls, c => c.Name == nameof(IDialogs.RequestChangeValue));
 
         // The page set the undo context to its label, so the shell's undo and redo reach the change.
         firmware.UndoManager.Undo();
@@ -77,7 +77,7 @@ public class Job10TuningTests
     [Fact]
     public void TableInterpolatesAndRoundTripsThroughMtfText()
     {
-        var (_, firmware, _, _) = Open();
+        var (_, firmware, _) = Open();
         var table = (Table4D)firmware.FindVariableByID(1000)!;
         table.AxisModeX = 1;
         table.AxisModeY = 2;
@@ -97,7 +97,7 @@ public class Job10TuningTests
         Assert.Equal(65, table.LookupRawValue4D(0, 5, 1500), 6);
 
         // ExportTable writes this text to the .mtf; ImportTable reads it back for the paste.
-        var path = Path.Combine(Path.GetTempPath(), $"j10_{Guid.NewGuid():N}.mtf");
+        var path = Path.Combine(Path.GetTempPath(), $"tuning_{Guid.NewGuid():N}.mtf");
         File.WriteAllText(path, table.CopyToClipboardString());
         table.SetValueXYZ(0, 1, 1, 0);
         table.SizeX = 2;
@@ -114,7 +114,7 @@ public class Job10TuningTests
     [Fact]
     public void InputNodeLoadsItsSettingsAndGpLogicNodeReachesItsView()
     {
-        var (_, firmware, _, regions) = Open();
+        var (_, firmware, _) = Open();
 
         // The mapped input loader builds the Enable and Config groups; Config shows for sources >= 10.
         var input = firmware.NavigationTree.Single(n => n.Name == "Ain1");
@@ -126,11 +126,11 @@ public class Job10TuningTests
         Assert.True(config.IsVisible);
 
         var gpLogic = firmware.NavigationTree.Single(n => n.Name == "GpLogic1");
-        new InputOutputConfigViewModel(regions.Manager()).OnNavigatedTo(To("InputOutputConfigView", gpLogic));
-        Assert.Contains(regions.Navigations(), n => n.Region == "RegionInputOutputConfig" && n.View == "GpLogicView");
+        new InputOutputConfigViewModel(TestHost.Regions).OnNavigatedTo(To("InputOutputConfigView", gpLogic));
+        Assert.Contains(TestHost.Navigations, n => n.Region == "RegionInputOutputConfig" && n.View == "GpLogicView");
 
         // Set A compares channel 1 with a static 50; the edit is one undo step.
-        var viewModel = new GpLogicViewModel(regions.Manager());
+        var viewModel = new GpLogicViewModel(TestHost.Regions);
         viewModel.OnNavigatedTo(To("GpLogicView", gpLogic));
         Assert.Equal(4, viewModel.LogicSets.Count);
         var setA = viewModel.LogicSets[0];
@@ -148,8 +148,8 @@ public class Job10TuningTests
     [Fact]
     public void EachNodeTypeReachesItsTuningView()
     {
-        var (_, firmware, _, regions) = Open();
-        var tree = new TuningTreeViewModel(regions.Manager(), Factory.Dialogs);
+        var (_, firmware, _) = Open();
+        var tree = new TuningTreeViewModel(TestHost.Regions, Factory.Dialogs);
         var expected = new Dictionary<string, string>
         {
             ["Shift"] = "TuningSettingsView",
@@ -162,9 +162,9 @@ public class Job10TuningTests
         };
         foreach (var (name, view) in expected)
         {
-            regions.Calls.Clear();
+            TestHostProxy.Of(TestHost.Regions).Calls.Clear();
             tree.SelectedNode = firmware.NavigationTree.Single(n => n.Name == name);
-            var navigation = Assert.Single(regions.Navigations(), n => n.Region == "RegionTuning");
+            var navigation = Assert.Single(TestHost.Navigations, n => n.Region == "RegionTuning");
             Assert.Equal(view, navigation.View);
             Assert.Same(tree.SelectedNode, navigation.Parameters!["NavItem"]);
         }

@@ -5,19 +5,17 @@ using Valvario.Common;
 namespace CyreZa.Tests;
 
 [Collection("App")]
-public class Job12OptionsTests
+public class OptionsTests
 {
     [Fact]
     public void OptionsCommandsOpenTheirTabAndOkWritesTheSettingsWhileCancelLeavesThem()
     {
-        var shell = AppHost.Start();
-        var dialogs = (HostStandIn)typeof(ShellViewModel).GetField("_dialog", System.Reflection.BindingFlags.NonPublic
-            | System.Reflection.BindingFlags.Instance)!.GetValue(shell)!;
+        var shell = TestHost.Start();
         shell.CommandLanguages.Execute(null);
-        Assert.Equal(OptionsTabs.Language, dialogs.Calls.Last(c => c.Name == nameof(IDialogs.ShowOptions)).Args[0]);
+        Assert.Equal(OptionsTabs.Language, TestDialogs.Instance.Calls.Last(c => c.Name == nameof(IDialogs.ShowOptions)).Args[0]);
 
         var pressure = UnitsCollection.GetUnits().UnitsTypeCatagories.Single(u => u.UnitsTypeCatagory == UnitsTypes.Pressure);
-        var folder = Directory.CreateTempSubdirectory("job12opts").FullName;
+        var folder = Directory.CreateTempSubdirectory("options").FullName;
         var results = new List<DialogThreeButtons>();
         void Change(OptionsViewModel options)
         {

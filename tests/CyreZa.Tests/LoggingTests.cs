@@ -7,29 +7,24 @@ using DeviceTypes = CyreZa.Core.DeviceTypes;
 namespace CyreZa.Tests;
 
 /// <summary>
-/// Issue 11: recording, opening, importing, saving and exporting logs, and the gauge and logging
+/// Recording, opening, importing, saving and exporting logs, and the gauge and logging
 /// layouts, through DataLogging, FileHandler, LogFileHandler, XMLHandler and the layout classes.
 /// A µPDM4 with one runtime, "Rpm", stands as the open device.
 /// </summary>
 [Collection("App")]
-public class Job11LoggingTests
+public class LoggingTests
 {
-    private static readonly string Dir = Directory.CreateTempSubdirectory("cyreza_j11_").FullName;
+    private static readonly string Dir = Directory.CreateTempSubdirectory("logging").FullName;
     private static IValvarioDevice? _device;
     private static IRuntime? _rpm;
 
     /// <summary>Installs the host stand-ins and opens the device, once per process.</summary>
     private static IRuntime OpenDevice()
     {
-        TestUiFactory.Install();
-        Factory.SetDialogs(TestHostProxy.Dialogs());
+        TestHost.Start();
         AppConfig.Write("Paths", "LogAutoSaveInitDir", Dir);
         if (_device == null)
         {
-            Factory.Files.InitFileTypes();
-            // The MTC signature's TCP links hook the WPF application's exit and fail here; the
-            // device constants are set before that.
-            try { Devices.CreateDeviceSignatures(); } catch (FileNotFoundException) { }
             _device = Factory.CreateDevice(DeviceTypes.uPDM4, 2);
             var firmware = Factory.CreateValvarioFirmware(_device, 1, 2, 0, 0);
             _device.Firmware = firmware;
@@ -50,19 +45,6 @@ public class Job11LoggingTests
             Factory.AppController.NewDeviceLoaded -= handler;
         }
         return _rpm!;
-    }
-
-    private static T WaitFor<T>(Func<T?> probe) where T : class
-    {
-        for (int i = 0; i < 200; i++)
-        {
-            if (probe() is T result)
-            {
-                return result;
-            }
-            Thread.Sleep(50);
-        }
-        throw new TimeoutException();
     }
 
     /// <summary>A raw per-runtime log (.mlf) as the logger writes it: header, series blocks, checksum.</summary>
@@ -116,7 +98,8 @@ public class Job11LoggingTests
         Assert.Equal(recorded.OrderBy(p => p.T), recorded);
         Assert.InRange(recorded[^1].T, logging.Seconds - 0.01f, logging.Seconds + 0.01f);
 
-        var saved = WaitFor(() => logging.LoadedLogFile != before ? logging.LoadedLogFile : null);
+        Assert.True(TestHost.Until(() => logging.LoadedLogFile != before, 10000));
+        var saved = logging.LoadedLogFile;
         Assert.StartsWith("LogAutoSave_", saved.FileName);
         Assert.EndsWith(".mlf", saved.FileName);
         Assert.Contains(saved, logging.LogFiles);
@@ -159,13 +142,14 @@ public class Job11LoggingTests
         OpenDevice();
         var csv = Path.Combine(Dir, "bench.csv");
         File.WriteAllText(csv, "#Device: Bench\n#Serial: 77\nRpm;Time;Tps\n1000;0;5\n1100;500;6.5\nshort;row\n1200;1000;7\n");
-        TestHostProxy.CsvOptions = new CsvImportOptions { Delimiter = ';', TimeChannel = 1, TimeUnits = CsvTimeUnits.Milliseconds, CommentChar = "#" };
+        TestDialogs.Instance.Answers[nameof(IDialogs.ShowCsvImportOptions)] = new CsvImportOptions { Delimiter = ';', TimeChannel = 1, TimeUnits = CsvTimeUnits.Milliseconds, CommentChar = "#" };
         var logging = Factory.DataLogger;
 
         // As the log manager's import ends, once the file is picked.
         var file = new LogFile(csv) { LogFileType = DataLogFileTypes.CSVLogFile };
         logging.OpenLogFile(file);
-        var data = WaitFor(() => logging.LoadedLogFile == file ? file.Data : null);
+        Assert.True(TestHost.Until(() => logging.LoadedLogFile == file && file.Data != null, 10000));
+        var data = file.Data;
 
         Assert.Equal(new[] { (0f, 1000f), (0.5f, 1100f), (1f, 1200f) }, Points(data, "Rpm"));
         Assert.Equal(new[] { 5f, 6.5f, 7f }, Points(data, "Tps").Select(p => p.V));

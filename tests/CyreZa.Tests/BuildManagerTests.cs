@@ -4,11 +4,11 @@ using EmNetServer;
 namespace CyreZa.Tests;
 
 /// <summary>
-/// Job 20: the build manager asks the build server (a licence server, here its refusing stand-in)
+/// The build manager asks the build server (a licence server, here its refusing stand-in)
 /// which builds the device may use.
 /// </summary>
 [Collection("App")]
-public class Job9BuildManagerTests
+public class BuildManagerTests
 {
     [Fact]
     public async Task NoBuildIsEnabledWhenTheServerRefuses()

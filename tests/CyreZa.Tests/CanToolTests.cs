@@ -8,22 +8,22 @@ using Valvario.Common;
 namespace CyreZa.Tests;
 
 /// <summary>
-/// Jobs 41, 42 and 44: the CAN analyser, CAN Studio networks and the TPMS module, on a connected
+/// The CAN tools: the CAN analyser, CAN Studio networks and the TPMS module, on a connected
 /// PCAN adapter with the test playing the devices on the bus.
 /// </summary>
 [Collection("App")]
-public class Job8CanToolTests : IDisposable
+public class CanToolTests : IDisposable
 {
     private const TPCANMessageType Standard = 0;
-    private readonly ShellViewModel _shell = Job8Host.Shell;
+    private readonly ShellViewModel _shell = TestHost.Start();
 
-    public Job8CanToolTests()
+    public CanToolTests()
     {
         _shell.UsePeakCan = true;
-        Assert.True(Job8Host.Connected(_shell));
+        Assert.True(TestHost.Connected(_shell));
     }
 
-    public void Dispose() => Job8Host.Reset();
+    public void Dispose() => TestHost.ResetCan();
 
     [Fact]
     public void AnalyserListsEachIdOnceWithItsLatestData()
@@ -36,9 +36,9 @@ public class Job8CanToolTests : IDisposable
             BusSimulation.Push(0x456, Standard, 9);
             BusSimulation.Push(0x123, Standard, 4, 5, 6, 7);
 
-            Assert.True(Job8Host.Until(() => analyser.Messages.Count == 2));
+            Assert.True(TestHost.Until(() => analyser.Messages.Count == 2));
             var row = analyser.Messages.Single(m => m.ID == 0x123);
-            Assert.True(Job8Host.Until(() => row.DLC == 4));
+            Assert.True(TestHost.Until(() => row.DLC == 4));
             Assert.Equal(new byte[] { 4, 5, 6, 7 }, row.Bytes[..4]);
         }
         finally
@@ -60,9 +60,9 @@ public class Job8CanToolTests : IDisposable
         {
             // A frame nobody described yet lands in a default network, node and message with a signal per byte.
             BusSimulation.Push(0x100, Standard, 0x2A, 0x01);
-            Assert.True(Job8Host.Until(() => (studio.SelectedCanNetwork?.FindItem("Message_256_Byte0") as CanNetworkSignal)?.RawValue == 0x2A));
+            Assert.True(TestHost.Until(() => (studio.SelectedCanNetwork?.FindItem("Message_256_Byte0") as CanNetworkSignal)?.RawValue == 0x2A));
             var recorded = studio.SelectedCanNetwork!;
-            Assert.True(Job8Host.Until(() => (recorded.FindItem("Message_256_Byte1") as CanNetworkSignal)?.RawValue == 0x01));
+            Assert.True(TestHost.Until(() => (recorded.FindItem("Message_256_Byte1") as CanNetworkSignal)?.RawValue == 0x01));
 
             recorded.FilePath = path;
             Assert.True(Factory.Files.SaveCanNetwork(recorded));
@@ -78,9 +78,9 @@ public class Job8CanToolTests : IDisposable
             studio.SelectedCanNetwork = loaded;
             var byte1 = (CanNetworkSignal)loaded.FindItem("Message_256_Byte1")!;
             BusSimulation.Push(0x100, Standard, 0x07, 0x08);
-            Assert.True(Job8Host.Until(() => byte1.RawValue == 0x08));
+            Assert.True(TestHost.Until(() => byte1.RawValue == 0x08));
             BusSimulation.Push(0x100, Standard, 0x07, 0x09);
-            Assert.True(Job8Host.Until(() => byte1.RawValue == 0x09));
+            Assert.True(TestHost.Until(() => byte1.RawValue == 0x09));
         }
         finally
         {
@@ -118,10 +118,10 @@ public class Job8CanToolTests : IDisposable
         {
             // The module reports tyre 1 (pressure 300, 25 °C, 3.0 V) and the sensor id of tyre 1.
             BusSimulation.Push(0x77E, Standard, 1, 0x01, 0x2C, 25, 30, 0, 0, 0);
-            Assert.True(Job8Host.Until(() => tpms.TpmsAvailable));
+            Assert.True(TestHost.Until(() => tpms.TpmsAvailable));
             BusSimulation.Push(0x77D, Standard, 1, 0, 0, 0, 0x12, 0x34, 0x56, 0x78);
             var tyre = tpms.TpmsData.GetTyreAtPosition(1);
-            Assert.True(Job8Host.Until(() => tyre.SensorId == 0x12345678));
+            Assert.True(TestHost.Until(() => tyre.SensorId == 0x12345678));
             Assert.Equal((300, 25, 3.0f), (tyre.Pressure, tyre.Temperature, tyre.Voltage));
 
             tpms.SelectedBitRate = CanBitRatesTpms.CanTpms_250K;
@@ -132,7 +132,7 @@ public class Job8CanToolTests : IDisposable
 
             // The module echoes the programming frame on its data id.
             BusSimulation.Push(0x77E, Standard, program);
-            Assert.True(Job8Host.Until(() => tpms.DeviceStatus == "Bit rate set OK"));
+            Assert.True(TestHost.Until(() => tpms.DeviceStatus == "Bit rate set OK"));
 
             // A bus in an error state takes no frame, and the dialog does not claim the rate was set.
             BusSimulation.BusStatus = TPCANStatus.PCAN_ERROR_UNKNOWN;

@@ -1,106 +1,26 @@
 using System.Reflection;
 using CyreZa.Core;
-using Prism.Regions;
-using Prism.Services.Dialogs;
-using Valvario.CAN;
 
 namespace CyreZa.Tests;
 
-/// <summary>
-/// Tests that touch the process-wide Factory and ApplicationController state. They run alone, after
-/// the parallel tests, because shutting the CAN adapters down releases every PCAN channel.
-/// </summary>
-[CollectionDefinition("App", DisableParallelization = true)]
-public class AppCollection
+/// <summary>The shell: its states and menus, the startup argument, the device list, and the shutdown.</summary>
+[Collection("App")]
+public class ShellTests
 {
-}
-
-/// <summary>
-/// Stands in for the WPF host's dialogs and region manager: calls are recorded, questions are
-/// answered yes, other members return their default (an interface gets another stand-in).
-/// </summary>
-public class HostStandIn : DispatchProxy
-{
-    public List<(string Name, object?[] Args)> Calls { get; } = new();
-
-    protected override object? Invoke(MethodInfo? method, object?[]? args)
-    {
-        lock (Calls)
-        {
-            Calls.Add((method!.Name, args ?? []));
-        }
-        var type = method.ReturnType;
-        if (type == typeof(bool))
-        {
-            return method.Name == nameof(IDialogs.AskQuestion);
-        }
-        if (type.IsInterface)
-        {
-            return Create(type, typeof(HostStandIn));
-        }
-        return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
-    }
-}
-
-/// <summary>
-/// Starts Core as App.StartupTasks and ShellView do (settings, dialogs, file types, device
-/// signatures, the shell view model), without a CAN adapter and without starting the comms manager.
-/// </summary>
-internal static class AppHost
-{
-    private static ShellViewModel? _shell;
-
-    public static HostStandIn Regions { get; } = (HostStandIn)(object)DispatchProxy.Create<IRegionManager, HostStandIn>();
-
-    public static ShellViewModel Start()
-    {
-        TestUiFactory.Install();
-        Factory.SetDialogs(DispatchProxy.Create<IDialogs, HostStandIn>());
-        if (Factory.Files.CalFile == null)
-        {
-            Factory.Files.InitFileTypes();
-        }
-        if (Devices.DeviceConstantsList.Count == 0)
-        {
-            // The first half of Devices.CreateDeviceSignatures: its second half builds an MTC, whose
-            // TCP client hooks the WPF application's Exit event.
-            typeof(Devices).GetProperty(nameof(Devices.DeviceConstantsList))!.SetValue(null, Factory.CreateDeviceConstants());
-        }
-        Factory.AppController.SetAppState(ApplicationStates.AllClosed);
-        return _shell ??= new ShellViewModel(DispatchProxy.Create<IDialogService, HostStandIn>(), Factory.Dialogs,
-            (IRegionManager)(object)Regions);
-    }
-
     /// <summary>Region and view of the last navigation the program requested.</summary>
-    public static (object? Region, object? View) LastNavigation
+    private static (string Region, string View) LastNavigation
     {
         get
         {
-            lock (Regions.Calls)
-            {
-                var call = Regions.Calls.Last(c => c.Name == nameof(IRegionManager.RequestNavigate));
-                return (call.Args[0], call.Args[1]);
-            }
+            var navigation = TestHost.Navigations.Last();
+            return (navigation.Region, navigation.View);
         }
     }
 
-    /// <summary>Sends the ID frame a µPDM4 (rev 2) in the given slot broadcasts, as the CAN adapter hands it on.</summary>
-    public static void ReceiveUpdm4IdFrame(int slot)
-    {
-        var frame = CanDataStd.RentAndFill(0x4000 + slot * 0x10, 8, [0xDE, 0x96, (byte)slot, 0, 0, 0, 0, 0], true)!;
-        frame.Direction = Valvario.Common.MessageDirections.Receive;
-        Factory.AppController.CommsManager.OnNewCommsMessageReceived(frame, false);
-        CanDataStd.Return(frame);
-    }
-}
-
-[Collection("App")]
-public class Job7Tests
-{
     [Fact]
     public void MenusMoveBetweenStatesAndTheMachineRefusesTheRest()
     {
-        var shell = AppHost.Start();
+        var shell = TestHost.Start();
         var machine = Factory.AppController.AppStateMachine;
         try
         {
@@ -111,7 +31,7 @@ public class Job7Tests
             AppConfig.DeveloperMode = true;
             shell.CommandOpenScripting.Execute(null);
             Assert.Equal(ApplicationStates.ScriptingOpen, machine.CurrentState);
-            Assert.Equal(("RegionMain", "MainWindowView"), AppHost.LastNavigation);
+            Assert.Equal(("RegionMain", "MainWindowView"), LastNavigation);
 
             // Scripting is left only through its close: no cal file, CAN Studio or log-file state.
             Assert.False(machine.CanOpenCalFile || machine.CanOpenCanStudio);
@@ -121,12 +41,12 @@ public class Job7Tests
 
             shell.CommandCloseScripting.Execute(null);
             Assert.Equal(ApplicationStates.AllClosed, machine.CurrentState);
-            Assert.Equal(("RegionMain", "WelcomeView"), AppHost.LastNavigation);
+            Assert.Equal(("RegionMain", "WelcomeView"), LastNavigation);
 
             // The welcome screen opens log files, and only from there is LogFileOpen entered.
             Assert.True(machine.CanOpenLogFile);
             Assert.True(machine.SetState(ApplicationStates.LogFileOpen));
-            Assert.Equal(("RegionMain", "MainWindowView"), AppHost.LastNavigation);
+            Assert.Equal(("RegionMain", "MainWindowView"), LastNavigation);
             Assert.False(machine.SetState(ApplicationStates.LogFileOpen));
         }
         finally
@@ -139,8 +59,8 @@ public class Job7Tests
     [Fact]
     public void StartupArgumentGoesToTheLogOrCalFileHandler()
     {
-        AppHost.Start();
-        var dir = Directory.CreateTempSubdirectory("job7").FullName;
+        TestHost.Start();
+        var dir = Directory.CreateTempSubdirectory("startup").FullName;
         var opening = new List<IFileType>();
         using var logOpening = new ManualResetEventSlim();
         EventHandler<FileEventArgs> onOpening = (_, e) =>
@@ -182,7 +102,7 @@ public class Job7Tests
     [Fact]
     public void DetectionIntervalFillsTheDeviceListOnlyOnTheWelcomeScreen()
     {
-        AppHost.Start();
+        TestHost.Start();
         var comms = Factory.AppController.CommsManager;
         using var listChanged = new ManualResetEventSlim();
         EventHandler onChanged = (_, _) => listChanged.Set();
@@ -192,8 +112,8 @@ public class Job7Tests
         {
             Factory.AppController.SetAppState(ApplicationStates.ScriptingOpen);
             // The first frame makes the device discoverable, the second is its answer.
-            AppHost.ReceiveUpdm4IdFrame(2);
-            AppHost.ReceiveUpdm4IdFrame(2);
+            TestHost.ReceiveUpdm4IdFrame(2);
+            TestHost.ReceiveUpdm4IdFrame(2);
             Assert.False(listChanged.Wait(2 * CommunicationsManager.DetectionInterval));
 
             Factory.AppController.SetAppState(ApplicationStates.AllClosed);
@@ -205,6 +125,58 @@ public class Job7Tests
             comms.Stop();
             comms.AvailableDevicesListChanged -= onChanged;
             Factory.AppController.SetAppState(ApplicationStates.AllClosed);
+        }
+    }
+
+    [Fact]
+    public void ShutdownStopsLoggingAndCommsAndSavesGaugeLayoutAndUserDevices()
+    {
+        TestHost.Start();
+        var app = Factory.AppController;
+        var dir = Directory.CreateTempSubdirectory("shutdown").FullName;
+        var layoutPath = Path.Combine(dir, "gauges.glf");
+        File.WriteAllText(layoutPath, "<ValvarioGaugeLayout Title=\"Bench\"><Tabs /></ValvarioGaugeLayout>");
+        AppConfig.Write("Paths", "GaugeLayoutPath_updm4", layoutPath);
+        AppConfig.Write("Paths", "UserDeviceFileInitDir", dir);
+
+        using var deviceLoaded = new ManualResetEventSlim();
+        EventHandler<DeviceEventArgs> onLoaded = (_, _) => deviceLoaded.Set();
+        app.NewDeviceLoaded += onLoaded;
+        app.SetDevice(Factory.CreateDevice(CyreZa.Core.DeviceTypes.uPDM4, 2));
+        Assert.True(deviceLoaded.Wait(2000));
+        app.NewDeviceLoaded -= onLoaded;
+
+        new GaugesViewModel().LoadGaugesLayout();
+        GaugesViewModel.Layout.MarkAsUnsaved();
+        var userDevice = new UserDevice("BenchDevice");
+        app.UserDevices.AddUserDevice(userDevice);
+        Factory.DataLogger.Start();
+        app.CommsManager.Start();
+        using var listChanged = new ManualResetEventSlim();
+        EventHandler onChanged = (_, _) => listChanged.Set();
+        try
+        {
+            app.Shutdown();
+
+            Assert.Equal(DataLoggingStatus.Stopped, Factory.DataLogger.Status);
+            Assert.False(GaugesViewModel.Layout.SaveRequired);
+            Assert.Contains("CreationDate", File.ReadAllText(layoutPath));
+            // The user device file is named as UserDevice.SaveDeviceToFile composes it.
+            Assert.True(File.Exists($"{dir}\\BenchDevice.mdv"));
+
+            // Comms stopped: a device found now never reaches the device list.
+            app.CommsManager.AvailableDevicesListChanged += onChanged;
+            TestHost.ReceiveUpdm4IdFrame(1);
+            TestHost.ReceiveUpdm4IdFrame(1);
+            Assert.False(listChanged.Wait(3 * CommunicationsManager.DetectionInterval));
+        }
+        finally
+        {
+            app.CommsManager.AvailableDevicesListChanged -= onChanged;
+            app.UserDevices.DeleteUserDevice(userDevice);
+            // SetDevice(null) would close the device through the test's inline dispatcher, which
+            // re-enters the close; the test only drops its device.
+            typeof(ApplicationController).GetProperty(nameof(ApplicationController.CurrentDevice))!.SetValue(app, null);
         }
     }
 }

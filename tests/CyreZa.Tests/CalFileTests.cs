@@ -3,11 +3,11 @@ using Valvario.Common;
 
 namespace CyreZa.Tests;
 
-/// <summary>Jobs 21-23: a cal file saved, opened back and closed, and the ways an open is refused.</summary>
+/// <summary>Cal files: a cal file saved, opened back and closed, and the ways an open is refused.</summary>
 [Collection("App")]
-public class Job10CalFileTests
+public class CalFileTests
 {
-    private static string TempFile(string extension) => Path.Combine(Path.GetTempPath(), $"j10_{Guid.NewGuid():N}.{extension}");
+    private static string TempFile(string extension) => Path.Combine(Path.GetTempPath(), $"cal_{Guid.NewGuid():N}.{extension}");
 
     /// <summary>Opens the file as CommandOpenCal does after its dialog, waiting for the background load.</summary>
     private static bool Open(string path)
@@ -34,8 +34,7 @@ public class Job10CalFileTests
     [Fact]
     public void SavedCalFileOpensBackZippedAndRawAndCloses()
     {
-        var device = Job10Device.Load();
-        TestDialogs.Install();
+        var device = TestMvic.Load();
         ((IValvarioFirmware)device.Firmware).FindVariableByID(1)!.UpdateRawValue(6500);
         var zipped = TempFile("mcf");
 
@@ -67,15 +66,15 @@ public class Job10CalFileTests
     [Fact]
     public void CalFileOpenRefusesMismatchCorruptAndWrongPasswordAndClampsValues()
     {
-        var device = Job10Device.Load();
-        var dialogs = TestDialogs.Install();
+        var device = TestMvic.Load();
+        var dialogs = TestDialogs.Instance;
         var path = TempFile("mcf");
         Assert.True(new XMLHandler().WriteCalSettingsToXML(device, path));
 
         // A definition whose firmware version does not match the file's is refused.
-        Job10Device.WriteDefinition(Job10Device.Definition.Replace("1.2.0.0", "1.3.0.0"));
+        TestMvic.WriteDefinition(TestMvic.Definition.Replace("1.2.0.0", "1.3.0.0"));
         Assert.False(new XMLHandler().ReadCalSettingsFromXML(path, "mcf", TestHostProxy.Progress()));
-        Job10Device.WriteDefinition();
+        TestMvic.WriteDefinition();
 
         // A corrupt file is neither XML nor a zip.
         var corrupt = TempFile("mcf");

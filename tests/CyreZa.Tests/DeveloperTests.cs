@@ -1,17 +1,17 @@
 using CyreZa.Core;
+using Valvario.Common;
 using Prism.Services.Dialogs;
 
 namespace CyreZa.Tests;
 
-/// <summary>Job 31: developer object editing through the "VariablePropertiesView" and "ObjectListView" dialogs.</summary>
+/// <summary>Developer jobs: object editing through the "VariablePropertiesView" and "ObjectListView" dialogs, and the key generators.</summary>
 [Collection("App")]
-public class Job10DeveloperTests
+public class DeveloperTests
 {
     [Fact]
     public void NewVariableIsCreatedAndListed()
     {
-        var device = Job10Device.Load();
-        TestDialogs.Install();
+        var device = TestMvic.Load();
         Factory.AppController.SetDevice(device);
         var firmware = (IValvarioFirmware)device.Firmware;
 
@@ -31,5 +31,19 @@ public class Job10DeveloperTests
         list.OnDialogOpened(new DialogParameters { { "Title", "Variables" }, { "ObjectType", ObjectTypes.Variables }, { "ObjectID", -1 } });
         list.FilterText = "500";
         Assert.Equal(500, Assert.Single(list.FilteredListItems!).ID);
+    }
+
+    [Fact]
+    public void DeveloperKeysRepeatForTheSameInputAndDifferBetweenMethods()
+    {
+        // The arguments ShellViewModel.GenerateScriptKey and GenerateVehicleIntegrationKey pass;
+        // the preset ID 0 equals the script key's level, so only the method differs.
+        uint ScriptKey(uint serial) => KeyGen.GenerateKey((uint)KeyGenTypes.MecScript, serial, (uint)ValvarioPassword.ValvarioUnlockLevel.Options);
+        uint IntegrationKey(uint serial, uint preset) => KeyGen.GenerateKey((uint)KeyGenTypes.VehicleIntegration, serial, preset);
+
+        Assert.Equal(ScriptKey(1234), ScriptKey(1234));
+        Assert.Equal(IntegrationKey(1234, 0), IntegrationKey(1234, 0));
+        Assert.NotEqual(ScriptKey(1234), IntegrationKey(1234, 0));
+        Assert.NotEqual(ScriptKey(1234), ScriptKey(1235));
     }
 }

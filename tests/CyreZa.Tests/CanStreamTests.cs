@@ -4,16 +4,15 @@ using Prism.Regions;
 
 namespace CyreZa.Tests;
 
-/// <summary>Job 28: a CAN output stream parameter added, applied, and exported and imported as .csf.</summary>
+/// <summary>A CAN output stream parameter added, applied, and exported and imported as .csf.</summary>
 [Collection("App")]
-public class Job10CanStreamTests
+public class CanStreamTests
 {
     [Fact]
     public void StreamParameterAddedAppliedExportedAndImported()
     {
-        var device = Job10Device.Load();
-        var dialogs = TestDialogs.Install();
-        Job10Regions.Install();
+        var device = TestMvic.Load();
+        var dialogs = TestDialogs.Instance;
         Factory.AppController.SetDevice(device);
         var firmware = (IValvarioFirmware)device.Firmware;
         var navItem = firmware.NavigationTree.Single(n => n.Name == "Stream1");
@@ -32,7 +31,7 @@ public class Job10CanStreamTests
         Assert.True(viewModel.CanExport);
 
         // CommandExportStream/ImportStream run these once their file dialogs have given the path.
-        var path = Path.Combine(Path.GetTempPath(), $"j10_{Guid.NewGuid():N}.csf");
+        var path = Path.Combine(Path.GetTempPath(), $"stream_{Guid.NewGuid():N}.csf");
         var export = typeof(CanStreamAdvViewModel).GetMethod("ExportStream", BindingFlags.NonPublic | BindingFlags.Instance, [typeof(string)])!;
         var import = typeof(CanStreamAdvViewModel).GetMethod("ImportStream", BindingFlags.NonPublic | BindingFlags.Instance, [typeof(string)])!;
         export.Invoke(viewModel, [path]);

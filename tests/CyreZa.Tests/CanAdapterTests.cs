@@ -8,25 +8,25 @@ using Valvario.Common;
 namespace CyreZa.Tests;
 
 /// <summary>
-/// Jobs 4 to 6: choosing, configuring and connecting the CAN adapter from the shell, with the
+/// Choosing, configuring and connecting the CAN adapter from the shell, with the
 /// PCAN and Kvaser stand-ins as the adapters.
 /// </summary>
 [Collection("App")]
-public class Job8CanAdapterTests : IDisposable
+public class CanAdapterTests : IDisposable
 {
-    private readonly ShellViewModel _shell = Job8Host.Shell;
+    private readonly ShellViewModel _shell = TestHost.Start();
 
-    public void Dispose() => Job8Host.Reset();
+    public void Dispose() => TestHost.ResetCan();
 
     [Fact]
     public void ChosenAdapterComesUpAndIsReported()
     {
         _shell.UseKvaser = true;
-        Assert.True(Job8Host.Connected(_shell));
+        Assert.True(TestHost.Connected(_shell));
         Assert.Same(Factory.KvaserCanInterface, Factory.AppController.CanInterface);
 
         _shell.UsePeakCan = true;
-        Assert.True(Job8Host.Connected(_shell));
+        Assert.True(TestHost.Connected(_shell));
         Assert.Equal(CanInterfaceTypes.PeakCAN, CanConfig.SelectedCanInterface);
         Assert.Same(Factory.PeakCanInterface, Factory.AppController.CanInterface);
         Assert.Equal(CanInterfaceStatus.Disconnected, Factory.KvaserCanInterface.Status);
@@ -34,7 +34,7 @@ public class Job8CanAdapterTests : IDisposable
 
         // Chosen again, the Kvaser adapter is found once more though its channel count is the same.
         _shell.UseKvaser = true;
-        Assert.True(Job8Host.Connected(_shell));
+        Assert.True(TestHost.Connected(_shell));
         Assert.True(_shell.UseKvaser && !_shell.UsePeakCan && !_shell.UseValvarioCan);
         // Its search stopped with the connect: left alone, the connected adapter reports no change.
         int changes = 0;
@@ -46,9 +46,9 @@ public class Job8CanAdapterTests : IDisposable
     [Fact]
     public void AppliedBusConfigurationIsStoredAndReachesTheConnectedAdapter()
     {
-        Job8Host.MakeValvarioBoard();
+        TestHost.MakeValvarioBoard();
         _shell.UseValvarioCan = true;
-        Assert.True(Job8Host.Connected(_shell));
+        Assert.True(TestHost.Connected(_shell));
 
         var dialog = new TorriTiaConfigViewModel();
         Assert.True(dialog.HasTerminationResistor);
@@ -71,7 +71,7 @@ public class Job8CanAdapterTests : IDisposable
     public void ToggleConnectClosesTheAdapterAndOpensItAgain()
     {
         _shell.UseKvaser = true;
-        Assert.True(Job8Host.Connected(_shell));
+        Assert.True(TestHost.Connected(_shell));
 
         _shell.CommandToggleCanConnect.Execute(null);
         Assert.Equal(CanInterfaceStatus.Disconnected, Factory.KvaserCanInterface.Status);
@@ -97,20 +97,20 @@ public class Job8CanAdapterTests : IDisposable
 
         // The search goes on after the failed connect, and auto-connect takes the adapter once found.
         Kvaser.CanLib.BusSimulation.AdapterPresent = true;
-        Assert.True(Job8Host.Connected(_shell));
+        Assert.True(TestHost.Connected(_shell));
     }
 
     [Fact]
     public void AdapterUnpluggedWhileConnectedIsReportedAndReconnectedWhenBack()
     {
         _shell.UsePeakCan = true;
-        Assert.True(Job8Host.Connected(_shell));
+        Assert.True(TestHost.Connected(_shell));
 
         BusSimulation.AdapterPresent = false;
-        Assert.True(Job8Host.Until(() => Factory.PeakCanInterface.Status == CanInterfaceStatus.Searching));
+        Assert.True(TestHost.Until(() => Factory.PeakCanInterface.Status == CanInterfaceStatus.Searching));
         Assert.Equal(StringsGeneral.CANNoInterface, _shell.CanStatusText);
 
         BusSimulation.AdapterPresent = true;
-        Assert.True(Job8Host.Connected(_shell));
+        Assert.True(TestHost.Connected(_shell));
     }
 }

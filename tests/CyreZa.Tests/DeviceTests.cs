@@ -1,16 +1,14 @@
-using System.Reflection;
 using CyreZa.Core;
-using Prism.Regions;
 using Valvario.Common;
 
 namespace CyreZa.Tests;
 
 /// <summary>
-/// Device jobs 7-15 through the program's own classes, with a µPDM4 played on the simulated CAN
-/// bus (an MTC cannot be built here, see <see cref="Job9App"/>).
+/// Device jobs through the program's own classes, with a µPDM4 played on the simulated CAN
+/// bus (an MTC cannot be built here, see <see cref="TestHost"/>).
 /// </summary>
 [Collection("App")]
-public class Job9DeviceTests : IDisposable
+public class DeviceTests : IDisposable
 {
     private const string Definition = """
         <?xml version="1.0" encoding="utf-8"?>
@@ -39,13 +37,14 @@ public class Job9DeviceTests : IDisposable
     private readonly ReleaseAsserts _asserts = new();
     private readonly Updm4OnBus _device = new();
 
-    public Job9DeviceTests()
+    public DeviceTests()
     {
-        File.WriteAllText(Job9App.ProgramPath(@"\Device\updm4\fw_updm4_2.1.mdef"), Definition);
+        File.WriteAllText(TestHost.ProgramPath(@"\Device\updm4\fw_updm4_2.1.mdef"), Definition);
         _device.Memory[10] = 0x2C;
         _device.Memory[11] = 0x01;
         _device.Memory[12] = 7;
-        Job9Dialogs.Calls.Clear();
+        // A save question is answered "don't save".
+        TestDialogs.Instance.Answers[nameof(IDialogs.AskQuestionThreeOptions)] = DialogThreeButtons.OK;
     }
 
     public void Dispose()
@@ -74,9 +73,9 @@ public class Job9DeviceTests : IDisposable
     private ValvarioDeviceBase OpenWithShell()
     {
         var downloads = Downloads;
-        Assert.True(Job9App.Until(() => Available() != null));
-        Job9App.Shell.CommandDeviceConnect.Execute(null);
-        Assert.True(Job9App.Until(() => Downloads > downloads));
+        Assert.True(TestHost.Until(() => Available() != null));
+        TestHost.Shell.CommandDeviceConnect.Execute(null);
+        Assert.True(TestHost.Until(() => Downloads > downloads));
         Assert.Equal(ApplicationStates.DeviceOpen, Factory.AppController.CurrentAppState);
         var device = (ValvarioDeviceBase)Factory.AppController.CurrentDevice;
         Assert.Equal(DeviceEditModes.EditingOnline, device.EditingMode);
@@ -86,12 +85,12 @@ public class Job9DeviceTests : IDisposable
     [Fact]
     public void Updm4OnTheBusIsListedAndDroppedWhenItStopsAnswering()
     {
-        Assert.True(Job9App.Until(() => Available() != null));
+        Assert.True(TestHost.Until(() => Available() != null));
         Assert.Equal(CyreZa.Core.DeviceTypes.uPDM4, Available()!.DeviceType);
         Assert.Equal("2.1.0.4660", Available()!.FirmwareString);
 
         _device.Answering = false;
-        Assert.True(Job9App.Until(() => Available() == null, 6000));
+        Assert.True(TestHost.Until(() => Available() == null, 6000));
     }
 
     [Fact]
@@ -108,9 +107,9 @@ public class Job9DeviceTests : IDisposable
     {
         var device = OpenWithShell();
 
-        Job9App.Shell.CommandDeviceDisconnect.Execute(null);
+        TestHost.Shell.CommandDeviceDisconnect.Execute(null);
 
-        Assert.True(Job9App.Until(() => Factory.AppController.CurrentAppState == ApplicationStates.AllClosed));
+        Assert.True(TestHost.Until(() => Factory.AppController.CurrentAppState == ApplicationStates.AllClosed));
         Assert.Null(Factory.AppController.CurrentDevice);
         Assert.Null(device.Firmware);
         Assert.Equal(DeviceEditModes.Closed, device.EditingMode);
@@ -121,12 +120,12 @@ public class Job9DeviceTests : IDisposable
     {
         var device = OpenWithShell();
         device.ValvarioFirmware.FindVariableByName("SoftStart").UpdateRawValue(9);
-        Assert.True(Job9App.Until(() => !_device.Writes.IsEmpty && ValvarioDeviceBase.StoreRequired));
+        Assert.True(TestHost.Until(() => !_device.Writes.IsEmpty && ValvarioDeviceBase.StoreRequired));
         Assert.Equal(new byte[] { (byte)VariableTypes.UInt8, 12, 0, 9 }, _device.Writes.Last()[..4]);
 
-        Job9App.Shell.CommandDeviceStore.Execute(null);
+        TestHost.Shell.CommandDeviceStore.Execute(null);
 
-        Assert.True(Job9App.Until(() => !ValvarioDeviceBase.StoreRequired));
+        Assert.True(TestHost.Until(() => !ValvarioDeviceBase.StoreRequired));
         Assert.Contains(_device.Commands, c => c[0] == 40);
     }
 
@@ -138,7 +137,7 @@ public class Job9DeviceTests : IDisposable
         Assert.True(Factory.AppController.AppStateMachine.UploadCalFileToDevice(WriteCalFile(150)));
 
         // Every variable is written, then the device is asked to store.
-        Assert.True(Job9App.Until(() => _device.Commands.Any(c => c[0] == 40) && !ValvarioDeviceBase.StoreRequired));
+        Assert.True(TestHost.Until(() => _device.Commands.Any(c => c[0] == 40) && !ValvarioDeviceBase.StoreRequired));
         Assert.Equal([0xF4, 0x01, 3], _device.Memory[10..13]);
         Assert.Equal(500, device.ValvarioFirmware.FindVariableByName("CurrentLimit").RawValue);
     }
@@ -151,14 +150,14 @@ public class Job9DeviceTests : IDisposable
         Factory.AppController.AppStateMachine.UploadCalFileToDevice(WriteCalFile(197));
 
         // The failed load is taken as a cancelled upload, and the device's data is read again.
-        Assert.True(Job9App.Until(() => Downloads == 2));
+        Assert.True(TestHost.Until(() => Downloads == 2));
         Assert.Empty(_device.Writes);
         Assert.Equal(300, device.ValvarioFirmware.FindVariableByName("CurrentLimit").RawValue);
     }
 
     private static string WriteCalFile(int deviceId)
     {
-        var path = Path.Combine(Path.GetTempPath(), $"job9_{deviceId}.updm4");
+        var path = Path.Combine(Path.GetTempPath(), $"device_{deviceId}.updm4");
         File.WriteAllText(path, $"""
             <?xml version="1.0" encoding="utf-8"?>
             <ValvarioCalibrationFile>
@@ -176,7 +175,7 @@ public class Job9DeviceTests : IDisposable
     [Fact]
     public void FirmwareDialogListsTheDevicesFilesInItsBootloadersRangeAndResetGoesToTheDevice()
     {
-        var folder = Job9App.ProgramPath(@"\device\updm4\firmware");
+        var folder = TestHost.ProgramPath(@"\device\updm4\firmware");
         Directory.CreateDirectory(folder);
         // Rev 2 bootloaders take 2.0 and later; the MTC file is another device's.
         foreach (var name in new[] { "updm4_2.3.0.0.updm4fw", "updm4_1.9.0.0.updm4fw", "updm4_2.2.0.0.updm4fw", "mtc_2.5.0.0.mtcfw" })
@@ -185,16 +184,16 @@ public class Job9DeviceTests : IDisposable
         }
         var device = OpenWithShell();
 
-        Job9App.Shell.CommandDeviceFirmware.Execute(null);
-        Assert.Contains(Job9Dialogs.Calls, c => c.Name == nameof(IDialogs.ShowFirmwareUpdater) && c.Args[0] == device);
+        TestHost.Shell.CommandDeviceFirmware.Execute(null);
+        Assert.Contains(TestDialogs.Instance.Calls, c => c.Name == nameof(IDialogs.ShowFirmwareUpdater) && c.Args[0] == device);
 
-        var dialog = new FirmwareUpdateViewModel(DispatchProxy.Create<IRegionManager, HostStandIn>());
+        var dialog = new FirmwareUpdateViewModel(TestHost.Regions);
         dialog.SetDevice(device);
         Assert.Equal(["updm4_2.2.0.0.updm4fw", "updm4_2.3.0.0.updm4fw"], dialog.AvailableFiles.Select(f => Path.GetFileName(f.FilePath)).Order());
         Assert.True(dialog.AvailableFiles.Single(f => f.IsLatest).Version.Minor == 3);
 
         dialog.CommandResetToDefault.Execute(null);
-        Assert.True(Job9App.Until(() => _device.Commands.Any(c => c[0] == 200)));
+        Assert.True(TestHost.Until(() => _device.Commands.Any(c => c[0] == 200)));
     }
 
     [Fact]
@@ -209,7 +208,7 @@ public class Job9DeviceTests : IDisposable
         Updm4OnBus.Push(8, 1 << 5, 0, 0, 0, 0, 0, 0, 0);
 
         // The view model's poll timer picks the new value up.
-        Assert.True(Job9App.Until(() => dtcs.ActiveDtcList.Count == 1));
+        Assert.True(TestHost.Until(() => dtcs.ActiveDtcList.Count == 1));
         Assert.Equal("Over Voltage", dtcs.ActiveDtcList[0].Label);
         dtcs.OnUnloaded();
     }
@@ -230,9 +229,9 @@ public class Job9DeviceTests : IDisposable
         config.SetChannels(counts, ids);
         var bytes = new byte[config.DataSize];
         config.WriteToBuffer(bytes);
-        Assert.True(Job9App.Until(() => _device.Memory.AsSpan(config.ID, bytes.Length).SequenceEqual(bytes)));
-        Job9App.Shell.CommandDeviceDisconnect.Execute(null);
-        Assert.True(Job9App.Until(() => Factory.AppController.CurrentAppState == ApplicationStates.AllClosed));
+        Assert.True(TestHost.Until(() => _device.Memory.AsSpan(config.ID, bytes.Length).SequenceEqual(bytes)));
+        TestHost.Shell.CommandDeviceDisconnect.Execute(null);
+        Assert.True(TestHost.Until(() => Factory.AppController.CurrentAppState == ApplicationStates.AllClosed));
 
         var readBack = (VariableLoggingConfig)OpenWithShell().ValvarioFirmware.FindVariableByName("DataLoggingConfig");
         Assert.Equal(counts, readBack.DataSetCounts);
