@@ -21,8 +21,7 @@ namespace CyreZa
 		private string _currentColour = "";
 
 		/// <summary>
-		/// When true and the data logger status is anything but None, the value comes from the log
-		/// instead of the live reading.
+		/// When true, the value comes from the log at the cursor instead of the live reading.
 		/// </summary>
 		public bool ShowLoggedValues { get; set; }
 		public IRuntime Runtime { get { return _runtime; } }
@@ -98,7 +97,7 @@ namespace CyreZa
 
 			string displayValue;
 			string displayColor;
-			if (ShowLoggedValues == true && Factory.DataLogger.Status != DataLoggingStatus.Stopped)
+			if (ShowLoggedValues == true)
 			{
 				try
 				{

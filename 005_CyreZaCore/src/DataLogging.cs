@@ -308,9 +308,17 @@ namespace CyreZa.Core
             }
 
             // Seconds must be zero before the first sample so that the initial values are stamped
-            // at time 0.
+            // at time 0: the stopwatch is zeroed and stays stopped until that sample is taken.
             Seconds = 0;
             SessionCounter++;
+            _stopwatch.Reset();
+
+            // Status is set before the timer starts; LoggingStarted's handlers clear the logged
+            // series, so it is raised before the first sample.
+            Status = DataLoggingStatus.Recording;
+
+            var e = new LoggingEventArgs(Status, SessionCounter, Seconds, MilliSeconds, LiveVisibleRange);
+            LoggingStarted?.Invoke(this, e);
 
             //Do the first log as 0
             if (_appController?.CurrentDevice?.Firmware?.Runtimes?.Runtimes != null)
@@ -322,9 +330,8 @@ namespace CyreZa.Core
                 }
             }
 
-            // The stopwatch restarts only after the first sample, so later samples are measured
+            // The stopwatch starts only after the first sample, so later samples are measured
             // from this point.
-            _stopwatch.Reset();
             _stopwatch.Start();
 
             //Start the timer if we are doing fixed intervals only
@@ -333,13 +340,6 @@ namespace CyreZa.Core
                 _timerLogging.Interval = IntervalMillis;
                 _timerLogging.Start();
             }
-            
-            // Status is set after the timer starts; ticks that fire before this line log nothing,
-            // because OnLoggingInterval checks Recording.
-            Status = DataLoggingStatus.Recording;
-
-            var e = new LoggingEventArgs(Status, SessionCounter, Seconds, MilliSeconds, LiveVisibleRange);
-            LoggingStarted?.Invoke(this, e);
         }
 
 

@@ -1289,6 +1289,8 @@ namespace CyreZa.Core
             if (opened)
             {
                 DataLogging.Instance().LoadLoggingLayout(fileType.FullPath);
+                // As in SaveLoggingLayoutAs, the device remembers the layout path.
+                _appController.CurrentDevice?.LoggingLayoutPath = fileType.FullPath;
             }
         }
 

@@ -119,10 +119,12 @@ namespace CyreZa.Core
             _logging.Status = DataLoggingStatus.Stopped;
 
             // Returns a new LogFile object that points at the saved path and type and shares the
-            // written data.
+            // written series. Its data is its own, as LogFile.FilePath reads Data.FilePath.
             LogFile saveFile = Factory.CreateLogFile(filePath, DataLogFileTypes.ValvarioLogFile);
             saveFile.DeviceType = newLogFile.DeviceType;
-            saveFile.Data = newLogFile.Data;
+            var source = newLogFile.Data;
+            saveFile.Data = new LogFileData { FilePath = filePath, DataType = source.DataType, DataSize = source.DataSize, TimeStamp = source.TimeStamp, StartTime = source.StartTime, EndTime = source.EndTime, MetaData = source.MetaData };
+            foreach (var series in source.DataSeriesCollection.Values) saveFile.Data.AddSeries(series);
 
             return saveFile;
         }
@@ -217,7 +219,8 @@ namespace CyreZa.Core
                             if (data.MetaData.DeviceSerialNumber > 0)
                                 writer.WriteLine($"#" + $"Serial: {data.MetaData.DeviceSerialNumber}");
                             if (data.MetaData.Comment.HasData())
-                                writer.WriteLine("#" + $"{data.MetaData.Comment}");
+                                foreach (var commentLine in data.MetaData.Comment.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
+                                    writer.WriteLine("#" + commentLine);
                         }
                     }
 

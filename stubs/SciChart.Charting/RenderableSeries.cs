@@ -1,9 +1,15 @@
 // Stands in for SciChart.Charting (SciChart.Charting.Visuals.RenderableSeries, .PointMarkers,
 // .PaletteProviders, SciChart.Charting.Model.ChartSeries): the series a surface shows, their view
-// models and point markers. Nothing is drawn; the settings are kept and the vertical-slice hit test
-// works on the data. Written from the callers (ValvarioRenderable*Series, ChartTimePlot, ...).
+// models, the SeriesBinding markup that hands a surface its view models' series, and point markers.
+// Nothing is drawn; the settings are kept and the vertical-slice hit test works on the data.
+// Written from the callers (ValvarioRenderable*Series, ChartTimePlot, ChartScatterPlot, ...).
+using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Windows;
+using System.Windows.Data;
+using System.Windows.Markup;
 using System.Windows.Media;
+using SciChart.Charting.Model.ChartSeries;
 using SciChart.Charting.Model.DataSeries;
 using SciChart.Charting.Visuals;
 using SciChart.Charting.Visuals.PaletteProviders;
@@ -99,6 +105,35 @@ namespace SciChart.Charting.Visuals.RenderableSeries
     /// </summary>
     public class FastLineRenderableSeries : BaseRenderableSeries
     {
+    }
+
+    /// <summary>
+    /// Binds a surface's RenderableSeries to a view model's collection of series view models: each
+    /// time the collection is set, the surface gets one series per view model, holding its data and
+    /// visibility.
+    /// </summary>
+    public class SeriesBinding : MarkupExtension, IValueConverter
+    {
+        private readonly string _path;
+
+        /// <summary>Binds to the view models' collection at the path.</summary>
+        public SeriesBinding(string path)
+        {
+            _path = path;
+        }
+
+        /// <inheritdoc/>
+        public override object ProvideValue(IServiceProvider serviceProvider) =>
+            new Binding(_path) { Converter = this }.ProvideValue(serviceProvider);
+
+        /// <inheritdoc/>
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+            new ObservableCollection<IRenderableSeries>((value as IEnumerable<IRenderableSeriesViewModel> ?? [])
+                .Select(vm => new FastLineRenderableSeries { DataSeries = (vm as BaseRenderableSeriesViewModel)?.DataSeries, IsVisible = vm.IsVisible }));
+
+        /// <inheritdoc/>
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
+            throw new NotSupportedException();
     }
 }
 

@@ -112,6 +112,7 @@ public class Job11LoggingTests
         logging.Stop();
 
         var recorded = Points(rpm.LoggedSeries);
+        Assert.Equal((0f, 1000f), recorded[0]);
         Assert.Equal(new float[] { 1000, 2000 }, recorded.Select(p => p.V).Distinct());
         Assert.Equal(recorded.OrderBy(p => p.T), recorded);
         Assert.InRange(recorded[^1].T, logging.Seconds - 0.01f, logging.Seconds + 0.01f);
@@ -154,11 +155,11 @@ public class Job11LoggingTests
     }
 
     [Fact]
-    public void CsvImportsIntoSeriesByTheOptionsAndAnEmptyCsvIsRefused()
+    public void CsvImportsIntoSeriesByTheOptionsIsSavedAsAndExportedBackAndAnEmptyCsvIsRefused()
     {
         OpenDevice();
         var csv = Path.Combine(Dir, "bench.csv");
-        File.WriteAllText(csv, "#Device: Bench\n#Serial: 77\nRpm;Time;Tps\n1000;0;5\n1100;500;6.5\nshort;row\n1200;1000;7\n");
+        File.WriteAllText(csv, "#Device: Bench\n#Serial: 77\n#Bench run\n#Dyno 2\nRpm;Time;Tps\n1000;0;5\n1100;500;6.5\nshort;row\n1200;1000;7\n");
         TestHostProxy.CsvOptions = new CsvImportOptions { Delimiter = ';', TimeChannel = 1, TimeUnits = CsvTimeUnits.Milliseconds, CommentChar = "#" };
         var logging = Factory.DataLogger;
 
@@ -171,6 +172,21 @@ public class Job11LoggingTests
         Assert.Equal(new[] { 5f, 6.5f, 7f }, Points(data, "Tps").Select(p => p.V));
         Assert.Equal(1, data.DataSeriesCollection["Tps"].Decimals);
         Assert.Equal(("Bench", 77u, 1f), (data.MetaData.TargetDeviceName, data.MetaData.DeviceSerialNumber, data.Duration));
+
+        // Save As and Export, as FileHandler runs them once the file is picked.
+        var handler = new LogFileHandler();
+        var mlf = Path.Combine(Dir, "bench_saved.mlf");
+        var saved = handler.SaveLogFile(file, mlf, TestHostProxy.Progress())!;
+        logging.AddLogFile(saved);
+        Assert.Equal(mlf, saved.FilePath);
+        Assert.EndsWith("bench.csv", file.FilePath);
+        Assert.Contains(saved, logging.LogFiles);
+        var exported = Path.Combine(Dir, "bench_export.csv");
+        Assert.True(handler.SaveCsvLogFile(file, exported, TestHostProxy.Progress()));
+        TestHostProxy.CsvOptions = new CsvImportOptions { Delimiter = ',', TimeChannel = 0, CommentChar = "#" };
+        var again = Factory.Files.ImportLogFileFromCsv(exported);
+        Assert.Equal(Points(data, "Rpm"), Points(again, "Rpm"));
+        Assert.Equal(Points(data, "Tps"), Points(again, "Tps"));
 
         var empty = Path.Combine(Dir, "empty.csv");
         File.WriteAllText(empty, "");
