@@ -68,6 +68,9 @@ public class MainModule : IModule
     containerRegistry.RegisterForNavigation<CANStudioView, CanStudio> ();
     containerRegistry.RegisterForNavigation<CANNetworkTreeView, CanNetworkTreeViewModel> ();
     containerRegistry.RegisterForNavigation<CanMessageEditView, CanMessageEditViewModel> ();
+    containerRegistry.RegisterForNavigation<CanNetworkEditView, CanNetworkItemEditViewModel<CanNetwork>> ();
+    containerRegistry.RegisterForNavigation<CanNodeEditView, CanNetworkItemEditViewModel<CanNetworkNode>> ();
+    containerRegistry.RegisterForNavigation<CanSignalEditView, CanNetworkItemEditViewModel<CanNetworkSignal>> ();
 
     containerRegistry.RegisterForNavigation<InputOutputConfigView, InputOutputConfigViewModel> ();
     containerRegistry.RegisterForNavigation<InputConfigView, InputConfigViewModel> ();

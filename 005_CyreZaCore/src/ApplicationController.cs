@@ -466,6 +466,7 @@ namespace CyreZa.Core
             else if (interfaceType == CanInterfaceTypes.PeakCAN)
                 CanInterface = Factory.PeakCanInterface;
 
+            CanInterface?.SetConfig(CanConfig.Read());
             CanInterface?.StartScanningForHardware();
         }
         public IRuntime FindRuntime(int id, string device = null)

@@ -219,7 +219,8 @@ namespace CyreZa.Core
             else if (!this.IsSigned && this.Length > 16)
             {
                 // Unsigned fields from 17 to 32 bits are read as UInt32, and 9 to 16 bits as
-                // UInt16.
+                // UInt16; fewer than 32 bits are padded to the 4 bytes ToUInt32 reads.
+                Array.Resize(ref converted, 4);
                 val = BitConverter.ToUInt32(converted);
             }
             else if (this.IsSigned && this.Length == 16)

@@ -65,6 +65,11 @@ public class Job8CanAdapterTests : IDisposable
         PCANBasic.GetValue(BusSimulation.ChannelHandle, TPCANParameter.PCAN_IO_DIGITAL_VALUE, out uint pins, 4);
         Assert.Equal(0x14u, pins & 0x14u);
         Assert.Equal($"{StringsGeneral.CANConnected} (250 Kbps, TR, {StringsGeneral.Silent})", _shell.CanStatusText);
+
+        // The adapter chosen next runs at the applied rate too.
+        _shell.UseKvaser = true;
+        Assert.True(Job8Host.Connected(_shell));
+        Assert.Equal(Kvaser.CanLib.Canlib.canBITRATE_250K, Kvaser.CanLib.BusSimulation.Bitrate);
     }
 
     [Fact]

@@ -95,6 +95,25 @@ public class Job8CanToolTests : IDisposable
         }
     }
 
+    [Fact]
+    public void WideUnsignedSignalDecodes()
+    {
+        var signal = new RuntimeCAN(null, 1, "Wide", "W", Valvario.Common.RuntimeTypes.UInt32) { StartBit = 0, Length = 24 };
+        var frame = new CanDataStd { Id = 0x100, Dlc = 3 };
+        new byte[] { 0x40, 0xE2, 0x01 }.CopyTo(frame.Bytes, 0);
+        Factory.AppController.SetAppState(ApplicationStates.CanStudioOpen);
+        try
+        {
+            Assert.True(signal.OnCanMessageReceived(frame));
+            // Least significant byte first: 0x01E240.
+            Assert.Equal(123456, signal.RawValue);
+        }
+        finally
+        {
+            Factory.AppController.SetAppState(ApplicationStates.AllClosed);
+        }
+    }
+
     /// <summary>
     /// The tree as text: each item's type and label, a message's CAN id and a signal's placing.
     /// </summary>

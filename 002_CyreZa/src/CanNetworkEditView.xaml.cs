@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace CyreZa
+{
+    public partial class CanNetworkEditView : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the XAML; no data context is set here.
+        /// </summary>
+        public CanNetworkEditView()
+        {
+            InitializeComponent();
+        }
+    }
+}
