@@ -78,8 +78,6 @@ namespace CyreZa
         public bool FilterCANWhileDeviceConnected { get; set; } = AppConfig.FilterCANWhileDeviceConnected;
         /// <summary>See <see cref="AppConfig.UsbFastBaudRateEnabled"/>.</summary>
         public bool UsbFastBaudRateEnabled { get; set; } = AppConfig.UsbFastBaudRateEnabled;
-        /// <summary>Serial port of the USB link (Comms/SerialPort); empty tries each port.</summary>
-        public string SerialPort { get; set; } = AppConfig.Read("Comms", "SerialPort", "");
         #endregion
 
         public OptionsViewModel()
@@ -123,7 +121,6 @@ namespace CyreZa
 
             AppConfig.FilterCANWhileDeviceConnected = FilterCANWhileDeviceConnected;
             AppConfig.UsbFastBaudRateEnabled = UsbFastBaudRateEnabled;
-            AppConfig.Write("Comms", "SerialPort", SerialPort ?? "");
 
             base.ButtonOK();
         }

@@ -294,19 +294,20 @@ namespace CyreZa.Core
             return AppStateMachine.SetState(newState);
         }
         /// <summary>
-        /// The previous device is closed before the new one is stored, and a forced collection
-        /// follows only when a device was replaced.
+        /// The new device is stored before the previous one is closed, so the replaced device's
+        /// close leaves the new one's cal file alone; a forced collection follows only when a
+        /// device was replaced.
         /// </summary>
         public void SetDevice(IValvarioDevice newDevice)
         {
-            bool deviceWasAlreadyOpen = CurrentDevice != null;
-
-            CurrentDevice?.Close();
-
-            if (deviceWasAlreadyOpen)
-                GC.Collect();
+            var oldDevice = CurrentDevice;
 
             CurrentDevice = newDevice;
+
+            oldDevice?.Close();
+
+            if (oldDevice != null)
+                GC.Collect();
 
             // NewDeviceLoaded is raised on a background task, so subscribers must marshal to the
             // UI thread themselves.

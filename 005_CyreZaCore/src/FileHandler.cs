@@ -716,9 +716,9 @@ namespace CyreZa.Core
 
                 if (response == DialogThreeButtons.Button3)
                 {
-                    // Save-as receives the same closing options, so a close or exit requested
-                    // through it is carried out after its save completes.
-                    if (!SaveCalFileAs(closingOptions))
+                    // Save-as receives the closing options and CloseFile, so the close (and an
+                    // exit requested through it) is carried out after its save completes.
+                    if (!SaveCalFileAs(closingOptions | ClosingOptions.CloseFile))
                     {
                         return false;
                     }

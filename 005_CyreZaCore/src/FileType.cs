@@ -179,8 +179,9 @@ namespace CyreZa.Core
 		private void DeviceBase_DeviceClosed(object sender, DeviceEventArgs e)
 		{
 			// Only the path is reset; the session directory is kept so the next dialog still opens
-			// in the same folder.
-			_fullPath = "";
+			// in the same folder. A device replaced by another (SetDevice) leaves the new one's path.
+			if (Factory.AppController.CurrentDevice == null || Factory.AppController.CurrentDevice == e.Device)
+				_fullPath = "";
 		}
 
 		private void FileHandler_FileClosedEvent(object sender, FileEventArgs e)

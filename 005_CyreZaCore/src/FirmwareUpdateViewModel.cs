@@ -342,7 +342,7 @@ namespace CyreZa.Core
             Uploading = true;
             CanChooseFiles = false;
             RaisePropertyChanged(string.Empty);
-            AppendUploadText($"{StringsGeneral.FirmwareUpdatingDeviceTo}: {SelectedFile.VersionString}");
+            AppendUploadText(string.Format(StringsGeneral.FirmwareUpdatingDeviceTo, SelectedFile.VersionString));
             _device.UpdateFirmware(SelectedFile.FilePath);
         }
 

@@ -602,7 +602,11 @@ namespace CyreZa.Core
             Firmware?.Dispose();
             Firmware = null;
             Factory.WaitingDialogs.CloseWaitingDialog();
-            Factory.Files.CloseCalFile(ClosingOptions.SkipSave);
+            // A device replaced by another (SetDevice) leaves the new device's cal file open.
+            if (Factory.AppController.CurrentDevice == null || Factory.AppController.CurrentDevice == this)
+            {
+                Factory.Files.CloseCalFile(ClosingOptions.SkipSave);
+            }
 #pragma warning disable CS8622 // Nullability of reference types in type of parameter doesn't match the target delegate (possibly because of nullability attributes).
             // DeviceClosed is raised a second time here, after the cal file is closed. Subscribers
             // receive it twice per Close.

@@ -2147,6 +2147,11 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
     protected override void OnFirmwareDefinitionLoaded(bool loadedOk)
     {
         base.OnFirmwareDefinitionLoaded(loadedOk);
+        if (!loadedOk)
+        {
+            return;
+        }
+
         pPauseDetection = true;
         Comms.SetMaxQueueLength(-1, COMMS_QUEUE_LENGTH);
         if (ConnectComms()) 

@@ -965,6 +965,11 @@ public abstract class uPDM4 : ValvarioDeviceBase
 		SendCommand(Commands.ResetToDefault, data);
 	}
 
+	public override void ClearErrorCodes()
+	{
+		SendCommand(Commands.FaultReset);
+	}
+
 	public override void StageVariableForUpdate(VariableDataPacket dataPacket)
 	{
 		// Packets are queued only once connected. SendVariableUpdates additionally requires

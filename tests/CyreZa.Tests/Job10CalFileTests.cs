@@ -10,10 +10,13 @@ public class Job10CalFileTests
     private static string TempFile(string extension) => Path.Combine(Path.GetTempPath(), $"j10_{Guid.NewGuid():N}.{extension}");
 
     /// <summary>Opens the file as CommandOpenCal does after its dialog, waiting for the background load.</summary>
-    private static bool Open(string path)
+    private static bool Open(string path, bool overOpenFile = false)
     {
-        // From AllClosed: a file already open is closed first.
-        Factory.Files.CloseCalFile(ClosingOptions.SkipSave);
+        // From AllClosed: a file already open is closed first; from CalFileOpen it is opened over.
+        if (!overOpenFile)
+        {
+            Factory.Files.CloseCalFile(ClosingOptions.SkipSave);
+        }
         var opened = new TaskCompletionSource<bool>();
         EventHandler<FileEventArgs> onOpened = (_, _) => opened.TrySetResult(true);
         EventHandler<FileEventArgs> onClosed = (_, _) => opened.TrySetResult(false);
@@ -61,6 +64,26 @@ public class Job10CalFileTests
         }
         Assert.True(Open(raw));
         Assert.Equal(6500, ((IValvarioFirmware)Factory.AppController.CurrentDevice.Firmware).FindVariableByID(1)!.RawValue);
+        Factory.Files.CloseCalFile(ClosingOptions.SkipSave);
+    }
+
+    [Fact]
+    public void CalFileOpenedOverAnOpenOneBringsItsDeviceAndPath()
+    {
+        var device = Job10Device.Load();
+        TestDialogs.Install();
+        var first = TempFile("mcf");
+        Assert.True(new XMLHandler().WriteCalSettingsToXML(device, first));
+        ((IValvarioFirmware)device.Firmware).FindVariableByID(1)!.UpdateRawValue(7000);
+        var second = TempFile("mcf");
+        Assert.True(new XMLHandler().WriteCalSettingsToXML(device, second));
+        Assert.True(Open(first));
+        var replaced = Factory.AppController.CurrentDevice;
+
+        Assert.True(Open(second, overOpenFile: true));
+        Assert.NotSame(replaced, Factory.AppController.CurrentDevice);
+        Assert.Equal(7000, ((IValvarioFirmware)Factory.AppController.CurrentDevice.Firmware).FindVariableByID(1)!.RawValue);
+        Assert.Equal(second, AppConfig.WorkingFilePath);
         Factory.Files.CloseCalFile(ClosingOptions.SkipSave);
     }
 

@@ -14,7 +14,13 @@ public class Job10TuningTests
         var dialogs = TestDialogs.Install();
         var path = Path.Combine(Path.GetTempPath(), $"j10_{Guid.NewGuid():N}.mcf");
         new XMLHandler().WriteCalSettingsToXML(Job10Device.Load(), path);
+        // The new device is announced on a background task; the pages built after must not see it.
+        using var loaded = new ManualResetEventSlim();
+        EventHandler<DeviceEventArgs> handler = (_, _) => loaded.Set();
+        Factory.AppController.NewDeviceLoaded += handler;
         Assert.True(new XMLHandler().ReadCalSettingsFromXML(path, "mcf", TestHostProxy.Progress()));
+        Assert.True(loaded.Wait(5000));
+        Factory.AppController.NewDeviceLoaded -= handler;
         var regions = Job10Regions.Install();
         var device = Factory.AppController.CurrentDevice;
         return (device, (IValvarioFirmware)device.Firmware, dialogs, regions);

@@ -54,19 +54,7 @@ public class Job9DeviceTests : IDisposable
         _asserts.Dispose();
     }
 
-    private static IValvarioDevice? Available()
-    {
-        var manager = Factory.AppController.CommsManager;
-        manager.AvailableDevicesLock.EnterReadLock();
-        try
-        {
-            return manager.AvailableDevices.FirstOrDefault(d => d.BaseAddress == Updm4OnBus.Base);
-        }
-        finally
-        {
-            manager.AvailableDevicesLock.ExitReadLock();
-        }
-    }
+    private static IValvarioDevice? Available() => Job9App.Available(d => d.BaseAddress == Updm4OnBus.Base);
 
     /// <summary>A download ends asking for the update counter (command 41).</summary>
     private int Downloads => _device.Commands.Count(c => c[0] == 41);
@@ -195,6 +183,17 @@ public class Job9DeviceTests : IDisposable
 
         dialog.CommandResetToDefault.Execute(null);
         Assert.True(Job9App.Until(() => _device.Commands.Any(c => c[0] == 200)));
+    }
+
+    [Fact]
+    public void ClearDtcsSendsTheFaultResetCommand()
+    {
+        OpenWithShell();
+
+        Job9App.Shell.CommandClearDeviceErrorCodes.Execute(null);
+
+        // FaultReset is command 1.
+        Assert.True(Job9App.Until(() => _device.Commands.Any(c => c[0] == 1)));
     }
 
     [Fact]

@@ -1,7 +1,9 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using CyreZa.Core;
+using Microsoft.Win32.SafeHandles;
 using Peak.Can.Basic;
 using Peak.Can.Basic.BackwardCompatibility;
 using Prism.Regions;
@@ -58,6 +60,21 @@ internal static class Job9App
 
     public static bool Until(Func<bool> condition, int timeout = 5000) => SpinWait.SpinUntil(condition, timeout);
 
+    /// <summary>The first device the comms manager lists as available that matches.</summary>
+    public static IValvarioDevice? Available(Func<IValvarioDevice, bool> match)
+    {
+        var manager = Factory.AppController.CommsManager;
+        manager.AvailableDevicesLock.EnterReadLock();
+        try
+        {
+            return manager.AvailableDevices.FirstOrDefault(match);
+        }
+        finally
+        {
+            manager.AvailableDevicesLock.ExitReadLock();
+        }
+    }
+
     private static ShellViewModel Start()
     {
         TestUiFactory.Install();
@@ -67,6 +84,9 @@ internal static class Job9App
         // The µPDM4 part of Devices.CreateDeviceSignatures (the rev 1 bootloader looks its device up).
         Devices.DeviceSignatureList.Add(Factory.CreateDeviceSignature(CyreZa.Core.DeviceTypes.uPDM4, 2));
         Devices.DeviceSignatureList.Add(Factory.CreateDeviceSignature(CyreZa.Core.DeviceTypes.uPDM4, 1));
+        // The MVIC part; CommsManager.LoadDevices then makes each signature's device discoverable.
+        Devices.DeviceSignatureList.Add(Factory.CreateDeviceSignature(CyreZa.Core.DeviceTypes.MVIC, 1));
+        Factory.AppController.CommsManager.LoadDevices();
         Factory.PeakCanInterface.SetAppLogger(Factory.Logger);
         Factory.PeakCanInterface.Init();
         Factory.PeakCanInterface.SetConfig(CanConfig.Read());
@@ -184,4 +204,126 @@ internal sealed class ReleaseAsserts : IDisposable
     }
 
     public void Dispose() => Trace.Listeners.AddRange(_removed);
+}
+
+/// <summary>
+/// Plays an MVIC with firmware 1.2.7 at the far end of a pseudo-terminal, whose slave the
+/// Comms/SerialPort setting names while it plays. It answers in the program's own framing
+/// (<see cref="SerialCommsData"/>) the ping, its device config, the runtime and variable id lists
+/// (runtimes 1 and 2, variables 1 and 2 of <see cref="Job10Device.Definition"/>) and a bulk read
+/// of those variables; other requests go unanswered. The master needs no set-up: the program's
+/// SerialPort makes the line raw when it opens the slave.
+/// </summary>
+internal sealed class MvicOnPty : IDisposable
+{
+    public const uint Serial = 4321;
+    public const ushort ShiftRpm = 6500;
+    public const byte Launch = 1;
+
+    private static readonly DeviceConfigInfo Config = new()
+    {
+        DeviceId = (ushort)CyreZa.Core.DeviceTypes.MVIC,
+        SerialNumber = Serial,
+        FirmwareVersion = new VersionInfo(1, 2, 7),
+        RuntimesCount = 2,
+        RuntimesListSize = 16,
+        RuntimesDataBufferSize = 3,
+    };
+
+    private readonly FileStream _master;
+    private volatile bool _answering = true;
+
+    [DllImport("libc")] private static extern int posix_openpt(int flags);
+    [DllImport("libc")] private static extern int grantpt(int fd);
+    [DllImport("libc")] private static extern int unlockpt(int fd);
+    [DllImport("libc")] private static extern IntPtr ptsname(int fd);
+
+    public MvicOnPty()
+    {
+        _ = Job9App.Shell;
+        // Other tests of the collection install their own host.
+        TestUiFactory.Install();
+        Factory.SetDialogs(Job9App.Dialogs);
+        // The comms manager looks for devices only while nothing is open.
+        Factory.Files.CloseCalFile(ClosingOptions.SkipSave);
+        Job10Device.WriteDefinition();
+        // O_RDWR | O_NOCTTY
+        var fd = posix_openpt(0x102);
+        Assert.True(fd >= 0 && grantpt(fd) == 0 && unlockpt(fd) == 0);
+        _master = new FileStream(new SafeFileHandle(fd, true), FileAccess.ReadWrite, 0);
+        AppConfig.Write("Comms", "SerialPort", Marshal.PtrToStringAnsi(ptsname(fd))!);
+        new Thread(Play) { IsBackground = true }.Start();
+    }
+
+    public static IValvarioDevice? Available() => Job9App.Available(d => d.DeviceType == CyreZa.Core.DeviceTypes.MVIC);
+
+    public void Dispose()
+    {
+        _answering = false;
+        AppConfig.Write("Comms", "SerialPort", "");
+        if (Factory.AppController.CurrentDevice != null)
+        {
+            Factory.AppController.AppStateMachine.CloseDevice();
+            Job9App.Until(() => Factory.AppController.CurrentAppState == ApplicationStates.AllClosed);
+        }
+        Job9App.Until(() => Available() == null);
+        _master.Dispose();
+    }
+
+    private void Play()
+    {
+        var buffer = new byte[SerialCommsData.BufferSize];
+        var headerSize = SerialCommsData.HeaderSize;
+        while (true)
+        {
+            try
+            {
+                _master.ReadExactly(buffer, 0, headerSize);
+                var request = ByteConverter.BytesToStruct<CommsHeaderInfo>(buffer);
+                _master.ReadExactly(buffer, headerSize, request.DataLength);
+                if (_answering) Answer(request);
+            }
+            catch (IOException)
+            {
+                // The program has closed the port: the master reads nothing until it opens it again.
+                Thread.Sleep(20);
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+        }
+    }
+
+    private void Answer(CommsHeaderInfo header)
+    {
+        (MixedVar32 B, MixedVar32 C, byte[] Data)? answer = (header.Command, header.SubCommandA) switch
+        {
+            (CommsCommand.ccDetect, _) => (new MixedVar32(Serial), new MixedVar32(), []),
+            (CommsCommand.ccReadDeviceConfig, _) => (new MixedVar32(), new MixedVar32(), ByteConverter.StructToBytes(Config)),
+            (CommsCommand.ccRuntimes, (byte)RuntimeSubCommandsA.rscaNormalList) =>
+                (new MixedVar32((ushort)0, (ushort)2), new MixedVar32((ushort)2, (ushort)2), [1, 0, 2, 0]),
+            (CommsCommand.ccVariables, (byte)VariableSubCommandsA.vscaReadList) => (new MixedVar32(2), new MixedVar32(0), [1, 0, 0, 0, 2, 0, 0, 0]),
+            (CommsCommand.ccVariables, (byte)VariableSubCommandsA.vscaReadBulk) =>
+                (new MixedVar32(1), new MixedVar32(0), [.. BitConverter.GetBytes(ShiftRpm), Launch]),
+            _ => null,
+        };
+        if (answer is not var (b, c, data))
+        {
+            return;
+        }
+
+        // A ping is answered with the device type; every other answer keeps the request's sub-command.
+        if (header.Command == CommsCommand.ccDetect)
+        {
+            header.SubCommandA = (byte)CyreZa.Core.DeviceTypes.MVIC;
+        }
+        header.SubCommandB = b;
+        header.SubCommandC = c;
+        header.DataLength = (ushort)data.Length;
+        var reply = new SerialCommsData();
+        reply.Serialise(ref header, data, data.Length);
+        reply.GenerateCheckSum();
+        _master.Write(reply.Bytes, 0, reply.Length);
+    }
 }
