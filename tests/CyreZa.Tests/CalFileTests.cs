@@ -3,17 +3,20 @@ using Valvario.Common;
 
 namespace CyreZa.Tests;
 
-/// <summary>Cal files: a cal file saved, opened back and closed, and the ways an open is refused.</summary>
+/// <summary>Cal files: a cal file saved, opened back (also over an open one) and closed, and the ways an open is refused.</summary>
 [Collection("App")]
 public class CalFileTests
 {
     private static string TempFile(string extension) => Path.Combine(Path.GetTempPath(), $"cal_{Guid.NewGuid():N}.{extension}");
 
     /// <summary>Opens the file as CommandOpenCal does after its dialog, waiting for the background load.</summary>
-    private static bool Open(string path)
+    private static bool Open(string path, bool overOpenFile = false)
     {
-        // From AllClosed: a file already open is closed first.
-        Factory.Files.CloseCalFile(ClosingOptions.SkipSave);
+        // From AllClosed: a file already open is closed first; from CalFileOpen it is opened over.
+        if (!overOpenFile)
+        {
+            Factory.Files.CloseCalFile(ClosingOptions.SkipSave);
+        }
         var opened = new TaskCompletionSource<bool>();
         EventHandler<FileEventArgs> onOpened = (_, _) => opened.TrySetResult(true);
         EventHandler<FileEventArgs> onClosed = (_, _) => opened.TrySetResult(false);
@@ -32,7 +35,7 @@ public class CalFileTests
     }
 
     [Fact]
-    public void SavedCalFileOpensBackZippedAndRawAndCloses()
+    public void SavedCalFileOpensBackZippedAndRawOverItAndCloses()
     {
         var device = TestMvic.Load();
         ((IValvarioFirmware)device.Firmware).FindVariableByID(1)!.UpdateRawValue(6500);
@@ -47,20 +50,22 @@ public class CalFileTests
         Assert.Equal(zipped, AppConfig.WorkingFilePath);
         Assert.False(Variable.SaveToFileRequired);
 
-        Assert.True(Factory.Files.CloseCalFile(ClosingOptions.SkipSave));
-        Assert.Null(Factory.AppController.CurrentDevice);
-        Assert.Equal("", AppConfig.WorkingFilePath);
-
-        // The same cal XML as a raw file, the older form the reader still takes.
+        // The same cal XML as a raw file, the older form the reader still takes, opened over the
+        // open one: its device and path replace the first's.
         var raw = TempFile("mcf");
         using (var entry = FileHandler.ExtractStreamFromZip(zipped, FileHandler.ValvarioCalKey))
         using (var file = File.Create(raw))
         {
             entry.CopyTo(file);
         }
-        Assert.True(Open(raw));
+        Assert.True(Open(raw, overOpenFile: true));
+        Assert.NotSame(opened, Factory.AppController.CurrentDevice);
         Assert.Equal(6500, ((IValvarioFirmware)Factory.AppController.CurrentDevice.Firmware).FindVariableByID(1)!.RawValue);
-        Factory.Files.CloseCalFile(ClosingOptions.SkipSave);
+        Assert.Equal(raw, AppConfig.WorkingFilePath);
+
+        Assert.True(Factory.Files.CloseCalFile(ClosingOptions.SkipSave));
+        Assert.Null(Factory.AppController.CurrentDevice);
+        Assert.Equal("", AppConfig.WorkingFilePath);
     }
 
     [Fact]

@@ -68,19 +68,6 @@ public class CoreVariableTests
     }
 
     [Fact]
-    public void CalFileValueLoadsAsSavedValue()
-    {
-        var variable = NewScaledShort();
-        var doc = new XmlDocument();
-        doc.LoadXml($"<Variable ID=\"10\" DataType=\"{variable.DataType}\" Value=\"250\" />");
-
-        variable.LoadFromCalFile(doc.DocumentElement!);
-
-        Assert.Equal(250, variable.RawValue);
-        Assert.False(variable.SaveRequired);
-    }
-
-    [Fact]
     public void DevicePacketsMatchRepliesByAddressTypeAndSentBytes()
     {
         // A 2-byte write as the serial devices send it, and the reply as the CAN device returns

@@ -53,19 +53,7 @@ public class DeviceTests : IDisposable
         _asserts.Dispose();
     }
 
-    private static IValvarioDevice? Available()
-    {
-        var manager = Factory.AppController.CommsManager;
-        manager.AvailableDevicesLock.EnterReadLock();
-        try
-        {
-            return manager.AvailableDevices.FirstOrDefault(d => d.BaseAddress == Updm4OnBus.Base);
-        }
-        finally
-        {
-            manager.AvailableDevicesLock.ExitReadLock();
-        }
-    }
+    private static IValvarioDevice? Available() => TestHost.Available(d => d.BaseAddress == Updm4OnBus.Base);
 
     /// <summary>A download ends asking for the update counter (command 41).</summary>
     private int Downloads => _device.Commands.Count(c => c[0] == 41);
@@ -100,19 +88,6 @@ public class DeviceTests : IDisposable
 
         Assert.Equal(300, device.ValvarioFirmware.FindVariableByName("CurrentLimit").RawValue);
         Assert.Equal(7, device.ValvarioFirmware.FindVariableByName("SoftStart").RawValue);
-    }
-
-    [Fact]
-    public void DisconnectClosesTheDevice()
-    {
-        var device = OpenWithShell();
-
-        TestHost.Shell.CommandDeviceDisconnect.Execute(null);
-
-        Assert.True(TestHost.Until(() => Factory.AppController.CurrentAppState == ApplicationStates.AllClosed));
-        Assert.Null(Factory.AppController.CurrentDevice);
-        Assert.Null(device.Firmware);
-        Assert.Equal(DeviceEditModes.Closed, device.EditingMode);
     }
 
     [Fact]
@@ -197,6 +172,17 @@ public class DeviceTests : IDisposable
     }
 
     [Fact]
+    public void ClearDtcsSendsTheFaultResetCommand()
+    {
+        OpenWithShell();
+
+        TestHost.Shell.CommandClearDeviceErrorCodes.Execute(null);
+
+        // FaultReset is command 1.
+        Assert.True(TestHost.Until(() => _device.Commands.Any(c => c[0] == 1)));
+    }
+
+    [Fact]
     public void DtcRegisterBitShowsAsItsErrorCode()
     {
         OpenWithShell();
@@ -214,9 +200,10 @@ public class DeviceTests : IDisposable
     }
 
     [Fact]
-    public void LoggingSetUpWrittenToTheDeviceIsReadBackTheSame()
+    public void LoggingSetUpWrittenToTheDeviceIsReadBackTheSameAfterADisconnect()
     {
-        var config = (VariableLoggingConfig)OpenWithShell().ValvarioFirmware.FindVariableByName("DataLoggingConfig");
+        var device = OpenWithShell();
+        var config = (VariableLoggingConfig)device.ValvarioFirmware.FindVariableByName("DataLoggingConfig");
         // Two channels at 10 Hz and one at 100 Hz, ids grouped by rate and ended by a zero id.
         var counts = new byte[VariableLoggingConfig.RATE_COUNT];
         counts[(int)LoggingRates.Rate10Hz] = 2;
@@ -232,6 +219,9 @@ public class DeviceTests : IDisposable
         Assert.True(TestHost.Until(() => _device.Memory.AsSpan(config.ID, bytes.Length).SequenceEqual(bytes)));
         TestHost.Shell.CommandDeviceDisconnect.Execute(null);
         Assert.True(TestHost.Until(() => Factory.AppController.CurrentAppState == ApplicationStates.AllClosed));
+        Assert.Null(Factory.AppController.CurrentDevice);
+        Assert.Null(device.Firmware);
+        Assert.Equal(DeviceEditModes.Closed, device.EditingMode);
 
         var readBack = (VariableLoggingConfig)OpenWithShell().ValvarioFirmware.FindVariableByName("DataLoggingConfig");
         Assert.Equal(counts, readBack.DataSetCounts);

@@ -37,12 +37,7 @@ public class LoggingTests
         {
             // DataLogging subscribed first, so it has handled the new device when this is set.
             _ = Factory.DataLogger;
-            using var loaded = new ManualResetEventSlim();
-            EventHandler<DeviceEventArgs> handler = (_, _) => loaded.Set();
-            Factory.AppController.NewDeviceLoaded += handler;
-            Factory.AppController.SetDevice(_device);
-            Assert.True(loaded.Wait(5000));
-            Factory.AppController.NewDeviceLoaded -= handler;
+            TestHost.AfterDeviceAnnounced(() => Factory.AppController.SetDevice(_device));
         }
         return _rpm!;
     }
@@ -169,8 +164,12 @@ public class LoggingTests
         Assert.True(handler.SaveCsvLogFile(file, exported, TestHostProxy.Progress()));
         TestDialogs.Instance.Answers[nameof(IDialogs.ShowCsvImportOptions)] = new CsvImportOptions { Delimiter = ',', TimeChannel = 0, CommentChar = "#" };
         var again = Factory.Files.ImportLogFileFromCsv(exported);
-        Assert.Equal(Points(data, "Rpm"), Points(again, "Rpm"));
-        Assert.Equal(Points(data, "Tps"), Points(again, "Tps"));
+        var fromMlf = Factory.Files.OpenLogFile(mlf);
+        foreach (var name in new[] { "Rpm", "Tps" })
+        {
+            Assert.Equal(Points(data, name), Points(again, name));
+            Assert.Equal(Points(data, name), Points(fromMlf, name));
+        }
 
         var empty = Path.Combine(Dir, "empty.csv");
         File.WriteAllText(empty, "");
@@ -178,38 +177,10 @@ public class LoggingTests
     }
 
     [Fact]
-    public void SavedLogAndItsCsvExportReadBackTheSameAndALogWithNoSeriesIsNotSaved()
+    public void LogWithNoSeriesIsNeitherSavedNorExported()
     {
         OpenDevice();
-        var data = new LogFileData { DataType = 10, DataSize = 4 };
-        data.MetaData.TargetDeviceName = "uPDM4";
-        foreach (var (name, scale) in new[] { ("Rpm", 1000f), ("Tps", 0.5f) })
-        {
-            var series = Factory.CreateLoggingSeries(name, 1, name);
-            for (int i = 0; i < 4; i++)
-            {
-                series.Append(i * 0.25f, i * scale);
-            }
-            data.AddSeries(series);
-        }
-        var log = Factory.CreateLogFile(Path.Combine(Dir, "source.mlf"))!;
-        log.Data = data;
         var handler = new LogFileHandler();
-
-        var mlf = Path.Combine(Dir, "saved.mlf");
-        Assert.NotNull(handler.SaveLogFile(log, mlf, TestHostProxy.Progress()));
-        var csv = Path.Combine(Dir, "export.csv");
-        Assert.True(handler.SaveCsvLogFile(log, csv, TestHostProxy.Progress()));
-
-        var fromMlf = Factory.Files.OpenLogFile(mlf);
-        var fromCsv = handler.ImportLoggedDataFromCsv(csv, new CsvImportOptions { Delimiter = ',', CommentChar = "#", TimeChannel = 0 });
-        foreach (var name in new[] { "Rpm", "Tps" })
-        {
-            Assert.Equal(Points(data, name), Points(fromMlf, name));
-            Assert.Equal(Points(data, name), Points(fromCsv, name));
-        }
-        Assert.Equal("uPDM4", fromCsv!.MetaData.TargetDeviceName);
-
         var nothing = Factory.CreateLogFile(Path.Combine(Dir, "nothing.mlf"))!;
         nothing.Data = new LogFileData();
         Assert.Null(handler.SaveLogFile(nothing, nothing.FilePath, TestHostProxy.Progress()));

@@ -8,14 +8,7 @@ namespace CyreZa.Tests;
 public class ShellTests
 {
     /// <summary>Region and view of the last navigation the program requested.</summary>
-    private static (string Region, string View) LastNavigation
-    {
-        get
-        {
-            var navigation = TestHost.Navigations.Last();
-            return (navigation.Region, navigation.View);
-        }
-    }
+    private static (string, string) LastNavigation => TestHost.Navigations.Select(n => (n.Region, n.View)).Last();
 
     [Fact]
     public void MenusMoveBetweenStatesAndTheMachineRefusesTheRest()
@@ -107,7 +100,6 @@ public class ShellTests
         using var listChanged = new ManualResetEventSlim();
         EventHandler onChanged = (_, _) => listChanged.Set();
         comms.AvailableDevicesListChanged += onChanged;
-        comms.Start();
         try
         {
             Factory.AppController.SetAppState(ApplicationStates.ScriptingOpen);
@@ -122,7 +114,6 @@ public class ShellTests
         }
         finally
         {
-            comms.Stop();
             comms.AvailableDevicesListChanged -= onChanged;
             Factory.AppController.SetAppState(ApplicationStates.AllClosed);
         }
@@ -139,19 +130,13 @@ public class ShellTests
         AppConfig.Write("Paths", "GaugeLayoutPath_updm4", layoutPath);
         AppConfig.Write("Paths", "UserDeviceFileInitDir", dir);
 
-        using var deviceLoaded = new ManualResetEventSlim();
-        EventHandler<DeviceEventArgs> onLoaded = (_, _) => deviceLoaded.Set();
-        app.NewDeviceLoaded += onLoaded;
-        app.SetDevice(Factory.CreateDevice(CyreZa.Core.DeviceTypes.uPDM4, 2));
-        Assert.True(deviceLoaded.Wait(2000));
-        app.NewDeviceLoaded -= onLoaded;
+        TestHost.AfterDeviceAnnounced(() => app.SetDevice(Factory.CreateDevice(CyreZa.Core.DeviceTypes.uPDM4, 2)));
 
         new GaugesViewModel().LoadGaugesLayout();
         GaugesViewModel.Layout.MarkAsUnsaved();
         var userDevice = new UserDevice("BenchDevice");
         app.UserDevices.AddUserDevice(userDevice);
         Factory.DataLogger.Start();
-        app.CommsManager.Start();
         using var listChanged = new ManualResetEventSlim();
         EventHandler onChanged = (_, _) => listChanged.Set();
         try

@@ -216,7 +216,8 @@ internal static class TestHost
 
     /// <summary>
     /// Starts Core the first time; each test begins with fresh dialogs (<see cref="TestDialogs"/>)
-    /// as the program is after its start: no device (one a test left open is dropped) and AllClosed.
+    /// as the program is after its start: no device (one a test left open is dropped), AllClosed,
+    /// and the comms manager running.
     /// </summary>
     public static ShellViewModel Start()
     {
@@ -224,6 +225,8 @@ internal static class TestHost
         var shell = _shell.Value;
         typeof(ApplicationController).GetProperty(nameof(ApplicationController.CurrentDevice))!.SetValue(Factory.AppController, null);
         Factory.AppController.SetAppState(ApplicationStates.AllClosed);
+        // A test may have stopped the comms manager that ShellView.OnLoaded starts.
+        Factory.AppController.CommsManager.Start();
         return shell;
     }
 
@@ -235,6 +238,9 @@ internal static class TestHost
         // The µPDM4 part of Devices.CreateDeviceSignatures (the rev 1 bootloader looks its device up).
         Devices.DeviceSignatureList.Add(Factory.CreateDeviceSignature(CyreZa.Core.DeviceTypes.uPDM4, 2));
         Devices.DeviceSignatureList.Add(Factory.CreateDeviceSignature(CyreZa.Core.DeviceTypes.uPDM4, 1));
+        // The MVIC part; CommsManager.LoadDevices then makes each signature's device discoverable.
+        Devices.DeviceSignatureList.Add(Factory.CreateDeviceSignature(CyreZa.Core.DeviceTypes.MVIC, 1));
+        Factory.AppController.CommsManager.LoadDevices();
         foreach (var adapter in Adapters)
         {
             adapter.SetAppLogger(Factory.Logger);
@@ -245,10 +251,7 @@ internal static class TestHost
         Factory.AppController.SetCanInterface(CanConfig.SelectedCanInterface);
         Join(nameof(ValvarioDeviceBase.DeviceOpening), "OnDeviceOpening");
         Join(nameof(ValvarioDeviceBase.DeviceOpened), "OnDeviceOpened");
-        var shell = new ShellViewModel(TestHostProxy.Create<IDialogService>(), Factory.Dialogs, Regions);
-        // ShellView.OnLoaded starts the comms manager.
-        Factory.AppController.CommsManager.Start();
-        return shell;
+        return new ShellViewModel(TestHostProxy.Create<IDialogService>(), Factory.Dialogs, Regions);
     }
 
     private static void Join(string deviceEvent, string controllerHandler)
@@ -271,6 +274,41 @@ internal static class TestHost
     {
         try { return condition(); } catch (Exception e) when (e is NullReferenceException or InvalidOperationException) { return false; }
     }, timeout);
+
+    /// <summary>
+    /// Runs the action and waits until the controller has announced the device it set
+    /// (NewDeviceLoaded is raised on a background task).
+    /// </summary>
+    public static void AfterDeviceAnnounced(Action setDevice)
+    {
+        using var announced = new ManualResetEventSlim();
+        EventHandler<DeviceEventArgs> handler = (_, _) => announced.Set();
+        Factory.AppController.NewDeviceLoaded += handler;
+        try
+        {
+            setDevice();
+            Assert.True(announced.Wait(5000));
+        }
+        finally
+        {
+            Factory.AppController.NewDeviceLoaded -= handler;
+        }
+    }
+
+    /// <summary>The first device the comms manager lists as available that matches.</summary>
+    public static IValvarioDevice? Available(Func<IValvarioDevice, bool> match)
+    {
+        var manager = Factory.AppController.CommsManager;
+        manager.AvailableDevicesLock.EnterReadLock();
+        try
+        {
+            return manager.AvailableDevices.FirstOrDefault(match);
+        }
+        finally
+        {
+            manager.AvailableDevicesLock.ExitReadLock();
+        }
+    }
 
     /// <summary>
     /// The program builds its data paths with Windows separators ("…\Device\updm4\…"); here such a

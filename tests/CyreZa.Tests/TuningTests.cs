@@ -14,7 +14,8 @@ public class TuningTests
         var dialogs = TestDialogs.Install();
         var path = Path.Combine(Path.GetTempPath(), $"tuning_{Guid.NewGuid():N}.mcf");
         new XMLHandler().WriteCalSettingsToXML(TestMvic.Load(), path);
-        Assert.True(new XMLHandler().ReadCalSettingsFromXML(path, "mcf", TestHostProxy.Progress()));
+        // The new device is announced on a background task; the pages built after must not see it.
+        TestHost.AfterDeviceAnnounced(() => Assert.True(new XMLHandler().ReadCalSettingsFromXML(path, "mcf", TestHostProxy.Progress())));
         TestHostProxy.Of(TestHost.Regions).Calls.Clear();
         var device = Factory.AppController.CurrentDevice;
         return (device, (IValvarioFirmware)device.Firmware, dialogs);
