@@ -48,7 +48,7 @@ public class CanPeakTests : IDisposable
         // Bit error while receiving, in the data field, receive error count 5.
         Assert.True(BusSimulation.Push(1, TPCANMessageType.PCAN_MESSAGE_ERRFRAME, 1, 10, 5, 0));
 
-        Assert.True(SpinWait.SpinUntil(() => error != null, 2000));
+        Assert.True(TestHost.Until(() => error != null));
         Assert.Equal("CAN ErrorDuringReceive[5]: BitError: DataField", error);
         Assert.Equal(5, _peak.RxError);
     }
