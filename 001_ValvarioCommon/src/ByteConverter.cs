@@ -264,11 +264,9 @@ namespace Valvario.Common
 
             int bitEnd = bitStart + bitLength;
 
-            // maxBits is computed, but the loop is bounded by bitEnd. A range past the end of data
-            // throws from the array index.
             int maxBits = Math.Min(bitEnd, data.Length * 8);
             int count = 0;
-            for (int i = bitStart; i < bitEnd; i++)
+            for (int i = bitStart; i < maxBits; i++)
             {
                 int j = BitToBytePos(i);
                 int val = BitRead(data[j], i % 8);

@@ -31,6 +31,13 @@ namespace Valvario.CAN
             return SetInterfaceConfig(config);
         }
 
+        // Scanning stops when this adapter is switched away; its device is then free for the other one to find
+        public override void StopScanningForHardware()
+        {
+            base.StopScanningForHardware();
+            PeakCanBase.pPeakDeviceFound = false;
+        }
+
         // Overwrite base and use all channels
         public override int CheckInterfaceIsAvailable()
         {

@@ -66,6 +66,13 @@ namespace Valvario.CAN
         }
      
 
+        // Scanning stops when this adapter is switched away; its device is then free for the other one to find
+        public override void StopScanningForHardware()
+        {
+            base.StopScanningForHardware();
+            PeakCanBase.pValvarioDeviceFound = false;
+        }
+
         // Overwrite base and use all channels
         public override int CheckInterfaceIsAvailable()
         {

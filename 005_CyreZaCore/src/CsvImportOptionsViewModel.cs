@@ -18,7 +18,7 @@ public class CsvImportOptionsViewModel : BaseDialogViewModel
 
     private string? _selectedUserDevice;
 
-    private LoggedDevices _valvarioDeviceTypes = LoggedDevices.MTC;
+    private LoggedDevices _valvarioDeviceTypes = LoggedDevices.PraetorPTC;
 
     public CsvImportOptions ImportOptions { get; set; }
 

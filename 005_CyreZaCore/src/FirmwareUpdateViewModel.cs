@@ -233,6 +233,10 @@ namespace CyreZa.Core
         public void SetDevice(IValvarioDevice? device)
         {
             _device = device;
+            UploadText = "";
+            ProgressText = "";
+            UploadProgress = 0;
+            Uploading = false;
             if (_device != null)
             {
                 DeviceNameText = $"{StringsGeneral.Device}: {_device.Name}";
@@ -244,10 +248,6 @@ namespace CyreZa.Core
                 _device.NewDeviceMessage += OnNewDeviceMessage;
                 _device.RequestBootCodeVersion();
             }
-            UploadText = "";
-            ProgressText = "";
-            UploadProgress = 0;
-            Uploading = false;
             // An empty property name tells bindings that every property changed.
             base.RaisePropertyChanged(string.Empty);
         }
@@ -335,7 +335,7 @@ namespace CyreZa.Core
         private void UpdateFirmware()
         {
             if (SelectedFile == null) return;
-            if (!Factory.Dialogs.AskQuestion(title: "Update Firmware?", StringsGeneral.FirmwareUpdateConfirmation, StringsGeneral.Yes, StringsGeneral.No)) return;
+            if (!Factory.Dialogs.AskQuestion(title: "Update Firmware?", string.Format(StringsGeneral.FirmwareUpdateConfirmation, SelectedFile.VersionString), StringsGeneral.Yes, StringsGeneral.No)) return;
             // Handlers are attached before the upload starts so that no early bootloader status is
             // missed.
             AttachBootloader();

@@ -11,7 +11,7 @@ public enum LoggedDevices
     /// <summary>
     /// Values are device type numbers and are not in order; keep them as they are.
     /// </summary>
-    [Description("MTC")] MTC = 129,   // Logged Device MTC
+    [Description("MTC")] PraetorPTC = 129,   // Logged Device MTC
     [Description("μPDM4")] uPDM4 = 150,   // Logged Device uPDM4
     [Description("MVIC")] MVIC = 160,   // Logged Device MVIC
 }

@@ -1312,9 +1312,7 @@ namespace CyreZa.Core
                 xmlWriter.WriteAttributeString("CustomUnits", _customUnits);
             }
 
-            // Only the integer part is compared, so a multiplier such as 1.5 is not written and
-            // reads back as 1.
-            if ((int)Multiplier != 1)
+            if (Multiplier != 1)
             {
                 xmlWriter.WriteAttributeString("Mult", Multiplier.ToString());
             }

@@ -127,7 +127,7 @@ public class ShellViewModel : BindableBase, INavigationAware
                         brStr = "FD";
                     }
 
-                    if (_canInterface?.Config?.TerminationResistor == true)
+                    if (_canInterface is ValvarioCanFd && _canInterface.Config?.TerminationResistor == true)
                     {
                         trString = ", TR";
                     }
@@ -179,7 +179,7 @@ public class ShellViewModel : BindableBase, INavigationAware
             }
 
             var stTr = StringsGeneral.Off;
-            if (_canInterface?.Config?.TerminationResistor == true)
+            if (_canInterface is ValvarioCanFd && _canInterface.Config?.TerminationResistor == true)
             {
                 stTr = StringsGeneral.On;
             }

@@ -365,7 +365,7 @@ namespace CyreZa.Core
                 RaiseDeviceLostEvent(new DeviceEventArgs { Device = this, Message = CyreZa.Core.Languages.Errors.DeviceConnectionLost });
                 // The reconnection dialog is keyed by the type, name and unique id, so the
                 // discovery branch can close exactly this device's dialog.
-                if (Factory.AppController.AppStateMachine!.CurrentState == ApplicationStates.DeviceOpen)
+                if (Factory.AppController.AppStateMachine!.CurrentState == ApplicationStates.DeviceOpen && Factory.AppController.CurrentDevice == this)
                 {
                     OnDeviceLost();
                     Factory.Dialogs.ShowWaitingDialog(CyreZa.Core.Languages.StringsGeneral.SearchingForDevice,

@@ -48,6 +48,17 @@ namespace SciChart.Charting.Visuals.Axes
             set => SetValue(VisibleRangeProperty, value);
         }
 
+        /// <summary>Identifies the AxisTitle property.</summary>
+        public static readonly DependencyProperty AxisTitleProperty =
+            DependencyProperty.Register(nameof(AxisTitle), typeof(string), typeof(AxisBase));
+
+        /// <summary>The title written beside the axis.</summary>
+        public string AxisTitle
+        {
+            get => (string)GetValue(AxisTitleProperty);
+            set => SetValue(AxisTitleProperty, value);
+        }
+
         /// <inheritdoc/>
         public AutoRange AutoRange { get; set; }
     }

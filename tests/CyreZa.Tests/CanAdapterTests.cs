@@ -46,8 +46,11 @@ public class CanAdapterTests : IDisposable
     [Fact]
     public void AppliedBusConfigurationIsStoredAndReachesTheConnectedAdapter()
     {
-        TestHost.MakeValvarioBoard();
+        // Chosen after PEAK had found its adapter, the Valvario board is found once plugged in.
+        _shell.UsePeakCan = true;
+        Assert.True(TestHost.Connected(_shell));
         _shell.UseValvarioCan = true;
+        TestHost.MakeValvarioBoard();
         Assert.True(TestHost.Connected(_shell));
 
         var dialog = new TorriTiaConfigViewModel();
@@ -70,6 +73,8 @@ public class CanAdapterTests : IDisposable
         _shell.UseKvaser = true;
         Assert.True(TestHost.Connected(_shell));
         Assert.Equal(Kvaser.CanLib.Canlib.canBITRATE_250K, Kvaser.CanLib.BusSimulation.Bitrate);
+        // It has no termination resistor, so none is shown for it.
+        Assert.Equal($"{StringsGeneral.CANConnected} (250 Kbps, {StringsGeneral.Silent})", _shell.CanStatusText);
     }
 
     [Fact]

@@ -64,6 +64,7 @@ public class CanToolTests : IDisposable
             var recorded = studio.SelectedCanNetwork!;
             Assert.True(TestHost.Until(() => (recorded.FindItem("Message_256_Byte1") as CanNetworkSignal)?.RawValue == 0x01));
 
+            ((CanNetworkSignal)recorded.FindItem("Message_256_Byte1")!).Multiplier = 1.5;
             recorded.FilePath = path;
             Assert.True(Factory.Files.SaveCanNetwork(recorded));
             // What FileHandler.LoadCanNetwork reads once its file dialog returns the path.
@@ -79,8 +80,9 @@ public class CanToolTests : IDisposable
             var byte1 = (CanNetworkSignal)loaded.FindItem("Message_256_Byte1")!;
             BusSimulation.Push(0x100, Standard, 0x07, 0x08);
             Assert.True(TestHost.Until(() => byte1.RawValue == 0x08));
-            BusSimulation.Push(0x100, Standard, 0x07, 0x09);
-            Assert.True(TestHost.Until(() => byte1.RawValue == 0x09));
+            BusSimulation.Push(0x100, Standard, 0x07, 0x0A);
+            Assert.True(TestHost.Until(() => byte1.RawValue == 0x0A));
+            Assert.Equal(15, byte1.BaseValue);
         }
         finally
         {
@@ -96,17 +98,22 @@ public class CanToolTests : IDisposable
     }
 
     [Fact]
-    public void WideUnsignedSignalDecodes()
+    public void WideAndOverhangingUnsignedSignalsDecode()
     {
         var signal = new RuntimeCAN(null, 1, "Wide", "W", Valvario.Common.RuntimeTypes.UInt32) { StartBit = 0, Length = 24 };
-        var frame = new CanDataStd { Id = 0x100, Dlc = 3 };
-        new byte[] { 0x40, 0xE2, 0x01 }.CopyTo(frame.Bytes, 0);
+        var frame = new CanDataStd { Id = 0x100, Dlc = 8 };
+        new byte[] { 0x40, 0xE2, 0x01, 0, 0, 0, 0, 0xA0 }.CopyTo(frame.Bytes, 0);
         Factory.AppController.SetAppState(ApplicationStates.CanStudioOpen);
         try
         {
             Assert.True(signal.OnCanMessageReceived(frame));
             // Least significant byte first: 0x01E240.
             Assert.Equal(123456, signal.RawValue);
+            // A signal reaching past the frame's end takes the bits the frame has.
+            signal.StartBit = 60;
+            signal.Length = 16;
+            Assert.True(signal.OnCanMessageReceived(frame));
+            Assert.Equal(0x0A, signal.RawValue);
         }
         finally
         {
@@ -121,7 +128,7 @@ public class CanToolTests : IDisposable
         (item.SubItems ?? Array.Empty<ICanNetworkItem>()).SelectMany(child => Describe(child).Prepend(child switch
         {
             CanNetworkMessage message => $"{message.Label} [{message.MessageId}]",
-            CanNetworkSignal signal => $"{signal.Abbreviation} {signal.SignalName} id {signal.CanId} bits {signal.StartBit}+{signal.Length}",
+            CanNetworkSignal signal => $"{signal.Abbreviation} {signal.SignalName} id {signal.CanId} bits {signal.StartBit}+{signal.Length} x{signal.Multiplier}",
             _ => $"{child.ItemType} {child.Label}"
         }));
 

@@ -162,8 +162,12 @@ public class LoggingTests
         Assert.Contains(saved, logging.LogFiles);
         var exported = Path.Combine(Dir, "bench_export.csv");
         Assert.True(handler.SaveCsvLogFile(file, exported, TestHostProxy.Progress()));
-        TestDialogs.Instance.Answers[nameof(IDialogs.ShowCsvImportOptions)] = new CsvImportOptions { Delimiter = ',', TimeChannel = 0, CommentChar = "#" };
+        // Imported for the MTC, the dialog's first choice, it names the device a log recorded from an MTC names.
+        var forMtc = new CsvImportOptionsViewModel(exported);
+        forMtc.ButtonOK();
+        TestDialogs.Instance.Answers[nameof(IDialogs.ShowCsvImportOptions)] = forMtc.ImportOptions;
         var again = Factory.Files.ImportLogFileFromCsv(exported);
+        Assert.Equal(DeviceTypes.PraetorPTC.ToString(), again.MetaData.TargetDeviceName);
         var fromMlf = Factory.Files.OpenLogFile(mlf);
         foreach (var name in new[] { "Rpm", "Tps" })
         {

@@ -344,8 +344,7 @@ internal static class TestHost
 
     /// <summary>
     /// Makes the PCAN-USB device one of the maker's boards: the part number, about 5 V on the
-    /// analog input and pin 0 high. The PEAK adapter looks once, as its scan would, so that it
-    /// no longer holds the device.
+    /// analog input and pin 0 high.
     /// </summary>
     public static void MakeValvarioBoard()
     {
@@ -353,7 +352,6 @@ internal static class TestHost
         uint analog = 776, pins = 0x01;
         PCANBasic.SetValue(BusSimulation.ChannelHandle, TPCANParameter.PCAN_IO_ANALOG_VALUE, ref analog, 4);
         PCANBasic.SetValue(BusSimulation.ChannelHandle, TPCANParameter.PCAN_IO_DIGITAL_VALUE, ref pins, 4);
-        Factory.PeakCanInterface.CheckInterfaceIsAvailable();
     }
 
     /// <summary>
@@ -373,7 +371,5 @@ internal static class TestHost
         BusSimulation.BusStatus = TPCANStatus.PCAN_ERROR_OK;
         BusSimulation.PartNumber = "";
         Kvaser.CanLib.BusSimulation.AdapterPresent = true;
-        // The two PEAK-based adapters share whether one of them holds the device.
-        Factory.ValvarioCanInterface.CheckInterfaceIsAvailable();
     }
 }
