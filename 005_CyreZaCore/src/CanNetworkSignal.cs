@@ -127,7 +127,7 @@ namespace CyreZa.Core
             get => _decimals; 
             set 
             { 
-                SetProperty(ref _decimals, value); 
+                SetProperty(ref _decimals, value.LimitToRange(0, 15)); 
             } 
         }
 

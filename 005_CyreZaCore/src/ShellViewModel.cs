@@ -1666,15 +1666,8 @@ public class ShellViewModel : BindableBase, INavigationAware
 
     private void Device_DeviceLost(object sender, DeviceEventArgs e)
     {
+        // The device's own reconnection handles an open device's loss, so only the status changes.
         SetDeviceStatus();
-        // If this device is lost we should close the device.
-        if (_appController.CurrentAppState == ApplicationStates.DeviceOpen)
-        {
-            // The main window is dismissed only if the app was in DeviceOpen. A lost device while
-            // editing a cal file offline leaves the view as it is.
-            CloseMainWindow();
-            _appController.ClearDevice();
-        }
     }
 
     private void ValvarioDeviceBase_OnDevicePasswordChanged(object sender, DeviceEventArgs e)

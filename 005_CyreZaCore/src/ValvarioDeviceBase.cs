@@ -353,6 +353,9 @@ namespace CyreZa.Core
             // Searching.
             if (!discovered && pDiscovered)
             {
+                // Cleared first, so a second loss report while this one runs (the detection timer
+                // ticks again while the dialog waits on the UI thread) finds the device already lost.
+                pDiscovered = false;
                 if (Comms.ConnectionStatus == ConnectionStatuses.Connected)
                 {
                     Comms.ConnectionStatus = ConnectionStatuses.Lost;
@@ -402,7 +405,7 @@ namespace CyreZa.Core
                 Factory.Dialogs?.CloseWaitingDialog($"{WaitingDialogTypes.DeviceReconnection} {Name} {UniqueID}");
                 RaisePropertyChanged(string.Empty);
             }
-            // This is set last so both branches above can compare against the previous state.
+            // This is set last so the discovery branch above can compare against the previous state.
             pDiscovered = discovered;
         }
 

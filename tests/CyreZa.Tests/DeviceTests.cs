@@ -91,6 +91,27 @@ public class DeviceTests : IDisposable
     }
 
     [Fact]
+    public void AnOpenDeviceThatFallsSilentIsSearchedForAndReconnectsWhenItAnswers()
+    {
+        var device = OpenWithShell();
+        var key = $"{WaitingDialogTypes.DeviceReconnection} {device.Name} {device.UniqueID}";
+        bool Dialog(string name, int keyArg) =>
+            TestDialogs.Instance.Calls.Any(c => c.Name == name && (string?)c.Args[keyArg] == key);
+
+        _device.Answering = false;
+        Assert.True(TestHost.Until(() => Dialog(nameof(IDialogs.ShowWaitingDialog), 1), 6000));
+        Assert.Equal(ConnectionStatuses.Lost, device.Comms.ConnectionStatus);
+        Assert.Same(device, Factory.AppController.CurrentDevice);
+        TestDialogs.Instance.Calls.Clear();
+
+        _device.Answering = true;
+        Assert.True(TestHost.Until(() => Dialog(nameof(IDialogs.CloseWaitingDialog), 0)));
+        Assert.True(TestHost.Until(() => device.Comms.ConnectionStatus == ConnectionStatuses.Connected));
+        Assert.Equal(ApplicationStates.DeviceOpen, Factory.AppController.CurrentAppState);
+        Assert.Same(device, Factory.AppController.CurrentDevice);
+    }
+
+    [Fact]
     public void StoreSendsTheStoreCommandAndTheDeviceNoLongerNeedsStoring()
     {
         var device = OpenWithShell();
