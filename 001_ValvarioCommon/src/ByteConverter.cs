@@ -298,7 +298,7 @@ namespace Valvario.Common
             try
             {
                 ptr = Marshal.AllocHGlobal(size);
-                Marshal.StructureToPtr(str, ptr, true);
+                Marshal.StructureToPtr(str, ptr, false);
                 Marshal.Copy(ptr, arr, 0, size);
             }
             finally
@@ -324,7 +324,7 @@ namespace Valvario.Common
             try
             {
                 ptr = Marshal.AllocHGlobal(size);
-                Marshal.StructureToPtr(str, ptr, true);
+                Marshal.StructureToPtr(str, ptr, false);
                 var temp = new Span<byte>(ptr.ToPointer(), size);
                 temp.CopyTo(bytes);
             }
