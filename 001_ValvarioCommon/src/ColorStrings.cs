@@ -93,9 +93,8 @@ namespace Valvario.Common
 			Color col = Color.FromName(colourName);
 			int argbColour = col.ToArgb();
 
-			// The "x00000000" format has no lowercase-hex meaning, so this produces a custom
-			// numeric string rather than hex.
-			return "#" + argbColour.ToString("x00000000");
+			// The "x8" format produces lowercase hex padded to eight digits.
+			return "#" + argbColour.ToString("x8");
 		}
 
 		public static string GetStatusColour(string baseColourName)
