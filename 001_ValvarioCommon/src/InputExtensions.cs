@@ -436,8 +436,8 @@ namespace Valvario.Common
 			try
 			{
 				// Unparsable entries do not throw. TryParse sets f to 0 on failure, so bad entries
-				// become 0 rather than NaN.
-				return Array.ConvertAll<string, float>(str.Split(delimiter), _str => { float f = float.NaN; float.TryParse(_str, out f); return f; });
+				// are set back to NaN.
+				return Array.ConvertAll<string, float>(str.Split(delimiter), _str => { float f = float.NaN; if (!float.TryParse(_str, out f)) { f = float.NaN; } return f; });
 			}
 			catch
 			{
