@@ -130,14 +130,14 @@ namespace Valvario.Common
         }
 
         /// <summary>
-        /// Strips trailing digits, then trims. The loop never tests index 0, so an all-digit string
-        /// keeps its first character. An empty string gives Substring(0, 0).
+        /// Strips trailing digits, then trims. An all-digit string becomes empty. An empty string
+        /// gives Substring(0, 0).
         /// </summary>
         public static string RemoveTrailingNumbers(this string s)
         {
-            int lastIndex = s.Length - 1;
+            int lastIndex = -1;
 
-            for (int i = s.Length - 1; i > 0; i--)
+            for (int i = s.Length - 1; i >= 0; i--)
             {
                 char c = s[i];
                 if (c < '0' || c > '9')
