@@ -432,7 +432,7 @@ namespace CyreZa
                 InsertCell(key);
                 return;
             }
-            if ((colIndex >= 0) && (colIndex < AxisSize))
+            if ((colIndex >= 0) && (colIndex < AxisSize) && (AxisRuntime != null))
             {
                 DirectEntryView dView = new DirectEntryView();
                 dView.Owner = System.Windows.Application.Current.MainWindow;
@@ -564,6 +564,10 @@ namespace CyreZa
         /// </summary>
         public void ClearAllCells()
         {
+            if (AxisRuntime is null)
+            {
+                return;
+            }
             AxisValues.Clear();
             // The axis is never left empty: one value, display 0 converted to base units, remains.
             AxisValues.Add(AxisRuntime.GetBaseValue(0));
@@ -577,25 +581,25 @@ namespace CyreZa
         public void GenerateAxis()
         {
             // Validate
-            if (!GenerateIsValid)
+            if (!GenerateIsValid || AxisRuntime is null)
             {
                 return;
             }
 
+            var availableCells = _parentViewModel.AvailableAxisCells + AxisSize;
             AxisValues.Clear();
             // The loop below stops at whichever comes first: the max, the list capacity or the
-            // parent's free cells. For example, min 0, step 250 and max 1000 give 0, 250, 500, 750
+            // parent's free cells plus this axis's own. For example, min 0, step 250 and max 1000 give 0, 250, 500, 750
             // and 1000 when enough cells are free.
-            var availableCells = _parentViewModel.AvailableAxisCells;
 
             int i = 0;
 
-            for (var val = _gMin; (val <= _gMax) && (i < AxisValues.Capacity) && (i<availableCells); i++)
+            for (var val = (decimal)_gMin; (val <= (decimal)_gMax) && (i < AxisValues.Capacity) && (i<availableCells); i++)
             {
                 // Generated values are entered in display units and stored in base units, like
                 // manual entries.
-                AxisValues.Add(AxisRuntime.GetBaseValue(val));
-                val += _gStep;
+                AxisValues.Add(AxisRuntime.GetBaseValue((double)val));
+                val += (decimal)_gStep;
             }
             // If no value was generated, one display-0 value is kept so the axis is not empty.
             if (AxisValues.Count < 1)
