@@ -49,8 +49,9 @@ namespace CyreZa
                     TraceDataGrid.Items.Add(frame);
                     FramesCountTextBlock.Text = (TraceDataGrid.Items.Count).ToString();
                     // Uses only the millisecond part of the timestamp, 0 to 999, so the delta
-                    // resets every second. Example: last 900, now 50 gives -850 and no scroll.
+                    // wraps every second. Example: last 900, now 50 gives 150.
                     double delta = frame.TimeStamp.Milliseconds - _lastScrollTime;
+                    if (delta < 0) delta += 1000;
                     if (_vm.AutoScroll && delta > 200)
                     {
                         _scrollViewer?.ScrollToEnd();
