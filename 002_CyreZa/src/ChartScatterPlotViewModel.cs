@@ -492,6 +492,7 @@ public class ChartScatterPlotViewModel : BaseChartViewModel
 		// one suspended surface update.
 		Factory.Task.Run(() =>
 		{
+			lock (_scatterLock)
 			foreach (ValvarioRenderableScatterSeries s in ValvarioRenderableScatters)
 			{
 				// Updates from the data provider are paused before rebuilding, so live appends do
@@ -576,7 +577,6 @@ public class ChartScatterPlotViewModel : BaseChartViewModel
                 // The throttle is released only after the new points are in place.
                 _canRefresh = true;
 
-                _refreshPending = false;
                 ChartIsLoading = false;
 			}
 
@@ -584,7 +584,10 @@ public class ChartScatterPlotViewModel : BaseChartViewModel
 			// X range moved since it was captured, so the chart always ends on data for the
 			// current view.
 			if (_refreshPending || !xRange.Equals(SharedXVisibleRange))
+			{
+				_refreshPending = false;
 				LoadLoggedSeriesData();
+			}
 		});
 				 
 	}
