@@ -47,7 +47,7 @@ namespace CyreZa
 
             if (_gaugeConfig != null)
             {
-                foreach (var runtime in _gaugeConfig.Runtimes)
+                foreach (var runtime in _gaugeConfig.Runtimes ?? [])
                 {
                     runtime.Reset();
                 }

@@ -69,7 +69,7 @@ namespace CyreZa
 
             if (_dialGaugeConfig != null)
             {
-                foreach (var runtime in _gaugeConfig.Runtimes)
+                foreach (var runtime in _gaugeConfig.Runtimes ?? [])
                 {
                     runtime.Reset();
                 }

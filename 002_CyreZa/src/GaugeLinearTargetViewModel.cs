@@ -165,7 +165,7 @@ namespace CyreZa
 
             if (_gaugeConfig != null)
             {
-                foreach (var runtimeRef in _gaugeConfig.Runtimes)
+                foreach (var runtimeRef in _gaugeConfig.Runtimes ?? [])
                 {
                     runtimeRef.Reset();
                 }

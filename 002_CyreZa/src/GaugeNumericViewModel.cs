@@ -70,9 +70,12 @@ namespace CyreZa
 
             if (_gaugeConfig != null)
             {
-                foreach (var runtimeRef in _gaugeConfig.Runtimes)
+                if (_gaugeConfig.Runtimes != null)
                 {
-                    runtimeRef.Reset();
+                    foreach (var runtimeRef in _gaugeConfig.Runtimes)
+                    {
+                        runtimeRef.Reset();
+                    }
                 }
 
                 if (_gaugeConfig.Runtimes?.Count > 0)
