@@ -68,8 +68,8 @@ namespace CyreZa
             // line list while it is being replaced.
             lock (seriesLock)
             {
-                _renderableLines = new ObservableCollection<ValvarioRenderableFifoSeries>();
-                _renderableSeries = new ObservableCollection<IRenderableSeries>();
+                var renderableLines = new ObservableCollection<ValvarioRenderableFifoSeries>();
+                var renderableSeries = new ObservableCollection<IRenderableSeries>();
                 // Number of points each line keeps to cover the time range; 10 s at a 50 ms
                 // interval gives 200 points.
                 int historyLength = (int)(TimeRange * 1000 / Interval);
@@ -81,10 +81,13 @@ namespace CyreZa
                     if (runtimeRef != null)
                     {
                         ValvarioRenderableFifoSeries chartLine = ValvarioRenderableFifoSeries.CreateFifoSeries(runtimeRef, Interval, historyLength);
-                        _renderableLines.Add(chartLine);
-                        _renderableSeries.Add(chartLine.RenderableSeries);
+                        renderableLines.Add(chartLine);
+                        renderableSeries.Add(chartLine.RenderableSeries);
                     }
                 }
+
+                _renderableLines = renderableLines;
+                _renderableSeries = renderableSeries;
 
                 if (VisibleRuntimes != null)
                 {
