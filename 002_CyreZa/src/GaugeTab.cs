@@ -110,14 +110,18 @@ public class GaugeTab : BindableBase, IGaugeTab, IXmlReadWritable, IDisposable
             foreach (XmlNode node in gaugesNode?.SelectNodes("Gauge")!)
             {
                 IGauge? gauge = Factory.CreateGauge(this, node);
-                // CreateGauge may return null, and the null-forgiving operator lets a null gauge
-                // into the list.
-                AddGauge(gauge!);
+                // CreateGauge may return null; such a gauge is skipped.
+                if (gauge is not null)
+                    AddGauge(gauge);
             }
         }
 
         foreach (XmlNode node in tabNode.SelectNodes("Gauge")!)
-            AddGauge(Factory.CreateGauge(this, node)!);
+        {
+            IGauge? gauge = Factory.CreateGauge(this, node);
+            if (gauge is not null)
+                AddGauge(gauge);
+        }
 
         lock (triggerLock)
         {
