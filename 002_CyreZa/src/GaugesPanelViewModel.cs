@@ -31,8 +31,9 @@ namespace CyreZa
         }
 
         /// <summary>
-        /// Height comes from the lowest-starting gauge plus its own height, with 100 used when no
-        /// gauge is below the top; e.g. gauges at Top 0 and Top 300 with height 150 give 450.
+        /// Height reaches the lowest bottom edge of any gauge, and at least the lowest-starting gauge
+        /// plus its own height, with 100 used when no gauge is below the top; e.g. gauges at Top 0
+        /// and Top 300 with height 150 give 450.
         /// </summary>
         public double PanelHeight
         {
@@ -40,15 +41,17 @@ namespace CyreZa
             {
                 double maxBottom = 0;
                 double correspondingHeight = 100;
+                double maxExtent = 0;
                 foreach (IGauge item in Gauges)
                 {
+                    maxExtent = Math.Max(maxExtent, item.Top + item.Height);
                     if (item.Top > maxBottom)
                     {
                         maxBottom = item.Top;
                         correspondingHeight = item.Height;
                     }
                 }
-                return maxBottom + correspondingHeight +0;
+                return Math.Max(maxBottom + correspondingHeight +0, maxExtent);
             }
         }
 
@@ -62,15 +65,17 @@ namespace CyreZa
             {
                 double rightPosition = 0;
                 double correspondingWidth = 100;
+                double maxExtent = 0;
                 foreach (IGauge item in Gauges)
                 {
+                    maxExtent = Math.Max(maxExtent, item.Left + item.Width);
                     if (item.Left > rightPosition)
                     {
                         rightPosition = item.Left;
                         correspondingWidth = item.Width;
                     }
                 }
-                return rightPosition + correspondingWidth + 0;
+                return Math.Max(rightPosition + correspondingWidth + 0, maxExtent);
             }
         }
 
