@@ -96,17 +96,13 @@ namespace CyreZa
 
             // Name is assigned through the property, so loading marks the layout as unsaved.
             Name = XMLParser.AttributeToString(tabNode, "Name", "New Tab");
-            // The ID is read but WriteSelfToXML never writes it, so reloaded tabs get -1 here.
+            // The ID is read here; tabs saved without one get -1.
             ID = XMLParser.AttributeToInt(tabNode, "ID", -1);
             Device = XMLParser.AttributeToString(tabNode, "Device");
 
             // Only the last View element is kept when several are present.
             foreach (XmlNode node in tabNode.SelectNodes(@"View"))
                 View = Factory.CreateLoggingView(node, ParentLayout, this);            
-        }
-        ~LoggingTab()
-        {
-            Dispose();
         }
 
         #endregion
@@ -154,6 +150,8 @@ namespace CyreZa
                 xmlWriter.WriteAttributeString("Name", Name);
             else
                 xmlWriter.WriteAttributeString("Name", "Untitled Tab");
+
+            xmlWriter.WriteAttributeString("ID", XmlConvert.ToString(ID));
 
             if (Device.HasData())
                 xmlWriter.WriteAttributeString("Device", Device);

@@ -87,13 +87,6 @@ public class LoggingLayout : ILoggingLayout, IXmlReadWritable, IDisposable
 
     private readonly object tabsLock = new();
 
-    /// <inheritdoc />
-    ~LoggingLayout()
-    {
-        // The finalizer disposes the tabs too, so this can run on the finalizer thread.
-        Dispose();
-    }
-
     /// <summary>
     ///     Sets <see cref="SaveRequired" /> to true.
     /// </summary>
