@@ -171,10 +171,6 @@ namespace CyreZa
                 PlotProperties = new SharedPlotProperties(ParentLayout);
             }
         }        
-        ~LoggingChart()
-        {
-            Dispose();
-        }
 
         #endregion
 
@@ -324,7 +320,7 @@ namespace CyreZa
         }
         public void Dispose()
         {
-            // Guarded so the finalizer and an explicit call do not dispose twice.
+            // Guarded so a repeated call does not dispose twice.
             if (!disposed)
             {
                 Clear();

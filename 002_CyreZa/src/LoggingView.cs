@@ -214,7 +214,7 @@ namespace CyreZa
 
         ~LoggingView()
         {
-            Dispose();
+            Dispose(false);
         }
 
         /// <summary>
@@ -571,9 +571,18 @@ namespace CyreZa
         #region IDisposable Support
         public void Dispose()
         {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        private void Dispose(bool disposing)
+        {
             if (!disposed)
             {
-                Clear();
+                if (disposing)
+                {
+                    Clear();
+                }
                 disposed = true;
             }
         }
