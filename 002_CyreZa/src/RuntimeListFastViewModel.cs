@@ -289,7 +289,8 @@ namespace CyreZa
             {
                 // Removal always targets the live firmware runtimes, whatever source the list is
                 // showing.
-                _appController?.CurrentDevice?.Firmware?.Runtimes?.RemoveRuntime(SelectedItem.Runtime);
+                if (SelectedItem != null)
+                    _appController?.CurrentDevice?.Firmware?.Runtimes?.RemoveRuntime(SelectedItem.Runtime);
                 // Runs before SelectedItem is cleared, so the deleted label can still be read for
                 // the log.
                 Factory.Logger.Log($"Deleted Runtime: {SelectedItem?.Runtime?.Label}", LogLevel.Informative);
@@ -395,6 +396,7 @@ namespace CyreZa
         private void OnCanStudioChanged(object? sender, ICanNetwork e)
         {
             OnDeviceOrAppStateChanged();
+            Factory.RunDispatcherAction(InitList);
         }
 
         private void OnAppStateStateChanged(object? sender, AppStateEventArgs e)
@@ -416,6 +418,7 @@ namespace CyreZa
         public void OnNavigatedFrom(NavigationContext navigationContext)
         {
             _appController.NewDeviceLoaded -= OnNewDeviceLoaded;
+            _appController.AppStateMachine.StateChanged -= OnAppStateStateChanged;
             _logging.LogFileLoaded -= OnLogFileLoaded;
             _logging.LoggingStopped -= OnLoggingStopped;
 
