@@ -32,9 +32,14 @@ namespace CyreZa
 
             DataContext = _vm;
 
-            // This subscription is never removed, so the static controller keeps this view alive
-            // for as long as the controller lives.
-            Factory.AppController.RequestChangeFocusedView += OnRequestChangeFocusedView;
+            // Subscribed only while the view is loaded, so the static controller does not keep
+            // closed views alive.
+            Loaded += (s, e) =>
+            {
+                Factory.AppController.RequestChangeFocusedView -= OnRequestChangeFocusedView;
+                Factory.AppController.RequestChangeFocusedView += OnRequestChangeFocusedView;
+            };
+            Unloaded += (s, e) => Factory.AppController.RequestChangeFocusedView -= OnRequestChangeFocusedView;
         }
 
         /// <summary>

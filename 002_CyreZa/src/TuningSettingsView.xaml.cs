@@ -26,8 +26,6 @@ namespace CyreZa
 
             Loaded += OnLoaded;
             Unloaded += OnUnloaded;
-
-            Factory.AppController.RequestChangeFocusedView += OnRequestChangeFocusedView;
         }
 
         /// <summary>
@@ -85,12 +83,13 @@ namespace CyreZa
 
         void OnLoaded(object sender, RoutedEventArgs e)
         {
+            Factory.AppController.RequestChangeFocusedView += OnRequestChangeFocusedView;
             _viewModel.OnLoaded();
         }
 
         void OnUnloaded(object sender, RoutedEventArgs e)
         {
-
+            Factory.AppController.RequestChangeFocusedView -= OnRequestChangeFocusedView;
             _viewModel.OnUnloaded();
         }
 
