@@ -2043,14 +2043,14 @@ namespace CyreZa
             if (Table.SizeX > 1 && yMin == 0)
             {
                 yMin = 1;
-                yMax = Table.SizeY+1;
+                yMax = Table.SizeY;
             }
 
             // Selecting the header column stands for whole rows in the same way.
             if (Table.SizeY > 1 && xMin == 0)
             {
                 xMin = 1;
-                xMax = Table.SizeX+1;
+                xMax = Table.SizeX;
             }
 
             xMin = xMin - HeaderColumns;
@@ -2350,7 +2350,7 @@ namespace CyreZa
                 for (int x = 0; x < clipboardColumnCount; x++)
                 {
                     // Stop if this row is shorter than the first row
-                    if (newVals.Length < clipboardColumnCount)
+                    if (newVals.Length < clipboardColumnCount + sourceOffsetX)
                     {
                         break;
                     }
