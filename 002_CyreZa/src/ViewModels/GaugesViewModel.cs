@@ -189,6 +189,10 @@ public class GaugesViewModel : BindableBase, IDisposable
         {
             CurrentTab = GaugeTabs[0];
         }
+        if (wasRunning)
+        {
+            _refreshTimer?.Start();
+        }
     }
 
     /// <summary>
@@ -281,10 +285,15 @@ public class GaugesViewModel : BindableBase, IDisposable
     {
         // The timer stays stopped even for a null device, and LoadGaugeTabs is skipped in that
         // case.
+        var wasRunning = _refreshTimer?.Enabled ?? false;
         _refreshTimer?.Stop();
         if (e.Device == null)  
             return;
         LoadGaugeTabs();
+        if (wasRunning)
+        {
+            _refreshTimer?.Start();
+        }
         // Navigation triggers are rebuilt after the list is reloaded, since they belong to the
         // newly loaded tabs.
         foreach (var tab in GaugeTabs)
@@ -328,7 +337,7 @@ public class GaugesViewModel : BindableBase, IDisposable
 
     public void OnLoaded()
     {
-        // Refresh only starts once the view is loaded, and LoadGaugeTabs stops it.
+        // Refresh only starts once the view is loaded, and LoadGaugeTabs pauses it while reloading.
         _refreshTimer?.Start();
     }
 
