@@ -216,7 +216,7 @@ public abstract class CANFrameBase : BindableBase, ICanMessage, IDisposable
         get
         {
             // Decimal values are padded to a width of 3 so the columns line up with each other.
-            string fmtString = (ShowValuesInHex) ? "X2" : "3";
+            string fmtString = (ShowValuesInHex) ? "X2" : "D3";
             string result = "";
 
             var sourceBytes = Bytes;
