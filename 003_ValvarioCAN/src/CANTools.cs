@@ -39,9 +39,11 @@ namespace Valvario.CAN
             }
 
             uint mask = 0;
-            // The mask is built from the difference, not the bits that vary across the range; min
-            // 0x100 and max 0x103 give diff 3, so the two lowest bits end up 0.
-            uint diff = (uint)(max.LimitTo_29Bit() - min.LimitTo_29Bit());
+            // The mask is built from the bits that vary across the range: every bit below the
+            // highest bit where min and max differ; min 0x100 and max 0x103 give diff 3, so the
+            // two lowest bits end up 0.
+            uint diff = (uint)(max.LimitTo_29Bit() ^ min.LimitTo_29Bit());
+            diff |= diff >> 1; diff |= diff >> 2; diff |= diff >> 4; diff |= diff >> 8; diff |= diff >> 16;
 
 
             mask |= diff;
