@@ -115,7 +115,13 @@ public class CANMaskWizardViewModel : Prism.Mvvm.BindableBase
     public bool UsingRange
     {
         get => _usingRange;
-        set => SetProperty(ref _usingRange, value);
+        set
+        {
+            SetProperty(ref _usingRange, value);
+            RaisePropertyChanged(nameof(MinText));
+            RaisePropertyChanged(nameof(MaskIsValid));
+            RaisePropertyChanged(nameof(MaskResultString));
+        }
     }
 
     private bool _maskMinIsValid;
