@@ -43,15 +43,18 @@ namespace CyreZa.Core
         {
             get
             {
-                // An empty log reports 0, which looks the same as a log whose first frame is at 0
-                // s.
-                if (_loggedFrames.Count == 0)
+                lock (_framesLock)
                 {
-                    return 0;
+                    // An empty log reports 0, which looks the same as a log whose first frame is at 0
+                    // s.
+                    if (_loggedFrames.Count == 0)
+                    {
+                        return 0;
+                    }
+                    // Keys of a SortedDictionary enumerate in ascending order, so the first key is the
+                    // earliest frame.
+                    return _loggedFrames.Keys.First();
                 }
-                // Keys of a SortedDictionary enumerate in ascending order, so the first key is the
-                // earliest frame.
-                return _loggedFrames.Keys.First();
             }
         }
 
@@ -62,11 +65,14 @@ namespace CyreZa.Core
         {
             get
             {
-                if (_loggedFrames.Count == 0)
+                lock (_framesLock)
                 {
-                    return 0;
+                    if (_loggedFrames.Count == 0)
+                    {
+                        return 0;
+                    }
+                    return _loggedFrames.Keys.Last();
                 }
-                return _loggedFrames.Keys.Last();
             }
         }
 
