@@ -318,9 +318,9 @@ public class CanFrame : BindableBase, IXmlReadWritable
             if ((MultiplexPos > 0) && (MultiplexPos <= 8))
             {
                 int start = InputExtensions.LimitToRange((MultiplexPos - 1) * 8, 0, usedBits.Length - 1);
-                // The end is clamped to the last index, and the loop excludes it, so position 8
-                // marks only bits 56 to 62.
-                int end = InputExtensions.LimitToRange(start + 8, 0, usedBits.Length - 1);
+                // The end is clamped to the array length, and the loop excludes it, so position 8
+                // marks bits 56 to 63.
+                int end = InputExtensions.LimitToRange(start + 8, 0, usedBits.Length);
 
                 for (int i = start; i < end; i++)
                 {
@@ -628,6 +628,10 @@ public class CanFrame : BindableBase, IXmlReadWritable
             if (Factory.AppController.CurrentDevice?.Firmware is IValvarioFirmware firmware)
             {
                 var streams = firmware.Variables?.FindAll(v => v.SpecialVariableType == SpecialVariableTypes.ReceiveStream);
+                if (null == streams)
+                {
+                    return false;
+                }
                 foreach (IVariable varStream in streams)
                 {
                     if ((1 <= (int)varStream.RawValue) && (128 >= (int)varStream.RawValue))
