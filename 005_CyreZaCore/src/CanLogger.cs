@@ -397,8 +397,8 @@ namespace CyreZa.Core
             {
                 return null;
             }
-            // Assumes a log exists; only the network is checked for null.
-            if (CanLog.LoggedFrames.Count == 0)
+            // A missing or empty log yields no data.
+            if (CanLog == null || CanLog.LoggedFrames.Count == 0)
             {
                 return null;
             }
