@@ -319,7 +319,7 @@ namespace CyreZa.Core
         public virtual bool CheckVisibility()
         {
             var visibleItems = new ObservableCollection<ICanNetworkItem>();
-            foreach (var item in SubItems)
+            foreach (var item in SnapshotSubItems())
             {
                 if (item.CheckVisibility())
                 {
@@ -346,7 +346,7 @@ namespace CyreZa.Core
         public virtual bool CheckVisibility(string? filter)
         {
             var visibleItems = new ObservableCollection<ICanNetworkItem>();
-            foreach (var item in SubItems)
+            foreach (var item in SnapshotSubItems())
             {
                 if (item.CheckVisibility(filter))
                 {
@@ -406,6 +406,14 @@ namespace CyreZa.Core
             return success;
         }
 
+        private List<ICanNetworkItem> SnapshotSubItems()
+        {
+            lock (_itemsLock)
+            {
+                return pSubItems.ToList();
+            }
+        }
+
         /// <summary>
         /// Hook for subclasses to add attributes before the SubItems element is opened.
         /// </summary>
@@ -437,8 +445,8 @@ namespace CyreZa.Core
             WriteAdditionCanNetworkDataToXML(ref xmlWriter);
 
             xmlWriter.WriteStartElement("SubItems");
-            // Read without the lock, so saving during live traffic can meet a changing list.
-            foreach (var item in pSubItems)
+            // Read from a copy taken under the lock, so live traffic cannot change the list mid-save.
+            foreach (var item in SnapshotSubItems())
             {
                 item.WriteSelfToXML(ref xmlWriter);
             }
