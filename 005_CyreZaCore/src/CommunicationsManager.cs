@@ -61,6 +61,7 @@ namespace CyreZa.Core
 
         private readonly List<IValvarioDevice> _lostDevices = new List<IValvarioDevice>();
         private readonly List<IValvarioDevice> _foundDevices = new List<IValvarioDevice>();
+        private readonly object _pendingDevicesLock = new object();
 
         /// <summary>
         /// Recursive locks are needed because AddDiscoverableDevice takes the write lock while
@@ -132,7 +133,10 @@ namespace CyreZa.Core
 
         private void DeviceDiscovered(IValvarioDevice device)
         {
-            _foundDevices.Add(device);
+            lock (_pendingDevicesLock)
+            {
+                _foundDevices.Add(device);
+            }
         }
 
         /// <summary>
@@ -144,6 +148,7 @@ namespace CyreZa.Core
         {
             bool listDidUpdate = false;
             AvailableDevicesLock.EnterWriteLock();
+            Monitor.Enter(_pendingDevicesLock);
 
             foreach (var d in _availableDevices)
             {
@@ -179,6 +184,7 @@ namespace CyreZa.Core
             }
             _foundDevices.Clear();
 
+            Monitor.Exit(_pendingDevicesLock);
             AvailableDevicesLock.ExitWriteLock();
 
             // The event is raised after the write lock is released, so handlers can read
@@ -271,12 +277,18 @@ namespace CyreZa.Core
 
         private void OnDeviceLost(object sender, DeviceEventArgs e)
         {
-            _lostDevices.Add(e.ValvarioDevice);
+            lock (_pendingDevicesLock)
+            {
+                _lostDevices.Add(e.ValvarioDevice);
+            }
         }
 
         private void OnDeviceDiscovered(object sender, DeviceEventArgs e)
         {
-            _foundDevices.Add(e.ValvarioDevice);
+            lock (_pendingDevicesLock)
+            {
+                _foundDevices.Add(e.ValvarioDevice);
+            }
         }
 
         /// <summary>
@@ -293,9 +305,9 @@ namespace CyreZa.Core
                 {
                     if (d.ConnectionType == message.CommsType)
                     {
-                        // There is no break here, so a later device of the same type can overwrite
-                        // the result; used ends up reflecting only the last matching device.
+                        // The first device of the same type that accepts the message ends the loop.
                         used = d.OnNewCommsMessageReceived(message);
+                        if (used) break; // only one device can use a read message.
                     }
                 }
                 AvailableDevicesLock.ExitReadLock();
