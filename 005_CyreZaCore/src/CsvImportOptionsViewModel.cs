@@ -408,6 +408,7 @@ public class CsvImportOptionsViewModel : BaseDialogViewModel
         // target name.
         _selectedUserDevice = ImportOptions.TargetDeviceName;
         _userDeviceName = ImportOptions.TargetDeviceName;
+        _delimiter = ImportOptions.Delimiter == ';' ? CsvDelimiters.SemiColon : ImportOptions.Delimiter == '\t' ? CsvDelimiters.Tab : CsvDelimiters.Comma;
     }
 
     public override void ButtonOK()
