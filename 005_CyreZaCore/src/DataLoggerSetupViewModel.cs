@@ -122,7 +122,7 @@ namespace CyreZa.Core
             _device = device;
             // This is null when the firmware has no variable by this name or it is of another
             // type. LoadChannels then leaves both lists empty, and CanEditChannels is false.
-            _varLoggingConfig = _device.ValvarioFirmware.FindVariableByName("DataLoggingConfig") as VariableLoggingConfig;
+            _varLoggingConfig = _device.ValvarioFirmware?.FindVariableByName("DataLoggingConfig") as VariableLoggingConfig;
 
             _availableChannelsById = new Dictionary<int, LoggedChannelInfo>();
             _availableChannels = new ObservableCollection<LoggedChannelInfo>();
