@@ -234,7 +234,7 @@ namespace CyreZa.Core
 
             List<ILoggingDataSeries> collection = new List<ILoggingDataSeries>();
 
-            if (Firmware != null)
+            if (Firmware?.Runtimes?.Runtimes != null)
             {
                 foreach (var runtime in Firmware?.Runtimes?.Runtimes)
                 {
