@@ -34,6 +34,7 @@ namespace CyreZa.Core
 		{
 			ID = id;
 			_label = name;
+			Key = key;
 			if (key != null)
 				_labelTranslated = Language.FindStatusString(key, name);
 
@@ -158,14 +159,17 @@ namespace CyreZa.Core
 		{
 			if (BitField == true)
 			{
-				foreach (IEnumItem item in _enumValues)
+				lock (enumLock)
 				{
-					// The colour check here masks the value against the item's Value directly, not
-					// against a shifted bit, and it reads the plain value list, not the bit-field
-					// list.
-					if ((value & item.Value) > 0)
+					foreach (IEnumItem item in _bitFieldValues)
 					{
-						return item.Colour;
+						// The colour check masks the value against the bit at the item's position,
+						// reading the bit-field list as GetBitString does.
+						uint currentMask = 1u << (int)item.Value;
+						if (((uint)value & currentMask) > 0)
+						{
+							return item.Colour;
+						}
 					}
 				}
 				return "#FFFFFFFF";
@@ -207,8 +211,11 @@ namespace CyreZa.Core
 					var colour = GetBitColour(value);
 					result = Factory.CreateEnumItem(this, value, label, colour);
 					// A synthesised bit-field label is cached in the value list, so later lookups
-					// of the same value find it directly. This write happens outside enumLock.
-					_enumValues.Add(result);
+					// of the same value find it directly. This write happens under enumLock.
+					lock (enumLock)
+					{
+						_enumValues.Add(result);
+					}
 				}
 				else
 				{
@@ -286,8 +293,11 @@ namespace CyreZa.Core
 			else
 				xmlWriter.WriteAttributeString("Key", StringHelper.RemoveSpecialCharacters(_label));
 
-			// Only the plain value list is written; bit-field items are not saved.
-			foreach (var item in EnumValues)
+			if (BitField)
+				xmlWriter.WriteAttributeString("BitField", XmlConvert.ToString(true));
+
+			// A bit-field list writes its bit-field items; other lists write the plain value list.
+			foreach (var item in BitField ? BitFieldValues : EnumValues)
 			{
 				item.WriteSelfToXML(ref xmlWriter);
 			}
