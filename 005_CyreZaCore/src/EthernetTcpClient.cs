@@ -222,6 +222,7 @@ namespace CyreZa.Core
                         {
                             throw new OperationCanceledException(cts.Token);
                         }
+                        await connectTask;
                     }
                     lock (_tcpLock)
                     {
@@ -444,12 +445,20 @@ namespace CyreZa.Core
                 {
                     stream.ReadTimeout = 10;    // use minimal timeout for subsequent reads in this func
 
-                    // Read the message header if one is configured, otherwise fill the buffer.
+                    // Read the message header if one is configured, otherwise what has arrived.
                     var expectedLength = MessageHeaderLength > 0 ? Math.Min(MessageHeaderLength, _rxBuffer.Length) : _rxBuffer.Length;
                     var iBufferIndex = 0;
 
-                    stream.ReadExactly(_rxBuffer, 0, expectedLength);
-                    iBufferIndex += expectedLength;
+                    if (MessageHeaderLength > 0)
+                    {
+                        stream.ReadExactly(_rxBuffer, 0, expectedLength);
+                        iBufferIndex += expectedLength;
+                    }
+                    else
+                    {
+                        iBufferIndex = stream.Read(_rxBuffer, 0, expectedLength);
+                        expectedLength = 0;
+                    }
 
                     SetConnectedState(true, null);
 
@@ -471,7 +480,10 @@ namespace CyreZa.Core
                         else
                         {
                             // discard this data and sync to next read...
-                            stream.CopyTo(Stream.Null);
+                            while (stream.DataAvailable)
+                            {
+                                stream.Read(_rxBuffer, 0, _rxBuffer.Length);
+                            }
                             return false;
                         }
                     }
