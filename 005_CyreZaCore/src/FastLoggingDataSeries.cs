@@ -75,37 +75,43 @@ public class FastLoggingDataSeries : LoggingDataSeriesBase
     {
         // An out-of-range index is clamped instead of throwing, so -1 returns the first time and
         // Count returns the last.
-        return PointsCount < 1 ? 0 : TimeX[index.LimitToRange(0, TimeX.Count - 1)];
+        lock (pPointsLock)
+        {
+            return PointsCount < 1 ? 0 : TimeX[index.LimitToRange(0, TimeX.Count - 1)];
+        }
     }
 
     /// <inheritdoc />
     public override float GetYValue(int index, bool replaceNaN = true)
     {
-        if (ValueY.Count < 1)
+        lock (pPointsLock)
         {
-            return 0;
-        }
-
-        // An index past the end returns the held latest value rather than throwing.
-        if (index < 0 || index >= ValueY.Count)
-        {
-            return LatestYValue;
-        }
-
-        var value = ValueY[index];
-
-        if (replaceNaN)
-        {
-            // With replaceNaN, a NaN slot is filled by stepping back to the nearest earlier
-            // non-NaN value; index 0 may still be NaN.
-            while (float.IsNaN(value) && index > 0)
+            if (ValueY.Count < 1)
             {
-                index--;
-                value = ValueY[index];
+                return 0;
             }
-        }
 
-        return value;
+            // An index past the end returns the held latest value rather than throwing.
+            if (index < 0 || index >= ValueY.Count)
+            {
+                return LatestYValue;
+            }
+
+            var value = ValueY[index];
+
+            if (replaceNaN)
+            {
+                // With replaceNaN, a NaN slot is filled by stepping back to the nearest earlier
+                // non-NaN value; index 0 may still be NaN.
+                while (float.IsNaN(value) && index > 0)
+                {
+                    index--;
+                    value = ValueY[index];
+                }
+            }
+
+            return value;
+        }
     }
 
     /// <inheritdoc />
