@@ -562,6 +562,7 @@ namespace CyreZa.Core
                 {
                     if (loaded)
                     {
+                        imported = true;
                         Factory.Logger.Log("Imported Cal Modue: " + filePath, LogLevel.Verbose);
                         // Merged variables are pushed to the device only when one is connected.
                         // Otherwise they stay local.
