@@ -189,6 +189,10 @@ public abstract class ChartPropertiesViewModelBase : BindableBase
         }
 
         int i = Properties.RuntimesY.IndexOf(SelectedRuntime);
+        if (i < 0)
+        {
+            return;
+        }
         int j = i + change;
         // Moves past either end are ignored, e.g. MoveUp on index 0 gives j = -1.
         if (j < 0 || j >= Properties.RuntimesY.Count)

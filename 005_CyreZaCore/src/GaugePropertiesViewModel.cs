@@ -474,9 +474,12 @@ namespace CyreZa.Core
             if (GaugeRuntimes.Count < 2)
                 return;
 
-            // IndexOf returns -1 if the selection is not in the list; moving up then gives -2 and
-            // returns.
+            // IndexOf returns -1 if the selection is not in the list; then there is nothing to
+            // move.
             int index = GaugeRuntimes.IndexOf(SelectedGaugeRuntime);
+
+            if (index < 0)
+                return;
 
             int targetIndex = index + change;
 
