@@ -93,9 +93,9 @@ namespace CyreZa.Core
 
                     Factory.Files.SaveGaugeLayout(Layout);
                 }
-                else
+                else if (!AppConfig.AskSaveGaugeLayout)
                 {
-                    // Both branches save, so answering Don't Save still writes the layout.
+                    // When not asking, the layout is saved without a prompt.
                     Factory.Files.SaveGaugeLayout(Layout);
                 }
 
