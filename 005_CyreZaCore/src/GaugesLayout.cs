@@ -124,6 +124,7 @@ public class GaugesLayout : IXmlReadWritable, IDisposable
                 catch
                 {
                     Factory.Logger.Log($"Can't change tab order. Tabs Count: {_tabs.Count}. Index: {newIndex}.", LogLevel.Warning);
+                    _tabs.Add(tab);
                 }
             }
         }
