@@ -308,10 +308,14 @@ namespace CyreZa.Core
         private void OnNewDeviceLoaded(object sender, DeviceEventArgs e)
         {
             // Stop timer. This can't happen until we are on a specific device
+            bool timerWasEnabled = _refreshTimer?.Enabled ?? false;
             _refreshTimer?.Stop();
 
             if (e.Device == null) return;
             LoadGaugesLayout();
+
+            if (timerWasEnabled)
+                _refreshTimer?.Start();
         }
 
         private void OnSelectedNavItemChanged(object sender, NavigationEventArgs e)
