@@ -137,16 +137,19 @@ namespace CyreZa.Core
             set
             {
                 var undo = _config.GetCopy();
-                // This goes through the IsChannelValue setter, which already records undo and
-                // updates the device. The check below then compares against a snapshot taken
-                // before that, so the state is equal only when nothing changed.
-                IsChannelValue = value == GpLogicComparisonMode.Channel;
+                // The compare-channel bit is written directly, so undo and the device update are
+                // recorded once below. The check compares against the snapshot taken before the
+                // write, so the state is equal only when nothing changed.
+                var options = _config.LogicSet(_index).Options;
+                _config.LogicSet(_index).Options = (GpLogicOperatorOptions)(byte)ByteConverter.BitWrite((byte)options, 0, (byte)(value == GpLogicComparisonMode.Channel ? 1 : 0));
 
                 if (!_config.IsEqual(ref undo))
                 {
                     _config.AddUndo(ref undo, true);
                     _config.UpdateDevice();
                     RaisePropertyChanged(nameof(ComparisonMode));
+                    RaisePropertyChanged(nameof(IsChannelValue));
+                    RaisePropertyChanged(nameof(IsStaticValue));
                     RaisePropertyChanged(nameof(StaticValue));
                     RaisePropertyChanged(nameof(CompareChannelLabel));
                 }
