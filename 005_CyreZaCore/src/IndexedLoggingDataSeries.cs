@@ -349,7 +349,7 @@ public class IndexedLoggingDataSeries : LoggingDataSeriesBase
             }
             // BinarySearch's negative result is the bitwise complement (~index) of the index of the first element
             // strictly greater than the search value.
-            var nextIndex = (~index).LimitToRange(0, _times.Count - 1);
+            var nextIndex = (~index).LimitToRange(0, _times.Count);
 
             // The value at the time of the search value will be the value "just before" this time.
             if (nextIndex > 0)
@@ -402,9 +402,9 @@ public class IndexedLoggingDataSeries : LoggingDataSeriesBase
 
         if (dataSeries is IndexedLoggingDataSeries indexedDataSeries)
         {
-            // Only the target's lock is held, so the source lists are read without holding the
-            // source's lock.
+            // Both the target's and the source's locks are held while the lists are copied.
             lock (pPointsLock)
+            lock (indexedDataSeries.pPointsLock)
             {
                 _times.Clear();
                 _times.AddRange(indexedDataSeries._times);
@@ -418,7 +418,7 @@ public class IndexedLoggingDataSeries : LoggingDataSeriesBase
 
             _timePoints.Clear();
 
-            foreach (var tp in indexedDataSeries._timePoints.ToArray())
+            foreach (var tp in indexedDataSeries.GetAllTimePoints())
             {
                 _timePoints.Append(tp);
             }
