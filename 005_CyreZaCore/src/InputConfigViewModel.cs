@@ -105,6 +105,10 @@ public class InputConfigViewModel : TuningNavBase
         {
             _translationTable = _tableRef.Variable as ITable4D;
         }
+        else
+        {
+            _translationTable = null;
+        }
 
         RaisePropertyChanged(string.Empty);
     }
