@@ -80,9 +80,8 @@ namespace CyreZa.Core.Languages
         {
             string[] wtfNames = Enum.GetNames(typeof(LanguageSelections));
 
-            // One slot longer than the name list, but the loop fills only indexes 1 to Length-1,
-            // so the last slot stays null.
-            var niceNames = new string[wtfNames.Length + 1];
+            // Same length as the name list; the loop fills indexes 1 to Length-1.
+            var niceNames = new string[wtfNames.Length];
 
             niceNames[0] = "System Default";
             if(SystemCulture != null)
@@ -104,9 +103,9 @@ namespace CyreZa.Core.Languages
 
         public bool SetLanguage(int index)
         {
-            // The index is clamped to the list length before the cast, so out-of-range input maps
+            // The index is clamped to the last list index before the cast, so out-of-range input maps
             // to the end of the range rather than throwing.
-            var selLang = (LanguageSelections)index.LimitToRange(0, GetLanguageListStrings().Length);
+            var selLang = (LanguageSelections)index.LimitToRange(0, GetLanguageListStrings().Length - 1);
             return SetLanguage(selLang);
         }
 
