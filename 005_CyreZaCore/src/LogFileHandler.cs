@@ -9,6 +9,7 @@ using System.CodeDom;
 using Ionic.Zip;
 using Valvario.Common;
 using System.Threading.Tasks;
+using System.Globalization;
 
 namespace CyreZa.Core
 {
@@ -169,7 +170,8 @@ namespace CyreZa.Core
             // The data is copied from each runtime's logged series into new series. Only series
             // whose CopyPointsFrom returns true are kept, and if two share an abbreviation, only
             // the first is added.
-            foreach (var r in device.Firmware?.Runtimes?.Runtimes)
+            if (device.Firmware?.Runtimes?.Runtimes != null)
+            foreach (var r in device.Firmware.Runtimes.Runtimes)
             {
                 ILoggingDataSeries s = Factory.CreateLoggingSeries(r.LoggedSeries.TargetRuntimeAbbreviation, r.LoggedSeries.TargetRuntimeId, r.LoggedSeries.SeriesName, true);
                 if (s.CopyPointsFrom(r.LoggedSeries))
@@ -246,13 +248,13 @@ namespace CyreZa.Core
                     var pts = all[0].GetAllTimePoints();
                     foreach (var x in pts)
                     {
-                        writer.Write(x.ToString() + ",");
+                        writer.Write(x.ToString(CultureInfo.InvariantCulture) + ",");
                         for (int i = 0; i < seriesCount; i++)
                         {
                             float y = all[i].GetYValueAtTime(x, true);
                             if (float.IsNaN(y))
                                 y = 0;
-                            writer.Write(y);
+                            writer.Write(y.ToString(CultureInfo.InvariantCulture));
 
                             if (i < seriesCount - 1) writer.Write(",");
                         }
@@ -274,10 +276,11 @@ namespace CyreZa.Core
                 }
 
             }
-            catch (Exception e)
+            catch (Exception e) when (e is not OperationCanceledException)
             {
                 progress?.Cancel();
                 Factory.Logger.Log(e, CyreZa.Core.Languages.Errors.SaveLogFileFailed);
+                return false;
             }
 
             return true;
