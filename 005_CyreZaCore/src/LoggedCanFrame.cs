@@ -31,7 +31,7 @@ namespace CyreZa.Core
         public LoggedCanFrame(ICanData msg) : base (msg)
         {
             _data = new byte[8];
-            Array.Copy(msg.Bytes, _data, CANTools.GetLengthFromDLC(msg.Dlc));
+            Array.Copy(msg.Bytes, _data, Math.Min(_data.Length, CANTools.GetLengthFromDLC(msg.Dlc)));
         }
     }
 }
