@@ -39,8 +39,9 @@ namespace CyreZa.Core
             get
             {
                 string ret = "";
-                // Iterates up to DLC, so a DLC larger than Data.Length would throw.
-                for (int i = 0; i < DLC; i++)
+                // Iterates up to the byte count of the DLC code, so a count larger than Data.Length would throw.
+                int length = CANTools.GetLengthFromDLC(DLC);
+                for (int i = 0; i < length; i++)
                 {
                     ret += $"{Data[i].ToString(CanStudio.DataFormatString)}    ";
                 }
@@ -52,7 +53,8 @@ namespace CyreZa.Core
             get
             {
                 string ret = "";
-                for (int i = 0; i < DLC; i++)
+                int length = CANTools.GetLengthFromDLC(DLC);
+                for (int i = 0; i < length; i++)
                 {
                     ret += $"{StringHelper.ToBitString(Data[i])}    ";
                 }
