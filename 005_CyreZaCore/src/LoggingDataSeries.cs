@@ -54,7 +54,7 @@ public class LoggingDataSeries : LoggingDataSeriesBase
         {
             _dataPoints.Clear();
 
-            pLatestX = 0;
+            pLatestX = float.NaN;
             pLatestY = float.NaN;
             _validPointsCount = 0;
         }
@@ -96,8 +96,7 @@ public class LoggingDataSeries : LoggingDataSeriesBase
     public override void Append(float time, float yValue, bool forceSaveUnchanged = false)
     {
         // Appends with a time at or before the latest time are ignored. LatestXValue starts as
-        // NaN, so this check never rejects the first append on a new series; after ClearData it is
-        // 0, so times of 0 or less are then dropped.
+        // NaN, so this check never rejects the first append on a new series or after ClearData.
         if (time <= LatestXValue)
         {
             return;
@@ -186,6 +185,11 @@ public class LoggingDataSeries : LoggingDataSeriesBase
 
         lock (pPointsLock)
         {
+            if (_dataPoints.Count < 1)
+            {
+                return 0f;
+            }
+
             point = _dataPoints[index.LimitToRange(0, (int)PointsCount - 1)].TimeX;
         }
 
@@ -204,6 +208,11 @@ public class LoggingDataSeries : LoggingDataSeriesBase
 
         lock (pPointsLock)
         {
+            if (_dataPoints.Count < 1)
+            {
+                return 0f;
+            }
+
             // The index is clamped, and NaN is returned as stored, whatever replaceNaN says.
             point = _dataPoints[index.LimitToRange(0, (int)PointsCount - 1)].ValueY;
         }
@@ -216,13 +225,13 @@ public class LoggingDataSeries : LoggingDataSeriesBase
     {
         var points = new List<float>();
 
-        // The count is read before the lock is taken, but PointsCount uses the same list under no
-        // lock.
+        // The count is read before the lock is taken, so the loop also stops at the list's current
+        // end.
         var pointsCount = (int)PointsCount;
 
         lock (pPointsLock)
         {
-            for (var index = 0; index < pointsCount; index++)
+            for (var index = 0; index < pointsCount && index < _dataPoints.Count; index++)
             {
                 if (_dataPoints[index].TimeX >= xMin && _dataPoints[index].TimeX <= xMax)
                 {
