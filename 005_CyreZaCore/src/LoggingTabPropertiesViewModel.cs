@@ -173,7 +173,8 @@ public class LoggingTabPropertiesViewModel : BindableBase
         else
         {
             //Is this an existing user device
-            if (_appController.UserDevices.UserDevices.Count > 0)
+            if (_appController.UserDevices.UserDevices.Count > 0
+                && Array.IndexOf(_appController.UserDevices.GetUserDeviceList(), target) >= 0)
             {
                 TargetDeviceType = CsvTargetDeviceTypes.ExistingUserDevice;
                 var ds = _appController.UserDevices.GetUserDeviceList();
@@ -192,8 +193,8 @@ public class LoggingTabPropertiesViewModel : BindableBase
             {
                 //If not we should assume it's a new user device
                 TargetDeviceType = CsvTargetDeviceTypes.NewUserDevice;
-                // With no user devices in the database, the target name becomes the new device's
-                // name.
+                // When the target is not an existing user device, the target name becomes the new
+                // device's name.
                 _userDeviceName = target!;
             }
         }
