@@ -199,7 +199,7 @@ namespace CyreZa.Core
                     // Get the header lines, which start with '//'
                     string line = sr.ReadLine();
                     // A file with no "//" first line skips the loop, and that first line is then
-                    // counted as the last header line rather than parsed as a frame.
+                    // parsed as a frame.
                     bool isHeader = line.StartsWith("//");
                     while (isHeader)
                     {
@@ -209,20 +209,12 @@ namespace CyreZa.Core
 
                         linesRead++;
                         line = sr.ReadLine();
-                        // The flag is inverted here, so the loop stops on the next "//" line and
-                        // non-comment lines in between go to ParseHeaderLine. A null from ReadLine
-                        // at end of file throws and is logged below.
-                        isHeader = !line.StartsWith("//");
+                        // The loop stops on the first line that does not start with "//". A null
+                        // from ReadLine at end of file throws and is logged below.
+                        isHeader = line.StartsWith("//");
                     }
 
-                    // The last header line
-                    charactersRead += line.Length + delimLength;
-                    // The line that ended the header loop is consumed as the last header line and
-                    // never parsed as a frame.
-                    linesRead++;
-
-                    // Get the first CAN message line
-                    line = sr.ReadLine();
+                    // The line that ended the header loop is the first CAN message line.
 
                     // Read data lines and add CAN messages to the log, until the end of file
                     while (line != null)
