@@ -156,6 +156,11 @@ public class Mtc : ValvarioSerialDevice
                 // keep a reference to it.
                 SerialCommsData.Return(message);
             }
+            else
+            {
+                // No pooled object is free, so this message is skipped.
+                offset += messageSize;
+            }
         }
     }
 
