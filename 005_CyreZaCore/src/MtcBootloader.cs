@@ -233,6 +233,7 @@ namespace CyreZa.Core
                         // Directive from HW Team member: Use highest version firmware
                         // This method is used to do the actual device start after requesting an upload
                         _filePathToUpload = files[^1].FilePath;
+                        _uploader = new FirmwareUploader(_filePathToUpload, "BOOT.bin");
                     }
                 }
 
