@@ -185,6 +185,7 @@ public class MvicBootloader : Bootloader
                 {
                     // The last listed firmware file is taken when none was chosen.
                     _filePathToUpload = files[files.Count - 1].FilePath;
+                    ResetUploader();
                 }
             }
 
