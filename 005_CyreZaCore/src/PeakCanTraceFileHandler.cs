@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Valvario.Common;
 
@@ -143,11 +144,10 @@ namespace CyreZa.Core
                 else if (property.StartsWith(PropertyStartTime))
                 {
                     // ;$STARTTIME=46052.3356315394
-                    if (double.TryParse(property.Substring(PropertyStartTime.Length + 1), out var startTimeDouble))
+                    if (double.TryParse(property.Substring(PropertyStartTime.Length + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out var startTimeDouble))
                     {
-                        // The value is read as milliseconds; for example, 46052.3356 gives about
-                        // 46 seconds.
-                        StartTime = TimeSpan.FromMilliseconds(startTimeDouble);
+                        // The value is a day count with the time of day as the fraction.
+                        StartTime = TimeSpan.FromDays(startTimeDouble);
                         return;
                     }
                 }
@@ -187,9 +187,9 @@ namespace CyreZa.Core
             // Columns are found by splitting on spaces with empty entries removed, so runs of
             // spaces that align the columns count as one separator.
             var items = line.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            // A line with fewer fields than the declared columns is skipped; this also rejects
-            // blank lines.
-            if (items.Length < _columns.Count)
+            // A line with fewer fields than the declared columns, not counting an empty data
+            // column, is skipped; this also rejects blank lines.
+            if (items.Length == 0 || items.Length < _columns.Count - (_columns.Contains(PeakColumnTypes.Data) ? 1 : 0))
             {
                 return null;
             }
@@ -217,9 +217,9 @@ namespace CyreZa.Core
             if (i >= 0 && i < items.Length)
             {
                 s = items[i]; // ms floating point
-                if (double.TryParse(s, out double timeDouble))
+                if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double timeDouble))
                 {
-                    // The time offset is in milliseconds, the same unit used for StartTime.
+                    // The time offset is in milliseconds.
                     frame.TimeStamp = TimeSpan.FromMilliseconds(timeDouble);
                 }
             }
