@@ -107,8 +107,9 @@ namespace CyreZa.Core
 
         public void DeleteRuntime()
         {
-            // SelectedRuntime must be set; with nothing selected this throws before the question
-            // is shown.
+            // With nothing selected the request is ignored before the question is shown.
+            if (SelectedRuntime == null)
+                return;
             if (_dialogs.AskQuestion("Delete Runtime?", $"Delete Runtime: {SelectedRuntime!.Label}?", "OK", "Cancel") == true)
             {
                 _appController!.CurrentDevice?.Firmware?.Runtimes?.RemoveRuntime(SelectedRuntime!);
