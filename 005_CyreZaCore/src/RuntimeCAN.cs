@@ -198,8 +198,8 @@ namespace CyreZa.Core
 
         /// <summary>
         /// Picks the widest matching integer or float read for the extracted bits; branch order
-        /// matters, e.g. a signed 24-bit field falls past the signed 32 and 16 cases and ends up
-        /// read as a single byte.
+        /// matters, e.g. a signed 24-bit field falls past the signed 32 and 16 cases and is
+        /// sign-extended from its own bit length.
         /// </summary>
         private double ParseCanData(byte[] data)
         {
@@ -235,6 +235,14 @@ namespace CyreZa.Core
             {
                 // The cast to sbyte gives the two's-complement value, e.g. 0xFF reads as -1.
                 val = (sbyte)converted[0];
+            }
+            else if (this.IsSigned && this.Length > 0 && this.Length < 32)
+            {
+                long raw = 0;
+                for (int i = 0; i < converted.Length && i < 4; i++) { raw |= (long)converted[i] << (8 * i); }
+                raw &= (1L << this.Length) - 1;
+                if ((raw & (1L << (this.Length - 1))) != 0) { raw -= 1L << this.Length; }
+                val = raw;
             }
             else
             {
