@@ -33,9 +33,8 @@ namespace CyreZa.Core
 
         public bool Equals(RuntimeKey? other)
         {
-            // Equal when devices match and either the abbreviation or the ID matches. Equal keys
-            // can still hash differently because all three fields feed the hash, so hashed lookups
-            // may miss matches that Equals would accept.
+            // Equal when devices match and either the abbreviation or the ID matches. Only the
+            // device feeds the hash, so keys that Equals accepts always hash alike.
             return other != null &&
                    TargetDevice == other.TargetDevice &&
                    (Abreviation == other.Abreviation ||
@@ -44,7 +43,7 @@ namespace CyreZa.Core
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(TargetDevice, ID, Abreviation);
+            return HashCode.Combine(TargetDevice);
         }
 
         /// <summary>
