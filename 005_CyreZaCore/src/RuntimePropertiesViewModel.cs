@@ -160,8 +160,8 @@ namespace CyreZa.Core
             // firmware; the "None" entry at -1 lets the user clear the link.
             IEnumList myList = Factory.CreateEnumList(65535, "Enumeration Lists");
             myList.AddEnumItem(Factory.CreateEnumItem(myList, -1, "None"), false);
-            // Throws if the firmware or its enum lists are null, because the null-forgiving
-            // operator gives foreach a null.
+            // With no firmware or enum lists loaded only the None entry is offered.
+            if (_firmware?.EnumLists?.EnumLists != null)
             foreach (IEnumList list in _firmware?.EnumLists?.EnumLists!)
             {
                 IEnumItem listableItem = Factory.CreateEnumItem(myList, list.ID, $"{list.Label}");
@@ -177,11 +177,11 @@ namespace CyreZa.Core
         {
             // Any edit of an existing runtime, and a new one outside developer mode with a runtime
             // set, only saves the colour; SelectedRuntime is null after a create-new Init, so that
-            // case throws here.
+            // case saves nothing here.
             if (_createNew == false || (AppConfig.DeveloperMode == false && SelectedRuntime != null))
             {
                 //Normal user mode or edit existing
-                SelectedRuntime!.Colour = Colour;
+                if (SelectedRuntime != null) SelectedRuntime.Colour = Colour;
 
             }
             else if (SelectedRuntime == null || (_createNew == true && AppConfig.DeveloperMode == true))
