@@ -243,14 +243,13 @@ namespace CyreZa.Core
         public override bool Equals(object? obj)
         {
             RuntimeReference r = obj as RuntimeReference;
-            // Equality compares Name only, while the hash also includes Device, so two references
-            // equal by Equals may hash differently.
+            // Equality compares Name only, and the hash uses Name only to match.
             return r is not null && r.Name == Name;
         }
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(Name, Device);
+            return HashCode.Combine(Name);
         }
 
         private void RaisePropertiesChanged()
@@ -321,12 +320,13 @@ namespace CyreZa.Core
 
         public RuntimeReference Copy()
         {
-            // Device and PointMarkerType are not part of the copy, and the cached channel is not
-            // carried over, so the copy looks it up again.
+            // The cached channel is not carried over, so the copy looks it up again.
             return new RuntimeReference
             {
                 ID = this._id,
                 Name = this._name,
+                Device = this._device,
+                PointMarkerType = this._pointMarkerType,
                 Colour = this._colour,
                 DisplayMin = this._displayMin,
                 DisplayMax = this._displayMax,
