@@ -32,9 +32,9 @@ namespace CyreZa.Core
             get => ((byte)(_scriptConfigVariable?.RawValue ?? 0) & 1) > 0;
             set
             {
-                // Only bit 0 is rewritten so the other config bits keep their values; the cast
-                // runs before the null check on the next line, so a missing variable throws here.
-                uint c = ByteConverter.BitWrite((uint)_scriptConfigVariable.RawValue, 0, (byte)(value ? 1 : 0));
+                // Only bit 0 is rewritten so the other config bits keep their values; with no
+                // variable loaded the raw value falls back to 0 and the write is skipped.
+                uint c = ByteConverter.BitWrite((uint)(_scriptConfigVariable?.RawValue ?? 0), 0, (byte)(value ? 1 : 0));
                 _scriptConfigVariable?.UpdateRawValue(c);
                 RaisePropertyChanged(nameof(this.ScriptSystemEnabled));
             }
@@ -279,8 +279,10 @@ namespace CyreZa.Core
         {
             base.OnNavigatedFrom(navigationContext);
             ValvarioDeviceBase.DeviceScriptStorageChanged -= OnDeviceScriptStorageChanged;
-            // The status runtime is set to null without removing its ValueChanged handler, so the
-            // next refresh cannot unhook it.
+            // The status runtime's ValueChanged handler is removed before the runtime is set to
+            // null, so no handler outlives the visit.
+            if (_scriptSystemStatus != null)
+                _scriptSystemStatus.ValueChanged -= OnScriptSystemStatusChanged;
             _scriptSystemStatus = null;
             _scriptConfigVariable = null;
         }
