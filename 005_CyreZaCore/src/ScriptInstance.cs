@@ -69,7 +69,7 @@ namespace CyreZa.Core
                 filePath = Factory.Files.CompiledScriptBinaryFile.FullPath;
             }
 
-            ScriptReader scriptReader = new(filePath);
+            using ScriptReader scriptReader = new(filePath);
             if (!scriptReader.Ok)
             {
                 Factory.Dialogs.Notify("Load Script", $"Failed to read script file {Path.GetFileName(filePath)}");

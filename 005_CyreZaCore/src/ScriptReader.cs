@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 using Valvario.Common;
@@ -9,7 +10,7 @@ namespace CyreZa.Core;
 /// reading; on failure ErrorMessage holds the reason, except for a missing file, which is only
 /// logged.
 /// </summary>
-public class ScriptReader
+public class ScriptReader : IDisposable
 {
     #region VARIABLES
 
@@ -88,6 +89,15 @@ public class ScriptReader
     #endregion
 
     #region METHODS
+
+    public void Dispose()
+    {
+        _reader?.Dispose();
+        _reader = null;
+        _fileStream?.Dispose();
+        _fileStream = null;
+        GC.SuppressFinalize(this);
+    }
 
     /// <summary>
     /// Past the end this returns 0xFF instead of throwing, and still advances Position, so
