@@ -230,12 +230,11 @@ namespace CyreZa.Core
         }
 
         /// <summary>
-        /// The finalizer runs the same Dispose, which disposes the Y runtimes and posts a clear to
-        /// the dispatcher.
+        /// The finalizer only marks the instance as disposed and leaves managed references alone.
         /// </summary>
         ~SharedPlotProperties()
         {
-            Dispose();
+            Dispose(false);
         }
         #endregion
         public bool AddRuntimeY(RuntimeReference runtimeReference)
@@ -282,9 +281,10 @@ namespace CyreZa.Core
                 }
                 this._runtimesY.Clear();
             }
-            // A new collection is assigned rather than refilled, so anyone bound to the old
-            // RuntimesY keeps the old, empty instance.
+            // A new collection is assigned rather than refilled, and the change is announced so
+            // bound views pick up the new instance.
             this._runtimesY = new ObservableCollection<RuntimeReference>(sourceList);
+            RaisePropertyChanged(nameof(this.RuntimesY));
         }
 
         /// <summary>
@@ -338,9 +338,14 @@ namespace CyreZa.Core
         #endregion
         public void Dispose()
         {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+        private void Dispose(bool disposing)
+        {
             if (!disposed)
             {
-                if (this._runtimesY != null)
+                if (disposing && this._runtimesY != null)
                 {
                     foreach (RuntimeReference item in this._runtimesY)
                     {
@@ -350,8 +355,11 @@ namespace CyreZa.Core
                     // away, so the null-conditional guards against that.
                     Factory.RunDispatcherAction(() => { this._runtimesY?.Clear(); });
                 }
-                this._runtimesY = null;
-                this.ParentLayout = null;
+                if (disposing)
+                {
+                    this._runtimesY = null;
+                    this.ParentLayout = null;
+                }
                 this.disposed = true;
             }
         }
