@@ -1284,7 +1284,7 @@ public class ShellViewModel : BindableBase, INavigationAware
     private void ShowMainWindow(bool showTuning = true, bool showLogging = true, bool showCAN = false,
         int activateTabIndex = -1)
     {
-        bool showScripting = AppConfig.DeveloperMode;
+        bool showScripting = AppConfig.DeveloperMode || AppConfig.ScriptingEnabled;
 
         // Navigation is posted through the dispatcher because state changes can be raised from
         // non-UI threads, and region navigation must run on the UI thread.
@@ -1410,7 +1410,7 @@ public class ShellViewModel : BindableBase, INavigationAware
             case ApplicationStates.LogFileOpen:
                 // Arguments are showTuning, showLogging, showCAN and the tab index. The log-file
                 // state opens on tab 3 with only the logging view shown, and scripting is added
-                // only in developer mode.
+                // only in developer mode or when scripting is enabled.
                 ShowMainWindow(false, true, false, 3);
                 break;
             
@@ -1421,7 +1421,7 @@ public class ShellViewModel : BindableBase, INavigationAware
 
             case ApplicationStates.ScriptingOpen:
                 // Scripting hides the tuning, logging and CAN views and selects tab 1. The
-                // scripting tab itself is shown only when developer mode is on.
+                // scripting tab itself is shown only when developer mode or scripting is on.
                 ShowMainWindow(false, false, false, 1);
                 break;
         }
