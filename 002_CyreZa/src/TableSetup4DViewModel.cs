@@ -330,6 +330,9 @@ namespace CyreZa
             if(interpolate || interpolateZ)
                 InterpolateNewData(ref newVals, interpolateZ);
 
+            // SizeX is clamped against the current Y and Z sizes, so those are reset to 1 first.
+            _table4D.SizeY = 1;
+            _table4D.SizeZ = 1;
             _table4D.SizeX = xAxisSize;
             _table4D.SizeY = yAxisSize;
             _table4D.SizeZ = zAxisSize;

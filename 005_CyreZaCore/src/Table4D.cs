@@ -2,6 +2,7 @@ using Valvario.Common;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 
@@ -115,9 +116,9 @@ namespace CyreZa.Core
 
 		/// <summary>
 		/// Sizes are stored as bytes in the config struct, so values above 255 wrap after the
-		/// clamp. SizeX leaves at least two axis cells for Y and Z.
+		/// clamp. SizeX leaves the axis and cell room the current Y and Z sizes need.
 		/// </summary>
-		public int SizeX { get => _config.SizeX; set => _config.SizeX = (byte)value.LimitToRange(1, MaxAxisCells - 2); }
+		public int SizeX { get => _config.SizeX; set => _config.SizeX = (byte)value.LimitToRange(1, Math.Min(MaxAxisCells - Math.Max(SizeY, 1) - Math.Max(SizeZ, 1), MaxCellCount / (Math.Max(SizeY, 1) * Math.Max(SizeZ, 1)))); }
 		public int SizeY { get => _config.SizeY; set => _config.SizeY = (byte)value.LimitToRange(1, MaxAxisCells - SizeX); }
 		public int SizeZ
 		{
@@ -1244,7 +1245,7 @@ namespace CyreZa.Core
 				var count = Math.Min(SizeX + SizeY + SizeZ, AxisData.Length);
 				for (int i = 0; i < count; i++)
 				{
-					text += AxisData[i];
+					text += AxisData[i].ToString(CultureInfo.InvariantCulture);
 					if (i < count - 1)
 						text += ",";
 				}
@@ -1256,7 +1257,7 @@ namespace CyreZa.Core
 				var count = Math.Min(SizeZ * (SizeY * SizeX), CellData.Length);
 				for (int i = 0; i < count; i++)
 				{
-					text += Math.Round(CellData[i].RawValue, decimals);
+					text += Math.Round(CellData[i].RawValue, decimals).ToString(CultureInfo.InvariantCulture);
 					if (i < count - 1)
 						text += ",";
 				}
@@ -1280,6 +1281,8 @@ namespace CyreZa.Core
 
 			var notEnoughTableSize = false;
 			var lines = cbText.Split(Environment.NewLine);
+			try
+			{
 			for (int i = 0; i < lines.Length; i++)
 			{
 				if (i == 1)//X
@@ -1317,7 +1320,7 @@ namespace CyreZa.Core
 				{
 					// Missing axis or cell values are zeroed; extra values are dropped and the
 					// user is warned.
-					var doubleVals = lines[i].SplitToDoubleArray(',');
+					var doubleVals = Array.ConvertAll(lines[i].Split(','), s => double.Parse(s, CultureInfo.InvariantCulture));
 
 					if (doubleVals.Length > AxisData.Length)
 						notEnoughTableSize = true;
@@ -1332,13 +1335,15 @@ namespace CyreZa.Core
 				}
 				else if (i == 5)//Data
 				{
-					var doubleVals = lines[i].SplitToDoubleArray(',');
+					var doubleVals = Array.ConvertAll(lines[i].Split(','), s => double.Parse(s, CultureInfo.InvariantCulture));
 
 					if (doubleVals.Length > CellData.Length)
 						notEnoughTableSize = true;
 
 					for (int j = 0; j < CellData.Length; j++)
 					{
+						_undoCellRange.AddCell(j, CellData[j].RawValue);
+						_cellUpdateRange.Update(j);
 						if (j < doubleVals.Length)
 							CellData[j].SetValue(doubleVals[j]);
 						else
@@ -1347,7 +1352,11 @@ namespace CyreZa.Core
 				}
 			}
 
-			CellEditEnd();
+			}
+			finally
+			{
+				CellEditEnd();
+			}
 
 			RaiseValueChangedEvent();
 
@@ -1416,7 +1425,9 @@ namespace CyreZa.Core
 			if (axisNode != null)
 			{
 				// Z is set first and X last. Each setter clamps against the axis room left by the
-				// sizes already in place, so an earlier large X or Y could clamp Z.
+				// sizes already in place, so X and Y are reset to 1 first to leave Z its room.
+				SizeX = 1;
+				SizeY = 1;
 				SizeZ = XMLParser.AttributeToInt(axisNode, "SizeZ", 1, false);
 				SizeY = XMLParser.AttributeToInt(axisNode, "SizeY", 1, false);
 				SizeX = XMLParser.AttributeToInt(axisNode, "SizeX", 1, false);
