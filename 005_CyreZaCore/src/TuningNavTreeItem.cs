@@ -860,6 +860,14 @@ namespace CyreZa.Core
             {
                 xmlWriter.WriteAttributeString(XmlTags.AttributeIcon, this._iconString.ToString());
             }
+            if (this._helpUrl.HasData())
+            {
+                xmlWriter.WriteAttributeString("HelpUrl", this._helpUrl);
+            }
+            if (this._key != null && this._key != this.Name)
+            {
+                xmlWriter.WriteAttributeString("Key", this._key);
+            }
             if (this.VisibilityString.HasData())
             {
                 xmlWriter.WriteAttributeString(XmlTags.AttributeVisibility, this.VisibilityString.ToString());
@@ -980,13 +988,19 @@ namespace CyreZa.Core
                 {
                     navItem.Dispose();
                 }
-                SubItems.Clear();
                 // clear visible sub-items
-                foreach (var navItem in VisibleSubItems)
+                if (VisibleSubItems != null)
                 {
-                    navItem.Dispose();
+                    foreach (var navItem in VisibleSubItems)
+                    {
+                        if (!SubItems.Contains(navItem))
+                        {
+                            navItem.Dispose();
+                        }
+                    }
+                    VisibleSubItems.Clear();
                 }
-                VisibleSubItems.Clear();
+                SubItems.Clear();
                 // clear variables
                 foreach(IVariablesGroup vg in VariablesGroups)
                 {
