@@ -23,6 +23,8 @@ public class UnitsType : IUnitsType
 
     private UnitsStandards _currentUnitsStandard;
 
+    private UnitsStandards _defaultUnitsStandard;
+
     /// <summary>
     /// Gets the identifier for this catagory of units. (Length, Angle, MassRate, etc)
     /// </summary>
@@ -63,7 +65,9 @@ public class UnitsType : IUnitsType
             {
                 // This cast relies on UnitsStandardsOptions and UnitsStandards sharing underlying
                 // values for Metric and Imperial.
-                this.CurrentUnitStandard = (UnitsStandards)_unitsMode.Mode;
+                this.CurrentUnitStandard = (_unitsMode.Mode == UnitsStandardsOptions.Default)
+                    ? _defaultUnitsStandard
+                    : (UnitsStandards)_unitsMode.Mode;
             }
         }
     }
@@ -119,6 +123,7 @@ public class UnitsType : IUnitsType
         this.Name = name;
         this.UnitsOfThisType = new List<IUnit>();
         this.UnitsTypeCatagory = unitsType;
+        _defaultUnitsStandard = defaultStandard;
         // This runs before _unitsMode exists, so it must not read the mode; it sets the default
         // standard and raises change events straight away.
         this.CurrentUnitStandard = defaultStandard;
@@ -133,7 +138,9 @@ public class UnitsType : IUnitsType
             _canChooseUnits = true;
             // The stored per-type selection replaces the default, so a second change event is
             // raised during construction.
-            this.CurrentUnitStandard = (UnitsStandards)_unitsMode.Mode;
+            this.CurrentUnitStandard = (_unitsMode.Mode == UnitsStandardsOptions.Default)
+                ? defaultStandard
+                : (UnitsStandards)_unitsMode.Mode;
         }
         else
         {
