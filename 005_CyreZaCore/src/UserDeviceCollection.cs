@@ -12,10 +12,10 @@ namespace CyreZa.Core
         #region Properties
 
         /// <summary>
-        /// The read-only wrapper is live and unlocked, so enumerating it while another thread adds
-        /// or removes devices can throw.
+        /// A copy taken under the lock, so enumerating it while another thread adds or removes
+        /// devices cannot throw.
         /// </summary>
-        public IReadOnlyCollection<UserDevice> UserDevices => _userDevices.AsReadOnly();
+        public IReadOnlyCollection<UserDevice> UserDevices { get { lock (_devicesLock) return _userDevices.ToArray(); } }
 
         #endregion // Properties
 
@@ -133,7 +133,11 @@ namespace CyreZa.Core
 
             string directory = fileHandler.NormalisePath(fileHandler.UserDeviceFile.InitialDirectory);
 
-            foreach (var device in UserDevices)
+            UserDevice[] devices;
+            lock (_devicesLock)
+                devices = _userDevices.ToArray();
+
+            foreach (var device in devices)
                 device.SaveDeviceToFile(directory);
         }
 
