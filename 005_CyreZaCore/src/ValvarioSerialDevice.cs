@@ -407,7 +407,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         
         pBaudChangePending = true;
         CommsTimeoutScalar = 4;
-        SetDeadline(ConfigPort, "Set Baud Rate", WriteTimeout, OnConfigWriteTimeout);
+        SetDeadline(ConfigPort, "Set Baud Rate", WriteTimeout, OnBaudChangeTimeout);
         SendRequest("Set Baud Rate", ConfigPort, ref header, true);
     }
 
@@ -869,7 +869,14 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
             if (!SendMessage($"Write Variable ID: {variable.ID}", ConfigPort, newMsg, true))
             {
                 Factory.Logger.Log($"Send Variable Updates: Send Failed! {variable.ID}");
+                ClearDeadline(ConfigPort, "Update Variable");
+                SerialCommsData.Pool.Return(newMsg);
+                _variableBeingUpdated = null;
             }
+        }
+        else
+        {
+            _variableBeingUpdated = null;
         }
     }
 
@@ -1940,6 +1947,11 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
         };
         
         Factory.Logger.Log($"Read Script Data from: {address}");
+        SetDeadline(ConfigPort, "Read Script Block", DownloadTimeout, _ =>
+        {
+            pPauseDetection = false;
+            OnScriptDownloadFailed();
+        });
         SendRequest("Read Script Block", ConfigPort, ref header, true);
     }
     
