@@ -104,7 +104,7 @@ namespace CyreZa.Core
             // A variable is only accepted if it has either a full flash location or an explicit
             // ID. Otherwise ID, FlashPage and FlashPagePosition could not be resolved from each
             // other.
-            if ((FlashPage < 0 || FlashPagePosition < 0) && ID < 0)
+            if ((_flashPage < 0 || _flashPagePosition < 0) && _id < 0)
             {
                 throw new Exception("Variable has no ID or Flash Page date");
             }
@@ -931,22 +931,27 @@ namespace CyreZa.Core
             {
                 xmlWriter.WriteAttributeString("Max", RawMax.ToString());
             }
-            if (BaseDataMultiplier != 1)
+            if (_baseDataMultiplier != 1)
             {
-                xmlWriter.WriteAttributeString("Mult", BaseDataMultiplier.ToString());
+                xmlWriter.WriteAttributeString("Mult", _baseDataMultiplier.ToString());
             }
-            if (BaseDataOffset != 0)
+            if (_baseDataOffset != 0)
             {
-                xmlWriter.WriteAttributeString("Offset", BaseDataOffset.ToString());
+                xmlWriter.WriteAttributeString("Offset", _baseDataOffset.ToString());
             }
-            if (Decimals != 0)
+            if (_decimals != 0)
             {
-                xmlWriter.WriteAttributeString("Decimals", Decimals.ToString());
+                xmlWriter.WriteAttributeString("Decimals", _decimals.ToString());
             }
 
             if (UnitParentVariableID >= 0)
             {
                 xmlWriter.WriteAttributeString("UnitParentVar", UnitParentVariableID.ToString());
+            }
+
+            if (DecimalsParentVariableID >= 0)
+            {
+                xmlWriter.WriteAttributeString("DecimalsVar", DecimalsParentVariableID.ToString());
             }
 
             if (EnumListID >= 0)
