@@ -680,9 +680,8 @@ namespace CyreZa.Core
             this.StartBit = XMLParser.AttributeToInt(varNode, "Start", 0, false);
             this.Length = XMLParser.AttributeToInt(varNode, "Length", 16, false);
             this.Factor = XMLParser.AttributeToDouble(varNode, "Factor", 1.0, false);
-            // Offset is read as an integer, although it is saved with Double.ToString, so
-            // fractional offsets written here may not load back the same.
-            this.Offset = XMLParser.AttributeToInt(varNode, "Offset", 0, false);
+            // Offset is read as a double, matching how it is saved with Double.ToString.
+            this.Offset = XMLParser.AttributeToDouble(varNode, "Offset", 0.0, false);
             base.LoadFromCalFile(varNode, isModuleImport); //loads value
             SuspendUpdates = false;
         }
@@ -768,7 +767,7 @@ namespace CyreZa.Core
             this.StartBit = XMLParser.AttributeToInt(paramNode, "StartBit", 0, false);
             this.Length = XMLParser.AttributeToInt(paramNode, "Length", 8, false);
             this.Factor = XMLParser.AttributeToDouble(paramNode, "Factor", 1.0, false);
-            this.Offset = XMLParser.AttributeToInt(paramNode, "Offset", 0, false);
+            this.Offset = XMLParser.AttributeToDouble(paramNode, "Offset", 0.0, false);
             
             SuspendUpdates = false;
             UpdateDevice();
