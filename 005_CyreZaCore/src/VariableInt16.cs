@@ -94,7 +94,7 @@ namespace CyreZa.Core
         {
             // Rounds to the nearest value before the short cast. Math.Round uses banker's
             // rounding, so 2.5 becomes 2 and 3.5 becomes 4.
-            short newByteValue = (short)Math.Round(newRawValue);
+            short newByteValue = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, Math.Round(newRawValue)));
 
             bool valueDifferent = false;
             // Compared before clamping, so a value outside the range still counts as a change.
