@@ -170,6 +170,7 @@ namespace CyreZa.Core
                 ID = SelectedVariable.ID;
                 Label = SelectedVariable.Label;
                 Abreviation = SelectedVariable.Abbreviation;
+                HelpKey = SelectedVariable.HelpKey;
                 VariableType = SelectedVariable.DataType;
                 StatusListID = SelectedVariable.EnumListID;
                 VisibilityString = SelectedVariable.VisibilityString;
