@@ -30,8 +30,8 @@ namespace CyreZa.Core
 		private VariableReferenceTypes _type = VariableReferenceTypes.Setting;
 		private int _variableID = -1;
 		private uint _bitMask = 0xFFFFFFFF;
-		private double _rawMin = Int32.MinValue;
-		private double _rawMax = Int32.MaxValue;
+		private double _rawMin = Int64.MinValue;
+		private double _rawMax = Int64.MaxValue;
 
 		private string _key;
 		private string _label;
@@ -76,6 +76,7 @@ namespace CyreZa.Core
 			// The firmware must be set before VariableID, VisibilityString and EnumListID are
 			// assigned, because their setters look things up through it.
 			this._parentFirmware = parentFirmware;
+			this._parentVariablesGroup = parentVariablesGroup;
 			string varType = xmlNode.Attributes.GetNamedItem("Type").Value;
 			VariableReferenceTypes value = (VariableReferenceTypes)Enum.Parse(typeof(VariableReferenceTypes), varType);
 			_type = value;
@@ -114,6 +115,7 @@ namespace CyreZa.Core
 			this.ID = _count++;
 
 			this._parentFirmware = parentFirmware;
+			this._parentVariablesGroup = parentVariablesGroup;
 			_type = type;
 			VariableID = varId;
 			_label = label;
@@ -134,6 +136,8 @@ namespace CyreZa.Core
 			if (copyFrom == null) { throw new NullReferenceException("Can't copy from a null VariableReference."); }
 			VariableReference varRef = copyFrom as VariableReference;
 			if (varRef == null) { throw new Exception("Input interface is not of type VariableReference."); }
+
+			CommandToggleExpressionEdit = new DelegateCommand(ToggleExpressionEdit);
 
 			_isClone = true;
 			ID = _count;
@@ -425,7 +429,7 @@ namespace CyreZa.Core
 			{
 				_enumerations = null;
 				SetProperty(ref _enumListID, value);
-				if (_enumListID != 1)
+				if (_enumListID != -1)
 				{
 					_enumerations = _parentFirmware?.EnumLists?.FindEnumListById(_enumListID);
 				}
