@@ -184,6 +184,8 @@ namespace CyreZa.Core
                 _struct = ByteConverter.BytesToStruct<T>(data);
                 _nextIDForTransfer = -1;
                 DownloadRequired = false;
+                HasData = true;
+                RaiseValueChangedEvent();
 
                 return DataTransferResult.Ok;
             }
