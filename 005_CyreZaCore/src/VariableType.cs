@@ -93,7 +93,7 @@ namespace CyreZa.Core
             {
                 // Bit-field editing works on the low 32 bits only, and a fractional or negative
                 // value does not survive the cast to uint.
-                uint full = (uint)curValue;
+                uint full = (uint)RawValue;
                 uint masked = full.GetValueWithMask(mask, offset);
 
                 curValue = GetDisplayValue(masked);

@@ -49,8 +49,7 @@ namespace CyreZa.Core
             // turned back into a display value, so the change applies to that field alone.
             if (mask != uint.MaxValue)
             {
-                // use display value bit with mask to get our actual numeric value
-                uint valAsInt = (uint)holder;
+                uint valAsInt = (uint)RawValue;
 
                 uint boolOnly = valAsInt.GetValueWithMask(mask, offset);
 
