@@ -86,7 +86,7 @@ namespace CyreZa.Core
         public override void UpdateRawValue(double newRawValue, bool updateDevice = true)
         {
             // Rounds to the nearest value before the ushort cast, using banker's rounding.
-            ushort newShortValue = (ushort)Math.Round(newRawValue);
+            ushort newShortValue = (ushort)Math.Min(Math.Max(Math.Round(newRawValue), 0), ushort.MaxValue);
 
             bool valueDifferent = false;
             // Compared before clamping, so a value outside the range still counts as a change.
