@@ -92,7 +92,7 @@ namespace CyreZa.Core
         public override void UpdateRawValue(double newRawValue, bool updateDevice = true)
         {
             // Rounds using banker's rounding, so 2.5 becomes 2, before the uint cast.
-            uint newUintValue = (uint)Math.Round(newRawValue);
+            uint newUintValue = (uint)Math.Max(0.0, Math.Round(newRawValue));
             // Compared before clamping, so a value outside the range still counts as a change.
             bool valueDifferent = UIntValue != newUintValue;
 
