@@ -116,7 +116,7 @@ namespace CyreZa.Core
         public override void UpdateRawValue(double newRawValue, bool updateDevice = true)
         {
             // Rounds using banker's rounding before the byte cast.
-            byte newByteValue = (byte)Math.Round(newRawValue);
+            byte newByteValue = (byte)Math.Max(byte.MinValue, Math.Min(byte.MaxValue, Math.Round(newRawValue)));
             // Compared before clamping, so a value outside the range still counts as a change and
             // triggers an upload.
             bool valueDifferent = ByteValue != newByteValue;
