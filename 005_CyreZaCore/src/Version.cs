@@ -51,7 +51,7 @@ namespace CyreZa.Core
             foreach (string a in and)
             {
                 ILogicOperator andBlock = new LogicBlockAnd();
-                string[] or = a.Trim().Split("&&", StringSplitOptions.RemoveEmptyEntries);
+                string[] or = a.Trim().Split("&&", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 foreach (string o in or)
                 {
                     // The developer-mode term is compared against a constant captured now, so
