@@ -35,17 +35,17 @@ public static class XMLParser
 
         try
         {
-            // This call never throws because throwOnFailure is left false, so a missing attribute
+            // This call throws only when throwOnFailure is set; otherwise a missing attribute
             // quietly becomes the fallback text.
-            fallbackText = AttributeToString(node, key, fallback.ToString());
+            fallbackText = AttributeToString(node, key, fallback.ToString(), throwOnFailure);
         }
         catch
         {
             if (throwOnFailure) throw new Exception($"Failed to find [{key}] attribute in xml node {node.Name}.");
         }
 
-        var returnValue = default(T);
-        // Empty text (for example attr="") yields default(T), not the fallback.
+        var returnValue = fallback;
+        // Empty text (for example attr="") yields the fallback.
         if (fallbackText.HasData())
         {
             if (Enum.TryParse<T>(fallbackText, true, out var enumValue)) returnValue = enumValue;
