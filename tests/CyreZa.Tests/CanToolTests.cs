@@ -38,8 +38,11 @@ public class CanToolTests : IDisposable
 
             Assert.True(TestHost.Until(() => analyser.Messages.Count == 2));
             var row = analyser.Messages.Single(m => m.ID == 0x123);
-            Assert.True(TestHost.Until(() => row.DLC == 4));
+            Assert.True(TestHost.Until(() => row.DLC == 4 && row.Bytes[3] == 7));
             Assert.Equal(new byte[] { 4, 5, 6, 7 }, row.Bytes[..4]);
+            // With hex off, each byte shows as its decimal value, three digits wide.
+            analyser.ShowValuesInHex = false;
+            Assert.StartsWith("004  005  006  007  ", ((CANFrameBase)row).DataString);
         }
         finally
         {
