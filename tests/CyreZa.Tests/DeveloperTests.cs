@@ -26,6 +26,12 @@ public class DeveloperTests
         Assert.Equal("true", result);
         Assert.Equal("Idle", firmware.FindVariableByID(500)!.Abbreviation);
 
+        // Reopened on the variable and confirmed untouched, the dialog keeps its help key.
+        firmware.FindVariableByID(500)!.HelpKey = "IdleHelp";
+        properties.OnDialogOpened(new DialogParameters { { "Title", "Variable Properties" }, { "Variable", firmware.FindVariableByID(500) } });
+        properties.ButtonOK();
+        Assert.Equal("IdleHelp", firmware.FindVariableByID(500)!.HelpKey);
+
         // CommandDevVariables shows the object list of the firmware's variables.
         var list = new ObjectListViewModel(Factory.Dialogs);
         list.OnDialogOpened(new DialogParameters { { "Title", "Variables" }, { "ObjectType", ObjectTypes.Variables }, { "ObjectID", -1 } });
