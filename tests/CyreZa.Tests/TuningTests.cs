@@ -144,6 +144,13 @@ public class TuningTests
         Assert.Equal(firmware.Runtimes.GetRuntime(1).Label, setA.InputChannelLabel);
         firmware.UndoManager.Undo();
         Assert.Equal(0, setA.StaticValue);
+
+        // Switching the comparison mode is one undo step too: the second undo takes back the operator.
+        setA.ComparisonMode = GpLogicComparisonMode.Channel;
+        firmware.UndoManager.Undo();
+        firmware.UndoManager.Undo();
+        Assert.Equal(GpLogicComparisonMode.Value, setA.ComparisonMode);
+        Assert.NotEqual(GpLogicOperator.GreaterThan, setA.Operator);
     }
 
     [Fact]
