@@ -162,8 +162,11 @@ public class LoggingTests
         Assert.Contains(saved, logging.LogFiles);
         var exported = Path.Combine(Dir, "bench_export.csv");
         Assert.True(handler.SaveCsvLogFile(file, exported, TestHostProxy.Progress()));
+        // After a semicolon import saved its options, the dialog shows that delimiter, so choosing Comma takes effect.
+        new CsvImportOptions { Delimiter = ';' }.SaveDefaults();
         // Imported for the MTC, the dialog's first choice, it names the device a log recorded from an MTC names.
         var forMtc = new CsvImportOptionsViewModel(exported);
+        forMtc.Delimiter = CsvDelimiters.Comma;
         forMtc.ButtonOK();
         TestDialogs.Instance.Answers[nameof(IDialogs.ShowCsvImportOptions)] = forMtc.ImportOptions;
         var again = Factory.Files.ImportLogFileFromCsv(exported);
