@@ -124,6 +124,25 @@ public class CanToolTests : IDisposable
         }
     }
 
+    [Fact]
+    public void SignedSignalOfOddLengthKeepsItsSign()
+    {
+        // Bits 4 to 15 of 0x30, 0xFF are 0xFF3, which is -13 as a signed 12-bit field.
+        var signal = new RuntimeCAN(null, 1, "Signed", "S", Valvario.Common.RuntimeTypes.Int16) { StartBit = 4, Length = 12, IsSigned = true };
+        var frame = new CanDataStd { Id = 0x100, Dlc = 2 };
+        new byte[] { 0x30, 0xFF }.CopyTo(frame.Bytes, 0);
+        Factory.AppController.SetAppState(ApplicationStates.CanStudioOpen);
+        try
+        {
+            Assert.True(signal.OnCanMessageReceived(frame));
+            Assert.Equal(-13, signal.RawValue);
+        }
+        finally
+        {
+            Factory.AppController.SetAppState(ApplicationStates.AllClosed);
+        }
+    }
+
     /// <summary>
     /// The tree as text: each item's type and label, a message's CAN id and a signal's placing.
     /// </summary>
