@@ -1,3 +1,4 @@
+using System.Globalization;
 using CyreZa.Core;
 using Prism.Regions;
 using Valvario.Common;
@@ -109,6 +110,21 @@ public class TuningTests
 
         // A file without the table header changes nothing.
         table.PasteFromClipboardString("not a table");
+        Assert.Equal(120, table.GetValueXYZ(0, 1, 1));
+
+        // Copied and pasted where the decimal separator is a comma, a fractional axis value keeps its place.
+        table.SetAxisValueY(1, 10.5);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            table.PasteFromClipboardString(table.CopyToClipboardString());
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        Assert.Equal(10.5, table.AxisDataY[1]);
         Assert.Equal(120, table.GetValueXYZ(0, 1, 1));
     }
 
