@@ -53,6 +53,9 @@ public class OptionsTests
             Assert.Equal(folder, AppConfig.Read("Paths", "CalFileInitDir"));
             Assert.Equal(UnitsStandards.Imperial, Factory.Units.GetUnit(UnitsTypes.Pressure)!.UnitStandard);
             Assert.Equal(LanguageSelections.deDE, Language.Instance.SelectedLanguage);
+            // Default gives the type's own standard, Metric for pressure.
+            pressure.UnitsStandardsSelection = UnitsStandardsOptions.Default;
+            Assert.Equal(UnitsStandards.Metric, Factory.Units.GetUnit(UnitsTypes.Pressure)?.UnitStandard);
             Assert.Equal(new[] { DialogThreeButtons.Cancel, DialogThreeButtons.OK }, results);
         }
         finally
