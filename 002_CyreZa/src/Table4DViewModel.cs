@@ -1925,12 +1925,10 @@ namespace CyreZa
 
                     for (int x = 0; x < sX; x++)
                     {
-                        int zz = (z);
-                        int yyy = (yMin + y);
                         int xx = (xMin + x);
                         double valNew = valS + (stepSize * x);
 
-                        Table.SetValueXYZ(zz, yyy, xx, valNew, UndoRedoType.None);
+                        Table.SetValueXYZ(z, yy, xx, valNew, UndoRedoType.None);
                     }
                 }
             }
@@ -1949,11 +1947,9 @@ namespace CyreZa
 
                     for (int y = 0; y < sY; y++)
                     {
-                        int zz = (z);
-                        int yyy = (yMin + y);
-                        int xxx = (xMin + x);
+                        int yy = (yMin + y);
                         double valNew = valS + (stepSize * y);
-                        Table.SetValueXYZ(zz, yyy, xxx, valNew, UndoRedoType.None);
+                        Table.SetValueXYZ(z, yy, xx, valNew, UndoRedoType.None);
                     }
                 }
             }
