@@ -216,8 +216,8 @@ namespace CyreZa
 
                 if (Runtimes != null)
                 {
-                    // Count is cast to int and clamped at zero, so a negative count shows as 0.
-                    totalCount = ((int)Runtimes.Count).LimitToRange(0, int.MaxValue);
+                    // Count is clamped at zero, so a negative count shows as 0.
+                    totalCount = Runtimes.Count.LimitToRange(0, int.MaxValue);
 
                     // An empty filter lists every runtime except ID 0. A non-empty filter uses
                     // SearchRuntimes and does not skip ID 0.
