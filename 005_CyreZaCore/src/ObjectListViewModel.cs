@@ -136,26 +136,26 @@ public class ObjectListViewModel : BaseDialogViewModel
                 case ObjectTypes.Runtimes:
                     // Runtimes and variables are changed directly in the firmware, so there is
                     // nothing to undo and Cancel is hidden.
-                    ListItems = new List<IListable>(((IValvarioFirmware)_firmware)?.Runtimes?.Runtimes!);
+                    ListItems = new List<IListable>(_firmware?.Runtimes?.Runtimes!);
                     ShowCancel = false;
                     break;
 
                 case ObjectTypes.Variables:
-                    ListItems = new List<IListable>(((IValvarioFirmware)_firmware)?.Variables!);
+                    ListItems = new List<IListable>(_firmware?.Variables!);
                     ShowCancel = false;
                     break;
 
                 case ObjectTypes.StatusLists:
                     // Status lists are copied and written back only in ButtonOK, so Cancel can
                     // discard the edits.
-                    ListItems = new List<IListable>(((IValvarioFirmware)_firmware)?.EnumLists?.EnumLists!);
+                    ListItems = new List<IListable>(_firmware?.EnumLists?.EnumLists!);
                     HasChildren = true;
                     break;
 
                 case ObjectTypes.StatusItems:
                     // An unknown ID leaves ListItems empty, and add, delete and OK skip status
                     // items.
-                    _statusItemsParent = ((IValvarioFirmware)_firmware)?.EnumLists?.FindEnumListById(_objectID);
+                    _statusItemsParent = _firmware?.EnumLists?.FindEnumListById(_objectID);
                     if (_statusItemsParent != null)
                     {
                         ListItems = new List<IListable>(_statusItemsParent?.EnumValues!);
@@ -294,7 +294,7 @@ public class ObjectListViewModel : BaseDialogViewModel
         {
             if (_dialogs!.AskQuestion("Delete Item", "Are you sure you wish to delete the Variable: " + SelectedItem.Label, "Yes", "No"))
             {
-                ((IValvarioFirmware)_firmware!).Variables!.RemoveAll(v => v.ID == SelectedItem.ID);
+                _firmware!.Variables!.RemoveAll(v => v.ID == SelectedItem.ID);
                 InitList();
             }
         }
@@ -305,7 +305,7 @@ public class ObjectListViewModel : BaseDialogViewModel
                 IRuntime? iruntime = SelectedItem as IRuntime;
                 if (iruntime != null)
                 {
-                    ((IValvarioFirmware)_firmware!)?.Runtimes?.RemoveRuntime(iruntime);
+                    _firmware?.Runtimes?.RemoveRuntime(iruntime);
                     InitList();
                 }
             }
@@ -444,10 +444,10 @@ public class ObjectListViewModel : BaseDialogViewModel
         }
         else if (_objectType == ObjectTypes.StatusLists)
         {
-            ((IValvarioFirmware)_firmware!)?.EnumLists?.ClearEnumLists();
+            _firmware?.EnumLists?.ClearEnumLists();
             foreach (var item in ListItems!)
             {
-                ((IValvarioFirmware)_firmware!)?.EnumLists?.AddEnumList(item as IEnumList);
+                _firmware?.EnumLists?.AddEnumList(item as IEnumList);
             }
         }
         base.ButtonOK();

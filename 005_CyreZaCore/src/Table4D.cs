@@ -151,17 +151,17 @@ namespace CyreZa.Core
 		public bool EnableX
 		{
 			get => true;
-			set => _config.ConfigFlags = (TableConfigFlags)(byte)ByteConverter.BitWrite((byte)_config.ConfigFlags, 0, (byte)(value ? 1 : 0));
+			set => _config.ConfigFlags = (TableConfigFlags)ByteConverter.BitWrite((byte)_config.ConfigFlags, 0, (byte)(value ? 1 : 0));
 		}
 		public bool EnableY
 		{
 			get => true;
-			set => _config.ConfigFlags = (TableConfigFlags)(byte)ByteConverter.BitWrite((byte)_config.ConfigFlags, 1, (byte)(value ? 1 : 0));
+			set => _config.ConfigFlags = (TableConfigFlags)ByteConverter.BitWrite((byte)_config.ConfigFlags, 1, (byte)(value ? 1 : 0));
 		}
 		public bool EnableZ
 		{
 			get => true;
-			set => _config.ConfigFlags = (TableConfigFlags)(byte)ByteConverter.BitWrite((byte)_config.ConfigFlags, 2, (byte)(value ? 1 : 0));
+			set => _config.ConfigFlags = (TableConfigFlags)ByteConverter.BitWrite((byte)_config.ConfigFlags, 2, (byte)(value ? 1 : 0));
 		}
 
 		public int AxisModeX { get => _config.ChannelX; set => _config.ChannelX = value; }
@@ -708,7 +708,7 @@ namespace CyreZa.Core
 				}
 				else if (rw == ReadWrite.RwWrite)
 				{
-					ByteConverter.WriteValueToBuffer(_axisDataType, buffer, cellOffset, (double)AxisData[i + startCell]);
+					ByteConverter.WriteValueToBuffer(_axisDataType, buffer, cellOffset, AxisData[i + startCell]);
 				}
 			}
 

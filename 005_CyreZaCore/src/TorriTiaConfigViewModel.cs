@@ -88,7 +88,7 @@ public class TorriTiaConfigViewModel : BindableBase
 
     public TorriTiaConfigViewModel()
     {
-        _appController = (ApplicationController)Factory.AppController!;
+        _appController = Factory.AppController!;
         // The constructor requires a CAN interface to exist on the controller.
         _interface = _appController.CanInterface!;
 

@@ -561,7 +561,7 @@ namespace CyreZa.Core
             // type.
             if (Enum.TryParse(typeString, out NavItemTypes itemType))
             {
-                ItemType = (NavItemTypes)itemType;
+                ItemType = itemType;
             }
             else
             {

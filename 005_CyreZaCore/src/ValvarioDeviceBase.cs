@@ -152,7 +152,7 @@ namespace CyreZa.Core
         {
             get
             {
-                return pFirmware as IValvarioFirmware;
+                return pFirmware;
             }
         }
 

@@ -1604,7 +1604,7 @@ public abstract class ValvarioSerialDevice : ValvarioDeviceBase
                     }
                     else
                     {
-                        RequestRuntimeIdsList(ValvarioFirmware.RuntimeIds.Count, (int)Math.Min((int)pDeviceConfig.Config.RuntimesCount - acquired, pDeviceConfig.Config.RuntimesListSize));
+                        RequestRuntimeIdsList(ValvarioFirmware.RuntimeIds.Count, Math.Min((int)pDeviceConfig.Config.RuntimesCount - acquired, pDeviceConfig.Config.RuntimesListSize));
                     }
                     break;
                 

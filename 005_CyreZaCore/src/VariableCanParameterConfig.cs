@@ -377,7 +377,7 @@ namespace CyreZa.Core
                 var copy = GetCopy();
                 // Clamped to 0..65535 to fit the ushort field. For example, -5 is stored as 0 and
                 // 70000 as 65535.
-                _struct.ChannelId = (ushort)((int)(value).LimitToRange(0, UInt16.MaxValue));
+                _struct.ChannelId = (ushort)value.LimitToRange(0, UInt16.MaxValue);
                 if (!IsEqual(ref copy))
                 {
                     AddUndo(ref copy, true);
@@ -404,7 +404,7 @@ namespace CyreZa.Core
             set
             {
                 var copy = GetCopy();
-                _struct.StreamId = (byte)((int)value).LimitToRange(0, 255);
+                _struct.StreamId = (byte)value.LimitToRange(0, 255);
                 if (!IsEqual(ref copy))
                 {
                     AddUndo(ref copy, true);
@@ -421,7 +421,7 @@ namespace CyreZa.Core
             {
                 var copy = GetCopy();
                 // 0..511 covers the bit positions of a 64-byte payload.
-                _struct.StartBit = (ushort)((int)value).LimitToRange(0, 511);
+                _struct.StartBit = (ushort)value.LimitToRange(0, 511);
                 if (!IsEqual(ref copy))
                 {
                     AddUndo(ref copy, true);
@@ -438,7 +438,7 @@ namespace CyreZa.Core
             set {
                 var copy = GetCopy();
                 // At most 64 bits, the width of the largest value that can be packed.
-                _struct.Length = (byte)((int)value).LimitToRange(0, 64);
+                _struct.Length = (byte)value.LimitToRange(0, 64);
                 if (!IsEqual(ref copy))
                 {
                     AddUndo(ref copy, true);
@@ -454,7 +454,7 @@ namespace CyreZa.Core
             get { return _struct.MultiplexedId; }
             set {
                 var copy = GetCopy();
-                _struct.MultiplexedId = (byte)((int)value).LimitToRange(0, 255);
+                _struct.MultiplexedId = (byte)value.LimitToRange(0, 255);
                 if (!IsEqual(ref copy))
                 {
                     AddUndo(ref copy, true);
