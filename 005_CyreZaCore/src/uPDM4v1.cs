@@ -154,7 +154,7 @@ namespace CyreZa.Core
 
             // Only vendor 222 and device 150 with a type byte of 0 or 1 count as a match. Any
             // other frame clears Discovered.
-            if (_detectedVendorID == 222 && _detectedDeviceID == 150 && idType <= 1)
+            if (_detectedVendorID == VENDOR_ID_VALVARIO && _detectedDeviceID == DEVICE_ID_UPDM4 && idType <= 1)
             {
                 // The check value is read from bytes 5-6 with the true flag, which differs from
                 // the v2 read of the same bytes.

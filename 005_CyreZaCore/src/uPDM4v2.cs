@@ -157,7 +157,7 @@ namespace CyreZa.Core
             // and 1 means firmware.
             int idType = message.Bytes[7];
 
-            if (_detectedVendorID == 222 && _detectedDeviceID == 150)
+            if (_detectedVendorID == VENDOR_ID_VALVARIO && _detectedDeviceID == DEVICE_ID_UPDM4)
             {
                 switch (idType)
                 {
