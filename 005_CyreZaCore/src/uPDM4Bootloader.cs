@@ -478,7 +478,7 @@ namespace CyreZa.Core
 
                 message.Bytes[0] = (byte)Commands.BL_CMD_VERIFY;
                 message.Bytes[1] = 0x00;  //command specific
-                message.Bytes[2] = 0xE2;  //magic number
+                message.Bytes[2] = HEADER_MAGIC;  //magic number
                 message.Bytes[3] = sizeof(uint); //Size of data
                 // BitConverter uses machine byte order, which on little-endian hosts puts the low
                 // byte of the CRC first.
@@ -549,7 +549,7 @@ namespace CyreZa.Core
 
             message.Bytes[0] = (byte)Commands.BL_CMD_UNLOCK;
             message.Bytes[1] = 0;  //command specific
-            message.Bytes[2] = 0xE2;
+            message.Bytes[2] = HEADER_MAGIC;
             // Payload is two 16-bit values: the maximum frame size and the page count.
             message.Bytes[3] = sizeof(ushort)*2;
             ushort maxFrameSize = 32;
@@ -633,7 +633,7 @@ namespace CyreZa.Core
 
             message.Bytes[0] = (byte)Commands.BL_CMD_DATA;
             message.Bytes[1] = _seqPos;
-            message.Bytes[2] = 0xE2;
+            message.Bytes[2] = HEADER_MAGIC;
             message.Bytes[3] = (byte)_bytesPerFrame;
             // Fills bytes 4 to 7; once the file is used up the padding bytes are 0xFF, matching
             // the CRC buffer.
