@@ -1699,10 +1699,10 @@ namespace CyreZa.Core
             var isRawXml = false;
             using (var f = File.Open(filePath, FileMode.Open, FileAccess.Read))
             {
-                var test = new Byte[32];
-                var readCount = f.Read(test, 0, 32);
-                var test2 = UTF8Encoding.UTF8.GetString(test);
-                if ((readCount > 0) && (test2.Contains("<?xml version=")))
+                var header = new Byte[32];
+                var readCount = f.Read(header, 0, 32);
+                var headerText = UTF8Encoding.UTF8.GetString(header);
+                if ((readCount > 0) && (headerText.Contains("<?xml version=")))
                 {
                     Factory.Logger.Log("File is raw XML.", LogLevel.Debug);
                     isRawXml = true;
