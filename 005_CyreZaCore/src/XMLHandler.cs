@@ -943,7 +943,7 @@ namespace CyreZa.Core
                 {
                     userStreams = int.Parse(userStreamsString);
                 }
-                var test = false;
+                var isBeta = false;
                 var match = false; // true if this firmware definition matches what we are trying to load
                 // Only four-part versions can match. Any other length leaves match false and the
                 // load is rejected.
@@ -982,7 +982,7 @@ namespace CyreZa.Core
 
                 // Create device firmware definition blank loaded with device constants
                 // These flashing blocks will be replaced by the ones we just read from file
-                var firmware = Factory.CreateValvarioFirmware(device, major, minor, build, revision, test);
+                var firmware = Factory.CreateValvarioFirmware(device, major, minor, build, revision, isBeta);
                 device.Firmware = firmware;
 
                 var scEnumLists = scFirmware.SelectSingleNode("EnumLists");
