@@ -637,15 +637,15 @@ namespace CyreZa.Core
             message.Bytes[3] = (byte)_bytesPerFrame;
             // Fills bytes 4 to 7; once the file is used up the padding bytes are 0xFF, matching
             // the CRC buffer.
-            for (int rii = headerSize; rii < 8; rii ++)
+            for (int byteIndex = headerSize; byteIndex < 8; byteIndex ++)
             {
                 if (_bytesDone < _fileBytes)
                 {
-                    message.Bytes[rii] = _reader!.ReadByte();
+                    message.Bytes[byteIndex] = _reader!.ReadByte();
                 }
                 else
                 {
-                    message.Bytes[rii] = 0xFF;
+                    message.Bytes[byteIndex] = 0xFF;
                 }
                 _bytesDone++;
             }
