@@ -112,8 +112,8 @@ namespace CyreZa.Core
 				_labelTranslated = Language.FindNavigationString(_key, _label);
 			VisibilityString = XMLParser.AttributeToString(varGroupNode, "Visibility", "", false);
 
-			XmlNodeList la_varRLis = varGroupNode.SelectNodes("VarRef");
-			foreach (XmlNode varRefNode in la_varRLis)
+			XmlNodeList varRefNodes = varGroupNode.SelectNodes("VarRef");
+			foreach (XmlNode varRefNode in varRefNodes)
 			{
 				IVariableReference vr = Factory.CreateVariableReference(_parentFirmware, this, varRefNode);
 				AddVariableReference(vr);
