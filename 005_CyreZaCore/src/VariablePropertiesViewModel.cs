@@ -256,8 +256,7 @@ namespace CyreZa.Core
             if (CreatingNew)
             {
                 //Create a new variable
-                IVariable neww = Factory.CreateVariable(_firmware, VariableType, ID, Label);
-                SelectedVariable = neww;
+                SelectedVariable = Factory.CreateVariable(_firmware, VariableType, ID, Label);
             }
 
             if (SelectedVariable == null)
