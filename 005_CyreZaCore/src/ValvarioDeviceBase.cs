@@ -1401,8 +1401,8 @@ namespace CyreZa.Core
         }
 
         /// <summary>
-        /// A source named fooMiSrc drives the table fooTranslate. A source with any other name
-        /// finds no table and is skipped.
+        /// A source whose name ends in MiSrc drives the table named alike but ending in Translate.
+        /// A source with any other name finds no table and is skipped.
         /// </summary>
         protected virtual void SetupTranslationTable(IVariable? varSrc)
         {
