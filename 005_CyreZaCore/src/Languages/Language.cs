@@ -78,10 +78,10 @@ namespace CyreZa.Core.Languages
         /// </summary>
         public static string[] GetLanguageListStrings()
         {
-            string[] wtfNames = Enum.GetNames(typeof(LanguageSelections));
+            string[] enumNames = Enum.GetNames(typeof(LanguageSelections));
 
             // Same length as the name list; the loop fills indexes 1 to Length-1.
-            var niceNames = new string[wtfNames.Length];
+            var niceNames = new string[enumNames.Length];
 
             niceNames[0] = "System Default";
             if(SystemCulture != null)
@@ -89,11 +89,11 @@ namespace CyreZa.Core.Languages
                 niceNames[0] = $"System: {SystemCulture.DisplayName} ({SystemCulture.Name})";
             }
 
-            for (int i = 1; i < wtfNames.Length; i++)
+            for (int i = 1; i < enumNames.Length; i++)
             {
-                wtfNames[i] = wtfNames[i].Insert(2, "-");
+                enumNames[i] = enumNames[i].Insert(2, "-");
 
-                var cultInfo = CultureInfo.GetCultureInfo(wtfNames[i]);
+                var cultInfo = CultureInfo.GetCultureInfo(enumNames[i]);
 
                 niceNames[i] = cultInfo.DisplayName + " (" + cultInfo.Name + ")";
             }
