@@ -142,9 +142,9 @@ namespace CyreZa.Core
         {
             // Every TCP client is closed before the base class marks the device as disconnected
             // and raises its event.
-            foreach (EthernetTcpClient porttmp in _tcpPorts.Values)
+            foreach (EthernetTcpClient tcpPort in _tcpPorts.Values)
             {
-                porttmp.Disconnect();
+                tcpPort.Disconnect();
             }
 
             base.DisconnectFromDevice();

@@ -1013,7 +1013,7 @@ namespace CyreZa.Core
                             string timeHeader = headers[options.TimeChannel];
 
                             List<ILoggingDataSeries> series = new List<ILoggingDataSeries>();
-                            int readithOffset = 1;
+                            int nextSeriesId = 1;
                             int timeChannel = options.TimeChannel.LimitToRange(0, headers.Length - 1);
 
                             for (int i = 0; i < headers.Length; i++)
@@ -1024,7 +1024,7 @@ namespace CyreZa.Core
                                     string channelName = headers[i];
                                     // Ids are numbered from 1 in column order, skipping the time
                                     // column.
-                                    ILoggingDataSeries s = Factory.CreateLoggingSeries(name, readithOffset++, channelName);
+                                    ILoggingDataSeries s = Factory.CreateLoggingSeries(name, nextSeriesId++, channelName);
                                     if (options.DataImportMode == CsvDataImportOptions.ImportAsDisplayValue)
                                         s.StoredDataType = LoggedDataTypes.DisplayValues;
                                     else if (options.DataImportMode == CsvDataImportOptions.ImportAsRawValue)
@@ -1086,26 +1086,26 @@ namespace CyreZa.Core
                                                 skipper = 1;
                                             else
                                             {
-                                                var data1 = series[y - skipper];
-                                                string strValyes = cols[y];
+                                                var columnSeries = series[y - skipper];
+                                                string cellText = cols[y];
                                                 float yVal;
-                                                bool rParse = float.TryParse(strValyes, out yVal);
+                                                bool rParse = float.TryParse(cellText, out yVal);
                                                 if (rParse)
                                                 {
                                                     // Decimal places are counted after a '.', and each
                                                     // series keeps the largest count it has seen.
-                                                    string[] readField = strValyes.Split('.');
+                                                    string[] readField = cellText.Split('.');
                                                     int decimals = 0;
                                                     if (readField.Length > 1)
                                                     {
                                                         decimals = readField[1].Length;
 
                                                     }
-                                                    data1.Decimals = System.Math.Max(data1.Decimals, decimals);
+                                                    columnSeries.Decimals = System.Math.Max(columnSeries.Decimals, decimals);
 
                                                 }
                                                 else yVal = float.NaN;
-                                                data1.Append(timePoint, yVal, isLastLine);
+                                                columnSeries.Append(timePoint, yVal, isLastLine);
                                             }
                                         }
                                         data.Lines++;
