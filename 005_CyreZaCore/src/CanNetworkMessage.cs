@@ -134,7 +134,7 @@ namespace CyreZa.Core
         public override bool OnNewCanMessage(ICanData message)
         {
             // Only frames whose id matches this message are handled; any others return false.
-            if (((ICommsData)message).Id == MessageId)
+            if (message.Id == MessageId)
             {
                 if (_canMessage is null)
                 {

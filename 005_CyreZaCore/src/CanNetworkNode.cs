@@ -130,8 +130,8 @@ namespace CyreZa.Core
             // routing.
             if (IsDefaultNode && !success) // can only create message if default node
             {
-                var newMessage = new CanNetworkMessage($"Message {((ICommsData)message).Id}");
-                newMessage.MessageId = ((ICommsData)message).Id;
+                var newMessage = new CanNetworkMessage($"Message {message.Id}");
+                newMessage.MessageId = message.Id;
                 AddMessage(newMessage);
                 newMessage.OnNewCanMessage(message);
             }

@@ -160,7 +160,7 @@ public class LoggingTabPropertiesViewModel : BindableBase
             Header = "New Tab";
             if (_appController.CurrentDevice != null)
             {
-                target = ((IDevice)_appController.CurrentDevice)?.DeviceType.ToString();
+                target = _appController.CurrentDevice?.DeviceType.ToString();
             }
         }
 
