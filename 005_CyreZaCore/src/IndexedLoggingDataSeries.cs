@@ -14,7 +14,7 @@ public class IndexedLoggingDataSeries : LoggingDataSeriesBase
     /// TimePoints is kept apart from _times; ClearData leaves it alone and only ClearAllTimePoints
     /// empties it.
     /// </summary>
-    private readonly IncrementalList<float> _timePoints = new(8192);
+    private readonly IncrementalList<float> _timePoints = new(INITIAL_LOGGING_CAPACITY);
     private readonly List<float> _times;
 
     private readonly List<float> _values;

@@ -341,7 +341,7 @@ namespace CyreZa.Core
                     // line count and 1. For example, 2 series and 100 lines give
                     // 43691+48059+2+100+1 = 91853. LoadLoggedDataFromFile recomputes it the same
                     // way.
-                    ulong checkSum = (ulong)0xAAAA + (ulong)0xBBBB + (ulong)seriesCount + (ulong)linesCount + 1;
+                    ulong checkSum = (ulong)RuntimeStartConstant + (ulong)MarkersStartConstant + (ulong)seriesCount + (ulong)linesCount + 1;
 
                     if (markersCount > 0)
                     {
@@ -460,7 +460,7 @@ namespace CyreZa.Core
 
                     // The line count is left out here, unlike in WriteLoggedDataToFile.
                     // LoadLoggedDataFromFilePerRuntime checks the same formula.
-                    ulong checkSum = (ulong)0xAAAA + (ulong)0xBBBB + (ulong)seriesCount + 1;
+                    ulong checkSum = (ulong)RuntimeStartConstant + (ulong)MarkersStartConstant + (ulong)seriesCount + 1;
 
                     if (markersCount > 0)
                     {
