@@ -94,9 +94,7 @@ namespace CyreZa.Core
                 // midnight, the scheme used when an assembly version ends in wildcards. Example:
                 // Build 9000 and Revision 21600 give 22 Aug 2024 at 12:00:00.
                 var date = (new DateTime(2000, 1, 1)).AddDays(ver.Build).AddSeconds(ver.Revision * 2);
-                string fullVersion = $"{ver}    ({date})";
-
-                return fullVersion;
+                return $"{ver}    ({date})";
             }
         }
         public static string[] StartupArgs { get; set; }

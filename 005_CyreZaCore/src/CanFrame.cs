@@ -615,8 +615,7 @@ public class CanFrame : BindableBase, IXmlReadWritable
             return null;
         }
 
-        CanFrame result = new CanFrame(index, varSeqPos, varSeqID, varByteOrder, varStream);
-        return result;
+        return new CanFrame(index, varSeqPos, varSeqID, varByteOrder, varStream);
     }
 
     public virtual bool IsOnReceiveStream()

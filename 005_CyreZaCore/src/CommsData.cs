@@ -155,9 +155,7 @@ namespace CyreZa.Core
 				Factory.Logger.Log("Comms message header size incorrect.", LogLevel.Debug);
 				return new();
 			}
-			THeader headerInfo = ByteConverter.BytesToStruct<THeader>(data);
-
-			return headerInfo;
+			return ByteConverter.BytesToStruct<THeader>(data);
 		}
 		/// <summary>
 		/// Seeds with 0xAA, XORs the header except its last two checksum bytes and then the body,

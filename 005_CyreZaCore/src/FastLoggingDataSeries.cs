@@ -126,9 +126,7 @@ public class FastLoggingDataSeries : LoggingDataSeriesBase
             return LatestYValue;
         }
 
-        var value = GetYValue(index, replaceNaN);
-
-        return value;
+        return GetYValue(index, replaceNaN);
     }
 
     /// <inheritdoc />

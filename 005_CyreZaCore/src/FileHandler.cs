@@ -180,8 +180,7 @@ namespace CyreZa.Core
                 return path;
             }
 
-            string resolved = Path.GetFullPath(path);
-            return resolved;
+            return Path.GetFullPath(path);
         }
 
         /// <summary>
