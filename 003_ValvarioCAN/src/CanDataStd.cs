@@ -25,7 +25,7 @@ public abstract class CanDataBase
 			_id = value;
 			// Any ID above 2047 (0x7FF, the largest 11-bit ID) sets the Extended flag. A smaller
 			// ID never clears the flag, so the flag sticks until Type is reset.
-			if (_id > 2047) Type |= CanMessageTypeFlags.CanMsgExtended;
+			if (_id > CANDefs.CAN_MAX_11BITS) Type |= CanMessageTypeFlags.CanMsgExtended;
 		}
 	}
 	public CanMessageTypeFlags Type { get; set; }
@@ -125,7 +125,7 @@ public class CanDataStd : CanDataBase, ICanData
 			msg.Dlc = (byte)dlc;
 			// Here Type is assigned outright rather than OR-ed, so it overrides any flags set on
 			// the object before this call.
-			msg.Type = id > 2047 ? CanMessageTypeFlags.CanMsgExtended : CanMessageTypeFlags.CanMsgStandard;
+			msg.Type = id > CANDefs.CAN_MAX_11BITS ? CanMessageTypeFlags.CanMsgExtended : CanMessageTypeFlags.CanMsgStandard;
 
 			return msg;
 		}
