@@ -328,7 +328,7 @@ namespace Valvario.Common
 			// A length of -1 means "to the end". The limit is clamped to the array length, so an
 			// oversize length does not throw.
 			if (length == -1) { length = array.Length; }
-			int lim = Math.Min(((int)offset) + length, array.Length);
+			int lim = Math.Min(offset + length, array.Length);
 			for (int i = offset; i < lim; i++)
 			{
 				array[i] = val;

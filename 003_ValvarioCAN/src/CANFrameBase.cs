@@ -440,7 +440,7 @@ public abstract class CANFrameBase : BindableBase, ICanMessage, IDisposable
         if ((message.Type & CanMessageTypeFlags.CanMsgExtended) == CanMessageTypeFlags.CanMsgExtended && IdType != Common.CanIdentifierTypes.Extended)
             return false;
 
-        TimeStamp = ((Valvario.Common.ICommsData)message).TimeStamp;
+        TimeStamp = message.TimeStamp;
         // Setting Length recomputes the DLC through the derived setter.
         Length = CANTools.GetLengthFromDLC(message.Dlc);
 

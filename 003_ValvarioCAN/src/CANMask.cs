@@ -116,7 +116,7 @@ public class CANMask : INotifyPropertyChanged
 		uint newMask = 0x00;
 		// ORs together every ID in the range. For example, 0x100 to 0x103 gives 0x103. The loop
 		// runs once per ID, so very wide ranges cost time in proportion to their size.
-		for (uint id = (uint)min; id <= max; id++)
+		for (uint id = min; id <= max; id++)
 			newMask |= id;
 
 		this.Mask = newMask;

@@ -693,7 +693,7 @@ public class PeakCanBase : CanInterfaceBase
                 // maker's board. A failed analog read gives NaN and fails the test.
                 var detectedValvario = !double.IsNaN(analogValue) 
                                       && analogValue > 4.5 && analogValue < 5.5 
-                                      && ((uint)digitalValue & 0x03) == 0x01; 
+                                      && (digitalValue & 0x03) == 0x01; 
                 // pin 0 high, pin 1 low (pin 3 is set high but is an output)
                 
                 stsResult = PCANBasic.Uninitialize(channelHandle);
