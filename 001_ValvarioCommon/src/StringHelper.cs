@@ -77,9 +77,7 @@ namespace Valvario.Common
 
             try
             {
-                uint valTemp = 0;
-                valTemp = uint.Parse(hex.ToUpper(), System.Globalization.NumberStyles.HexNumber);
-                val = valTemp;
+                val = uint.Parse(hex.ToUpper(), System.Globalization.NumberStyles.HexNumber);
                 return true;
             }
             catch

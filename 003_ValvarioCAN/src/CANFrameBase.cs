@@ -315,17 +315,15 @@ public abstract class CANFrameBase : BindableBase, ICanMessage, IDisposable
     /// <returns></returns>
     public static ICanMessage CreateFrom(ICanData data)
     {
-	    ICanMessage temp, newMessage;
+	    ICanMessage newMessage;
 
 		if (!data.IsFd)
         {
-	        temp = new CANFrameNormal();
-	        newMessage = temp;
+	        newMessage = new CANFrameNormal();
 		}
 		else
         {
-	        temp = new CANFrameFD();
-	        newMessage = temp;
+	        newMessage = new CANFrameFD();
 		}
 
 		// Bit value 2 of Type is read as the extended flag. IdType is set before ID so the ID is

@@ -21,10 +21,7 @@ namespace Valvario.Wpf
         {
             if (targetType != typeof(string))
                 throw new InvalidOperationException("The target must be a String");
-            string str = "";
-            str = ((Color)value).ToString();
-
-            return str;
+            return ((Color)value).ToString();
         }
         /// <summary>
         /// Short forms are padded: "a00" becomes "#a00", then "#0a0000", then "#FF0a0000" with full
