@@ -78,7 +78,7 @@ namespace CyreZa
         }
 
         /// <summary>
-        /// The chart auto-ranges Y only while recording with a plot set to Fixed. In every other
+        /// The chart auto-ranges Y only while recording with a plot set to Auto. In every other
         /// case it reports Never, so the Y range stays wherever it was last set.
         /// </summary>
         public AutoRange AxisYRangeMode
@@ -87,7 +87,7 @@ namespace CyreZa
             {
                 if(IsRecording)
                 {
-                    if (_chartConfig?.PlotProperties?.YAxisRangeMode == AxisRangeModes.Custom)
+                    if (_chartConfig?.PlotProperties?.YAxisRangeMode == AxisRangeModes.Auto)
                     {
                         return AutoRange.Always;
                     }
