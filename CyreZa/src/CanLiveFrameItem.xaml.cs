@@ -50,8 +50,7 @@ namespace CyreZa
                 tbTime.Text = _msg.TimeStampString;
                 tbDelta.Text = _msg.IntervalString;
                 tbFreq.Text = _msg.FrequencyString;
-                // The count column is filled from DirectionString.
-                tbCount.Text = _msg.DirectionString;
+                tbCount.Text = _msg.CountString;
             });
         }
     }
