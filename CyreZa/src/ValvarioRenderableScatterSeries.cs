@@ -92,7 +92,11 @@ public class ValvarioRenderableScatterSeries : BindableBase, IDisposable
   public System.Windows.Media.Color Stroke
   {
     get => _stroke;
-    set => SetProperty (ref _stroke, value);
+    set
+    {
+      SetProperty (ref _stroke, value);
+      SetStrokeColour (value);
+    }
   }
 
   /// <summary>
@@ -255,12 +259,11 @@ public class ValvarioRenderableScatterSeries : BindableBase, IDisposable
       PointMarkerType = pointType,
     };
 
-    // With AcceptsUnsortedData off, X values must be appended in ascending order. The guard in the
-    // update callback keeps to that.
+    // X comes from a runtime's value, which rises and falls, so points are taken in any X order.
     var dataSeries = new XyDataSeries<float, float> ()
     {
       SeriesName = runtimeY.LabelWithUnits,
-      AcceptsUnsortedData = false,
+      AcceptsUnsortedData = true,
     };
 
     System.Windows.Media.Color fill = System.Windows.Media.Colors.Transparent;
@@ -339,8 +342,8 @@ public class ValvarioRenderableScatterSeries : BindableBase, IDisposable
                                                         dataSeries.InvalidateParentSurface (RangeMode.ZoomToFit, true);
                                                       });
 
-    // An empty colour string falls back to the Y runtime's colour. The marker and the view model
-    // stroke above were built from the string as passed.
+    // An empty colour string falls back to the Y runtime's colour, which also recolours the marker
+    // and the view model stroke built above.
     if (!colour.HasData ())
     {
       colour = runtimeY.Colour;
@@ -515,6 +518,10 @@ public class ValvarioRenderableScatterSeries : BindableBase, IDisposable
       try
       {
         RenderableSeriesViewModel.Stroke = newColour;
+        if ((RenderableSeriesViewModel as XyScatterRenderableSeriesViewModel)?.PointMarker is BasePointMarker pointMarker)
+        {
+          pointMarker.Stroke = newColour;
+        }
       }
       catch
       {
@@ -552,8 +559,7 @@ public class ValvarioRenderableScatterSeries : BindableBase, IDisposable
       return;
     }
 
-    // Appends one point built from the latest logged X and Y values. This path has no ordering
-    // guard like the subscription callback has.
+    // Appends one point built from the latest logged X and Y values.
     DataSeries.Append (RuntimeX.LoggedSeries.LatestYValue, RuntimeY.LoggedSeries.LatestYValue);
     RaisePropertyChanged (nameof (LogValue));
   }
