@@ -462,7 +462,7 @@ namespace Valvario.CAN
                 messageFlags |= canMSG_EXT;
             }
 
-            int mainHandle = 0;
+            int mainHandle = GetThreadHandle();
 
             var status = canWrite(
                  mainHandle,                // hnd - The handle received by canOpenChannel().

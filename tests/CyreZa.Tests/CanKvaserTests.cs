@@ -29,8 +29,12 @@ public class CanKvaserTests : IDisposable
     [Fact]
     public void WrittenFrameComesBackDecoded()
     {
+        // A handle opened on the channel before the adapter's, and closed again, leaves the
+        // adapter's own handle numbered other than 0.
+        int other = Canlib.canOpenChannel(0, 0);
         Assert.True(_kvaser.Init());
         Assert.True(_kvaser.Connect());
+        Canlib.canClose(other);
 
         Assert.True(CanDataStd.SendFrame(_kvaser, 0x123, 2, new byte[] { 0xAB, 0xCD }));
 
