@@ -470,7 +470,7 @@ public class PeakCanBase : CanInterfaceBase
         // millis 2, overflow 0 gives 2250 us.
         var us = Convert.ToUInt64(
             timeStamp.micros +
-            1000 * timeStamp.millis +
+            1000L * timeStamp.millis +
             0x100000000 * 1000 * timeStamp.millis_overflow);
 
         // If the pool has no free item, the frame is dropped. The item is returned after the

@@ -52,4 +52,21 @@ public class CanPeakTests : IDisposable
         Assert.Equal("CAN ErrorDuringReceive[5]: BitError: DataField", error);
         Assert.Equal(5, _peak.RxError);
     }
+
+    [Fact]
+    public void ReceiveTimePastTheFirst71MinutesKeepsCounting()
+    {
+        // 5,000,000 ms (83 minutes) in microseconds no longer fits in 32 bits.
+        var peak = new TimedPeak();
+        TimeSpan? time = null;
+        peak.NewCanMessageReceived += (_, data) => time = data.TimeStamp;
+        peak.Receive(new TPCANMsg { ID = 1, DATA = new byte[8] }, new TPCANTimestamp { millis = 5_000_000, micros = 250 });
+        Assert.Equal(TimeSpan.FromMicroseconds(5_000_000_250), time);
+    }
+
+    /// <summary>Hands the adapter a frame with the timestamp the driver gives it.</summary>
+    private sealed class TimedPeak : PeakCan
+    {
+        public void Receive(TPCANMsg msg, TPCANTimestamp time) => ProcessMessageCan(msg, time);
+    }
 }
