@@ -507,7 +507,7 @@ public class CANStreamViewModel : TuningNavBase
 
     /// <summary>
     /// Each frame is released by resetting its stream fields to 0, the same marker AddFrame uses to
-    /// find free frames.
+    /// find free frames. Its parameters are cleared first, as DeleteFrame does.
     /// </summary>
     private void ClearFrames()
     {
@@ -515,6 +515,9 @@ public class CANStreamViewModel : TuningNavBase
         {
             foreach (CanFrame f in StreamFrames)
             {
+                //  Clear parameters from frame
+                f.ClearParameters();
+
                 //  Remove variables from frame
                 f.StreamIndex   = 0;
                 f.MultiplexID   = 0;
@@ -522,7 +525,10 @@ public class CANStreamViewModel : TuningNavBase
 
                 ApplyRequired = true;
             }
+            StreamFrames.Clear();
         }
+
+        CalculateCANUsed();
 
         RaisePropertyChanged( nameof(StreamFrames)    );
         RaisePropertyChanged( nameof(StreamHasFrames) );

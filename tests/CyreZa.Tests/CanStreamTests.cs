@@ -50,4 +50,29 @@ public class CanStreamTests
         File.WriteAllText(path, "not a stream");
         Assert.False((bool)import.Invoke(viewModel, [path])!);
     }
+
+    [Fact]
+    public void ClearingAStreamReleasesItsFramesAndTheirParameters()
+    {
+        var frameVariables = string.Concat(new[] { "Pos", "Id", "Order", "Stream" }.Select((name, i) => $"<Variable ID=\"{500 + i}\" DataType=\"UInt8\" Abbreviation=\"Frame1{name}\" Max=\"255\" />"));
+        // The CAN stream screen takes the frame-linked CAN data parameters.
+        var device = TestMvic.Load(TestMvic.Definition.Replace("\"CanParameter\"", "\"CANData\"")
+            .Replace("<Variable ID=\"1000\"", frameVariables + "<Variable ID=\"1000\"")
+            .Replace("</Variables>", "</Variables><CANFrames><CANFrame Index=\"1\" SeqPosVar=\"500\" SeqIDVar=\"501\" ByteOrderVar=\"502\" StreamVar=\"503\" /></CANFrames>"));
+        Factory.AppController.SetDevice(device);
+        var firmware = (IValvarioFirmware)device.Firmware;
+        var viewModel = new CANStreamViewModel(TestDialogs.Instance.Proxy, TestHost.Regions);
+        var navItem = firmware.NavigationTree.Single(n => n.Name == "Stream0");
+        viewModel.OnNavigatedTo(new NavigationContext("CANStreamView", new NavigationParameters { { "NavItem", navItem }, { "Index", 1 } }));
+        viewModel.CommandAddFrame.Execute(null);
+        TestDialogs.Instance.Answers[nameof(IDialogs.SelectValue)] = 2L;
+        viewModel.CommandAddParameter.Execute(null);
+        Assert.Single(viewModel.StreamFrames!);
+        Assert.Single(firmware.CANParameters, p => p.ParentFrameId == 1);
+
+        viewModel.CommandClearFrames.Execute(null);
+        Assert.Empty(viewModel.StreamFrames!);
+        Assert.DoesNotContain(firmware.CANParameters, p => p.ParentFrameId != 0);
+        Assert.Equal(0, CanFrame.UsedFrames);
+    }
 }
