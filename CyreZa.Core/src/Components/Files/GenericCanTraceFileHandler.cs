@@ -29,8 +29,8 @@ namespace CyreZa.Core.Components.Files
 
         }
         /// <summary>
-        /// Detected columns in header order, one entry per kind; a kind's list index is the field
-        /// index it reads from in each data line.
+        /// Detected columns in header order, one entry per kind (Unknown may repeat); a kind's list
+        /// index is the field index it reads from in each data line.
         /// </summary>
         private List<CanColumnTypes> _columns;
 
@@ -89,9 +89,9 @@ namespace CyreZa.Core.Components.Files
                 type = CanColumnTypes.Unknown;
             }
 
-            // Duplicates are dropped, including a second Unknown, so a header with repeated or
-            // unmatched words leaves fewer columns than fields and shifts the later indices.
-            if (!_columns.Contains(type))
+            // A repeated kind is dropped, so a two-word name such as "Message Number" stays one
+            // column. Every unmatched word keeps its place, so later indices stay in step.
+            if (type == CanColumnTypes.Unknown || !_columns.Contains(type))
             {
                 _columns.Add(type);
             }
