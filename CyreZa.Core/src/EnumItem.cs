@@ -131,7 +131,7 @@ namespace CyreZa.Core
         /// <param name="xmlWriter">The writer object passed in.</param>
         public void WriteSelfToXML(ref XmlWriter xmlWriter)
         {
-            xmlWriter.WriteStartElement("EnumItem");
+            xmlWriter.WriteStartElement("Enum");
             xmlWriter.WriteAttributeString("Value", Value.ToString());
             // The untranslated label is written so that reloading can translate it again.
             xmlWriter.WriteAttributeString("Label", _label);

@@ -30,6 +30,9 @@ public class ObjectListViewModel : BaseDialogViewModel
     bool _showCancel;
     bool _hasChildren;
     IEnumList? _statusItemsParent;
+    // Status lists and items are shared with the firmware, so Cancel puts back the ID and label
+    // each edited one had before its first edit.
+    readonly Dictionary<IListable, (int ID, string Label)> _editedIdentities = new();
 
     public List<IListable>? ListItems
     {
@@ -361,6 +364,7 @@ public class ObjectListViewModel : BaseDialogViewModel
                 // rejected.
                 if ((int)refNum == SelectedItem.ID || !CheckForConflict((int)refNum))
                 {
+                    _editedIdentities.TryAdd(SelectedItem, (SelectedItem.ID, SelectedItem.Label));
                     SelectedItem.UpdateIdentity((int)refNum, refString);
                 }
                 else
@@ -380,6 +384,7 @@ public class ObjectListViewModel : BaseDialogViewModel
             {
                 if ((int)refNum == SelectedItem.ID || !CheckForConflict((int)refNum))
                 {
+                    _editedIdentities.TryAdd(SelectedItem, (SelectedItem.ID, SelectedItem.Label));
                     SelectedItem.UpdateIdentity((int)refNum, refString);
                 }
                 else
@@ -451,5 +456,14 @@ public class ObjectListViewModel : BaseDialogViewModel
             }
         }
         base.ButtonOK();
+    }
+
+    public override void ButtonCancel()
+    {
+        foreach (var (item, identity) in _editedIdentities)
+        {
+            item.UpdateIdentity(identity.ID, identity.Label);
+        }
+        base.ButtonCancel();
     }
 }

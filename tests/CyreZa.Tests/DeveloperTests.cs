@@ -1,3 +1,5 @@
+using System.Text;
+using System.Xml;
 using CyreZa.Core;
 using Valvario.Common;
 using Prism.Services.Dialogs;
@@ -37,6 +39,39 @@ public class DeveloperTests
         list.OnDialogOpened(new DialogParameters { { "Title", "Variables" }, { "ObjectType", ObjectTypes.Variables }, { "ObjectID", -1 } });
         list.FilterText = "500";
         Assert.Equal(500, Assert.Single(list.FilteredListItems!).ID);
+    }
+
+    [Fact]
+    public void StatusListEditIsUndoneByCancelAndAWrittenListReadsBack()
+    {
+        var device = TestMvic.Load();
+        Factory.AppController.SetDevice(device);
+        var onOff = ((IValvarioFirmware)device.Firmware).EnumLists.FindEnumListById(10);
+        var label = onOff.Label;
+
+        // CommandDevStatusLists shows the status lists; the edit gives the list ID 11 and a new label.
+        var dialogs = TestHostProxy.Create<IDialogs>((m, a) =>
+        {
+            if (m.Name != nameof(IDialogs.DirectEntryNumericText)) return null;
+            (a[1], a[2]) = (11d, "Switch");
+            return true;
+        });
+        var list = new ObjectListViewModel(dialogs);
+        list.OnDialogOpened(new DialogParameters { { "Title", "Status Lists" }, { "ObjectType", ObjectTypes.StatusLists }, { "ObjectID", -1 } });
+        list.SelectedItem = onOff;
+        list.CommandEditItem.Execute(null);
+        Assert.Equal(11, onOff.ID);
+        list.CommandCancel.Execute(null);
+        Assert.Equal((10, label), (onOff.ID, onOff.Label));
+
+        // XMLHandler writes each list of a saved definition so; the reader takes its items back.
+        var xml = new StringBuilder();
+        var writer = XmlWriter.Create(xml);
+        onOff.WriteSelfToXML(ref writer);
+        writer.Flush();
+        var document = new XmlDocument();
+        document.LoadXml(xml.ToString());
+        Assert.Equal(new long[] { 0, 1 }, new EnumList(document.DocumentElement!).GetListValues());
     }
 
     [Fact]
