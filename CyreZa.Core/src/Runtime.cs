@@ -629,9 +629,9 @@ namespace CyreZa.Core
             get
             {
                 // Min limits are combined as follows: the user override can only raise the
-                // firmware display minimum, then the result is capped at the raw minimum converted
-                // to display units. Example: base min -50, override -20 and raw min converted to
-                // -40 gives max(-50,-20) = -20, then min(-20,-40) = -40.
+                // firmware display minimum, and the result never falls below the raw minimum
+                // converted to display units. Example: base min -50, override -20 and raw min
+                // converted to -40 gives max(-50,-20) = -20, then max(-20,-40) = -20.
                 double dispMin = GetDisplayValueFromBase(_displayMin);
                 double rawMin = GetDisplayValueFromRaw(RawMin);
                 if (_userOverrides is not null)
@@ -640,7 +640,7 @@ namespace CyreZa.Core
                 }
                 // The float.MinValue and MaxValue defaults pass through the unit conversion, so
                 // with no firmware limit the raw limit decides the result.
-                dispMin = Math.Min(dispMin, rawMin);
+                dispMin = Math.Max(dispMin, rawMin);
                 return Math.Round(dispMin, Decimals);
             }
         }
@@ -672,7 +672,7 @@ namespace CyreZa.Core
                 {
                     warnMin = Math.Max(warnMin, _userOverrides.WarningMin);
                 }
-                warnMin = Math.Min(warnMin, rawMin);
+                warnMin = Math.Max(warnMin, rawMin);
                 return Math.Round(warnMin, Decimals);
             }
         }

@@ -68,6 +68,15 @@ public class CoreVariableTests
     }
 
     [Fact]
+    public void RuntimeWithNoFirmwareLimitsShowsItsRawRange()
+    {
+        TestUiFactory.Install();
+        // Display = raw * 2 + 10 over the raw range -32768..32767.
+        var runtime = new Runtime(null, 7, "Engine Speed", "RPM", Valvario.Common.RuntimeTypes.UInt16, mult: 2, offset: 10);
+        Assert.Equal((-65526d, 65544d), (runtime.DisplayMin, runtime.DisplayMax));
+    }
+
+    [Fact]
     public void DevicePacketsMatchRepliesByAddressTypeAndSentBytes()
     {
         // A 2-byte write as the serial devices send it, and the reply as the CAN device returns
