@@ -54,11 +54,7 @@ namespace CyreZa.Core
             configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, configVarID, "Pullup", "Pullup", "Pullup", VariableReferenceTypes.Setting) { BitMask = 2, BitOffset = 1, RawMin = 0, RawMax = 1, EnumListID = fw.EnumLists.FindEnumListByKey("OnOff")?.ID ?? -1 });
 
             if (fw.Version.IsNewerThanOrEqualTo(new VersionInfo(0, 27, 1, 0)))
-                configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, configVarID, "Pulldown", "Pulldown", "Pulldown", VariableReferenceTypes.Setting) { BitMask = 1, BitOffset = 0, RawMin = 0, RawMax = 1, EnumListID = fw.EnumLists.FindEnumListByKey("OnOff")?.ID ?? -1 });
-
-            // This Pulldown row on bit 5 is always added, so newer firmware lists two Pulldown
-            // rows with one key.
-            configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, configVarID, "Pulldown", "Pulldown", "Pulldown", VariableReferenceTypes.Setting) { BitMask = 32, BitOffset = 5, RawMin = 0, RawMax = 1, EnumListID = fw.EnumLists.FindEnumListByKey("OnOff")?.ID ?? -1, VisibilityString = $"Var[{sourceVarID}] >= 400 && Var[{sourceVarID}] <= 407 || Var[{sourceVarID}] >= 450 && Var[{sourceVarID}] <= 457 || Var[{sourceVarID}] >= 500 && Var[{sourceVarID}] <= 507 || Var[{sourceVarID}] >= 550 && Var[{sourceVarID}] <= 557 || Var[{sourceVarID}] >= 600 && Var[{sourceVarID}] <= 607" });
+                configVarsGroup.AddVariableReference(new VariableReference(fw, configVarsGroup, configVarID, "Pulldown", "Pulldown", "Pulldown", VariableReferenceTypes.Setting) { BitMask = 32, BitOffset = 5, RawMin = 0, RawMax = 1, EnumListID = fw.EnumLists.FindEnumListByKey("OnOff")?.ID ?? -1, VisibilityString = $"Var[{sourceVarID}] >= 400 && Var[{sourceVarID}] <= 407 || Var[{sourceVarID}] >= 450 && Var[{sourceVarID}] <= 457 || Var[{sourceVarID}] >= 500 && Var[{sourceVarID}] <= 507 || Var[{sourceVarID}] >= 550 && Var[{sourceVarID}] <= 557 || Var[{sourceVarID}] >= 600 && Var[{sourceVarID}] <= 607" });
 
             // Bit 0 selects the switch type, and the next two rows are chosen by it: 0 shows
             // Active Level, 1 shows Active Zone.
