@@ -35,10 +35,10 @@ public class TableAxis(int capacity)
     }
 
     /// <summary>
-    /// If Add fails (duplicate value), the old value is already removed and the axis ends up one
-    /// shorter.
+    /// A value already on the axis is refused before the old one is removed, so the axis keeps its
+    /// size.
     /// </summary>
-    public bool ChangeAt(int index, double value) => RemoveAt(index) && Add(value);
+    public bool ChangeAt(int index, double value) => !_cells.Contains(value) && RemoveAt(index) && Add(value);
 
     public bool RemoveAt(int index)
     {
