@@ -339,7 +339,7 @@ public class UnitsCollection : IUnitsCollection, IXmlReadWritable
 
         // Torque
         UnitsList.Add(170, Factory.CreateUnit(170, "Torque (Nm)", "Nm", UnitsTypes.Torque0DP, UnitsStandards.Metric, 0, 1, 0, 1, 0));
-        UnitsList.Add(171, Factory.CreateUnit(171, "Torque (ft-lbs)", "ft-lbs", UnitsTypes.Torque, UnitsStandards.Imperial, 0, Nm_FtLb, 0, 1, 0));
+        UnitsList.Add(171, Factory.CreateUnit(171, "Torque (ft-lbs)", "ft-lbs", UnitsTypes.Torque0DP, UnitsStandards.Imperial, 0, Nm_FtLb, 0, 1, 0));
         UnitsList.Add(172, Factory.CreateUnit(172, "Torque (Nm)", "Nm", UnitsTypes.Torque, UnitsStandards.Metric, 1, 1, 0, 1, 0));
         UnitsList.Add(173, Factory.CreateUnit(173, "Torque (ft-lbs)", "ft-lbs", UnitsTypes.Torque, UnitsStandards.Imperial, 1, Nm_FtLb, 0, 1, 0));
 

@@ -56,6 +56,8 @@ public class OptionsTests
             // Default gives the type's own standard, Metric for pressure.
             pressure.UnitsStandardsSelection = UnitsStandardsOptions.Default;
             Assert.Equal(UnitsStandards.Metric, Factory.Units.GetUnit(UnitsTypes.Pressure)?.UnitStandard);
+            // Each torque category has its own imperial unit: ft-lbs in whole numbers, and to 1 DP.
+            Assert.Equal((171, 173), (Factory.Units.GetUnit(UnitsTypes.Torque0DP, UnitsStandards.Imperial)!.ID, Factory.Units.GetUnit(UnitsTypes.Torque, UnitsStandards.Imperial)!.ID));
             Assert.Equal(new[] { DialogThreeButtons.Cancel, DialogThreeButtons.OK }, results);
         }
         finally
