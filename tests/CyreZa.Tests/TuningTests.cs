@@ -126,6 +126,13 @@ public class TuningTests
         }
         Assert.Equal(10.5, table.AxisDataY[1]);
         Assert.Equal(120, table.GetValueXYZ(0, 1, 1));
+
+        // The axis editor's change of a breakpoint to a value already on the axis is refused whole.
+        var axis = new TableAxis(32);
+        axis.Add(1000);
+        axis.Add(2000);
+        Assert.False(axis.ChangeAt(0, 2000));
+        Assert.Equal((2, 1000d), (axis.Count, axis.ValueAt(0)));
     }
 
     [Fact]
@@ -167,6 +174,14 @@ public class TuningTests
         firmware.UndoManager.Undo();
         Assert.Equal(GpLogicComparisonMode.Value, setA.ComparisonMode);
         Assert.NotEqual(GpLogicOperator.GreaterThan, setA.Operator);
+
+        // A switch input of firmware 0.27.1 or newer has one Pulldown row, off the switch type's bit 0.
+        var device = TestMvic.Load(TestMvic.Definition
+            .Replace("<Variable ID=\"1000\"", "<Variable ID=\"410\" DataType=\"UInt16\" Abbreviation=\"Sw1Source\" Max=\"1000\" /><Variable ID=\"411\" DataType=\"UInt8\" Abbreviation=\"Sw1Config\" Max=\"255\" /><Variable ID=\"1000\"")
+            .Replace("</Navigation>", "<NavTreeItem Name=\"Sw1\" Label=\"Switch 1\" Type=\"SwitchInputConfig\"><VariablesGroup Name=\"Sw1Group\"><VarRef Type=\"Setting\" VarID=\"410\" Key=\"Source\" /><VarRef Type=\"Setting\" VarID=\"411\" Key=\"Config\" /></VariablesGroup></NavTreeItem></Navigation>"));
+        var rows = ((IValvarioFirmware)device.Firmware).NavigationTree.Single(n => n.Name == "Sw1").VariablesGroups[1].VariablesForDisplay;
+        Assert.Equal(32u, Assert.Single(rows, r => r.Key == "Pulldown").BitMask);
+        Assert.Equal("SwitchType", Assert.Single(rows, r => r.BitMask == 1).Key);
     }
 
     [Fact]
