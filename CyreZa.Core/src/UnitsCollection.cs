@@ -98,12 +98,10 @@ public class UnitsCollection : IUnitsCollection, IXmlReadWritable
         #region Units Type Categories
 
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("None", UnitsTypes.None,UnitsStandards.Universal));
-        // These four entries share UnitsTypes.None with the "None" entry above. Any lookup by type
-        // finds "None" first.
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Unitless (1DP)", UnitsTypes.None, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Unitless (2DP)", UnitsTypes.None, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Unitless (3DP)", UnitsTypes.None, UnitsStandards.Universal));
-        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Unitless (4DP)", UnitsTypes.None, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Unitless (1DP)", UnitsTypes.Unitless1DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Unitless (2DP)", UnitsTypes.Unitless2DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Unitless (3DP)", UnitsTypes.Unitless3DP, UnitsStandards.Universal));
+        UnitsTypeCatagories.Add(Factory.CreateUnitsType("Unitless (4DP)", UnitsTypes.Unitless4DP, UnitsStandards.Universal));
 
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Microseconds)", UnitsTypes.TimeMicroseconds,UnitsStandards.Universal));
         UnitsTypeCatagories.Add(Factory.CreateUnitsType("Time (Milliseconds)", UnitsTypes.TimeMilliseconds,UnitsStandards.Universal));
