@@ -1,3 +1,4 @@
+using System.Globalization;
 using Valvario.Common;
 using Prism.Mvvm;
 using System;
@@ -315,20 +316,20 @@ public abstract class GaugeBase : BindableBase, IGauge, IXmlReadWritable, IDispo
         // defaults.
         if (Top >= 0)
         {
-            // Rounded to 2 decimals with the current culture's number format.
-            xmlWriter.WriteAttributeString("Top", System.Math.Round(Top, 2).ToString());
+            // Rounded to 2 decimals in the invariant number format.
+            xmlWriter.WriteAttributeString("Top", System.Math.Round(Top, 2).ToString(CultureInfo.InvariantCulture));
         }
         if (Left >= 0)
         {
-            xmlWriter.WriteAttributeString("Left", System.Math.Round(Left, 2).ToString());
+            xmlWriter.WriteAttributeString("Left", System.Math.Round(Left, 2).ToString(CultureInfo.InvariantCulture));
         }
         if (Width >= 0)
         {
-            xmlWriter.WriteAttributeString("Width", System.Math.Round(Width, 2).ToString());
+            xmlWriter.WriteAttributeString("Width", System.Math.Round(Width, 2).ToString(CultureInfo.InvariantCulture));
         }
         if (Height >= 0)
         {
-            xmlWriter.WriteAttributeString("Height", System.Math.Round(Height, 2).ToString());
+            xmlWriter.WriteAttributeString("Height", System.Math.Round(Height, 2).ToString(CultureInfo.InvariantCulture));
         }
 
         // Subclass attributes must be written before the Runtime child elements, because XML

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System;
 using System.IO.Packaging;
 using System.Xml;
@@ -1287,12 +1288,12 @@ namespace CyreZa.Core
             // treated as the default and omitted.
             if ((short)RawMin != Int16.MinValue)
             {
-                xmlWriter.WriteAttributeString("Min", RawMin.ToString());
+                xmlWriter.WriteAttributeString("Min", RawMin.ToString(CultureInfo.InvariantCulture));
             }
 
             if ((short)RawMax != Int16.MaxValue)
             {
-                xmlWriter.WriteAttributeString("Max", RawMax.ToString());
+                xmlWriter.WriteAttributeString("Max", RawMax.ToString(CultureInfo.InvariantCulture));
             }
 
             // The effective colour is compared, so a user override colour can be written into the
@@ -1314,12 +1315,12 @@ namespace CyreZa.Core
 
             if (Multiplier != 1)
             {
-                xmlWriter.WriteAttributeString("Mult", Multiplier.ToString());
+                xmlWriter.WriteAttributeString("Mult", Multiplier.ToString(CultureInfo.InvariantCulture));
             }
 
             if (Offset != 0)
             {
-                xmlWriter.WriteAttributeString("Offset", Offset.ToString());
+                xmlWriter.WriteAttributeString("Offset", Offset.ToString(CultureInfo.InvariantCulture));
             }
 
             // The effective decimal count is written, which may come from the decimals parent

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Valvario.Common.MVVM;
 using System.Xml;
 using System.Text.Json.Serialization;
@@ -306,12 +307,12 @@ namespace CyreZa.Core
             // Only the private override fields decide what is written, so values inherited from
             // the channel are never saved.
             if (_colour.HasData(false)) { xmlWriter.WriteAttributeString("Colour", this.Colour); }
-            if (_displayMin != double.MinValue) { xmlWriter.WriteAttributeString("DisplayMin", this.DisplayMin.ToString()); }
-            if (_displayMax != double.MaxValue) { xmlWriter.WriteAttributeString("DisplayMax", this.DisplayMax.ToString()); }
-            if (_warningMin != double.MinValue) { xmlWriter.WriteAttributeString("WarningLow", this.WarningLow.ToString()); }
-            if (_warningMax != double.MaxValue) { xmlWriter.WriteAttributeString("WarningHigh", this.WarningHigh.ToString()); }
+            if (_displayMin != double.MinValue) { xmlWriter.WriteAttributeString("DisplayMin", this.DisplayMin.ToString(CultureInfo.InvariantCulture)); }
+            if (_displayMax != double.MaxValue) { xmlWriter.WriteAttributeString("DisplayMax", this.DisplayMax.ToString(CultureInfo.InvariantCulture)); }
+            if (_warningMin != double.MinValue) { xmlWriter.WriteAttributeString("WarningLow", this.WarningLow.ToString(CultureInfo.InvariantCulture)); }
+            if (_warningMax != double.MaxValue) { xmlWriter.WriteAttributeString("WarningHigh", this.WarningHigh.ToString(CultureInfo.InvariantCulture)); }
 
-            if (_pointSize != 6) { xmlWriter.WriteAttributeString("PointSize", this.PointSize.ToString()); }
+            if (_pointSize != 6) { xmlWriter.WriteAttributeString("PointSize", this.PointSize.ToString(CultureInfo.InvariantCulture)); }
             if (_useColourAxis) { xmlWriter.WriteAttributeString("ColourAxis", this.UseColourAxis.ToString()); }
             if (_pointMarkerType != PointMarkerTypes.Circle) { xmlWriter.WriteAttributeString("PointType", this.PointMarkerType.ToString()); }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Valvario.Common;
 using Valvario.Common.MVVM;
 using System;
@@ -190,17 +191,17 @@ namespace CyreZa.Core
             // A value of exactly float.MinValue is indistinguishable from "unset" and is never
             // written.
             if (DisplayMin > float.MinValue) //missing data will use minimum
-                xmlWriter.WriteAttributeString("DisplayMin", DisplayMin.ToString());
+                xmlWriter.WriteAttributeString("DisplayMin", DisplayMin.ToString(CultureInfo.InvariantCulture));
             if (WarningMin > float.MinValue) //missing data will use minimum
             {
-                xmlWriter.WriteAttributeString("WarningMin", WarningMin.ToString());
+                xmlWriter.WriteAttributeString("WarningMin", WarningMin.ToString(CultureInfo.InvariantCulture));
             }
             if (WarningMax < float.MaxValue) //missing data will use maximum
             {
-                xmlWriter.WriteAttributeString("WarningMax", WarningMax.ToString());
+                xmlWriter.WriteAttributeString("WarningMax", WarningMax.ToString(CultureInfo.InvariantCulture));
             }
             if (DisplayMax < float.MaxValue) //missing data will use maximum
-                xmlWriter.WriteAttributeString("DisplayMax", DisplayMax.ToString());
+                xmlWriter.WriteAttributeString("DisplayMax", DisplayMax.ToString(CultureInfo.InvariantCulture));
             // Default is not written, so a missing attribute reads back as Default.
             if (UnitsMode != UnitsStandardsOptions.Default)
             {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System;
 using System.Runtime.CompilerServices;
 using System.Xml;
@@ -925,15 +926,15 @@ namespace CyreZa.Core
             // will use the default of 0-255.
             if (RawMin != GetDataTypeMinValue())
             {
-                xmlWriter.WriteAttributeString("Min", RawMin.ToString());
+                xmlWriter.WriteAttributeString("Min", RawMin.ToString(CultureInfo.InvariantCulture));
             }
             if (RawMax != GetDataTypeMaxValue())
             {
-                xmlWriter.WriteAttributeString("Max", RawMax.ToString());
+                xmlWriter.WriteAttributeString("Max", RawMax.ToString(CultureInfo.InvariantCulture));
             }
             if (_baseDataMultiplier != 1)
             {
-                xmlWriter.WriteAttributeString("Mult", _baseDataMultiplier.ToString());
+                xmlWriter.WriteAttributeString("Mult", _baseDataMultiplier.ToString(CultureInfo.InvariantCulture));
             }
             if (_baseDataOffset != 0)
             {

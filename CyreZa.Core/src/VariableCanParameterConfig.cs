@@ -1,3 +1,4 @@
+using System.Globalization;
 using CyreZa.Core.Languages;
 using Valvario.Common;
 using Prism.Commands;
@@ -698,9 +699,9 @@ namespace CyreZa.Core
             xmlWriter.WriteAttributeString("Runtime", this.ChannelId.ToString());
             xmlWriter.WriteAttributeString("Start", this.StartBit.ToString());
             xmlWriter.WriteAttributeString("Length", this.Length.ToString());
-            // Culture-dependent ToString. The reader must parse with the same culture.
-            xmlWriter.WriteAttributeString("Factor", this.Factor.ToString());
-            xmlWriter.WriteAttributeString("Offset", this.Offset.ToString());
+            // Invariant culture, as XMLParser reads it.
+            xmlWriter.WriteAttributeString("Factor", this.Factor.ToString(CultureInfo.InvariantCulture));
+            xmlWriter.WriteAttributeString("Offset", this.Offset.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -731,8 +732,8 @@ namespace CyreZa.Core
             xmlWriter.WriteAttributeString("ConfigFlags", ((byte)this._struct.ConfigFlags).ToString());
             xmlWriter.WriteAttributeString("StartBit", this.StartBit.ToString());
             xmlWriter.WriteAttributeString("Length", this.Length.ToString());
-            xmlWriter.WriteAttributeString("Factor", this.Factor.ToString());
-            xmlWriter.WriteAttributeString("Offset", this.Offset.ToString());
+            xmlWriter.WriteAttributeString("Factor", this.Factor.ToString(CultureInfo.InvariantCulture));
+            xmlWriter.WriteAttributeString("Offset", this.Offset.ToString(CultureInfo.InvariantCulture));
 
             xmlWriter.WriteEndElement();
         }

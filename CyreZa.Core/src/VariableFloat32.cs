@@ -1,3 +1,4 @@
+using System.Globalization;
 using System;
 using Valvario.Common;
 
@@ -233,7 +234,7 @@ namespace CyreZa.Core
 
         public override void WriteTypeSpecificCalSettings(ref System.Xml.XmlWriter xmlWriter)
         {
-            xmlWriter.WriteAttributeString("Value", FloatValue.ToString());
+            xmlWriter.WriteAttributeString("Value", FloatValue.ToString(CultureInfo.InvariantCulture));
         }
     }
 }

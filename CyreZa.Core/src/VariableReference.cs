@@ -1,3 +1,4 @@
+using System.Globalization;
 using Prism.Commands;
 using Prism.Mvvm;
 using CyreZa.Core.Languages;
@@ -738,12 +739,12 @@ namespace CyreZa.Core
 
             if (this._rawMin > Int64.MinValue)
             {
-                xmlWriter.WriteAttributeString("ValMin", _rawMin.ToString());
+                xmlWriter.WriteAttributeString("ValMin", _rawMin.ToString(CultureInfo.InvariantCulture));
             }
 
             if (this._rawMax < Int64.MaxValue)
             {
-                xmlWriter.WriteAttributeString("ValMax", _rawMax.ToString());
+                xmlWriter.WriteAttributeString("ValMax", _rawMax.ToString(CultureInfo.InvariantCulture));
             }
 
             xmlWriter.WriteEndElement();

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Valvario.Common;
 using System;
 using System.Numerics;
@@ -205,7 +206,7 @@ namespace CyreZa.Core
 
         public override void WriteTypeSpecificCalSettings(ref XmlWriter xmlWriter)
         {
-            xmlWriter.WriteAttributeString("Value", _rawValue.ToString());
+            xmlWriter.WriteAttributeString("Value", _rawValue.ToString(null, CultureInfo.InvariantCulture));
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml;
 using Valvario.Common;
 
@@ -60,8 +61,8 @@ public static class XMLParser
         var result = node.Attributes.GetNamedItem(key)?.Value;
         var value = fallback;
 
-        // Numeric parsing uses the current culture, so a value such as "1,5" for a float may parse
-        // differently on other locales.
+        // Integers parse with the current culture. Floats and doubles use the invariant culture, so
+        // "1.5" reads the same on every locale, as the writers write it.
         if (result is not null)
             try
             {
@@ -149,7 +150,7 @@ public static class XMLParser
         if (result is not null)
             try
             {
-                value = float.Parse(result);
+                value = float.Parse(result, CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -169,7 +170,7 @@ public static class XMLParser
         if (result is not null)
             try
             {
-                value = double.Parse(result);
+                value = double.Parse(result, CultureInfo.InvariantCulture);
             }
             catch
             {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using CyreZa;
 using CyreZa.Core;
 using Valvario.Common;
@@ -80,10 +81,10 @@ public class BarGauge : GaugeBase
         if (Title.HasData()) 
             xmlWriter.WriteAttributeString("Title", Title);
 
-        xmlWriter.WriteAttributeString("DisplayMin", DisplayMin.ToString());
-        xmlWriter.WriteAttributeString("WarningMin", WarningMin.ToString());
-        xmlWriter.WriteAttributeString("WarningMax", WarningMax.ToString());
-        xmlWriter.WriteAttributeString("DisplayMax", DisplayMax.ToString());
+        xmlWriter.WriteAttributeString("DisplayMin", DisplayMin.ToString(CultureInfo.InvariantCulture));
+        xmlWriter.WriteAttributeString("WarningMin", WarningMin.ToString(CultureInfo.InvariantCulture));
+        xmlWriter.WriteAttributeString("WarningMax", WarningMax.ToString(CultureInfo.InvariantCulture));
+        xmlWriter.WriteAttributeString("DisplayMax", DisplayMax.ToString(CultureInfo.InvariantCulture));
     }
 
     protected override void OnDispose()

@@ -1,3 +1,4 @@
+using System.Globalization;
 using CyreZa;
 using CyreZa.Core;
 using System.Windows;
@@ -73,10 +74,10 @@ public class DialGauge : GaugeBase
     protected override void WriteTypeSpecificAttributes(ref XmlWriter xmlWriter)
     {
         // Unlike the bar gauge, no title is written here.
-        xmlWriter.WriteAttributeString("DisplayMin", DisplayMin.ToString());
-        xmlWriter.WriteAttributeString("WarningMin", WarningMin.ToString());
-        xmlWriter.WriteAttributeString("WarningMax", WarningMax.ToString());
-        xmlWriter.WriteAttributeString("DisplayMax", DisplayMax.ToString());
+        xmlWriter.WriteAttributeString("DisplayMin", DisplayMin.ToString(CultureInfo.InvariantCulture));
+        xmlWriter.WriteAttributeString("WarningMin", WarningMin.ToString(CultureInfo.InvariantCulture));
+        xmlWriter.WriteAttributeString("WarningMax", WarningMax.ToString(CultureInfo.InvariantCulture));
+        xmlWriter.WriteAttributeString("DisplayMax", DisplayMax.ToString(CultureInfo.InvariantCulture));
     }
 
     protected override void OnDispose()

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Valvario.Common;
 using CyreZa.Core;
 using Prism.Mvvm;
@@ -290,8 +291,8 @@ namespace CyreZa
             {
                 xmlWriter.WriteAttributeString("RangeY", PlotProperties.YAxisRangeMode.ToString());
             }
-            if (PlotProperties.YMin != 0) xmlWriter.WriteAttributeString("YMin", PlotProperties.YMin.ToString());
-            if (PlotProperties.YMax != 100) xmlWriter.WriteAttributeString("YMax", PlotProperties.YMax.ToString());
+            if (PlotProperties.YMin != 0) xmlWriter.WriteAttributeString("YMin", PlotProperties.YMin.ToString(CultureInfo.InvariantCulture));
+            if (PlotProperties.YMax != 100) xmlWriter.WriteAttributeString("YMax", PlotProperties.YMax.ToString(CultureInfo.InvariantCulture));
 
             if (ChartType == DataLoggingChartTypes.ScatterPlot)
             {
@@ -300,16 +301,16 @@ namespace CyreZa
                 {
                     xmlWriter.WriteAttributeString("RangeX", PlotProperties.XAxisRangeMode.ToString());
                 }
-                if (PlotProperties.XMin != 0) xmlWriter.WriteAttributeString("XMin", PlotProperties.XMin.ToString());
-                if (PlotProperties.XMax != 100) xmlWriter.WriteAttributeString("XMax", PlotProperties.XMax.ToString());
+                if (PlotProperties.XMin != 0) xmlWriter.WriteAttributeString("XMin", PlotProperties.XMin.ToString(CultureInfo.InvariantCulture));
+                if (PlotProperties.XMax != 100) xmlWriter.WriteAttributeString("XMax", PlotProperties.XMax.ToString(CultureInfo.InvariantCulture));
 
                 if (PlotProperties.RuntimeZ != null) xmlWriter.WriteAttributeString("RuntimeZ", PlotProperties.RuntimeZ.Name.ToString());
                 if (PlotProperties.ZAxisRangeMode != AxisRangeModes.Auto)
                 {
                     xmlWriter.WriteAttributeString("RangeZ", PlotProperties.ZAxisRangeMode.ToString());
                 }
-                if (PlotProperties.ZMin != 0) xmlWriter.WriteAttributeString("ZMin", PlotProperties.ZMin.ToString());
-                if (PlotProperties.ZMax != 100) xmlWriter.WriteAttributeString("ZMax", PlotProperties.ZMax.ToString());
+                if (PlotProperties.ZMin != 0) xmlWriter.WriteAttributeString("ZMin", PlotProperties.ZMin.ToString(CultureInfo.InvariantCulture));
+                if (PlotProperties.ZMax != 100) xmlWriter.WriteAttributeString("ZMax", PlotProperties.ZMax.ToString(CultureInfo.InvariantCulture));
             }
 
             // Each Y series writes its own child element inside the Chart element.

@@ -1,3 +1,4 @@
+using System.Globalization;
 using CyreZa;
 using CyreZa.Core;
 using System.Windows;
@@ -54,9 +55,9 @@ public class NumericGauge : GaugeBase
             // Warnings are saved only when they differ from the first runtime's limits; with no
             // runtimes they are never saved.
             if (_warningMin != _runtimes[0].WarningLow)
-                xmlWriter.WriteAttributeString("WarningMin", WarningMin.ToString());
+                xmlWriter.WriteAttributeString("WarningMin", WarningMin.ToString(CultureInfo.InvariantCulture));
             if (_warningMax != _runtimes[0].WarningHigh)
-                xmlWriter.WriteAttributeString("WarningMax", WarningMax.ToString());
+                xmlWriter.WriteAttributeString("WarningMax", WarningMax.ToString(CultureInfo.InvariantCulture));
         }
     }
 

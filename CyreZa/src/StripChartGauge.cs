@@ -1,3 +1,4 @@
+using System.Globalization;
 using CyreZa;
 using CyreZa.Core;
 using Valvario.Common;
@@ -43,10 +44,10 @@ public class StripChartGauge : GaugeBase
             xmlWriter.WriteAttributeString("RangeMode", RangeMode.ToString());
 
             if (DisplayMin > double.MinValue)
-                xmlWriter.WriteAttributeString("DisplayMin", DisplayMin.ToString());
+                xmlWriter.WriteAttributeString("DisplayMin", DisplayMin.ToString(CultureInfo.InvariantCulture));
 
             if (DisplayMax < double.MaxValue)
-                xmlWriter.WriteAttributeString("DisplayMax", DisplayMax.ToString());
+                xmlWriter.WriteAttributeString("DisplayMax", DisplayMax.ToString(CultureInfo.InvariantCulture));
         }
     }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Valvario.Common;
 using CyreZa.Core;
 using Prism.Mvvm;
@@ -106,10 +107,10 @@ namespace CyreZa
         protected override void WriteTypeSpecificAttributes(ref XmlWriter xmlWriter)
         {
             if (Title.HasData()) xmlWriter.WriteAttributeString("Title", Title);
-            xmlWriter.WriteAttributeString("DisplayMin", DisplayMin.ToString());
-            xmlWriter.WriteAttributeString("WarningMin", WarningMin.ToString());
-            xmlWriter.WriteAttributeString("WarningMax", WarningMax.ToString());
-            xmlWriter.WriteAttributeString("DisplayMax", DisplayMax.ToString());
+            xmlWriter.WriteAttributeString("DisplayMin", DisplayMin.ToString(CultureInfo.InvariantCulture));
+            xmlWriter.WriteAttributeString("WarningMin", WarningMin.ToString(CultureInfo.InvariantCulture));
+            xmlWriter.WriteAttributeString("WarningMax", WarningMax.ToString(CultureInfo.InvariantCulture));
+            xmlWriter.WriteAttributeString("DisplayMax", DisplayMax.ToString(CultureInfo.InvariantCulture));
         }
         /// <summary>
         /// Setting the field to null lets ForceRefreshContent run safely after disposal through its

@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Globalization;
+using System.Text;
 using System.Xml;
 using CyreZa.Core;
 using Valvario.Common;
@@ -107,7 +109,7 @@ public class CoreVariableTests
         doc.LoadXml(
             "<Variables>" +
             "<Variable ID=\"1\" Abbreviation=\"IdleSpeed\" DataType=\"UInt16\" Mult=\"10\" Max=\"200\" />" +
-            "<Variable ID=\"2\" Abbreviation=\"Trim\" DataType=\"Int16\" Offset=\"-5\" />" +
+            "<Variable ID=\"2\" Abbreviation=\"Trim\" DataType=\"Int16\" Offset=\"-5\" UnitsType=\"Unitless2DP\" />" +
             "<Variable ID=\"3\" Abbreviation=\"CalFileName\" DataType=\"String\" MaxLength=\"8\" />" +
             "<Variable ID=\"20\" Abbreviation=\"ScriptSlot\" DataType=\"Script\" />" +
             "<Variable ID=\"4\" DataType=\"UInt16\" />" +
@@ -138,6 +140,7 @@ public class CoreVariableTests
         idle.UpdateRawValue(250);
         Assert.Equal(200, idle.RawValue);
         Assert.Equal(2000, idle.BaseValue);
+        Assert.Equal(2, variables[1].Decimals);
 
         var text = Assert.IsType<VariableString>(variables[2]);
         text.SetString("cal_file_name", false);
@@ -146,6 +149,35 @@ public class CoreVariableTests
 
         var script = Assert.IsType<VariableScriptConfig>(variables[3]);
         Assert.False(script.IsEnabled);
+    }
+
+    [Fact]
+    public void DefinitionAndCalFileDecimalsReadTheSameOnACommaDecimalLocale()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml("<Variable ID=\"5\" Abbreviation=\"Ratio\" DataType=\"Float32\" Mult=\"0.5\" Max=\"10\" />");
+            var ratio = Assert.IsType<VariableType<float>>(Factory.CreateVariable(null, doc.DocumentElement!, VariableTypes.Float32));
+            Assert.Equal(0.5, ratio.BaseDataMultiplier);
+
+            // The cal file entry a save writes here reads back the same value.
+            ratio.UpdateRawValue(1.25);
+            var text = new StringBuilder();
+            var writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true });
+            ratio.WriteCalSettings(ref writer);
+            writer.Flush();
+            doc.LoadXml(text.ToString());
+            ratio.UpdateRawValue(0);
+            ratio.LoadFromCalFile(doc.DocumentElement!);
+            Assert.Equal(1.25, ratio.RawValue);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
