@@ -19,5 +19,14 @@ namespace CyreZa
             var vm = DataContext as CanTransmitBasicViewModel;
             vm?.StartTransmits();
         }
+
+        /// <summary>
+        /// Transmits stop when the view is unloaded or its window closes, and start again on the
+        /// next Loaded.
+        /// </summary>
+        private void CanTransmitBasicViewOnUnloaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as CanTransmitBasicViewModel)?.StopTransmits();
+        }
     }
 }
