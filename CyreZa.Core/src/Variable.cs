@@ -1094,8 +1094,8 @@ namespace CyreZa.Core
 
                 case DataTypes.UInt64:
                 case DataTypes.Int64:
-                    // The 8-element packed types report 8 bytes. Any unlisted type falls back to 1
-                    // byte.
+                case DataTypes.Double64:
+                    // The 64-bit types report 8 bytes. Any unlisted type falls back to 1 byte.
                     return 8;
             }
 

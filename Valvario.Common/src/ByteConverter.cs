@@ -169,8 +169,7 @@ namespace Valvario.Common
             return temp;
         }
         /// <summary>
-        /// Always reads little-endian. Int64, UInt64 and Double64 have no case and fall through to
-        /// a single-byte read.
+        /// Always reads little-endian. A type without a case falls through to a single-byte read.
         /// </summary>
         public static double GetValueFromBytes(DataTypes dataType, Span<byte> buffer, int startPos)
         {
@@ -188,6 +187,12 @@ namespace Valvario.Common
                     return ToUInt32(buffer, startPos);
                 case DataTypes.Float32:
                     return ToFloat(buffer, startPos);
+                case DataTypes.Double64:
+                    return ToDouble(buffer, startPos);
+                case DataTypes.Int64:
+                    return ToInt64(buffer, startPos);
+                case DataTypes.UInt64:
+                    return ToUInt64(buffer, startPos);
                 default:
                     return buffer[startPos];
             }
@@ -218,6 +223,15 @@ namespace Valvario.Common
                     break;
                 case DataTypes.Float32:
                     buffer.WriteToBuffer((float)val, startPos);
+                    break;
+                case DataTypes.Double64:
+                    buffer.WriteToBuffer(val, startPos);
+                    break;
+                case DataTypes.Int64:
+                    buffer.WriteToBuffer((long)val, startPos);
+                    break;
+                case DataTypes.UInt64:
+                    buffer.WriteToBuffer((ulong)val, startPos);
                     break;
 
                 // Unlisted types store only the low byte, matching the default read in
