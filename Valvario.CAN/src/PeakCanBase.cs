@@ -832,6 +832,8 @@ public class PeakCanBase : CanInterfaceBase
                     || this._channelCondition == ChannelCondition.Occupied)
         {
             Logger?.Log($"{pLibraryName}: CAN Hardware in use by another application.", LogLevel.Error);
+            // Scanning restarts first, as it sets Searching, so the channel is noticed once freed.
+            this.StartScanningForHardware();
             this.Status = CanInterfaceStatus.HardwareInUse;
             return false;
         }

@@ -27,6 +27,11 @@ namespace Peak.Can.Basic
         public static bool AdapterPresent { get; set; } = true;
 
         /// <summary>
+        /// True while another application holds the channel: its condition then reads occupied.
+        /// </summary>
+        public static bool ChannelOccupied { get; set; }
+
+        /// <summary>
         /// Bus status reported by GetStatus; anything but OK also makes Write fail with it.
         /// </summary>
         public static TPCANStatus BusStatus { get; set; } = TPCANStatus.PCAN_ERROR_OK;

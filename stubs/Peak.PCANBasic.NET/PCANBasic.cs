@@ -188,7 +188,7 @@ namespace Peak.Can.Basic.BackwardCompatibility
             if (channel != BusSimulation.ChannelHandle) return TPCANStatus.PCAN_ERROR_ILLHANDLE;
             if (parameter == TPCANParameter.PCAN_CHANNEL_CONDITION)
             {
-                buffer = BusSimulation.AdapterPresent ? 1u : 0u;
+                buffer = !BusSimulation.AdapterPresent ? 0u : BusSimulation.ChannelOccupied ? 2u : 1u;
                 return TPCANStatus.PCAN_ERROR_OK;
             }
             if (!BusSimulation.AdapterPresent) return TPCANStatus.PCAN_ERROR_ILLHW;

@@ -54,6 +54,27 @@ public class CanPeakTests : IDisposable
     }
 
     [Fact]
+    public void ChannelHeldByAnotherApplicationIsWatchedUntilItIsFree()
+    {
+        Assert.True(_peak.Init());
+        BusSimulation.ChannelOccupied = true;
+        try
+        {
+            // The first look logs the busy channel; the connect after it finds it again, held.
+            _peak.CheckInterfaceIsAvailable();
+            Assert.False(_peak.Connect());
+            Assert.Equal(CanInterfaceStatus.HardwareInUse, _peak.Status);
+
+            BusSimulation.ChannelOccupied = false;
+            Assert.True(TestHost.Until(() => _peak.Status == CanInterfaceStatus.DeviceFound));
+        }
+        finally
+        {
+            BusSimulation.ChannelOccupied = false;
+        }
+    }
+
+    [Fact]
     public void ReceiveTimePastTheFirst71MinutesKeepsCounting()
     {
         // 5,000,000 ms (83 minutes) in microseconds no longer fits in 32 bits.
